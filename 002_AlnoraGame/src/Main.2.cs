@@ -5,13 +5,13 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Godot;
 using QualeNix.Online;
-using QualeNix.Save;
 using Alnora.Game.Audio;
 using Alnora.Game.Online;
 using Alnora.Game.Perf;
 using Alnora.Game.Render;
 using Alnora.Game.Screens;
 using Alnora.Game.Ui;
+using Music = Alnora.Game.Audio.MenuMusic;
 
 namespace Alnora.Game;
 
@@ -25,11 +25,11 @@ public partial class Main : Control
     /// </summary>
     private async Task QaHelp(string id, string mode, string closeKey = "")
     {
-        await Frames(8);
+        await WaitFrames(8);
         if (id == "duelo")
         {
-            Press(Godot.Key.F1);
-            await Frames(2);
+            TapKey(Godot.Key.F1);
+            await WaitFrames(2);
         }
         else
         {
@@ -75,7 +75,7 @@ public partial class Main : Control
                 mm.Position = mm.GlobalPosition = at + new Godot.Vector2(i, 0);
                 mm.Relative = Godot.Vector2.Right;
                 Input.ParseInputEvent(mm);
-                await Frames(1);
+                await WaitFrames(1);
             }
             if (mode == "click")
             {
@@ -91,7 +91,7 @@ public partial class Main : Control
                 }
             }
             else if (mode == "f1")
-                Press(Godot.Key.F1);
+                TapKey(Godot.Key.F1);
             GD.Print($"QA help: '{id}' en {ctl.GetType().Name} ({at.X:0},{at.Y:0}) · {mode}");
         }
         }
@@ -102,16 +102,16 @@ public partial class Main : Control
         {
             // The window count is taken before closing so the log can show whether the key closed
             // only the card or also another window.
-            var windows = CountWindows();
+            var windows = OpenDialogCount();
             // Any closeKey other than "enter" or "space" closes with Escape.
-            Press(closeKey switch {
+            TapKey(closeKey switch {
                 "enter" => Godot.Key.Enter,
                 "space" => Godot.Key.Space,
                 _ => Godot.Key.Escape,
             });
             await ToSignal(GetTree().CreateTimer(0.5), SceneTreeTimer.SignalName.Timeout);
             GD.Print($"QA help: cerrada con {closeKey} → tarjeta abierta = {Alnora.Game.Ui.Help.IsOpen}, " +
-                     $"ventanas {windows} → {CountWindows()}");
+                     $"ventanas {windows} → {OpenDialogCount()}");
         }
     }
 
@@ -128,7 +128,7 @@ public partial class Main : Control
         if (screen == "Cargar")
         {
             ShowLoadGame();
-            await WaitFor<LoadGameScreen>();
+            await WaitForScreen<LoadGameScreen>();
             any = true;
             if (_current is LoadGameScreen lg0)
             {
@@ -146,7 +146,7 @@ public partial class Main : Control
         else if (screen == "Ajustes")
         {
             ShowSettings();
-            await WaitFor<SettingsScreen>();
+            await WaitForScreen<SettingsScreen>();
             any = true;
             if (_current is SettingsScreen ss && arg("--settings-focus", "") is { Length: > 0 } fs)
                 ss.DebugFocus(int.Parse(fs));
@@ -183,7 +183,7 @@ public partial class Main : Control
         if (dir.Length > 0) Directory.CreateDirectory(dir);
         await ToSignal(GetTree().CreateTimer(0.4), SceneTreeTimer.SignalName.Timeout);
         GD.Print($"QA menu-keys: con partida = {m.DebugFocusState.Item4} · " +
-                 $"00 inicio → {Qf(m.DebugFocusState)}");
+                 $"00 inicio → {DescribeFocus(m.DebugFocusState)}");
         await Capturar(0);
         // Names are trimmed and empty entries are dropped, so "up, ,down" gives two keys.
         var names = keys.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -212,7 +212,7 @@ public partial class Main : Control
             // screen outside it.
             bool still = GodotObject.IsInstanceValid(m) && ReferenceEquals(_current, m);
             GD.Print($"QA menu-keys: {i + 1:00} {names[i]} → " +
-                     (still ? Qf(m.DebugFocusState) : $"fuera del menú ({_current?.GetType().Name})"));
+                     (still ? DescribeFocus(m.DebugFocusState) : $"fuera del menú ({_current?.GetType().Name})"));
             await Capturar(i + 1);
             if (!still) break;
         }
@@ -243,7 +243,7 @@ public partial class Main : Control
             await Shot("salir");
         }
         ShowLoadGame();
-        await WaitFor<LoadGameScreen>();
+        await WaitForScreen<LoadGameScreen>();
         await Wait(1.2);
         await Shot("cargar");
         if (_current is LoadGameScreen lg0)
@@ -253,11 +253,11 @@ public partial class Main : Control
             await Shot("borrar");
         }
         ShowSettings();
-        await WaitFor<SettingsScreen>();
+        await WaitForScreen<SettingsScreen>();
         await Wait(0.6);
         await Shot("ajustes");
         ShowMenu();
-        await WaitFor<MainMenuScreen>();
+        await WaitForScreen<MainMenuScreen>();
         // Continuar is only shot when the latest save is readable; otherwise the run ends after
         // Ajustes.
         if (_current is MainMenuScreen m1 && SaveIndex.Latest is { Readable: true })
@@ -305,12 +305,12 @@ public partial class Main : Control
         async Task Wait(double s) =>
             await ToSignal(GetTree().CreateTimer(s, true, false, false), SceneTreeTimer.SignalName.Timeout);
 
-        await WaitFor<MainMenuScreen>();
+        await WaitForScreen<MainMenuScreen>();
         await Wait(2.0);
         Probe("menú", "on", true);
 
         ShowSettings();
-        await WaitFor<SettingsScreen>();
+        await WaitForScreen<SettingsScreen>();
         await Wait(1.0);
         Probe("Ajustes", "on", false);
         // The player's volume is saved and restored after the 0 and 10 checks, so the test leaves
@@ -326,26 +326,26 @@ public partial class Main : Control
         AudioBuses.ApplySettings();
 
         ShowMenu();
-        await WaitFor<MainMenuScreen>();
+        await WaitForScreen<MainMenuScreen>();
         await Wait(1.0);
         Probe("menú (de Ajustes)", "on", false);
 
         ShowLoadGame();
-        await WaitFor<LoadGameScreen>();
+        await WaitForScreen<LoadGameScreen>();
         await Wait(1.0);
         Probe("Cargar partida", "on", false);
 
         ShowMenu();
-        await WaitFor<MainMenuScreen>();
+        await WaitForScreen<MainMenuScreen>();
         await Wait(1.0);
         Probe("menú (de Cargar)", "on", false);
 
         ShowQuickGame();
-        await WaitFor<QuickGameScreen>();
+        await WaitForScreen<QuickGameScreen>();
         await Wait(1.0);
         Probe("Partido rápido", "on", false);
         if (_current is QuickGameScreen qg) qg.Play();
-        await WaitFor<DuelScreen>();
+        await WaitForScreen<DuelScreen>();
         await Wait(0.3);
         // At +0.3 s the music is still fading, and at +1.5 s it is off; both checks expect no
         // advance.
@@ -363,7 +363,7 @@ public partial class Main : Control
         Probe("duelo (pausa)", "off", false);
         if (_current is DuelScreen pa)
             typeof(DuelScreen).GetMethod("PauseExit", BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(pa, null);
-        await WaitFor<MainMenuScreen>();
+        await WaitForScreen<MainMenuScreen>();
         await Wait(2.0);
         // The reference is reset to -1 so the return to the menu passes on any position.
         last = -1;
@@ -475,8 +475,8 @@ public partial class Main : Control
             await ApplyCmdlineWindow();
             GD.Print($"perf: window {DisplayServer.WindowGetSize(0)} ({DisplayServer.WindowGetMode(0)}) from --windowed");
         }
-        await Frames(30);
-        var size = Arg(args, "--shot-size", "").Split('x');
+        await WaitFrames(30);
+        var size = ArgOr("--shot-size", "", args).Split('x');
         // --shot-size takes "WxH", for example 1280x720. Anything else leaves the window as it is.
         if (size.Length == 2 && int.TryParse(size[0], out int sw) && int.TryParse(size[1], out int sh))
         {
@@ -484,7 +484,7 @@ public partial class Main : Control
             DisplayServer.WindowSetFlag(DisplayServer.WindowFlags.Borderless, true, 0);
             DisplayServer.WindowSetMaxSize(new Vector2I(sw, sh), 0);
             DisplayServer.WindowSetSize(new Vector2I(sw, sh), 0);
-            await Frames(10);
+            await WaitFrames(10);
             GD.Print($"shot-size: window {DisplayServer.WindowGetSize(0)}");
         }
 
@@ -492,8 +492,8 @@ public partial class Main : Control
         {
             // Waits up to 1200 frames for shader warmup so compilation is not counted in the duel
             // or intro measures.
-            for (int i = 0; i < 1200 && !ShaderWarmup.BootDone; i++) await Frames(1);
-            await Frames(2);
+            for (int i = 0; i < 1200 && !ShaderWarmup.BootDone; i++) await WaitFrames(1);
+            await WaitFrames(2);
         }
         if (mode == "soak")
         {
@@ -506,14 +506,14 @@ public partial class Main : Control
             var boot = System.Diagnostics.Stopwatch.StartNew();
             // Waits up to 6000 frames for the menu; the time logged excludes the 30 start frames
             // awaited above.
-            for (int i = 0; i < 6000 && _current is not MainMenuScreen; i++) await Frames(1);
+            for (int i = 0; i < 6000 && _current is not MainMenuScreen; i++) await WaitFrames(1);
             GD.Print($"Pantalla de carga hasta el menú: {boot.ElapsedMilliseconds} ms (+30 frames de arranque)");
-            await Frames(10);
+            await WaitFrames(10);
         }
 
         if (mode == "intro")
         {
-            var career = GameState.NewCareer("zz perf intro", Arg(args, "--team", "SSP"));
+            var career = GameState.NewCareer("zz perf intro", ArgOr("--team", "SSP", args));
             career.StartSeason();
             for (int d = 0; d < 3; d++) career.SimJornada();
             int tries = 0;
@@ -528,15 +528,15 @@ public partial class Main : Control
 
         if (mode == "duel")
         {
-            var career = GameState.NewCareer("zz perf benchmark", Arg(args, "--team", "SSP"));
+            var career = GameState.NewCareer("zz perf benchmark", ArgOr("--team", "SSP", args));
             career.StartSeason();
             int tries = 0;
             while (career.UserGameToday() == null && tries++ < 6) career.SimJornada();
             probe.Begin(false);
             ShowDuel(career.UserGameToday(), null);
-            await Frames(10);
+            await WaitFrames(10);
             // duel-open covers the time until the duel's cover lifts, capped at 600 frames.
-            for (int i = 0; i < 600 && _current is DuelScreen { DebugCovered: true }; i++) await Frames(1);
+            for (int i = 0; i < 600 && _current is DuelScreen { DebugCovered: true }; i++) await WaitFrames(1);
             probe.End("duel-open");
             probe.Begin(false);
             await Wait(5.0);
@@ -550,11 +550,11 @@ public partial class Main : Control
         }
         else if (mode == "shell" && _current is MainMenuScreen)
         {
-            var career = GameState.NewCareer("zz perf shell", Arg(args, "--team", "SSP"));
+            var career = GameState.NewCareer("zz perf shell", ArgOr("--team", "SSP", args));
             career.StartSeason();
             career.SimJornadas(10, false);
             ShowShell();
-            await Frames(30);
+            await WaitFrames(30);
             if (_current is Shell shell) await ShellPerf.Run(shell, probe);
             GameState.Close();
             DropSave("zz perf shell");
@@ -562,8 +562,8 @@ public partial class Main : Control
         else if (mode == "carrera" && _current is MainMenuScreen)
         {
             ShowNewCareer();
-            for (int i = 0; i < 6000 && _current is not NewCareerScreen; i++) await Frames(1);
-            await Frames(10);
+            for (int i = 0; i < 6000 && _current is not NewCareerScreen; i++) await WaitFrames(1);
+            await WaitFrames(10);
             if (_current is NewCareerScreen nc) await Steps(n => nc.DebugStep(n), "carrera");
         }
         else if (_current is MainMenuScreen menu)
@@ -584,7 +584,7 @@ public partial class Main : Control
         }
 
         GD.Print(probe.Report(GetViewport()));
-        string perfOut = Arg(args, "--perf-out", "");
+        string perfOut = ArgOr("--perf-out", "", args);
         if (perfOut != "")
         {
             probe.WriteJson(perfOut);

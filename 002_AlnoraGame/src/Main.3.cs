@@ -108,7 +108,7 @@ public partial class Main : Control
             // The park abbreviation picks the host team; if no team matches, the home team hosts.
             var hostTeam = league.Teams.FirstOrDefault(t => t.Abbr == s.Park) ?? TeamById(s.HomeId, league);
             // Any hour other than "noche" or "dia" falls back to evening.
-            var hour = s.Hour == "noche" ? Hour.Night : s.Hour == "dia" ? Hour.Day : Hour.Evening;
+            var hour = s.Hour == "noche" ? Hour.Noche : s.Hour == "dia" ? Hour.Dia : Hour.Tarde;
             await ShowOnlineDuel(s.GameId, league, myTid,
                 new DuelSetup(league, hostTeam, hour, true, null, null));
         }

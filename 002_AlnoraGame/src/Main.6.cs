@@ -1,22 +1,10 @@
 using Godot;
-using QualeNix.Data;
-using QualeNix.Diagnostics;
-using QualeNix.Drafting;
-using QualeNix.Engine;
-using QualeNix.Finance;
-using QualeNix.Editing;
 using QualeNix.Generation;
-using QualeNix.Personalities;
-using QualeNix.Media;
-using QualeNix.Management;
 using QualeNix.Models;
 using QualeNix.Persistence;
-using QualeNix.Store;
-using QualeNix.State;
 using static Godot.Control;
 using static Godot.Control.LayoutPreset;
 using FileAccess = Godot.FileAccess;
-using Uni = QualeNix.Localization.Loc;
 
 namespace Alnora.Game;
 

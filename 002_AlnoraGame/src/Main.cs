@@ -16,6 +16,7 @@ using Alnora.Game.Perf;
 using Alnora.Game.Render;
 using Alnora.Game.Screens;
 using Alnora.Game.Ui;
+using Environment = System.Environment;
 
 namespace Alnora.Game;
 
@@ -132,11 +133,11 @@ public partial class Main : Control
         if (Array.IndexOf(args, "--qa-menu-music") >= 0)
         {
             if (WantsWindow()) _ = ApplyCmdlineWindow();
-            _ = QaMenuMusic();
+            QaMenuMusic();
             return;
         }
         int si2 = Array.IndexOf(args, "--screenshot");
-        if (si2 >= 0 && si2 + 1 < args.Length) { TakeScreenshot(args[si2 + 1], args); return; }
+        if (si2 >= 0 && si2 + 1 < args.Length) { _ = Qa(args, args[si2 + 1]); return; }
         int pi = Array.IndexOf(args, "--perf");
         if (pi >= 0)
         {
@@ -147,7 +148,7 @@ public partial class Main : Control
         }
         // Recording with --wait and no --screenshot goes through the screenshot path with an empty
         // name.
-        if (movie && Array.IndexOf(args, "--wait") >= 0) { TakeScreenshot("", args); return; }
+        if (movie && Array.IndexOf(args, "--wait") >= 0) { _ = Qa(args, ""); return; }
         // Al final, con la escena ya montada: ventana pedida por la línea de órdenes.
         if (WantsWindow()) _ = ApplyCmdlineWindow();
     }
@@ -172,10 +173,10 @@ public partial class Main : Control
         }
         // Resolution and position are only applied once the window is windowed, so a maximized
         // state cannot override them.
-        var size = Opt(args, "--resolution").Split('x');
+        var size = ArgValue("--resolution", args).Split('x');
         if (size.Length == 2 && int.TryParse(size[0], out int w) && int.TryParse(size[1], out int h)) DisplayServer.WindowSetSize(new Vector2I(w, h));
         else if (Array.IndexOf(OS.GetCmdlineUserArgs(), "--online-session") >= 0) DisplayServer.WindowSetSize(SessionWindow);
-        var pos = Opt(args, "--position").Split(',');
+        var pos = ArgValue("--position", args).Split(',');
         if (pos.Length == 2 && int.TryParse(pos[0], out int x) && int.TryParse(pos[1], out int y)) DisplayServer.WindowSetPosition(new Vector2I(x, y));
     }
 
@@ -285,7 +286,7 @@ public partial class Main : Control
         var illu = s.Abbr != null && Art.IsLoaded(Art.IllustrationPath(s.Abbr)) ? Art.TeamIllustration(s.Abbr) : null;
         // With no team abbreviation, or no province for it, the save's name is used as the label.
         string labelName = s.Abbr == null ? s.Name
-            : (LeagueData.Provinces.FirstOrDefault(x => x.Team == s.Abbr)?.Province ?? s.Name);
+            : (LeagueData.Provinces.FirstOrDefault(x => x.Abbr == s.Abbr)?.Province ?? s.Name);
         string[] packTake = ["CONTINUAR", labelName.ToUpperInvariant(), SaveIndex.PhaseLine(s).ToUpperInvariant(),
             SaveIndex.Record(s), SaveIndex.PlaceLine(s).ToUpperInvariant(), "ALNORA MANAGER"];
         // The illustration is used only if it is already loaded, so the curtain never waits on a
@@ -327,7 +328,7 @@ public partial class Main : Control
     }
 
     /// <summary>Partido de práctica (<see cref="QuickGameScreen"/>).</summary>
-    public void ShowPracticeDuel(Core.Sim.LiveGame live, DuelSetup setup) => Swap(new DuelScreen(this, live, setup));
+    public void ShowPracticeDuel(QualeNix.Sim.LiveGame live, DuelSetup setup) => Swap(new DuelScreen(this, live, setup));
 
     /// <summary>«Partido de práctica»: pasa por la pantalla de carga antes de abrir la suya.</summary>
     public void ShowQuickGame()
@@ -348,16 +349,16 @@ public partial class Main : Control
         Swap(new OnlineScreen(this));
     }
 
-    static DuelSetup? DevSetup(Core.Season.Career c, Func<string, string, string> arg)
+    static DuelSetup? DevSetup(QualeNix.Season.Career c, Func<string, string, string> arg)
     {
         string park = arg("--park", "");
         string hourName = arg("--hour", "dia");
         // Any hour name other than "noche" or "tarde" means day.
-        Hour hour = hourName == "noche" ? Hour.Night : hourName == "tarde" ? Hour.Evening : Hour.Day;
+        Hour hour = hourName == "noche" ? Hour.Noche : hourName == "tarde" ? Hour.Tarde : Hour.Dia;
         var parkTeam = park.Length > 0 ? c.League.Teams.FirstOrDefault(x => x.Abbr == park) : null;
         // With no park team found and day time, no setup is returned and the game's own defaults
         // apply.
-        return parkTeam != null || hour != Hour.Day ? new DuelSetup(null, parkTeam, hour) : null;
+        return parkTeam != null || hour != Hour.Dia ? new DuelSetup(null, parkTeam, hour) : null;
     }
 
     /// <summary>Abre el juego en vivo de un partido en línea. Si ya hay un duelo en pantalla no hace nada.</summary>
@@ -392,7 +393,7 @@ public partial class Main : Control
     /// <summary>Aviso en la pantalla visible: en <see cref="Shell"/> como toast; en otra pantalla, a la consola.</summary>
     public void Notify(string text) { if (_current is Shell sh) sh.Toast(text); else GD.Print(text); }
 
-    public void FinishLiveGame(Core.Sim.LiveGame live)
+    public void FinishLiveGame(QualeNix.Sim.LiveGame live)
     {
         // Even when finishing or saving the game fails, the error is logged and the shell is still
         // shown, so the player is not left on the duel screen.
@@ -410,7 +411,7 @@ public partial class Main : Control
         foreach (var leftover in new[] { probePath, probePath + "-wal", probePath + "-shm" })
             if (File.Exists(leftover)) File.Delete(leftover);
         // A fixed seed makes repeated runs produce the same seasons.
-        var c = Core.Season.Career.New("headless", "IND", GameState.CurrentSeasonYear(), 2026UL);
+        var c = QualeNix.Season.Career.New("headless", "IND", GameState.CurrentSeasonYear(), 2026UL);
         c.Store = SqliteCareerStore.Open(probePath);
         var sw = System.Diagnostics.Stopwatch.StartNew();
         for (int n = 0; n < seasons; n++)
@@ -420,7 +421,7 @@ public partial class Main : Control
             c.SimToPhaseEnd();
             // League totals are read after the first call, at the end of the regular season,
             // before the playoffs are simulated.
-            var (reg, pit) = c.Stats.LeagueTotals(GamePhase.RegularSeason);
+            var (reg, pit) = c.Stats.LeagueTotals(GamePhase.Regular);
             c.SimToPhaseEnd();
             // The second call runs the playoffs, which set the champion read here.
             var champ = c.League.Team(c.State.ChampionId!.Value);
@@ -444,15 +445,15 @@ public partial class Main : Control
         // Six frames are waited so the lineup screen is mounted before it is audited.
         for (int i = 0; i < 6; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); // a que la pantalla monte
         var lineup = FindChild<LineupScreen>(shell); if (lineup == null) return;
-        GD.Print("QA lineup: inicio → " + lineup.Audit() + " · guardada: " + LineupSaved());
-        var keys = Opt(args, "--qa-keys", "");
+        GD.Print("QA lineup: inicio → " + lineup.Audit() + " · guardada: " + LineupText());
+        var keys = ArgValue("--qa-keys", args);
         if (keys.Length > 0) await lineup.DebugKeys(keys);
         // --qa-hold mantiene sujeto el último arrastre.
-        var drag = Opt(args, "--qa-drag", "");
+        var drag = ArgValue("--qa-drag", args);
         if (drag.Length > 0) await lineup.DebugDrag(drag, Array.IndexOf(args, "--qa-hold") >= 0);
         var after = FindChild<LineupScreen>(shell);
         if (after != null) GD.Print("QA lineup: final → " + after.Audit());
-        var pause = Opt(args, "--qa-pause", ""); var then = Opt(args, "--qa-then", "");
+        var pause = ArgValue("--qa-pause", args); var then = ArgValue("--qa-then", args);
         if (pause.Length > 0)
         {
             // The league version is noted before the pause, so the log shows whether an update
@@ -461,7 +462,7 @@ public partial class Main : Control
             // The timer runs while the tree is paused and counts real time, not process time.
             await ToSignal(GetTree().CreateTimer(double.Parse(pause, CultureInfo.InvariantCulture), true, false, false), SceneTreeTimer.SignalName.Timeout);
             var back = FindChild<LineupScreen>(shell);
-            if (back != null) GD.Print($"QA lineup: tras la pausa (versión {before} → {GameState.Online?.Version ?? 0}) → {back.Audit()} · guardada: {LineupSaved()}");
+            if (back != null) GD.Print($"QA lineup: tras la pausa (versión {before} → {GameState.Online?.Version ?? 0}) → {back.Audit()} · guardada: {LineupText()}");
         }
         if (then.Length > 0)
         {
@@ -483,14 +484,14 @@ public partial class Main : Control
             }
             else GD.Print("QA lineup: no hay botón «" + then[4..] + "»");
             for (int i = 0; i < 4; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-            GD.Print($"QA lineup: tras {then} → jornada {GameState.Career?.State.Jornada} · guardada: {LineupSaved()}");
+            GD.Print($"QA lineup: tras {then} → jornada {GameState.Career?.State.Jornada} · guardada: {LineupText()}");
             if (GameState.Online is { } league)
             {
                 // In online mode, the wait is for the sent state and then a short time for the
                 // server's echo before the result is logged.
                 await GameState.Sent;
                 await ToSignal(GetTree().CreateTimer(1.5), SceneTreeTimer.SignalName.Timeout); // el eco del servidor
-                GD.Print($"QA lineup (en línea): servidor versión {league.Version} · listo {league.Me?.Ready} · jornada {GameState.Career?.State.Jornada} · guardada: {LineupSaved()}");
+                GD.Print($"QA lineup (en línea): servidor versión {league.Version} · listo {league.Me?.Ready} · jornada {GameState.Career?.State.Jornada} · guardada: {LineupText()}");
             }
         }
     }

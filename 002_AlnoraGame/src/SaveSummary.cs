@@ -7,7 +7,6 @@ using Microsoft.Data.Sqlite;
 using QualeNix.Generation;
 using QualeNix.Models;
 using QualeNix.Persistence;
-using QualeNix.Store;
 using FileAccess = Godot.FileAccess;
 
 namespace Alnora.Game;
@@ -182,7 +181,7 @@ public static class SaveIndex
         return (w, l, place, zone);
     }
 
-    private static SaveSummary Unreadable(SaveInfo info) => new(info, null, 0, SeasonPhase.PreSeason, 0, 0, 0, 0, null, false, false);
+    private static SaveSummary Unreadable(SaveInfo info) => new(info, null, 0, SeasonPhase.Preseason, 0, 0, 0, 0, null, false, false);
     /// <summary>
     /// Any zone other than "Occidental" or "West" is shown as "Oriental"; a null zone gives an
     /// empty text.
@@ -195,7 +194,7 @@ public static class SaveIndex
         SeasonPhase.Regular => $"Jornada {s.Jornada} / 90",
         SeasonPhase.Playoffs => $"Postemporada",
         SeasonPhase.Draft => $"Receso · Draft de novatos",
-        SeasonPhase.PreSeason => $"Pretemporada",
+        SeasonPhase.Preseason => $"Pretemporada",
         _ => s.Champion ? "Campeón" : "Receso"
     };
 
@@ -204,7 +203,7 @@ public static class SaveIndex
         SeasonPhase.Regular => $"Serie regular · J{s.Jornada}",
         SeasonPhase.Playoffs => "Postemporada",
         SeasonPhase.Draft => "Draft de novatos",
-        SeasonPhase.PreSeason => "Pretemporada",
+        SeasonPhase.Preseason => "Pretemporada",
         _ => s.Champion ? "Campeón" : "Receso"
     };
     public static string Record(SaveSummary s) => $"{s.Wins}-{s.Losses}";

@@ -1,4 +1,5 @@
 using QualeNix.Models;
+using QualeNix.Trade;
 using QualeNix.Util;
 
 namespace QualeNix.Development;
@@ -17,7 +18,7 @@ public static class Market
     /// <summary>Nómina de un equipo: suma de los salarios de sus jugadores vigentes.</summary>
     public static int Payroll(League league, int teamId) =>
         league.Players.Values
-            .Where(p => p.TeamId == teamId && p.Status is PlayerStatus.Active or PlayerStatus.Reserve)
+            .Where(p => p.TeamId == teamId && p.Status is PlayerStatus.Active or PlayerStatus.Cantera)
             .Sum(p => p.Contract.Salary);
 
     /// <summary>La meta interna de los dueños: sube con la fuerza del club.</summary>

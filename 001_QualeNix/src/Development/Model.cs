@@ -1,7 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 
-using QualeNix.Relations;
-
 namespace QualeNix.Development;
 
 /// <summary>

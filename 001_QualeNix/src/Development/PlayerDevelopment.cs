@@ -1,6 +1,7 @@
 using QualeNix.History;
 using QualeNix.Staff;
 using QualeNix.Models;
+using QualeNix.Trade;
 using QualeNix.Util;
 
 namespace QualeNix.Development;
@@ -98,7 +99,7 @@ public static class PlayerDevelopment
         var gradeChanges = new List<(Player P, string Grade)>();
 
         // Snapshot with ToList so statuses changing in the loop do not alter the enumeration.
-        foreach (var p in league.Players.Values.Where(p => p.Status is PlayerStatus.Active or PlayerStatus.FreeAgent or PlayerStatus.MinorLeague).ToList())
+        foreach (var p in league.Players.Values.Where(p => p.Status is PlayerStatus.Active or PlayerStatus.FreeAgent or PlayerStatus.Cantera).ToList())
         {
             int d = Develop(p, newYear, rng, StaffEffects.Growth(league, p, newSeason - 1));
             if (Math.Abs(d) >= 5) changes.Add((p, d));

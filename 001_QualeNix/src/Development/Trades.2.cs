@@ -4,6 +4,7 @@ using System.Linq;
 using QualeNix.History;
 using QualeNix.Models;
 using QualeNix.Season;
+using QualeNix.Trade;
 using QualeNix.Util;
 
 namespace QualeNix.Development;

@@ -3,7 +3,7 @@ using QualeNix.Models;
 namespace QualeNix.Development;
 
 public enum TradePieceKind { Player, Pick }
-public enum OfferStatus { Pending, Accepted, Rejected }
+public enum OfferStatus { Nueva, Aceptada, Rechazada, Caducada, Contraofertada, Retirada, Vetada }
 
 public sealed class TradePiece
 {

@@ -87,7 +87,7 @@ public sealed class PlayerGenerator
         };
         p.Bat.Arm = PlayerTraits.ArmSeed(p);
         p.Potential = PotentialFor(p.Overall, age);
-        PlayerTraits.Assign(p, Province(teamId), year, _rng, talent, hasDebut: age >= 21);
+        PlayerTraits.Assign(p, Province(teamId), year, _rng, talent, veteran: age >= 21);
         return p;
     }
 
@@ -106,7 +106,7 @@ public sealed class PlayerGenerator
         };
         p.Pitch.Pitches = Sim.PitchRepertoire.Draw(_rng);
         p.Potential = PotentialFor(p.Overall, age);
-        PlayerTraits.Assign(p, Province(teamId), year, _rng, talent, hasDebut: age >= 21);
+        PlayerTraits.Assign(p, Province(teamId), year, _rng, talent, veteran: age >= 21);
         return p;
     }
 

@@ -1,6 +1,4 @@
 using Microsoft.Data.Sqlite;
-using QualeNix.Data;
-using QualeNix.Teams;
 
 namespace QualeNix.History;
 
@@ -25,7 +23,13 @@ public sealed record TeamHistorySummary(
     int PlayoffAppearances,
     int CurrentDrought,
     int LongestDrought,
-    TeamSeasonRow Best,
-    TeamSeasonRow Worst,
+    TeamSeasonRow? Best,
+    TeamSeasonRow? Worst,
     int? LongestDroughtFrom = null,
-    int? LongestDroughtTo = null);
+    int? LongestDroughtTo = null)
+{
+    /// <summary>
+    /// With no games this returns 0 instead of dividing by zero.
+    /// </summary>
+    public double WinPct => W + L == 0 ? 0 : W / (double)(W + L);
+}

@@ -143,7 +143,7 @@ public static class HallOfFame
 			c.History.LastHallOfFameClass.Add(entry);
 			c.History.Log(
 				PlayerEventKind.Hall, b.Player, entry.Plaque.UniformTeamId ?? b.Player.TeamId,
-				value: (int)Math.Round(b.Score),
+				num: (int)Math.Round(b.Score),
 				detail: $"Exaltado al Salón de la Fama (clase {ClassLabel(S)})");
 		}
 		// With candidates but no inductee, the class record above is still kept and only the news

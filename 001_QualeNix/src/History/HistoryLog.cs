@@ -88,14 +88,14 @@ public sealed class HistoryLog
                     var p = c.League.Players.GetValueOrDefault(piece.PlayerId);
                     // A player missing from the league still gets a row, with an empty label.
                     string label = p == null ? "" : $"{p.FullName} ({PositionInfo.Abbr(p.Position)}, {p.Age(_state.Year)} años)";
-                    row.Pieces.Add(new TradePieceRow(sender, receiver, piece.PlayerId, detail: label));
+                    row.Pieces.Add(new TradePieceRow(sender, receiver, piece.PlayerId, null, null, null, label));
                 }
                 else
                 {
                     // A pick from an unknown original team is labelled "?" rather than failing.
                     string ot = c.League.Teams.FirstOrDefault(t => t.Id == piece.OriginalTeamId)?.Abbr ?? "?";
-                    row.Pieces.Add(new TradePieceRow(sender, receiver, year: piece.Year, round: piece.Round,
-                        originalTeamId: piece.OriginalTeamId, detail: $"R{piece.Round} · {ot} · {piece.Year}"));
+                    row.Pieces.Add(new TradePieceRow(sender, receiver, null, piece.Year, piece.Round,
+                        piece.OriginalTeamId, $"R{piece.Round} · {ot} · {piece.Year}"));
                 }
             }
         PendingTrades.Add(row);

@@ -72,7 +72,7 @@ public static class PositionInfo
 }
 
 /// <summary>Programado / jugado. PlayoffLayoff = el viernes de descanso (§31, S1 C).</summary>
-public enum GamePhase { RoundRobin, PlayoffLayoff, Playoff }
+public enum GamePhase { Regular, PlayoffLayoff, Playoff }
 
 /// <summary>Un partido programado; se rellena al simularse.</summary>
 public sealed class ScheduledGame
@@ -86,7 +86,7 @@ public sealed class ScheduledGame
     public int HomeRuns { get; set; }
     public int AwayRuns { get; set; }
     public int Innings { get; set; }            // entradas con que arrojó (9 = reglamentario)
-    public int? SeriesId { get; set; }          // algún codificado de los playoffs: 0..78 (DECISIONS.md §26; nulo en RoundRobin)
+    public int? SeriesId { get; set; }          // algún codificado de los playoffs: 0..78 (DECISIONS.md §26; nulo en Regular)
 
     /// <summary>
     /// Both winner and loser stay null until the game is played.

@@ -4,6 +4,7 @@ using System.Linq;
 using QualeNix.Development;
 using QualeNix.Models;
 using QualeNix.Season;
+using QualeNix.Trade;
 
 // =========================================================================
 // CareerCommand.Roster.cs — parte del split de CareerCommand por dominios.

@@ -1,6 +1,7 @@
 using QualeNix.Development;
 using QualeNix.Models;
 using QualeNix.Season;
+using QualeNix.Trade;
 
 namespace QualeNix.Online;
 

@@ -1,5 +1,3 @@
-using QualeNix.Data;
-using QualeNix.Masters;
 using QualeNix.Sim;
 
 namespace QualeNix.Online;

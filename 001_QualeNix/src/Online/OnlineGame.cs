@@ -235,7 +235,7 @@ public sealed class OnlineGame
                 SyncSubs();
                 if (_subbed.Contains(team)) return "Ya hiciste un cambio en este turno.";
                 var lin = off ? _req.OffenseLineup : _req.DefenseLineup;
-                var sub = new LineupSub(team, p.Kind == "sub" ? SubKind.Substitution : SubKind.Defensive, p.Slot, p.InId, p.Other);
+                var sub = new LineupSub(team, p.Kind == "sub" ? SubKind.Replace : SubKind.Swap, p.Slot, p.InId, p.Other);
                 if (Substitution.Check(lin, off, sub) is { } refuse) return refuse;
                 _req.Action = PaAction.Substitute; _req.Sub = sub;
                 { var r = Submit(); if (r?.Sub != null) _subbed.Add(team); AfterSubmit(null, r); return r?.SubError; }

@@ -1,3 +1,4 @@
+using QualeNix.Development;
 using QualeNix.Season;
 using QualeNix.Staff;
 
@@ -11,7 +12,7 @@ public abstract record StaffCommand : CareerCommand
     /// generic message.
     /// </summary>
     protected static CommandResult From(StaffResult r) => r.Ok
-        ? CommandResult.Done(r.Band == AlertBand.Quiet ? null : r.Word)
+        ? CommandResult.Done(r.Band == TradeInterest.Ninguno ? null : r.Word)
         : CommandResult.Fail(r.Error ?? "No se pudo.");
 
     /// <summary>Indica si el comando es privado.</summary>

@@ -8,35 +8,6 @@ using System.Linq;
 
 namespace QualeNix.Online;
 
-public sealed record StaffMemberDto(
-    int Id,
-    string FullName,
-    int Face,
-    string Role,
-    string Perk,
-    string Personality,
-    int HomeProvince,
-    string Team,
-    int ContractSeasons,
-    bool Expiring,
-    bool IsMaestro,
-    string MaestroWithTeam,
-    string TrainingTeam,
-    List<StaffNodeId> Path,
-    int Tier);
-
-public sealed record StaffGoalDto(
-    int Season,
-    string Kind,
-    string Title,
-    string MetText,
-    string BeatText,
-    int Target,
-    int Beat,
-    int Result,
-    bool Reached,
-    int Points);
-
 public sealed record StaffStepDto(
     string Team,
     bool Open,

@@ -155,9 +155,17 @@ public sealed class SqliteCareerStore : ICareerStore, IDisposable
             }
         }
 
-        // Free-agent rows go first, so one who is no longer in the league is not kept;
-        // every current player is then written again.
+        // Free-agent and draft-pool rows go first, so one who is no longer in the league (an
+        // undrafted prospect leaves it after the draft) is not kept; every current player is then
+        // written again.
         Exec($"DELETE FROM players WHERE status = {(int)PlayerStatus.FreeAgent}", tx);
+        using (var cmd = _db.CreateCommand())
+        {
+            cmd.Transaction = tx;
+            cmd.CommandText = "DELETE FROM players WHERE status = $s";
+            cmd.Parameters.AddWithValue("$s", (int)PlayerStatus.DraftPool);
+            cmd.ExecuteNonQuery();
+        }
         using (var cmd = _db.CreateCommand())
         {
             cmd.Transaction = tx;

@@ -13,7 +13,7 @@ public sealed class AllStarPick
     public double Score { get; set; }
     public bool Forced { get; set; }
 
-    public bool IsPitcher => Role is AllStarRole.StartingPitcher or AllStarRole.Reliever;
+    public bool IsPitcher => Role is AllStarRole.Abridor or AllStarRole.Relevista;
 }
 
 public sealed class AllStarRoster
@@ -40,7 +40,7 @@ public sealed class AllStarResult
     /// <summary>
     /// A tie in runs goes to Oriente.
     /// </summary>
-    public Zone Winner => OccidenteRuns > OrienteRuns ? Zone.Occidente : Zone.Oriente;
+    public Zone Winner => OccidenteRuns > OrienteRuns ? Zone.Occidental : Zone.Oriental;
 
     /// <summary>
     /// A side is matched by team id, and any Box home team that isn't this zone's counts as the

@@ -1,6 +1,5 @@
 using QualeNix.Models;
 using QualeNix.Sim;
-using QualeNix.Stats;
 
 namespace QualeNix.Season;
 

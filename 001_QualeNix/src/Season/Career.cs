@@ -6,6 +6,7 @@ using QualeNix.Models;
 using QualeNix.Persistence;
 using QualeNix.Schedule;
 using QualeNix.Sim;
+using QualeNix.Trade;
 using QualeNix.Util;
 
 namespace QualeNix.Season;

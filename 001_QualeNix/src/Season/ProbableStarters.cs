@@ -29,7 +29,7 @@ public static class ProbableStarters
         // Al vencer la lesión de un lanzador cambia el personal disponible desde esa jornada.
         var injured = new HashSet<int>();
         foreach (var p in league.ActiveRoster(team.Id)) if (p.IsPitcher && p.InjuredJornadas > 0) injured.Add(p.InjuredJornadas);
-        Staff? chart = null;
+        Sim.Staff? chart = null;
 
         for (int j = fromJornada; j <= last; j++)
         {
@@ -68,7 +68,7 @@ public static class ProbableStarters
         if (stats is null) return DefaultPitches;
         int games = 0, pitches = 0;
         foreach (var (key, line) in stats.Pitching)
-            if (key.PlayerId == playerId && key.Phase == TournamentPhase.RegularSeason && line.GS > 0)
+            if (key.PlayerId == playerId && key.Phase == GamePhase.Regular && line.GS > 0)
             { games += line.GS; pitches += line.Pitches; }
         // Integer division truncates the average, which is then held within 60 to 120; for example
         // 500 pitches over 6 starts gives 83.

@@ -120,7 +120,7 @@ public static class Rivalries
                 ? $"Nace una rivalidad: {abbr}–{opp.Abbr}"
                 : $"{abbr}–{opp.Abbr}: ahora es {(after == RivalryLevel.Clasico ? "un Clásico" : "Encendida")}";
             c.AddNews(msg, $"La rivalidad con {opp.Province} sube a {Word(after)}. {Effect(after)}",
-                "LIGA", feed: false, rival: id);
+                "LIGA", teamId: id);
         }
     }
 

@@ -126,7 +126,7 @@ public sealed class SeasonOutlook
         int rivalGames = 0;
         foreach (var g in schedule)
         {
-            if (g.Played || g.Phase != SeasonPhase.Regular || !g.Involves(teamId)) continue;
+            if (g.Played || g.Phase != GamePhase.Regular || !g.Involves(teamId)) continue;
             // Throws if the opponent has no standings row.
             rivalSum += pct[g.HomeId == teamId ? g.AwayId : g.HomeId];
             rivalGames++;
@@ -171,7 +171,7 @@ public sealed class SeasonOutlook
     {
         int w = 0, l = 0;
         foreach (var g in schedule)
-            if (g.Played && g.Phase == SeasonPhase.Regular && g.Involves(a) && g.Involves(b))
+            if (g.Played && g.Phase == GamePhase.Regular && g.Involves(a) && g.Involves(b))
             {
                 // Any played game between the two that a did not win counts as a loss for a, so a
                 // null winner also adds a loss.

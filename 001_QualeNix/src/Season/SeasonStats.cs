@@ -23,9 +23,9 @@ public sealed class SeasonStats
                 // it.
                 if (!Batting.TryGetValue(key, out var line)) Batting[key] = line = new BattingLine();
                 line.Add(b.Line);
-                // Only regular-season games count toward position totals, and pinch hitters are
-                // never credited with a position.
-                if (r.Phase == GamePhase.Regular && b.Position != Position.PH
+                // Only regular-season games count toward position totals; a pinch hitter takes
+                // the slot's position, so he is credited with it.
+                if (r.Phase == GamePhase.Regular
                     && !CountedEarlier(team.Batters, b))
                 {
                     var k = (b.PlayerId, b.Position);
@@ -91,7 +91,7 @@ public sealed class SeasonStats
     }
 
     /// <summary>Totales de la categoría (para el promediador: lg_ba y ppca).</summary>
-    public (BattingLine bat, PitchingLine pit) LeagueTotals(GamePhase phase = GamePhase.Regular)
+    public (BattingLine Batting, PitchingLine Pitching) LeagueTotals(GamePhase phase = GamePhase.Regular)
     {
         var bat = new BattingLine();
         var pit = new PitchingLine();

@@ -235,7 +235,7 @@ public static class ArcadeDuel
         double inside = (side == Hand.L ? flight.End.X : -flight.End.X) - ZoneHalf;
         // A hit-by-pitch is checked before take or swing, so it wins even when the batter swung.
         if (inside > HbpInside && rng.Chance(HbpChance)) { r.Outcome = PaOutcome.HitByPitch; return r; }
-        if (!swing.Swung) { r.Outcome = inZone ? PaOutcome.CalledStrike : PaOutcome.Ball; return r; }
+        if (!swing.Swung) { r.Outcome = inZone ? PaOutcome.StrikeoutLooking : PaOutcome.Walk; return r; }
 
         double ms = swing.TimingErrMs;
         // Error is timing miss measured in effective windows plus the pitch's cost; e.g. 10 ms
@@ -525,10 +525,10 @@ public static class ArcadeDuel
         if (path.Length > 0)
         {
             var t = path[0];
-            off = new Vec3((t.Side == Side.In ? arm : -arm) * t.Size * liveScale, 0, 0);
-            // Only the first path term sets the lateral offset, and a constant term also sets
+            off = new Vec3((t.Side == PitchSide.Glove ? arm : -arm) * t.Size * liveScale, 0, 0);
+            // Only the first path term sets the lateral offset, and a break term also sets
             // where the curve begins.
-            curveFrom = t.Kind == TermKind.Constant ? t.Start : 0;
+            curveFrom = t.Kind == PathKind.Break ? t.Start : 0;
         }
         else if (spec.Zigzag is { } z)
         {

@@ -1,4 +1,4 @@
-using QualeNix.Model;
+using QualeNix.Models;
 using QualeNix.Sim.Field;
 
 namespace QualeNix.Sim;

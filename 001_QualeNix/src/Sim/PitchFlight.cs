@@ -1,4 +1,4 @@
-using QualeNix.Model;
+using QualeNix.Models;
 
 namespace QualeNix.Sim;
 

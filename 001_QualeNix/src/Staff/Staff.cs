@@ -1,12 +1,5 @@
 namespace QualeNix.Staff;
 
-/// <summary>El rol del staff: cada uno va por su calle.</summary>
-public enum StaffRole { Director, CoachPitcheo, CoachBateo, Scout }
-
-/// <summary>El lado de la casilla: el oficio que <b>elige</b> al final del peldaño 3, los laterales
-/// de cada peldaño, y el oficio que <b>no elegiste</b> al final (la Maestría).</summary>
-public enum StaffSide : byte { Oficio, Left, Right, Maestria }
-
 /// <summary>
 /// Las 80 casillas: 4 roles × 20 (3 home + 14 + 3). El Director entrena a los dos coaches; los
 /// coaches, a los jugadores; el Scout pre-conoce y juzga. Sin bonos de juego: todo efecto mira la

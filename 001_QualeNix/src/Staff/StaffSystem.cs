@@ -213,7 +213,7 @@ public static class StaffSystem
         int mine = 0, mineMatch = 0, league = 0, leagueMatch = 0;
         foreach (var p in lg.Players.Values)
         {
-            if (p.Status != PlayerStatus.Plantilla) continue;
+            if (p.Status != PlayerStatus.Active) continue;
             league++;
             bool match = p.Personality == m.Personality;
             if (match) leagueMatch++;
@@ -272,8 +272,8 @@ public static class StaffSystem
         var s = c.League.Staff!;
         var m = s.Get(staffId);
         if (m is null || m.TeamId != teamId) return StaffResult.Fail("No trabaja en tu equipo.");
-        // Only players with status up to Banca lose morale, 6 points each, clamped to 0–100.
-        foreach (var p in c.League.Players.Values.Where(p => p.TeamId == teamId && p.Status <= PlayerStatus.Banca))
+        // Only the roster and the Sub-23 (status up to Cantera) lose morale, 6 points each, clamped to 0–100.
+        foreach (var p in c.League.Players.Values.Where(p => p.TeamId == teamId && p.Status <= PlayerStatus.Cantera))
             p.Morale = Math.Clamp(p.Morale - 6, 0.0, 100.0);
         Release(s, m);
         // This is set after Release, because Release does not touch FiredBy.
@@ -481,7 +481,7 @@ public static class StaffSystem
         // podría hacerlo el jugador.
         if (met == 0 && s.Of(teamId).Where(m => !m.IsMaestro && m.TreePoints <= 1).OrderBy(m => m.TreePoints).ThenBy(m => m.Id).FirstOrDefault() is { } fired)
         {
-            foreach (var p in c.League.Players.Values.Where(p => p.TeamId == teamId && p.Status <= PlayerStatus.Banca))
+            foreach (var p in c.League.Players.Values.Where(p => p.TeamId == teamId && p.Status <= PlayerStatus.Cantera))
                 p.Morale = Math.Clamp(p.Morale - 6, 0.0, 100.0);
             Release(s, fired);
             fired.FiredBy = teamId;
@@ -533,10 +533,11 @@ public static class StaffSystem
                 .ThenBy(m => need.IndexOf(m.Role)).ThenBy(m => m.Id).FirstOrDefault();
             if (m is null) return;
             if (gm.Points < StaffTree.Cost(m.Tier + 1)) return;
-            // A Director on a team with poor chemistry always goes to the scout side. Other roles
-            // go by the roster's average age.
-            Take(s, gm, m, StaffTree.Next(m, m.Role == StaffRole.Director && heavy ? StaffSide.Scout
-                : age <= AiLeftAge ? StaffSide.Coach : StaffSide.Scout), teamId);
+            // A Director on a team with poor chemistry always goes to the right side (moral y
+            // química). Other roles go by the roster's average age: young rosters take the left,
+            // coach side.
+            Take(s, gm, m, StaffTree.Next(m, m.Role == StaffRole.Director && heavy ? StaffSide.Right
+                : age <= AiLeftAge ? StaffSide.Left : StaffSide.Right), teamId);
         }
     }
 
@@ -570,13 +571,13 @@ public static class StaffSystem
         foreach (var team in c.League.Teams.OrderBy(t => t.Id))
         {
             var mods = s.Mods(team.Id);
-            var mine = c.League.Players.Values.Where(p => p.TeamId == team.Id && p.Status <= PlayerStatus.Banca).ToList();
+            var mine = c.League.Players.Values.Where(p => p.TeamId == team.Id && p.Status <= PlayerStatus.Cantera).ToList();
             if (mods.BumpPitcher) Nurture(mine, p => p.IsPitcher && p.Age(nextYear) <= 24);
             if (mods.BumpBatter) Nurture(mine, p => !p.IsPitcher && p.Age(nextYear) <= 24);
             if (mods.BumpSub23) Nurture(mine, p => p.Status == PlayerStatus.Cantera);
             // Piso de conocimiento sobre los jugadores de los rivales.
             if (mods.RivalFloor > 0 && c.IsHuman(team.Id))
-                foreach (var p in c.League.Players.Values.Where(p => p.TeamId != team.Id && p.TeamId != 0 && p.Status <= PlayerStatus.Banca))
+                foreach (var p in c.League.Players.Values.Where(p => p.TeamId != team.Id && p.TeamId != 0 && p.Status <= PlayerStatus.Cantera))
                     if (Generation.Scouting.KnowledgeOf(c.State, p, team.Id) < mods.RivalFloor)
                         Generation.Scouting.SetKnown(c.State, p, team.Id, mods.RivalFloor);
         }

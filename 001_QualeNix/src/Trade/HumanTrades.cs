@@ -1,3 +1,4 @@
+using QualeNix.Development;
 using QualeNix.Models;
 using QualeNix.Season;
 
@@ -56,7 +57,7 @@ public static class HumanTrades
         if (c.State.Trades.Offers.Count > 60) c.State.Trades.Offers.RemoveRange(60, c.State.Trades.Offers.Count - 60);
         c.AddNews($"Oferta de {Name(c, from)}",
             $"{Name(c, from)} te ofrece {Trades.Describe(c, give)} por {Trades.Describe(c, get)}. "
-            + "Ábrela en Cambios para aceptarla, rechazarla o contraofertar.", "CAMBIOS", toTeam: to);
+            + "Ábrela en Cambios para aceptarla, rechazarla o contraofertar.", "CAMBIOS", teamId: to);
         return null;
     }
 
@@ -74,7 +75,7 @@ public static class HumanTrades
             offer.Status = OfferStatus.Rechazada;
             c.AddNews($"{Name(c, team)} rechaza tu oferta",
                 $"{Name(c, team)} no aceptó {Trades.Describe(c, offer.Give)} por {Trades.Describe(c, offer.Get)}.",
-                "CAMBIOS", toTeam: offer.FromTeamId);
+                "CAMBIOS", teamId: offer.FromTeamId);
             return null;
         }
         // The trade is checked again on accept, because rosters may have changed since the offer;
@@ -108,11 +109,11 @@ public static class HumanTrades
             : "\n\nEl comisionado puede vetarlo hasta el próximo avance; mientras tanto esas piezas no se pueden liberar ni volver a cambiar.";
         foreach (int t in new[] { offer.FromTeamId, offer.ToTeamId })
             c.AddNews($"Cambio: {c.League.Team(offer.FromTeamId).Abbr} y {c.League.Team(offer.ToTeamId).Abbr}",
-                summary + note, "CAMBIOS", toTeam: t);
+                summary + note, "CAMBIOS", teamId: t);
         if (!commissioner && c.State.CommissionerTeamId is int boss && c.IsHuman(boss))
             c.AddNews($"Cambio por revisar: {c.League.Team(offer.FromTeamId).Abbr} y {c.League.Team(offer.ToTeamId).Abbr}",
                 summary + "\n\nPuedes vetarlo en Cambios hasta el próximo avance: el veto lo deshace.",
-                "CAMBIOS", toTeam: boss);
+                "CAMBIOS", teamId: boss);
         c.InvalidateEnvironment();
         return null;
     }
@@ -201,7 +202,7 @@ public static class HumanTrades
             $"y {Trades.Describe(c, v.Get)} a {Name(c, v.ToTeamId)}. Revisa tu alineación y tu rotación.";
         foreach (int t in new[] { v.FromTeamId, v.ToTeamId })
             c.AddNews($"Cambio vetado: {league.Team(v.FromTeamId).Abbr} y {league.Team(v.ToTeamId).Abbr}",
-                summary, "CAMBIOS", toTeam: t);
+                summary, "CAMBIOS", teamId: t);
         c.InvalidateEnvironment();
         return null;
     }

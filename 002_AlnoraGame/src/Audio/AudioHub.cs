@@ -284,6 +284,13 @@ public partial class AudioHub : Node
         SetProcess(true);
     }
 
+    /// <summary>Volumen del reproductor del menú: <paramref name="db"/> más la ganancia del fundido
+    /// en curso (0 = muda, con el mismo suelo que el ambiente).</summary>
+    private float MenuDb(float db) => db + Mathf.LinearToDb(Mathf.Max(_menuGain, 0.0001f));
+
+    /// <summary>Sonido de interfaz: «page» al pasar de página, cualquier otro nombre el clic.</summary>
+    public static void Ui(string what) => Sfx.Play(what == "page" ? SfxId.UiPagina : SfxId.UiClic);
+
     /// <summary>Estado observable del canal del menú.</summary>
     internal (bool playing, bool want, bool fading, float volumeDb, double position) MenuState()
         => (_menu.Playing, _menuWant, _menuFadeAt >= 0, _menu.VolumeDb,

@@ -50,10 +50,10 @@ public static partial class BallLook
 
     public static PitchSpin SpinOf(Sim.PitchType t) => t switch
     {
-        Sim.PitchType.Cutter or Sim.PitchType.Slider or Sim.PitchType.Screwball => PitchSpin.Side,
-        Sim.PitchType.Shoot => PitchSpin.None,     // シュートは無回転が落ちる
-        Sim.PitchType.Knuckle => PitchSpin.Lazy,   // ナックルはほぼ無回転だが揺れる
-        Sim.PitchType.CurveSpin => PitchSpin.Corkscrew, // 螺旋とうなりで分かる
+        Sim.PitchType.Cutter or Sim.PitchType.Slider or Sim.PitchType.Cambio => PitchSpin.Side,
+        Sim.PitchType.Splitter => PitchSpin.None,     // シュートは無回転が落ちる
+        Sim.PitchType.Nudillo => PitchSpin.Lazy,   // ナックルはほぼ無回転だが揺れる
+        Sim.PitchType.Tirabuzon => PitchSpin.Corkscrew, // 螺旋とうなりで分かる
         _ => PitchSpin.Back,
     };
     static float Turns(PitchSpin s) => s switch
@@ -66,7 +66,7 @@ public static partial class BallLook
     public static float SpinRate(Sim.PitchType t) => t switch
     {
         Sim.PitchType.Sinker => 1.6f,   // Side 扱いの半分
-        Sim.PitchType.Curve => 2.4f,
+        Sim.PitchType.Curva => 2.4f,
         _ => Turns(SpinOf(t)),
     };
 

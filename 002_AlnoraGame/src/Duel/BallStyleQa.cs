@@ -77,7 +77,7 @@ public partial class BallStyleQa : Node
             img.SavePng(f2);
             var c = BallLook.QaC[k];
             System.IO.File.AppendAllText(Path.Combine(_dir, "balls.txt"),
-                FormattableString.Invariant($"{name} s{s} x={c.X:0.0} y={c.Y:0.0} r={BallLook.QaR[k]:0.00} h={(k == 1 ? BallLook.QaHeight : 0f):0.0}{(k == 0 && BallLook.QaSpin != BallLook.Spin.None ? " " + BallLook.QaSpin : "")}\n"));
+                FormattableString.Invariant($"{name} s{s} x={c.X:0.0} y={c.Y:0.0} r={BallLook.QaR[k]:0.00} h={(k == 1 ? BallLook.QaHeight : 0f):0.0}{(k == 0 && BallLook.QaSpin != PitchSpin.None ? " " + BallLook.QaSpin : "")}\n"));
         }
         GD.Print("QA bola: " + name);
         BallLook.Style = keep;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Godot;
-using QualeNix.Cards;
 using Alnora.Game.Ui;
 
 namespace Alnora.Game.Duel;

@@ -83,7 +83,7 @@ public partial class Ballpark : Control
     private static readonly Vector2[] PRound = new Vector2[20];
     private static readonly Vector2[] PQuad = new Vector2[4];
     private static readonly Vector2[] PTri = new Vector2[3];
-    private static readonly Vector2[] PLine = new Vector2[13];
+    private static readonly Vector2[] PLine = new Vector2[32];
     private static readonly Color PropBronze = Color.FromHtml("#8C6A3E");
     private static readonly Color PropVerdigris = Color.FromHtml("#5E7A66");
     private static readonly Color PropStone = Color.FromHtml("#B9B3A6");

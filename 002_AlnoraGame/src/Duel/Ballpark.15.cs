@@ -94,20 +94,20 @@ public partial class Ballpark : Control
                 List<Player> roster = lg.Players.Values
                     .Where(p => p.TeamId == hid && p.Status == PlayerStatus.Active)
                     .ToList();
-                Position[] order =
+                QualeNix.Models.Position[] order =
                 {
-                    Position.Pitcher, Position.Catcher, Position.FirstBase,
-                    Position.SecondBase, Position.ThirdBase, Position.Shortstop,
-                    Position.LeftField, Position.CenterField, Position.RightField
+                    QualeNix.Models.Position.P, QualeNix.Models.Position.C, QualeNix.Models.Position.B1,
+                    QualeNix.Models.Position.B2, QualeNix.Models.Position.B3, QualeNix.Models.Position.SS,
+                    QualeNix.Models.Position.LF, QualeNix.Models.Position.CF, QualeNix.Models.Position.RF
                 };
                 // IndexOf skips players already placed, so no player fills two positions; an open
                 // position stays null until the fill loop below.
                 for (int i = 0; i < 9; i++)
                     fielders[i] = roster.FirstOrDefault(p => p.Position == order[i] && Array.IndexOf(fielders, p) < 0);
-                b = lg.Players.Values.First(p => p.TeamId == aid && p.Status == PlayerStatus.Active && p.Position == Position.CenterField);
-                b.Bats = Hand.Right;
+                b = lg.Players.Values.First(p => p.TeamId == aid && p.Status == PlayerStatus.Active && p.Position == QualeNix.Models.Position.CF);
+                b.Bats = Hand.R;
                 if (fielders[0] != null)
-                    fielders[0].Throws = Hand.Right;
+                    fielders[0].Throws = Hand.R;
             }
             catch (Exception ex)
             {

@@ -72,16 +72,16 @@ public partial class Ballpark
 				if (colo) // columnata: cuerpo sombreado + columnas
 				{
 					// The column count is clamped to 1..16, with 5 as the default. The loop draws
-					// cn + 1 columns spaced (width - cw) / cn apart, so the first sits flush left
+					// cn + 1 columns spaced (width - colW) / cn apart, so the first sits flush left
 					// and the last flush right.
 					int cn = Mathf.Clamp(bs.N ?? 5, 1, 16);
-					float cw = Mathf.Max(OpenFromCloseUp * k, B2.Size.X * 0.035f), cap = Mathf.Min(PlaySpeed * k, B2.Size.Y * 0.25f);
+					float colW = Mathf.Max(OpenFromCloseUp * k, B2.Size.X * 0.035f), cap = Mathf.Min(PlaySpeed * k, B2.Size.Y * 0.25f);
 					l.DrawRect(new Rect2(B2.Position.X, B2.Position.Y + cap, B2.Size.X, B2.Size.Y - cap), new Color(FigPainter.Ink, 0.16f));
 					for (int i = 0; i <= cn; i++)
 					{
-						float px = B2.Position.X + i * (B2.Size.X - cw) / cn;
-						l.DrawRect(new Rect2(px, B2.Position.Y, cw, B2.Size.Y), bc);
-						l.DrawRect(new Rect2(px + cw * PlayKeepTopMax, B2.Position.Y + cap, cw * 0.32f, B2.Size.Y - cap), bc.Darkened(0.2f));
+						float px = B2.Position.X + i * (B2.Size.X - colW) / cn;
+						l.DrawRect(new Rect2(px, B2.Position.Y, colW, B2.Size.Y), bc);
+						l.DrawRect(new Rect2(px + colW * PlayKeepTopMax, B2.Position.Y + cap, colW * 0.32f, B2.Size.Y - cap), bc.Darkened(0.2f));
 					}
 					l.DrawRect(new Rect2(B2.Position.X, B2.Position.Y, B2.Size.X, cap), bc);
 					l.DrawRect(new Rect2(B2.Position.X, B2.Position.Y + cap - 0.2f * k, B2.Size.X, 0.2f * k), bc.Darkened(0.25f));

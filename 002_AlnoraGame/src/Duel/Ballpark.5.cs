@@ -288,11 +288,10 @@ public partial class Ballpark : Control
             switch (ev.Kind)
             {
                 case FieldEventKind.Catch: AddTag(W(play.F[ev.Fielder].P), "¡ATRAPADA!", DuelArt.Ink, DuelArt.Cream, 18, t); break;
-                case FieldEventKind.Tag:
-                    // El rótulo se sube un poco sobre el fildeador.
-                    AddTag(W(play.F[ev.Fielder].P) + new Vector2(0, -4f), "¡EN PLANCHA!", DuelArt.Cream, DuelArt.Ink, 15, t);
-                    break;
                 case FieldEventKind.Out:
+                    // A tag out (not a force) also labels the tagger. El rótulo se sube un poco sobre el fildeador.
+                    if (!ev.Force && ev.Fielder is >= 0 and < 9)
+                        AddTag(W(play.F[ev.Fielder].P) + new Vector2(0, -4f), "¡EN PLANCHA!", DuelArt.Cream, DuelArt.Ink, 15, t);
                     // A negative runner index means no runner is involved, so only the tag is
                     // shown.
                     if (ev.Runner >= 0) _outAt[ev.Runner] = t;
@@ -301,20 +300,20 @@ public partial class Ballpark : Control
                     break;
                 // The base index is clamped to 1..4 so it always points to a valid base.
                 case FieldEventKind.Safe: AddTag(W(FieldGeometry.Bases[Math.Clamp(ev.Base, 1, 4)]), "¡SAFE!", DuelArt.Red, DuelArt.Cream, 18, t); break;
-                case FieldEventKind.MissedCatch: AddTag(W(play.F[ev.Fielder].P), $"¡ERROR! · E{ev.Fielder + 1}", DuelArt.Red, DuelArt.Cream, 17, t); break;
+                case FieldEventKind.Error: AddTag(W(play.F[ev.Fielder].P), $"¡ERROR! · E{ev.Fielder + 1}", DuelArt.Red, DuelArt.Cream, 17, t); break;
                 case FieldEventKind.ThrowError:
                     // El rótulo va donde cayó el tiro; sin posición, a la base.
                     Vector2 pat = ev.X != 0 || ev.Y != 0 ? new((float)ev.X, (float)ev.Y) : W(FieldGeometry.Bases[Math.Clamp(ev.Base, 1, 4)]);
                     AddTag(pat, $"¡TIRO MALO! · E{ev.Fielder + 1}", DuelArt.Red, DuelArt.Cream, 17, t); break;
-                case FieldEventKind.TagMiss:
+                case FieldEventKind.WideThrow:
                     if (ev.Force) AddTag(new Vector2((float)ev.X, (float)ev.Y), "¡LO SACÓ DE LA BASE!", DuelArt.Cream, DuelArt.Ink, 15, t); break;
-                case FieldEventKind.ThrowSnag: AddBounce(new Vector2((float)ev.X, (float)ev.Y), t); break;
-                case FieldEventKind.RunScored:
+                case FieldEventKind.Bounce: AddBounce(new Vector2((float)ev.X, (float)ev.Y), t); break;
+                case FieldEventKind.Run:
                     if (ev.Runner >= 0) _runAt[ev.Runner] = t;
                     AddTag(new Vector2(0, -3f), "+1 CARRERA", DuelArt.Gold, DuelArt.Ink, 16, t);
                     break;
                 case FieldEventKind.GroundRuleDouble: AddTag(new Vector2((float)play.BX, (float)play.BY), "DOBLE POR REGLA", DuelArt.Red, DuelArt.Cream, 18, t); break;
-                case FieldEventKind.Landing: // marca única donde cae la pelota
+                case FieldEventKind.Drop: // marca única donde cae la pelota
                     // Only the first landing of the play leaves a mark; _splatAt stays at or above
                     // zero after that.
                     if (_splatAt < 0)
@@ -324,7 +323,7 @@ public partial class Ballpark : Control
                         _splatAt = t;
                     }
                     break;
-                case FieldEventKind.WallBounce: // polvo + rótulo de pared
+                case FieldEventKind.Wall: // polvo + rótulo de pared
                     Vector2 bat = new((float)play.BX, (float)play.BY);
                     _dust.Puff(bat, 12, 1.4f);
                     AddTag(bat, "¡A LA PARED!", DuelArt.Cream, DuelArt.Ink, 15, t);

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using QualeNix.Data;
 using QualeNix.Sim;
 using QualeNix.Sim.Field;
 
@@ -109,7 +108,7 @@ public partial class Ballpark : Control
 
     private float HbpBallEnd => _hbpCRun.Clip is null ? _hbpAt + 1.3f + FigScale : _hbpCRun.End;
 
-    public Vector3? HbpBallAt(Vector3 flight)
+    public Vector3? HbpBallAt(Vector3 flight = default)
     {
         // A flinch cleared elsewhere also cancels the hit-by-pitch ball, so the pitch flight takes
         // over again.
@@ -267,7 +266,7 @@ public partial class Ballpark : Control
             for (int base2 = 0; base2 < 3; base2++)
             {
                 bool dep = false, arr = false;
-                for (k = 0; k < _walkN; k++) { if (_walk[k].v1 == base2 + 1) dep = true; if (_walk[k].v0 == base2 + 1) arr = true; }
+                for (k = 0; k < _walkN; k++) { if (_walk[k].goal == base2 + 1) dep = true; if (_walk[k].start == base2 + 1) arr = true; }
                 // Only runners neither leaving nor reaching a base are posed at rest, so none is
                 // drawn twice.
                 if (!dep && !arr) RunnerAtRest(base2 + 1, now, dt, snap, 0, offT);
@@ -372,6 +371,6 @@ public partial class Ballpark : Control
         _relaxAt = -1; _pitchEnd = -1;
     }
 
-    /// <summary>球心坐标（walkoff 时取 HomeFace）。</summary>
-    private Vector2 BallXY(FieldPlay fp) => fp.Ball == BallState.Walkoff ? HomeFace : new((float)fp.BX, (float)fp.BY);
+    /// <summary>球心坐标（死球时取 HomeFace）。</summary>
+    private Vector2 BallXY(FieldPlay fp) => fp.Ball == BallState.Dead ? HomeFace : new((float)fp.BX, (float)fp.BY);
 }

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Godot;
 using QualeNix.Sim.Field;
-using AlnoraColor = QualeNix.Utils.Color;
 
 namespace Alnora.Game.Duel;
 
@@ -13,7 +12,7 @@ public partial class Ballpark
         Vector2 bp = BallXY(fp);
         // Keeps the last two flight samples, newest in _bk0, taking each only when the sim time
         // advances, for BallAt's extrapolation.
-        if (fp.Ball == BallState.Flight && fp.T > _bk0T) { _bk1 = _bk0; _bk1T = _bk0T; _bk0 = new Vector3((float)fp.BX, (float)fp.BY, (float)fp.BZ); _bk0T = fp.T; }
+        if (fp.Ball == BallState.Batted && fp.T > _bk0T) { _bk1 = _bk0; _bk1T = _bk0T; _bk0 = new Vector3((float)fp.BX, (float)fp.BY, (float)fp.BZ); _bk0T = fp.T; }
         // Runs before the fielder loop so a throw started this frame is already in f.Run when the
         // holder is posed.
         PreThrow(fp, t);
@@ -94,7 +93,7 @@ public partial class Ballpark
             Vector2 dustP = bp;
             // A slide starts only for a runner attempting second, third or home, on a bag in the
             // throw mask, and at most once per bag per runner.
-            if (a.Move == FigMove.None && r.Mode == RunMode.Attempt && r.Target >= 2
+            if (a.Move == FigMove.None && r.Mode == RunMode.Run && r.Target >= 2
                 && (_throwMask & (1 << r.Target)) != 0 && _slid[m] != r.Target && !r.Out)
             {
                 Vector2 bag = W(FieldGeometry.Bases[r.Target]);
@@ -153,7 +152,7 @@ public partial class Ballpark
             }
             else if (m == 0 && t < 0.35f && _batSwing.Clip == null)
             { pose = FigPose.Mix(FigPose.Finish, FigPose.Run(a.Ph, 0.6f), FigPose.Ease(t / 0.35f)); hd = t < 0.15f ? (_batL ? MathF.PI : 0f) : null; }
-            else if (r.Mode == RunMode.Leading)
+            else if (r.Mode == RunMode.Lead)
             {
                 FigAnimClip lead = Anim?.RunnerLead;
                 if (lead != null)
@@ -447,7 +446,7 @@ public partial class Ballpark
     private bool RunnerClip(FigActor a, FieldRunner r, int k, float t, float dt, bool snap)
     {
         FigAnimClip tn = Anim?.RunTurn;
-        if (tn != null && r.Mode == RunMode.Attempt && !r.Out && a.Spd > 4f)
+        if (tn != null && r.Mode == RunMode.Run && !r.Out && a.Spd > 4f)
             for (int b = 1; b <= 3; b++)
                 if (b < r.Target && _turnB[k] != b && Math.Abs(r.S - b * FieldGeometry.BaseLen) < 2.2)
                 { _turnB[k] = b; _turnAt[k] = t; }

@@ -84,7 +84,7 @@ public partial class Ballpark : Control
         Vector2 ball = new((float)fp.BX, (float)fp.BY);
         switch (e.Kind)
         {
-            case FieldEventKind.SetPass:
+            case FieldEventKind.Dive:
             {
                 FigActor fa = bna(e.Fielder);
                 if (fa == null) return;
@@ -104,7 +104,7 @@ public partial class Ballpark : Control
                 _dust.Puff(fa.Pos, 14, 1.4f, fa.MoveHd);
                 return;
             }
-            case FieldEventKind.Fly:
+            case FieldEventKind.Catch:
             {
                 FigActor fa = bna(e.Fielder);
                 // A fly event never overrides a dive that has already been committed.
@@ -126,7 +126,7 @@ public partial class Ballpark : Control
                 else GroundRun(fa, fp, e.Fielder, t);
                 return;
             }
-            case FieldEventKind.Cover:
+            case FieldEventKind.Fielded:
             {
                 FigActor fa = bna(e.Fielder);
                 if (fa == null) return;
@@ -219,13 +219,13 @@ public partial class Ballpark : Control
                 recv.Run.Hd = recv.MoveHd;
                 return;
             }
-            case FieldEventKind.Tag:
-            case FieldEventKind.Result:
+            case FieldEventKind.Out:
+            case FieldEventKind.Safe:
                 break;
             default:
                 return;
         }
-        // Tag and Result share the stand-down / tag / pivot handling below.
+        // Out and Safe share the stand-down / tag / pivot handling below.
         for (int i = 0; i < 9; i++)           // a superseded receiver stands the pose down
         {
             FigActor ra = _fA[i];
@@ -233,14 +233,14 @@ public partial class Ballpark : Control
             // This stops a stale stretch from lingering after the play at that base resolves.
             if (ra.Move == FigMove.Receive && ra.MoveBase == e.Base) ra.Move = FigMove.None;
         }
-        if (e.Kind == FieldEventKind.Tag && !e.Force && e.Base > 0)
+        if (e.Kind == FieldEventKind.Out && !e.Force && e.Base > 0)
         {
             FigActor f = bna(e.Fielder);            // the tagger
             if (f != null) { f.Move = FigMove.Tag; f.MoveT0 = t; f.Run = default; f.Unanchor(); }
         }
-        // This parses as Tag and Force and (Base is 2 or 3). Only a force tag at second or third
+        // This parses as Out and Force and (Base is 2 or 3). Only a force out at second or third
         // can start a pivot.
-        bool pivot = e.Kind == FieldEventKind.Tag && e.Force && e.Base is 2 or 3;
+        bool pivot = e.Kind == FieldEventKind.Out && e.Force && e.Base is 2 or 3;
         if (pivot && e.Fielder is >= 2 and <= 5)
         {
             FigActor pv = bna(e.Fielder);
@@ -303,7 +303,7 @@ public partial class Ballpark : Control
         _batch.Flush(l.GetCanvasItem());
     }
     Vector2 JointScr(FigActor a, int j) { Vector3 p = a.WorldOf(a.J[j], FigS); return ToS(new Vector2(p.X, p.Y)) - new Vector2(0f, p.Z * _camZ * 0.9f); }
-    bool BallInHand => _bThrower >= 0 && _bRelAt < 0f && _fp?.Ball == Field.BallState.InFlight;
+    bool BallInHand => _bThrower >= 0 && _bRelAt < 0f && _fp?.Ball == Field.BallState.Thrown;
     static int ThrowHand(FigActor a) => a.Mirror ? 9 : 10;
     static int GloveHand(FigActor a) => a.Mirror ? 10 : 9;
     /// <summary>The drawn ball position: carried into the holder's glove, held in the thrower's
@@ -329,9 +329,9 @@ public partial class Ballpark : Control
         }
         // The ball leaving a holder while in flight hands that fielder over as the thrower, with
         // no release recorded yet. Any state other than in flight clears both.
-        if (fp.Ball == Field.BallState.InFlight && _bHolder >= 0) { _bThrower = _bHolder; _bHolder = -1; _bRelAt = -1f; }
-        else if (fp.Ball != Field.BallState.InFlight) { _bHolder = -1; _bThrower = -1; }
-        if (_bThrower is >= 0 and < 9 && fp.Ball == Field.BallState.InFlight)
+        if (fp.Ball == Field.BallState.Thrown && _bHolder >= 0) { _bThrower = _bHolder; _bHolder = -1; _bRelAt = -1f; }
+        else if (fp.Ball != Field.BallState.Thrown) { _bHolder = -1; _bThrower = -1; }
+        if (_bThrower is >= 0 and < 9 && fp.Ball == Field.BallState.Thrown)
         {
             FigActor a = _fA[ParkSlot[_bThrower]];
             if (a.Kit != null)
@@ -414,7 +414,7 @@ public partial class Ballpark : Control
             // ball is visually in the glove.
             return a.Kit != null && _bHolder == _fp.Holder && Now - _bHeldAt >= 0.08f ? a : null;
         }
-        if (_fp.Ball == Field.BallState.InFlight && _bThrower is >= 0 and <= 8 && _bRelAt < 0f)
+        if (_fp.Ball == Field.BallState.Thrown && _bThrower is >= 0 and <= 8 && _bRelAt < 0f)
         {
             FigActor a = _fA[ParkSlot[_bThrower]];
             return a.Kit != null ? a : null;

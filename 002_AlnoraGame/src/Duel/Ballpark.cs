@@ -337,7 +337,7 @@ public partial class Ballpark : Control
         SetKit(_oKit, _oA, 0, batter, ok);
         // With no first fielder there is no pitcher to face, so the batter's own batting side is
         // used. Otherwise the side comes from the batter-versus-pitcher model.
-        _batL = (fielders.Count > 0 && fielders[0] != null ? BattedBallModel.Side(batter, fielders[0]) : batter.Bats) == Hand.Left;
+        _batL = (fielders.Count > 0 && fielders[0] != null ? BattedBallModel.Side(batter, fielders[0]) : batter.Bats) == Hand.L;
         SetRunners(runners);
     }
 

@@ -88,7 +88,7 @@ public partial class BatCards : Control
 
     public void SetTab(string text) => _tab.Text = text;
 
-    private static string SideKey(Seat seat, int dir) => SeatKeys.Label(seat, dir < 0 ? SeatAction.BatL : SeatAction.BatR);
+    private static string SideKey(Seat seat, int dir) => SeatKeys.Label(seat, dir < 0 ? SeatAction.RunLeft : SeatAction.RunRight);
 
     private static string Hint(Seat seat) => $"mantén {SideKey(seat, -1)} o {SideKey(seat, 1)} hasta el swing";
 

@@ -220,7 +220,7 @@ namespace Alnora.Game.Duel {
             if (_batting && slot == _l.Next) return "AL BATE";
             Position pos = _l.Pos[slot];
             // A DH slot never shows a penalty because that player doesn't field.
-            if (pos != Position.DH && PositionInfo.OutOfPositionPenalty(p.Position, pos) > 0) return "FUERA DE POSICIÓN (" + PositionInfo.Abbr(p.Position) + ")";
+            if (pos != QualeNix.Models.Position.DH && PositionInfo.OutOfPositionPenalty(p.Position, pos) > 0) return "FUERA DE POSICIÓN (" + PositionInfo.Abbr(p.Position) + ")";
             return "";
         }
 
@@ -288,7 +288,7 @@ namespace Alnora.Game.Duel {
         void Confirm() {
             if (_col == BenchZone) {
                 if (_benchSel < _benchAvail)
-                    Try(new LineupSub(_l.TeamId, SubKind.Defensive, _lift >= 0 ? _lift : _lineSel, _benchRows[_benchSel].Id, -1));
+                    Try(new LineupSub(_l.TeamId, SubKind.Replace, _lift >= 0 ? _lift : _lineSel, _benchRows[_benchSel].Id, -1));
                 return;
             }
             // When batting, positions are not swapped: Enter on a slot only moves to the bench to
@@ -306,7 +306,7 @@ namespace Alnora.Game.Duel {
             // Confirming on the same marked slot drops the mark instead of swapping a player with
             // himself.
             if (_lift == _lineSel) { _lift = -1; Status("", false); Paint(); return; }
-            Try(new LineupSub(_l.TeamId, SubKind.SwapPositions, _lift, 0, _lineSel));
+            Try(new LineupSub(_l.TeamId, SubKind.Swap, _lift, 0, _lineSel));
         }
         /// <summary>
         /// Every change, by keyboard or drop, goes through Substitution.Check before being
@@ -348,8 +348,8 @@ namespace Alnora.Game.Duel {
         LineupSub SubFor(PlayerDrag d, int index) {
             // Any drag that doesn't come from the bench is a position swap between two lineup
             // slots. The 0 in the player id is not used in that kind.
-            if (d.Zone != BenchZone) return new LineupSub(_l.TeamId, SubKind.SwapPositions, d.Index, 0, index);
-            return new LineupSub(_l.TeamId, SubKind.Defensive, index, d.PlayerId, -1);
+            if (d.Zone != BenchZone) return new LineupSub(_l.TeamId, SubKind.Swap, d.Index, 0, index);
+            return new LineupSub(_l.TeamId, SubKind.Replace, index, d.PlayerId, -1);
         }
 
         /// <summary>Al pasar sobre un puesto: marca el destino si el cambio vale, y lo describe (o dice por qué no).</summary>
@@ -363,7 +363,7 @@ namespace Alnora.Game.Duel {
             // The status text is only built after Check passes, so the indexes into Order, Pos and
             // _benchRows come from a change already allowed.
             Player eff = _l.Order[index];
-            Status(s.Kind == SubKind.SwapPositions
+            Status(s.Kind == SubKind.Swap
                 ? $"Suelta: {_l.Order[d.Index].LastName} pasa a {PositionInfo.Abbr(_l.Pos[index])} y {eff.LastName} a {PositionInfo.Abbr(_l.Pos[d.Index])}."
                 : $"Suelta: entra {_benchRows[d.Index].LastName} por {eff.LastName} ({PositionInfo.Abbr(_l.Pos[index])}).", false);
         }

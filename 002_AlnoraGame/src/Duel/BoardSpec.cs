@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Godot;
-using ParkData;
+using static Alnora.Game.Duel.ParkData;
 
 namespace Alnora.Game.Duel;
 

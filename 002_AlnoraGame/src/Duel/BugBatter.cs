@@ -1,7 +1,5 @@
 using QualeNix;
-using QualeNix.Enums;
 using QualeNix.Models;
-using Alnora.Game.Race;
 
 namespace Alnora.Game.Duel;
 

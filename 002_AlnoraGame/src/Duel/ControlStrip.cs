@@ -190,7 +190,7 @@ public partial class ControlStrip : Control
     /// </summary>
     public void BeginBench() { _n = 0; }
 
-    public void AddBench(BenchAct act, string label, bool enabled,
+    public void AddBench(BenchAct act, string label, bool enabled = true,
                          string tip = "")
     {
         // Actions past the eighth are dropped without a message.

@@ -163,9 +163,16 @@ public static class DuelArt
     /// `angle` rotates the seams, the shine and the stamp.
     /// `alpha` fades the whole ball.
     /// `stamp=false` keeps the ring, seams and shine but drops the ALNORA stamp.
+    /// `halo` rings the ball in cream so it reads over a busy background.
     public static void DrawBall(CanvasItem ci, Vector2 c, float r, float angle,
-                                float alpha = 1f, bool stamp = true)
+                                float alpha = 1f, bool stamp = true, bool halo = false)
     {
+        // The halo: a cream ring with an ink edge that lifts the ball off whatever is under it.
+        if (halo)
+        {
+            ci.DrawCircle(c, r * 1.065f + 2.6f, new Color(Cream, 0.9f * alpha));
+            ci.DrawArc(c, r * 1.065f + 2.6f, 0f, Mathf.Tau, 32, new Color(Ink, 0.9f * alpha), 1.3f, true);
+        }
         // Seams are built lazily on the first draw and then reused for every ball.
         if (_seams == null) BuildSeams();
         var ink = new Color(Ink, alpha);

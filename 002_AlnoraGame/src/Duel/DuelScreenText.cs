@@ -17,8 +17,8 @@ public static class DuelScreenText
     /// "¡Jonrón!", "Ponche"…</summary>
     public static string ResultBig(PaOutcome o) => o switch
     {
-        PaOutcome.StrikeOut => "Ponche",
-        PaOutcome.StrikeOutLooking => "Ponche cantado",
+        PaOutcome.Strikeout => "Ponche",
+        PaOutcome.StrikeoutLooking => "Ponche cantado",
         PaOutcome.Walk => "Base por bolas",
         PaOutcome.HitByPitch => "Pelotazo",
         PaOutcome.GroundOut => "Out · rolata",
@@ -28,8 +28,8 @@ public static class DuelScreenText
         PaOutcome.Triple => "Triple",
         PaOutcome.HomeRun => "¡Jonrón!",
         PaOutcome.LineOut => "Out · línea",
-        PaOutcome.Popup => "Out · elevado al cuadro",
-        PaOutcome.ReachOnError => "Llega por error",
+        PaOutcome.PopOut => "Out · elevado al cuadro",
+        PaOutcome.ReachedOnError => "Llega por error",
         PaOutcome.FieldersChoice => "Selección del fildeador",
         _ => "En juego",
     };
@@ -49,8 +49,8 @@ public static class DuelScreenText
     /// <summary>The play-by-play line of a PA outcome.</summary>
     public static string Pbp(PaOutcome o, string name, string spot) => o switch
     {
-        PaOutcome.StrikeOut => $"{name}: ponche tirándole.",
-        PaOutcome.StrikeOutLooking => $"{name}: ponche cantado, se quedó congelado.",
+        PaOutcome.Strikeout => $"{name}: ponche tirándole.",
+        PaOutcome.StrikeoutLooking => $"{name}: ponche cantado, se quedó congelado.",
         PaOutcome.Walk => $"{name}: base por bolas.",
         PaOutcome.HitByPitch => $"{name}: golpeado por el lanzamiento.",
         PaOutcome.GroundOut => $"{name}: rolata {spot}.",
@@ -60,8 +60,8 @@ public static class DuelScreenText
         PaOutcome.Triple => $"{name}: triple {spot}.",
         PaOutcome.HomeRun => $"¡{name}: jonrón {spot}!",
         PaOutcome.LineOut => $"{name}: línea {spot}, atrapada.",
-        PaOutcome.Popup => $"{name}: elevado al cuadro.",
-        PaOutcome.ReachOnError => $"{name}: llega por error.",
+        PaOutcome.PopOut => $"{name}: elevado al cuadro.",
+        PaOutcome.ReachedOnError => $"{name}: llega por error.",
         PaOutcome.FieldersChoice => $"{name}: llega por selección del fildeador.",
         _ => $"{name}: en juego.",
     };

@@ -33,8 +33,8 @@ public sealed class FigBatch
     {
         // Triangles are submitted only when indices exist; the counters reset either way.
         if (_ni > 0)
-            // Spans over our buffers: no per-flush managed allocation.
-            RenderingServer.CanvasItemAddTriangleArray(item, new ReadOnlySpan<int>(_i, 0, _ni), new ReadOnlySpan<Vector2>(_p, 0, _nv), new ReadOnlySpan<Color>(_c, 0, _nv));
+            // The engine call takes arrays, so the used part of each buffer is copied out.
+            RenderingServer.CanvasItemAddTriangleArray(item, _i[.._ni], _p[.._nv], _c[.._nv]);
         _nv = _ni = 0;
     }
 
@@ -198,7 +198,7 @@ public sealed class FigBatch
             Vector2 dp = Q - Qp, dn = Qn - Q;
             float lp = dp.Length(), ln = dn.Length();
             dp = lp > 1e-5f ? dp / lp : Vector2.Zero; dn = ln > 1e-5f ? dn / ln : Vector2.Zero;
-            Vector2 nr = dp + dn, nl = nr.Length();
+            Vector2 nr = dp + dn; float nl = nr.Length();
             // For a full reversal the averaged direction cancels, so the adjacent segment is used
             // instead.
             nr = nl > 1e-5f ? nr / nl : (ln > 1e-5f ? dn : dp);

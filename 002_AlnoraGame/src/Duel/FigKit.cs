@@ -58,7 +58,7 @@ public sealed class FigKit
 
     public static FigKit Of(Player p, FigTeam team) => new()
     {
-        Id = p.Id, Name = p.LastName.ToUpperInvariant(), Num = p.JerseyNumber.ToString(), ThrowsL = p.Throws == Hand.Left, Bats = p.Bats,
+        Id = p.Id, Name = p.LastName.ToUpperInvariant(), Num = p.JerseyNumber.ToString(), ThrowsL = p.Throws == Hand.L, Bats = p.Bats,
         Skin = SkinFor(p.Id),
         Team = team, Face = FigFace.For(Portrait.FaceFor(p.Id)), BatStyle = StyleFor(p.Id, p.Bat.Power, p.Bat.Contact),
         HeadFirst = HeadFirstFor(p.Id, p.Bat.Speed),

@@ -233,8 +233,8 @@ public static class FigMeshes
         // relative to the bone frame.
         var cap = new Transform3D(new Basis(new Vector3(0, 0, 1), new Vector3(1, 0, 0), new Vector3(0, 1, 0)), Vector3.Zero);
         parts[(int)FigMesh.Glove].Ellipsoid(cap, new Vector3(0, 0, 0.0585f), new Vector3(0.105f, 0.055f, 0.130f), seg, er);
-        // The mitt is the glove geometry scaled 1.15× in both centre offset and radii.
-        parts[(int)FigMesh.Mitt].Ellipsoid(cap, new Vector3(0, 0, 0.0585f * 1.15f), new Vector3(0.105f, 0.055f, 0.130f) * 1.15f, seg, er);
+        // The first baseman's mitt is the glove geometry scaled 1.15× in both centre offset and radii.
+        parts[(int)FigMesh.Glove1B].Ellipsoid(cap, new Vector3(0, 0, 0.0585f * 1.15f), new Vector3(0.105f, 0.055f, 0.130f) * 1.15f, seg, er);
         var sk = new Vector3[]
         {
             new(-0.090f, 0.130f, 0.100f),

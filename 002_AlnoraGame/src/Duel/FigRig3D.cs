@@ -84,7 +84,7 @@ public sealed partial class FigRig3D : Node3D
         _cm = new Sprite3D { DoubleSided = false, Shaded = false, Visible = false, TextureFilter = BaseMaterial3D.TextureFilterEnum.LinearWithMipmaps,
             // cap front = +X: twist the face back to +Z
             Transform = new Transform3D(cb, new Vector3(b * Mathf.Cos(th) + 0.006f, 0, aw + b * 0.82f * Mathf.Sin(th) + 0.004f)) };
-        _mi[(int)FigParts.Id.Cap].AddChild(_cm);
+        _mi[(int)FigParts.Id.Crown].AddChild(_cm);
     }
 
     public void Bind(FigActor a)

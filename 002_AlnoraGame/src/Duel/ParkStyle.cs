@@ -101,7 +101,7 @@ public sealed class ParkStyle
         {
             var from = x.From; var to = x.To; var depth = x.Depth; var roof = x.Roof;
             var c = C(x.RoofCol, roof0); var b = C(x.Bench, bench0); var f = C(x.Fascia, fascia0);
-            var eye = x.Eye; var solar = x.Solar; var bench2 = string.IsNullOrEmpty(x.Bench2) ? null : Color.FromHtml(x.Bench2);
+            var eye = x.Eye; var solar = x.Solar; Color? bench2 = string.IsNullOrEmpty(x.Bench2) ? null : Color.FromHtml(x.Bench2);
             // Split is a share, so it is forced into 0–1; for example 1.4 becomes 1.
             var split = Mathf.Clamp(x.Split, 0f, 1f);
             var face = x.Facade?.Col is null ? null : (Color?)C(x.Facade.Col, Cream);

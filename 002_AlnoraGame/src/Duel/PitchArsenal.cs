@@ -34,16 +34,16 @@ public static class PitchArsenal
     /// <summary>A short description of how the pitch moves.</summary>
     public static string Shape(PitchType t) => t switch
     {
-        PitchType.Sweeper      => "acelera al final",
-        PitchType.SweeperBreak => "quiebra tarde",
-        PitchType.Slurve       => "sale abierta y vuelve",
-        PitchType.FloatingHook => "flota a mitad",
-        PitchType.Slant        => "en diagonal, de costado",
-        PitchType.Hopper       => "salto seco al final",
-        PitchType.Coupon       => "se frena al final",
-        PitchType.Slider       => "zigzag, nunca igual",
+        PitchType.Recta        => "acelera al final",
+        PitchType.Slider       => "quiebra tarde",
+        PitchType.Curva        => "sale abierta y vuelve",
+        PitchType.Cambio       => "flota a mitad",
+        PitchType.Sinker       => "en diagonal, de costado",
+        PitchType.Cutter       => "salto seco al final",
+        PitchType.Splitter     => "se frena al final",
+        PitchType.Nudillo      => "zigzag, nunca igual",
         PitchType.Tirabuzon    => "espiral que se abre",
-        PitchType.Immobile     => "lentísima, en globo",
+        PitchType.Bombita      => "lentísima, en globo",
         _ => "",
     };
 
@@ -63,9 +63,9 @@ public static class PitchArsenal
             var first = spec.Path[0];
             return first.Kind switch
             {
-                PathKind.Cubic => first.Start,
-                PathKind.Quad => first.Peak,
-                PathKind.Wave => first.Cycles > 0 ? 1 / (4 * first.Cycles) : -1,
+                PathKind.Break => first.Start,
+                PathKind.Arc => first.Peak,
+                PathKind.Sine => first.Cycles > 0 ? 1 / (4 * first.Cycles) : -1,
                 _ => -1,
             };
         }

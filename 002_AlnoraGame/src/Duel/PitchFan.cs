@@ -136,7 +136,7 @@ public partial class PitchFan : Control {
 
         for (var i = 0; i < Max; i++) {
             var k = i;
-            _cards[i] = new PitchCard(SeatKeys.Label(Seat.Solo, SeatAction.PitchR + i));
+            _cards[i] = new PitchCard(SeatKeys.Label(Seat.Solo, SeatAction.Pitch1 + i));
             // k keeps its own copy of i for each card. Otherwise every handler would see the
             // loop's final value.
             _cards[i].GuiInput += e => {
@@ -259,7 +259,7 @@ public partial class PitchFan : Control {
     /// asiento, y eso no se adivina del nombre del pitcher.</summary>
     public void SetSeat(Seat seat, Color teamColor = default) {
         for (var i = 0; i < Max; i++)
-            _cards[i].SetKey(SeatKeys.Label(seat, SeatAction.PitchR + i));
+            _cards[i].SetKey(SeatKeys.Label(seat, SeatAction.Pitch1 + i));
         _meterKeys.Set(SeatKeys.MeterCaps(seat));
         _aimKeys.Set(SeatKeys.AimCaps(seat));
         _seatTab.Set(SeatKeys.SeatTag(seat), teamColor);
@@ -735,7 +735,7 @@ public partial class PitchFan : Control {
             // El tipo abstracto (seed 0) depende de la muestra de ruido. Se fija una
             // copia con seed 7 para no mover la muestra con la que se lance después
             // (prefilamento.txt, concern 6.6).
-            if (f.Type == PitchType.AbstractCurve && f.Seed == 0) {
+            if (f.Type == PitchType.Nudillo && f.Seed == 0) {
                 // The seeded copy is rebuilt only when a different flight object arrives. Passing
                 // the same reference again reuses the cached copy.
                 if (!ReferenceEquals(f, _src)) { _src = f; _shown = f with { Seed = SampleSeed }; }

@@ -1,7 +1,7 @@
 using System;
 using Godot;
 using QualeNix.Sim;
-using QualeNix.Sim.ArcadeDuel;
+using static QualeNix.Sim.ArcadeDuel;
 using Alnora.Game.Ui;
 
 namespace Alnora.Game.Duel;

@@ -59,7 +59,7 @@ public abstract partial class StubBase : Control
         DrawDashedLine(inner.End, new Vector2(inner.Position.X, inner.End.Y), a, 2, 5);
         DrawDashedLine(new Vector2(inner.Position.X, inner.End.Y), inner.Position, a, 2, 5);
     }
-    protected void DrawNumBox(Rect2 r, string? label)
+    protected void DrawNumBox(Rect2 r, string? label = null)
     {
         DrawStyleBox(NBox, r);
         DrawRect(r.Grow(-3.75f), new Color(BugArt.Ink, 0.25f), false, 1.5f);

@@ -1,9 +1,7 @@
 using System;
 using Godot;
 using QualeNix;
-using QualeNix.Enums;
 using QualeNix.Models;
-using Alnora.Game.Serv;
 using Alnora.Game.Ui;
 using static Godot.Control;
 

@@ -4,6 +4,7 @@ using Godot;
 using QualeNix.Models;
 using QualeNix.Util;
 using Alnora.Game.Ui;
+using Pos = QualeNix.Models.Position;
 
 namespace Alnora.Game.Duel;
 
@@ -45,8 +46,8 @@ public partial class Scorecard : Control
         // The compact card returns before creating portraits, so _batPic and _pitPic stay null and
         // the setters must check for null before using them.
         if (compact) { _head = "ANOTACIÓN"; return; }   // sin cabecera "el duelo": estamos dentro
-        _batPic = new Portrait(batT, bat.Id, ink: true, height: 79f);
-        _pitPic = new Portrait(pitT, pit.Id, ink: true, height: 79f);
+        _batPic = new Portrait(batT, bat.Id, true, 79f);
+        _pitPic = new Portrait(pitT, pit.Id, true, 79f);
         AddChild(_batPic);
         AddChild(_pitPic);
     }
@@ -110,10 +111,10 @@ public partial class Scorecard : Control
 
     public static string PosName(Position p) => p switch
     {
-        Position.P => "Lanzador", Position.C => "Receptor",
-        Position.B1 => "Primera base", Position.B2 => "Segunda base", Position.B3 => "Tercera base",
-        Position.SS => "Campo corto",
-        Position.LF => "Jardín izquierdo", Position.CF => "Jardín central", Position.RF => "Jardín derecho",
+        Pos.P => "Lanzador", Pos.C => "Receptor",
+        Pos.B1 => "Primera base", Pos.B2 => "Segunda base", Pos.B3 => "Tercera base",
+        Pos.SS => "Campo corto",
+        Pos.LF => "Jardín izquierdo", Pos.CF => "Jardín central", Pos.RF => "Jardín derecho",
         _ => "Designado",
     };
 

@@ -195,8 +195,9 @@ public partial class SwingReadout : Control
     // El menú lo abre con un tiro de muestra: se enciende sin jugar.
     public void SetSample(bool take)
     {
-        var samp = new PitchFlight(PitchType.FourSeam, new Vec3(0, 17, 0),
-            new Vec3(take ? 0.10 : 0.30, 0.432, 0), 90, 0.42, default, 0, 0, 0.42, take);
+        double sx = take ? 0.10 : 0.30;
+        var samp = new PitchFlight(PitchType.Recta, new Vec3(0, 17, 0),
+            new Vec3(sx, 0.432, 0), 90, 0.42, default, 0, 0, 0.42, take, ArcadeDuel.OutDist(sx), 1);
         // The sample swing, at −22 ms with a 30 ms window, shows the early case with a weak chip.
         // For a take, 0.10 falls inside the zone and 0.30 outside it.
         Set(new ArcadeResult { Took = take, Kind = ContactKind.Weak, EffWindowMs = 30, Swing = SwingInput.Press(-22) },

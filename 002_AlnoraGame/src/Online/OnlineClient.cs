@@ -11,9 +11,11 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using QualeNix;
 using Godot;
 using QualeNix.Online;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Alnora.Game.Online;
 
@@ -592,6 +594,103 @@ public static partial class OnlineClient
         _closing = true;
         try { return _hub?.StopAsync() ?? Task.CompletedTask; }
         catch (Exception) { return Task.CompletedTask; }
+    }
+
+    private static Task? _connecting;
+
+    /// <summary>Conecta el hub ({ServerUrl}/hub) con el token de la sesión, sólo con el correo
+    /// verificado; una conexión a la vez. Tras conectar (o reconectar) vuelve a unirse a las ligas
+    /// de <see cref="_joined"/>. Un fallo no se lanza: queda <see cref="HubConnected"/> en falso.</summary>
+    public static Task ConnectHub()
+    {
+        lock (_gate)
+        {
+            var c = _connecting;
+            if (c is not null && !c.IsCompleted) return c;
+            return _connecting = ConnectHubCore();
+        }
+    }
+
+    private static async Task ConnectHubCore()
+    {
+        Init();
+        if (_closing || !EmailVerified) return;
+        var hub = _hub;
+        if (hub is null)
+        {
+            hub = new HubConnectionBuilder()
+                .WithUrl(ServerUrl.TrimEnd('/') + "/hub", o =>
+                {
+                    o.Headers["X-Alnora-Version"] = App.AppVersion.Current;
+                    // El hub no repite tras un 401 como Send: un token a punto de caducar se
+                    // refresca antes de conectar.
+                    o.AccessTokenProvider = async () =>
+                    {
+                        if (_session is { } s && s.AccessExpiresAt.ToUniversalTime() <= DateTime.UtcNow.AddSeconds(30))
+                            await Refresh();
+                        return _session?.AccessToken;
+                    };
+                })
+                .AddJsonProtocol(o => o.PayloadSerializerOptions = new(LiveJson.Options))
+                .WithAutomaticReconnect()
+                .Build();
+            _hub = hub;
+            Listen(hub);
+            hub.Reconnected += _ => Rejoin(hub);
+        }
+        if (hub.State != HubConnectionState.Disconnected) return;
+        try { await hub.StartAsync(); }
+        catch (Exception e)
+        {
+            GD.PushWarning("En línea: hub sin conectar · " + e.Message);
+            return;
+        }
+        await Rejoin(hub);
+    }
+
+    /// <summary>Vuelve a unirse a las ligas que la sesión pidió.</summary>
+    private static async Task Rejoin(HubConnection hub)
+    {
+        foreach (var id in _joined.ToArray())
+        {
+            try { await hub.InvokeAsync<bool>("JoinLeague", id); }
+            catch (Exception e) { GD.PushWarning("En línea: liga sin unir en el hub · " + e.Message); }
+        }
+    }
+
+    /// <summary>Los mensajes del servidor, cada uno a su evento en el hilo del juego.</summary>
+    private static void Listen(HubConnection h)
+    {
+        h.On<Guid, int, bool>("ReadyChanged", (l, t, r) => Main(() => ReadyChanged?.Invoke(l, t, r)));
+        h.On<Guid, int, string, int>("Advanced", (l, v, p, j) => Main(() => Advanced?.Invoke(l, v, p, j)));
+        h.On<Guid, int, int>("CommandApplied", (l, v, t) => Main(() => CommandApplied?.Invoke(l, v, t)));
+        h.On<Guid, int>("MembersChanged", (l, v) => Main(() => MembersChanged?.Invoke(l, v)));
+        h.On<Guid, bool>("PresenceChanged", (u, on) => Main(() => PresenceChanged?.Invoke(u, on)));
+        h.On("InvitesChanged", () => Main(() => InvitesChanged?.Invoke()));
+        // Una solicitud nueva también cambia el aviso de la cuenta.
+        h.On("FriendsChanged", () => { _ = RefreshNotices(); Main(() => FriendsChanged?.Invoke()); });
+        h.On<GameInviteDto>("GameInvite", i => Main(() => GameInvite?.Invoke(i)));
+        h.On<GameInviteResult>("GameInviteResult", r => Main(() => GameInviteResult?.Invoke(r)));
+        h.On<Guid, List<LiveGameDto>>("LiveGames", (l, g) => Main(() => LiveGames?.Invoke(l, g)));
+        h.On<Guid, int, int>("LiveEnded", (l, v, g) => Main(() => LiveEnded?.Invoke(l, v, g)));
+        h.On<Guid, DraftClockDto>("DraftClock", (l, c) => Main(() => DraftClock?.Invoke(l, c)));
+        h.On<Guid, DraftPickDto>("DraftPick", (l, p) => Main(() => DraftPick?.Invoke(l, p)));
+        h.On<Guid, int>("DraftDone", (l, v) => Main(() => DraftDone?.Invoke(l, v)));
+        h.On<Guid>("DraftClosed", l => Main(() => DraftClosed?.Invoke(l)));
+        h.On<FriendlyChallengeDto>("ChallengeArrived", c => Main(() => ChallengeArrived?.Invoke(c)));
+        h.On<FriendlyChallengeResult>("ChallengeResult", r => Main(() => ChallengeResult?.Invoke(r)));
+        h.On<FriendlyLobbyDto>("LobbyState", l => Main(() => LobbyState?.Invoke(l)));
+        h.On<FriendlyLobbyClosed>("LobbyClosed", c => Main(() => LobbyClosed?.Invoke(c)));
+        h.On<FriendlyStartDto>("FriendlyStart", s => Main(() => FriendlyStart?.Invoke(s)));
+        h.On<FriendlyEndedDto>("FriendlyEnded", e => Main(() => FriendlyEnded?.Invoke(e)));
+        ListenLive<NetPa>("Pa");
+        ListenLive<int>("Locked");
+        ListenLive<NetPitch>("Pitch");
+        ListenLive<NetResult>("Result");
+        ListenLive<NetPlayStart>("PlayStart");
+        ListenLive<NetFrames>("Frames");
+        ListenLive<NetStatus>("Status");
+        ListenLive<string>("Declined");
     }
 
     /// <summary>Escucha en el hub los sucesos en directo <c>"Live" + m</c> y los pasa a <see cref="Live"/>.</summary>

@@ -43,7 +43,7 @@ public static class DuelSoak
         {
             var r = MemProbe.Take();
             csv.Add(MemProbe.Csv(r, tag, ctx));
-            var (warn, d) = MemProbe.Jump(prevM, r);
+            var (warn, d) = MemProbe.Jump(prevM, r, 30);
             if (warn != "") { spikes++; GD.Print($"SPIKE {warn} {d:+0;-0} MB at {tag} ({ctx}) proc={r.ProcMb:0} tex={r.TexMb:0} video={r.VideoMb:0} static={r.StaticMb:0} gc={r.GcCommittedMb:0}"); }
             prevM = r;
             lastMem = Time.GetTicksMsec() / 1000.0;
@@ -156,13 +156,13 @@ public static class DuelSoak
                 {
                     if (Fonts.Display is FontFile ff)
                     {
-                        int n = ff.GetSizeCacheList().Count;
+                        int n = ff.GetSizeCacheList(0).Count;
                         // Only growth of the display font's size cache is reported; the first
                         // frame just records the baseline (dispSizes starts at -1). The new size
                         // is taken as the last entry of the list.
                         if (dispSizes >= 0 && n > dispSizes)
                         {
-                            var sl = ff.GetSizeCacheList();
+                            var sl = ff.GetSizeCacheList(0);
                             var who = new System.Collections.Generic.SortedSet<string>();
                             void Active(Node nd)
                             {
@@ -247,12 +247,12 @@ public static class DuelSoak
                         // to the other side. The wait before picking is 1-2 s in slow mode,
                         // 0.25-0.55 s otherwise.
                         if (now - t < (slow ? 1 + rnd.NextDouble() : 0.25 + rnd.NextDouble() * 0.30) || ub) break;
-                        // X1 + 0..2 chooses one of three consecutive actions, so X1 and the two
+                        // Pitch1 + 0..2 chooses one of three consecutive actions, so Pitch1 and the two
                         // after it must stay adjacent in SeatAction.
-                        if (rnd.NextDouble() < 0.5) await Press(GK(SeatAction.X1 + rnd.Next(3), Tier()));
+                        if (rnd.NextDouble() < 0.5) await Press(GK(SeatAction.Pitch1 + rnd.Next(3), Tier()));
                         if (rnd.NextDouble() < 0.4)
                         {
-                            var aim = GK(rnd.NextDouble() < 0.5 ? SeatAction.Left : SeatAction.Right, Tier());
+                            var aim = GK(rnd.NextDouble() < 0.5 ? SeatAction.RunLeft : SeatAction.RunRight, Tier());
                             Inject(aim, true); await WaitS(0.1 + rnd.NextDouble() * 0.3); Inject(aim, false);
                         }
                         if (rnd.NextDouble() < 0.06) await Fan();
@@ -285,7 +285,7 @@ public static class DuelSoak
                             swingAt = -1;
                             swings++;
                             bool tier = Tier();
-                            var aim = rnd.NextDouble() < 0.33 ? GK(rnd.NextDouble() < 0.5 ? SeatAction.Left : SeatAction.Right, tier) : Key.None;
+                            var aim = rnd.NextDouble() < 0.33 ? GK(rnd.NextDouble() < 0.5 ? SeatAction.RunLeft : SeatAction.RunRight, tier) : Key.None;
                             if (aim != Key.None) Inject(aim, true);
                             await Press(GK(SeatAction.Action, tier));
                             if (aim != Key.None) Inject(aim, false);
@@ -369,7 +369,7 @@ public static class DuelSoak
         var a = Art.DebugFaces();
         GD.Print(string.Format(CultureInfo.InvariantCulture,
             "ART caras {0}: sin recoger {1} ({2} caras, {3} descartadas) · en caché {4} caras ≈{5:0} MB (caché total {6}) · tex {7:0} MB · video {8:0} MB · nodos {9:0}",
-            tag, a.Declared, a.Strong, a.Discarded, a.Faces, a.FacesMb, a.Cache,
+            tag, a.InFlight, a.FaceLoads, a.FacePending, a.FaceCached, a.FaceMb, a.Resident,
             Mon(Godot.Performance.Monitor.RenderTextureMemUsed),
             Mon(Godot.Performance.Monitor.RenderVideoMemUsed),
             Godot.Performance.GetMonitor(Godot.Performance.Monitor.ObjectNodeCount)));

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using Alnora.Game.Render;
+using Timer = Godot.Timer;
 
 namespace Alnora.Game.Perf;
 

@@ -364,7 +364,7 @@ public static partial class ShellPerf
         // of the highest tier outside the user's team.
         if (c.League.Staff is { } staff)
         {
-            var mine = staff.Holder(me, StaffRole.Manager);
+            var mine = staff.Holder(me, StaffRole.Director);
             if (mine != null) popups.Add(("Técnico·mio", () => CardOpen.Staff(mine.Id)));
             var rival = staff.Members.Where(m => !m.Free && m.TeamId != me)
                 .OrderByDescending(m => m.Tier).FirstOrDefault();

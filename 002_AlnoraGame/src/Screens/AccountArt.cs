@@ -54,7 +54,7 @@ public static class AccountArt
     public static string TeamName(string abbr)
     {
         // An unknown abbreviation falls back to itself.
-        var p = System.Linq.Enumerable.FirstOrDefault(Core.Generation.LeagueData.Provinces, x => x.Abbr == abbr);
+        var p = System.Linq.Enumerable.FirstOrDefault(QualeNix.Generation.LeagueData.Provinces, x => x.Abbr == abbr);
         return p == null ? abbr
             : p.Province == "Industriales" ? $"{p.Nickname} · Industriales" : $"{p.Nickname} de {p.Province}";
     }

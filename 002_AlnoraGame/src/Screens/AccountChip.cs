@@ -177,6 +177,22 @@ public partial class AccountChip : FocusCard
     }
 
     /// <summary>
+    /// El paso del foco (0 a 1): lo guarda para el dibujo sin sesión, baja la lengüeta «ENTER ›»
+    /// sobre el borde de arriba y enciende el «ENTRAR ›».
+    /// </summary>
+    private void OnFocusStep(float e)
+    {
+        _e = e;
+        Vector2 tab = _tab.Size;
+        // With e = 0 the tab sits 8 lower, hidden behind the card and transparent; with e = 1 its
+        // open bottom rests on the card's top edge, 12 in from the left.
+        _tab.Position = new Vector2(12, -tab.Y + 8 * (1 - e));
+        _tab.Modulate = new Color(1, 1, 1, e);
+        _enter.SelfModulate = Palette.OnInk.Lerp(Colors.White, e);
+        QueueRedraw();
+    }
+
+    /// <summary>
     /// Pide el escudo del equipo de la cuenta, con una sola espera a la vez (cinco segundos). Si
     /// llegó, la celda lo pinta; si no y el equipo sigue siendo el de la cuenta, lo vuelve a pedir.
     /// </summary>

@@ -38,7 +38,7 @@ public partial class AllStarBreakDialog : AcceptDialog
         col.AddChild(Matchup(c, st));
 
         var zone = c.UserAllStarZone;
-        var rival = zone == Zone.North ? Zone.South : Zone.North;
+        var rival = zone == Zone.Occidental ? Zone.Oriental : Zone.Occidental;
         col.AddChild(Fixed(UiKit.Paragraph(
             $"Juegas solo {AllStar.ZoneName(zone)}, la zona de tu equipo; la IA dirige {AllStar.ZoneName(rival)}. " +
             "Duelo a duelo (≈ 8–10 min), o simúlalo al instante con el mismo motor. " +
@@ -85,14 +85,14 @@ public partial class AllStarBreakDialog : AcceptDialog
             // Only play is not given _resume; the sim and ver branches pass it on.
             case "play": AllStarScreen.Play(_shell); break;
             case "sim": AllStarScreen.Simulate(_shell, _resume); break;
-            case "ver": AllStarScreen.Open(_shell, open: false, _resume); break;
+            case "ver": AllStarScreen.Open(_shell, sheet: false, _resume); break;
         }
     }
 
     /// Both zones' teams as logo grids, with the scoreboard card (round, matchup, host ballpark) in the middle.
     static Control Matchup(Career c, AllStarState st)
     {
-        static Zone Opp(Zone z) => z == Zone.North ? Zone.South : Zone.North;
+        static Zone Opp(Zone z) => z == Zone.Occidental ? Zone.Oriental : Zone.Occidental;
         var home = st.HomeZone;
         var m = new MarginContainer { CustomMinimumSize = new Vector2(0, 150) };
         var grid = UiKit.HBox(0);

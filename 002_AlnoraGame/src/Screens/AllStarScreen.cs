@@ -47,11 +47,11 @@ public partial class AllStarScreen : VBoxContainer
     private const int SPos = 26, SFace = 34, SLogo = 28, SVal = 46;
     private const int TitH = 32, TitFace = 28, SubH = 30, SubFace = 26;
 
-    public static Color ZoneColor(Zone z) => z == Zone.Occidente ? Palette.Ink : Palette.Red;
+    public static Color ZoneColor(Zone z) => z == Zone.Occidental ? Palette.Ink : Palette.Red;
 
     public static string ZoneUpper(Zone z) => AllStar.ZoneName(z).ToUpperInvariant();
 
-    private static Zone Other(Zone z) => z == Zone.Occidente ? Zone.Oriente : Zone.Occidente;
+    private static Zone Other(Zone z) => z == Zone.Occidental ? Zone.Oriental : Zone.Occidental;
 
     // ---------------- entrada ----------------
 
@@ -158,7 +158,7 @@ public partial class AllStarScreen : VBoxContainer
         // When the sheet opens first, it is built before the hidden roster columns so the visible
         // content appears first.
         if (_onSheet) { BuildSheetNow(host); yield return true; }
-        foreach (var zone in new[] { Zone.Occidente, Zone.Oriente })
+        foreach (var zone in new[] { Zone.Occidental, Zone.Oriental })
             foreach (var w in ZoneCard(_st.Of(zone))) yield return w;
         // Otherwise the hidden sheet is built last. `BuildSheetNow` ignores a second call, so the
         // sheet is never built twice.
@@ -255,7 +255,7 @@ public partial class AllStarScreen : VBoxContainer
             ("POS", WPos, false), ("", WFace, false), ("TITULARES", -1, false), ("", WLogo, false),
             ("AVE", WAvg, true), ("HR", WHr, true), ("CI", WCi, true), ("OPS", WOps, true)
         }));
-        foreach (var k in roster.Of(AllStarRole.Starter))
+        foreach (var k in roster.Of(AllStarRole.Titular))
         {
             // The row shows regular-season batting, not the all-star game.
             var b = _c.Stats.BattingFor(k.PlayerId, GamePhase.Regular);
@@ -274,7 +274,7 @@ public partial class AllStarScreen : VBoxContainer
         lower.SizeFlagsVertical = SizeFlags.ExpandFill;
         var left = new AllStarColumn(42) { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         left.AddChild(SubHead("BANCA · AVE"));
-        foreach (var k in roster.Of(AllStarRole.Bench))
+        foreach (var k in roster.Of(AllStarRole.Banca))
             left.AddChild(Row(k, SubH, SubFace, SPos, SFace, SLogo, k.TeamId == me,
                 (Fmt.Avg(_c.Stats.BattingFor(k.PlayerId, GamePhase.Regular).Avg), SVal)));
         left.AddChild(SubHead("CONVOCADOS POR EQUIPO"));
@@ -289,11 +289,11 @@ public partial class AllStarScreen : VBoxContainer
 
         // Starters show ERA, relievers show saves; both come from regular-season pitching.
         right.AddChild(SubHead("ABRIDORES · PCL"));
-        foreach (var k in roster.Of(AllStarRole.StartingPitcher))
+        foreach (var k in roster.Of(AllStarRole.Abridor))
             right.AddChild(Row(k, SubH, SubFace, SPos, SFace, SLogo, k.TeamId == me,
                 (Fmt.Era(_c.Stats.PitchingFor(k.PlayerId, GamePhase.Regular).Era), SVal)));
         right.AddChild(SubHead("RELEVISTAS · SV"));
-        foreach (var k in roster.Of(AllStarRole.Reliever))
+        foreach (var k in roster.Of(AllStarRole.Relevista))
             right.AddChild(Row(k, SubH, SubFace, SPos, SFace, SLogo, k.TeamId == me,
                 ($"SV {_c.Stats.PitchingFor(k.PlayerId, GamePhase.Regular).SV}", SVal)));
         yield return true;
@@ -329,8 +329,8 @@ public partial class AllStarScreen : VBoxContainer
 
     private string PosOf(AllStarPick k) => k.Role switch
     {
-        AllStarRole.StartingPitcher => "AB",
-        AllStarRole.Reliever => "RE",
+        AllStarRole.Abridor => "AB",
+        AllStarRole.Relevista => "RE",
         _ => PositionInfo.Abbr(k.Position),
     };
 
@@ -524,7 +524,7 @@ public partial class AllStarScreen : VBoxContainer
     {
         // At least nine inning columns. Longer games widen the grid, so an 11-inning line from
         // either side gives 11 columns to both rows.
-        int n = Math.Max(9, Math.Max(r.LineScore(Zone.Occidente).Count, r.LineScore(Zone.Oriente).Count));
+        int n = Math.Max(9, Math.Max(r.LineScore(Zone.Occidental).Count, r.LineScore(Zone.Oriental).Count));
         var box = UiKit.VBox(0);
         var head = new PanelContainer
         {
@@ -562,7 +562,7 @@ public partial class AllStarScreen : VBoxContainer
                     40, 18, dim, Fonts.Mono));
             hb.AddChild(UiKit.Spacer());
             // Runs come from the stored totals, not from summing the inning cells.
-            int runs = z == Zone.Occidente ? r.OccidenteRuns : r.OrienteRuns;
+            int runs = z == Zone.Occidental ? r.OccidenteRuns : r.OrienteRuns;
             hb.AddChild(Cell(runs.ToString(), 52, 22, dim, Fonts.MonoSemi));
             hb.AddChild(Cell(r.Hits(z).ToString(), 52, 18, dim, Fonts.Mono));
             hb.AddChild(Cell(r.Errors(z).ToString(), 52, 18, dim, Fonts.Mono));

@@ -75,7 +75,7 @@ public partial class TreeTabs : Control
             // vacant and .5 if filled.
             Color tc = sel ? Palette.Ink : new Color(Palette.Ink, _vacant[i] ? .22f : .5f);
             DrawString(TabFont, new Vector2(x + 14, TreeDraw.Mid(TabFont, TabSize, cy)),
-                _names[i], size: TabSize, modulate: tc);
+                _names[i], fontSize: TabSize, modulate: tc);
             if (sel) DrawRect(new Rect2(x, h - 3, segW, 3), Palette.Red);
             x += segW + 4;
         }
@@ -86,9 +86,9 @@ public partial class TreeTabs : Control
         _back = new Rect2(backX, cy - 13, backW, 26);
         DrawRect(_back.Grow(-.5f), new Color(Palette.Ink, .22f), false, 1);
         DrawString(BackFont, new Vector2(backX + 8, TreeDraw.Mid(BackFont, BackSize, cy)),
-            Back, size: BackSize, modulate: Palette.Ink);
+            Back, fontSize: BackSize, modulate: Palette.Ink);
         DrawString(TagFont, new Vector2(backX - 12 - _tagW, TreeDraw.Mid(TagFont, TagSize, cy)),
-            Tag, size: TagSize, modulate: muted);
+            Tag, fontSize: TagSize, modulate: muted);
     }
 }
 
@@ -152,12 +152,12 @@ public partial class TreeFoot : Control
                 x += _kw[i][k] + 6;
             }
             DrawString(F, new Vector2(x, TreeDraw.Mid(F, Fs, cy)), _items[i].Label,
-                size: Fs, modulate: Palette.Ink);
+                fontSize: Fs, modulate: Palette.Ink);
             x += _lw[i] + 22;
         }
         if (_msg.Length > 0)
             DrawString(F, new Vector2(Mathf.Max(x, Size.X - _msgW), TreeDraw.Mid(F, Fs, cy)),
-                _msg, size: Fs, modulate: _msgCol);
+                _msg, fontSize: Fs, modulate: _msgCol);
     }
 }
 
@@ -175,15 +175,15 @@ public partial class TreeGlyphBox : Control
     {
         // Inset by half the 1.5px stroke so the outline stays inside the 84x84 box.
         var r = new Rect2(.75f, .75f, 82.5f, 82.5f);
-        // Reachable and NotIn draw only a faded outline and glyph; Owned fills red; every other
-        // state fills with ink and draws the glyph in paper.
-        bool own = _st == TreeNodeState.Owned, off = _st is TreeNodeState.Reachable or TreeNodeState.NotIn;
+        // Blocked, Locked and Closed draw only a faded outline and glyph; Owned fills red; every
+        // other state fills with ink and draws the glyph in paper.
+        bool own = _st == TreeNodeState.Owned, off = _st is TreeNodeState.Blocked or TreeNodeState.Locked or TreeNodeState.Closed;
         var col = off ? new Color(Palette.Ink, .4f) : Palette.Ink;
         if (own) TreeDraw.RoundFill(this, r, 6, Palette.Red);
         else if (!off) TreeDraw.RoundFill(this, r, 6, Palette.Ink);
         TreeDraw.RoundLine(this, r, 6, own ? Palette.Red : col, 1.5f);
         // The 48px glyph at offset 18 is centred in the 84px box, since (84 - 48) / 2 = 18.
-        Alnora.Game.Ui.StaffGlyphs.Draw(this, _g, 48, new Vector2(18, 18), off ? col : Palette.Paper);
+        Alnora.Game.Ui.StaffGlyphs.Draw(this, _g, 48, new Vector2(18, 18), off ? col : Palette.Paper, 3f);
     }
 }
 

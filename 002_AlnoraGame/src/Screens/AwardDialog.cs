@@ -62,7 +62,7 @@ public partial class AwardDialog : VBoxContainer, IStagedBuild
         headLine.AddChild(FichaParts.InkBox("GANADORES", "…", out _count));
         // Each yield hands control back to the staged builder, letting the header appear before
         // the race rows are built.
-        foreach (var _ in this.ThenAdd(head)) yield return true;
+        foreach (var _ in ScreenStage.ThenAdd(this, head)) yield return true;
 
         var mid = UiKit.HBox(12);
         mid.SizeFlagsVertical = SizeFlags.ExpandFill;
@@ -72,8 +72,8 @@ public partial class AwardDialog : VBoxContainer, IStagedBuild
         try
         {
             if (race == null || race.Top.Count == 0)
-                raceList.AddChild(FichaParts.Wrap(st.Phase == SeasonPhase.PreSeason
-                    ? "Las carreras arrancan en la J10." : "No hay carrera abierta ahora.", 14, Palette.InkSoft));
+                raceList.AddChild(FichaParts.Wrap(st.Phase == SeasonPhase.Preseason
+                    ? "Las carreras arrancan en la J10." : "No hay carrera abierta ahora.", 14, Palette.InkSoft, Fonts.Body));
             else
             {
                 foreach (var e in race.Top)
@@ -87,7 +87,7 @@ public partial class AwardDialog : VBoxContainer, IStagedBuild
             raceCard = FichaParts.Card("Carrera " + Ledger.Sn(st.SeasonNumber), raceList);
             raceCard.CustomMinimumSize = new Vector2(500, 0);
             raceCard.SizeFlagsVertical = SizeFlags.ExpandFill;
-            foreach (var _ in mid.AddInPieces(raceCard)) yield return true;
+            foreach (var _ in ScreenStage.AddInPieces(mid, raceCard)) yield return true;
         }
         // Los paneles también guardan su contenido: el huérfano se entierra, no se filtra.
         finally { ScreenStage.BuryLoose(raceCard ?? raceList); }

@@ -56,7 +56,7 @@ public partial class BorrarDialog : Control
         _card.AddChild(keys);
 
         _no = new InkTicket("Cancelar", 20);
-        _yes = new InkTicket("Borrar", 20, warm: true);
+        _yes = new InkTicket("Borrar", 20, red: true);
         // Borrar's right edge sits at 538, which leaves a 22 px margin on the 560-wide card.
         // Cancelar sits 12 px to its left.
         _yes.Place(new Vector2(538 - _yes.Size.X, 172), _yes.Size);

@@ -55,11 +55,11 @@ public partial class BoxScoreView : VBoxContainer, IStagedBuild
 
         // The inning count is shown only for extra innings, for example "FINAL · 11 ENT" when
         // Innings is 11; a regulation nine-inning game shows just "FINAL".
-        string entry = (r.Phase == GamePhase.Postseason ? "POSTEMPORADA · " : "")
+        string entry = (r.Phase == GamePhase.Playoff ? "POSTEMPORADA · " : "")
                        + "FINAL" + (r.Innings > 9 ? $" · {r.Innings} ENT" : "") + " · "
                        + Fmt.JornadaLong(r.Jornada, SeasonPhase.Regular).ToUpperInvariant();
         AddChild(new MatchupCard(away, home, entry, $"{away.Abbr} {r.Away.Runs} – {r.Home.Runs} {home.Abbr}",
-                $"H {r.Away.Hits} – {r.Home.Hits} · E {r.Away.Errors} – {r.Home.Errors}", maxWidth: 120).LinkTeams());
+                $"H {r.Away.Hits} – {r.Home.Hits} · E {r.Away.Errors} – {r.Home.Errors}", height: 120).LinkTeams());
         yield return true;
         AddChild(InboxScreen.LineScore(c, r));
         yield return true;

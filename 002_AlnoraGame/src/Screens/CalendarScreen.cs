@@ -80,7 +80,7 @@ public partial class CalendarScreen : VBoxContainer, IStagedBuild
         top.AddChild(new CalKeys());
 
         _body = new Control { MouseFilter = MouseFilterEnum.Ignore };
-        AddChild(Expand(_body));
+        AddChild(UiKit.Expand(_body));
         _body.Resized += Layout;
         // No se construye aquí: el cuerpo es escalonado.
     }

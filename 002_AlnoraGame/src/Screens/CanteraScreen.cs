@@ -347,10 +347,10 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
         int user = c.State.UserTeamId;
         var row = UiKit.Expand(UiKit.HBox(18), true, true);
         page.AddChild(row);
-        foreach (var zone in new[] { Zone.West, Zone.East })
+        foreach (var zone in new[] { Zone.Occidental, Zone.Oriental })
         {
             var col = UiKit.Expand(UiKit.VBox(8), true, false);
-            col.AddChild(Tag(zone == Zone.West ? "ZONA OCCIDENTAL" : "ZONA ORIENTAL", Palette.Red));
+            col.AddChild(Tag(zone == Zone.Occidental ? "ZONA OCCIDENTAL" : "ZONA ORIENTAL", Palette.Red));
             var center = HorizontalAlignment.Center;
             var right = HorizontalAlignment.Right;
             var table = new RowTable(new[]

@@ -79,16 +79,16 @@ internal static class CardData
             if(r.Board == RecordBoard.Season)
             {
                 var rows = r.Pitching
-                    ? q.SingleSeasonPitching(r.Key, 10, GamePhase.Reg, team)
-                    : q.SingleSeasonBatting(r.Key, 10, GamePhase.Reg, team);
+                    ? q.SingleSeasonPitching(r.Key, 10, GamePhase.Regular, team)
+                    : q.SingleSeasonBatting(r.Key, 10, GamePhase.Regular, team);
                 // La temporada en curso va al lado de las guardadas, marcada como abierta.
                 var open = q.OpenSeasons();
                 return rows.Select(x => (x.Item1, x.Item2, open.ContainsKey(x.Item1)))
                     .ToList();
             }
             var all = r.Pitching
-                ? q.CareerPitchingLeaders(r.Key, 10, GamePhase.Reg, team)
-                : q.CareerBattingLeaders(r.Key, 10, GamePhase.Reg, team);
+                ? q.CareerPitchingLeaders(r.Key, 10, GamePhase.Regular, team)
+                : q.CareerBattingLeaders(r.Key, 10, GamePhase.Regular, team);
             // Career totals belong to no season, so each row gets season 0 and is never live.
             return all.Select(x => (0, x, false)).ToList();
         });

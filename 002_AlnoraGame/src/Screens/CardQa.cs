@@ -114,7 +114,7 @@ public static class CardQa
         // Técnicos (TrainedBy): el tuyo, el rival y uno libre desde el árbol.
         await Frames(3);
         var league = c.League.Staff;
-        var mine = league?.Holder(me, StaffRole.Mentor);
+        var mine = league?.Holder(me, StaffRole.Director);
         // Staff lookups are null-safe: with no league staff, or no matching member, the three
         // technician cards are skipped rather than failing.
         var rival = league?.Members.Where(m => !m.Free && m.TeamId != me).OrderByDescending(m => m.Tier).FirstOrDefault();

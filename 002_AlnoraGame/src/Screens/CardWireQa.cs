@@ -232,10 +232,10 @@ public static class CardWireQa
 
         // Pizarra de la última jornada jugada de la temporada regular.
         lastJ = c.State.Schedule
-            .Where(g => g.Played && g.Phase == GamePhase.RegularSeason)
+            .Where(g => g.Played && g.Phase == GamePhase.Regular)
             .Select(g => g.Jornada).DefaultIfEmpty(0).Max();
         var lines = c.State.Schedule
-            .Where(g => g.Played && g.Jornada == lastJ && g.Phase == GamePhase.RegularSeason)
+            .Where(g => g.Played && g.Jornada == lastJ && g.Phase == GamePhase.Regular)
             .Select(g => c.GetResult(g.Id))
             .Where(r => r != null).Cast<GameResult>().ToList();
         if (lines.Count > 0)

@@ -226,7 +226,7 @@ public partial class DraftFicha : Control
     {
         _p = p;
         var c = _screen.Career;
-        bool free = p.Status == PlayerStatus.DraftEligible;
+        bool free = p.Status == PlayerStatus.DraftPool;
         bool tuya = Scouting.Exact(p, c.State.UserTeamId);
         // An undrafted player takes his art from the team whose abbreviation matches his birth
         // province, or from the user's team if none matches. A drafted player takes it from the

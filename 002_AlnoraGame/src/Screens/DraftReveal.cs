@@ -49,7 +49,7 @@ namespace Alnora.Game.Screens
             var note = new PanelContainer { CustomMinimumSize = new Vector2(380, 360), ClipContents = true, MouseFilter = MouseFilterEnum.Ignore };
             note.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Paper));
             _port = new Portrait(screen.Career.UserTeam, 0, false, 348f);
-            note.AddChild(UiKit.VBox(0, UiKit.Spacer(gx: false), _port));
+            note.AddChild(UiKit.VBox(0, UiKit.Spacer(false), _port));
             per.AddChild(note);
             per.AddChild(new ColorRect { Color = Palette.Ink, CustomMinimumSize = new Vector2(4, 0), MouseFilter = MouseFilterEnum.Ignore });
 
@@ -105,7 +105,7 @@ namespace Alnora.Game.Screens
                     // name in two groups gets two separate rows.
                     _attr[group.Title + "|" + attr.Name] = (val, bar);
                 }
-                col.AddChild(UiKit.Spacer(gx: false, gy: false, min: 4));   // aire entre categorias
+                col.AddChild(UiKit.Spacer(false, false, 4));   // aire entre categorias
             }
             return col;
         }

@@ -215,7 +215,7 @@ public partial class DraftScreen : VBoxContainer
             posLbl.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;   // un nombre largo no ensancha la columna
             posLbl.CustomMinimumSize = new Vector2(20, 0);
             PanelContainer posTag = new() { Visible = false };
-            posTag.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, hPad: 3, vPad: 0));
+            posTag.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, padH: 3, padV: 0));
             posTag.AddChild(posLbl);
             MarginContainer upTxt = new();
             upTxt.AddThemeConstantOverride("margin_left", 4); upTxt.AddThemeConstantOverride("margin_right", 3);
@@ -405,7 +405,7 @@ public partial class DraftScreen : VBoxContainer
         tb.AddChild(UiKit.Rule(2));
 
         PanelContainer head = new();
-        head.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, hPad: ActCol, vPad: 5));
+        head.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, padH: ActCol, padV: 5));
         HBoxContainer h = UiKit.HBox(8);
         h.AddChild(HeadCell("", 0)); h.AddChild(HeadCell("JUGADOR", 1)); h.AddChild(HeadCell("POS", 2));
         _sortAge = SortButton("EDAD", "age");
@@ -474,7 +474,7 @@ public partial class DraftScreen : VBoxContainer
 
         // Any status other than PoolGraduate counts as already drafted; such a row uses its new
         // team's shirt, while an undrafted one uses the birth province team in street clothes.
-        bool sc = p.Status != PlayerStatus.PoolGraduate;
+        bool sc = p.Status != PlayerStatus.DraftPool;
         Team ow = sc ? C.League.Team(p.TeamId) : BirthTeam(p);
         // Camiseta del equipo sobre el retrato; sin fichar, de calle.
         Control portHost = new() { ClipContents = true, CustomMinimumSize = new Vector2(62, 48), MouseFilter = MouseFilterEnum.Ignore };
@@ -491,7 +491,7 @@ public partial class DraftScreen : VBoxContainer
         inner.AddChild(Cell(UiKit.VBox(-2, name, src), 1));
         // La posición en una cajita con borde de tinta
         PanelContainer posBox = new() { SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
-        posBox.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0, 0, 0, 0), Palette.Ink, 2, 3, hPad: 6));
+        posBox.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0, 0, 0, 0), Palette.Ink, 2, 3, padH: 6));
         posBox.AddChild(UiKit.Label(PositionInfo.Abbr(p.Position), 15, Palette.Ink, Fonts.Display));
         HBoxContainer posHost = UiKit.HBox(0, posBox);
         inner.AddChild(Cell(posHost, 2));
@@ -559,7 +559,7 @@ public partial class DraftScreen : VBoxContainer
             // integer division rounds down, so 7 and 12 give 9.
             r.Vals[i].AddThemeColorOverride("font_color", RulerBar.Tone((act + pot) / 2));
         }
-        bool signed = p.Status != PlayerStatus.PoolGraduate;
+        bool signed = p.Status != PlayerStatus.DraftPool;
         r.Pick.Visible = !signed && (Online || C.UserOnTheClock);
         // En vivo, fuera de turno, el botón dice la posición en Mi lista.
         if (Online) r.Pick.Text = MyLiveTurn ? "Elegir" : MyList.IndexOf(p.Id) is int i && i >= 0 ? $"#{i + 1} ✓" : "+ Lista";
@@ -606,7 +606,7 @@ public partial class DraftScreen : VBoxContainer
         else Sort();
         foreach (Row r in _rows.Values)
         {
-            bool free = r.P.Status != PlayerStatus.PoolGraduate;
+            bool free = r.P.Status != PlayerStatus.DraftPool;
             PanelContainer pp = r.Panel;
             bool show = _tab switch
             {
@@ -837,7 +837,7 @@ public partial class DraftScreen : VBoxContainer
     void AfterPicks()
     {
         bool me = C.UserOnTheClock;
-        foreach (Row r in _rows.Values) r.Pick.Visible = (me || Online) && r.P.Status == PlayerStatus.PoolGraduate;
+        foreach (Row r in _rows.Values) r.Pick.Visible = (me || Online) && r.P.Status == PlayerStatus.DraftPool;
         RefreshHeader();
         ApplyFilter();
     }
@@ -864,7 +864,7 @@ public partial class DraftScreen : VBoxContainer
         // The game is saved right after a successful pick so it is kept even if the reveal is
         // never closed.
         GameState.Save();
-        _ficha.Close(animate: false);   // ya fichado, no hace falta la ficha
+        _ficha.Close(resume: false);   // ya fichado, no hace falta la ficha
         // The user's pick is taken as the last entry of Picks, just appended by DraftPlayer.
         DraftPick pick = D.Picks[^1];
         OnPicked(pick, animate: false);
@@ -914,7 +914,7 @@ public partial class DraftScreen : VBoxContainer
         if (_livePending is { } w && w.p.Id == pick.PlayerId)
         {
             _livePending = null;
-            _ficha.Close(animate: false);
+            _ficha.Close(resume: false);
             _reveal.Show(w.p, pick, w.shown, w.grade);
         }
         else if (auto && pick.TeamId == C.State.UserTeamId)
@@ -1012,7 +1012,7 @@ public partial class DraftScreen : VBoxContainer
         if (!IsInsideTree()) return;
         _liveShown = -1;
         RefreshLiveStrip();
-        foreach (Row r in _rows.Values) if (r.P.Status == PlayerStatus.PoolGraduate) UpdateRow(r);
+        foreach (Row r in _rows.Values) if (r.P.Status == PlayerStatus.DraftPool) UpdateRow(r);
         AfterPicks();
         // Autopick: con tu turno en vivo, elige el mejor disponible a los 2 s.
         if (MyLiveTurn && DuelScreen.AutoPick)
@@ -1072,7 +1072,7 @@ public partial class DraftScreen : VBoxContainer
 
     internal string PickLabel(Player p)
     {
-        if (p.Status != PlayerStatus.PoolGraduate) return "";
+        if (p.Status != PlayerStatus.DraftPool) return "";
         if (Online && MyLiveTurn) return $"Elegir · pick {D.Next + 1}";
         if (Online)
         {
@@ -1084,7 +1084,7 @@ public partial class DraftScreen : VBoxContainer
         return idx > 0 ? $"Elegir · espera tu pick {idx}" : "Elegir";
     }
 
-    internal bool CanPick(Player p) => (Online || C.UserOnTheClock) && p.Status == PlayerStatus.PoolGraduate;
+    internal bool CanPick(Player p) => (Online || C.UserOnTheClock) && p.Status == PlayerStatus.DraftPool;
     internal Career Career => C;
 
     // ------------------------------------------------ barra de simulación

@@ -1,12 +1,9 @@
 using Godot;
-using Alnora.Analytics;
 using QualeNix.Sim;
-using Alnora.Game.Ai;
 using Alnora.Game.Duel;
 using Alnora.Game.Online;
 using Alnora.Game.Seats;
 using Alnora.Game.Ui;
-using Alnora.Online;
 using System;
 using System.Linq;
 

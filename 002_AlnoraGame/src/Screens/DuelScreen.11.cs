@@ -6,7 +6,6 @@ using QualeNix.Sim;
 using QualeNix.Sim.Field;
 using QualeNix.Util;
 using Alnora.Game.Duel;
-using Alnora.Game.Cfg;
 using Alnora.Game.Online;
 using Alnora.Game.Seats;
 

@@ -21,14 +21,6 @@ public partial class DuelScreen
         ReleaseFaces();
     }
 
-    void OnStageInput(InputEvent e)
-    {
-        if (e is InputEventMouseButton mb && mb.Pressed)
-        {
-            CloseBox();
-        }
-    }
-
     /// <summary>
     /// Invariant culture keeps the decimal point fixed, e.g. 0.5f gives "0.5000" whatever the
     /// locale.
@@ -41,6 +33,40 @@ public partial class DuelScreen
         int i = AudioServer.GetBusIndex((StringName)name);
         // A missing bus reports NaN decibels and counts as muted.
         return i < 0 ? (float.NaN, true) : (AudioServer.GetBusVolumeDb(i), AudioServer.IsBusMute(i));
+    }
+
+    /// <summary>Lo que la jugada de prueba (DebugPlay) comparte con sus ayudantes: la petición, la
+    /// liga, las bases, el parque y el tipo de jugada.</summary>
+    struct Mk
+    {
+        public PaRequest r;
+        public League league;
+        public Player[] bases;
+        public string abbr, kind;
+    }
+
+    static Player DebugRunner(int i, PaRequest r, League league)
+    {
+        var a = new Mk { r = r, league = league };
+        return OnDeckAt(i, ref a);
+    }
+
+    static FieldSetup DebugFieldSetup(BattedBall b, PaRequest r, League league, Player[] bases, string abbr, string kind)
+    {
+        var a = new Mk { r = r, league = league, bases = bases, abbr = abbr, kind = kind };
+        return BuildFieldSetup(b, ref a);
+    }
+
+    static bool DebugPlayMatches(FieldResult res, string kind)
+    {
+        var a = new Mk { kind = kind };
+        return LabelIs(res, ref a);
+    }
+
+    static bool DebugPlayShows(FieldPlay f, string kind)
+    {
+        var a = new Mk { kind = kind };
+        return PlayShows(f, ref a);
     }
 
     /// <summary>
@@ -117,11 +143,6 @@ public partial class DuelScreen
         return shows;
     }
 
-    void Finish()
-    {
-        AppShutdown.Quit(GetTree(), 0);
-    }
-
     /// <summary>Inyecta una tecla lógica por el parser de entrada.</summary>
     internal static void QaKey(Key phys, Key logical, bool down)
         => Input.ParseInputEvent(new InputEventKey
@@ -130,10 +151,6 @@ public partial class DuelScreen
             Keycode = logical == 0 ? phys : logical,
             Pressed = down,
         });
-
-    /// <summary>La tecla que el asiento mapea a una acción.</summary>
-    internal static Key QaSeatKey(Seat s, SeatAction a)
-        => SeatKeys.GodotKey(SeatKeys.MapOf(s).Primary(s, a).Key);
 
     /// <summary>
     /// Keypad digits without a navigation key map to Key.None.
@@ -157,8 +174,6 @@ public partial class DuelScreen
         Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = true });
         Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = false });
     }
-
-    internal static void Log(string t) => GD.Print($"QA en línea [{NetDuel.Clock:0.0}]: {t}");
 
     /// <summary>La alineación en etiquetas.</summary>
     internal static string QaFichas(LiveLineup l) => string.Join(" ", l.Order.Select(p => p.LastName));

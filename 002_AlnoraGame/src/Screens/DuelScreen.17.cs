@@ -2,13 +2,10 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using QualeNix.Data;
 using QualeNix.Sim;
 using Alnora.Game.Duel;
-using Alnora.Game.Economy;
 using Alnora.Game.Online;
 using Alnora.Game.Ui;
-using CC = QualeNix.Characters;
 
 namespace Alnora.Game.Screens;
 

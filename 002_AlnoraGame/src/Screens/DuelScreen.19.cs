@@ -3,15 +3,9 @@ using System.Globalization;
 using System.Threading.Tasks;
 using System.Text.Json;
 using Godot;
-using QualeNix.Api;
-using QualeNix.Data;
-using QualeNix.Metrics;
 using QualeNix.Models;
-using QualeNix.Services;
 using QualeNix.Sim;
 using Alnora.Game;
-using Alnora.Game.Nav;
-using Alnora.Game.UI;
 
 namespace Alnora.Game.Screens;
 

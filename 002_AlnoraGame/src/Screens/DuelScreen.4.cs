@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Godot;
 using Timer = Godot.Timer;
-using QualeNix.Engine;
-using QualeNix.Logic;
 using QualeNix.Models;
 using QualeNix.Sim;
 using QualeNix.Sim.Field;
 using Alnora.Game.Duel;
-using Alnora.Game.Net;
 using Alnora.Game.Seats;
 using Alnora.Game.Ui;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Globalization;
 using QualeNix;
-using QualeNix.Json;
 using QualeNix.Models;
 using QualeNix.Online;
 using QualeNix.Sim;

@@ -1,25 +1,14 @@
 using System;
 using System.Linq;
 using Godot;
-using QualeNix.Content;
-using QualeNix.Engine;
-using QualeNix.Fielding;
 using QualeNix.Online;
-using QualeNix.Records;
-using QualeNix.Rng;
 using QualeNix.Sim;
-using QualeNix.Effects;
 using QualeNix.Sim.Field;
-using QualeNix.Snapshots;
 using Alnora.Game;
 using Alnora.Game.Seats;
-using Alnora.Game.Options;
 using Alnora.Game.Ui;
 using Alnora.Game.Duel;
-using Alnora.Game.Charts;
 using Alnora.Game.Online;
-using ColType = QualeNix.Stats.ColType;
-using Absence = QualeNix.Sim.Absence;
 
 namespace Alnora.Game.Screens;
 

@@ -226,7 +226,7 @@ public partial class DuelScreen : Control
                 var fp = new FieldPlay();
                 // The fixed seed 7 matches the seed of the play shown below, so a candidate that
                 // gives the wanted result here gives it again on screen.
-                fp.Start(DebugFieldSetup(cand, r, league, bases, abbr), new Rng(7));
+                fp.Start(DebugFieldSetup(cand, r, league, bases, abbr, kind), new Rng(7));
                 fp.RunToEnd();
                 if (fp.Done && DebugPlayMatches(fp.Result, kind)) {
                     ball = cand;
@@ -241,7 +241,7 @@ public partial class DuelScreen : Control
             bool found = false;
             foreach (BattedBall cand in DiveSlideCandidates(kind)) {
                 var fp = new FieldPlay { QaDive = kind is "dive" or "layout" };
-                fp.Start(DebugFieldSetup(cand, r, league, bases, abbr), new Rng(7));
+                fp.Start(DebugFieldSetup(cand, r, league, bases, abbr, kind), new Rng(7));
                 fp.RunToEnd();
                 if (fp.Done && DebugPlayShows(fp, kind)) {
                     ball = cand;
@@ -254,7 +254,7 @@ public partial class DuelScreen : Control
         }
         // Builds the shown play from the chosen ball, which is either a matching candidate or the
         // fixed fallback.
-        FieldSetup setup = DebugFieldSetup(ball, r, league, bases, abbr);
+        FieldSetup setup = DebugFieldSetup(ball, r, league, bases, abbr, kind);
         var play = new FieldPlay { QaDive = kind is "dive" or "layout" };
         play.Start(setup, new Rng(7));
         _park.SetRunners(Names(bases));

@@ -7,7 +7,6 @@ using QualeNix.Models;
 using QualeNix.Online;
 using QualeNix.Sim;
 using QualeNix.Sim.Field;
-using QualeNix.Store;
 using Alnora.Game.Audio;
 using Alnora.Game.Duel;
 using Alnora.Game.Online;
@@ -107,10 +106,6 @@ public partial class DuelScreen : Control
     private string _qaMfPending;
     private float _qaMfAt;
     private float _lastProcess;
-    private Phase _wdPhase = Phase.Pick;
-    private float _wdSince;
-    private bool _wdFired;
-    private float _wdLast;
     private readonly bool[] _liveBases = new bool[3];
     private int _liveBaseMask = -1;
     private Task<int> _simRest;

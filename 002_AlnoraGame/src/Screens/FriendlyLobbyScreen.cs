@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Godot;
-using QualeNix.Catalog;
 using QualeNix.Online;
 using Alnora.Game.Online;
 using Alnora.Game.Ui;
@@ -16,7 +15,6 @@ namespace Alnora.Game.Screens;
 /// lectura y con las decisiones bloqueadas. Mismo RTTL que el ritual.</summary>
 public partial class FriendlyLobbyScreen : Control
 {
-    public enum Mode { Lobby, Final }
     public bool IsLobby => _mode == Mode.Lobby;
 
     private readonly Main _main;

@@ -43,7 +43,7 @@ public partial class HallOfFameClassCard : VBoxContainer
         // Vote data comes from the history database when present, otherwise from classes still
         // pending; the class season must match only in the pending list, while the database query
         // is already keyed by season.
-        HallOfFameClassInfo? v = q?.HallOfFameVotes(classSeason).FirstOrDefault()
+        HallOfFameClassInfo? v = q?.HallOfFameVotes().FirstOrDefault(x => x.ClassSeason == classSeason)
                                   ?? c.History.PendingHallOfFameClasses.FirstOrDefault(info => info.ClassSeason == classSeason);
 
         AddChild(UiKit.HBox(14,
@@ -71,7 +71,7 @@ public partial class HallOfFameClassCard : VBoxContainer
             int team = p.UniformTeamId ?? pl?.UniformTeamId
                 ?? (p.Teams.Count > 0 ? p.Teams[0].TeamId : c.State.UserTeamId);
 
-            var face2 = new LedgerFace(face, showHelmet: false) { SizeFlagsHorizontal = SizeFlags.ShrinkCenter };
+            var face2 = new LedgerFace(face, bust: false) { SizeFlagsHorizontal = SizeFlags.ShrinkCenter };
             face2.Set(c.League.Team(team), m.PlayerId);
             CardRef? r = CardRef.PlayerIf(m.PlayerId);
             var stack = UiKit.VBox(0, CardLink.Wrap(face2, r), UiKit.Rule(3));
@@ -99,7 +99,7 @@ public partial class HallOfFameClassCard : VBoxContainer
                 claim);
             // Highlights the card when the member ever played for the user's franchise.
             bool plays = p.Teams.Any(t => t.TeamId == c.State.UserTeamId);
-            cards.AddChild(UiKit.Expand(new LedgerCard(body, 28.0f, 18f, 34, 14, plays, 2)));
+            cards.AddChild(UiKit.Expand(new LedgerCard(body, 28, 18f, 34, 14, plays, 2)));
         }
         // Con una o dos cartas, los huecos ocupan las columnas restantes y ninguna se estira.
         for (int i = n; i < 3; i++)
@@ -113,7 +113,7 @@ public partial class HallOfFameClassCard : VBoxContainer
             foreach (HallOfFameNearMiss nm in v.NearMisses.Take(3))
             {
                 c.League.Players.TryGetValue(nm.PlayerId, out Player? p);
-                var small = new LedgerFace(32, showHelmet: true);
+                var small = new LedgerFace(32, bust: true);
                 small.Set(p?.UniformTeamId is int t ? c.League.Team(t) : c.UserTeam, nm.PlayerId);
                 CardRef? r = CardRef.PlayerIf(nm.PlayerId);
                 near.AddChild(UiKit.HBox(8, CardLink.Wrap(small, r), UiKit.VBox(-3,

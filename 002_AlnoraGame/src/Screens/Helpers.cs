@@ -21,7 +21,7 @@ public static class Helpers
         // Only played regular-season games between both teams count; postseason meetings are left
         // out.
         foreach (var g in c.State.Schedule.Where(g =>
-                     g.Played && g.Phase == GamePhase.RegularSeason && g.Involves(teamId) && g.Involves(oppId)))
+                     g.Played && g.Phase == GamePhase.Regular && g.Involves(teamId) && g.Involves(oppId)))
         {
             // Any game the team did not win counts as a loss, including one whose winner is unset.
             if (g.WinnerId == teamId) w++;
@@ -47,14 +47,14 @@ public static class Helpers
             bool won = g.WinnerId == teamId;
             // Extra innings are shown only past nine.
             mark = (won ? "G" : "P") + (g.Innings > 9 ? $" · {g.Innings} ENT" : "") + " · " +
-                   Fmt.Jornada(g.Jornada, SeasonPhase.RegularSeason);
+                   Fmt.Jornada(g.Jornada, SeasonPhase.Regular);
             badgeColor = won ? Palette.Green : Palette.Red;
             score = $"{away.Abbr} {g.AwayRuns} – {g.HomeRuns} {home.Abbr}";
             action = "VER ANOTACIÓN";
         }
         else
         {
-            mark = g.Phase == GamePhase.Playoff ? "POSTEMPORADA · " + Fmt.Jornada(g.Jornada, SeasonPhase.RegularSeason)
+            mark = g.Phase == GamePhase.Playoff ? "POSTEMPORADA · " + Fmt.Jornada(g.Jornada, SeasonPhase.Regular)
                 : $"JORNADA {g.Jornada} · JUEGO {(g.Jornada - 1) % 3 + 1} DE 3";
             // VS marks a home game, @ an away game.
             score = g.HomeId == teamId ? "VS " + mine.Abbr : "@ " + mine.Abbr;

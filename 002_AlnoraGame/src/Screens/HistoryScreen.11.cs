@@ -21,7 +21,7 @@ public partial class HistoryScreen : VBoxContainer
     /// Builds the page as an iterator so the caller can spread the work across frames; each yield
     /// marks a point where it may pause.
     /// </summary>
-    private IEnumerable<bool> Compose(VBoxContainer page)
+    private IEnumerable<bool> BuildCambios(VBoxContainer page)
     {
         var d = _d;
 
@@ -73,11 +73,10 @@ public partial class HistoryScreen : VBoxContainer
         _tradeTable = UiKit.Expand(new LedgerTable(new[]
             {
                 new LCol("Serie", 70),
-                new LCol("Equipo", 76, HorizontalAlignment.Center), new LCol("Entrega", 250, expand: true),
-                new LCol("Equipo", 76, HorizontalAlignment.Center), new LCol("Entrega", 250, expand: true),
+                new LCol("Equipo", 76, HorizontalAlignment.Center), new LCol("Entrega", 250, Expand: true),
+                new LCol("Equipo", 76, HorizontalAlignment.Center), new LCol("Entrega", 250, Expand: true),
                 new LCol("Tipo", 92, HorizontalAlignment.Center),
-            },
-            alt: true), true, true);
+            }), true, true);
 
         _tradeEmpty = UiKit.Mono("", 13);
         _tradeEmpty.Visible = false;
@@ -104,11 +103,11 @@ public partial class HistoryScreen : VBoxContainer
             type.MouseFilter = Control.MouseFilterEnum.Ignore;
 
             var chip = Ledger.Pill(out var lab);
-            // Any kind other than Humano or EnLinea shows as IA.
+            // Any kind other than Human or OnlineClub shows as IA.
             var (txt, tone) = t.Kind switch
             {
-                TradeKind.Humano => ("HUMANO", 2),
-                TradeKind.EnLinea => ("EN LÍNEA", 2),
+                TradeKind.Human => ("HUMANO", 2),
+                TradeKind.OnlineClub => ("EN LÍNEA", 2),
                 _ => ("IA", 1)
             };
             Ledger.SetPill(chip, lab, txt, tone);
@@ -127,7 +126,7 @@ public partial class HistoryScreen : VBoxContainer
             // Row height grows with the longer side: 3 lines gives 3*36+10 = 118, and 1 line stays
             // at the 56 minimum.
             var row = _tradeTable.AddRow(
-                minH: Math.Max(56, lines * 36 + 10),
+                Math.Max(56, lines * 36 + 10),
                 when, Ledger.TeamLogo(T(t.TeamA).Abbr, 72, 40), a,
                 Ledger.TeamLogo(T(t.TeamB).Abbr, 72, 40), b, type);
 

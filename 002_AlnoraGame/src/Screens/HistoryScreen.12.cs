@@ -4,6 +4,7 @@ using System.Linq;
 using Godot;
 using QualeNix.History;
 using QualeNix.Models;
+using Alnora.Game.Audio;
 using Alnora.Game.Ui;
 using static Alnora.Game.Ui.UiKit;
 
@@ -16,7 +17,7 @@ public partial class HistoryScreen : VBoxContainer
     /// the work over several frames; nothing is added to the page until the loop that produced it
     /// has finished.
     /// </summary>
-    private IEnumerable<bool> BuildPage(VBoxContainer page)
+    private IEnumerable<bool> BuildEquipos(VBoxContainer page)
     {
         var d = _d;
         var cols = new LCol[]
@@ -30,16 +31,16 @@ public partial class HistoryScreen : VBoxContainer
             new("Sequía", 150, HorizontalAlignment.Right),
             new("", 30, HorizontalAlignment.Center),
         };
-        var teamList = Loose(Expand(new LedgerTable(cols, true, 14), true, true));
+        var teamList = Loose(UiKit.Expand(new LedgerTable(cols, true, 14), true, true));
         // Most titles first, then best all-time win percentage; teams with the same titles and
         // percentage keep the league's order.
-        var teams = _c.League.Teams.OrderByDescending(t => d.Summaries[t.Id].Titles).ThenByDescending(t => d.Summaries[t.Id].WinPct);
+        var teams = _c.League.Teams.OrderByDescending(t => d.Summaries[t.Id].Titles).ThenByDescending(t => d.Summaries[t.Id].W + d.Summaries[t.Id].L > 0 ? (double)d.Summaries[t.Id].W / (d.Summaries[t.Id].W + d.Summaries[t.Id].L) : 0);
         foreach (var t in teams)
         {
             var s = d.Summaries[t.Id];
             // The most recent championship season, or null when the team has never won, which
             // shows as "—".
-            var last = d.TeamSeasons[t.Id].LastOrDefault(r => r.Bracket.IsChampion);
+            var last = d.TeamSeasons[t.Id].LastOrDefault(r => r.Champion);
 
             Control lastCell;
             if (s.Titles == 0)
@@ -80,7 +81,7 @@ public partial class HistoryScreen : VBoxContainer
         page.AddChild(teamList);
 
         // Vista de un equipo
-        _teamView = Expand(VBox(10), true, true);
+        _teamView = UiKit.Expand(VBox(10), true, true);
         // The team view starts hidden; the table of teams is what the page shows first.
         _teamView.Visible = false;
         page.AddChild(_teamView);
@@ -110,7 +111,7 @@ public partial class HistoryScreen : VBoxContainer
                 _bandTrophies = new TrophyRow(24, 96);
                 valueCell = HBox(8, value, _bandTrophies);
             }
-            var cell = Expand(VBox(-2, Ledger.Kick(bandLabels[i]), valueCell, span), true, false);
+            var cell = UiKit.Expand(VBox(-2, Ledger.Kick(bandLabels[i]), valueCell, span), true, false);
             var outer = new MarginContainer();
             outer.AddThemeConstantOverride("margin_left", 12);
             outer.AddThemeConstantOverride("margin_right", 8);
@@ -137,11 +138,11 @@ public partial class HistoryScreen : VBoxContainer
         yield return true;
 
         // escenario = temporadas + cara a cara + columna de la derecha
-        var stage = Expand(HBox(14), true, true);
+        var stage = UiKit.Expand(HBox(14), true, true);
         _teamView.AddChild(stage);
 
         // Season columns: six headers matching the six cells passed to AddRow below.
-        _tvSeasons = Loose(Expand(new LedgerTable(new LCol[]
+        _tvSeasons = Loose(UiKit.Expand(new LedgerTable(new LCol[]
             {
                 new("Serie", 56),
                 new("G-P", 56, HorizontalAlignment.Right),
@@ -269,5 +270,34 @@ public partial class HistoryScreen : VBoxContainer
 
         rightCol.AddChild(card);
         stage.AddChild(rightCol);
+    }
+
+    /// <summary>
+    /// One line of the franchise card: with a title, a kicker over the block that follows; with
+    /// null, an empty hidden row (face, category, who, value) that FillRecordRow fills later.
+    /// </summary>
+    private void Record(string title)
+    {
+        if (title != null)
+        {
+            var head = Ledger.Kick(title, 12);
+            head.CustomMinimumSize = new Vector2(0, 26);
+            head.VerticalAlignment = VerticalAlignment.Bottom;
+            _frList.AddChild(head);
+            return;
+        }
+        var face = new LedgerFace(30, true) { SizeFlagsVertical = SizeFlags.ShrinkCenter };
+        var num = Label("", 10, Palette.InkSoft, Fonts.Spaced(Fonts.DisplayBold, 1));
+        var who = Ledger.Ell(Label("", 12, Palette.Ink, Fonts.BodySemi), 20);
+        var value = Label("", 18, Palette.Ink, Fonts.Display, HorizontalAlignment.Right);
+        value.CustomMinimumSize = new Vector2(52, 0);
+        var text = VBox(-3, num, new CardLink(who));
+        text.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        text.MouseFilter = MouseFilterEnum.Ignore;
+        var row = new PanelContainer { CustomMinimumSize = new Vector2(0, 40), Visible = false };
+        row.AddThemeStyleboxOverride("panel", Ledger.RowBox());
+        row.AddChild(HBox(8, new CardLink(face), text, value));
+        _frList.AddChild(row);
+        _frRows.Add((row, face, num, who, value));
     }
 }

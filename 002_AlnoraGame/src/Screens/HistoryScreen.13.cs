@@ -11,7 +11,7 @@ namespace Alnora.Game.Screens;
 public partial class HistoryScreen : VBoxContainer
 {
     /// <summary>Rellena la página del equipo fila a fila; se corta en cuanto se muestra otro equipo.</summary>
-    IEnumerable<bool> FillTeamPage(int teamId)
+    IEnumerable<bool> FillTeamSlices(int teamId)
     {
         TeamPage page = _teamPages[teamId];
         Team team = T(teamId);
@@ -79,7 +79,7 @@ public partial class HistoryScreen : VBoxContainer
             // Only the first entry is shown.
             GameRecordEntry best = records[0];
             string when = string.Concat(Ledger.Sn(best.Season), " · ",
-                best.Phase != GamePhase.Playoffs ? $"J{best.Jornada}" : "Postemp.");
+                best.Phase != GamePhase.Playoff ? $"J{best.Jornada}" : "Postemp.");
             if (GameStats.IsTeamStat(stat))
                 FillRecordRow(-1, team, GameStats.Label(stat), $"{best.TeamRuns}-{best.OppRuns} · {when}", best.Value.ToString(), ref k);
             else

@@ -295,7 +295,7 @@ public partial class HistoryScreen : VBoxContainer
             return T(row);
         if (_c.League.Players.TryGetValue(playerId, out var p))
         {
-            if (p.Status is QualeNix.Models.PlayerStatus.Active or QualeNix.Models.PlayerStatus.Sale
+            if (p.Status is QualeNix.Models.PlayerStatus.Active or QualeNix.Models.PlayerStatus.Cantera
                 && _c.League.Teams.Any(t => t.Id == p.TeamId)) return T(p.TeamId);
             if (p.UniformTeamId is int u) return T(u);
             if (_d != null && _d.Spans.TryGetValue(playerId, out var sp) && sp.Teams.Count > 0)
@@ -309,7 +309,7 @@ public partial class HistoryScreen : VBoxContainer
         _d != null && _d.SeasonTeam.TryGetValue((playerId, season), out var t) ? t : null;
 
     private static string ZoneShort(QualeNix.Models.Zone z) =>
-        z == QualeNix.Models.Zone.West ? "Occ" : "Ori";
+        z == QualeNix.Models.Zone.Occidental ? "Occ" : "Ori";
 
     internal static string ResultWord(QualeNix.History.PlayoffResult r) => r switch
     {

@@ -1,5 +1,4 @@
 using Godot;
-using HC = QualeNix.HistoryContent;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -19,13 +18,22 @@ public partial class HistoryScreen : VBoxContainer
     /// <summary>Recorre las pestañas de la historia midiendo lo que tarda cada una en pintarse,
     /// avisa del trozo más largo y guarda las capturas de cada pestaña, equipo, ficha y clase
     /// en <paramref name="dir"/>.</summary>
-    public static async Task QaShots(Alnora.Game.Shell shell, string dir)
+    public static async Task QaShots(Shell shell, string dir)
     {
         // Runs the whole QA walk and blocks until every capture is saved; each screen change is
         // followed by a wait so Godot can lay out and draw before the timer marks or the
         // screenshot is taken.
         Directory.CreateDirectory(dir);
         var tree = shell.GetTree();
+        // Pausas del recorrido (tiempo de reloj y frames) y la captura del viewport a dir.
+        async Task Wait(double s) => await tree.ToSignal(tree.CreateTimer(s), SceneTreeTimer.SignalName.Timeout);
+        async Task Frames(int n) { for (int k = 0; k < n; k++) await tree.ToSignal(tree, SceneTree.SignalName.ProcessFrame); }
+        void Shot(string name)
+        {
+            var img = tree.Root.GetTexture().GetImage();
+            img.SavePng(Path.Combine(dir, name));
+            GD.Print($"QA historia: captura {name}");
+        }
         shell.Navigate("Inicio");
         await Wait(1.5);
         var timer = new QaFrameTimer();
@@ -168,7 +176,7 @@ public partial class HistoryScreen : VBoxContainer
                 // team; on no match, FindIndex returns -1 and the via-pick capture is skipped.
                 int last = h._d.DraftSeasons.FindIndex(x =>
                     !shell.Career.League.Teams.Any(t => t.Id == x)
-                    || shell.Career.League.Teams.First(t => t.Id == x).IsUser);
+                    || shell.Career.League.Teams.First(t => t.Id == x).Id == shell.Career.State.UserTeamId);
                 if (last >= 0)
                 {
                     h._draftIndex.Pick(last);

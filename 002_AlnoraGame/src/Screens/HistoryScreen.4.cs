@@ -67,14 +67,14 @@ public partial class HistoryScreen : VBoxContainer
             foreach (var s in BatStats)
             {
                 d.Career["b:" + s.Key] = q.CareerBattingLeaders(s.Key, 10);
-                d.Career["b:" + s.Key + "|po"] = q.CareerBattingLeaders(s.Key, 10, phase: GamePhase.Postseason);
+                d.Career["b:" + s.Key + "|po"] = q.CareerBattingLeaders(s.Key, 10, phase: GamePhase.Playoff);
                 d.Season["b:" + s.Key] = q.SingleSeasonBatting(s.Key, 10);
                 d.Season["b:" + s.Key + "|t"] = q.SingleSeasonBatting(s.Key, 10, teamId: userTeam);
             }
             foreach (var s in PitStats)
             {
                 d.Career["p:" + s.Key] = q.CareerPitchingLeaders(s.Key, 10);
-                d.Career["p:" + s.Key + "|po"] = q.CareerPitchingLeaders(s.Key, 10, phase: GamePhase.Postseason);
+                d.Career["p:" + s.Key + "|po"] = q.CareerPitchingLeaders(s.Key, 10, phase: GamePhase.Playoff);
                 d.Season["p:" + s.Key] = q.SingleSeasonPitching(s.Key, 10);
                 d.Season["p:" + s.Key + "|t"] = q.SingleSeasonPitching(s.Key, 10, teamId: userTeam);
             }

@@ -8,7 +8,6 @@ using QualeNix.Models;
 using QualeNix.Persistence;
 using QualeNix.Season;
 using Alnora.Game.Ui;
-using S = Alnora.Game.Ui.Styles;
 using F = Alnora.Game.Ui.Fmt;
 
 namespace Alnora.Game.Screens;
@@ -26,7 +25,7 @@ public partial class HistoryScreen : VBoxContainer
         return p.Status switch
         {
             PlayerStatus.Active => ("Roster", alive ? p.TeamId : null),
-            PlayerStatus.Minor => ("Sub-23", alive ? p.TeamId : null),
+            PlayerStatus.Cantera => ("Sub-23", alive ? p.TeamId : null),
             PlayerStatus.Retired => (p.RetiredSeason is { } s ? $"Retirado {s} SN" : "Retirado", null),
             _ => ("Agente libre", null),
         };
@@ -178,12 +177,12 @@ public partial class HistoryScreen : VBoxContainer
             t.Item3.Text = $"{ts.W}-{ts.L}";
             t.Item4.Text = F.Ordinal(ts.ZoneRank);
             Ledger.SetPill(t.Item5, t.Item6, ResultWord(ts.Playoff), (int)ts.Playoff);
-            t.Item9.Visible = d.Seasons.Exists(x => ShowsTeamMvp(x, ts));
+            t.Item8.Item2.Visible = d.Seasons.Exists(x => x.Season == ts.Season && x.Sub23ChampionId == teamId);
             if (ts.TeamMvpId is { } mvp) t.Item7.Set(team, mvp, PName(mvp), "");
             else t.Item7.Set(null, -1, "—", "");
             string hr = SeasonLeader(teamId, ts, "HR", "HR");
             string w = SeasonLeader(teamId, ts, "W", "G");
-            t.Item8.Text = w.Length == 0 ? hr : hr.Length == 0 ? w : hr + "\n" + w;
+            t.Item8.Item1.Text = w.Length == 0 ? hr : hr.Length == 0 ? w : hr + "\n" + w;
             t.Item1.Mine = ts.Champion;
         }
         _tvSeasons.ScrollTop();
@@ -235,6 +234,14 @@ public partial class HistoryScreen : VBoxContainer
         }
         WantTeam(teamId);
     }
+
+    /// <summary>
+    /// The team's leader in one stat that season, as "HR 34 Pérez"; empty when the row has no
+    /// leader for the stat.
+    /// </summary>
+    private string SeasonLeader(int teamId, TeamSeasonRow ts, string stat, string label) =>
+        ts.TeamId == teamId && ts.Leaders.FirstOrDefault(l => l.Stat == stat) is { } l
+            ? $"{label} {l.Display} {Last(l.PlayerId)}" : "";
 
     private string Last(int playerId) =>
         _c.League.Players.TryGetValue(playerId, out Player? p) ? p.LastName : "?";
@@ -381,7 +388,7 @@ public partial class HistoryScreen : VBoxContainer
             // "Active" covers both roster and Sub-23 players. p is non-null whenever active is
             // true, which the ! on line 336 relies on.
             bool active = _c.League.Players.TryGetValue(l.PlayerId, out Player? p)
-                && p.Status is PlayerStatus.Active or PlayerStatus.Minor;
+                && p.Status is PlayerStatus.Active or PlayerStatus.Cantera;
             row.Item2.Text = (i + 1).ToString();
             row.Item3.Set(Uniform(l.PlayerId, null), l.PlayerId, PName(l.PlayerId), PPos(l.PlayerId));
             row.Item4.Set(_c, span?.Teams);

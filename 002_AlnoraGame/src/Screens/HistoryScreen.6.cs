@@ -34,7 +34,7 @@ public partial class HistoryScreen : VBoxContainer
             new LCol("Novato del año", 200, HorizontalAlignment.Left, true),
             new LCol("Relevista del año", 200, HorizontalAlignment.Left, true),
             new LCol("Resumen", 128, HorizontalAlignment.Right),
-        }, expand: true)));
+        })));
         // Header links start at column 1, because column 0 is the season column.
         for (int i = 0; i < Majors.Length; i++) t.LinkHeader(i + 1, CardRef.Award(Majors[i]));
         foreach (var s in d.Seasons)
@@ -195,7 +195,7 @@ public partial class HistoryScreen : VBoxContainer
     /// Innings are stored as outs: 20 outs show as "6.2", meaning six full innings and two outs.
     /// Every other stat prints as its raw value.
     /// </summary>
-    private static string GameDisplay(GameStat s, int v) => s == GameStat.IpOuts ? $"{v / 3}.{v % 3}" : $"{v}";
+    private static string GameDisplay(GameStat s, int v) => s == GameStat.Outs ? $"{v / 3}.{v % 3}" : $"{v}";
 
     private void FillRecordIndex()
     {
@@ -259,10 +259,10 @@ public partial class HistoryScreen : VBoxContainer
         // with "D2" and "D3" rewritten as "2B" and "3B".
         _gameTable.SetHeader(1, g switch
         {
-            GameStat.IpOuts => "EL",
-            GameStat.Hits => "H",
-            GameStat.ErrorsTotal => "ENT",
-            GameStat.ErrorsEfectivos => "DIF",
+            GameStat.Outs => "EL",
+            GameStat.TeamHits => "H",
+            GameStat.Innings => "ENT",
+            GameStat.Margin => "DIF",
             _ => g.ToString().Replace("D2", "2B").Replace("D3", "3B"),
         });
         // Team stats have no single player, so the player column shows the game score and the
@@ -288,11 +288,11 @@ public partial class HistoryScreen : VBoxContainer
             Ledger.SetLogo(r.Logo, e.TeamId > 0 ? T(e.TeamId).Abbr : null);
             Ledger.SetLogo(r.OppLogo, e.OppId > 0 ? T(e.OppId).Abbr : null);
             r.Sn.Text = Ledger.Sn(e.Season);
-            r.When.Text = e.Phase == GamePhase.Postseason ? "Postemp." : $"J{e.Jornada}";
+            r.When.Text = e.Phase == GamePhase.Playoff ? "Postemp." : $"J{e.Jornada}";
             // A row is highlighted when the user's team holds the record, or, for the error-total
             // and combined-runs records, when it was the opponent, since those values belong to
             // both teams in the game.
-            bool mine = e.TeamId == _c.State.UserTeamId || (teamStat && e.OppId == _c.State.UserTeamId && g is GameStat.ErrorsTotal or GameStat.CombinedRuns);
+            bool mine = e.TeamId == _c.State.UserTeamId || (teamStat && e.OppId == _c.State.UserTeamId && g is GameStat.Innings or GameStat.CombinedRuns);
             r.Row.Mine = mine;
         }
         _gameTable.ScrollTop();
@@ -341,9 +341,9 @@ public partial class HistoryScreen : VBoxContainer
                 SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
             };
             pill.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(
-                lvl == RivalryLevel.Entrenada ? Palette.Red
-                : lvl == RivalryLevel.Historica ? Color.FromHtml("#C9922A")
-                : Palette.InkSoft, borderWidth: 3, radius: 8));
+                lvl == RivalryLevel.Clasico ? Palette.Red
+                : lvl == RivalryLevel.Encendida ? Color.FromHtml("#C9922A")
+                : Palette.InkSoft, borderW: 3, radius: 8));
             pill.AddChild(UiKit.Label(Rivalries.Word(lvl).ToUpperInvariant(), 14, Palette.Card,
                 Fonts.DisplayBold));
             var row = t.AddRow(56,

@@ -35,7 +35,7 @@ namespace Alnora.Game.Screens
             var body = UiKit.Expand(UiKit.HBox(18), true);
             page.AddChild(body);
             var table = Loose(UiKit.Expand(new LedgerTable(new[] {
-                new LCol("Miembro", 200, expand: true), new LCol("Pos", 40, HorizontalAlignment.Center),
+                new LCol("Miembro", 200, Expand: true), new LCol("Pos", 40, HorizontalAlignment.Center),
                 new LCol("Equipos", 110), new LCol("Carrera", 180), new LCol("Valor", 70, HorizontalAlignment.Right)}, true, 14), true, true));
             foreach (var cls in classes)
             {
@@ -104,7 +104,7 @@ namespace Alnora.Game.Screens
             if (_plaque == null) return;
             _plaque.Set(_c, e, _d.BestRank.GetValueOrDefault(e.PlayerId));
             foreach (var (row, pid) in _hofRows)
-                row.AddThemeStyleboxOverride("panel", Ledger.RowBox(row.Mine, 16, highlight: pid == e.PlayerId));
+                row.AddThemeStyleboxOverride("panel", Ledger.RowBox(row.Mine, 16, selected: pid == e.PlayerId));
         }
     }
 }

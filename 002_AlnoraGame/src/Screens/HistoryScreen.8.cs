@@ -19,12 +19,12 @@ namespace Alnora.Game.Screens
 
         static string _qaStep = "";
 
-        void OnTradeIndex(int _)
+        void OnTradeSeasonPicked(int _)
         {
             ShowTrades();
         }
 
-        void ShowFranchiseRow(int playerId, Team uniform, string name, string who, string value, ref int next)
+        void FillRecordRow(int playerId, Team uniform, string name, string who, string value, ref int next)
         {
             // Each call takes the next pooled row and advances the caller's counter, so more calls
             // than pooled rows would run past the end of _frRows.
@@ -124,7 +124,7 @@ namespace Alnora.Game.Screens
         /// <summary>Los mejores juegos que tiene la huella estadística; el índice directo a GameStat.</summary>
         static readonly GameStat[] FranchiseGame =
         {
-            GameStat.HighHR, GameStat.HighAVG, GameStat.HighRBI, GameStat.HighHits, GameStat.MaxRunDiff, GameStat.MostHRTeam,
+            GameStat.HR, GameStat.H, GameStat.RBI, GameStat.K, GameStat.Margin, GameStat.TeamRuns,
         };
 
         static readonly string[] Majors =
@@ -137,11 +137,11 @@ namespace Alnora.Game.Screens
         /// </summary>
         static readonly GameStat[][] GameGroups =
         {
-            new[] { GameStat.HighHR, GameStat.HighAVG, GameStat.HighRBI, GameStat.HighRuns,
-                    GameStat.HighOPS, GameStat.HighSO, GameStat.Strikeouts, GameStat.LowERA },
-            new[] { GameStat.HighHits, GameStat.HighWins, GameStat.HighSaves },
-            new[] { GameStat.MaxRunDiff, GameStat.MostRuns, GameStat.MostHRTeam, GameStat.MostHitsTeam },
-            new[] { GameStat.TotalRuns },
+            new[] { GameStat.H, GameStat.HR, GameStat.RBI, GameStat.R,
+                    GameStat.SB, GameStat.D2, GameStat.D3, GameStat.TB },
+            new[] { GameStat.K, GameStat.Outs, GameStat.FewestHitsCG },
+            new[] { GameStat.TeamRuns, GameStat.TeamHits, GameStat.Margin },
+            new[] { GameStat.Innings, GameStat.CombinedRuns },
         };
 
         /// <summary>

@@ -4,13 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using QualeNix.Awards;
-using QualeNix.Drafting;
-using QualeNix.Engine;
 using QualeNix.History;
 using QualeNix.Models;
-using QualeNix.Roster;
 using QualeNix.Season;
-using QualeNix.Simulation;
 using Alnora.Game.Ui;
 
 namespace Alnora.Game.Screens;
@@ -24,19 +20,19 @@ public partial class HistoryScreen : VBoxContainer
     private LedgerTable _tradeTable;
 
     private readonly List<(LedgerRow Row, TradeRow T)> _tradeRows = new();
-    private readonly System.Collections.Generic.List<int> _tradeSeasons;
+    private readonly System.Collections.Generic.List<int> _tradeSeasons = new();
 
     private readonly Shell _shell;
     private readonly Career _c;
     private readonly TabContainer _tabs;
-    private readonly VBoxContainer[] _pages;
-    private readonly Label _since;
+    private readonly VBoxContainer[] _pages = new VBoxContainer[TabNames.Length];
+    private readonly Label _since = UiKit.Mono("", 13);
     private readonly string _path;
     private Task<Data> _mainTask;
     private Data _d;
     /// <summary>Remaining page builders.</summary>
-    private readonly System.Collections.Generic.Queue<System.Collections.Generic.IEnumerator<bool>> _build;
-    private readonly System.Collections.Generic.Queue<int> _teamQueue;
+    private readonly System.Collections.Generic.Queue<System.Collections.Generic.IEnumerator<bool>> _build = new();
+    private readonly System.Collections.Generic.Queue<int> _teamQueue = new();
     private Task<TeamPage> _teamTask;
     private readonly System.Collections.Generic.Dictionary<int, TeamPage> _teamPages = new();
     internal static bool QaTiming;
@@ -73,7 +69,7 @@ public partial class HistoryScreen : VBoxContainer
     private Label _serSub;
     private Label _h2hWait;
     private Label _frWait;
-    private readonly List<(Control Row, LedgerFace Face, Label Name, Label Span, Label Figure)> _frRows = new();
+    private readonly List<(Control Row, LedgerFace Face, Label Num, Label Who, Label Value)> _frRows = new();
     private VBoxContainer _frList;
 
     // ── Líderes ──────────────────────────────────────────────────────────
@@ -94,17 +90,17 @@ public partial class HistoryScreen : VBoxContainer
     private readonly int[] _gGameIds = new int[60];
     private readonly List<StatDef> _seasonKeys = new(), _leadKeys = new();
     private readonly List<GameStat> _gameKeys = new();
-    private readonly List<(LedgerRow Row, Label Value, Label Situation, PCell Who,
-        TextureRect Logo, Label Opp)> _sRows = new();
-    private readonly List<(LedgerRow Row, Label Value, Label Role, PCell Who, TextureRect Opp,
-        TextureRect OppBack, Label Figure, Label Situation)> _gRows = new();
+    private readonly List<(LedgerRow Row, Label Pos, Label Val, PCell Who,
+        TextureRect Logo, Label Sn)> _sRows = new();
+    private readonly List<(LedgerRow Row, Label Pos, Label Score, PCell Who, TextureRect Logo,
+        TextureRect OppLogo, Label Sn, Label When)> _gRows = new();
     private Plaque _plaque;
 
     private readonly List<(LedgerRow Row, int Id)> _hofRows = new();
 
     private static string TradeWhen(TradeRow t) => t.Phase switch
     {
-        SeasonPhase.RegularSeason => $"J{t.Jornada}",
+        SeasonPhase.Regular => $"J{t.Jornada}",
         SeasonPhase.Preseason => "Pretemp.",
         SeasonPhase.Draft => "Draft",
         SeasonPhase.Playoffs => "Postemp.",
@@ -132,8 +128,8 @@ public partial class HistoryScreen : VBoxContainer
                 // The face is dressed in the sending team's colors, not the receiving team's.
                 face.Set(T(p.FromTeamId), id);
                 // A non-empty label stored on the piece wins over the player's current name.
-                var name = UiKit.Label(p.Label.Length > 0 ? p.Label : PName(id), 13, Palette.Ink, Fonts.BodyBold,
-                    HorizontalAlignment.Left).Ell(20);
+                var name = Ledger.Ell(UiKit.Label(p.Label.Length > 0 ? p.Label : PName(id), 13, Palette.Ink, Fonts.BodyBold,
+                    HorizontalAlignment.Left), 20);
                 name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
                 var card = CardRef.PlayerIf(id);
                 var line = UiKit.HBox(8, CardLink.Wrap(face, card), CardLink.Wrap(name, card));
@@ -234,7 +230,7 @@ public partial class HistoryScreen : VBoxContainer
                     // The MVP is drawn in the finals winner's uniform.
                     mvp.Set(Uniform(mid, fs.WinnerId), mid, PName(mid), fs.MvpLine);
                 }
-                else mvp.Set(null, -1, "—");
+                else mvp.Set(null, -1, "—", "");
 
                 var spar = "";
                 // The regular-season line comes from the champion's own row for that season,
@@ -327,7 +323,7 @@ public partial class HistoryScreen : VBoxContainer
         var score = $"{ZoneShort(ar.Winner)} {Math.Max(ar.OccidenteRuns, ar.OrienteRuns)}-{Math.Min(ar.OccidenteRuns, ar.OrienteRuns)}";
         var col = UiKit.VBox(-3,
             UiKit.Label(score, 16, Palette.Ink, Fonts.Display),
-            UiKit.Label(ar.MvpId is int m ? "MVP " + Last(m) : "", 11, Palette.InkSoft, Fonts.Mono).Ell(20));
+            Ledger.Ell(UiKit.Label(ar.MvpId is int m ? "MVP " + Last(m) : "", 11, Palette.InkSoft, Fonts.Mono), 20));
         var cell = (Control)col;
         cell.MouseFilter = MouseFilterEnum.Ignore;
         return cell;

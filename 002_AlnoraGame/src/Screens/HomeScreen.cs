@@ -36,15 +36,15 @@ public partial class HomeScreen : HBoxContainer
         if (c.State.Phase == SeasonPhase.Playoffs
             && series is not null && series.Done == false)
         {
-            left.AddChild(UiKit.Heading("Serie de postemporada", 20), false, null);
-            left.AddChild(SeriesCard(shell, series, 150), false, null);
+            left.AddChild(UiKit.Heading("Serie de postemporada", 20));
+            left.AddChild(SeriesCard(shell, series, 150));
         }
 
         var next = c.TeamGames(me.Id).FirstOrDefault(g => g.Played == false);
         if (next is not null)
         {
-            left.AddChild(UiKit.Heading("Próximo juego", 20), false, null);
-            left.AddChild(Helpers.GameCard(shell, next, me.Id, 150, true), false, null);
+            left.AddChild(UiKit.Heading("Próximo juego", 20));
+            left.AddChild(Helpers.GameCard(shell, next, me.Id, 150, true));
 
             // En liga en línea con juego hoy, el botón de jugar va al lado
             // del propio juego, no abajo de la jornada.
@@ -55,7 +55,7 @@ public partial class HomeScreen : HBoxContainer
                 // The strip appears only when the online league's game for today is the same game
                 // as the next game shown on the card and it has not been played yet.
                 if (td is not null && td.Played == false && td.GameId == next.Id)
-                    left.AddChild(new PlayStrip(shell, o), false, null);
+                    left.AddChild(new PlayStrip(shell, o));
             }
         }
 
@@ -68,11 +68,11 @@ public partial class HomeScreen : HBoxContainer
             .ToList();
         if (lastFive.Count > 0)
         {
-            left.AddChild(UiKit.Heading("Últimos resultados", 20), false, null);
+            left.AddChild(UiKit.Heading("Últimos resultados", 20));
             var resultsGrid = new FitRow(sep: 8);
             foreach (var g in lastFive)
-                resultsGrid.AddChild(ResultCard(shell, g, me.Id), false, null);
-            left.AddChild(resultsGrid, false, null);
+                resultsGrid.AddChild(ResultCard(shell, g, me.Id));
+            left.AddChild(resultsGrid);
         }
 
         // With no game played or pending, the team has an empty schedule. That happens between
@@ -81,7 +81,7 @@ public partial class HomeScreen : HBoxContainer
         {
             // Fin de fase: no hay nada por jugar y los líderes no significan
             // nada. En su lugar: dónde estamos y qué viene.
-            left.AddChild(UiKit.Heading(c.PhaseLabel, 20), false, null);
+            left.AddChild(UiKit.Heading(c.PhaseLabel, 20));
 
             const int PastH = 150;
             var past = new Control
@@ -107,32 +107,32 @@ public partial class HomeScreen : HBoxContainer
             left.AddChild(UiKit.VBox(0, UiKit.Rule(4), past, UiKit.Rule(4)));
 
             left.AddChild(UiKit.Mono(
-                $"Zona {(me.Zone == League.West ? "Occidental" : "Oriental")} · "
+                $"Zona {(me.Zone == Zone.Occidental ? "Occidental" : "Oriental")} · "
                 + $"nómina {c.League.ActiveRoster(me.Id).Count()}/25 · "
                 + $"Sub-23 {QualeNix.Development.RosterAI.Sub23Squad(c.League, me.Id, c.State.Year).Count()}/15", 13));
         }
 
         // When ChampionId is set, RunnerUpId and a series with Round 3 must also exist. The ! and
         // First() throw if they are missing.
-        if (c.State.Phase == SeasonPhase.Finished && c.State.ChampionId is { } champId)
+        if (c.State.Phase == SeasonPhase.Offseason && c.State.ChampionId is { } champId)
         {
             var champ = c.League.Team(champId);
             var runner = c.League.Team(c.State.RunnerUpId!.Value);
             var final = c.State.Series.First(s => s.Round == 3);
-            left.AddChild(UiKit.Heading("Campeón nacional", 20), false, null);
+            left.AddChild(UiKit.Heading("Campeón nacional", 20));
             left.AddChild(new MatchupCard(runner, champ, "CAMPEÓN", champ.Abbr,
                 $"{Math.Max(final.HighWins, final.LowWins)}-" +
                 $"{Math.Min(final.HighWins, final.LowWins)} vs {runner.Abbr}",
                 $"{champ.Province} gana la {c.State.SeasonNumber} Serie Nacional",
                 null, 150, Palette.Gold)
-                .LinkTeams(), false, null);
+                .LinkTeams());
         }
 
         // Before any game has been played, the heading talks about standout players instead of
         // stat leaders. TeamLeaders switches to ratings in the same case.
         left.AddChild(UiKit.Heading(c.TeamGames(me.Id).Any(g => g.Played)
-            ? "Líderes del equipo" : "Figuras del equipo", 20), false, null);
-        left.AddChild(TeamLeaders(shell, me), false, null);
+            ? "Líderes del equipo" : "Figuras del equipo", 20));
+        left.AddChild(TeamLeaders(shell, me));
 
         // Derecha.
         // El ancho pide 372: no hace falta más y la izquierda se lleva el
@@ -145,7 +145,7 @@ public partial class HomeScreen : HBoxContainer
             right.SizeFlagsHorizontal = SizeFlags.Fill;
         }
 
-        right.AddChild(UiKit.Heading($"Zona {(me.Zone == League.West ? "Occidental" : "Oriental")}", 20), false, null);
+        right.AddChild(UiKit.Heading($"Zona {(me.Zone == Zone.Occidental ? "Occidental" : "Oriental")}", 20));
         var table = new RowTable(
             new RowTable.Col("#", 22, HorizontalAlignment.Left),
             new RowTable.Col("Equipo", 96, HorizontalAlignment.Center),
@@ -175,9 +175,9 @@ public partial class HomeScreen : HBoxContainer
                 sb.BorderColor = Palette.Red;
             }
         }
-        right.AddChild(table, false, null);
+        right.AddChild(table);
 
-        right.AddChild(UiKit.Heading("Buzón", 20), false, null);
+        right.AddChild(UiKit.Heading("Buzón", 20));
         var inbox = UiKit.VBox(8);
         // Only the three first items from NewsFor are shown. Unread titles are drawn in red.
         foreach (var n in c.NewsFor(c.State.UserTeamId).Take(3))
@@ -193,9 +193,9 @@ public partial class HomeScreen : HBoxContainer
             var it = UiKit.VBox(2,
                 t,
                 UiKit.Mono(Fmt.JornadaLong(n.Jornada, n.Phase), 12, Palette.Muted));
-            inbox.AddChild(UiKit.Card(it, 10), false, null);
+            inbox.AddChild(UiKit.Card(it, 10));
         }
-        right.AddChild(UiKit.Scroll(inbox), false, null);
+        right.AddChild(UiKit.Scroll(inbox));
 
         FitCheck.Watch(this, "Inicio");
     }
@@ -224,9 +224,9 @@ public partial class HomeScreen : HBoxContainer
 
         public override void _Notification(int what)
         {
-            // Layout runs only on NotificationSorted, when the container is asked to arrange its
+            // Layout runs only on NotificationSortChildren, when the container is asked to arrange its
             // children. Other notifications are ignored.
-            if (what != NotificationSorted) return;
+            if (what != NotificationSortChildren) return;
             int n = GetChildCount();
             float avail = Size.X;
             // Cuántas tarjetas caben, contando desde la más reciente.
@@ -281,7 +281,7 @@ public partial class HomeScreen : HBoxContainer
         body.AddChild(UiKit.HBox(6, dBadge, UiKit.Label($"{my}-{their}", 22, Palette.Ink, Fonts.Display)));
         body.AddChild(UiKit.Mono(
             $"{(g.HomeId == teamId ? "vs" : "@")} {op.Abbr} · " +
-            $"{Fmt.Jornada(g.Jornada, SeasonPhase.RegularSeason)}", 11));
+            $"{Fmt.Jornada(g.Jornada, SeasonPhase.Regular)}", 11));
         // The innings count appears only for extra-inning games, more than 9.
         if (g.Innings > 9)
             body.AddChild(UiKit.Mono($"{g.Innings} entradas", 11, Palette.Muted));
@@ -349,14 +349,14 @@ public partial class HomeScreen : HBoxContainer
 
         // Only regular-season games played count. Playoff games neither leave the rating-based
         // view nor raise the plate-appearance minimum.
-        int games = c.TeamGames(me.Id).Count(g => g.Played && g.Phase == GamePhase.Season);
+        int games = c.TeamGames(me.Id).Count(g => g.Played && g.Phase == GamePhase.Regular);
 
         if (games == 0)
         {
             var bats0 = c.League.ActiveRoster(me.Id).Where(p => !p.IsPitcher)
-                .Select(p => (p, b: c.Stats.BattingFor(p.Id, GamePhase.Season))).ToList();
+                .Select(p => (p, b: c.Stats.BattingFor(p.Id, GamePhase.Regular))).ToList();
             var pit0 = c.League.ActiveRoster(me.Id).Where(p => p.IsPitcher)
-                .Select(p => (p, b: c.Stats.PitchingFor(p.Id, GamePhase.Season))).ToList();
+                .Select(p => (p, b: c.Stats.PitchingFor(p.Id, GamePhase.Regular))).ToList();
             var power0 = bats0.OrderByDescending(h => h.p.Bat.Power).FirstOrDefault();
             // Leaves out the power leader so two different batters fill the two batting slots. If
             // there are no batters, power0.p is null and nothing is excluded.
@@ -379,9 +379,9 @@ public partial class HomeScreen : HBoxContainer
         }
 
         var bats = c.League.ActiveRoster(me.Id).Where(p => !p.IsPitcher)
-            .Select(p => (p, b: c.Stats.BattingFor(p.Id, GamePhase.Season))).ToList();
+            .Select(p => (p, b: c.Stats.BattingFor(p.Id, GamePhase.Regular))).ToList();
         var pit = c.League.ActiveRoster(me.Id).Where(p => p.IsPitcher)
-            .Select(p => (p, b: c.Stats.PitchingFor(p.Id, GamePhase.Season))).ToList();
+            .Select(p => (p, b: c.Stats.PitchingFor(p.Id, GamePhase.Regular))).ToList();
         // The average leader needs at least 2.7 plate appearances per team game, and at least 1.
         // After 10 games that means 27 PA. If nobody qualifies, the slot shows a dash.
         var batAvg  = bats.Where(h => h.b.PA >= Math.Max(1, games * 2.7)).OrderByDescending(h => h.b.Avg).FirstOrDefault();

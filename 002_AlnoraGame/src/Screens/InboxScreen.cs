@@ -83,7 +83,7 @@ public partial class InboxScreen : HBoxContainer
                 RowTable.Text(n.Title, 15, Palette.Ink, n.IsReadBy(me) ? Fonts.Body : Fonts.BodyBold));
             table.AddRow(52,
                 new Control[] { dot, cell, RowTable.Mono(Fmt.Jornada(n.Jornada, n.Phase), 12, Palette.InkSoft) },
-                selected: i == _selected, onClick: () => { _selected = idx; shell.Refresh(); }, highlight: i == _selected ? Palette.Red : null);
+                highlight: i == _selected, onClick: () => { _selected = idx; shell.Refresh(); }, leftBar: i == _selected ? Palette.Red : null);
         }
         left.AddChild(UiKit.Scroll(table));
         AddChild(left);
@@ -123,7 +123,7 @@ public partial class InboxScreen : HBoxContainer
         // índice de las personas y equipos que mencionan la noticia (carnet al pasar por encima)
         var mentions = MentionStrip(c, sel);
         if (mentions != null) detail.AddChild(mentions);
-        detail.AddChild(UiKit.Spacer(vexpand: true));
+        detail.AddChild(UiKit.Spacer(false, true));
         var row = UiKit.HBox(10);
         if (sel.GameId is int gid2)
             row.AddChild(UiKit.PrimaryButton("Ver anotación", () => shell.OpenBoxScore(gid2), 0));
@@ -166,7 +166,7 @@ public partial class InboxScreen : HBoxContainer
         foreach (bool active in new[] { true, false })
             foreach (var p in c.League.Players.Values)
             {
-                bool isActive = p.Status is PlayerStatus.Active or PlayerStatus.Injured;
+                bool isActive = p.Status is PlayerStatus.Active;
                 if (isActive != active) continue;
                 var name = p.FullName;
                 // Names shorter than five characters are skipped, and each name is linked once, to

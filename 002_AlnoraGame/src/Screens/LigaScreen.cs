@@ -1,7 +1,6 @@
 using Godot;
 using QualeNix.Season;
 using System.Linq;
-using QualeNix.Offseason;
 using QualeNix.Models;
 using Alnora.Game.Online;
 using Alnora.Game.Ui;

@@ -81,7 +81,7 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
         _table = new RowTable(new RowTable.Col("#", 30), new RowTable.Col("", 70),
             new RowTable.Col("Bateador", 180, expand: true), new RowTable.Col("Pos", 78),
             new RowTable.Col("FIL", 44, Ct, false, "defensa"),
-            new RowTable.Col("Moral", 96, align: HorizontalAlignment.Left, expand: false, help: "moral"),
+            new RowTable.Col("Moral", 96, align: HorizontalAlignment.Left, expand: false, tip: "moral"),
             new RowTable.Col("AVE", 50, R), new RowTable.Col("OPS", 54, R)) { Gap = 8 };
         var order = UiKit.Expand(UiKit.VBox(10, _table), vertical: true);
         _status = UiKit.Paragraph("");
@@ -105,7 +105,7 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
         right.AddChild(UiKit.Heading("Banca", 20));
         _benchTable = new RowTable(
             new RowTable.Col("", 60), new RowTable.Col("Jugador", 200, expand: true),
-            new RowTable.Col("Pos", 40), new RowTable.Col("Moral", 96, align: HorizontalAlignment.Left, expand: false, help: "moral"));
+            new RowTable.Col("Pos", 40), new RowTable.Col("Moral", 96, align: HorizontalAlignment.Left, expand: false, tip: "moral"));
         if (_bench.Count == 0)
             right.AddChild(UiKit.Mono("No quedan bateadores en la banca.", 13, Palette.Muted));
         else right.AddChild(UiKit.Scroll(_benchTable));
@@ -158,19 +158,21 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
         _pos.Add(pos);
 
         var face = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-        face.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0, 0, 0, 0), top: 3, bottom: 0));
-        var port = new Portrait(_me, _work[i].PlayerId, clickable: true, size: 52);
+        var faceBox = ThemeFactory.Box(new Color(0, 0, 0, 0), null, 0, 0, 0, 0);
+        faceBox.ContentMarginTop = 3;
+        face.AddThemeStyleboxOverride("panel", faceBox);
+        var port = new Portrait(_me, _work[i].PlayerId, true, 52);
         face.AddChild(port); _faces.Add(port);
         var name = RowTable.Text(""); _names.Add(name);
         var def = UiKit.Label("", 17, Palette.Ink, Fonts.MonoSemi, align: HorizontalAlignment.Left);
         _defs.Add(def);
         var moral = UiKit.Label("", 14, Palette.Ink, Fonts.DisplayBold, align: HorizontalAlignment.Left);
         _morals.Add(moral);
-        var avg = RowTable.Mono("", 13, r: true); _avgs.Add(avg);
-        var ops = RowTable.Mono("", 13, r: false); _opss.Add(ops);
-        var panel = t.AddRow(56,
+        var avg = RowTable.Mono("", 13); _avgs.Add(avg);
+        var ops = RowTable.Mono("", 13); _opss.Add(ops);
+        var panel = t.AddRow(56, new Control[] {
             UiKit.Label($"{i + 1}", 24, Palette.Red, Fonts.Display),
-            face, name, pos, def, moral, avg, ops);
+            face, name, pos, def, moral, avg, ops });
         AddRowInput(panel, 0, row);
         AddLink(face, name);
         _rows.Add(panel);
@@ -183,15 +185,17 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
         var t = _benchTable;
         int row = i;
         var face = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-        face.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0, 0, 0, 0), top: 4, bottom: 0));
-        var port = new Portrait(_me, _bench[i], clickable: true, size: 44);
+        var faceBox = ThemeFactory.Box(new Color(0, 0, 0, 0), null, 0, 0, 0, 0);
+        faceBox.ContentMarginTop = 4;
+        face.AddThemeStyleboxOverride("panel", faceBox);
+        var port = new Portrait(_me, _bench[i], true, 44);
         face.AddChild(port); _benchFaces.Add(port);
         var name = RowTable.Text("", 14); _bNames.Add(name);
         var pos = UiKit.Label("", 15, Palette.Ink, Fonts.DisplayBold, align: HorizontalAlignment.Left);
         _bPos.Add(pos);
         var moral = UiKit.Label("", 13, Palette.Ink, Fonts.DisplayBold, align: HorizontalAlignment.Left);
         _bMorals.Add(moral);
-        var panel = t.AddRow(48, face, name, pos, moral);
+        var panel = t.AddRow(48, new Control[] { face, name, pos, moral });
         AddRowInput(panel, BenchZone, row);
         AddLink(face, name);
         _benchRows.Add(panel);
@@ -259,7 +263,7 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
         int repeated = _work.Count(x => x.Position == s.Position);
         _pos[i].AddThemeColorOverride("font_color", repeated > 1 ? Palette.Red : Palette.Ink);
         // El DH no defiende: 0 y se pinta un guion.
-        int def = s.Position == Position.DH ? 0
+        int def = s.Position == QualeNix.Models.Position.DH ? 0
             : RatingMath.Display(RatingMath.Clamp(p.Bat.Defense - PositionInfo.OutOfPositionPenalty(p.Position, s.Position)));
         _defs[i].Text = def == 0 ? "—" : def.ToString();
         _defs[i].AddThemeColorOverride("font_color", def == 0 ? Palette.Muted : DataTable.BandColor(def));

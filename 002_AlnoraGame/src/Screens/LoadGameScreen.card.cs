@@ -34,7 +34,7 @@ public partial class LoadGameScreen
             Duotone = PosterFocus.NewDuotone(0f);
             Size = new Vector2(LoadGameScreen.CardW, LoadGameScreen.CardH);
             // A missing team abbreviation falls back to an empty string.
-            var bleed = new TeamBleed(s.Abbr ?? "")
+            var bleed = new TeamBleed(s.Abbr ?? "", 120)
             {
                 Position = new Vector2(3, 3), Size = new Vector2(CardW - 6, 165), Material = Duotone
             };

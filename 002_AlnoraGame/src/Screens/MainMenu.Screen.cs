@@ -1,10 +1,6 @@
 using Godot;
 using System;
 using QualeNix;
-using QualeNix.Cards;
-using QualeNix.Cards.CapabilitySpec;
-using QualeNix.Decking;
-using Alnora.Game.Tutorial;
 
 namespace Alnora.Game.Screens;
 

@@ -618,7 +618,7 @@ public partial class MainMenuScreen : Control
             MouseExited += () => { _pointer = false; Wake(); };
             // El grano del papel va detrás de la postal (MM30.3).
             var printNode = new ColorRect{Color = Colors.White,MouseFilter = MouseFilterEnum.Ignore};
-            printNode.Material = PosterFocus.NewPaper();
+            printNode.Material = PosterFocus.NewPaper(2);
             _print = printNode;
             _win.AddChild(_print);
             AddChild(_frame);
@@ -705,6 +705,33 @@ public partial class MainMenuScreen : Control
             // After changing sizes the focus state is redrawn with the current eased value so
             // parts depending on layout don't stay in old positions.
             OnFocusStep(Ease(Focus));
+        }
+
+        /// <summary>
+        /// El paso del foco (0 a 1): la cinta «ENTER ›» sube y aparece sobre el pie de la ventana,
+        /// y la raya roja se estira desde su centro.
+        /// </summary>
+        private void OnFocusStep(float e)
+        {
+            Vector2 tab = _tab.Size;
+            // With e = 0 the tab sits 8 px lower and transparent; with e = 1 it straddles the
+            // window's bottom edge, 14 px in from the right of the window.
+            _tab.Position = new Vector2(Size.X - Pad - 14 - tab.X, Pad + WinH - tab.Y / 2 + 8 * (1 - e));
+            _tab.Modulate = new Color(1, 1, 1, e);
+            // The rule pivots on its centre, so it grows from half width to full both ways.
+            _rule.Scale = new Vector2(0.5f + 0.5f * e, 1);
+        }
+
+        /// <summary>
+        /// El respiro, en fracción de la ventana: una pierna de <see cref="DriftLeg"/> segundos de
+        /// D0 a D2 curvándose hacia D1, y otra de vuelta; el reloj da la vuelta a los 32 s.
+        /// </summary>
+        private static Vector2 Drift(float t)
+        {
+            // u goes 0 → 1 on the first leg and back to 0 on the second, eased at both ends.
+            float u = PosterFocus.Slow(t < DriftLeg ? t / DriftLeg : 2f - t / DriftLeg);
+            // Quadratic Bézier through the three drift points.
+            return D0.Lerp(D1, u).Lerp(D1.Lerp(D2, u), u);
         }
 
         /// <summary>Al ganar el foco el puntero deja de mandar hasta que se vuelva a mover

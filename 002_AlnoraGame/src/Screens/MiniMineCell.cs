@@ -79,7 +79,7 @@ internal partial class MiniMineCell : LandingCell
             float cy = ny + 19 * (i + .5f);
             var (inn, body, meta) = g.Notes[i];
             SimInk.Text(l, Fonts.MonoSemi, 11, nx, cy, inn, Palette.Red);
-            SimInk.Text(l, Fonts.DisplayBold, 15, nx + 26, cy, body);
+            SimInk.Text(l, Fonts.DisplayBold, 15, nx + 26, cy, body, Palette.Ink);
             SimInk.Text(l, Fonts.Mono, 11, nx, cy, meta, Palette.InkSoft, 250, HorizontalAlignment.Right);
         }
         SimInk.Tab(l, 12, -12, _tab, 12, _tabW, 22);

@@ -7,6 +7,7 @@ using QualeNix.Development;
 using QualeNix.Generation;
 using QualeNix.History;
 using QualeNix.Models;
+using Pos = QualeNix.Models.Position;
 using QualeNix.Persistence;
 using QualeNix.Season;
 using QualeNix.Util;
@@ -165,8 +166,8 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
         name.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
         name.SizeFlagsHorizontal = SizeFlags.ExpandFill; name.CustomMinimumSize = new(320, 0);
         nameRow.AddChild(name);
-        var stamp = p.Status switch { PlayerStatus.Sub23 => "SUB-23", PlayerStatus.Retired => "RETIRADO",
-            PlayerStatus.Released => "LIBERADO", PlayerStatus.FreeAgent => "AGENTE LIBRE",
+        var stamp = p.Status switch { PlayerStatus.Cantera => "SUB-23", PlayerStatus.Retired => "RETIRADO",
+            PlayerStatus.FreeAgent => "AGENTE LIBRE",
             _ => p.IsInjured ? $"LESIONADO · {p.InjuredJornadas} J" : "" };
         // An empty stamp means an active player who isn't injured, so no badge is added.
         if (stamp != "")
@@ -174,9 +175,9 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
             var stampPanel = new PanelContainer { SizeFlagsVertical = SizeFlags.ShrinkCenter };
             stampPanel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Red, null, 0, 3, 10, 2, 0));
             stampPanel.AddChild(UiKit.Label(stamp, 14, Palette.Card, Fonts.DisplayBold));
-            // Only Sub-23, free agent and injured active players get a help anchor. Retired and
-            // released stamps have none.
-            var anchor = p.Status switch { PlayerStatus.Sub23 => "sub23", PlayerStatus.FreeAgent => "agentes_libres",
+            // Only Sub-23, free agent and injured active players get a help anchor. Retired stamps
+            // have none.
+            var anchor = p.Status switch { PlayerStatus.Cantera => "sub23", PlayerStatus.FreeAgent => "agentes_libres",
                 PlayerStatus.Active => "lesion", _ => null };
             if (anchor != null) stampPanel.WithHelp(anchor, false);
             nameRow.AddChild(stampPanel);
@@ -219,8 +220,8 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
     }
 
     public static string PersonalityHelp(Personality p) => p switch
-    { Personality.Leader => "lider", Personality.Professional => "profesional",
-        Personality.Warrior => "guerrero", Personality.Star => "estrella", _ => "bonchero" };
+    { Personality.Lider => "lider", Personality.Profesional => "profesional",
+        Personality.Guerrero => "guerrero", Personality.Estrella => "estrella", _ => "bonchero" };
 
     /// <summary>Clave de ayuda del atributo; null cuando no tiene descripción.</summary>
     public static string? AttrHelp(string name, bool pitcher) => name.ToLowerInvariant() switch
@@ -255,10 +256,10 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
 
     public static string PositionName(Position p) => p switch
     {
-        Position.Catcher => "Receptor", Position.FirstBase => "Primera base", Position.SecondBase => "Segunda base",
-        Position.ThirdBase => "Tercera base", Position.Shortstop => "Campo corto",
-        Position.LeftField => "Jardinero izquierdo", Position.CenterField => "Jardinero central",
-        Position.RightField => "Jardinero derecho", Position.DesignatedHitter => "Bateador designado", _ => "Lanzador",
+        Pos.C => "Receptor", Pos.B1 => "Primera base", Pos.B2 => "Segunda base",
+        Pos.B3 => "Tercera base", Pos.SS => "Campo corto",
+        Pos.LF => "Jardinero izquierdo", Pos.CF => "Jardinero central",
+        Pos.RF => "Jardinero derecho", Pos.DH => "Bateador designado", _ => "Lanzador",
     };
 
     // ── Atributos; cuando el club no mira a fondo, rango en barra ──
@@ -432,11 +433,11 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
 
         // The checks run in order. A Sub-23 player who already has a contract falls through to the
         // last branch and shows salary, years and promise like an active player.
-        if (p.Status == PlayerStatus.Sub23 && !Market.HasContract(p))
+        if (p.Status == PlayerStatus.Cantera && !Market.HasContract(p))
             row("Contrato", "Sub-23 (sin contrato)", "contrato_novato");
         else if (p.Status == PlayerStatus.FreeAgent)
             row("Contrato", "Agente libre");
-        else if (p.Status is PlayerStatus.Released or PlayerStatus.Retired)
+        else if (p.Status is PlayerStatus.Retired)
             row("Contrato", "—");
         else
         {
@@ -639,7 +640,7 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
             {
                 // A non-null result is the reason for refusal. Saving and refreshing happen only
                 // on success.
-                var bad = GameState.Act(new Core.Online.Sign(p.Id));
+                var bad = GameState.Act(new QualeNix.Online.Sign(p.Id));
                 if (bad != null) { shell.Alert("No se pudo firmar", bad); return; }
                 GameState.Save();
                 CloseDialog();
@@ -649,19 +650,19 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
         }
 
         // Roster moves are offered only for the user's own Sub-23 or active players.
-        if (p.TeamId == c.State.UserTeamId && p.Status is PlayerStatus.Sub23 or PlayerStatus.Active)
+        if (p.TeamId == c.State.UserTeamId && p.Status is PlayerStatus.Cantera or PlayerStatus.Active)
         {
-            if (p.Status == PlayerStatus.Sub23)
+            if (p.Status == PlayerStatus.Cantera)
                 row.AddChild(UiKit.PrimaryButton("Subir a la nómina", () =>
                 {
-                    var bad = GameState.Act(new Core.Online.Promote(p.Id));
+                    var bad = GameState.Act(new QualeNix.Online.Promote(p.Id));
                     if (bad != null) { shell.Alert("No permitido", bad); return; }
                     GameState.Save(); CloseDialog(); shell.Refresh();
                 }));
             else if (p.Age(c.State.Year) < 24)
                 row.AddChild(UiKit.Button("Bajar al Sub-23", () =>
                 {
-                    var bad = GameState.Act(new Core.Online.SendDown(p.Id));
+                    var bad = GameState.Act(new QualeNix.Online.SendDown(p.Id));
                     if (bad != null) { shell.Alert("No permitido", bad); return; }
                     GameState.Save(); CloseDialog(); shell.Refresh();
                 }));
@@ -669,7 +670,7 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
             row.AddChild(UiKit.Button("Liberar", () =>
                 shell.Confirm("Liberar jugador", "¿Liberar a " + p.FullName + "?", () =>
                 {
-                    var bad = GameState.Act(new Core.Online.Release(p.Id));
+                    var bad = GameState.Act(new QualeNix.Online.Release(p.Id));
                     if (bad != null) { shell.Alert("No permitido", bad); return; }
                     GameState.Save(); CloseDialog(); shell.Refresh();
                 })));
@@ -687,7 +688,7 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
                     shell.OpenTrade(null, p.Id);   // poner al jugador en oferta
                 }));
         }
-        else if (p.Status is PlayerStatus.Sub23 or PlayerStatus.Active && p.TeamId != 0 && c.TradeWindowOpen)
+        else if (p.Status is PlayerStatus.Cantera or PlayerStatus.Active && p.TeamId != 0 && c.TradeWindowOpen)
         {
             row.AddChild(UiKit.PrimaryButton("Proponer cambio", () =>
             {
@@ -751,12 +752,12 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
 
     private static string KindWord(PlayerEventKind k) => k switch
     {
-        PlayerEventKind.Draft => "DRAFT", PlayerEventKind.Debut => "DEBUT", PlayerEventKind.Promoted => "SUBE",
+        PlayerEventKind.Drafted => "DRAFT", PlayerEventKind.Debut => "DEBUT", PlayerEventKind.Promoted => "SUBE",
         PlayerEventKind.SentDown => "SUB-23", PlayerEventKind.Traded => "CAMBIO", PlayerEventKind.Signed => "FIRMA",
         PlayerEventKind.Renewed => "RENUEVA", PlayerEventKind.Released => "LIBRE", PlayerEventKind.Retired => "BAJA",
-        PlayerEventKind.Injured => "LESIÓN", PlayerEventKind.Award => "PREMIO", PlayerEventKind.Title => "TÍTULO",
-        PlayerEventKind.Holo => "RETIRO", PlayerEventKind.HalledOfFame => "SALÓN",
-        PlayerEventKind.NoTrade => "VETO", _ => "",
+        PlayerEventKind.Injury => "LESIÓN", PlayerEventKind.Award => "PREMIO", PlayerEventKind.Champion => "TÍTULO",
+        PlayerEventKind.Hall => "SALÓN",
+        PlayerEventKind.TradeVetoed => "VETO", _ => "",
     };
 
     private static string When(PlayerEvent e) => e.Phase switch
@@ -774,10 +775,10 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
         l.Text = KindWord(k);
         var (fill, edge, edgeW, word) = k switch
         {
-            PlayerEventKind.Award or PlayerEventKind.Title => (Palette.Ink, Palette.Ink, 0, Palette.Gold),
-            PlayerEventKind.HalledOfFame => (Palette.Red, Palette.Red, 0, Palette.Card),
-            PlayerEventKind.Released or PlayerEventKind.Retired or PlayerEventKind.Injured => (new Color(0, 0, 0, 0), Palette.Red, 2, Palette.Red),
-            PlayerEventKind.Traded or PlayerEventKind.Signed or PlayerEventKind.Renewed or PlayerEventKind.NoTrade => (new Color(0, 0, 0, 0), Palette.Ink, 2, Palette.Ink),
+            PlayerEventKind.Award or PlayerEventKind.Champion => (Palette.Ink, Palette.Ink, 0, Palette.Gold),
+            PlayerEventKind.Hall => (Palette.Red, Palette.Red, 0, Palette.Card),
+            PlayerEventKind.Released or PlayerEventKind.Retired or PlayerEventKind.Injury => (new Color(0, 0, 0, 0), Palette.Red, 2, Palette.Red),
+            PlayerEventKind.Traded or PlayerEventKind.Signed or PlayerEventKind.Renewed or PlayerEventKind.TradeVetoed => (new Color(0, 0, 0, 0), Palette.Ink, 2, Palette.Ink),
             _ => (Palette.PaperDark, Palette.PaperDark, 0, Palette.Ink),
         };
         p.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(fill, edge, edgeW, 3, 6, 0, 0));
@@ -871,7 +872,7 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
                 RowTable.Big(Ledger.Sn(e.Season), 16), RowTable.Mono(When(e), 13), tag,
                 Ledger.Ell(UiKit.Label(e.Detail, 14, Palette.Ink, Fonts.BodySemi), 20), logo);
             // Hall of Fame events are flagged as Mine on their row.
-            row.Mine = e.Kind == PlayerEventKind.HalledOfFame;
+            row.Mine = e.Kind == PlayerEventKind.Hall;
             foreach (var f in row.FindChildren("*", "Label", true, false)) ((Label)f).GetMinimumSize();
             yield return true;
         }

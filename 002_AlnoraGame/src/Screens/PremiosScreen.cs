@@ -145,7 +145,7 @@ public partial class PremiosScreen : VBoxContainer, IStagedBuild
                     RaceKind kind = BateDePlata.RaceOf(spot);
                     // The catcher card is 480 wide and every other card is 262. Layout relies on
                     // both widths when it centers and right-aligns cards.
-                    var card = SpotCard(kind, Race(kind), spot == Spot.Catcher ? 480 : 262);
+                    var card = SpotCard(kind, Race(kind), spot == Spot.C ? 480 : 262);
                     Node? inner = null;
                     try
                     {
@@ -195,7 +195,7 @@ public partial class PremiosScreen : VBoxContainer, IStagedBuild
 
     // ---------- building blocks ----------
 
-    static readonly RaceKind[] Majors = { RaceKind.MostValuable, RaceKind.BestPitcher, RaceKind.Rookie, RaceKind.Arieto };
+    static readonly RaceKind[] Majors = { RaceKind.Mvp, RaceKind.Pitcher, RaceKind.Rookie, RaceKind.Reliever };
     bool Mine(RaceEntry e) => e.TeamId == _c.State.UserTeamId;
     Team TeamOf(RaceEntry e) => _c.League.Team(e.TeamId);
     Player PlayerOf(RaceEntry e) => _c.League.Player(e.PlayerId);
@@ -238,8 +238,8 @@ public partial class PremiosScreen : VBoxContainer, IStagedBuild
     }
 
     AwardRace? Race(RaceKind k) => _races?.Get(k);
-    static string Title(RaceKind k) => k switch { RaceKind.MostValuable => "Jugador Más Valioso", RaceKind.BestPitcher => "Mejor Lanzador", RaceKind.Rookie => "Novato del Año", RaceKind.Arieto => "Relevista del Año", _ => AwardNames.SpotName(BateDePlata.SpotOf(k)) };
-    static string Unit(RaceKind k) => k switch { RaceKind.MostValuable => "valor en carreras", RaceKind.BestPitcher => "valor + 0.8 × G", RaceKind.Rookie => "valor · primera Serie", RaceKind.Arieto => "salvadas + SV", RaceKind.Golden => "ganan 3", _ => "OPS" };
+    static string Title(RaceKind k) => k switch { RaceKind.Mvp => "Jugador Más Valioso", RaceKind.Pitcher => "Mejor Lanzador", RaceKind.Rookie => "Novato del Año", RaceKind.Reliever => "Relevista del Año", _ => AwardNames.SpotName(BateDePlata.SpotOf(k)) };
+    static string Unit(RaceKind k) => k switch { RaceKind.Mvp => "valor en carreras", RaceKind.Pitcher => "valor + 0.8 × G", RaceKind.Rookie => "valor · primera Serie", RaceKind.Reliever => "salvadas + SV", RaceKind.BateOF => "ganan 3", _ => "OPS" };
     IEnumerable<bool> MajorColumn(RaceKind k, AwardRace? race, Action<Control> made)
     {
         var col = CardBox(3); made(col);
@@ -372,7 +372,7 @@ public partial class PremiosScreen : VBoxContainer, IStagedBuild
         // Values are floored at 1 so the text never shows zero or negative.
         int left = Math.Max(1, 11 - st.Jornada);
         // Outside the regular season, the countdown is replaced by a not-started notice.
-        string when = (st.Phase == SeasonPhase.RegularSeason ? left == 1 ? "Falta 1 jornada" : $"Faltan {left} jornadas" : "La temporada aún no empieza") + " · los mínimos se escalan a los juegos jugados";
+        string when = (st.Phase == SeasonPhase.Regular ? left == 1 ? "Falta 1 jornada" : $"Faltan {left} jornadas" : "La temporada aún no empieza") + " · los mínimos se escalan a los juegos jugados";
         var panel = new PanelContainer();
         panel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 3, 6, 30, 20, 6));
         var inner = UiKit.VBox(8, UiKit.Label("LAS CARRERAS ARRANCAN EN LA J10", 38, Palette.Ink, Fonts.Display, HorizontalAlignment.Center),
@@ -427,21 +427,21 @@ public partial class PremiosScreen : VBoxContainer, IStagedBuild
             // The bottom row starts at board height minus the tallest card, and the middle row at
             // half of that. Both are floored at 0 when the board is shorter than a card.
             float inner = Math.Max(0, h - cardH), mid = inner / 2;
-            Place(_cards[Spot.CenterField], 0, 0);
-            Place(_cards[Spot.Catcher], (w - 480) / 2, 0);
+            Place(_cards[Spot.OF], 0, 0);
+            Place(_cards[Spot.C], (w - 480) / 2, 0);
             if (_legend is not null) Place(_legend, w - 262, 0);
             // The middle-row cards sit 14.7% of the width in from each side.
-            Place(_cards[Spot.RightField], w * 0.147f, mid);
-            Place(_cards[Spot.ThirdBase], w - 262 - w * 0.147f, mid);
-            Place(_cards[Spot.LeftField], 0, inner);
-            Place(_cards[Spot.Pitcher], (w - 262) / 2, inner);
-            Place(_cards[Spot.FirstBase], w - 262, inner);
+            Place(_cards[Spot.SS], w * 0.147f, mid);
+            Place(_cards[Spot.B2], w - 262 - w * 0.147f, mid);
+            Place(_cards[Spot.B3], 0, inner);
+            Place(_cards[Spot.DH], (w - 262) / 2, inner);
+            Place(_cards[Spot.B1], w - 262, inner);
             // Home plate is 40 px above the bottom edge. The whole field is drawn upward from
             // there.
             _home = new Vector2(w / 2, h - 40);
             // El diamante se dibuja sobre el home, abajo al centro.
             float side = MathF.Sqrt(0.5f) * 190 * 1.2f;
-            var first = _home + new Vector2(side, -side), second = _home + new Vector2(0, -2 * side), third = _home + new Vector2(-side, -side);
+            Vector2 first = _home + new Vector2(side, -side), second = _home + new Vector2(0, -2 * side), third = _home + new Vector2(-side, -side);
             _mound = _home + new Vector2(0, -side);
             _diamond = new[] { _home, first, second, third };
             _diamondLine = new[] { _home, first, second, third, _home };

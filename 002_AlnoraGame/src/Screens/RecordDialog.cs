@@ -117,7 +117,7 @@ public partial class RecordDialog : VBoxContainer, IStagedBuild
             {
                 var x = rows[i];
                 string when = Ledger.Sn(x.Season) +
-                              $" · {(x.Phase == GamePhase.Fin ? "Postemp." : $"J{x.Jornada}")}";
+                              $" · {(x.Phase == GamePhase.Playoff ? "Postemp." : $"J{x.Jornada}")}";
                 bool isTeam = GameStats.IsTeamStat(gs);
                 // Team stats pass player id -1, so Line draws no face and the name falls back to
                 // the club.
@@ -158,7 +158,7 @@ public partial class RecordDialog : VBoxContainer, IStagedBuild
         var row = UiKit.HBox(8, num);
         if(playerId >= 0)
         {
-            var face = new LedgerFace();
+            var face = new LedgerFace(32);
             // A player without a team card falls back to the user's team for the face; an unknown
             // player gets no team.
             face.Set(p != null ? t ?? _c.UserTeam : null, playerId);

@@ -31,13 +31,13 @@ public partial class RosterScreen : VBoxContainer
             Help.WithHelp(UiKit.Mono($"{roster.Count}/25 · {roster.Count(p => p.IsPitcher)} lanzadores · {roster.Count(p => !p.IsPitcher)} jugadores de posición · escala 1-20"), "roster"),
             UiKit.Spacer(),
             Help.WithHelp(UiKit.Label($"QUÍMICA: {PlayerSystems.ChemistryWord(chem).ToUpperInvariant()}", 16, Palette.Ink), "quimica"),
-            UiKit.Spacer(false, expandH: false, minWidth: 6),
+            UiKit.Spacer(false, false, 6),
             Help.WithHelp(UiKit.Mono($"Salarios {PlayerText.Cup(payroll)} · tope {PlayerText.Cup(team.Budget)}", 13,
                 payroll > team.Budget ? Palette.Red : Palette.InkSoft), "tope")));
 
         // Pestañas: Bateadores / Lanzadores. La de agentes libres solo en off-season.
-        bool offSeason = shell.Career.State.Phase is SeasonPhase.OffSeason or SeasonPhase.Resigning;
-        // Tab 2 exists only in the off-season or re-signing phase. Once the phase moves on, a
+        bool offSeason = shell.Career.State.Phase is SeasonPhase.Offseason;
+        // Tab 2 exists only in the off-season. Once the phase moves on, a
         // stale 2 falls back to batters instead of opening a tab that has no button.
         if (!offSeason && _tab == 2) _tab = 0;
         var tabBar = UiKit.HBox(6);
@@ -60,9 +60,9 @@ public partial class RosterScreen : VBoxContainer
             // The click only stores the index; the whole screen is rebuilt through shell.Refresh()
             // to show the new tab.
             b.Pressed += () => { _tab = idx; shell.Refresh(); };
-            // Only the free-agent tab gets the help marker. clickHelp: false so the click still
+            // Only the free-agent tab gets help, without the «?» mark, so the click still
             // switches tabs instead of opening help.
-            if (i == 2) Help.WithHelp(b, "agentes_libres", clickHelp: false);   // ⓘ con la explicación de la pestaña
+            if (i == 2) Help.WithHelp(b, "agentes_libres", false);   // ⓘ con la explicación de la pestaña
             tabBar.AddChild(b);
         }
         var tabWrap = new MarginContainer();
@@ -205,7 +205,7 @@ public partial class RosterScreen : VBoxContainer
         // Transparent, borderless panel: only the 3 px margin shows, giving padding around the
         // portrait with no frame.
         cell.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0f, 0f, 0f, 0f),
-            null, 0, margin: 3));
+            null, 0, 0, 3, 3));
         cell.AddChild(new Portrait(team, playerId, true, height));
         return cell;
     }
@@ -214,7 +214,7 @@ public partial class RosterScreen : VBoxContainer
     internal static Control PotentialPill(string g)
     {
         var pill = new PanelContainer();
-        pill.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, margin: 3));
+        pill.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, 3, 3));
         // Single-character grades get the larger font. Longer grades (such as two-character ones)
         // drop to 13 so they fit the 38 px column.
         pill.AddChild(UiKit.Label(g, g.Length > 1 ? 13 : 17, Palette.Card, Fonts.Display, HorizontalAlignment.Center));
@@ -243,10 +243,10 @@ public partial class RosterScreen : VBoxContainer
     internal static Control NameCell(Player p)
     {
         // Healthy players get plain text. Injured players get a red badge with the number of match
-        // days left; its help does not take the click, so clicking the row still opens the
+        // days left; its help has no «?» mark to take the click, so clicking the row still opens the
         // profile.
         if (!p.IsInjured) return RowTable.Text(p.FullName, 15);
         return UiKit.HBox(6, RowTable.Text(p.FullName, 15),
-            Help.WithHelp(UiKit.Label($"LES · {p.InjuredJornadas} J", 12, Palette.Red, Fonts.DisplayBold), "lesion", clickHelp: false));
+            Help.WithHelp(UiKit.Label($"LES · {p.InjuredJornadas} J", 12, Palette.Red, Fonts.DisplayBold), "lesion", false));
     }
 }

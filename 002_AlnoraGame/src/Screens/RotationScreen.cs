@@ -67,7 +67,7 @@ public partial class RotationScreen : VBoxContainer
             head.AddChild(UiKit.HBox(0,
                 UiKit.Label($"ABRIDOR {s + 1}", 15, Palette.Card, Fonts.Display),
                 UiKit.Spacer(true, false),
-                UiKit.Label(career.State.Phase <= SeasonPhase.Winter
+                UiKit.Label(career.State.Phase < SeasonPhase.Draft
                     ? (imminent ? "PRÓXIMO" : $"J{career.State.Jornada + cell}") : "",
                     13, Palette.Card, Fonts.DisplayBold)));
             content.AddChild(head);

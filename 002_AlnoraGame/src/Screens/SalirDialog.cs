@@ -70,7 +70,7 @@ public partial class SalirDialog : Control
 
         /// Volver queda a la izquierda, salir a la derecha.
         _stay = new InkTicket("Quedarme · Esc", 24);
-        _quit = new InkTicket("Salir · Enter", 24, onRed: true);
+        _quit = new InkTicket("Salir · Enter", 24, red: true);
         float ay = _card.Size.Y - hint + 20;
         // Buttons are right-aligned with 26 pixels of margin and 14 between them, quit placed
         // first because the stay position depends on its width.

@@ -84,7 +84,7 @@ public partial class SeasonAwardsScreen : VBoxContainer
     public static bool DueOnline(Shell shell)
     {
         Career career = shell.Career;
-        if (GameState.Online == null || career.State.Phase != SeasonPhase.EnRecesoInvierno)
+        if (GameState.Online == null || career.State.Phase != SeasonPhase.Offseason)
             return false;
         int season = career.State.SeasonNumber;
         // Seen stores the last season shown per key, so the check is "less than" rather than "not

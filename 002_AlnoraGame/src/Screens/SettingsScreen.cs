@@ -545,27 +545,27 @@ public partial class SettingsScreen : Control
             var title = _it.Title.ToUpperInvariant();
             // This is only an estimate of the tag width, with 24 of padding, used for fitting. The
             // tag itself is drawn 14 wider than its text, plus a 10 gap.
-            var tagW = _it.New ? fontD.GetStringSize("NUEVO", size: 13).X + 24 : 0;
+            var tagW = _it.New ? fontD.GetStringSize("NUEVO", fontSize: 13).X + 24 : 0;
             var ts = 34;
             // The title shrinks 2 points at a time, down to 22, until the title and its tag fit to
             // the left of the value box plus a 46-unit margin. At 22 it stops shrinking even if it
             // still does not fit.
-            while (ts > 22 && fontD.GetStringSize(title, size: ts).X + tagW > w.X - 26 - ValW - 46)
+            while (ts > 22 && fontD.GetStringSize(title, fontSize: ts).X + tagW > w.X - 26 - ValW - 46)
             {
                 ts -= 2; // el título cede en vez de invadir el cajón
             }
 
             var baseline = w.Y / 2 + ts * 0.36f;
-            DrawString(fontD, new Vector2(26, baseline), title, size: ts, modulate: Palette.Ink);
+            DrawString(fontD, new Vector2(26, baseline), title, fontSize: ts, modulate: Palette.Ink);
             // La etiqueta se sitúa tras el ancho real del título.
             if (_it.New)
             {
-                var len = fontD.GetStringSize(title, size: ts).X;
-                var nw = Fonts.Display.GetStringSize("NUEVO", size: 13).X + 14;
+                var len = fontD.GetStringSize(title, fontSize: ts).X;
+                var nw = Fonts.Display.GetStringSize("NUEVO", fontSize: 13).X + 14;
                 var tag = new Rect2(26 + len + 10, w.Y / 2 - 13, nw, 20);
                 DrawStyleBox(_tag, tag);
                 DrawString(Fonts.Display, new Vector2(tag.Position.X + 7, tag.Position.Y + 15), "NUEVO",
-                    size: 13, modulate: Palette.Card);
+                    fontSize: 13, modulate: Palette.Card);
             }
 
             var v = ValRect;
@@ -583,8 +583,8 @@ public partial class SettingsScreen : Control
                 DrawRect(new Rect2(v.End.X - 42, v.Position.Y + 3, 39, v.Size.Y - 6), band);
                 DrawRect(new Rect2(v.Position.X + 42, v.Position.Y, 3, v.Size.Y), Palette.Ink);
                 DrawRect(new Rect2(v.End.X - 45, v.Position.Y, 3, v.Size.Y), Palette.Ink);
-                DrawString(fontD, new Vector2(v.Position.X + 13, v.Position.Y + 34), "‹", size: 28, modulate: ink);
-                DrawString(fontD, new Vector2(v.End.X - 30, v.Position.Y + 34), "›", size: 28, modulate: ink);
+                DrawString(fontD, new Vector2(v.Position.X + 13, v.Position.Y + 34), "‹", fontSize: 28, modulate: ink);
+                DrawString(fontD, new Vector2(v.End.X - 30, v.Position.Y + 34), "›", fontSize: 28, modulate: ink);
                 // The index is clamped so a stored value outside the range still draws one of the
                 // options instead of throwing.
                 var txt = _it.Values[Math.Clamp(cur, 0, _it.Values.Length - 1)].ToUpperInvariant();
@@ -640,15 +640,15 @@ public partial class SettingsScreen : Control
             DrawPolyline([cir[0], cir[1], cir[2], cir[3], cir[0]], Palette.Ink, 3.5f * k * 1.3f, false);
             var fontK = Fonts.MonoSemi;
             var ks = (int)(26 * k * 1.3f);
-            var kw = fontK.GetStringSize(key, size: ks).X;
-            DrawString(fontK, c + new Vector2(-kw / 2f, ks * 0.36f), key, size: ks, modulate: Palette.Ink);
+            var kw = fontK.GetStringSize(key, fontSize: ks).X;
+            DrawString(fontK, c + new Vector2(-kw / 2f, ks * 0.36f), key, fontSize: ks, modulate: Palette.Ink);
             var fontD = Fonts.Spaced(Fonts.Display, 1);
             var lsPx = (int)(22 * k * 1.3f);
-            var lw = fontD.GetStringSize(label, size: lsPx).X;
+            var lw = fontD.GetStringSize(label, fontSize: lsPx).X;
             // HOME is labelled below its base and the other bases above, so its label does not
             // leave the diamond's area at the bottom.
             var lb = below ? (c.Y + r * 1.414f + lsPx + 2) : (c.Y - r * 1.414f - 6);
-            DrawString(fontD, new Vector2(c.X - lw / 2f, lb), label, size: lsPx, modulate: Palette.Red);
+            DrawString(fontD, new Vector2(c.X - lw / 2f, lb), label, fontSize: lsPx, modulate: Palette.Red);
         }
     }
 }

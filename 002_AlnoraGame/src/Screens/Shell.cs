@@ -97,7 +97,7 @@ public partial class Shell : HBoxContainer
         }
 
         // Fotos primero, jugadores durante el guardado posterior al partido.
-        _ = Portrait.PrimeAllMetaAsync();
+        Portrait.PrimeAllMetaAsync();
         AddChild(new StaffWarm());
 
         CardOpen.Bind(this);
@@ -496,7 +496,7 @@ public partial class Shell : HBoxContainer
         {
             Navigate("Liga");
             if (league.Commissioner)
-                SimIfAsync(() => league.Advance(AdvanceStep.StartSeason));
+                SimIfAsync(() => league.Advance(AdvanceStep.Fase));
             return;
         }
 
@@ -619,7 +619,7 @@ public partial class Shell : HBoxContainer
         var s = Career.State;
         var jornada = s.Phase switch
         {
-            SeasonPhase.RegularSeason => $"JORNADA {s.Jornada} / 90",
+            SeasonPhase.Regular => $"JORNADA {s.Jornada} / 90",
             SeasonPhase.Playoffs => $"POSTEMPORADA · J{s.Jornada - 90}",
             SeasonPhase.Offseason => "FIN DE TEMPORADA",
             SeasonPhase.Draft => "RECESO",
@@ -627,7 +627,7 @@ public partial class Shell : HBoxContainer
         };
         var phasePill = new PanelContainer();
         phasePill.AddThemeStyleboxOverride("panel",
-            ThemeFactory.BoxCached(Palette.Ink, cornerR: 4, padV: 5, padH: 12));
+            ThemeFactory.BoxCached(Palette.Ink, null, 0, 4, 12, 5));
         phasePill.AddChild(UiKit.Label(jornada, 16, Palette.OnInk, font: Fonts.DisplayBold));
         _top.AddChild(Help.WithHelp(phasePill, "jornadas"));
 
@@ -657,7 +657,7 @@ public partial class Shell : HBoxContainer
         if (_currentName != "Cambios")
             _simBar.AddChild(UiKit.Button("Ir a Cambios", () => Navigate("Cambios")));
         var adv = Help.WithHelp(
-            UiKit.PrimaryButton(Career.State.Phase == SeasonPhase.PreSeason ? "Iniciar temporada" : "Avanzar jornada", () => { }),
+            UiKit.PrimaryButton(Career.State.Phase == SeasonPhase.Preseason ? "Iniciar temporada" : "Avanzar jornada", () => { }),
             "roster");
         adv.Disabled = true;
         _simBar.AddChild(adv);
@@ -713,12 +713,12 @@ public partial class Shell : HBoxContainer
         var phase = Career!.State.Phase;
         // The roster lock applies only to phases that play games; pre-season checks it separately
         // below.
-        if ((phase == SeasonPhase.RegularSeason || phase == SeasonPhase.Playoffs)
+        if ((phase == SeasonPhase.Regular || phase == SeasonPhase.Playoffs)
             && RosterLock()) return;
 
         switch (phase)
         {
-            case SeasonPhase.RegularSeason:
+            case SeasonPhase.Regular:
                 if (Career.AllStarBreak)
                 {
                     var lbl = UiKit.Label(
@@ -734,7 +734,7 @@ public partial class Shell : HBoxContainer
                     lbl.TooltipText = lbl.Text;
                     _simBar.AddChild(lbl);
                     _simBar.AddChild(UiKit.Button("Ver convocados", () => AllStarScreen.Open(this, false)));
-                    _simBar.AddChild(SimAction(UiKit.Button("Simular", () => SimIf(() => AllStarScreen.Simulate(this)))));
+                    _simBar.AddChild(SimAction(UiKit.Button("Simular", () => SimIf(() => AllStarScreen.Simulate(this, null)))));
                     _simBar.AddChild(SimAction(UiKit.PrimaryButton("Jugar Juego de Estrellas", () => SimIf(() => AllStarScreen.Play(this)))));
                     break;
                 }
@@ -793,13 +793,13 @@ public partial class Shell : HBoxContainer
                 break;
             }
 
-            case SeasonPhase.PreSeason:
+            case SeasonPhase.Preseason:
                 var excess = Career.Sub23Excess;
                 if (excess > 0)
                 {
                     var lbl = Help.WithHelp(UiKit.Label(
                         $"Sub-23: {15 + excess}/15 · libera {excess} antes de iniciar la temporada.",
-                        16, Palette.Red, font: Fonts.BodySemi), "sub23_exceso", topLevel: true);
+                        16, Palette.Red, font: Fonts.BodySemi), "sub23_exceso");
                     _simBar.AddChild(lbl);
                     _simBar.AddChild(UiKit.Spacer());
                     if (_currentName != "Sub-23")
@@ -837,7 +837,7 @@ public partial class Shell : HBoxContainer
             : SimAction(UiKit.PrimaryButton("Marcar listo", () =>
                 SimIfAsync(() => league.SetReady(true))));
         if (ready) readyBtn.AddThemeColorOverride("font_color", Palette.Green);
-        _simBar.AddChild(Help.WithHelp(readyBtn, "listo", topLevel: true));
+        _simBar.AddChild(Help.WithHelp(readyBtn, "listo"));
 
         // ─── legibility: say what's missing / where the clock stands ───
         var phase = Career!.State.Phase;
@@ -857,13 +857,13 @@ public partial class Shell : HBoxContainer
         status.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         if (issues.Count > 0) status.TooltipText = string.Join("\n", issues);
         else Help.WithHelp(status, phase != SeasonPhase.Draft ? "listo"
-            : league.DraftClock != null ? "draft_vivo" : "mi_lista", topLevel: true);
+            : league.DraftClock != null ? "draft_vivo" : "mi_lista");
         _simBar.AddChild(status);
 
         if (!league.Commissioner)
         {
             _simBar.AddChild(Help.WithHelp(UiKit.Mono(
-                "Solo el comisionado puede avanzar la liga", 13), "comisionado", topLevel: true));
+                "Solo el comisionado puede avanzar la liga", 13), "comisionado"));
             return;
         }
 
@@ -887,12 +887,12 @@ public partial class Shell : HBoxContainer
 
         switch (phase)
         {
-            case SeasonPhase.RegularSeason:
-                _simBar.AddChild(StepBtn("Avanzar jornada ›", AdvanceStep.RegularJornada));
+            case SeasonPhase.Regular:
+                _simBar.AddChild(StepBtn("Avanzar jornada ›", AdvanceStep.Jornada));
                 break;
 
             case SeasonPhase.Playoffs:
-                _simBar.AddChild(StepBtn("Avanzar juego ›", AdvanceStep.PlayoffDay));
+                _simBar.AddChild(StepBtn("Avanzar juego ›", AdvanceStep.Jornada));
                 break;
 
             case SeasonPhase.Offseason:
@@ -911,12 +911,12 @@ public partial class Shell : HBoxContainer
                 }
                 _simBar.AddChild(StepBtn(Career!.State.Draft is { Done: true } ? "Cerrar draft ›"
                     : league.DraftClock != null ? "Ejecutar resto por listas"
-                    : "Ejecutar draft por listas", AdvanceStep.Draft,
+                    : "Ejecutar draft por listas", AdvanceStep.Fase,
                     league.DraftClock is null && Career.State.Draft is { Done: true }));
                 break;
 
-            case SeasonPhase.PreSeason:
-                _simBar.AddChild(StepBtn("Iniciar temporada ›", AdvanceStep.StartSeason, primary: true));
+            case SeasonPhase.Preseason:
+                _simBar.AddChild(StepBtn("Iniciar temporada ›", AdvanceStep.Fase, primary: true));
                 break;
         }
 
@@ -957,13 +957,13 @@ public partial class Shell : HBoxContainer
             DialogHideOnOk = true,
         };
         var body = UiKit.VBox(10);
-        var round = g.Phase == GamePhase.Playoffs ? "POSTEMPORADA"
-            : Fmt.Jornada(g.Jornada, SeasonPhase.RegularSeason).ToUpperInvariant();
+        var round = g.Phase == GamePhase.Playoff ? "POSTEMPORADA"
+            : Fmt.Jornada(g.Jornada, SeasonPhase.Regular).ToUpperInvariant();
         var rivalry = Rivalries.Level(Career!.State, g.HomeId, g.AwayId);
-        if (rivalry != RivalryLevel.None) round += " · " + Rivalries.Word(rivalry).ToUpperInvariant();
+        if (rivalry != RivalryLevel.Cordial) round += " · " + Rivalries.Word(rivalry).ToUpperInvariant();
         body.AddChild(new MatchupCard(
             away, home, round, $"{away.Abbr} @ {home.Abbr}",
-            $"Estadio {home.Ballpark}", maxW: 140).LinkTeams());
+            $"Estadio {home.Ballpark}").LinkTeams());
         body.AddChild(UiKit.Paragraph(
             "Juega el partido duelo a duelo (≈ 8–10 min) o simúlalo al instante con el mismo motor.",
             15));
@@ -1172,9 +1172,9 @@ public partial class Shell : HBoxContainer
     /// <summary>Header of a run, named after the command that started it.</summary>
     static string TabFor(SeasonPhase phase, int jornadas) =>
         jornadas == 1 ? "● SIMULANDO"
-        : phase == SeasonPhase.RegularSeason && jornadas == 999 ? "● HASTA FIN DE SERIE REGULAR"
-        : phase == SeasonPhase.RegularSeason && jornadas == 6 ? "● AVANZAR 6 JORNADAS"
-        : phase == SeasonPhase.RegularSeason ? "● AVANZAR SERIE"
+        : phase == SeasonPhase.Regular && jornadas == 999 ? "● HASTA FIN DE SERIE REGULAR"
+        : phase == SeasonPhase.Regular && jornadas == 6 ? "● AVANZAR 6 JORNADAS"
+        : phase == SeasonPhase.Regular ? "● AVANZAR SERIE"
         : phase == SeasonPhase.Playoffs && jornadas == 999 ? "● HASTA FIN DE POSTEMPORADA"
         : "● HASTA FIN DE SERIE";
 
@@ -1220,7 +1220,7 @@ public partial class Shell : HBoxContainer
         var left = run.Jornadas - run.Steps;
         // Outside the regular season the total is known only when exactly one day is left; during
         // it, the total is capped by the regular days still left.
-        _segTotal = career.State.Phase != SeasonPhase.RegularSeason
+        _segTotal = career.State.Phase != SeasonPhase.Regular
             ? (left == 1 ? 1 : null)
             : Math.Min(left, career.RegularJornadasLeft);
         _segRequested = left;
@@ -1309,7 +1309,7 @@ public partial class Shell : HBoxContainer
         {
             case RunStop.UserGame:
                 var g = run.StopGame!;
-                if (scene.IsOpen) scene.Pause(halting: true);
+                if (scene.IsOpen) scene.Pause(true);
                 Pregame(g,
                     play: () =>
                     {
@@ -1323,7 +1323,7 @@ public partial class Shell : HBoxContainer
                 if (QaPregame is { } how) QaAnswerPregame(how);
                 break;
 
-            case RunStop.AllStarBreak:
+            case RunStop.AllStar:
                 // The run stops after day 45; day 46 is played after the All-Star game.
                 const int paso = 46;
                 if (!scene.IsOpen)
@@ -1347,7 +1347,7 @@ public partial class Shell : HBoxContainer
                 // end" request, and the phase changed under it.
                 var stopped = run.Steps < run.Jornadas && run.Jornadas != 999
                     && Career!.State.Phase != run.Phase;
-                if (stopped && run.Phase == SeasonPhase.RegularSeason) EndPlate("SE DETUVO: FIN DE LA SERIE REGULAR", "Empieza la postemporada.");
+                if (stopped && run.Phase == SeasonPhase.Regular) EndPlate("SE DETUVO: FIN DE LA SERIE REGULAR", "Empieza la postemporada.");
                 else if (stopped) EndPlate("SE DETUVO: FIN DE LA POSTEMPORADA", "La temporada terminó.");
                 else EndPlate();
                 break;
@@ -1498,16 +1498,16 @@ public partial class Shell : HBoxContainer
             var top = hitters.OrderByDescending(kv => kv.Value.HR).ThenByDescending(kv => kv.Value.RBI).First();
             if (top.Value.HR > 0 && career.League.Players.TryGetValue(top.Key, out var p))
             {
-                var slot = new PortraitSlot(userTeam, p.Id, px: 64);
+                var slot = new PortraitSlot(userTeam, p.Id, true, 64);
                 gates.Add(slot);
                 s.Stars.Add(new SimSummary.Star(slot, null, p.FullName,
                     $"{QualeNix.Models.PositionInfo.Abbr(p.Position)} #{p.JerseyNumber}",
-                    $"{top.Value.HR} HR y {top.Value.RBI} CI en la tanda · {career.Stats.BattingFor(p.Id, last.Playoff ? QualeNix.Models.GamePhase.Playoffs : QualeNix.Models.GamePhase.Regular).HR} HR en la temporada"));
+                    $"{top.Value.HR} HR y {top.Value.RBI} CI en la tanda · {career.Stats.BattingFor(p.Id, last.Playoff ? QualeNix.Models.GamePhase.Playoff : QualeNix.Models.GamePhase.Regular).HR} HR en la temporada"));
             }
         }
         if (ace is { } a && career.League.Players.TryGetValue(a.Id, out var lan))
         {
-            var slot = new PortraitSlot(userTeam, lan.Id, px: 64);
+            var slot = new PortraitSlot(userTeam, lan.Id, true, 64);
             gates.Add(slot);
             s.Stars.Add(new SimSummary.Star(slot, null, lan.FullName,
                 $"LAN #{lan.JerseyNumber}",
@@ -1533,7 +1533,7 @@ public partial class Shell : HBoxContainer
         }
 
         if (gates.Count > 0)
-            s.Gate = new ArtGate(() => { foreach (var sl in gates) if (GodotObject.IsInstanceValid(sl)) sl.Fill(); }, childWaveSec: 1.5);
+            s.Gate = new ArtGate(() => { foreach (var sl in gates) if (GodotObject.IsInstanceValid(sl)) sl.Fill(); }, 1.5);
         return s;
     }
 

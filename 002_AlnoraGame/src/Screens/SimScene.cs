@@ -6,8 +6,6 @@ using Godot;
 using QualeNix.Models;
 using QualeNix.Online;
 using QualeNix.Season;
-using QualeNix.Tables;
-using Alnora.Game.Core;
 using Alnora.Game.Online;
 using Alnora.Game.Ui;
 using static Godot.Control;
@@ -546,7 +544,7 @@ public partial class SimScene : Control
     }
 
     private static readonly System.Collections.Generic.Dictionary<int, string> JLabels = new();
-    private static readonly CellMetrics Big = new(36, 46, 36, 10, 8, AllCaps: true);
+    private static readonly CellMetrics Big = new(36, 46, 36, 10, 8, Label: true);
 
     /// "J8", guardado para no interpolar en cada cuadro.
     private static string JLabel(int j) =>
@@ -693,7 +691,7 @@ public partial class SimScene : Control
         txt.AddChild(extra);
         txt.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         txt.Alignment = BoxContainer.AlignmentMode.End;
-        var slot = s.Slot ?? new LogoCell(s.Logo, 44, 56);
+        var slot = s.Slot ?? (Control)new LogoCell(s.Logo, 44, 56);
         var row = UiKit.HBox(12, slot, txt);
         row.CustomMinimumSize = new Vector2(0, 76f);
         return row;
@@ -873,7 +871,7 @@ public partial class SimScene : Control
             {
                 await Wait(main, 4.0);
                 GD.Print("QA sim: el comisionado avanza una jornada");
-                await linea.Advance(AdvanceStep.Advance);
+                await linea.Advance(AdvanceStep.Jornada);
             }
             bool llego = await Until(main, () => shell.QaCorner is { Visible: true }, 60);
             GD.Print($"QA sim: placa en la esquina {(llego ? "llegó" : "NO llegó")} · {GameState.Career?.State.Phase} J{GameState.Career?.State.Jornada}");
@@ -892,7 +890,7 @@ public partial class SimScene : Control
         }
         // Uses the user's game from the previous jornada, if there is one, as the day's own game.
         var g = c.State.Schedule.FirstOrDefault(x => x.Played && x.Jornada == c.State.Jornada - 1 && x.Involves(c.State.UserTeamId));
-        var plate = PlateDay.FromCopy(c, c.State.SeasonNumber, SeasonPhase.RegularSeason, c.State.Jornada - 1, g != null ? new HashSet<int> { g.Id } : null);
+        var plate = PlateDay.FromCopy(c, c.State.SeasonNumber, SeasonPhase.Regular, c.State.Jornada - 1, g != null ? new HashSet<int> { g.Id } : null);
         if (plate == null || GameState.Online == null)
         {
             GD.PushError("QA sim: sin jornada");

@@ -106,7 +106,7 @@ public partial class StaffDialog : VBoxContainer, Alnora.Game.Ui.IStagedBuild
         // The home origin suffix is left empty when there is no home record, and the province then
         // comes from HomeProvince.
         var origen = hk == null ? ""
-            : hk.Zone == QualeNix.Generation.ProvinceZone.West
+            : hk.Zone == Zone.Occidental
                 ? " · OCCIDENTAL" : " · ORIENTAL";
         col.AddChild(UiKit.Mono(
             $"{StaffPerks.RoleName(m.Role).ToUpperInvariant()} · DE {(hk?.Province ?? m.HomeProvince).ToUpperInvariant()}{origen}",
@@ -151,7 +151,7 @@ public partial class StaffDialog : VBoxContainer, Alnora.Game.Ui.IStagedBuild
 
         var baseP = StaffPerks.Def(m.Perk);
         col.AddChild(FichaParts.Card("Oficio · P1",
-            PerkBody(baseP.Name, baseP.Base), footer: UiKit.Mono("con el que llegó", 12)));
+            PerkBody(baseP.Name, baseP.Base), right: UiKit.Mono("con el que llegó", 12)));
 
         // Def is looked up twice for the same id, once for the name and once for the effect text.
         Control segundo = m.SecondPerk is { } p
@@ -255,7 +255,7 @@ public partial class StaffDialog : VBoxContainer, Alnora.Game.Ui.IStagedBuild
         col.SizeFlagsVertical = SizeFlags.ExpandFill;
 
         var field = Mine ? "su camino · se compra en el receso" : "su camino · solo lectura";
-        var card = FichaParts.Card("Árbol · La ceiba", col, footer: UiKit.Mono(field, 12));
+        var card = FichaParts.Card("Árbol · La ceiba", col, right: UiKit.Mono(field, 12));
         card.SizeFlagsVertical = SizeFlags.ExpandFill;
         return card;
     }
@@ -276,11 +276,11 @@ public partial class StaffDialog : VBoxContainer, Alnora.Game.Ui.IStagedBuild
     /// <summary>Un peldaño de su línea: tipo (rol o maestría), nombre y el efecto, en una fila.</summary>
     private static Control PathRow(int tier, StaffNodeDef def, StaffRole role)
     {
-        // The two wing sides are named by the role's own wing name, Legacy as Maestría and any
+        // The two wing sides are named by the role's own wing name, Maestria as Maestría and any
         // other side as Oficio.
-        var txt = def.Side is StaffSide.OperationsWing or StaffSide.MarketWing
+        var txt = def.Side is StaffSide.Left or StaffSide.Right
             ? StaffTree.SideName(role, def.Side)
-            : def.Side == StaffSide.Legacy ? "Maestría" : "Oficio";
+            : def.Side == StaffSide.Maestria ? "Maestría" : "Oficio";
         var nombre = UiKit.Label(def.Name, 15, Palette.Ink, Fonts.BodyBold);
         var efecto = UiKit.Label(def.Text, 12, Palette.InkSoft, Fonts.Body);
         // The effect line is cut with an ellipsis and shown in full in the tooltip. The small

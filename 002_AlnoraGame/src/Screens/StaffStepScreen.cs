@@ -18,7 +18,7 @@ namespace Alnora.Game.Screens;
 
 public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
 {
-    static readonly StyleBoxFlat YearOff = ThemeFactory.Box(Card, Ink, 2, 4, 0, 0, 0);
+    static readonly StyleBoxFlat YearOff = ThemeFactory.Box(Palette.Card, Ink, 2, 4, 0, 0, 0);
     static readonly StyleBoxFlat YearOn = ThemeFactory.Box(Ink, Ink, 2, 4, 0, 0, 0);
     static readonly StyleBoxFlat TabOff = TabStyle(false);
     static readonly StyleBoxFlat TabOn = TabStyle(true);
@@ -192,7 +192,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         col.SizeFlagsVertical = SizeFlags.ExpandFill;
 
         var who = HBox(10);
-        _cards[i].Slot = new StaffPortraitSlot(96f);
+        _cards[i].Slot = new StaffPortraitSlot(96f, false);
         // Retrato y apellido: cada uno abre la ficha del técnico.
         _cards[i].SlotLink = new CardLink(_cards[i].Slot)
         {
@@ -386,9 +386,9 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
             // The meter needs the node in the tree to animate; otherwise the value is set without
             // animation.
             k.Meter.Set(history.Ok ? f : null, IsInsideTree());
-            // Only a Complete band counts as signing; anything lower is described as going to the
+            // Only a Caliente band counts as signing; anything lower is described as going to the
             // market.
-            k.DialNote.Text = history.Band == TradeInterest.Complete ? "Firma si extiendes." : "Así no firma: se iría al mercado.";
+            k.DialNote.Text = history.Band == TradeInterest.Caliente ? "Firma si extiendes." : "Así no firma: se iría al mercado.";
         }
         var confirming = _d.ConfirmFire == m.Id;
         k.Confirm.Visible = confirming;
@@ -400,7 +400,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
     static void SetChip(RCard k, string text, bool red)
     {
         k.ChipText.Text = text;
-        k.ChipText.AddThemeColorOverride("font_color", red ? Card : Ink);
+        k.ChipText.AddThemeColorOverride("font_color", red ? Palette.Card : Ink);
         k.Chip.AddThemeStyleboxOverride("panel", red
             ? ThemeFactory.BoxCached(Red, Red, 1, 3, 6, 0, 0)
             : ThemeFactory.BoxCached(Paper, Ink, 1, 3, 6, 0, 0));
@@ -441,7 +441,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         }
         col.AddChild(phRow);
         _marketPanel = new PanelContainer().Expand(true, true);
-        var marketBox = ThemeFactory.Box(Card, Ink, 2, 6, 0, 0, 4);
+        var marketBox = ThemeFactory.Box(Palette.Card, Ink, 2, 6, 0, 0, 4);
         marketBox.CornerRadiusTopLeft = 0;
         _marketPanel.AddThemeStyleboxOverride("panel", marketBox);
         var box = VBox(0);
@@ -536,8 +536,8 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
     static string TabName(StaffRole r) => r switch
     {
         StaffRole.Director => "DIRECTOR",
-        StaffRole.Pitcheo => "PITCHEO",
-        StaffRole.Bateo => "BATEO",
+        StaffRole.CoachPitcheo => "PITCHEO",
+        StaffRole.CoachBateo => "BATEO",
         _ => "SCOUT"
     };
 
@@ -557,7 +557,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
             var on = sid == id;
             // Alternate rows are striped by the index stored with the row. The selected row uses
             // Highlight plus a 4px red left border.
-            box.BgColor = on ? Highlight : i % 2 == 1 ? RowAlt : Card;
+            box.BgColor = on ? Highlight : i % 2 == 1 ? RowAlt : Palette.Card;
             box.BorderColor = Red;
             box.BorderWidthLeft = on ? 4 : 0;
             var m = S.Get(sid);
@@ -642,9 +642,9 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         _offerQuote.Text = "«" + Quote(m, r.Band, _d.OfferYears, false) + "»";
         _offerQuote.AddThemeColorOverride("font_color", InkSoft);
         _offerMeter.Set(f, IsInsideTree());
-        // Sending needs at least the Possible band. Below that the quote is shown, but the button
+        // Sending needs at least the Interesado band. Below that the quote is shown, but the button
         // stays disabled.
-        _offerSend.Disabled = r.Band < TradeInterest.Possible;
+        _offerSend.Disabled = r.Band < TradeInterest.Interesado;
     }
 
     string Quote(StaffMember m, TradeInterest band, int years, bool extension)
@@ -661,12 +661,12 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         var big = char.ToUpperInvariant(len[0]) + len[1..];
         return band switch
         {
-            TradeInterest.Complete => extension
+            TradeInterest.Caliente => extension
                 ? big + " más. Me quedo."
                 : same
                     ? "En casa y con " + len + ": acepto."
                     : big + ". Así sí me mudo.",
-            TradeInterest.Possible => extension
+            TradeInterest.Interesado => extension
                 ? years < 3 ? "Así no firmo: quiero algo más largo." : "No me convence. Así, me voy al mercado."
                 : !zone && home != null
                     ? me.Province + " me queda lejos de " + home.Province + "."
@@ -840,7 +840,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
 
     static StyleBoxFlat MarketStyle(bool on)
     {
-        var box = ThemeFactory.Box(Card, on ? Red : Ink, on ? 3 : 2, 6, 0, 0, 4);
+        var box = ThemeFactory.Box(Palette.Card, on ? Red : Ink, on ? 3 : 2, 6, 0, 0, 4);
         box.CornerRadiusTopLeft = 0;
         return box;
     }
@@ -1068,7 +1068,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         await Sec(2);
         // The in-season pass only runs while the phase is before the off-season, then it sims
         // forward for up to four phases to reach the receso.
-        if (c.State.Phase is SeasonPhase.RegularSeason or SeasonPhase.Playoffs or SeasonPhase.Preseason or SeasonPhase.Draft)
+        if (c.State.Phase is SeasonPhase.Regular or SeasonPhase.Playoffs or SeasonPhase.Preseason or SeasonPhase.Draft)
         {
             await Frames("Staff (temporada)", () => shell.Navigate("Staff"));
             await Sec(1);
@@ -1099,7 +1099,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         // El receso necesita un contrato que venza.
         if (!league.Of(me).Any(m => m.Expiring))
         {
-            var forced = league.Holder(me, StaffRole.Pitcheo);
+            var forced = league.Holder(me, StaffRole.CoachPitcheo);
             if (forced != null)
             {
                 forced.ContractSeasons = 0;
@@ -1108,10 +1108,10 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         }
         var exp = league.Of(me).First(m => m.Expiring);
         // Picks the first market coach of the expiring role, together with the fewest seasons that
-        // reach at least Possible; y = 0 means nobody qualifies.
+        // reach at least Interesado; y = 0 means nobody qualifies.
         var offer = StaffSystem.Step(c, me).Market.Where(m => m.Role == exp.Role)
             .Select(m => (m, y: Enumerable.Range(1, 3).FirstOrDefault(
-                y => StaffSystem.Opinion(c, me, m.Id, y).Band >= TradeInterest.Possible)))
+                y => StaffSystem.Opinion(c, me, m.Id, y).Band >= TradeInterest.Interesado)))
             .FirstOrDefault(x => x.y > 0);
         if (offer.m != null)
         {
@@ -1214,7 +1214,7 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         // Las compras del maestro van por el Core, no por el teclado.
         for (var i = 0; i < 12 && maestro.Tier < 9; i++)
         {
-            var node = StaffTree.Next(maestro, i % 2 == 0 ? StaffSide.Ofensivo : StaffSide.Defensivo);
+            var node = StaffTree.Next(maestro, i % 2 == 0 ? StaffSide.Left : StaffSide.Right);
             var b = StaffSystem.BuyNode(c, me, maestro.Id, node);
             if (!b.Ok) { GD.Print($"qa-staff: no compra {node}: {b.Error}"); break; }
         }

@@ -307,7 +307,7 @@ public partial class StaffTreeView : Godot.Control
             if (m == null) { if (_faces[r] != null) _faces[r].Visible = false; continue; }
             if (_faces[r] == null)
             {
-                _faces[r] = new StaffPortraitSlot(92);
+                _faces[r] = new StaffPortraitSlot(92, false);
                 _faceBox.AddChild(_faces[r]);
                 _faces[r].Visible = false;
             }
@@ -351,7 +351,7 @@ public partial class StaffTreeView : Godot.Control
     // Si `fromGlobal` viene, se abre parado sobre ese rectángulo de la pantalla y
     // se agranda hasta su lugar, y al cerrar encoge de vuelta hacia acá. Si no
     // viene, nace ENTERO en su lugar.
-    public void Open(int role, Rect2? fromGlobal)
+    public void Open(int role, Rect2? fromGlobal = null)
     {
         EnsureBuilt();
         // Vista perezosa: el staff se relee al abrir.
@@ -365,7 +365,7 @@ public partial class StaffTreeView : Godot.Control
         }
         IsOpen = true; _d.TreeOpen = true; Visible = true;
         Follow();
-        _foot.SetMsg("");
+        _foot.SetMsg("", Palette.Ink);
         SwitchTo(role, swap: false, keep: _d.TreeNode);
         // The zoom needs a size to compute its scale ratio. Before the first layout, the view
         // opens full-size without animating.
@@ -434,7 +434,7 @@ public partial class StaffTreeView : Godot.Control
 
     // ---------------------------------------------------------------- Lógica
     // CADA rol tiene su propio staff y su propio árbol: cambiar de tab cambia TODO.
-    private void SwitchTo(int role, bool swap, StaffNodeId keep = StaffNodeId.Nada)
+    private void SwitchTo(int role, bool swap, StaffNodeId keep = StaffNodeId.None)
     {
         if (!Has(role)) return;
         bool same = role == _tab;
@@ -447,7 +447,7 @@ public partial class StaffTreeView : Godot.Control
 
         // El foco se queda en el nodo del que venías si todavía existe; si no, en
         // el mejor para empezar.
-        int fi = keep != StaffNodeId.Nada ? _canvas.Find(keep) : -1;
+        int fi = keep != StaffNodeId.None ? _canvas.Find(keep) : -1;
         if (fi < 0) fi = DefaultFocus();
         // Clearing focus first makes SetFocus treat the next call as a fresh focus, even when the
         // index is the same.
@@ -457,7 +457,7 @@ public partial class StaffTreeView : Godot.Control
 
         _tabs.SetTab(role);
         ShowFace();
-        _foot.SetMsg("");
+        _foot.SetMsg("", Palette.Ink);
         UpdatePanel();
         // swap=false al abrir: el barrido sólo corre al cambiar de tab.
         if (swap && !same)
@@ -554,7 +554,7 @@ public partial class StaffTreeView : Godot.Control
     private string Because(StaffMember m, StaffTreeCanvas.Slot s)
     {
         StaffNodeDef d = StaffTree.Def(s.Id);
-        int avail = 0; StaffNodeId takenId = StaffNodeId.Nada;
+        int avail = 0; StaffNodeId takenId = StaffNodeId.None;
         for (int r = 0; r < _canvas.RowCount(s.Tier); r++)
         {
             var sl = _canvas.S[_canvas.RowSlot(s.Tier, r)];
@@ -588,7 +588,7 @@ public partial class StaffTreeView : Godot.Control
                 }
                 return "Antes: " + string.Join(" o ", ways) + also + ".";
             case TreeNodeState.Closed:
-                if (takenId != StaffNodeId.Nada)
+                if (takenId != StaffNodeId.None)
                     return $"En P{s.Tier} elegiste {StaffTree.Def(takenId).Name}.";
                 if (d.Side == StaffSide.Maestria && d.Perk is { } pk)
                     return "Es la Maestría de " + StaffTree.Def(StaffTree.OficioOf(pk)).Name
@@ -660,7 +660,7 @@ public partial class StaffTreeView : Godot.Control
         if (i < 0 || i == _canvas.Focus) return;
         _canvas.SetFocus(i, true);
         _d.TreeNode = _canvas.S[i].Id;
-        _foot.SetMsg(""); // el resultado de una compra no aguanta al movimiento
+        _foot.SetMsg("", Palette.Ink); // el resultado de una compra no aguanta al movimiento
         UpdatePanel();
         SetProcess(true);
     }
@@ -739,7 +739,7 @@ public partial class StaffTreeView : Godot.Control
                 string err = _buy(m, s.Id);
                 // A non-null string means the purchase was refused. Its text stays in the footer
                 // until something replaces it.
-                if (err != null) { _foot.SetMsg(err); _msgUntil = double.MaxValue; Nudge(); break; }
+                if (err != null) { _foot.SetMsg(err, Palette.Red); _msgUntil = double.MaxValue; Nudge(); break; }
                 // El handler movió el staff de la liga: la copia de acá se pone
                 // al día con la compra.
                 _staff[_tab] = _career().League.Staff?.Holder(Me, (StaffRole)_tab) ?? m;
@@ -763,7 +763,7 @@ public partial class StaffTreeView : Godot.Control
         // settled. A message set while an animation is still playing stays up until that animation
         // ends.
         if (_msgUntil > 0 && now >= _msgUntil && _canvas.Eased() >= 1f - 1e-4f)
-        { _msgUntil = 0; _foot.SetMsg(""); }
+        { _msgUntil = 0; _foot.SetMsg("", Palette.Ink); }
         if (_zoom != 0)
         {
             // Example: closing with QaSlow at 1 gives total = 130 / 1000 × 1000 = 130 ms, because
@@ -772,7 +772,7 @@ public partial class StaffTreeView : Godot.Control
             // QaInstant jumps straight to the end state. The Min keeps t at or below 1 when a
             // frame arrives late.
             float t = StaffTreeCanvas.QaInstant ? 1f : Mathf.Min(1f, (float)(now - _zT0) / total);
-            ApplyZoom((_zoom == 1 ? CrispEase : Ease.OutCubic).At(t));
+            ApplyZoom((_zoom == 1 ? CrispEase : Ease.OutCubic).Y(t));
             // A close only hides the view at the end of its own animation. An open simply drops
             // back to the still mode.
             if (t >= 1f) { if (_zoom == 2) Finish(); else _zoom = 0; }

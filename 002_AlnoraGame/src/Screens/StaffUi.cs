@@ -21,15 +21,15 @@ public static class StaffUi
 	/// <summary>
 	/// Built once and shared; the focused card swaps to a thicker red border and a deeper shadow.
 	/// </summary>
-	private static readonly StyleBoxFlat CardN = ThemeFactory.Box(Palette.Card, border: Palette.Ink, width: 2, radius: 6, padX: 0, padY: 0, shadow: 4);
-	private static readonly StyleBoxFlat CardF = ThemeFactory.Box(Palette.Card, border: Palette.Red, width: 3, radius: 6, padX: 0, padY: 0, shadow: 6);
+	private static readonly StyleBoxFlat CardN = ThemeFactory.Box(Palette.Card, Palette.Ink, 2, 6, 0, 0, 4);
+	private static readonly StyleBoxFlat CardF = ThemeFactory.Box(Palette.Card, Palette.Red, 3, 6, 0, 0, 6);
 
 	public static StyleBoxFlat CardStyle(bool focused) => focused ? CardF : CardN;
 
 	public static PanelContainer Panel(Control content, int padH = 14, int padV = 12)
 	{
 		var panel = new PanelContainer();
-		panel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, width: 2, radius: 6, padX: padH, padY: padV, shadow: 4));
+		panel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 6, padH, padV, 4));
 		panel.AddChild(content);
 		return panel;
 	}
@@ -65,7 +65,7 @@ public static class StaffUi
 	public static PanelContainer Chip(string text, Color bg, Color border, Color fg, int size = 12)
 	{
 		var chip = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-		chip.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(bg, border, width: 1, radius: 3, padX: 6, padY: 0));
+		chip.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(bg, border, 1, 3, 6, 0));
 		chip.AddChild(UiKit.Label(text, size, fg, Fonts.Mono));
 		chip.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
 		chip.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
@@ -82,9 +82,9 @@ public static class StaffUi
 		LeagueData.Provinces.FirstOrDefault(p => p.Abbr == m.HomeProvince);
 
 	/// <summary>
-	/// Any zone other than Occident is shown as Oriente.
+	/// Any zone other than Occidental is shown as Oriente.
 	/// </summary>
-	public static string ZoneShort(Zone z) => z == Zone.Occident ? "Occ." : "Or.";
+	public static string ZoneShort(Zone z) => z == Zone.Occidental ? "Occ." : "Or.";
 
 	/// <summary>"Córdoba · Occ." — the province and its zone, the
 	/// abbreviation only the fallback.</summary>
@@ -133,9 +133,9 @@ public static class StaffUi
 
 	public static Color WordColor(TradeInterest band) => band switch
 	{
-		TradeInterest.Hot => TradeMeter.Hot,
-		TradeInterest.Warm => TradeMeter.Warm,
-		TradeInterest.Cold => TradeMeter.Cold,
+		TradeInterest.Caliente => TradeMeter.Hot,
+		TradeInterest.Tibio => TradeMeter.Warm,
+		TradeInterest.Frio => TradeMeter.Cold,
 		_ => Palette.InkSoft,
 	};
 
@@ -144,8 +144,8 @@ public static class StaffUi
 	/// <summary>Points a goal earns: one when met, two when beaten.</summary>
 	public static int Points(GoalResult r) => r switch
 	{
-		GoalResult.Met => 1,
-		GoalResult.Beat => 2,
+		GoalResult.Cumplida => 1,
+		GoalResult.Superada => 2,
 		_ => 0,
 	};
 
@@ -169,14 +169,14 @@ public static class StaffUi
 
 		string status = result switch
 		{
-			GoalResult.Met => "CUMPLIDA · +1",
-			GoalResult.Beat => "SUPERADA · +2",
+			GoalResult.Cumplida => "CUMPLIDA · +1",
+			GoalResult.Superada => "SUPERADA · +2",
 			_ => settled ? "NO CUMPLIDA · +0" : "EN CAMINO",
 		};
 		Color color = result switch
 		{
-			GoalResult.Met => Palette.Ink,
-			GoalResult.Beat => Palette.Green,
+			GoalResult.Cumplida => Palette.Ink,
+			GoalResult.Superada => Palette.Green,
 			_ => settled ? Palette.Muted : TradeMeter.Warm,
 		};
 

@@ -36,15 +36,15 @@ public partial class StandingsScreen : VBoxContainer
             topFour[zone] = standings.Take(4).ToList();
             var block = UiKit.Expand(UiKit.VBox());
             block.AddChild(RedTag(zone == Zone.Occidental ? "ZONA OCCIDENTAL" : "ZONA ORIENTAL"));
-            var table = new RowTable(new RowTable.Col("#", 26, HorizontalAlignment.Left), new RowTable.Col("Equipo", 112, HorizontalAlignment.Center), new RowTable.Col("G", 34), new RowTable.Col("P", 34), new RowTable.Col("AVE", 52, Style: "tabla"), new RowTable.Col("DIF", 42, Style: "tabla"), new RowTable.Col("Racha", 50, Style: "tabla"), new RowTable.Col("U10", 44, Style: "tabla"), new RowTable.Col("Casa", 50, StretchLast: true));
+            var table = new RowTable(new RowTable.Col("#", 26, HorizontalAlignment.Left), new RowTable.Col("Equipo", 112, HorizontalAlignment.Center), new RowTable.Col("G", 34), new RowTable.Col("P", 34), new RowTable.Col("AVE", 52, tip: "tabla"), new RowTable.Col("DIF", 42, tip: "tabla"), new RowTable.Col("Racha", 50, tip: "tabla"), new RowTable.Col("U10", 44, tip: "tabla"), new RowTable.Col("Casa", 50, expand: true));
             foreach (var r in standings)
             {
                 var card = table.AddRow(54, new Control[] {
                     RowTable.Big(r.Rank.ToString()),
                     CardLink.Wrap(new LogoCell(r.Team.Abbr, 54, 112), CardRef.Team(r.Team.Id)),
                     RowTable.Mono(r.W.ToString()), RowTable.Mono(r.L.ToString()),
-                    RowTable.Mono(Fmt.Pct(r.Pct), strong: true), RowTable.Mono(Fmt.GB(r.GB)),
-                    RowTable.Mono(r.Streak, 14, r.Streak.StartsWith("G") ? Palette.Green : Palette.Red, strong: true),
+                    RowTable.Mono(Fmt.Pct(r.Pct), bold: true), RowTable.Mono(Fmt.GB(r.GB)),
+                    RowTable.Mono(r.Streak, 14, r.Streak.StartsWith("G") ? Palette.Green : Palette.Red, bold: true),
                     RowTable.Mono(r.Last10), RowTable.Mono($"{r.HomeW}-{r.HomeL}") },
                     r.Team.Id == career.State.UserTeamId);
                 // Rank, not list position, decides the rule, so the red line follows whichever row
@@ -82,8 +82,8 @@ public partial class StandingsScreen : VBoxContainer
         var frame = new Control { CustomMinimumSize = new Vector2(0, 72), ClipContents = true };
         // Each bleed fills half the frame: anchors 0–0.5 for the high seed and 0.5–1 for the low
         // seed, and ClipContents on the frame cuts what bleeds past.
-        var bleedA = new BleedPanel(high); bleedA.SetAnchorsPreset(Control.LayoutPreset.LeftWide); bleedA.AnchorRight = 0.5f;
-        var bleedB = new BleedPanel(low, right: true); bleedB.SetAnchorsPreset(Control.LayoutPreset.RightWide); bleedB.AnchorLeft = 0.5f;
+        var bleedA = new BleedPanel(high, false); bleedA.SetAnchorsPreset(Control.LayoutPreset.LeftWide); bleedA.AnchorRight = 0.5f;
+        var bleedB = new BleedPanel(low, true); bleedB.SetAnchorsPreset(Control.LayoutPreset.RightWide); bleedB.AnchorLeft = 0.5f;
         frame.AddChild(bleedA); frame.AddChild(bleedB);
         CardLink.WrapInPlace(bleedA, CardRef.Team(high.Id)); CardLink.WrapInPlace(bleedB, CardRef.Team(low.Id));
         // Ignore lets clicks pass through the centered seed plate to the card links underneath.
@@ -132,7 +132,7 @@ public partial class StandingsScreen : VBoxContainer
             var champ = career.League.Team(ch);
             AddChild(new MatchupCard(career.League.Team(career.State.RunnerUpId!.Value), champ,
                 "CAMPEÓN NACIONAL", champ.Abbr, $"{career.State.SeasonNumber} SERIE NACIONAL", height: 130,
-                bandColor: Palette.Gold).LinkTeams());
+                tabColor: Palette.Gold).LinkTeams());
         }
     }
 
@@ -140,10 +140,10 @@ public partial class StandingsScreen : VBoxContainer
     {
         // Postseason lines are stored per key that includes team and phase; grouping by player
         // sums them, and the team shown is the one on the last entry of the group.
-        var batters = c.Stats.Batting.Where(kv => kv.Key.Phase == GamePhase.Postseason)
+        var batters = c.Stats.Batting.Where(kv => kv.Key.Phase == GamePhase.Playoff)
             .GroupBy(kv => kv.Key.PlayerId)
             .Select(g => { var sum = new BattingLine(); foreach (var kv in g) sum.Add(kv.Value); return (player: g.Key, team: g.Last().Key.TeamId, line: sum); }).ToList();
-        var pitchers = c.Stats.Pitching.Where(kv => kv.Key.Phase == GamePhase.Postseason)
+        var pitchers = c.Stats.Pitching.Where(kv => kv.Key.Phase == GamePhase.Playoff)
             .GroupBy(kv => kv.Key.PlayerId)
             .Select(g => { var sum = new PitchingLine(); foreach (var kv in g) sum.Add(kv.Value); return (player: g.Key, team: g.Last().Key.TeamId, line: sum); }).ToList();
         var root = UiKit.VBox();
@@ -155,9 +155,9 @@ public partial class StandingsScreen : VBoxContainer
         grid.AddThemeConstantOverride("h_separation", 14); grid.AddThemeConstantOverride("v_separation", 10);
         void Bat(string cat, (int player, int team, BattingLine line) b, string val)
         {
-            var table = new RowTable(new RowTable.Col(cat, 260, Align: HorizontalAlignment.Left, StretchLast: true), new RowTable.Col("", 70));
+            var table = new RowTable(new RowTable.Col(cat, 260, align: HorizontalAlignment.Left, expand: true), new RowTable.Col("", 70));
             var team = c.League.Team(b.team);
-            table.AddRow(56, new Control[] { RowTable.Player(team, b.player, c.League.Player(b.player).ShortName, team.Province),
+            table.AddRow(56, new Control[] { RowTable.Player(team, b.player, c.League.Player(b.player).ShortName, team.Province, 52),
                 RowTable.Big(val) }, b.team == c.State.UserTeamId);
             grid.AddChild(UiKit.Expand(table));
         }
@@ -176,9 +176,9 @@ public partial class StandingsScreen : VBoxContainer
         {
             void Pit(string cat, (int player, int team, PitchingLine p) m, string val)
             {
-                var table = new RowTable(new RowTable.Col(cat, 260, Align: HorizontalAlignment.Left, StretchLast: true), new RowTable.Col("", 70));
+                var table = new RowTable(new RowTable.Col(cat, 260, align: HorizontalAlignment.Left, expand: true), new RowTable.Col("", 70));
                 var team = c.League.Team(m.team);
-                table.AddRow(56, new Control[] { RowTable.Player(team, m.player, c.League.Player(m.player).ShortName, team.Province),
+                table.AddRow(56, new Control[] { RowTable.Player(team, m.player, c.League.Player(m.player).ShortName, team.Province, 52),
                     RowTable.Big(val) }, m.team == c.State.UserTeamId);
                 grid.AddChild(UiKit.Expand(table));
             }

@@ -72,13 +72,13 @@ public partial class StatsScreen : VBoxContainer, IStagedBuild
     }
 
     /// <summary>Una tarjeta de líder. La cabecera (título + récord) va dentro del panel coloreado.</summary>
-    private IEnumerable<bool> LeaderCard<T>(string title, string stat, bool pitching, IEnumerable<(Core.Models.Player P, int Team, T L)> top, Func<T, double> key, Func<T, string> fmt, bool asc = false)
+    private IEnumerable<bool> LeaderCard<T>(string title, string stat, bool pitching, IEnumerable<(QualeNix.Models.Player P, int Team, T L)> top, Func<T, double> key, Func<T, string> fmt, bool asc = false)
     {
         // Record links exist only for the regular season; in postseason mode the card header links
         // to nothing.
         CardRef? rec = _playoffs ? null : CardRef.Record(stat, pitching, RecordBoard.Season, _teamFilter);
 
-        var top5 = new List<(Core.Models.Player P, int Team, T L)>(6); // inserción ordenada: solo se guardan los 5 primeros
+        var top5 = new List<(QualeNix.Models.Player P, int Team, T L)>(6); // inserción ordenada: solo se guardan los 5 primeros
         foreach (var x in top)
         {
             double k = key(x.L); int i = top5.Count;
@@ -170,7 +170,7 @@ public partial class StatsScreen : VBoxContainer, IStagedBuild
     /// <summary>Construye la pantalla por pasos, un trozo por cuadro.</summary>
     private IEnumerable<bool> BuildSteps()
     {
-        var phase = _playoffs ? GamePhase.Postseason : GamePhase.Regular;
+        var phase = _playoffs ? GamePhase.Playoff : GamePhase.Regular;
         // Qualification uses the most regular-season games played by any team, even in postseason
         // mode or with a team filter. An empty league gives 0.
         int teamGames = _c.League.Teams.Select(t => _c.State.Schedule.Count(g =>

@@ -10,7 +10,6 @@ using QualeNix.Season;
 using QualeNix.Staff;
 using QualeNix.Persistence;
 using Alnora.Game.Ui;
-using StaffUi = Alnora.Game.Ui.StaffUi;
 using static Alnora.Game.Ui.UiKit;
 using static Alnora.Game.Ui.FichaParts;
 using Ledger = Alnora.Game.Ui.Ledger;
@@ -77,7 +76,7 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
         var left = VBox(10);
         left.CustomMinimumSize = new Vector2(590, 0);
         left.SizeFlagsVertical = SizeFlags.ExpandFill;
-        var right = Expand(VBox(10));
+        var right = UiKit.Expand(VBox(10));
         body.AddChild(left);
         body.AddChild(right);
         AddChild(body);
@@ -133,7 +132,7 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
         var titleRow = HBox(10, Title(t.Province));
         if (t.Id == _c.State.UserTeamId) titleRow.AddChild(Tag("TU EQUIPO", Palette.Ink, Palette.OnInk));
         info.AddChild(titleRow);
-        info.AddChild(Mono($"ZONA {(t.Zone == Zone.WestOccidental ? "OCCIDENTAL" : "ORIENTAL")} · ESTADIO {t.Ballpark.ToUpperInvariant()}", 14, Palette.Red));
+        info.AddChild(Mono($"ZONA {(t.Zone == Zone.Occidental ? "OCCIDENTAL" : "ORIENTAL")} · ESTADIO {t.Ballpark.ToUpperInvariant()}", 14, Palette.Red));
         info.AddChild(Label(t.Nickname.ToUpperInvariant(), 18, Palette.Red, Fonts.DisplayBold, HorizontalAlignment.Left));
 
         var stats = HBox(8);
@@ -189,7 +188,7 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
         var sub = Label($"{who} · {p.Age(_c.State.Year)} años", 11, Palette.InkSoft, Fonts.Mono);
         // Sin expandir la columna el ancho natural de la etiqueta (nombre y subtítulo) se imponía a todo el
         // renglón en vez de quedarse con su flex: la columna entraba fuera de la tarjeta (Fase 5c).
-        var whoCol = Expand(VBox(-3, name, sub));
+        var whoCol = UiKit.Expand(VBox(-3, name, sub));
         whoCol.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         var seasonLine = Label(SeasonLine(p), 12, Palette.Ink, Fonts.Mono, HorizontalAlignment.Right);
         seasonLine.CustomMinimumSize = new Vector2(170, 0);
@@ -204,12 +203,12 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
     {
         if (p.IsPitcher)
         {
-            var l = _c.Stats.PitchingFor(p.Id, GamePhase.RegularSeason);
+            var l = _c.Stats.PitchingFor(p.Id, GamePhase.Regular);
             // A pitcher with no outs has no ERA to show, so the line is a dash instead of a ratio
             // with zero innings.
             return l.Outs > 0 ? $"{l.W}-{l.L} · {l.Era:0.00} PCL · {l.SO} K" : "—";
         }
-        var b = _c.Stats.BattingFor(p.Id, GamePhase.RegularSeason);
+        var b = _c.Stats.BattingFor(p.Id, GamePhase.Regular);
         // A batter with no at-bats shows a dash instead of an average over zero at-bats.
         return b.AB > 0 ? $"{b.Avg.ToString(".000")} · {b.HR} HR · {b.RBI} CI" : "—";
     }
@@ -236,7 +235,7 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
             inner.AddChild(logo);
             // Todo el cuadro es el enlace a la anotación: la celda ignora el ratón y el clic lo recoge el enlace.
             inner.AddChild(Label($"{(won ? "G" : "P")} {mine}-{theirs}", 17, won ? Palette.Ink : Palette.Red, Fonts.Display, HorizontalAlignment.Center));
-            inner.AddChild(Label((home ? "vs" : "en") + " · " + (g.Phase == GamePhase.Playoffs ? "PO" : $"J{g.Jornada}"), 11, Palette.InkSoft, Fonts.Mono, HorizontalAlignment.Center));
+            inner.AddChild(Label((home ? "vs" : "en") + " · " + (g.Phase == GamePhase.Playoff ? "PO" : $"J{g.Jornada}"), 11, Palette.InkSoft, Fonts.Mono, HorizontalAlignment.Center));
             box.AddChild(inner);
             row.AddChild(CardLink.Wrap(box, CardRef.Game(g.Id)));
         }
@@ -394,7 +393,7 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
             var pill = Ledger.Pill(out var pillLabel);
             Ledger.SetPill(pill, pillLabel, HistoryScreen.ResultWord(r.Playoff), (int)r.Playoff);
             _histBody.AddChild(HBox(10, Label(Ledger.Sn(r.Season), 15, Palette.Ink, Fonts.Display), Label($"{r.W}-{r.L}", 14, Palette.Ink, Fonts.Mono),
-                Label(Fmt.Ordinal(r.ZoneRank) + " " + Alnora.Game.Ui.StaffUi.ZoneShort(r.Zone), 12, Palette.InkSoft, Fonts.Mono), Spacer(), pill));
+                Label(Fmt.Ordinal(r.ZoneRank) + " " + StaffUi.ZoneShort(r.Zone), 12, Palette.InkSoft, Fonts.Mono), Spacer(), pill));
         }
     }
 

@@ -4,8 +4,10 @@ using System.Linq;
 using Godot;
 using QualeNix.Development;
 using QualeNix.Models;
+using Pos = QualeNix.Models.Position;
 using QualeNix.Season;
 using QualeNix.Online;
+using QualeNix.Trade;
 using QualeNix.Util;
 using Alnora.Game.Ui;
 
@@ -34,13 +36,13 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
         _ask.Text = "¿QUÉ OPINA " + theirs.Province.ToUpperInvariant() + "?";
         // With no interest band the meter is given null rather than a ratio, so it shows no
         // reading instead of a misleading zero.
-        _meter.Set(eval.Band != TradeInterest.None ? eval.Ratio : null, animate);
+        _meter.Set(eval.Band != TradeInterest.Ninguno ? eval.Ratio : null, animate);
         _word.Text = Trades.BandWord(eval.Band).ToUpperInvariant();
         _word.AddThemeColorOverride("font_color", eval.Band switch
         {
-            TradeInterest.Hot => TradeMeter.Hot,
-            TradeInterest.Warm => TradeMeter.Warm,
-            TradeInterest.Cold => TradeMeter.Cold,
+            TradeInterest.Caliente => TradeMeter.Hot,
+            TradeInterest.Tibio => TradeMeter.Warm,
+            TradeInterest.Frio => TradeMeter.Cold,
             _ => Palette.InkSoft,
         });
 
@@ -48,19 +50,27 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
         CardLink.Point(_who, CardRef.Team(_rival));
 
         var level = Rivalries.Level(C.State, Me, _rival);
-        _rivalTag.Visible = level != RivalryLevel.None;
+        _rivalTag.Visible = level != RivalryLevel.Cordial;
         _rivalText.Text = "RIVALIDAD " + Rivalries.Word(level).ToUpperInvariant();
         _rivalTag.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(level switch
         {
-            RivalryLevel.Heated => TradeMeter.Warm,
-            RivalryLevel.Fierce => Palette.Red,
+            RivalryLevel.Encendida => TradeMeter.Warm,
+            RivalryLevel.Clasico => Palette.Red,
             _ => Palette.InkSoft,
         }, null, 0, 3, 8, 1, 0));
 
         _quote.Text = "«" + eval.Phrase + "»";
+        UpdateSides(eval.Check, eval.CanPropose);
+    }
 
-        int giveCost = _give.Sum(p => Trades.Salary(C, p));
-        int getCost = _get.Sum(p => Trades.Salary(C, p));
+    /// <summary>Lo que los dos tickets comparten, el de un club de la IA y el de un gerente: los
+    /// dos lados con sus piezas, las nóminas contra el tope, los avisos y «Proponer cambio».</summary>
+    private void UpdateSides(TradeCheck check, bool canPropose)
+    {
+        var mine = C.League.Team(Me);
+        var theirs = C.League.Team(_rival);
+        int giveCost = _give.Sum(p => Trades.Salary(C.League, p));
+        int getCost = _get.Sum(p => Trades.Salary(C.League, p));
         // Each side holds at most three pieces, the same limit the slot loop below and Ask
         // enforce. The salary total is shown only when it is above zero.
         _giveHead.Text = $"OFRECES  {_give.Count}/{3}{(giveCost > 0 ? " · " + PlayerText.Cup(giveCost) : "")}";
@@ -115,23 +125,23 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
         // On an empty ticket rule warnings are held back so a fresh screen is not filled with
         // notes about a trade not yet built. Errors are still shown.
         bool emptyTicket = _give.Count == 0 && _get.Count == 0;
-        foreach (string error in eval.Check.Errors)
+        foreach (string error in check.Errors)
             Line("× " + error, Palette.Red);
         if (!emptyTicket)
         {
-            foreach (string warning in eval.Check.Warnings)
+            foreach (string warning in check.Warnings)
                 Line("! " + warning, Color.FromHtml("#7A5A12"));
         }
         // The green all-clear line appears only when the trade can be proposed and no warning was
         // raised. Warnings hidden because the ticket is empty still block it.
-        if (eval.CanPropose && eval.Check.Warnings.Count == 0)
+        if (canPropose && check.Warnings.Count == 0)
             Line("Nómina y roster en regla para los dos equipos.", Palette.Green);
         // Labels past the ones used in this pass are hidden, so lines left from an earlier, longer
         // check list do not stay on screen.
         for (int i = shown; i < _checks.Length; i++)
             _checks[i].Visible = false;
 
-        _propose.Disabled = !eval.CanPropose;
+        _propose.Disabled = !canPropose;
     }
 
     private void Propose()
@@ -164,7 +174,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
 
         // A warm band gets a nudge to improve the offer; every other refusal repeats the club's
         // own phrase.
-        string reply = eval.Band == TradeInterest.Warm
+        string reply = eval.Band == TradeInterest.Tibio
             ? "Casi. Mejora un poco la oferta y lo cerramos."
             : "No nos interesa así. " + eval.Phrase;
         _result.Show(false, rival, reply, null);
@@ -298,7 +308,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
         _give.RemoveAll(x => Trades.Holder(C, x) != Me);
         _get.RemoveAll(x => Trades.Holder(C, x) != _rival);
         if (_counterOf != null)
-            _counterOf = C.State.Trades.Offers.FirstOrDefault(o => o.Id == _counterOf.Id && o.Status == OfferStatus.Open);
+            _counterOf = C.State.Trades.Offers.FirstOrDefault(o => o.Id == _counterOf.Id && o.Status == OfferStatus.Nueva);
 
         RefreshAll();
         if (_offers.Visible)
@@ -410,11 +420,11 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
         }
 
         var mine = league.ActiveRoster(Me)
-            .Where(p => !p.IsPitcher && p.Position != Position.C)
+            .Where(p => !p.IsPitcher && p.Position != Pos.C)
             .OrderByDescending(p => p.Contract.Salary)
             .ToList();
         var theirs = league.ActiveRoster(_rival)
-            .Where(p => !p.IsPitcher && p.Position != Position.C)
+            .Where(p => !p.IsPitcher && p.Position != Pos.C)
             .OrderBy(p => p.Contract.Salary)
             .ToList();
 
@@ -448,7 +458,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
                     _get.Clear();
                     _give.Add(TradePiece.Of(m));
                     _get.Add(TradePiece.Of(t));
-                    if (Trades.Evaluate(C, _rival, _give, _get).Band == TradeInterest.Warm)
+                    if (Trades.Evaluate(C, _rival, _give, _get).Band == TradeInterest.Tibio)
                     {
                         found = true;
                         break;

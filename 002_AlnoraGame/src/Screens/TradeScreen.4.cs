@@ -5,6 +5,7 @@ using Godot;
 using QualeNix.Util;
 using QualeNix.Development;
 using QualeNix.Models;
+using Pos = QualeNix.Models.Position;
 using QualeNix.Season;
 using Alnora.Game.Ui;
 using static Alnora.Game.Ui.CardLink;
@@ -281,7 +282,7 @@ public partial class TradeScreen
                 // because they decide who to call up.
                 var roster = L.ActiveRoster(team).ToList();
                 // Minimums checked: 2 catchers, 11 pitchers and 12 position players.
-                bool shortC = roster.Count(x => x.Position == Position.C) < 2;
+                bool shortC = roster.Count(x => x.Position == Pos.C) < 2;
                 bool shortP = roster.Count(x => x.IsPitcher) < 11;
                 bool shortH = roster.Count(x => !x.IsPitcher) < 12;
                 bool s23Over = _mine && c.Sub23Excess > 0;
@@ -305,7 +306,7 @@ public partial class TradeScreen
                         if (_mine && over && !Trades.BreaksMinimum(L, team, p))
                             why = c.CanSendDown(p) == null ? "Bajar" : "Liberar";
                         // Si al roster le faltan receptores, pitchers o bateadores, se propone subir.
-                        if (_mine && s23 && ((shortC && p.Position == Position.C)
+                        if (_mine && s23 && ((shortC && p.Position == Pos.C)
                             || (shortP && p.IsPitcher) || (shortH && !p.IsPitcher)))
                             why = "Subir";
                         // Si la Sub-23 va sobrada, el resto se propone liberar.

@@ -4,6 +4,7 @@ using Godot;
 using QualeNix.Development;
 using QualeNix.Generation;
 using QualeNix.Models;
+using Pos = QualeNix.Models.Position;
 using QualeNix.Season;
 using QualeNix.Util;
 using Alnora.Game.Ui;
@@ -22,10 +23,10 @@ public partial class TradeScreen
         /// <summary>Grupos por posición para filtrar la lista.</summary>
         private static readonly (string, Func<Player, bool>)[] Groups =
         [
-            ("RECEPTORES", p => p.Position == Position.C),
-            ("CUADRO", p => p.Position is Position.B1 or Position.B2 or Position.B3 or Position.SS),
-            ("JARDÍN", p => p.Position is Position.LF or Position.CF or Position.RF),
-            ("DESIGNADO", p => p.Position == Position.DH),
+            ("RECEPTORES", p => p.Position == Pos.C),
+            ("CUADRO", p => p.Position is Pos.B1 or Pos.B2 or Pos.B3 or Pos.SS),
+            ("JARDÍN", p => p.Position is Pos.LF or Pos.CF or Pos.RF),
+            ("DESIGNADO", p => p.Position == Pos.DH),
             ("ABRIDORES", p => p.IsPitcher && p.PreferredRole == PitcherRole.Starter),
             ("RELEVISTAS", p => p.IsPitcher && p.PreferredRole != PitcherRole.Starter),
         ];
@@ -79,7 +80,7 @@ public partial class TradeScreen
             // ClipContents keeps the 52-pixel portrait, offset by 3 pixels, inside the 54-pixel
             // art box.
             _art = new Control { ClipContents = true, CustomMinimumSize = new Vector2(50, 54), MouseFilter = MouseFilterEnum.Ignore };
-            _port = new Portrait(o.Career.UserTeam, 0, circle: true, 52) { Position = new Vector2(0, 3) };
+            _port = new Portrait(o.Career.UserTeam, 0, true, 52) { Position = new Vector2(0, 3) };
             _art.AddChild(_port);
             _logo = Art.Picture(null, 34, 48);   // para el PICK: recuadro, sin ficha encima
             _logo.Position = new Vector2(1, 10);
@@ -131,7 +132,7 @@ public partial class TradeScreen
 
         private static StyleBoxFlat RowStyle(Color bg)
         {
-            StyleBoxFlat b = ThemeFactory.Box(bg, new Color(Palette.Ink, 0.12f), radius: 8, padY: 2);
+            StyleBoxFlat b = ThemeFactory.Box(bg, new Color(Palette.Ink, 0.12f), 0, 8, 8, 2);
             // The bottom divider is a border of the row box, so the highlighted row keeps its
             // rounded corners.
             b.BorderWidthBottom = 1;   // el divisor de siempre: pasó a ser borde de la caja, para que el resaltado siga redondeado

@@ -95,7 +95,7 @@ namespace Alnora.Game.Screens
 					// Youth players with zero salary show "Sub-23" in place of salary and contract
 					// years.
 					_line.Text = PositionInfo.Abbr(p.Position) + " · " + p.Age(c.State.Year) + " a · " +
-						(p.Status == PlayerStatus.Youth && p.Contract.Salary == 0 ? "Sub-23" : PlayerText.Cup(p.Contract.Salary) + " · " + p.Contract.Years + "a");
+						(p.Status == PlayerStatus.Cantera && p.Contract.Salary == 0 ? "Sub-23" : PlayerText.Cup(p.Contract.Salary) + " · " + p.Contract.Years + "a");
 				}
 				else
 				{

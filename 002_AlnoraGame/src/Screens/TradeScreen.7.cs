@@ -4,6 +4,7 @@ using Godot;
 using QualeNix.Development;
 using QualeNix.Models;
 using QualeNix.Online;
+using QualeNix.Trade;
 using QualeNix.Season;
 using Alnora.Game.Ui;
 

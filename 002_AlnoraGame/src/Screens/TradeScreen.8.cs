@@ -21,7 +21,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
             _status,
             UiKit.Spacer(), _offersBtn));
         var band = new PanelContainer();
-        band.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(color: Palette.Card, borderColor: Palette.Ink, borderWidth: 2, radius: 6, pad: 4, padX: 12, pad2: 3));
+        band.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 6, 12, 4, 3));
         _bandRow = UiKit.HBox(4, UiKit.Label("RIVAL", 15, Palette.InkSoft, Ui.Fonts.Spaced(Ui.Fonts.Display, 2)));
         band.AddChild(_bandRow); AddChild(band);
         // Each yield ends one build stage; the header and band exist before the panels, and the
@@ -32,7 +32,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
         _mine = new TradePanel(this, true); _theirs = new TradePanel(this, false);
         row.AddChild(UiKit.Expand(_mine));
         _ticket = new PanelContainer { CustomMinimumSize = new Vector2(320, 0) };
-        _ticket.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(color: Palette.Card, borderColor: Palette.Ink, borderWidth: 4, radius: 4, pad: 8, padX: 12, pad2: 5));
+        _ticket.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 4, 4, 12, 8, 5));
         row.AddChild(_ticket);
         row.AddChild(UiKit.Expand(_theirs));
         AddChild(row);
@@ -58,7 +58,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
             var piece = TradePiece.Of(pl);
             if (pl.TeamId == Me) _give.Add(piece);
             else if (pl.TeamId == _rival) _get.Add(piece);
-            if (pl.Status == PlayerStatus.Minor)
+            if (pl.Status == PlayerStatus.Cantera)
                 (pl.TeamId == Me ? _mine : _theirs).Tab = "Sub-23"; // la ficha a la vista
         }
     }

@@ -31,7 +31,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
   /// The preset is taken from the Shell once, at construction. Reopening the screen does not read
   /// it again.
   /// </summary>
-  readonly (int?, int?)? _preset;
+  readonly (int? Rival, int? Player)? _preset;
 
   /// <summary>Oferta que se está contraproponiendo: si se cambia a otro rival que no la envió, se descarta.</summary>
   TradeOffer _counterOf;
@@ -70,7 +70,7 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
   OffersBox _offersBox;
   readonly PieceSlot[] _giveSlots = new PieceSlot[3];
   readonly PieceSlot[] _getSlots = new PieceSlot[3];
-  readonly (TextureRect logo, PayTrack track, Label val)[] _pay = new (TextureRect, PayTrack, Label)[2];
+  readonly (TextureRect Logo, PayTrack Track, Label Text)[] _pay = new (TextureRect, PayTrack, Label)[2];
   readonly Label[] _checks = new Label[4];
   PanelContainer _ticket;
   TradeMeter _meter;
@@ -519,8 +519,8 @@ public partial class TradeScreen : VBoxContainer, IStagedBuild
     var s = C.State;
     _status.Text = s.Phase switch
     {
-      SeasonPhase.TradeDeadline or SeasonPhase.PostSeason => "Ventana abierta hasta la J45",
-      SeasonPhase.RegularSeason when C.TradeWindowOpen => $"Cierre de cambios: J45 · faltan {45 - s.Jornada + 1} jornadas",
+      SeasonPhase.Preseason or SeasonPhase.Offseason => "Ventana abierta hasta la J45",
+      SeasonPhase.Regular when C.TradeWindowOpen => $"Cierre de cambios: J45 · faltan {45 - s.Jornada + 1} jornadas",
       _ => "Cambios cerrados hasta el receso",
     };
     _status.AddThemeColorOverride("font_color", C.TradeWindowOpen ? Palette.InkSoft : Palette.Red);

@@ -85,8 +85,8 @@ public partial class UpdatePrompt : Control
 
         // Pie: botones alineados a la derecha; Reintentar y Cancelar empiezan ocultos.
         _later = new("Más tarde · Esc");
-        _go = new("Actualizar · Enter", back: true);
-        _retry = new("Reintentar · Enter", back: true);
+        _go = new("Actualizar · Enter", red: true);
+        _retry = new("Reintentar · Enter", red: true);
         _cancel = new("Cancelar · Esc");
         var py = _card.Size.Y - Foot + 20;
         _go.Place(new(W - 26 - _go.Size.X, py), _go.Size);

@@ -28,7 +28,7 @@ public static class SeatKeys
 
     /// <summary>
     /// Letters, digits and keypad digits rely on Godot's Key and PhysKey listing each range in
-    /// consecutive order, from A, Key0/D0 and Kp0/Num0.
+    /// consecutive order, from A, Key0/Num0 and Kp0.
     /// </summary>
     private static Dictionary<Key, PhysKey> BuildToPhys()
     {
@@ -36,12 +36,12 @@ public static class SeatKeys
         for (int i = 0; i < 26; i++)
             map[Key.A + i] = (PhysKey)((int)PhysKey.A + i);
         for (int i = 0; i < 10; i++)
-            map[Key.Key0 + i] = (PhysKey)((int)PhysKey.D0 + i);
+            map[Key.Key0 + i] = (PhysKey)((int)PhysKey.Num0 + i);
         for (int i = 0; i < 10; i++)
-            map[Key.Kp0 + i] = (PhysKey)((int)PhysKey.Num0 + i);
-        map[Key.KpDivide]   = PhysKey.NumDivide;
-        map[Key.KpMultiply] = PhysKey.NumMultiply;
-        map[Key.KpSubtract] = PhysKey.NumSubtract;
+            map[Key.Kp0 + i] = (PhysKey)((int)PhysKey.Kp0 + i);
+        map[Key.KpDivide]   = PhysKey.KpDivide;
+        map[Key.KpMultiply] = PhysKey.KpMultiply;
+        map[Key.KpSubtract] = PhysKey.KpSubtract;
         map[Key.Up]         = PhysKey.Up;
         map[Key.Down]       = PhysKey.Down;
         map[Key.Left]       = PhysKey.Left;

@@ -112,7 +112,7 @@ public static class OnlineStaffQa
                     }
 
                     await Task.Delay(800);
-                    StaffTreeView.Last?.Open((int)System.Enum.Parse<StaffRole>(p[1]));
+                    StaffTreeView.Last?.Open((int)System.Enum.Parse<StaffRole>(p[1]), null);
                     await Task.Delay(300);
                     P("árbol · " + Tree());
                     break;
@@ -141,7 +141,7 @@ public static class OnlineStaffQa
                     break;
                 case "advance":
                     P("el comisionado avanza (fase)");
-                    await league.Advance(AdvanceStep.RunPhase);
+                    await league.Advance(AdvanceStep.Fase);
                     break;
                 case "until":
                 {

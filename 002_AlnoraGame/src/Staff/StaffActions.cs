@@ -47,10 +47,10 @@ public static class StaffActions
             // and a reset one look the same.
             DraftState.Key = key;
             DraftState.Card = 1;
-            DraftState.Tab = StaffRole.Manager;
+            DraftState.Tab = StaffRole.Director;
             DraftState.TreeOpen = false;
-            DraftState.TreeTab = StaffRole.Trainer;
-            DraftState.TreeNode = StaffNodeId.Eye;
+            DraftState.TreeTab = StaffRole.CoachPitcheo;
+            DraftState.TreeNode = StaffNodeId.None;
             DraftState.MarketStaffId = null;
             DraftState.OfferYears = 2;
             DraftState.ExtendYears.Clear();
@@ -71,7 +71,7 @@ public sealed class StaffDraft
 {
     public bool TreeOpen;
 
-    public StaffRole TreeTab = StaffRole.Trainer;
+    public StaffRole TreeTab = StaffRole.CoachPitcheo;
 
     public StaffNodeId TreeNode;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using QualeNix.Generation;
 using QualeNix.Models;
 using Alnora.Game.Perf;

@@ -9,6 +9,6 @@ public enum CardKind { Player, Staff, Team, Game, Award, Record }
 public enum RecordBoard { Career, Season, Game }
 /// <summary>Estado de un nodo del árbol: poseído, comprable,
 /// caro, de temporada, bloqueado por otro, bloqueado por él mismo, cerrado.</summary>
-public enum TreeNodeState { Owned, Buyable, Expensive, Season, Blocked, Locked, Closed }
+public enum TreeNodeState { Owned, Buyable, Expensive, Season, Blocked, Locked, Closed, Expiring }
 /// <summary>Armado por pasos: el host avanza un paso por frame.</summary>
 public interface IStagedBuild { IEnumerator<bool> StagedSteps(); }

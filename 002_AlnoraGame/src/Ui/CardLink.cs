@@ -60,8 +60,9 @@ public partial class CardLink : MarginContainer {
         return new CardLink(l, target) { SizeFlagsHorizontal = SizeFlags.ExpandFill };
     }
 
-    /// <summary>Wraps any control (e.g. an HBox holding several labels).</summary>
-    public static CardLink Wrap(Control content, CardRef? target) => new(content, target);
+    /// <summary>Wraps any control (e.g. an HBox holding several labels). Without a target the link
+    /// stays plain until Point gives it one.</summary>
+    public static CardLink Wrap(Control content, CardRef? target = null) => new(content, target);
 
     /// <summary>Shows or hides content together with the link wrapping it, if any.</summary>
     public static void SetShown(Control content, bool on) {

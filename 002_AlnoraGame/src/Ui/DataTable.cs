@@ -3,7 +3,6 @@ using System.Linq;
 #nullable disable
 namespace Alnora.Game.Ui
 {
-  [global::Godot.ScriptPathAttribute("res://src/Game/Ui/DataTable.cs")]
   public partial class DataTable : global::Godot.Tree
   {
     /// <summary>

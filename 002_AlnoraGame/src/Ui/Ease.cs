@@ -14,6 +14,7 @@ public sealed class Ease {
     public static readonly Ease Quint    = new(.83f, 0, .17f, 1);
     public static readonly Ease Cubic    = new(.65f, 0, .35f, 1);
     public static readonly Ease Out      = new(.22f, 1, .36f, 1);
+    public static readonly Ease OutCubic = new(.33f, 1, .68f, 1);
     public static readonly Ease Linear   = new(0, 0, 1, 1);
 
     readonly float _x1, _y1, _x2, _y2;

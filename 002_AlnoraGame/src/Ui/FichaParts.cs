@@ -64,7 +64,7 @@ public static class FichaParts {
     public static PanelContainer Chip(string label, string value, Color valueColor) {
         // ShrinkEnd aligns chips to the row's bottom edge when siblings are taller.
         var card = new PanelContainer { SizeFlagsVertical = Control.SizeFlags.ShrinkEnd };
-        card.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Paper, Palette.Ink, 2, corner: 0, padX: 12, padY: 5));
+        card.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Paper, Palette.Ink, 2, radius: 0, padH: 12, padV: 5));
         var col = UiKit.VBox(0);
         var lab = UiKit.Label(label.ToUpperInvariant(), size: 11, color: Palette.InkSoft, font: Fonts.DisplayBold);
         var val = UiKit.Label(value.ToUpperInvariant(), size: 21, color: valueColor, font: Fonts.Display);
@@ -82,16 +82,16 @@ public static class FichaParts {
 
     public static MarginContainer InkBox(string kick, string value, out Label valueLabel, string? help = null) {
         var panel = new PanelContainer { CustomMinimumSize = new Vector2(138, 0) };
-        panel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, corner: 0, padX: 10, padY: 8));
+        panel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, radius: 0, padH: 10, padV: 8));
         var kickLabel = UiKit.Label(kick, size: 13, color: Palette.OnInk, font: Fonts.DisplayBold,
-            hAlign: HorizontalAlignment.Center);
+            align: HorizontalAlignment.Center);
         // Help goes on both the panel and the kick label, with different second arguments to
         // WithHelp.
         if (help is not null) { panel.WithHelp(help, false); kickLabel.WithHelp(help, true); }
         // Values longer than two characters drop from 84 to 56 px so they fit the 138 px minimum
         // width.
         valueLabel = UiKit.Label(value, size: value.Length > 2 ? 56 : 84, color: Palette.OnInk, font: Fonts.Display,
-            hAlign: HorizontalAlignment.Center);
+            align: HorizontalAlignment.Center);
         // Negative spacing pulls the kick label and the large numeral closer than the font's line
         // box allows.
         var col = UiKit.VBox(-4, new Control[] { kickLabel, valueLabel });

@@ -18,7 +18,7 @@ public static class Ledger
 
     // Proužek řádku: podklad podle stavu (vlastní / vybraný), vybraný dostane
     // červené pero vlevo. Boxy se drží v cache podle kombinace parametrů.
-    public static StyleBoxFlat RowBox(bool mine, int padLeft = 16, bool selected = false)
+    public static StyleBoxFlat RowBox(bool mine = false, int padLeft = 16, bool selected = false)
     {
         if (RowBoxes.TryGetValue((mine, padLeft, selected), out var s)) return s;
         // Mine wins over selected for the fill: a row that is both gets the highlight, while the
@@ -83,8 +83,9 @@ public static class Ledger
         if (r.GetParent() is CardLink link) link.Target = CardRef.TeamOf(abbr);
     }
 
-    // Obal karty klubu pro už postavené logo. Vrací obal, ne logo.
-    public static CardLink Link(TextureRect logo, string abbr) => CardLink.Wrap(logo, CardRef.TeamOf(abbr));
+    // Obal karty klubu pro už postavené logo. Vrací obal, ne logo. Bez zkratky zůstane odkaz
+    // prázdný, dokud ho SetLogo nenasměruje.
+    public static CardLink Link(TextureRect logo, string abbr = null) => CardLink.Wrap(logo, CardRef.TeamOf(abbr));
 
     // Samostatné logo klubu s kartou, v místě kde je logo jediná věc na dlaždici.
     public static CardLink TeamLogo(string abbr, float w, float h, float alpha = 1f) =>

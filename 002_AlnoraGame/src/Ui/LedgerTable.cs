@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Range = Godot.Range;
 
 namespace Alnora.Game.Ui;
 
@@ -31,7 +32,7 @@ public partial class LedgerTable : PanelContainer
         AddChild(v);
         // Záhlaví: inkoustový pruh s verzálkovými popisky v šířkách sloupců.
         var head = new PanelContainer();
-        head.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, padSide: 16, padV: 5));
+        head.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, padH: 16, padV: 5));
         var hrow = UiKit.HBox(Gap);
         _heads = new Label[cols.Length];
         for (int i = 0; i < cols.Length; i++)
@@ -135,7 +136,7 @@ public partial class LedgerTable : PanelContainer
     public PanelContainer AddBand(Control content, Color bg)
     {
         var p = new PanelContainer();
-        p.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(bg, padSide: 16, padV: 4));
+        p.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(bg, padH: 16, padV: 4));
         p.AddChild(content);
         _rows.AddChild(p);
         return p;

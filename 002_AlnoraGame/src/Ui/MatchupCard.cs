@@ -1,5 +1,4 @@
 using Godot;
-using QualeNix.DataLayer;
 using QualeNix.Models;
 
 namespace Alnora.Game.Ui;

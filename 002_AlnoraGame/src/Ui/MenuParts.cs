@@ -13,7 +13,7 @@ public static class MenuParts
     /// The shader needs the rect size in pixels, so it is pushed on every resize; before the first
     /// resize the parameter keeps whatever the material set.
     /// </summary>
-    public static ColorRect Page(int mode)
+    public static ColorRect Page(int mode = 2)
     {
         var p = new ColorRect { Color = Colors.White, MouseFilter = Control.MouseFilterEnum.Ignore };
         p.Material = PosterFocus.NewPaper(mode);
@@ -60,7 +60,7 @@ public static class MenuParts
         }
     }
 
-    public static PanelContainer Tag(string text, bool red)
+    public static PanelContainer Tag(string text, bool red = false)
     {
         var p = new PanelContainer
         {

@@ -26,6 +26,10 @@ public static class Palette
     public static readonly Color Red = Color.FromHtml("A83240");
     /// <summary>Soft red tint for error panels.</summary>
     public static readonly Color RedSoft = Color.FromHtml("E8C9C6");
+    /// <summary>Darker red for a second red tag beside <see cref="Red"/>.</summary>
+    public static readonly Color RedDeep = Color.FromHtml("7A2230");
+    /// <summary>Orange-gold for tags that must read apart from <see cref="Gold"/>.</summary>
+    public static readonly Color Amber = Color.FromHtml("C7741F");
     /// <summary>Positives.</summary>
     public static readonly Color Green = Color.FromHtml("2E6E3E");
     /// <summary>Secondary accent: selection and emphasis, never body text.</summary>

@@ -26,6 +26,71 @@ public partial class Plaque : PanelContainer
 
     public int PlayerId { get; private set; }
 
+    /// <summary>
+    /// Builds the empty plaque at <paramref name="scale"/> (1 = 360 wide); Set fills it. The band is
+    /// 36 units tall and each of the four lines one 32-unit cell, so the text sits on the rules
+    /// _Draw paints.
+    /// </summary>
+    public Plaque(float scale = 1f)
+    {
+        _s = scale;
+        int S(float v) => (int)MathF.Round(v * _s);
+        CustomMinimumSize = new Vector2(S(360), 0);
+        AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 4, 0, 0, 3));
+        var v = UiKit.VBox(0);
+        v.MouseFilter = MouseFilterEnum.Ignore;
+        AddChild(v);
+
+        var band = new PanelContainer { CustomMinimumSize = new Vector2(0, S(36)), MouseFilter = MouseFilterEnum.Ignore };
+        band.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, S(14), 0));
+        _band = UiKit.Label("", S(13), Palette.Gold, Fonts.Spaced(Fonts.DisplayBold, 2));
+        band.AddChild(_band);
+        v.AddChild(band);
+
+        // Name, position and crests to the right of the scarlet stroke; the face beside them.
+        var head = new MarginContainer { MouseFilter = MouseFilterEnum.Ignore };
+        head.AddThemeConstantOverride("margin_left", S(44));
+        head.AddThemeConstantOverride("margin_right", S(12));
+        head.AddThemeConstantOverride("margin_top", S(10));
+        var who = UiKit.VBox(-S(4));
+        _first = UiKit.Label("", S(20), Palette.InkSoft, Fonts.DisplayBold);
+        _last = UiKit.Label("", S(34), Palette.Ink, Fonts.Display);
+        _last.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+        _last.CustomMinimumSize = new Vector2(S(20), 0);
+        _pos = UiKit.Label("", S(13), Palette.Red, Fonts.Spaced(Fonts.MonoSemi, 1));
+        _teams = UiKit.HBox(S(4));
+        _logos = new TextureRect[6];
+        for (int k = 0; k < _logos.Length; k++)
+        {
+            _logos[k] = Art.Picture(null, S(26), S(26));
+            _teams.AddChild(Ledger.Link(_logos[k]));
+        }
+        who.AddChild(_first);
+        who.AddChild(_last);
+        who.AddChild(_pos);
+        who.AddChild(UiKit.Spacer(false, false, S(6)));
+        who.AddChild(_teams);
+        _face = new LedgerFace(S(120)) { SizeFlagsVertical = SizeFlags.ShrinkEnd };
+        head.AddChild(UiKit.HBox(S(10), UiKit.Expand(who), _face));
+        v.AddChild(head);
+
+        var lines = new MarginContainer { MouseFilter = MouseFilterEnum.Ignore };
+        lines.AddThemeConstantOverride("margin_left", S(44));
+        lines.AddThemeConstantOverride("margin_right", S(12));
+        lines.AddThemeConstantOverride("margin_bottom", S(6));
+        var col = UiKit.VBox(0);
+        for (int i = 0; i < _lines.Length; i++)
+        {
+            _lines[i] = UiKit.Label("", S(14), Palette.Ink, i == 0 ? Fonts.BodyBold : Fonts.Body);
+            _lines[i].CustomMinimumSize = new Vector2(S(20), S(32));
+            _lines[i].TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+            col.AddChild(_lines[i]);
+        }
+        lines.AddChild(col);
+        v.AddChild(lines);
+        Resized += QueueRedraw;
+    }
+
     public override void _Draw()
     {
         // Rules repeat every 32 scaled units, starting one unit above the end of the first cell
@@ -89,7 +154,7 @@ public partial class Plaque : PanelContainer
     {
         string N(string label) => pl.Numbers.FirstOrDefault(l => l.Label == label)?.Value ?? "";
         var parts = new List<string>();
-        if (pl.Position == Position.Pitcher)
+        if (pl.Position == QualeNix.Models.Position.P)
         {
             string w = N("G-P"); if (w.Length > 0) parts.Add(w);
             string era = N("PCL"); if (era.Length > 0) parts.Add($"{era} PCL");

@@ -73,7 +73,7 @@ public partial class PlayerDragLayer : Control
 
         var h = UiKit.HBox(10);
         h.MouseFilter = MouseFilterEnum.Ignore;
-        _face = new Portrait(team, anyPlayerId, interactive: true, height: portraitHeight);
+        _face = new Portrait(team, anyPlayerId, bust: true, height: portraitHeight);
         h.AddChild(_face);
         var col = UiKit.VBox(-2);
         col.SizeFlagsVertical = SizeFlags.ShrinkCenter;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Godot;
 using Alnora.Game.Perf;
-using Alnora.Game.UpdateUi;
 
 namespace Alnora.Game.Ui;
 

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using QualeNix.Models;
 using Alnora.Game.Perf;
 using Alnora.Game.Screens;

@@ -5,8 +5,17 @@ namespace Alnora.Game.Ui;
 /// <summary>A table: one ink header band over striped rows, each cell placed under its column.</summary>
 public partial class RowTable : PanelContainer
 {
-    public sealed record Col(string Title, int Width, HorizontalAlignment Align = HorizontalAlignment.Left,
-        bool Expand = false, string Help = null);
+    /// <summary>A column: title, width, alignment, whether it takes the spare width, and the help
+    /// entry (<paramref name="tip"/>) attached to its title.</summary>
+    public sealed class Col(string title, int width, HorizontalAlignment align = HorizontalAlignment.Left,
+        bool expand = false, string tip = null)
+    {
+        public string Title { get; } = title;
+        public int Width { get; } = width;
+        public HorizontalAlignment Align { get; } = align;
+        public bool Expand { get; } = expand;
+        public string Help { get; } = tip;
+    }
 
     readonly Col[] _cols;
     readonly VBoxContainer _rows = new();
@@ -110,8 +119,8 @@ public partial class RowTable : PanelContainer
         return l;
     }
 
-    public static Label Mono(string s, int size = 14, Color? color = null, bool semi = false)
-        => UiKit.Label(s, size, color ?? Palette.Ink, semi ? Fonts.MonoSemi : Fonts.Mono, HorizontalAlignment.Left);
+    public static Label Mono(string s, int size = 14, Color? color = null, bool bold = false)
+        => UiKit.Label(s, size, color ?? Palette.Ink, bold ? Fonts.MonoSemi : Fonts.Mono, HorizontalAlignment.Left);
 
     public static Label Big(string s, int size = 22, Color? color = null)
         => UiKit.Label(s, size, color ?? Palette.Ink, Fonts.Display, HorizontalAlignment.Left);
@@ -140,7 +149,7 @@ public partial class RowTable : PanelContainer
             sl.CustomMinimumSize = new(10f, 0);
             col.AddChild(sl);
         }
-        row.AddChild(UiKit.Expand(col, expandV: false));
+        row.AddChild(UiKit.Expand(col));
         return row;
     }
 }

@@ -63,8 +63,8 @@ namespace Alnora.Game.Ui
         /// The table covers ids 1 to 80. Any id that StaffTree.Known rejects falls back to the star
         /// glyph instead of indexing the table.
         /// </summary>
-        public static G Of(Core.Staff.StaffNodeId id)
-            => Core.Staff.StaffTree.Known(id) ? NodeGlyph[(int)id - 1] : G.Star;
+        public static G Of(QualeNix.Staff.StaffNodeId id)
+            => QualeNix.Staff.StaffTree.Known(id) ? NodeGlyph[(int)id - 1] : G.Star;
 
         public static void Draw(CanvasItem ci, G g, int size, Vector2 origin, Color col, float width, float scale = 1f)
         {

@@ -30,7 +30,7 @@ namespace Alnora.Game.Ui
             if (clickable) MouseDefaultCursorShape = CursorShape.PointingHand;
         }
 
-        public void Set(Core.Staff.StaffMember m)
+        public void Set(QualeNix.Staff.StaffMember m)
         {
             int v = m?.Tier ?? 0;
             // A null member counts as tier 0, with no cells filled. An unchanged tier skips the

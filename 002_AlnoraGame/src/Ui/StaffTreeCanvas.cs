@@ -12,6 +12,9 @@ public partial class StaffTreeCanvas : Control
     /// <summary>Multiplies every tree animation's duration. 1 for play.</summary>
     public static float QaSlow = 1f;
 
+    /// <summary>QA shots: the host's zoom jumps straight to its end state.</summary>
+    public static bool QaInstant;
+
     public const int SlotCount = 20;
 
     public int Count { get; private set; }
@@ -304,6 +307,26 @@ public partial class StaffTreeCanvas : Control
         if (alive | ended) QueueRedraw();
         if (doneEnded) DoneEnded?.Invoke();
         return alive;
+    }
+
+    /// <summary>Advances the canvas one frame (<see cref="Tick"/>) and reports whether anything
+    /// still moves; the host polls it once per _Process.</summary>
+    public bool Animating => Tick();
+
+    /// <summary>Eased progress 0..1 of the least advanced running animation, the focus tween
+    /// included; 1 once everything has settled.</summary>
+    public float Eased()
+    {
+        double n = Now();
+        float e = 1f;
+        double f = (n - _fT0) / (100.0 * QaSlow);
+        if (f < 1) e = Crisp((float)f);
+        for (int i = 0; i < _nAnims; i++)
+        {
+            double p = (n - _anims[i].T0) / _anims[i].Dur;
+            if (p < 1) e = Mathf.Min(e, Crisp((float)System.Math.Max(0, p)));
+        }
+        return e;
     }
 
     public event System.Action<int>? Clicked;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Godot;
 using QualeNix.Models;
-using QualeNix.Store;
 using QualeNix.Staff;
 
 namespace Alnora.Game.Ui;

@@ -57,6 +57,34 @@ public static class UiKit
         return b;
     }
 
+    /// <summary>The screen's main action: red fill, card-coloured text.</summary>
+    public static Button PrimaryButton(string text, Action onPressed, int minWidth = 0)
+        => Styled(Button(text, onPressed, minWidth), Palette.Red, Palette.Card, Palette.Ink);
+
+    /// <summary>A highlighted action (play now, accept): gold fill, ink text.</summary>
+    public static Button GoldButton(string text, Action onPressed, int minWidth = 0)
+        => Styled(Button(text, onPressed, minWidth), Palette.Gold, Palette.Ink, Palette.Ink);
+
+    /// <summary>A quiet action: no fill, only the ink border.</summary>
+    public static Button GhostButton(string text, Action onPressed, int minWidth = 0)
+        => Styled(Button(text, onPressed, minWidth), new Color(0, 0, 0, 0), Palette.Ink, Palette.Highlight);
+
+    /// <summary>
+    /// Overrides the theme's button boxes with one fill; hover keeps the fill and adds the hard
+    /// shadow, pressed goes to the ink (or highlight) colour.
+    /// </summary>
+    static Button Styled(Button b, Color bg, Color fg, Color down)
+    {
+        b.AddThemeStyleboxOverride("normal", ThemeFactory.BoxCached(bg, Palette.Ink, 2, 4, 12, 6));
+        b.AddThemeStyleboxOverride("hover", ThemeFactory.BoxCached(bg, Palette.Ink, 2, 4, 12, 6, 2));
+        b.AddThemeStyleboxOverride("pressed", ThemeFactory.BoxCached(down, Palette.Ink, 2, 4, 12, 6));
+        var pressedFg = down == Palette.Ink ? Palette.Card : Palette.Ink;
+        foreach (var c in new[] { "font_color", "font_hover_color", "font_focus_color" }) b.AddThemeColorOverride(c, fg);
+        b.AddThemeColorOverride("font_pressed_color", pressedFg);
+        b.AddThemeColorOverride("font_hover_pressed_color", pressedFg);
+        return b;
+    }
+
     /// <summary>
     /// Separation comes first because params must be last, so children need an explicit spacing,
     /// e.g. HBox(8, a, b).
@@ -78,13 +106,25 @@ public static class UiKit
     }
 
     /// <summary>A raised paper card (ink border) wrapping content.</summary>
-    public static PanelContainer Card(Control content, int pad = 12)
+    public static PanelContainer Card(Control content, int pad = 12, int cutBR = 0)
     {
         var panel = new PanelContainer();
         // The stylebox is cached; each distinct pad is built once.
-        panel.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 4, pad, pad - 2, 3));
+        panel.AddThemeStyleboxOverride("panel", cutBR > 0 ? CutBox(pad, cutBR) : ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 4, pad, pad - 2, 3));
         panel.AddChild(content);
         return panel;
+    }
+
+    /// <summary>
+    /// The card box with its bottom-right corner cut off on a diagonal (a one-step corner, so the
+    /// radius draws as a straight cut).
+    /// </summary>
+    static StyleBoxFlat CutBox(int pad, int cut)
+    {
+        var s = ThemeFactory.Box(Palette.Card, Palette.Ink, 2, 0, pad, pad - 2, 3);
+        s.CornerRadiusBottomRight = cut;
+        s.CornerDetail = 1;
+        return s;
     }
 
     public static Control Spacer(bool expandH = true, bool expandV = false, float min = 0)
@@ -108,10 +148,26 @@ public static class UiKit
     /// Returns the same control so it can be chained in a constructor call, e.g.
     /// Label("x").Expand().
     /// </summary>
-    public static T Expand<T>(this T c, bool h = true, bool v = false) where T : Control
+    /// With keepMin false the control gives up its own minimum width, so a long label trims
+    /// instead of widening the row.
+    public static T Expand<T>(this T c, bool h = true, bool vertical = false, bool keepMin = true) where T : Control
     {
         if (h) c.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        if (v) c.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+        if (vertical) c.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+        if (!keepMin)
+        {
+            c.CustomMinimumSize = new Vector2(0, c.CustomMinimumSize.Y);
+            c.ClipContents = true;
+            if (c is Label l) l.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+        }
+        return c;
+    }
+
+    /// <summary>Places a control at a fixed position (and size) inside a plain Control parent.</summary>
+    public static T Put<T>(this T c, Vector2 position, Vector2? size = null) where T : Control
+    {
+        c.Position = position;
+        if (size is Vector2 s) c.Size = s;
         return c;
     }
 
@@ -156,4 +212,10 @@ public static class UiKit
         pc.AddChild(Label(text.ToUpperInvariant(), size, Palette.Card, Fonts.DisplayBold, HorizontalAlignment.Center));
         return pc;
     }
+}
+
+/// <summary>The UiKit helpers that screens call on the node itself (box.ClearChildren()).</summary>
+public static class NodeKit
+{
+    public static void ClearChildren(this Node n) => UiKit.ClearChildren(n);
 }

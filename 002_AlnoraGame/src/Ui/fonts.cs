@@ -110,8 +110,8 @@ public static class Fonts
 
     static readonly Dictionary<(Font, int), Font> SpacedCache = [];
 
-    // Tracking de letra: el wrapper vive en un caché por (fuente, tracking)
-    public static Font Spaced(Font f, int px)
+    // Tracking de letra: el wrapper vive en un caché por (fuente, tracking); sin tracking dado, 1 px
+    public static Font Spaced(Font f, int px = 1)
     {
         // Reusing one wrapper per (font, tracking) pair means repeated calls never build a new
         // FontVariation.

@@ -5,7 +5,7 @@ namespace Alnora.Game.Ui;
 
 // Texto de ayuda de un concepto: título para el cajón y tip para el tooltip,
 // de la misma fuente — así una palabra y otra nunca se contradicen.
-public sealed record HelpEntry(string Title, string Tip, (string Icon, string Text)[] Parts);
+public sealed record HelpEntry(string Title, string Tip, (string Head, string Body)[] Parts);
 
 // El sistema de ayuda: el hover y el foco muestran el tip del widget a través
 // del host de su viewport; el cajón con el texto de ayuda solo se abre por

@@ -120,10 +120,10 @@ public sealed class FieldGeometry
     {
         (int)Position.P => new(0, 18.4),
         (int)Position.C => new(0, -2.5),
-        (int)Position.First => new(18, 26),
-        (int)Position.Second => new(9, 41),
-        (int)Position.Third => new(-18, 26),
-        (int)Position.Short => new(-9.5, 41),
+        (int)Position.B1 => new(18, 26),
+        (int)Position.B2 => new(9, 41),
+        (int)Position.B3 => new(-18, 26),
+        (int)Position.SS => new(-9.5, 41),
         (int)Position.LF => FencePt(-27, OfDepth),
         (int)Position.CF => CfSpot(),
         _ => FencePt(27, OfDepth)

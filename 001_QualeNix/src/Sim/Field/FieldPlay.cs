@@ -289,7 +289,7 @@ public sealed class FieldPlay
                     else if (b == 2 && _s.Ball.SprayDeg > 5 && Clear(r, 3)) Go(r, 3);
                     else if (b == 3 && (_s.Ball.SprayDeg > 14 || _s.Ball.ExitVelo < 27) && r.Aggression < 0.05) Go(r, 4);
                     else r.Mode = RunMode.Lead; break;
-                case BallKind.Liner: r.Mode = RunMode.Lead; break;
+                case BallKind.LineDrive: r.Mode = RunMode.Lead; break;
                 default:
                     // On a fly, the runner on third, or the runner on second when carry exceeds 88
                     // m, stays on the bag to tag. Others go out part way. For example, 66 m of
@@ -729,7 +729,7 @@ public sealed class FieldPlay
         if (_readAt < 0 && !_landed && _kind != BallKind.Grounder && (chaser < 0 || _chaseDive))
         {
             double bounceT = _bounceIdx >= 0 ? _t0 + _bounceIdx * Dt : T + 1;
-            _readAt = _kind == BallKind.Liner
+            _readAt = _kind == BallKind.LineDrive
                 ? Math.Max(T + 0.1, 0.45)
                 : Math.Max(T + 0.1, Math.Max(0.7, bounceT - 1.1));
         }

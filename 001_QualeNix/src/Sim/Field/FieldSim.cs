@@ -69,10 +69,10 @@ public sealed class FieldRunner
     /// </summary>
     public bool Alive => !Out && !Scored;
     /// <summary>
-    /// Only these four modes count as moving, and a runner who is out or has scored never moves
-    /// whatever the Mode says.
+    /// Only these three modes (the runner committed to a base) count as moving, and a runner who
+    /// is out or has scored never moves whatever the Mode says.
     /// </summary>
-    public bool Moving => Alive && Mode is RunMode.ToNext or RunMode.OnPath or RunMode.ToCatch or RunMode.EmergencyReturn;
+    public bool Moving => Alive && Mode is RunMode.Run or RunMode.Trot or RunMode.Return;
 
     /// <summary>
     /// Once Overrun is positive the runner is placed past first base along the foul line, at the

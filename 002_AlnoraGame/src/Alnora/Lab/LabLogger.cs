@@ -9,7 +9,7 @@ namespace Alnora.Lab;
 /// active, so lab tests can check which errors fired. Only errors are captured; non-error
 /// messages are ignored.
 /// </summary>
-public sealed class LabLogger : Logger
+public sealed partial class LabLogger : Logger
 {
     private readonly object _lock = new();
     /// <summary>

@@ -174,6 +174,8 @@ public sealed class LabMeshData
     public void Sleeve(in Transform3D xf, float len, float r0, float r1, float rin, int seg, int hr)
     {
         int first = V.Count, rings = 0;
+        // A local copy: the ring function below cannot capture the in parameter.
+        var at = xf;
         // v = 0 on the rounded part, 1 from the hem on; inside = 1 on the hem and lining.
         void Ring(float y, float r, float ny, float nr_, float v, float inside)
         {
@@ -181,7 +183,7 @@ public sealed class LabMeshData
             for (int i = 0; i <= seg; i++)
             {
                 float th = MathF.Tau * i / seg, cs = MathF.Cos(th), sn = MathF.Sin(th);
-                Vert(in xf, new Vector3(r * cs, y, r * sn), new Vector3(n.X * cs, n.Y, n.X * sn),
+                Vert(in at, new Vector3(r * cs, y, r * sn), new Vector3(n.X * cs, n.Y, n.X * sn),
                     new Vector2((float)i / seg, v), new Vector2(inside, 0));
             }
             rings++;

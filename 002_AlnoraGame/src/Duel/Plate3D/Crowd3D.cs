@@ -1,4 +1,5 @@
 using Godot;
+using FileAccess = Godot.FileAccess;
 using System;
 using System.Collections.Generic;
 

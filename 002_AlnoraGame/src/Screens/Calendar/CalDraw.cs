@@ -33,9 +33,9 @@ internal static class CalDraw
     public static Font B5 => Fonts.Body;         // cuerpo 500
     public static Font M6 => Fonts.MonoSemi;     // mono 600
 
-    /// <summary>Interletra: fuente con espaciado de <paramref name="px"/>.
+    /// <summary>Interletra: fuente con espaciado de <paramref name="px"/> (1 si no se da).
     /// px≤0 ⇒ misma fuente sin espaciado.</summary>
-    public static Font Sp(Font f, int px)
+    public static Font Sp(Font f, int px = 1)
         => px <= 0 ? f : Fonts.Spaced(f, px);
 
     // ═══ Cajas ══════════════════════════════════════════════════════════════════

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using QualeNix.Models;
-using Alnora.Game.Models;
 
 namespace Alnora.Game.Screens.Calendar;
 
@@ -70,8 +69,8 @@ internal sealed partial class CalLine : Control
 
         var o = dd.Outlook;
         bool fin = o.Left == 0;
-        float rit = (o.Ritmo.w - o.Ritmo.l), esp = (o.Esperado.w - o.Esperado.l);
-        float four = o.Fourth?.W - o.Fourth?.L ?? 0, fritmo = (o.FourthRitmo.w - o.FourthRitmo.l);
+        float rit = (o.Ritmo.W - o.Ritmo.L), esp = (o.Esperado.W - o.Esperado.L);
+        float four = o.Fourth?.W - o.Fourth?.L ?? 0, fritmo = (o.FourthRitmo.W - o.FourthRitmo.L);
         // The low end starts at -3 so the .500 line is never pinned to the bottom edge. Both
         // projections and the cut values are included so their dashed ends stay inside the frame.
         float lo = Math.Min(-3, Math.Min(Math.Min(rit, esp), Math.Min(four, fritmo))), hi = Math.Max(Math.Max(rit, esp), Math.Max(four, fritmo));
@@ -95,7 +94,7 @@ internal sealed partial class CalLine : Control
         _zeroY = MathF.Round(Y(0)) + 0.5f;
         _last = _pts[^1];
 
-        int before = n > 0 ? dd.Line[^1].j : 0;
+        int before = n > 0 ? dd.Line[^1].J : 0;
         _area.Clear();
         for (int i = 0; i + 1 < _pts.Length; i++)
         {
@@ -141,7 +140,7 @@ internal sealed partial class CalLine : Control
         _markX = MathF.Round(_last.X) + 0.5f;
         // During the regular season the marker shows the current jornada; otherwise it shows the
         // last jornada that has a point.
-        _markLabel = dd.C.State.Phase == SeasonPhase.Temporada ? $"J{dd.C.State.Jornada}" : $"J{before}";
+        _markLabel = dd.C.State.Phase == SeasonPhase.Regular ? $"J{dd.C.State.Jornada}" : $"J{before}";
 
         _gridX = new float[9];
         for (int i = 1; i < 10; i++) _gridX[i - 1] = MathF.Round(X(i * 9)) + 0.5f;
@@ -149,7 +148,7 @@ internal sealed partial class CalLine : Control
         // Right-end labels: the final record or both projections, plus the cut.
         var labs = new List<(string, Color, float, float)>();
         if (fin) labs.Add(($"Final {o.W}-{o.L}", CalDraw.Ink, _last.Y, 0));
-        else { labs.Add(($"Ritmo {o.Ritmo.w}-{o.Ritmo.l}", CalDraw.Ink, _ritEnd.Y, 0)); labs.Add(($"Esperado {o.Esperado.w}-{o.Esperado.l}", CalDraw.Ink2, _espEnd.Y, 0)); }
+        else { labs.Add(($"Ritmo {o.Ritmo.W}-{o.Ritmo.L}", CalDraw.Ink, _ritEnd.Y, 0)); labs.Add(($"Esperado {o.Esperado.W}-{o.Esperado.L}", CalDraw.Ink2, _espEnd.Y, 0)); }
         if (o.Fourth is not null) { var (rw, rl) = fin ? (o.Fourth.W, o.Fourth.L) : o.FourthRitmo; labs.Add(($"Corte {rw}-{rl}", CalDraw.Red, _cut2.Y, 0)); }
         labs.Sort((a, b) => a.Item3.CompareTo(b.Item3));
         // A downward pass pushes each label at least 15px below the one above it, so texts don't

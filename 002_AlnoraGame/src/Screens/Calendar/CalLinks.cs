@@ -28,7 +28,7 @@ internal sealed class CalLinks
 	/// </summary>
 	public int At(Vector2 p) { for (int a = 0; a < _t.Length; a++) if (_t[a] is not null && _r[a].HasPoint(p - Off[_group[a]])) return a; return -1; }
 	// Returns true when hover changed.
-	public bool Move(Control owner, Vector2? p, Control.CursorShape rest)
+	public bool Move(Control owner, Vector2? p, Control.CursorShape rest = Control.CursorShape.Arrow)
 	{
 		// Null point, as when the pointer leaves, clears hover; the cursor is only written on
 		// change.

@@ -142,13 +142,13 @@ internal sealed partial class CalPlayoffRow : Control
         // Everything from the previous series is reset first: faces, links and logos. Otherwise a
         // shorter new series would keep stale starters or clickable figures.
         _next = -1;
-        _away.Set(null);
-        _home.Set(null);
+        _away.Set(null, -1);
+        _home.Set(null, -1);
         _links.Clear();
         for (int i = 0; i < Slots; i++)
         {
             var sl = _s[i];
-            _fig[i].Set(null);
+            _fig[i].Set(null, -1);
             sl.FigLogo = sl.AwayLogo = sl.HomeLogo = null;
             sl.Head = $"JUEGO {i + 1}";
             // Lays out Cw - 24, leaving room for the win/loss badge that DrawPlayed draws 20px
@@ -204,7 +204,7 @@ internal sealed partial class CalPlayoffRow : Control
                 _next = i;
                 sl.NowGame = g.Now;
                 sl.Chip = g.Now ? "HOY" : "PRÓX.";
-                sl.ChipW = Mathf.Ceiling(CalDraw.W(ChipF, 12, sl.Chip)) + 12f;
+                sl.ChipW = Mathf.Ceil(CalDraw.W(ChipF, 12, sl.Chip)) + 12f;
                 sl.AwayLogo = Ui.Art.Logo(lg.Team(g.AwayId).Abbr);
                 sl.HomeLogo = Ui.Art.Logo(lg.Team(g.HomeId).Abbr);
                 (sl.Away, sl.AwaySize) = StarterName(d, g.AwayStart);
@@ -389,7 +389,7 @@ internal sealed partial class CalPlayoffRow : Control
     void DrawNext(Slot sl, float x0, float y0, float cw)
     {
         var chip = new Rect2(x0, y0 + 28f, sl.ChipW, 20f);
-        DrawStyleBox(sl.NowGame ? CalDraw.Flat(CalDraw.Red, CalDraw.Red, 0) : CalDraw.Flat(CalDraw.Card, CalDraw.Ink, 2), chip);
+        DrawStyleBox(sl.NowGame ? CalDraw.Flat(CalDraw.Red, CalDraw.Red, 0, 3) : CalDraw.Flat(CalDraw.Card, CalDraw.Ink, 2, 3), chip);
         CalDraw.Text(this, ChipF, 12, sl.Chip, chip.Position.X, chip.Position.Y + 1f, 19f, sl.NowGame ? CalDraw.Card : CalDraw.Ink, HorizontalAlignment.Center, chip.Size.X);
         CalDraw.Text(this, MonoF, 12, sl.J, x0 + cw - sl.JW, y0 + 28f, 20f, CalDraw.Ink2);
         CalDraw.Text(this, LabF, 12, "ABRIDORES", x0, y0 + 54f, 16f, CalDraw.Red);

@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using QualeNix = QualeNix.Season;
+using QualeNix.Season;
 
 namespace Alnora.Game.Screens.Calendar;
 
@@ -26,9 +26,9 @@ internal sealed partial class CalSeasonCard : CalTicket
 
     public CalSeasonCard() : base("TEMPORADA") { }
 
-    public void Set(QualeNix.SeasonOutlook o, bool seasonOver)
+    public void Set(SeasonOutlook o, bool seasonOver)
     {
-        _cut = QualeNix.SeasonOutlook.FormatGames(o.VsCut);
+        _cut = SeasonOutlook.FormatGames(o.VsCut);
         _cut1 = o.InSpot ? "sobre el 5.º" : "bajo el 4.º";
         // Once the season is over, the fourth team's actual record is shown; otherwise its paced
         // record is used.
@@ -42,7 +42,7 @@ internal sealed partial class CalSeasonCard : CalTicket
             : ("Nº MÁGICO", "0", "clasificado");
         _tiles[3] = o.RivalGames == 0
             ? ("RIVALES", "—", "sin juegos")
-            : ("RIVALES", QualeNix.SeasonOutlook.FormatPct(o.RivalPct), "por jugar");
+            : ("RIVALES", SeasonOutlook.FormatPct(o.RivalPct), "por jugar");
         _listValW = 0;
         foreach (var t in _tiles)
             _listValW = Mathf.Max(_listValW, CalDraw.W(BigF, ListValSize, t.Value));

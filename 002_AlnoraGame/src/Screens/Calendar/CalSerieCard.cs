@@ -78,7 +78,7 @@ internal sealed partial class CalSerieCard : CalTicket
     public void Set(CalendarData d, CalSeries s)
     {
         var h2h = SeasonOutlook.HeadToHead(d.C.State.Schedule, d.Me, s.OppId);
-        int mw = h2h.Mine, rw = h2h.Theirs;
+        int mw = h2h.W, rw = h2h.L;
         // A season series where the head-to-head total equals this series' record has no earlier
         // meetings. For example, a 2-1 series with a 2-1 head-to-head is the first crossing of the
         // year.

@@ -96,7 +96,7 @@ internal sealed class CalendarData
 
         var (teams, days) = LineAndDays();
         var proj = new Dictionary<int, Dictionary<int, ProbableStart>>();
-        if (C.State.Phase is SeasonPhase.RegularSeason or SeasonPhase.Playoffs)
+        if (C.State.Phase is SeasonPhase.Regular or SeasonPhase.Playoffs)
             foreach (var (tid, js) in days)
             {
                 proj[tid] = ProbableStarters.Project(C.League, C.League.Team(tid), C.State.Jornada,
@@ -126,7 +126,7 @@ internal sealed class CalendarData
 
     /// <summary>Una serie es un enfrentamiento a tres juegos entre dos rivales.</summary>
     private static List<List<ScheduledGame>> RegularGroups(List<ScheduledGame> games)
-        => games.Where(g => g.Phase == GamePhase.RegularSeason)
+        => games.Where(g => g.Phase == GamePhase.Regular)
             .GroupBy(g => (g.Jornada - 1) / 3)
             .OrderBy(x => x.Key)
             .Select(grp => grp.OrderBy(g => g.Jornada).ToList())
@@ -135,7 +135,7 @@ internal sealed class CalendarData
     private void AddRegular(List<ScheduledGame> list)
     {
         var st = C.State;
-        bool play = st.Phase == SeasonPhase.RegularSeason;
+        bool play = st.Phase == SeasonPhase.Regular;
         var first = list[0];
         var s = new CalSeries
         {
@@ -206,7 +206,7 @@ internal sealed class CalendarData
     private (HashSet<int> Teams, Dictionary<int, List<int>> Days) LineAndDays()
     {
         var st = C.State;
-        bool play = st.Phase == SeasonPhase.RegularSeason;
+        bool play = st.Phase == SeasonPhase.Regular;
         Current = Series.FindIndex(s => s.Now);
         // With no current series, the view opens on the first series at the start of the regular
         // season and on the last one otherwise.
@@ -320,7 +320,7 @@ internal sealed class CalendarData
         if (t != Me)
         {
             var lv = Rivalries.Level(st, Me, t);
-            if (lv != RivalryLevel.None) Rivalry[t] = Rivalries.Word(lv).ToUpperInvariant();
+            if (lv != RivalryLevel.Cordial) Rivalry[t] = Rivalries.Word(lv).ToUpperInvariant();
             var mine = rows[Me];
             // This is games behind: with the user at 50-40 and the team at 48-41, (2 + 1) / 2 =
             // 1.5, within 2, so the team is a key rival.
@@ -341,7 +341,7 @@ internal sealed class CalendarData
     private void Pitcher(int id)
     {
         if (PitchRec.ContainsKey(id)) return;
-        var pl = C.Stats.PitchingFor(id, GamePhase.RegularSeason);
+        var pl = C.Stats.PitchingFor(id, GamePhase.Regular);
         // With no outs recorded, the ERA is shown as "-.--"; the invariant culture keeps a dot as
         // the decimal separator.
         PitchRec[id] = (pl.W, pl.L, pl.Outs == 0 ? "-.--" : pl.Era.ToString("0.00", CultureInfo.InvariantCulture));

@@ -1,0 +1,18 @@
+namespace QualeNix.Development;
+
+/// <summary>
+/// La banda de interés que muestra un club de la IA (o un técnico del mercado) por una oferta.
+/// El orden cuenta: de Frío a Caliente va de menos a más, y el staff compara con &lt; y &gt;=.
+/// Ninguno es la banda de lo que aún no es oferta; Ausente, la de quien no negocia.
+/// Interesado es el umbral del staff para oír una oferta: el Tibio que "se lo piensa"
+/// (<see cref="Trades.Band"/> solo da Frío, Tibio o Caliente).
+/// </summary>
+public enum TradeInterest
+{
+    Ninguno,
+    Ausente,
+    Frio,
+    Tibio,
+    Caliente,
+    Interesado = Tibio,
+}
