@@ -18,7 +18,7 @@ public partial class Ballpark : Control
         static readonly Color Ink = new(Palette.Ink, 0.85f);
     }
 
-    private sealed class Layer : Control
+    private sealed partial class Layer : Control
     {
         public Action<Layer> Painter;
 

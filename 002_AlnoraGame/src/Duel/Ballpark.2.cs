@@ -370,16 +370,16 @@ public partial class Ballpark : Control
                     {
                         var ring = new List<Vector2>();
                         for (int i = 0; i <= 24; i++)
-                        { var p2 = bmu(from + span * i / 24, rad - half * ReplayHomeK); ring.Add(B(p2.X, p2.Y)); }
+                        { var p2 = StandsAt(from + span * i / 24, rad - half * ReplayHomeK); ring.Add(B(p2.X, p2.Y)); }
                         for (int i = 24; i >= 0; i--)
-                        { var p2 = bmu(from + span * i / 24, rad + half * ReplayHomeK); ring.Add(B(p2.X, p2.Y)); }
+                        { var p2 = StandsAt(from + span * i / 24, rad + half * ReplayHomeK); ring.Add(B(p2.X, p2.Y)); }
                         _bands.Add(new Band(ring.ToArray(), b));
                     }
                     // The text must fit within CtlKeepMax of the arc length.
                     LayoutArc(sl.Text, f, half, k, rad * Mathf.DegToRad(span) * CtlKeepMax, dist =>
                     {
                         float c = mid + sgn * Mathf.RadToDeg(dist / rad);
-                        var p = bmu(c, rad);
+                        var p = StandsAt(c, rad);
                         float rd = Mathf.DegToRad(c);
                         // The normal turns glyphs to face outward; sgn flips them on the side of
                         // the park where they would read upside down.

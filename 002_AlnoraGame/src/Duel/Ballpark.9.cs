@@ -86,7 +86,7 @@ public partial class Ballpark : Control
         {
             case FieldEventKind.Dive:
             {
-                FigActor fa = bna(e.Fielder);
+                FigActor fa = Fa(e.Fielder);
                 if (fa == null) return;
                 bool toCatch = e.At > e.T;
                 fa.Move = FigMove.Dive; fa.MoveT0 = t;
@@ -106,7 +106,7 @@ public partial class Ballpark : Control
             }
             case FieldEventKind.Catch:
             {
-                FigActor fa = bna(e.Fielder);
+                FigActor fa = Fa(e.Fielder);
                 // A fly event never overrides a dive that has already been committed.
                 if (fa == null || fa.Move == FigMove.Dive) return;   // a committed dive outranks
                 // A high ball runs the fly-catch clip; anything else is a ground run.
@@ -128,7 +128,7 @@ public partial class Ballpark : Control
             }
             case FieldEventKind.Fielded:
             {
-                FigActor fa = bna(e.Fielder);
+                FigActor fa = Fa(e.Fielder);
                 if (fa == null) return;
                 FigMove cm = fa.Move;
                 // The `is` pattern binds tighter than `&&`, so this reads as (Fly, Camp or
@@ -141,7 +141,7 @@ public partial class Ballpark : Control
             }
             case FieldEventKind.Throw:
             {
-                FigActor th = bna(e.Fielder);
+                FigActor th = Fa(e.Fielder);
                 if (th == null) return;
                 int b = Math.Clamp(e.Base, 0, 4);
                 Vector2 dab = W(Field.FieldGeometry.Bases[b]);
@@ -235,7 +235,7 @@ public partial class Ballpark : Control
         }
         if (e.Kind == FieldEventKind.Out && !e.Force && e.Base > 0)
         {
-            FigActor f = bna(e.Fielder);            // the tagger
+            FigActor f = Fa(e.Fielder);            // the tagger
             if (f != null) { f.Move = FigMove.Tag; f.MoveT0 = t; f.Run = default; f.Unanchor(); }
         }
         // This parses as Out and Force and (Base is 2 or 3). Only a force out at second or third
@@ -243,7 +243,7 @@ public partial class Ballpark : Control
         bool pivot = e.Kind == FieldEventKind.Out && e.Force && e.Base is 2 or 3;
         if (pivot && e.Fielder is >= 2 and <= 5)
         {
-            FigActor pv = bna(e.Fielder);
+            FigActor pv = Fa(e.Fielder);
             Field.FieldRunner out0 = fp.R[0];
             if (pv != null &&
                 Anim?.DpPivot is { HasBag: true, CatchT: > 0, ReleaseT: > 0 } pivClip &&

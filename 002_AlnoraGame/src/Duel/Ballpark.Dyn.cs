@@ -64,17 +64,26 @@ public partial class Ballpark : Control
         DuelArt.DrawBall(l, p, r, now * 18f);
     }
 
-    /// <summary>The ball's recent path: dots fading from the oldest to the newest sample.</summary>
+    /// <summary>The ball's recent path: a line thickening and brightening from the oldest sample to the newest,
+    /// with a dot at each sample.</summary>
     void PaintTrail(Layer l)
     {
         if (_trailN < 2 || !_fp.BallVisible || _fp.Ball == BallState.Held) return;
-        for (int i = 0; i < _trailN; i++)
+        int n = Math.Min(_trailN, Trail.Length);
+        for (int i = 0; i < n; i++)
         {
             var w = _trail[i];
-            var s = ToS(new Vector2(w.X, w.Y)) - new Vector2(0f, MathF.Max(0f, w.Z) * _camZ * 0.9f);
-            float k = (i + 1f) / _trailN;
-            Trail[i] = s;
-            l.DrawCircle(s, MathF.Max(0.8f, 0.05f * _camZ * k), new Color(DuelArt.Cream, 0.5f * k * k), true, -1f, true);
+            Trail[i] = ToS(new Vector2(w.X, w.Y)) - new Vector2(0f, MathF.Max(0f, w.Z) * _camZ * 0.9f);
+        }
+        for (int i = 1; i < n; i++)
+        {
+            float k = (float)i / (n - 1);
+            l.DrawLine(Trail[i - 1], Trail[i], new Color(DuelArt.Cream, 0.45f * k * k), MathF.Max(1f, 0.05f * _camZ * k), true);
+        }
+        for (int i = 0; i < n; i++)
+        {
+            float k = (i + 1f) / n;
+            l.DrawCircle(Trail[i], MathF.Max(0.8f, 0.04f * _camZ * k), new Color(DuelArt.Cream, 0.5f * k * k), true, -1f, true);
         }
     }
 

@@ -28,8 +28,8 @@ public partial class Ballpark : Control
     const float DefaultFlight = 0.45f;
     /// <summary>Swings meet the ball this long before their contact mark (one frame at 30 fps).</summary>
     public const float SwingMeetLead = 1f / 30f;
-    /// <summary>Sim seconds per clock second: plays run a little faster than real time.</summary>
-    const float PlaySpeed = 1.4f;
+    /// <summary>Sim seconds per clock second: plays run a little faster than real time (the core's duel pace).</summary>
+    const float PlaySpeed = (float)QualeNix.Sim.ArcadeDuel.PlaySpeed;
     /// <summary>Sim seconds between two samples of the ball's trail.</summary>
     const double TrailStep = 0.05;
     /// <summary>Opening from a close-up takes this long; also the bat's sweet spot, knob to tip.</summary>
@@ -264,12 +264,6 @@ public partial class Ballpark : Control
     /// <summary>The world's size in bake pixels at scale s.</summary>
     static int WidthAt(float s) => Math.Max(2, (int)Math.Ceiling(ParkGeometry.WorldW * s));
     static int HeightAt(float s) => Math.Max(2, (int)Math.Ceiling(ParkGeometry.WorldH * s));
-
-    /// <summary>The fielder with index i (fielder order), or null.</summary>
-    FigActor bna(int i) => Fa(i);
-
-    /// <summary>A point on the stands at bearing phi (degrees, from the stands' centre) and radius r.</summary>
-    static Vector2 bmu(float phi, float r) => StandsAt(phi, r);
 
     /// <summary>Drops every actor's motion: the first frame, or a return after a long gap.</summary>
     void ResetMotion()

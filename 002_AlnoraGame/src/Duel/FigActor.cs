@@ -180,17 +180,19 @@ public sealed class FigActor
     }
 
     /// <summary>Poses the figure from clip c at clip time t, cross-fading over fade seconds when the clip changes.
-    /// An anchor on this clip places the figure; the clip's root turn turns the body.</summary>
+    /// An anchor on this clip places the figure. When the clip plays at a set heading (hd, or its anchor's) the
+    /// clip's own root turn turns the body on top of it; a figure facing its run or a point keeps that facing.</summary>
     public void PoseClip(FigAnimClip c, float t, float fade, float dt, float? hd, Vector2 face = default, bool snap = false)
     {
         c.Sample(t, _buf, Mirror, out var root);
-        if (root.Z != 0f)
+        bool anchored = _anch && ReferenceEquals(_aClip, c);
+        if (root.Z != 0f && (hd.HasValue || anchored))
             for (int i = 0; i < _buf.Length; i++)
             {
                 var q = Rot(root.Z, new Vector2(_buf[i].X, _buf[i].Y));
                 _buf[i] = new Vector3(q.X, q.Y, _buf[i].Z);
             }
-        if (_anch && ReferenceEquals(_aClip, c)) { Pos = AnchorPos(t); Off = Pos - SimPos; }
+        if (anchored) { Pos = AnchorPos(t); Off = Pos - SimPos; }
         Show(c, fade, dt, snap);
         Clip = c; ClipT = t;
         BatBaked = c.Bat;

@@ -37,7 +37,7 @@ public partial class AuthPanel : Control
 
     private readonly Dictionary<Step, VBoxContainer> _forms = new();
     private readonly Dictionary<Step, Label> _say = new();
-    private readonly Label _stepTitle = UiKit.Label("", 12, MenuParts.BandGold, Fonts.Spaced(Fonts.MonoSemi, 2), halign: HorizontalAlignment.Right);
+    private readonly Label _stepTitle = UiKit.Label("", 12, MenuParts.BandGold, Fonts.Spaced(Fonts.MonoSemi, 2), align: HorizontalAlignment.Right);
 
     private bool _busy;
     private string _email = ""; // el del último Run, para Verify y Reset
@@ -60,24 +60,24 @@ public partial class AuthPanel : Control
 
     // ── 3·Verify ───────────────────────────────────────────
 
-    readonly Label _vText = UiKit.Label("", 15, Palette.Ink, fontIdx: Fonts.Mono);
+    readonly Label _vText = UiKit.Label("", 15, Palette.Ink, font: Fonts.Mono);
     readonly CodeBoxes _vCode = new();
 
     // ── 4·Forgot / 5·Reset ── el correo, después el código y la contraseña nueva
 
     readonly LineEdit _fgEmail = AccountUi.Input("tu@correo.example", false, 120, 44);
-    readonly Label _rsSent = UiKit.Label("", 13, AccountUi.OkGreen, fontIdx: Fonts.MonoSemi);
+    readonly Label _rsSent = UiKit.Label("", 13, AccountUi.OkGreen, font: Fonts.MonoSemi);
     readonly CodeBoxes _rsCode = new();
     readonly LineEdit _rsPass = AccountUi.Input("8 caracteres o más", true, 0, 44);
     readonly Label _rsPassHint = Hint();
 
     private static Label Hint() =>
-        UiKit.Label("", 12, Palette.InkSoft, fontIdx: Fonts.Mono);
+        UiKit.Label("", 12, Palette.InkSoft, font: Fonts.Mono);
 
     VBoxContainer Form(Step s)
     {
         VBoxContainer v = UiKit.VBox(11);
-        Label say = UiKit.Label("", 13, Palette.Red, fontIdx: Fonts.MonoSemi);
+        Label say = UiKit.Label("", 13, Palette.Red, font: Fonts.MonoSemi);
         say.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _forms[s] = v;
         _say[s] = say;
@@ -103,7 +103,7 @@ public partial class AuthPanel : Control
 
         // la banda: el título a la izquierda y la hoja en la que estás a la derecha
         var band = UiKit.HBox(8, UiKit.Label("CARNÉ DE SOCIO", 20, Palette.OnInk,
-                                           fontIdx: Fonts.Spaced(Fonts.Display, 2)),
+                                           font: Fonts.Spaced(Fonts.Display, 2)),
                               UiKit.Spacer(), _stepTitle);
         band.Position = new Vector2(19, 3);
         band.Size = new Vector2(W - 38, 41);
@@ -111,8 +111,8 @@ public partial class AuthPanel : Control
         foreach (Node n in band.GetChildren()) if (n is Control c) c.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         AddChild(band);
 
-        Label grip = UiKit.Label("tu equipo\nva aquí", 11, Palette.InkSoft, fontIdx: Fonts.Mono,
-                                 halign: HorizontalAlignment.Center);
+        Label grip = UiKit.Label("tu equipo\nva aquí", 11, Palette.InkSoft, font: Fonts.Mono,
+                                 align: HorizontalAlignment.Center);
         grip.Position = new Vector2(3, AuthPanel.Head + 263);
         grip.Size = new Vector2(AuthPanel.Stub, 34);
         AddChild(grip);
@@ -211,7 +211,7 @@ public partial class AuthPanel : Control
         VBoxContainer v = Form(Step.Forgot);
         Label say = UiKit.Label(
             "Escribe el correo de tu cuenta: te mandamos un código de 6 cifras para poner una contraseña nueva.",
-            15, Palette.Ink, fontIdx: Fonts.Mono);
+            15, Palette.Ink, font: Fonts.Mono);
         say.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         v.AddChild(say);
         v.AddChild(Field("Correo", _fgEmail));

@@ -69,7 +69,7 @@ public static class CardOnlineQa
                         "staffid" => CardRef.Staff(int.Parse(a[2])),
                         // prospecto: el de menos potencial; award: la ficha del premio.
                         "prospect" => career.League.Players.Values
-                            .Where(p => p.Status == PlayerStatus.Prospect)
+                            .Where(p => p.Status == PlayerStatus.DraftPool)
                             .OrderBy(p => p.Potential).ThenBy(p => p.Id).FirstOrDefault() is { } pr
                             ? CardRef.Player(pr.Id) : null,
                         "award" => CardRef.Award(a[2]),

@@ -90,6 +90,8 @@ public static class Friendly
     /// </summary>
     public static Guid Me => QaMe ?? OnlineClient.Session?.UserId ?? Guid.Empty;
     public static bool IsHost => Lobby is not null && Lobby.HostId == Me;
+    /// <summary>Hay una sala de duelo abierta.</summary>
+    public static bool InLobby => Lobby is not null;
 
     /// <summary>Equipo que elegiste tú y el que eligió el rival, según la sala.</summary>
     public static string? MyTeam => Lobby is null ? null : IsHost ? Lobby.HostTeam : Lobby.GuestTeam;

@@ -259,7 +259,7 @@ namespace Alnora.Game.Online {
             Pa.Seq, "change", default, default, false, id, -1, default, -1, default, default, default, default));
 
         public void Substitute(LineupSub s) => Pick(new NetPick(
-            Pa.Seq, s.Kind == SubKind.Sub ? "sub" : "swap", default, default, false,
+            Pa.Seq, s.Kind == SubKind.Replace ? "sub" : "swap", default, default, false,
             default, s.Slot, s.InId, s.OtherSlot, default, default, default, default));
 
         void Pick(NetPick p) => Call("Pick", Id, p);

@@ -48,6 +48,25 @@ public static partial class OnlineClient
     /// <summary>El perfil ya está leído (sesión restablecida; sin sesión, nada que leer).</summary>
     public static bool Booted { get; private set; }
 
+    /// <summary>El servidor ha contestado (con cualquier estado HTTP). Mientras no, leerlo lanza
+    /// una sonda, una a la vez.</summary>
+    public static bool ApiOnline
+    {
+        get
+        {
+            if (!_apiOnline && _http is not null && _probe is not { IsCompleted: false }) _probe = Probe();
+            return _apiOnline;
+        }
+    }
+    private static volatile bool _apiOnline;
+    private static Task? _probe;
+
+    private static async Task Probe()
+    {
+        try { using var r = await _http!.GetAsync("me"); _apiOnline = true; }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
+    }
+
     /// <summary>Solicitudes de amistad entrantes de la cuenta. Sin sesión verificada es 0, y
     /// ningún error de red lo toca.</summary>
     public static int IncomingRequests { get; private set; }

@@ -352,9 +352,9 @@ public sealed class OnlineLeague
 			}
 
 			// The previous position is only taken while this league is the active one. Otherwise
-			// season -1, jornada 0 and PostSeason stand in, and no plate is built.
+			// season -1, jornada 0 and Playoffs stand in, and no plate is built.
 			var old = GameState.Online == this ? GameState.Career?.State : null;
-			var ps = old?.SeasonNumber ?? -1; var pj = old?.Jornada ?? 0; var pp = old?.Phase ?? SeasonPhase.PostSeason;
+			var ps = old?.SeasonNumber ?? -1; var pj = old?.Jornada ?? 0; var pp = old?.Phase ?? SeasonPhase.Playoffs;
 			if (old != null)
 				foreach (var g in old.Schedule)
 					if (g.Played && g.Jornada == pj) _liveSeen.Add(g.Id);

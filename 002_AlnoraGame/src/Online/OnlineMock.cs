@@ -6,6 +6,7 @@ using QualeNix.Development;
 using QualeNix.Models;
 using QualeNix.Online;
 using QualeNix.Season;
+using QualeNix.Trade;
 using Alnora.Game.Screens;
 using Godot;
 
@@ -65,12 +66,12 @@ public static class OnlineMock
         }
         else
         {
-            // 60 jornadas jugadas y los LIN de SCU con contrato por vencer.
+            // 60 jornadas jugadas y los LI de SCU con contrato por vencer.
             c.SimJornadas(60);
             // ToList copies the query so the Status changes are not made while the roster is still
             // being enumerated.
-            foreach (var exp in c.League.ActiveRoster(Id("SCU")).Where(p => p.Position == Position.LIN).ToList())
-                exp.Status = PlayerStatus.Expiring;
+            foreach (var exp in c.League.ActiveRoster(Id("SCU")).Where(p => p.Position == Position.LF).ToList())
+                exp.Contract.Years = 1;
         }
         comId = role == "dir" ? U(2) : Me;
         var memDtos = members.Select(Member).ToList();
@@ -145,9 +146,9 @@ public static class OnlineMock
     /// del receso y adelantan picks; «offer»/«veto» simulan 10 jornadas y plantan traspasos.</summary>
     private static void PrepareF3(Career c, string f3, Func<string, int> id)
     {
-        // LIN players are excluded, so trades never pick the players whose contracts line 65 marks
+        // LI players are excluded, so trades never pick the players whose contracts line 65 marks
         // as expiring.
-        Player Low(int t) => c.League.ActiveRoster(t).Where(p => !p.IsPitcher && p.Position != Position.LIN)
+        Player Low(int t) => c.League.ActiveRoster(t).Where(p => !p.IsPitcher && p.Position != Position.LF)
             .OrderBy(p => p.Overall).First();
         int sso = id("SSP"), ind = id("IND"), scu = id("SCU"), pri = id("PRI"), hol = id("HOL");
         if (f3 == "draft" || f3 == "turn" || f3 == "absent")
@@ -201,15 +202,15 @@ public static class OnlineMock
         // The rival has to be human for an invitation between two tables to make sense.
         if (g is not null && !c.IsHuman(id(rival))) c.AddHuman(id(rival));
         var me = g is null ? null : new TodayGameDto(g.Id, g.Jornada,
-            c.League.Team(g.HomeId).Abbr, c.League.Team(g.AwayId).Abbr, rival, SspIsHome: true,
-            OpponentEngine: "vueltabajo", OpponentConfirmed: true);
+            c.League.Team(g.HomeId).Abbr, c.League.Team(g.AwayId).Abbr, rival, RivalHuman: true,
+            RivalDirector: "vueltabajo", RivalOnline: true, LiveId: null, Played: false);
         var live = new List<LiveGameDto>();
         GameInviteDto? invite = null;
         switch (f2)
         {
             case "sent":
                 invite = new GameInviteDto(Guid.NewGuid(), league.Id, g?.Id ?? 0,
-                    "director_gallo", "SSP", rival, c.State.Jornada, DecisionSecondsLeft: 52);
+                    "director_gallo", "SSP", rival, c.State.Jornada, Seconds: 52);
                 break;
             case "live":
                 live.Add(new LiveGameDto(Guid.NewGuid(), 1, "HOL", "IND", 2, 3, 5, false, "vivo"));
@@ -227,7 +228,7 @@ public static class OnlineMock
             // pushed message arrives.
             case "invite": // llega diferida, como el push
                 Callable.From(() => OnlineClient.MockInvite(new GameInviteDto(Guid.NewGuid(), league.Id,
-                    g?.Id ?? 0, "vueltabajo", rival, "SSP", c.State.Jornada, DecisionSecondsLeft: 47))).CallDeferred();
+                    g?.Id ?? 0, "vueltabajo", rival, "SSP", c.State.Jornada, Seconds: 47))).CallDeferred();
                 break;
         }
         league.MockLive(live, me, invite);
@@ -276,10 +277,10 @@ public static class OnlineMock
         var leagueB = Guid.NewGuid();
         var leagues = new List<LeagueSummary>
         {
-            new LeagueSummary(leagueA, "Liga de los socios", "SSP", IsCommissioner: true,
-                Phase: "Regular", Jornada: 61, Jornadas: 6, TeamsTaken: 4, TeamsTotal: 42),
-            new LeagueSummary(leagueB, "Copa del barrio", "CAV", IsCommissioner: false,
-                Phase: "Draft", Jornada: 0, Jornadas: 3, TeamsTaken: 1, TeamsTotal: 17),
+            new LeagueSummary(leagueA, "Liga de los socios", "SSP", Commissioner: true,
+                Phase: "Regular", Jornada: 61, Humans: 6, Ready: 4, Version: 42),
+            new LeagueSummary(leagueB, "Copa del barrio", "CAV", Commissioner: false,
+                Phase: "Draft", Jornada: 0, Humans: 3, Ready: 1, Version: 17),
         };
 
         var mine = new Dictionary<Guid, List<MemberDto>>
@@ -304,8 +305,8 @@ public static class OnlineMock
         var invites = new List<InviteDto>
         {
             new(Guid.NewGuid(), Guid.NewGuid(), "La Peña de Holguín", "cachorro_hlg",
-                Members: 4, Phase: "Regular", Jornada: 12,
-                TeamsTaken: new List<string> { "PRI", "ART", "MAY", "IJV", "CFG", "CAV", "CMG", "LTU", "GRA", "GTM", "MTZ", "VCL" }),
+                Humans: 4, Phase: "Regular", Jornada: 12,
+                FreeTeams: new List<string> { "PRI", "ART", "MAY", "IJV", "CFG", "CAV", "CMG", "LTU", "GRA", "GTM", "MTZ", "VCL" }),
         };
 
         return new OnlineScreen.MockData("director_gallo", leagues, friends, invites, mine);

@@ -260,7 +260,7 @@ public partial class OnlineOverlay : CanvasLayer
         col.AddChild(UiKit.HBox(12, _ftCell, texts));
 
         var yes = AccountUi.Red("Aceptar", () => AnswerFriendly(true));
-        var no = AccountUi.Ink("Rechazar", () => AnswerFriendly(false), 15, main: false);
+        var no = AccountUi.Ink("Rechazar", () => AnswerFriendly(false), 15, focusable: false);
         // Enter is handled in _Input, so the button takes no focus; otherwise Enter would also
         // press it.
         yes.FocusMode = Control.FocusModeEnum.None;   // Enter es la del ANCLA

@@ -650,7 +650,7 @@ public partial class AccountScreen : Control
         head.Position = new Vector2(716, 136); head.Size = new Vector2(NoteW, 40);
         _profile.AddChild(head);
 
-        var card = ThemeFactory.Box(Card, Ink, 3, 6, 0, 0, 5);
+        var card = ThemeFactory.Box(Palette.Card, Ink, 3, 6, 0, 0, 5);
         card.ContentMarginTop = card.ContentMarginBottom = 3;
         card.ContentMarginLeft = card.ContentMarginRight = 3;
         _note.AddThemeStyleboxOverride("panel", card);
@@ -882,7 +882,7 @@ public partial class AccountScreen : Control
         /// <summary>La fila enfocada: cara de tarjeta con borde de tinta.</summary>
         private static readonly StyleBoxFlat OnBox = MakeOn();
 
-        private static StyleBoxFlat MakeOn() => ThemeFactory.Box(Card, Ink, 2, 0, 16, 4);
+        private static StyleBoxFlat MakeOn() => ThemeFactory.Box(Palette.Card, Ink, 2, 0, 16, 4);
 
         /// <summary>Las de reposo, una por color de fondo, con raya inferior de 2 px.</summary>
         private static readonly Dictionary<Color, StyleBoxFlat> RestBoxes = new();
@@ -1092,11 +1092,11 @@ public partial class AccountScreen : Control
         menu.DebugFocus(0);
         await Wait(0.5);
         await Shot("04_menu_aviso");
-        AccountChip.Mock = new AccountChip.State(true, true, "chiqui_gm");
+        AccountChip.Mock = new AccountChip.State(true, true, "chiqui_gm", null, false, 0);
         chip.Refresh();
         await Wait(0.3);
         await Shot("05_menu_sin_verificar");
-        AccountChip.Mock = new AccountChip.State(true, false, "");
+        AccountChip.Mock = new AccountChip.State(true, false, "", null, false, 0);
         chip.Refresh();
         menu.DebugFocus(-2);
         await Wait(0.5);
@@ -1399,7 +1399,7 @@ public partial class AccountScreen : Control
     private sealed partial class CarneDraw : Control
     {
         public const float W = 600, H = 330, Head = 44, Panel = 200;
-        static readonly StyleBoxFlat Face = ThemeFactory.Box(Card, Ink, 3, 6, 0, 0, 0);
+        static readonly StyleBoxFlat Face = ThemeFactory.Box(Palette.Card, Ink, 3, 6, 0, 0, 0);
         static readonly StyleBoxFlat Shadow = ThemeFactory.Box(Ink, Ink, 0, 6, 0, 0, 0);
         string? _team;
         public CarneDraw() => MouseFilter = MouseFilterEnum.Ignore;

@@ -22,7 +22,44 @@ public partial class DuelScreen : Control
         _qaLecStarted = true;
         DirAccess.MakeDirRecursiveAbsolute(dir);
         var tree = GetTree();
-        await QaWait(tree, 1.5);
+        // A capture of the screen as it is now, into dir.
+        async System.Threading.Tasks.Task QaShot(string d, string name)
+        {
+            await Frame(tree);
+            GetViewport().GetTexture().GetImage().SavePng(d.PathJoin(name + ".png"));
+            GD.Print("QA lectura: " + name + ".png");
+        }
+        // One scene: waits for a batting turn before the pitch, has the computer pitch to x, presses the
+        // swing ms off the ideal time (null takes it) with the arrow dirSwing, and captures the readout
+        // at the given seconds after it appears. Returns the result, or null if no batting turn came.
+        async System.Threading.Tasks.Task<ArcadeResult> QaScene(string d, string name, double x, double? ms, int dirSwing, float[] at)
+        {
+            for (int i = 0; i < 3600 && IsInstanceValid(this) && _phase != Phase.Over && !(UserBatting && _phase == Phase.Set && !_setDone); i++)
+            {
+                if (_phase is Phase.Reveal or Phase.SideChange) Next();
+                else if (PrePitch && !UserBatting) DebugReveal(false, 0, true);
+                await Frame(tree);
+            }
+            if (!IsInstanceValid(this) || !(UserBatting && _phase == Phase.Set))
+            {
+                GD.Print($"QA lectura: {name} · no llegó un turno al bate (fase {_phase})");
+                return null;
+            }
+            _qaLecCall = new PitchCall(ArcadeDuel.PitchoutType(_req.Pitcher), x, 0.85, 0);
+            _qaLecMs = ms;
+            _qaLecDir = dirSwing;
+            while (IsInstanceValid(this) && _phase is Phase.Set or Phase.Armed or Phase.Flight) await Frame(tree);
+            var res = _res ?? _pendingRes;
+            float t0 = _lectAt >= 0f ? _lectAt : DuelArt.Now;
+            foreach (float t in at)
+            {
+                while (IsInstanceValid(this) && DuelArt.Now < t0 + t) await Frame(tree);
+                await QaShot(d, name + "_" + t.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+            }
+            GD.Print($"QA lectura: {name} · {res?.Kind} · {res?.Outcome} · lectura {(_lectAt >= 0f ? "sí" : "no")} · fase {_phase}");
+            return res;
+        }
+        await Wait(tree, 1.5);
         GD.Print("QA lectura: ajuste «Lectura del swing» " + (Settings.SwingReadout ? "sí" : "no"));
 
         if (await QaScene(dir, "a_ponche_tirandole", 0d, -150d, 0, new[] { AimRamp, NextBase }) != null)
@@ -39,7 +76,7 @@ public partial class DuelScreen : Control
             // dividing by zero.
             while (DuelArt.Now < until && _phase == Phase.Reveal)
             {
-                await QaFrame(tree);
+                await Frame(tree);
                 ulong now = Time.GetTicksUsec();
                 // Ticks are microseconds, so a 16,667 µs gap gives 16.67 ms. Frames over 25 ms are
                 // counted as slow.
@@ -74,18 +111,18 @@ public partial class DuelScreen : Control
             // Wait at most 600 frames for the replay to start, then let it run one second before
             // pressing skip. That way the skip lands mid-replay.
             for (int wait = 0; wait < 600 && !ReplayOn; wait++)
-                await QaFrame(tree);
+                await Frame(tree);
             while (ReplayOn && DuelArt.Now - _repAt < 1f)
-                await QaFrame(tree);
+                await Frame(tree);
             await QaShot(dir, "g_salto_antes");
             float skippedAt = DuelArt.Now;
             NextOrSkip();
             GD.Print($"QA lectura: Enter en la repetición · fase {_phase} · siguiente turno en {_nextAt - DuelArt.Now:0.00} s");
             while (DuelArt.Now < skippedAt + 0.15f)
-                await QaFrame(tree);
+                await Frame(tree);
             await QaShot(dir, "g_salto_+0.15");
             while (DuelArt.Now < skippedAt + 0.6f)
-                await QaFrame(tree);
+                await Frame(tree);
             await QaShot(dir, "g_salto_+0.60");
         }
 
@@ -93,11 +130,11 @@ public partial class DuelScreen : Control
         // auto-resolved, so the loop never waits on input.
         for (int step = 0; step < 400 && _phase != Phase.Over && (UserBatting || !PrePitch); step++)
         {
-            if (_phase is Phase.Play or Phase.Result or Phase.SideChange)
+            if (_phase is Phase.Play or Phase.Reveal or Phase.SideChange)
                 Next();
-            else if (_phase == Phase.Aim && UserBatting)
+            else if (_phase == Phase.Meter && UserBatting)
                 DebugReveal(false, 0, true);
-            await QaFrame(tree);
+            await Frame(tree);
         }
 
         bool done = false;
@@ -109,7 +146,7 @@ public partial class DuelScreen : Control
             {
                 if (_phase is Phase.Reveal or Phase.SideChange)
                     Next();
-                await QaFrame(tree);
+                await Frame(tree);
                 continue;
             }
 
@@ -118,7 +155,7 @@ public partial class DuelScreen : Control
             {
                 float repStart = _repAt;
                 while (DuelArt.Now - repStart < 1.3f)
-                    await QaFrame(tree);
+                    await Frame(tree);
                 await QaShot(dir, "h_lanzador_repeticion");
                 // While the user pitches, the AI batter's readout must stay hidden. Either a
                 // pending time or a visible panel is logged as an error.
@@ -129,11 +166,11 @@ public partial class DuelScreen : Control
             {
                 Next();
             }
-            await QaFrame(tree);
+            await Frame(tree);
         }
 
         GD.Print("QA lectura: listo");
-        await QaWait(tree, 0.3);
+        await Wait(tree, 0.3);
         AppShutdown.Quit(tree, 0);
     }
 

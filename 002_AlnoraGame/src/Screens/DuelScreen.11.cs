@@ -30,6 +30,57 @@ public partial class DuelScreen : Control
         int swings = 0, pitches = 0;
         // Budget: the checks end the battle well before this.
         double until = Time.GetTicksMsec() / 1000.0 + 420.0;
+        // The battle's helpers: frames and waits on the tree, keys through the input parser, checks
+        // counted in checks/fails, and shots into dir.
+        System.Threading.Tasks.Task Frame() => this.Frame(tree);
+        System.Threading.Tasks.Task Wait(double s) => this.Wait(tree, s);
+        async System.Threading.Tasks.Task Frames(int n) { for (int i = 0; i < n; i++) await Frame(); }
+        void SetKeyHeld(Key k, Key logical, bool down) => QaKey(k, logical, down);
+        async System.Threading.Tasks.Task Press(Key k, Key logical)
+        {
+            QaKey(k, logical, true);
+            await Frame();
+            QaKey(k, logical, false);
+            await Frame();
+        }
+        async System.Threading.Tasks.Task Hold(Key k, double s)
+        {
+            QaKey(k, Key.None, true);
+            await Wait(s);
+            QaKey(k, Key.None, false);
+            await Frames(2);
+        }
+        void Check(string what, bool ok, string detail = "")
+        {
+            checks++;
+            if (!ok) fails++;
+            GD.Print($"QA teclados: {(ok ? "OK" : "FALLA")} · {what}{(detail.Length > 0 ? " · " + detail : "")}");
+        }
+        async System.Threading.Tasks.Task Shot(string shot)
+        {
+            await Frame();
+            DirAccess.MakeDirRecursiveAbsolute(dir);
+            GetViewport().GetTexture().GetImage().SavePng(dir.PathJoin(shot + ".png"));
+            shots.Add(shot);
+        }
+        // A tap moves the aim by one fine step (dx), or not at all when dx is 0.
+        async System.Threading.Tasks.Task Tap(Key k, Key logical, double dx, string what)
+        {
+            double x0 = _target;
+            await Press(k, logical);
+            await Frames(2);
+            Check(what, Math.Abs(_target - x0 - dx) < 0.004, $"x {x0:+0.000} → {_target:+0.000}");
+        }
+        // During a play a key must give exactly the expected command (null: none).
+        async System.Threading.Tasks.Task SteerCheck(Key k, Key logical, string want, string what)
+        {
+            _qaCmd = null;
+            await Press(k, logical);
+            Check(what, _qaCmd == want, _qaCmd ?? "nada");
+        }
+        // What a key that must do nothing would change while pitching.
+        (DuelScreen.Phase, PitchType, double, bool, bool, bool) State()
+            => (_phase, _ptype, _target, _pitchout, _bench.Visible || _box.Visible, _strip.BenchOpen);
 
         await Wait(1.0);
 
@@ -417,6 +468,14 @@ public partial class DuelScreen : Control
         // viewport and the runner window before anything is read.
         RenderingServer.ViewportSetMeasureRenderTime(rootRid, true);
         if (_inset != null) _inset.MeasureRender = true;
+        System.Threading.Tasks.Task Frame() => this.Frame(tree);
+        System.Threading.Tasks.Task Hold(double s) => Wait(tree, s);
+        async System.Threading.Tasks.Task Shot(string shot)
+        {
+            await Frame();
+            GetViewport().GetTexture().GetImage().SavePng(dir.PathJoin(shot + ".png"));
+            GD.Print("QA ventana: " + shot + ".png");
+        }
         await Hold(1.5);
 
         foreach (var (name, ball, on, outs) in VentanaPlays)

@@ -76,7 +76,7 @@ public partial class DuelScreen : Control
             }
             if (now - _qsBatAt > 0.5f)
             {
-                QaShot(now, "0_bateador", PlayDelay);
+                QsShot(now, "0_bateador", PlayDelay);
                 _qsBat = true;
             }
             return;
@@ -108,7 +108,7 @@ public partial class DuelScreen : Control
             case 1:
                 if (now - _qsMark > 1f)
                 {
-                    QaShot(now, "1_inicio_cambio_auto", PlayDelay);
+                    QsShot(now, "1_inicio_cambio_auto", PlayDelay);
                     _qsStage = 2;
                 }
                 break;
@@ -125,7 +125,7 @@ public partial class DuelScreen : Control
             case 3:
                 if (now - _qsMark > 0.5f)
                 {
-                    QaShot(now, "2_tecla_bloqueada", PlayDelay);
+                    QsShot(now, "2_tecla_bloqueada", PlayDelay);
                     _qsStage = 4;
                 }
                 break;
@@ -145,7 +145,7 @@ public partial class DuelScreen : Control
             case 5:
                 if (now - _qsMark > 0.4f)
                 {
-                    QaShot(now, "3_antes_salto", PlayDelay);
+                    QsShot(now, "3_antes_salto", PlayDelay);
                     _qsStage = 6;
                 }
                 break;
@@ -165,7 +165,7 @@ public partial class DuelScreen : Control
                     QaKeyHold(Key.Right, false);
                     GD.Print($"QA racha: salto · {now - _qsMark:0.00} s · x {_target:+0.000;-0.000} (zona {ArcadeDuel.ZoneOf(_target)})");
                     // The short delay captures the frame right after the slide.
-                    QaShot(now, "4_salto", 0.02f);
+                    QsShot(now, "4_salto", 0.02f);
                     _qsStage = 8;
                 }
                 break;
@@ -227,7 +227,7 @@ public partial class DuelScreen : Control
                 // at the edge of the band.
                 if (now - _qsMark > NextBase)
                 {
-                    QaShot(now, "5_borde_detenido", 0.02f);
+                    QsShot(now, "5_borde_detenido", 0.02f);
                     _qsStage = 12;
                 }
                 break;
@@ -248,7 +248,7 @@ public partial class DuelScreen : Control
             case 13:
                 if (now - _qsMark > HbpHold)
                 {
-                    QaShot(now, "6_clic_movido", PlayDelay);
+                    QsShot(now, "6_clic_movido", PlayDelay);
                     _qsStage = 14;
                 }
                 break;
@@ -468,7 +468,7 @@ public partial class DuelScreen : Control
         if (!_strip.BenchOpen)
         {
             QaSeatKey(seat, SeatAction.Bench);
-            await QaFrames(tree, 3);
+            await WaitFrames(3);
         }
         if (!_strip.BenchOpen) return false;
         // The focus first moves down, then up, at most 10 steps each, so any act in the fan is
@@ -476,21 +476,21 @@ public partial class DuelScreen : Control
         for (int i = 0; i < 10 && _strip.FanFocusAct != act; i++)
         {
             QaSeatKey(seat, SeatAction.RunDown);
-            await QaFrames(tree, 1);
+            await WaitFrames(1);
         }
         for (int i = 0; i < 10 && _strip.FanFocusAct != act; i++)
         {
             QaSeatKey(seat, SeatAction.RunUp);
-            await QaFrames(tree, 1);
+            await WaitFrames(1);
         }
         if (_strip.FanFocusAct != act)
         {
             QaSeatKey(seat, SeatAction.Bench);
-            await QaFrames(tree, 2);
+            await WaitFrames(2);
             return false;
         }
         QaSeatKey(seat, SeatAction.Action);
-        await QaFrames(tree, 3);
+        await WaitFrames(3);
         return true;
     }
     /// <summary>QA: espera a que se pueda abrir la banca y mete al primer suplente en la alineación.</summary>

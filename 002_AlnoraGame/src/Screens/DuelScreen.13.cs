@@ -30,8 +30,8 @@ public partial class DuelScreen : Control
 		while (NetDuel.Clock < end && !QaGain(_net)) await WaitFrames(1);
 		Log($"empieza · mi equipo {UserTeam.Abbr} · alineación {QaNombres(MyLineup(_req))}");
 
-		PressKey(Key.F1); await WaitFrames(4);
-		Log($"F1 en Pick → ayuda abierta {Help.IsOpen}"); PressKey(Key.Enter);
+		QaKey(Key.F1); await WaitFrames(4);
+		Log($"F1 en Pick → ayuda abierta {Help.IsOpen}"); QaKey(Key.Enter);
 		await WaitFrames(4);
 		Log($"Enter cierra la ayuda → abierta {Help.IsOpen} · fase {_phase} · fijado {_myLocked}");
 
@@ -40,7 +40,7 @@ public partial class DuelScreen : Control
 		QaPlayBall();
 		await WaitFrames(3);
 
-		PressKey(Key.F1); await WaitFrames(4);
+		QaKey(Key.F1); await WaitFrames(4);
 		Log($"F1 con el pick fijado (fase {_phase}) → ayuda abierta {Help.IsOpen}");
 		if (Help.IsOpen) Help.Close();
 
@@ -61,7 +61,7 @@ public partial class DuelScreen : Control
 			// stops as soon as the player gets a slot, or after 300 frames.
 			for (int fr = 0; fr < 300 && MyLineup(_req).SlotOf(inP.Id) < 0; fr++) await WaitFrames(1);
 			Log($"cambio 1 (B › Cambios {(fan1 ? "abrió" : "NO abrió")}): {inP.LastName} en la alineación {MyLineup(_req).SlotOf(inP.Id) >= 0} · reloj {seg0:0.0} → {NetDuel.Clock:0.0} s · SubUsed {MyLineup(_req).SubUsed} · banca «{_bench.DebugStatus}»");
-			PressKey(Key.Escape); await WaitFrames(3);
+			QaKey(Key.Escape); await WaitFrames(3);
 			if (QaShot != "")
 			{
 				// captura tras unos cuadros dibujados, en el tamaño de la pantalla del móvil
@@ -83,7 +83,7 @@ public partial class DuelScreen : Control
 			QaSeatKey(Seat.Solo, SeatAction.RunRight); await WaitFrames(1);
 			QaSeatKey(Seat.Solo, SeatAction.Action); await WaitFrames(20);
 			Log($"cambio 2 (Banca) tras Enter: {inB?.LastName} entró {inB != null && MyLineup(_req).SlotOf(inB.Id) >= 0} · aviso «{_bench.DebugStatus}»");
-			PressKey(Key.Escape); await WaitFrames(3);
+			QaKey(Key.Escape); await WaitFrames(3);
 			// el mismo cambio, directo al servidor: se registra el rechazo, si lo hay
 			if (inB != null)
 			{
@@ -92,7 +92,7 @@ public partial class DuelScreen : Control
 				// afterwards.
 				Action<string> alRef = m => refused = m;
 				_net.Refused += alRef;
-				_net.Substitute(new LineupSub(UserTeamId, SubKind.Bat, 0, inB.Id, -1));
+				_net.Substitute(new LineupSub(UserTeamId, SubKind.Replace, 0, inB.Id, -1));
 				// If no refusal arrives within 300 frames, refused stays null and is logged as
 				// "ninguno".
 				for (int fr = 0; fr < 300 && refused == null; fr++) await WaitFrames(1);
@@ -136,7 +136,7 @@ public partial class DuelScreen : Control
 			QaSeatKey(Seat.Solo, SeatAction.Action);
 			for (int fr = 0; fr < 300 && MyLineup(_req).SlotOf(inS.Id) < 0; fr++) await WaitFrames(1);
 			Log($"cambio en el turno siguiente: {inS.LastName} entró {MyLineup(_req).SlotOf(inS.Id) >= 0} · reloj {NetDuel.Clock:0.0} s");
-			PressKey(Key.Escape); await WaitFrames(3);
+			QaKey(Key.Escape); await WaitFrames(3);
 		}
 
 		// The first pass advances the reveal with the key, the second with a click.
@@ -165,9 +165,8 @@ public partial class DuelScreen : Control
 			// For example, shown 10.0 and Now 10.8 log 0.80 s.
 			Log($"{(conClic ? "clic" : "K")} en el reveal → pasó a los {DuelArt.Now - shown:0.00} s (mínimo {MinShow}, sin tocar {due - shown:0.0} s) · fase {_phase}");
 		}
-		// Requires the user batting and FirstOut on the self state, reached through a cast to
-		// OnLine.
-		if (await QaWait(() => _phase == Phase.Pick && UserBatting && ((OnLine)_net).Self.FirstOut, 420))
+		// Requires a pitching turn with a runner on first only, the spot for a pitchout.
+		if (await QaWait(() => _phase == Phase.Pick && new QaNetDriver { screen = this, net = _net }.RunnerOnFirstOnly(), 420))
 		{
 			bool fanP = await QaFan(BenchAct.Pitchout, Seat.Solo);
 			Log($"B › Pitchout (abanico {(fanP ? "sí" : "NO")}) → pitchout pedido {_pitchout}");
@@ -236,27 +235,28 @@ public partial class DuelScreen : Control
 		log.Add($"teclado: banca {bench0} → {MyLineup(_req).Bench.Count} · {_bench.DebugStatus}");
 		// un cambio por arrastre: de la banca al puesto seis
 		var xf = GetViewport().GetFinalTransform(); log.Add($"escala {xf.X.X:0.00}");
+		var probe = new QaProbe { dtq = this, tree = GetTree(), log = log, xf = xf };
 		// The drag is attempted only when someone is left on the bench.
 		if (_bench.BenchAvailable > 0)
 		{
-			await Drag(_bench.RowCenter(1, 0), _bench.RowCenter(0, 5));
+			await probe.Drag(_bench.RowCenter(1, 0), _bench.RowCenter(0, 5));
 			log.Add("arrastre banca → puesto 6: " + _bench.DebugStatus);
 		}
 		if (!batting)
 		{
 			// en defensa: dos titulares cambian de sitio y el BD pasa a la defensa
 			var lu = MyLineup(_req);
-			int bdSlot = lu.Pos.IndexOf(Position.DH);
+			int bdSlot = lu.Pos.IndexOf(QualeNix.Models.Position.DH);
 			// Picks two slots that are never the DH slot. If the DH is in slot 0, a becomes 1; if
 			// it is in slot 2, b becomes 3.
 			int a = bdSlot == 0 ? 1 : 0, b = bdSlot == 2 ? 3 : 2;
-			await Drag(_bench.RowCenter(0, a), _bench.RowCenter(0, b));   // dos titulares de sitio en la defensa
+			await probe.Drag(_bench.RowCenter(0, a), _bench.RowCenter(0, b));   // dos titulares de sitio en la defensa
 			log.Add($"arrastre puesto {a + 1} → {b + 1} (cambio de posiciones): {_bench.DebugStatus}");
 			// The DH is then dragged into slot a, which the previous drag changed.
-			await Drag(_bench.RowCenter(0, bdSlot), _bench.RowCenter(0, a));
+			await probe.Drag(_bench.RowCenter(0, bdSlot), _bench.RowCenter(0, a));
 			log.Add("arrastre del BD a la defensa: " + _bench.DebugStatus);
 		}
-		if (close) { SendKey(Key.Escape); await WaitFrames(3); }
+		if (close) { QaKey(Key.Escape); await WaitFrames(3); }
 		log.Add($"banca abierta: {_bench.Visible} · fase {_phase}");
 		return string.Join("\n", log);
 	}

@@ -152,6 +152,10 @@ public partial class DuelScreen
             Pressed = down,
         });
 
+    /// <summary>La tecla que el asiento mapea a una acción.</summary>
+    internal static Key SeatKey(Seat s, SeatAction a)
+        => SeatKeys.GodotKey(SeatKeys.MapOf(s).Primary(s, a).Key);
+
     /// <summary>
     /// Keypad digits without a navigation key map to Key.None.
     /// </summary>
@@ -176,7 +180,7 @@ public partial class DuelScreen
     }
 
     /// <summary>La alineación en etiquetas.</summary>
-    internal static string QaFichas(LiveLineup l) => string.Join(" ", l.Order.Select(p => p.LastName));
+    internal static string QaNombres(LiveLineup l) => string.Join(" ", l.Order.Select(p => p.LastName));
 
     internal static void QaPick(Key k)
     {

@@ -296,7 +296,7 @@ public partial class DuelScreen : Control
         }
     }
 
-    private sealed partial class nf
+    private sealed partial class QaProbe
     {
         public DuelScreen dtq;
         public SceneTree tree;

@@ -37,7 +37,7 @@ public partial class DuelScreen : Control
         {
             case "pausa":
                 QaKey(Key.Escape);
-                await QaFrame(tree);
+                await Frame(tree);
                 GD.Print($"QA jonrón corte: pausa abierta {PauseOpen}{(_net != null ? " (en línea el duelo sigue: el ambiente no se corta)" : "")}");
                 await ToSignal(tree.CreateTimer(1.5, true, false, false), SceneTreeTimer.SignalName.Timeout);
                 // Closes the pause only if it is still open, so a second Escape does not reopen
@@ -45,37 +45,37 @@ public partial class DuelScreen : Control
                 if (IsInstanceValid(this) && PauseOpen)
                 {
                     QaKey(Key.Escape);
-                    await QaFrame(tree);
+                    await Frame(tree);
                 }
                 GD.Print("QA jonrón corte: pausa cerrada");
                 break;
             case "salir":
                 QaKey(Key.Escape);
-                await QaFrame(tree);
-                await QaFrame(tree);
+                await Frame(tree);
+                await Frame(tree);
                 // Steps down to the "salir" entry by its position in the pause menu; if IndexOf
                 // returns -1 the loop runs zero times and Enter lands on the first entry.
                 int exitIndex = _pause.IndexOf("salir");
                 for (int k = 0; k < exitIndex; k++)
                 {
                     QaKey(Key.Down);
-                    await QaFrame(tree);
+                    await Frame(tree);
                 }
                 QaKey(Key.Enter);
-                await QaFrame(tree);
-                await QaFrame(tree);
+                await Frame(tree);
+                await Frame(tree);
                 // Right then Enter confirms the exit dialog.
                 QaKey(Key.Right);
-                await QaFrame(tree);
+                await Frame(tree);
                 QaKey(Key.Enter);
-                await QaFrame(tree);
+                await Frame(tree);
                 GD.Print("QA jonrón corte: salir confirmado · " + (_net != null ? "a la liga" : "al menú"));
                 break;
             case "lanzamiento":
                 if (_phase == Phase.Play) Next();
                 for (int k = 0; k < 4 && IsInstanceValid(this); k++)
                 {
-                    await QaFrame(tree);
+                    await Frame(tree);
                     // Offline, reveal and side change are stepped past here; online, the next
                     // pitch is left to the duel's own flow.
                     if (_net == null && _phase is Phase.Reveal or Phase.SideChange) Next();
@@ -89,7 +89,7 @@ public partial class DuelScreen : Control
                 // is still up; if that runs out, the check below logs the miss instead of throwing
                 // a play.
                 for (int k = 0; k < 600 && IsInstanceValid(this) && (!PrePitch || CoverUp); k++)
-                    await QaFrame(tree);
+                    await Frame(tree);
                 if (!IsInstanceValid(this) || !PrePitch)
                 {
                     GD.Print($"QA jonrón corte: no llegó el siguiente lanzamiento (fase {_phase})");

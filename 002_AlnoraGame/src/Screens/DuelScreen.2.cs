@@ -5,6 +5,7 @@ using QualeNix.Online;
 using QualeNix.Sim;
 using QualeNix.Sim.Field;
 using QualeNix.Util;
+using Pos = QualeNix.Models.Position;
 using Alnora.Game.Duel;
 using Alnora.Game.Online;
 using Alnora.Game.Seats;
@@ -56,7 +57,7 @@ public partial class DuelScreen
         _req = r; LogAiSubs(r);
         SeatRequest(r);
         // Sin un humano en el lanzamiento no hay nada que elegir.
-        _phase = HumanPitches ? Phase.Pick : Phase.Idle;
+        _phase = HumanPitches ? Phase.Pick : Phase.Set;
         _setT = 0f; _setDone = false; _pickAt = DuelArt.Now; _qaLocked = false;
         _release = null; _meter.Cancel();
         _hnr = false;
@@ -85,7 +86,7 @@ public partial class DuelScreen
         _park.SetLineup(r.Defense, r.Offense, cards, Names(r.Bases), r.Batter);
         _park.PitchBall = null;
         _park.LiveIdle = true;
-        if (!CoverUp) _park.SetDuelFraming(attackSouth: true, bench: true);
+        if (!CoverUp) _park.SetDuelFraming(true, true);
         _park.PitcherSet();
         if (!HumanPitches) _park.PitcherReady();
         _park.SetBoard(r.Away.Abbr, r.Home.Abbr, r.AwayBox.LineScore, r.HomeBox.LineScore,
@@ -97,7 +98,7 @@ public partial class DuelScreen
         HideLectura(); _lectFed = false;
         _ov.ReviewAlpha = 0f;
         _reviewAt = _openAt = -1f;
-        _ov.BatterLeft = BattedBallModel.Side(r.Batter, r.Pitcher) == Hand.Left;
+        _ov.BatterLeft = BattedBallModel.Side(r.Batter, r.Pitcher) == Hand.L;
         _ov.PlanAlpha = 1f;
         StreakStart();
         if (HumanPitches) Replan(); else _ov.Plan = null;
@@ -138,9 +139,9 @@ public partial class DuelScreen
             {
                 int idx = lu.Pos[i] switch
                 {
-                    Position.Catcher => 1, Position.FirstBase => 2, Position.SecondBase => 3,
-                    Position.ShortStop => 4, Position.ThirdBase => 5, Position.LeftField => 6,
-                    Position.CenterField => 7, Position.RightField => 8, _ => -1
+                    Pos.C => 1, Pos.B1 => 2, Pos.B2 => 3,
+                    Pos.B3 => 4, Pos.SS => 5, Pos.LF => 6,
+                    Pos.CF => 7, Pos.RF => 8, _ => -1
                 };
                 // Slot 0 is always the pitcher, set above, so only positions mapped to 1..8 are
                 // taken from the lineup; a DH or any unmapped position yields -1 and is skipped.
@@ -153,9 +154,9 @@ public partial class DuelScreen
         {
             int idx = b.Position switch
             {
-                Position.Catcher => 1, Position.FirstBase => 2, Position.SecondBase => 3,
-                Position.ShortStop => 4, Position.ThirdBase => 5, Position.LeftField => 6,
-                Position.CenterField => 7, Position.RightField => 8, _ => -1
+                Pos.C => 1, Pos.B1 => 2, Pos.B2 => 3,
+                Pos.B3 => 4, Pos.SS => 5, Pos.LF => 6,
+                Pos.CF => 7, Pos.RF => 8, _ => -1
             };
             // Unlike the lineup branch, index 0 is accepted here, but the switch never yields 0,
             // so the pitcher from the request is kept. Players missing from the league leave their
@@ -281,14 +282,14 @@ public partial class DuelScreen
         {
             var fan = _deck.Pitch;
             int n = _arsenal.Count; fan.SetCount(n);
-            double fatigue = ArcadeDuel.Effective(_req.Pitcher, _req.PitcherFatigue, _req.Ctx).Fatigue;
+            double velo = ArcadeDuel.Effective(_req.Pitcher, _req.PitcherFatigue, _req.Ctx).Velocity;
             var st = Streak;
             for (int i = 0; i < n; i++)
             {
                 var t = _arsenal[i];
                 if (!_pitchToday.TryGetValue((_req.Pitcher.Id, t), out var line)) line = (0, 0);
                 fan.SetCard(i, TypeName(t), PitchArsenal.Nick(t),
-                    $"{ArcadeDuel.BaseMph(t, fatigue):0}", PitchArsenal.Count(t, line.seen),
+                    $"{ArcadeDuel.BaseMph(t, velo):0}", PitchArsenal.Count(t, line.seen),
                     line.hits == 1 ? "1 hit" : $"{line.hits} hits");
                 fan.SetBlocked(i, !_pitchout && st.TypeBlocked(t));
             }
@@ -308,7 +309,7 @@ public partial class DuelScreen
         }
         else if (mode == DeckMode.Bat)
         {
-            _deck.Bat.SetTab(tab ?? (_phase == Phase.Idle ? "PREPÁRATE" : "● EN VIVO"));
+            _deck.Bat.SetTab(tab ?? (_phase == Phase.Set ? "PREPÁRATE" : "● EN VIVO"));
         }
         else if (mode == DeckMode.Play)
         {
@@ -484,7 +485,7 @@ public partial class DuelScreen
         // In QA game mode the effort is random between 0.7 and 1.0, and accuracy misses entirely
         // about 8% of the time.
         _meter.AutoEffort = QaGame ? 0.7 + _r.NextDouble() * 0.3 : (QaMeter?.sweet ?? 0.86);
-        _meter.AutoAccuracy = QaGame ? (_r.NextDouble() < 0.08 ? null : (_r.NextDouble() - 0.5) * 0.2) : (QaMeter is { } m2 ? m2.miss : 0d);
+        _meter.AutoAccuracy = QaGame ? (_r.NextDouble() < 0.08 ? (double?)null : (_r.NextDouble() - 0.5) * 0.2) : (QaMeter is { } m2 ? m2.miss : 0d);
         _meter.Radius = MeterRadius;
         // Bandas con la fatiga actual y en fresco; la precisión sigue al esfuerzo.
         var pitcher = _req.Pitcher; double fatigue = _req.PitcherFatigue; var ctx = _req.Ctx;

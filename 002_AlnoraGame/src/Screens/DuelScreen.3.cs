@@ -57,12 +57,12 @@ public partial class DuelScreen : Control
 		if (_aiPressAt >= 0f && now >= _aiPressAt)
 		{
 			_aiPressAt = -1f; _swingDone = true; _pressAt = now;
-			AnimateSwing(_res?.Kind is ContactKind.HomeRun or ContactKind.Swinging || (_net != null && !UserBatting));
+			AnimateSwing(_res is { Kind: not ContactKind.Miss } || (_net != null && !UserBatting));
 		}
 		if (_takeAt >= 0f && now >= _takeAt) { _takeAt = -1f; TakeNow(); }
 		if (HumanBats && !_swingDone && QaSwing is { } qs && !_qaSwung && rel >= qs) { _qaSwung = true; QaSeatKey(_offSeat.GetValueOrDefault(), Seats.SeatAction.Action); }
 		if (HumanBats && !_swingDone) QaLecturaPress(f, rel);
-		if (HumanBats && !_swingDone && QaGame && !_qaSwung && rel >= f.IdealPressTime + _qaErr) { _qaSwung = true; QaPress(); }
+		if (HumanBats && !_swingDone && QaGame && !_qaSwung && rel >= f.IdealPressTime + _qaErr) { _qaSwung = true; QaSeatKey(_offSeat.GetValueOrDefault(), Seats.SeatAction.Action); }
 		// 0.12 s before contact time a batter who has not swung plants and poses, so the take pose
 		// is ready when the ball arrives.
 		if (HumanBats && !_swingDone && !_takePosed && rel >= f.ContactTime - 0.12) { _takePosed = true; _park.BatterTake(); }	// se para en el plato y posa
@@ -187,8 +187,8 @@ public partial class DuelScreen : Control
 		if (_net != null) return NetContact();
 		// Locally, a swing with no result yet is unknown (null); no swing means no contact.
 		if (_res == null) return _swingDone ? null : false;
-		// A bunt or hit-by-pitch carries a batted ball but is not shown as contact here.
-		return _res.Batted != null && _res.Outcome != PaOutcome.HitByPitch && _res.Kind != ContactKind.Bunt;
+		// A hit-by-pitch carries no contact even with a batted ball.
+		return _res.Batted != null && _res.Outcome != PaOutcome.HitByPitch;
 	}
 
 	private void OnContact()
@@ -210,7 +210,7 @@ public partial class DuelScreen : Control
 		if (Sfx.Log && batted is { } log) GD.Print($"AUDIO: contacto · {kind} · {log.Mph:0} mph · {log.LaunchDeg:0}° · dirección {log.SprayDeg:+0;-0}° · se va: {(cleared ? "sí" : "no")}");
 		// The mark's strength is at least 0.75 for a home run and at most 0.7 otherwise, so a home
 		// run always reads stronger.
-		_park.ShowContactMark(new Vector3(launch.X, launch.Y, 0f), (float)(kind == ContactKind.HomeRun ? Math.Max(0.75, quality) : Math.Min(0.7, quality)), cleared);
+		_park.ShowContactMark(new Vector3(launch.X, launch.Y, 0f), (float)(kind == ContactKind.Barrel ? Math.Max(0.75, quality) : Math.Min(0.7, quality)), cleared);
 		_park.PitchBall = null;
 		if (_net != null) NetConclude();
 		else SubmitPitch();

@@ -74,7 +74,7 @@ public partial class DuelScreen : Control
         SeatKeys.QaRun ??= new[] { -1, -1, -1 };
         int c = FieldControlled(fp);
         int d = 0;
-        if (c >= 0 && fp.Ball == BallState.Coming)
+        if (c >= 0 && fp.Ball == BallState.Batted)
         {
             var me = fp.F[c].P;
             double gx = fp.BX, gy = fp.BY;
@@ -98,7 +98,7 @@ public partial class DuelScreen : Control
                 int to = fp.AiThrowChoice(out bool hold);
                 // Only bases 1 to 4 map to throw keys; a hold or any other choice leaves the ball
                 // with the fielder.
-                if (to >= 1 && to <= 4 && !hold) QaSeatKey(seat, SeatAction.Option2 + (to - 1));
+                if (to >= 1 && to <= 4 && !hold) QaSeatKey(seat, SeatAction.Base1 + (to - 1));
                 GD.Print($"QA fildeo manual: {fp.F[c].Name} la tiene · tira a {(to >= 1 && to <= 4 && !hold ? to.ToString() : "nadie (se la queda)")}");
             }
         }
@@ -192,6 +192,8 @@ public partial class DuelScreen : Control
         if (_phase == Phase.SideChange) StepSideChange(now);
         if (_phase == Phase.SideChange && now >= _nextAt) EndSideChange();
         if (QaGame) QaTick(now);
+        if (QaStreak != null) QaStreakTick(now);
+        if (QaPitches != null) QaPitchesTick(now);
         // The watchdog runs last so it sees the phase after every normal transition in this frame.
         Watchdog(now);
     }
@@ -235,8 +237,8 @@ public partial class DuelScreen : Control
         {
             case Phase.Play: _park.Stop(); _field?.RunToEnd(); OnPlayFinished(); break;
             case Phase.Flight: FinishFlightNow(); break;
-            // A stalled meter is released as a pitch with a release value of 1.
-            case Phase.Meter: _meter.Cancel(); OnReleased(new PitchRelease(1)); break;
+            // A stalled meter is released as a full-effort pitch never let go, as the meter itself does.
+            case Phase.Meter: _meter.Cancel(); OnReleased(new PitchRelease(1, null)); break;
             case Phase.Reveal: case Phase.SideChange: Next(); break;
         }
     }
@@ -272,14 +274,14 @@ public partial class DuelScreen : Control
 
     private static (string, int) ScoreMark(PaOutcome o, FieldResult? f) => o switch
     {
-        PaOutcome.StrikeoutSwinging or PaOutcome.StrikeoutCalled => ("K", 0),
+        PaOutcome.Strikeout or PaOutcome.StrikeoutLooking => ("K", 0),
         PaOutcome.Walk => ("BB", 0),
         PaOutcome.HitByPitch => ("GP", 0),
         PaOutcome.Single => ("1B", 1),
         PaOutcome.Double => ("2B", 2),
         PaOutcome.Triple => ("3B", 3),
         PaOutcome.HomeRun => ("HR", 4),
-        PaOutcome.ReachedOnError or PaOutcome.ReachedOnPassed => ((f?.Mark) ?? "E", 1),
+        PaOutcome.ReachedOnError => ((f?.Mark) ?? "E", 1),
         _ => ((f?.Mark) is { Length: > 0 } m ? m : "RO", 0),
     };
 
@@ -311,7 +313,7 @@ public partial class DuelScreen : Control
             BugHomeRun(b);
             if (b.Bottom) _liveHome++; else _liveAway++;
         }
-        else if (e.Kind == FieldEventKind.OutForce) _liveOuts = Math.Min(3, _liveOuts + 1);
+        else if (e.Kind == FieldEventKind.Out) _liveOuts = Math.Min(3, _liveOuts + 1);
         else return;
         ShowLiveState(b);
     }
@@ -352,7 +354,7 @@ public partial class DuelScreen : Control
             // Within 35% of the effective window counts as on time; a negative error is early.
             f.Add(Math.Abs(e) <= 0.35 * res.EffWindowMs ? "a tiempo" : e < 0 ? $"adelantado {-e:0} ms" : $"tarde {e:0} ms");
             if (res.Swing.Dir != 0) f.Add(res.Swing.Dir < 0 ? "hacia la izquierda" : "hacia la derecha");
-            if (res.Kind != ContactKind.Whiff) f.Add($"calidad {Math.Round(res.Quality * 100)}%");
+            if (res.Kind != ContactKind.Miss) f.Add($"calidad {Math.Round(res.Quality * 100)}%");
         }
         if (res.Batted is { } bb) f.Add($"{bb.Mph:0} mph · {bb.LaunchDeg:0}°");
         return f;
@@ -372,7 +374,7 @@ public partial class DuelScreen : Control
         // pitch stats.
         var voidSt = report is { Outcome: not null } ? null : report?.Steal is { Success: false } sv ? sv : null;
         _lastOutcome = voidSt != null ? null : outcome;
-        if (!afterPlay && (voidSt != null || outcome is not (PaOutcome.Walk or PaOutcome.StrikeoutSwinging or PaOutcome.StrikeoutCalled)))
+        if (!afterPlay && (voidSt != null || outcome is not (PaOutcome.Walk or PaOutcome.Strikeout or PaOutcome.StrikeoutLooking)))
         {
             if (voidSt != null)
                 _wipe.Play("Out robando", DuelArt.Soft);
@@ -384,7 +386,7 @@ public partial class DuelScreen : Control
                 _wipe.Play(res.KindLabel, res.Kind switch
                 {
                     ContactKind.Solid => DuelArt.Readable(DuelArt.TeamColor(before.Offense)),
-                    ContactKind.Foul => DuelArt.Soft,
+                    ContactKind.Weak => DuelArt.Soft,
                     _ => DuelArt.Cold,
                 });
         }
@@ -406,18 +408,18 @@ public partial class DuelScreen : Control
         if (voidSt == null && res.Flight is { } fp)
         {
             if (!_pitchToday.TryGetValue((p.Id, fp.Type), out var pv)) pv = (0, 0);
-            _pitchToday[(p.Id, fp.Type)] = (pv.T + 1, pv.H + (DuelScreenText.IsHit(outcome) ? 1 : 0));
+            _pitchToday[(p.Id, fp.Type)] = (pv.seen + 1, pv.hits + (DuelScreenText.IsHit(outcome) ? 1 : 0));
         }
 
         // && binds tighter than or, so a called strikeout gets the word even after a play or a
         // voided steal.
-        string? outWord = !afterPlay && voidSt == null && outcome is PaOutcome.StrikeoutSwinging or PaOutcome.StrikeoutCalled ? "PONCHE" : null;
+        string? outWord = !afterPlay && voidSt == null && outcome is PaOutcome.Strikeout or PaOutcome.StrikeoutLooking ? "PONCHE" : null;
         QaRecord(res, outcome, before);
         // Walks and hit-by-pitch wait for the runners to trot, plus the hit-by-pitch trot-in time;
         // strikeouts hold 0.4 s longer.
         float relayMid = afterPlay || voidSt != null ? 0f
             : outcome is PaOutcome.Walk or PaOutcome.HitByPitch
-                ? NextExtraWalk + (outcome == PaOutcome.HitByPitch ? _hbpTrotIn : 0f) : outcome is PaOutcome.StrikeoutCalled or PaOutcome.StrikeoutSwinging ? 0.4f : 0f;
+                ? NextExtraWalk + (outcome == PaOutcome.HitByPitch ? _hbpTrotIn : 0f) : outcome is PaOutcome.StrikeoutLooking or PaOutcome.Strikeout ? 0.4f : 0f;
         float hold = NextBase + relayMid;
         if (readVerdict > 0)
             BeginReplay(_flight!, readVerdict, () => DoRevealNow(res, before, after, outcome, voidSt, outWord, afterPlay, field), () => DoReveal(res, before, after, outcome, voidSt, outWord, afterPlay, field), hold);
@@ -450,7 +452,7 @@ public partial class DuelScreen : Control
         // A change of inning or half goes through the side change instead of loading the next
         // at-bat.
         if (r.Inning != _req.Inning || r.Bottom != _req.Bottom) { StartSideChange(_req, r); return; }
-        LoadRequest(r, fromReveal: true);
+        LoadRequest(r, true);
     }
 
     /// Skips the replay once it may be skipped; otherwise brings the next turn
@@ -506,6 +508,6 @@ public partial class DuelScreen : Control
         _bug.SkipSideChange();
         _ticket.Leave();
         _park.TagsHidden = false;
-        LoadRequest(next, fromReveal: true);
+        LoadRequest(next, true);
     }
 }

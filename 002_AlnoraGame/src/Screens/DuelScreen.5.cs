@@ -57,7 +57,7 @@ public partial class DuelScreen
             // not changed since the menu was built.
             var newP = _req.Bullpen[(int)id];
             if (_net != null) { _net.ChangePitcher(newP.Id); NetWait("Cambio de lanzador", "Entra " + newP.ShortName); menu.QueueFree(); return; }
-            _req.Action = PaAction.PitcherChange;
+            _req.Action = PaAction.ChangePitcher;
             _req.NewPitcherId = newP.Id;
             _live.Submit();
             Log($"Cambio de lanzador en {_req.Defense.Abbr}: entra {newP.ShortName}.");
@@ -91,7 +91,7 @@ public partial class DuelScreen
 
     private void SimulateRest()
     {
-        if (_phase is Phase.Over or Phase.Replay or Phase.SideChange || _simRest != null) return;
+        if (_phase is Phase.Over or Phase.SideChange || ReplayOn || _simRest != null) return;
         if (_net != null) { NetSimRest(); return; }             // Sim.6.5
         _meter.Cancel();
         _park.Stop();
@@ -266,7 +266,7 @@ public partial class DuelScreen
         Hand mano = r.Pitcher.Throws;
         (int h, int ab) = _vs.TryGetValue((b.Id, r.Pitcher.Id), out var x) ? x : (0, 0);
         return new FichaBat(b, r.Offense, RatingMath.Display(b.Bat.ContactVs(mano)), RatingMath.Display(b.Bat.PowerVs(mano)),
-            RatingMath.Display(b.Bat.Speed), BattedBallModel.Side(b, r.Pitcher) == Hand.Right,
+            RatingMath.Display(b.Bat.Speed), BattedBallModel.Side(b, r.Pitcher) == Hand.R,
             today ?? (_today.TryGetValue(b.Id, out var t) ? t : NoAbs),
             _setup.Practice ? "práctica" : SeasonBat(b),                        // Temp.3: sin temporada todavía ("práctica")
             $"HOY VS ÉL {h}-{ab}");
@@ -277,7 +277,7 @@ public partial class DuelScreen
         var (vEff, ctlEff) = ArcadeDuel.Effective(p, fatigue, r.Ctx);   // velocidad y control efectivos según cansancio
 
         return new FichaPit(p, r.Defense, RatingMath.Display(ctlEff), RatingMath.Display(vEff),
-            RatingMath.Display(ArcadeDuel.EffectiveMovement(p, r.Ctx)), p.Throws == Hand.Right, pitches, fatigue,
+            RatingMath.Display(ArcadeDuel.EffectiveMovement(p, r.Ctx)), p.Throws == Hand.R, pitches, fatigue,
             _setup.Practice ? "" : SeasonPit(p),               // Temp.3: línea de temporada real.
             _setup.Practice ? "" : SeasonPitShort(p));
     }
@@ -413,9 +413,9 @@ public partial class DuelScreen
         _lectFed = true;
         // _lectFed is already set, so a hit-by-pitch also consumes this pitch's feed and is never
         // retried.
-        if (r.Outcome == PaOutcome.Hbp) return;            // HBP no se muestra (spec)
+        if (r.Outcome == PaOutcome.HitByPitch) return;            // HBP no se muestra (spec)
         _lect.Set(r, _flight);
-        _lectContact = !r.Took && r.Kind != ContactKind.Bunt;
+        _lectContact = !r.Took;
         // The readout appears when the ball arrives, release time plus flight time, but never
         // earlier than now, so a late feed shows at once instead of being scheduled in the past.
         _lectAt = Math.Max(DuelArt.Now, _relAt + (float)_flight.FlightTime);
@@ -439,7 +439,7 @@ public partial class DuelScreen
             return;
         }
         if (!_lectFed && _flight != null && _relAt >= 0
-            && _phase is Phase.Tail or Phase.Play or Phase.Chase or Phase.Wait)
+            && _phase is Phase.Flight or Phase.Play or Phase.Wait)
             FeedLectura(_res ?? _pendingRes ?? _netPendingPlay?.Item1.Arcade ?? _netPending?.Arcade);
         if (_lectAt < 0) { if (_lect.Visible) _lect.Visible = false; return; }    // nunca se ven de sobra (spec)
         if (_phase is Phase.Over or Phase.SideChange) { HideLectura(); return; }   // F3 (spec): se pueden cambiar ajustes viendo las repeticiones (Replay)

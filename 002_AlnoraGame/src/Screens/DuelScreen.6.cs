@@ -56,6 +56,7 @@ public partial class DuelScreen : Control
         // Lo que se oyó antes de llegar el duelo se atiende al despejar.
         if (_netQueue.Count > 0) Callable.From(NetDrain).CallDeferred();
         if (_netSpectate) { _ov.Plan = null; _ov.ZoneAlpha = 0f; BuildActions(); }
+        QaNetStreakBat();
     }
 
     // Mientras se revela un resultado o cambia el lado, lo que llega del servidor espera en la cola.
@@ -93,7 +94,7 @@ public partial class DuelScreen : Control
         if (!streak && !area) return;
         // Solo cuenta si lanza uno mismo y la bola todavía no salió.
         bool defender = _net == null || _netSpectate || UserBatting || _flight != null;
-        if (defender || _phase is not (Phase.Aim or Phase.Armed)) return;
+        if (defender || _phase is not (Phase.Meter or Phase.Armed)) return;
         _meter.Cancel(); _myLocked = false;
         _netTab = null; _phase = Phase.Pick;
         // After a streak refusal the pitch goes back to the first one in the arsenal, or stays the
@@ -132,7 +133,7 @@ public partial class DuelScreen : Control
         if (NetHold) { _netQueue.Add(() => OnNetPitch(p)); return; }              // el duelo llegó con el cambio todavía: toca cuando asienta
         // Pitches for another turn or arriving outside the picking phases are dropped. Seq must
         // equal the current turn's Seq.
-        if (_phase is not (Phase.Aim or Phase.Pick or Phase.Wait or Phase.Armed)
+        if (_phase is not (Phase.Meter or Phase.Pick or Phase.Wait or Phase.Armed)
             || p.Seq != _net!.Pa?.Seq) { GD.PushWarning($"DuelScreen en línea: lanzamiento {p.Seq} ignorado en fase {_phase} (turno {_net!.Pa?.Seq})"); return; }
         var f = p.Flight;
         if (f is null) { GD.PushWarning("NetPitch sin Flight: servidor antiguo"); return; }
@@ -173,7 +174,7 @@ public partial class DuelScreen : Control
 
     // ¿Qué jugada dejó el motor? null si todavía no hay.
     private bool? NetContact() => _netPendingPlay != null ? true : _netPending != null ? false : null;
-    private ContactKind NetKind() => _netPendingPlay?.Item1.Arcade?.Kind ?? ContactKind.FlyOut;
+    private ContactKind NetKind() => _netPendingPlay?.Item1.Arcade?.Kind ?? ContactKind.Solid;
     private double NetQuality() => _netPendingPlay?.Item1.Arcade?.Quality ?? .5f;
 
     // El motor dejó lo que hizo el bateador mientras viajaba la bola: el swing o el take, y si hubo contacto.

@@ -35,7 +35,7 @@ public partial class DuelScreen : Control
             _awayCard.Tick(_awayEndsAt - NetDuel.Clock);
         // si el lanzamiento llegó y 5 s después de su vuelo no terminó en
         // pantalla, se avisa y se concluye sin él
-        bool late = _phase is Phase.SwingAnim or Phase.Wait
+        bool late = _phase is Phase.Flight or Phase.Wait
                     && _relAt >= 0f && _flight != null
                     && now - _relAt > _flight.FlightTime + 5.0;
         if (late)
@@ -64,9 +64,9 @@ public partial class DuelScreen : Control
                      + $" · resultado {(_netPending != null ? "sí" : "no")}"
                      + $" · fijado {_myLocked} · espectador {_netSpectate}");
         }
-        // This relies on the Phase enum order: every phase up to SwingAnim, plus Wait, counts as
+        // This relies on the Phase enum order: every phase up to Flight, plus Wait, counts as
         // part of the turn.
-        bool inTurn = _phase is <= Phase.SwingAnim or Phase.Wait;
+        bool inTurn = _phase is <= Phase.Flight or Phase.Wait;
         if (inTurn && _net.Status?.State != "pausa" && _relAt < 0)
         {
             // el reloj del turno cuenta hacia atrás; en rojo los últimos 5 s
@@ -267,7 +267,7 @@ public partial class DuelScreen : Control
         if (!rivalHuman) { SetTag("", false); return; }
         // The thinking tag is hidden once the pitch is under way, since there is nothing left to
         // choose.
-        if (_phase is Phase.Wait or Phase.Pitch or Phase.Play) { SetTag("", false); return; }
+        if (_phase is Phase.Wait or Phase.Flight or Phase.Play) { SetTag("", false); return; }
         SetTag(_rivalLocked ? "YA ELIGIÓ" : "PENSANDO…", _rivalLocked);
     }
 

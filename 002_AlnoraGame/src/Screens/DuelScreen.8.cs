@@ -43,7 +43,7 @@ public partial class DuelScreen : Control
 		int c = fp.ControlledFielder;
 		int key = 0;
 		// Steering waits 0.6 s into the play so the ball has left the bat.
-		if (c >= 0 && fp.Ball == BallState.InPlay && fp.T >= 0.6)
+		if (c >= 0 && fp.Ball == BallState.Batted && fp.T >= 0.6)
 		{
 			bool fly = fp.FlyLandT > fp.T;
 			V2 ball = new(fp.BX, fp.BY);
@@ -59,7 +59,7 @@ public partial class DuelScreen : Control
 				QaKey(SeatKeys.GodotKey(PhysKey.Q));
 			}
 		}
-		else if (c >= 0 && fp.Ball == BallState.With && fp.Holder == c && !_qaMbThrown)
+		else if (c >= 0 && fp.Ball == BallState.Held && fp.Holder == c && !_qaMbThrown)
 		{
 			// ya la tiene y todavía no ha tirado
 			if (_qaMbHeldAt < 0) _qaMbHeldAt = now;
@@ -272,7 +272,7 @@ public partial class DuelScreen : Control
 		if (CoverUp) return;
 		// A pitch is still pending in these phases and must be resolved and submitted before the
 		// sim, or it would be lost. The ??= keeps a result that was already resolved.
-		if (_phase is Phase.Lineup or Phase.Called)
+		if (_phase is Phase.Armed or Phase.Flight)
 		{
 			// el pitcheo pendiente, resuelto y entregado sin mostrarse
 			_park.PitchBall = null;   // la bola no llega a verse
@@ -325,7 +325,7 @@ public partial class DuelScreen : Control
 		}
 		else
 		{
-			while (IsInstanceValid(this) && (CoverUp || _phase is not (Phase.Called or Phase.Swing)))
+			while (IsInstanceValid(this) && (CoverUp || _phase is not (Phase.Pick or Phase.Set)))
 				await ToSignal(tree, SceneTree.SignalName.ProcessFrame);   // a la espera del siguiente pitcheo, sin presentación
 			await ToSignal(tree.CreateTimer(0.5), SceneTreeTimer.SignalName.Timeout);
 		}
@@ -378,6 +378,9 @@ public partial class DuelScreen : Control
 	{
 		bool okAll = true;
 		SceneTree tree = (SceneTree)Engine.GetMainLoop();
+		static string t(double v) => v.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
+		async System.Threading.Tasks.Task WaitRealSeconds(double s)
+			=> await ToSignal(tree.CreateTimer(s, processAlways: true, processInPhysics: false, ignoreTimeScale: true), SceneTreeTimer.SignalName.Timeout);
 		while (IsInstanceValid(this) && (_phase != Phase.Flight || _relAt < 0f || DuelArt.Now - _relAt <= FieldFrameDelay))
 			await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
 		if (!IsInstanceValid(this)) return;
@@ -411,7 +414,7 @@ public partial class DuelScreen : Control
 		okAll &= passV;
 		GD.Print($"QA pausa: vuelo · abierto {open} · reloj al pausar {t(c0)} → {t(c1)}, tras 1.5 s {t(c2)} (quieto: {c2 == c1}) · t de vuelo {t(t0)} → {t(t1)} (al abrir) → {t(t2)} → al seguir {t(c)} (+{t(c - t2)} s, un cuadro) · bola quieta {b2 == b1} · fase {ph0} → {ph2} · teclas filtradas: swing {swung}, box {_box.Visible}, banca {_bench.Visible} · {(passV ? "OK" : "FALLA")}");
 		// Waits for a field play that has started, has not ended, and has no pitch in flight.
-		while (IsInstanceValid(this) && (_field is null || !_field.HasStarted || _field.End is not null || _relAt >= 0f))
+		while (IsInstanceValid(this) && (_field is null || !_playStarted || _field.Done || _relAt >= 0f))
 			await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
 		if (!IsInstanceValid(this)) return;
 		double f0 = _field.T;

@@ -5,6 +5,7 @@ using QualeNix.Models;
 using QualeNix.Sim;
 using QualeNix.Sim.Field;
 using QualeNix.Util;
+using Pos = QualeNix.Models.Position;
 using Alnora.Game.Duel;
 using Alnora.Game.Seats;
 
@@ -101,7 +102,7 @@ public partial class DuelScreen : Control
                     _arsenal = mix;
                     _pitchout = false;
                     _ptype = type;
-                    _target = type == PitchType.Knuckleball ? 0.1 : -0.08;
+                    _target = type == PitchType.Nudillo ? 0.1 : -0.08;
                     // The aim point is moved to the nearest x allowed for the current streak.
                     _target = ArcadeDuel.NearestLegalX(_target, Streak, 0);
                     _deck.EndResult();
@@ -130,7 +131,7 @@ public partial class DuelScreen : Control
             case 3:
                 // Only the knuckleball gets an extra capture PlayDelay after release. The break
                 // ends the step so the flight shot comes on a later tick.
-                if (type == PitchType.Knuckleball && !_qpRel && _flight != null && _relAt >= 0f && now - _relAt >= PlayDelay) {
+                if (type == PitchType.Nudillo && !_qpRel && _flight != null && _relAt >= 0f && now - _relAt >= PlayDelay) {
                     _qpRel = true;
                     Shot(tag + "_suelta", now);
                     break;
@@ -305,14 +306,14 @@ public partial class DuelScreen : Control
         fielders[0] = r.Pitcher;
         foreach (BoxBatter b in (r.Defense.Id == r.Home.Id ? r.HomeBox : r.AwayBox).Batters) {
             int slot = b.Position switch {
-                Position.Catcher => 1,
-                Position.First => 2,
-                Position.Second => 3,
-                Position.Third => 4,
-                Position.Short => 5,
-                Position.Left => 6,
-                Position.Center => 7,
-                Position.Right => 8,
+                Pos.C => 1,
+                Pos.B1 => 2,
+                Pos.B2 => 3,
+                Pos.B3 => 4,
+                Pos.SS => 5,
+                Pos.LF => 6,
+                Pos.CF => 7,
+                Pos.RF => 8,
                 _ => -1,
             };
             // A fielder is filled only when the league knows the player id. Otherwise the slot
@@ -334,7 +335,7 @@ public partial class DuelScreen : Control
     async void QaHrCutRun() {
         // The finally block clears the flag even if the cut throws, so later home runs still
         // trigger it.
-        try { await QaHrCutOnce(); }
+        try { await RunQaHrCut(); }
         finally { _qaHrCutBusy = false; }
     }
 

@@ -19,7 +19,7 @@ public partial class DuelScreen : Control
 {
     private const float SetBeat = 1.1f;
     private const float ArmDelay = 0.42f, AiLift = 0.45f, PlanFade = 0.18f, MinShow = 0.8f;
-    private static readonly double MittU = SimWorld.StrikeZoneCenter + 0.05;
+    private static readonly double MittU = ArcadeDuel.MittU;
     private const float PlayDelay = 0.05f, PlayInputGuard = 0.4f, NextBase = 1.2f, NextExtraK = 0.4f, NextExtraWalk = 1.6f;
     private static readonly Rect2 BugR = new Rect2(24, 24, 432, 80), CardR = new Rect2(24, 80, 420, 200);
     private readonly Main _main;
@@ -37,7 +37,7 @@ public partial class DuelScreen : Control
     private readonly DuelControls _deck = new();
     private readonly ControlStrip _strip = new();
     private IReadOnlyList<PitchType> _arsenal = Array.Empty<PitchType>();
-    private readonly Dictionary<(int Side, PitchType Type), (int Uses, int Effective)> _pitchToday = new();
+    private readonly Dictionary<(int Side, PitchType Type), (int seen, int hits)> _pitchToday = new();
     private string _netTab;
     private static readonly Rect2 BoxR = new Rect2(300, 90, 841, 340); private static readonly Rect2 BoxTabR = new Rect2(1059, 785, 310, 51);
     private readonly BoxSheet _box;
@@ -71,7 +71,7 @@ public partial class DuelScreen : Control
     private int _liveAway, _liveHome, _liveOuts;
     private float _holdT;
     private readonly Dictionary<int, List<(string, int)>> _today = new();
-    private readonly Dictionary<(int Bat, int Pit), (int AB, int H)> _vs = new();
+    private readonly Dictionary<(int Bat, int Pit), (int H, int V)> _vs = new();
     private static readonly IReadOnlyList<(string, int)> NoAbs = Array.Empty<(string, int)>();
     private readonly DuelSetup _setup;
     private readonly bool _hot;
@@ -90,7 +90,7 @@ public partial class DuelScreen : Control
     private static readonly float? QaSwing;
     private static readonly bool LogSwing;
     private static readonly double? QaEdge;
-    private static readonly (double, double?)? QaMeter;
+    private static readonly (double sweet, double? miss)? QaMeter;
     private bool _qaSwung, _qaLocked;
     private const string CuadroText = "La bola ya está en el cuadro";
     private const float AimFine = 0.01f, AimHoldDelay = 0.15f, AimRamp = 0.3f, AimSlow = 0.15f, AimFast = 0.9f;
@@ -296,7 +296,7 @@ public partial class DuelScreen : Control
         // The claimed face set is held for the screen's lifetime and given back in the TreeExiting
         // handler through ReleaseFaces.
         _faces = Art.BeginClaim(); // se suelta al salir
-        SeatKeys.Mode = _hot ? SeatMode.Duel : SeatMode.Solo;
+        SeatKeys.Mode = _hot ? SeatMode.HotSeat : SeatMode.Solo;
         // Seat keys are static, so leaving the tree must put the mode back to Solo and clear the
         // QA run, or the next screen inherits duel key mapping.
         TreeExiting += () => { SeatKeys.Mode = SeatMode.Solo; SeatKeys.QaRun = null; ReleaseFaces(); };
@@ -361,7 +361,7 @@ public partial class DuelScreen : Control
         Log(_net != null ? $"Juego en línea{(_net.VsHuman ? $" contra {_net.RivalDirector}" : " contra la IA")}. 30 s por turno." : "Juego en vivo.");
         // LoadRequest is called after every widget above exists, since it fills the scorebug, card
         // and controls from the request.
-        LoadRequest(_req);
+        LoadRequest(_req, false);
         BuildPause();
     }
 
@@ -420,8 +420,8 @@ public partial class DuelScreen : Control
     /// The box score can only be opened in calm phases; during a pitch in flight or a play it stays
     /// shut.
     /// </summary>
-    private bool BoxAllowed => _phase is Phase.Pick or Phase.Pressing or Phase.Reveal or Phase.Decision or Phase.SideChange;
-    private bool PrePitch => _phase is Phase.Pick or Phase.Pressing;
+    private bool BoxAllowed => _phase is Phase.Pick or Phase.Set or Phase.Reveal or Phase.Over or Phase.SideChange;
+    private bool PrePitch => _phase is Phase.Pick or Phase.Set;
     /// <summary>
     /// During a side change the upcoming half's request is the most recent one; otherwise the
     /// pending next request wins over the current one.
@@ -465,10 +465,10 @@ public partial class DuelScreen : Control
     private bool HumanPitches => _hot || !_req.UserBatting;
     private bool HumanBats => _req.UserBatting;
     /// <summary>
-    /// In hot seat the offense chooses during Pressing, after the pitcher has picked; in solo it
-    /// chooses during Pick.
+    /// In hot seat the offense chooses during Pick, while the pitcher picks; in solo the batter
+    /// chooses during Set, before the computer pitches.
     /// </summary>
-    private bool OffensePre => _phase == (_hot ? Phase.Pressing : Phase.Pick);
+    private bool OffensePre => _phase == (_hot ? Phase.Pick : Phase.Set);
     /// <summary>
     /// Player 2 is always the home team and player 1 the away team.
     /// </summary>

@@ -96,7 +96,7 @@ public partial class FriendlyLobbyScreen : Control
             for (var i = 0; i < 90; i++)
             {
                 var f = await OnlineClient.Friends();
-                var req = f.Incoming.FirstOrDefault(r => r.From.Login == ua);
+                var req = f.Incoming.FirstOrDefault(r => r.Username == ua);
                 if (req != null) { await OnlineClient.Post($"friends/requests/{req.Id}/accept"); Log("amistad con " + ua + " aceptada"); break; }
                 await Wait(1);
             }
@@ -107,7 +107,7 @@ public partial class FriendlyLobbyScreen : Control
         for (var i = 0; i < 90 && !friends; i++)
         {
             var f = await OnlineClient.Friends();
-            friends = f.Friends.Any(x => x.Login == other);
+            friends = f.Friends.Any(x => x.Username == other);
             if (!friends) await Wait(1);
         }
         Log("amigo " + other + " conectado → " + friends);
@@ -126,7 +126,7 @@ public partial class FriendlyLobbyScreen : Control
             Log("reto recibido → " + await Until(() => Friendly.Incoming != null, 120) + " · de " + Friendly.Incoming?.From);
             await Wait(1.2);
             await Shot("01_reto_toast");
-            PressKey(Key.Enter);
+            TapKey(Key.Enter);
             Log("Enter en el aviso");
         }
         Log("sala abierta → " + await Until(() => Friendly.InLobby, 30) + " · anfitrión " + Friendly.IsHost);
@@ -144,7 +144,7 @@ public partial class FriendlyLobbyScreen : Control
             // Auto-simulation is switched on before Enter starts the duel, so the match can run to
             // a score unattended. It is reset at 170 before the rematch.
             DuelScreen.AutoSimRest = 14;
-            PressKey(Key.Enter);
+            TapKey(Key.Enter);
             Log("Enter: Listo");
         }
         else
@@ -162,12 +162,12 @@ public partial class FriendlyLobbyScreen : Control
             await Until(() => Friendly.MyTeam == "VCL", 10);
             // Must be set before Enter so that the rematch prompt is accepted without input.
             OnlineOverlay.AutoAccept = true;
-            PressKey(Key.Enter);
+            TapKey(Key.Enter);
             Log("Enter: Listo → " + await Until(() => Friendly.MyReady, 10));
             await Shot("03_sala_invitado_listo");
         }
 
-        Log("duelo abierto → " + await Until(() => Friendly.CurrentScreen is DuelScreen, 60) +
+        Log("duelo abierto → " + await Until(() => main.CurrentScreen is DuelScreen, 60) +
             " · parque " + Friendly.Last?.Park + " · " + Friendly.Last?.Away + " en " + Friendly.Last?.Home +
             " · carrera abierta " + (GameState.Career != null));
         await Wait(8);
@@ -180,7 +180,7 @@ public partial class FriendlyLobbyScreen : Control
         // Null-conditional because the current screen may already have moved past the duel.
         Screen<DuelScreen>()?.DebugFinish();
         Log("Cara a cara final → " + await Until(() =>
-            Friendly.CurrentScreen is FullTimeScreen f && f.QaDeltaShown, 20));
+            main.CurrentScreen is FriendlyLobbyScreen { IsLobby: false } f && f.QaDeltaShown, 20));
         // The profile must show at least one quick result before the record is trusted.
         Log("récord → " + await Until(() => OnlineClient.Profile is { } p && p.QuickWins + p.QuickLosses >= 1,
             20) + " · " + OnlineClient.Profile?.QuickWins + "-" + OnlineClient.Profile?.QuickLosses);
@@ -191,7 +191,7 @@ public partial class FriendlyLobbyScreen : Control
         DuelScreen.AutoSimRest = 0;
         if (role == "a")
         {
-            PressKey(Key.Enter);
+            TapKey(Key.Enter);
             Log("Revancha pedida → " + await Until(() => Friendly.RematchAsked, 10));
             await Shot("07_revancha_pedida");
         }
@@ -202,7 +202,7 @@ public partial class FriendlyLobbyScreen : Control
                 (Friendly.Incoming?.Park ?? "casa del local"));
             await Wait(1);
             await Shot("07_quiere_revancha");
-            PressKey(Key.Enter);
+            TapKey(Key.Enter);
         }
         Log("sala de revancha → " + await Until(() => Friendly.InLobby, 30));
 
@@ -211,8 +211,8 @@ public partial class FriendlyLobbyScreen : Control
         Log($"revancha: anfitrión {lb?.Host} · lado del anfitrión {lb?.HostSide} · parque {lb?.Park ?? "casa del local"} · equipos {lb?.HostTeam}/{lb?.GuestTeam} · soy local {Friendly.MeHome}");
         await Wait(1);
         await Shot("08_sala_revancha");
-        PressKey(Key.Enter);
-        Log("revancha empieza → " + await Until(() => Friendly.CurrentScreen is DuelScreen, 60) +
+        TapKey(Key.Enter);
+        Log("revancha empieza → " + await Until(() => main.CurrentScreen is DuelScreen, 60) +
             " · parque " + Friendly.Last?.Park + " · " + Friendly.Last?.Away + " en " + Friendly.Last?.Home);
         await Wait(8);
         await Shot("09_revancha_duelo");

@@ -29,7 +29,7 @@ public partial class FriendlyLobbyScreen : Control
         Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = false });
     }
 
-    private sealed class Chrome : Control
+    private sealed partial class Chrome : Control
     {
         public Chrome() => MouseFilter = MouseFilterEnum.Ignore;
 
@@ -60,7 +60,7 @@ public partial class FriendlyLobbyScreen : Control
 
         public Faces() => MouseFilter = MouseFilterEnum.Ignore;
 
-        public void Set(string? away, string? home, int? loser)
+        public void Set(string? away, string? home, int? loser = null)
         {
             // Unchanged input skips QueueRedraw, so Set can be called every frame without forcing
             // a redraw.

@@ -22,15 +22,15 @@ public partial class FriendlyLobbyScreen : Control
         private bool _home;
         private string _locked; // "DE …": el equipo que otro jugador ya se llevó
 
-        public Tile(string abbr, bool park)
+        public Tile(string abbr, bool turf = false)
         {
             _abbr = abbr;
-            _park = park;
+            _park = turf;
             MouseFilter = MouseFilterEnum.Stop;
             MouseDefaultCursorShape = CursorShape.PointingHand;
         }
 
-        public void Set(bool sel, bool cursor, bool washed, bool home, string lockedBy)
+        public void Set(bool sel, bool cursor, bool washed, bool home, string lockedBy = null)
         {
             // Skips the redraw when nothing changed, so callers can push state on every refresh
             // without queuing a redraw each time.

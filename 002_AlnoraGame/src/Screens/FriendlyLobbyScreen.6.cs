@@ -15,9 +15,10 @@ namespace Alnora.Game.Screens
 
 		/// <summary>QA headless (`--qa-friendly`).</summary>
 
-		public static async Task Run(Main main, string dir)
+		public static async Task Qa(Main main, string dir)
 		{
 			System.IO.Directory.CreateDirectory(dir);
+			_qa = main; _qaDir = dir;
 
 			// Pre-cargar las marcas y esperar aquí.
 			foreach (string sc in new[] { "MTZ", "IND" })
@@ -101,8 +102,8 @@ namespace Alnora.Game.Screens
 			await WaitFrames(0.4);
 			await Snap("07_sala_invitado_listo");
 			// 6) Final con revancha.
-			var gs = new FriendlyStartDto(U(62), U(63), 1, 2026, 1, "", "MTZ", "tarde",
-				900001, 9, 3, "MTZ", "IND", uNew, uNm, "chiqui_gm", "guajiro_73");
+			var gs = new FriendlyStartDto(U(62), U(63), 900001, 2026, "", "MTZ", "tarde",
+				9, 3, "MTZ", "IND", uNew, uNm, "chiqui_gm", "guajiro_73");
 			// Final state: a pending rematch challenge plus the finished game and a score pair,
 			// with no lobby set.
 			Friendly.QaSet(null, challenge2 with { Id = U(52) }, gs, (4, 7), uNew);

@@ -206,7 +206,7 @@ public partial class FriendlyLobbyScreen : Control
 
         // --- PARQUE — zona izquierda, ocupa toda la altura ---
         _cPark.Place(new Vector2(76f, 410f), new Vector2(420f, 400f));
-        var parkHead = HBox(8, _parkTitle, Spacer(expand: true), _parkNote);
+        var parkHead = HBox(8, _parkTitle, Spacer(expandH: true), _parkNote);
         _parkNote.Text = "solo el anfitrión · ● casa de un equipo";
         parkHead.Position = new Vector2(16f, 12f); parkHead.Size = new Vector2(388f, 30f);
         _cPark.AddChild(parkHead);
@@ -276,7 +276,7 @@ public partial class FriendlyLobbyScreen : Control
 
         // --- EQUIPO — las 16 casas del catálogo ---
         _cTeam.Place(new Vector2(836f, 410f), new Vector2(528f, 400f));
-        var teamHead = HBox(8, _teamTitle, Spacer(expand: true), _teamNote);
+        var teamHead = HBox(8, _teamTitle, Spacer(expandH: true), _teamNote);
         teamHead.Position = new Vector2(16f, 12f); teamHead.Size = new Vector2(496f, 30f);
         _cTeam.AddChild(teamHead);
         for (int i = 0; i < 16; i++)

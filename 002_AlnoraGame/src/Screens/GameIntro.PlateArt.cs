@@ -114,7 +114,7 @@ partial class GameIntro
             posLbl.HorizontalAlignment = HorizontalAlignment.Center;
             pos.AddChild(posLbl);
             hb.AddChild(pos);
-            Label bats = Lbl(b.P.Bats == Hand.Left ? "Z" : b.P.Bats == Hand.Switch ? "A" : "D", 15, Soft, Fonts.MonoSemi);
+            Label bats = Lbl(b.P.Bats == Hand.L ? "Z" : b.P.Bats == Hand.S ? "A" : "D", 15, Soft, Fonts.MonoSemi);
             bats.CustomMinimumSize = new(22, 0);
             bats.HorizontalAlignment = HorizontalAlignment.Center;
             hb.AddChild(bats);

@@ -517,7 +517,7 @@ public partial class GameIntro : Godot.Control
             FadeOut(eVs, 12.55, 0.5);
             // The game-facts box only appears when there is career data.
             if (_d.HasCareer) Dato(new(150, 640));
-            if (_d.Rivalry != RivalryLevel.None)
+            if (_d.Rivalry != RivalryLevel.Cordial)
             {
                 var rival = new PanelContainer();
                 rival.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Card, Ink, 3, 0, 14, 6, 5));
@@ -658,7 +658,7 @@ public partial class GameIntro : Godot.Control
         frame.AddChild(face);
         card.AddChild(frame);
         card.AddChild(Border(new Rect2(22, 26, 204, 128)));
-        Label role = Lbl("ABRIDOR · " + t.Abbr + " · " + (s.P.Throws == Hand.Left ? "ZURDO" : "DERECHO"), 15, Red, Fonts.Spaced(Fonts.MonoSemi, 2));
+        Label role = Lbl("ABRIDOR · " + t.Abbr + " · " + (s.P.Throws == Hand.L ? "ZURDO" : "DERECHO"), 15, Red, Fonts.Spaced(Fonts.MonoSemi, 2));
         role.Position = new(256, 28);
         card.AddChild(role);
         Label name = Lbl(s.P.ShortName.ToUpperInvariant(), 60, Ink, Fonts.Display);

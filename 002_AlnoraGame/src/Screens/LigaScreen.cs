@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using QualeNix.Development;
 using QualeNix.Online;
+using QualeNix.Trade;
 
 namespace Alnora.Game.Screens;
 
@@ -42,9 +43,9 @@ public partial class LigaScreen : VBoxContainer
         // member holds exactly one team; a team with no entry here is drawn as run by the AI.
         var byAbbr = league.Detail.Members.ToDictionary(m => m.Team);
 
-        foreach (var zone in new[] { Zone.West, Zone.East })
+        foreach (var zone in new[] { Zone.Occidental, Zone.Oriental })
         {
-            AddChild(UiKit.Label(zone == Zone.West ? "OCCIDENTAL" : "ORIENTAL",
+            AddChild(UiKit.Label(zone == Zone.Occidental ? "OCCIDENTAL" : "ORIENTAL",
                 13, Palette.InkSoft, Fonts.Spaced(Fonts.DisplayBold, 2), HorizontalAlignment.Left));
             var grid = new GridContainer { Columns = 8 };
             grid.AddThemeConstantOverride("h_separation", 12);
@@ -226,7 +227,7 @@ public partial class LigaScreen : VBoxContainer
         // no veto button.
         var reviewed = c.State.Trades.Vetoable.ToList();
         var confirmed = c.State.Trades.Offers
-                          .Where(o => o.Status == OfferStatus.Accepted
+                          .Where(o => o.Status == OfferStatus.Aceptada
                                       && HumanTrades.IsHumanOffer(c, o)
                                       && (o.FromTeamId == c.State.CommissionerTeamId || o.ToTeamId == c.State.CommissionerTeamId)
                                       && o.Jornada == c.State.Jornada && o.Phase == c.State.Phase)

@@ -263,6 +263,15 @@ public partial class OnlineScreen : Control
             _tw.TweenMethod(Callable.From<float>(x => Apply(Mathf.Lerp(from, to, PosterFocus.Crisp(x)))), 0f, 1f, 0.20);
         }
 
+        /// <summary>El foco a <paramref name="t"/> (0 reposo · 1 foco): la pestaña de aviso entra
+        /// con él y el dibujo (sombra, plato, relleno) lo sigue.</summary>
+        private void Apply(float t)
+        {
+            _t = t;
+            _tabBox.Modulate = new Color(1, 1, 1, t);
+            QueueRedraw();
+        }
+
         /// <summary>El color de equipo lavado hacia gris: el fondo del plato en reposo.</summary>
         private static Color Washed(Color c) { var y = c.R * 0.30f + c.G * 0.59f + c.B * 0.11f; return new Color(y, y, y).Lerp(c, 0.62f) * new Color(0.96f, 0.96f, 0.96f); }
 
@@ -712,7 +721,7 @@ public partial class OnlineScreen : Control
 
         // Con sesión sin confirmar, el panel pasa al paso de verificación en vez de parecer un usuario nuevo.
         if (verify || (OnlineClient.SignedIn && !OnlineClient.EmailVerified))
-            _auth.ShowStep(AuthPanel.Step.Verify, recoveredAccount: true);
+            _auth.ShowStep(AuthPanel.Step.Verify);
         else _auth.Open();
     }
 

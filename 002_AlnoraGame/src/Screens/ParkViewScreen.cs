@@ -30,7 +30,7 @@ public partial class ParkViewScreen : Control
         // Fires on the first frame of each 0.9 s window, so the hour advances once per window and
         // cycles through three values. For example, at t = 1.81 with delta 0.016, k = 2 and the
         // remainder 0.01 < delta, so it sets (Hour)2.
-        if (_t % 0.9 < delta) _park.SetHour((Hour)(k % 3), jump: true);
+        if (_t % 0.9 < delta) _park.SetHour((Hour)(k % 3), animate: true);
         // Max(1, _n) avoids dividing by zero when no frame was counted.
         if (_t > 6) { GD.Print($"Bench hora animada: {_n} cuadros, media {_sum / System.Math.Max(1, _n) * 1000:F2} ms, máx {_max * 1000:F2} ms"); _bench = false; }
     }
@@ -83,6 +83,6 @@ public partial class ParkViewScreen : Control
             // pizarra de ejemplo con marcador
             _park.SetBoard(tB.Abbr, tA.Abbr,
                 new[] { 0, 1, 0, 0, 2 }, new[] { 1, 0, 0, 3 },
-                runs1: 3, runs2: 4, hits1: 7, hits2: 8, inning: 5, top: false, outs: 1, pitchNo: 23);
+                runsA: 3, runsH: 4, hitsA: 7, hitsH: 8, inning: 5, bottom: true, outs: 1, batterNumber: 23);
     }
 }

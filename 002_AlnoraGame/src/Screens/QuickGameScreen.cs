@@ -57,6 +57,10 @@ public partial class QuickGameScreen : Control
     // instant step, like the rest of the game.
     static bool Calm => Settings.ReducedMotion;
 
+    // Palette.Card and Fonts.Mono: UiKit, imported as well, has methods with those names.
+    static Color Card => Palette.Card;
+    static Font Mono => Fonts.Mono;
+
     readonly Main _main;
     readonly Control _stage;                                    // 1440x900, centred
     readonly Ballpark _park;
@@ -316,6 +320,13 @@ public partial class QuickGameScreen : Control
         card.Fill(col, 12, 10);
         card.Extra = StripLift;
         _cards[RPark] = card;
+    }
+
+    // The park strip's lift raises the park behind the cards, up to ParkLift pixels.
+    void StripLift(float t)
+    {
+        _park.OffsetTop = -650f - ParkLift * t;
+        _park.OffsetBottom = 450f - ParkLift * t;
     }
 
     void Place(Control c, float x, float y, float w, float h)
@@ -657,7 +668,7 @@ public partial class QuickGameScreen : Control
         Team Find(string abbr) => league.Teams.First(t => t.Abbr == abbr);
         Team vis = Find(_away), loc = Find(_home), park = Find(_parkAbbr);
         var g = new ScheduledGame { Id = 900001, Jornada = 0, HomeId = loc.Id, AwayId = vis.Id,
-                                    Phase = GamePhase.FinalRegular };
+                                    Phase = GamePhase.Regular };
         // In the hot seat both club ids are human controlled; otherwise only the side picked under
         // CONTROLAS is.
         LiveGame live = _ctl == CtlBoth && HotSeatEnabled
@@ -702,7 +713,9 @@ public partial class QuickGameScreen : Control
         center.SetAnchorsPreset(LayoutPreset.FullRect);
         _picker.AddChild(center);
 
-        _pkCard.AddThemeStyleboxOverride("panel", ThemeFactory.Box(Card, Ink, width: 3, shadow: 6, pad: 22, bottom: 16, shadowY: 6));
+        var pkBox = ThemeFactory.Box(Card, Ink, borderW: 3, padH: 22, padV: 22, shadow: 6);
+        pkBox.ContentMarginBottom = 16;
+        _pkCard.AddThemeStyleboxOverride("panel", pkBox);
 
         var ribbon = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
         ribbon.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Red, Ink, 0, 3, 8, 2, 0));
@@ -801,7 +814,7 @@ public partial class QuickGameScreen : Control
             var name = Label(f.Username.ToUpperInvariant(), 22, Colors.White, Display);
             var sub = Label(f.Busy ? "Ocupado · jugando" : "Conectado", 12, InkSoft, Mono);
             var go = Label(f.Busy ? "" : "RETAR ›", 18, Red, Spaced(Display, 1));
-            var line = HBox(12, dot, Expand(VBox(-2, name, sub)), go);
+            var line = HBox(12, dot, UiKit.Expand(VBox(-2, name, sub)), go);
             foreach (Node ch in line.GetChildren())
                 if (ch is Control c) { c.SizeFlagsVertical = SizeFlags.ShrinkCenter; c.MouseFilter = MouseFilterEnum.Ignore; }
             row.AddChild(line);
@@ -912,7 +925,7 @@ public partial class QuickGameScreen : Control
         public Lift(QuickGameScreen s, int row, Vector2 pos, Vector2 size, string tab, float dy, float shadow0, Vector2 shadowOn)
         {
             _base = pos; _dy = dy; _shadow0 = shadow0; _shadowOn = shadowOn;
-            _sb = ThemeFactory.Box(Card, Ink, width: 3, shadow: 6, shadowY: (int)shadow0);
+            _sb = ThemeFactory.Box(Card, Ink, borderW: 3, shadow: 6);
             Root.AddThemeStyleboxOverride("panel", _sb);
             Root.Position = pos;
             Root.Size = size;
@@ -981,7 +994,7 @@ public partial class QuickGameScreen : Control
     sealed partial class Poster
     {
         Color _col = Ink;                                        // the club colour, washed into the window
-        readonly StyleBoxFlat _win = ThemeFactory.Box(Ink, Ink, width: 3, shadow: 3);
+        readonly StyleBoxFlat _win = ThemeFactory.Box(Ink, Ink, borderW: 3, shadow: 3);
         readonly Control _wmBox = new() { MouseFilter = MouseFilterEnum.Ignore };
         readonly TextureRect _wm = new() { ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered, MouseFilter = MouseFilterEnum.Ignore };
         readonly Label _big = Label("", 56, Ink, Display, HorizontalAlignment.Center);
@@ -1058,6 +1071,14 @@ public partial class QuickGameScreen : Control
             b.AddThemeColorOverride("font_pressed_color", Palette.Card);
             b.Pressed += a;
             return b;
+        }
+
+        // The lift washes the window toward the club colour and fades the arrows in.
+        void Apply(float t)
+        {
+            _t = t;
+            _win.BgColor = Washed(_col).Lerp(_col, t);
+            Arrows();
         }
 
         // The arrows fade in with the lift or while the pointer is over the card.

@@ -37,7 +37,7 @@ public sealed class OnlineStaffActions : IStaffActions
         // A host failure keeps the local band so the menu can still show the mood.
         if (!r.Ok) return new StaffResult(false, r.Error, verdict.Band);
         // Agreement returns the local verdict; otherwise the host's detail.
-        return verdict.Band == QualeNix.Development.TradeInterest.Agree
+        return verdict.Band == QualeNix.Development.TradeInterest.Caliente
             ? verdict : new StaffResult(false, r.Info, verdict.Band);
     }
 

@@ -146,10 +146,9 @@ public static class UiKit
 
     /// <summary>
     /// Returns the same control so it can be chained in a constructor call, e.g.
-    /// Label("x").Expand().
+    /// Label("x").Expand(). With keepMin false the control gives up its own minimum width, so a
+    /// long label trims instead of widening the row.
     /// </summary>
-    /// With keepMin false the control gives up its own minimum width, so a long label trims
-    /// instead of widening the row.
     public static T Expand<T>(this T c, bool h = true, bool vertical = false, bool keepMin = true) where T : Control
     {
         if (h) c.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
