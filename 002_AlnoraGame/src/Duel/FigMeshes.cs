@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using FigMesh = Alnora.Lab.LabMesh;
 
 namespace Alnora.Game.Duel;
 

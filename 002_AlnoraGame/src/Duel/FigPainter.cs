@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using Alnora.Game.Ui;
+using FigMesh = Alnora.Lab.LabMesh;
 
 namespace Alnora.Game.Duel;
 

@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using FigMesh = Alnora.Lab.LabMesh;
 
 namespace Alnora.Game.Duel;
 

@@ -1,5 +1,6 @@
 using Godot;
 using Alnora.Game.Ui;
+using FigMesh = Alnora.Lab.LabMesh;
 
 namespace Alnora.Game.Duel;
 
