@@ -294,7 +294,7 @@ public partial class Main : Control
         BrandCurtain.Art[]? packArt = illu == null ? null : [new(2, illu, 720), new(3, illu, 720)];
         // Layer 50 keeps the curtain above the screens, which live on the default layer.
         var layer = new CanvasLayer { Layer = 50 };
-        var curtain = new BrandCurtain(6, 600, packTake, packArt) { Hold = 3600 };
+        var curtain = new BrandCurtain(6, 600, packTake, packArt);
         layer.AddChild(curtain);
         AddChild(layer);
         _curtainLayer = layer;
@@ -312,7 +312,8 @@ public partial class Main : Control
         {
             layer.QueueFree();
             _curtainLayer = null;
-            MenuMusic.Enter();
+            // Back on the menu (a failed load) the music returns; the Shell keeps it off.
+            if (_current is not Shell) MenuMusic.Enter();
         }
     }
 

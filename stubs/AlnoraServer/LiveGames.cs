@@ -73,12 +73,13 @@ public sealed class LiveGames : BackgroundService
             Director(g.HomeId)!, Director(g.AwayId)!);
     }
 
-    /// <summary>La liga avanza: la IA termina lo que sigue en juego y los juegos del día se van.</summary>
+    /// <summary>La liga avanza: la IA termina lo que sigue en juego y los juegos del día se van
+    /// (uno al que nadie entró no ha empezado: lo juega la jornada).</summary>
     public void FinishLeague(League l)
     {
         foreach (var h in _hosts.Values.Where(h => h.League == l).ToList())
         {
-            if (!h.Game.Finished) h.Game.FinishWithAi();
+            if (h.Started && !h.Game.Finished) h.Game.FinishWithAi();
             _hosts.TryRemove(h.Game.Id, out _);
         }
     }

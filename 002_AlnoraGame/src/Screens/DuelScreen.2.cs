@@ -140,7 +140,7 @@ public partial class DuelScreen
                 int idx = lu.Pos[i] switch
                 {
                     Pos.C => 1, Pos.B1 => 2, Pos.B2 => 3,
-                    Pos.B3 => 4, Pos.SS => 5, Pos.LF => 6,
+                    Pos.SS => 4, Pos.B3 => 5, Pos.LF => 6,
                     Pos.CF => 7, Pos.RF => 8, _ => -1
                 };
                 // Slot 0 is always the pitcher, set above, so only positions mapped to 1..8 are
@@ -155,7 +155,7 @@ public partial class DuelScreen
             int idx = b.Position switch
             {
                 Pos.C => 1, Pos.B1 => 2, Pos.B2 => 3,
-                Pos.B3 => 4, Pos.SS => 5, Pos.LF => 6,
+                Pos.SS => 4, Pos.B3 => 5, Pos.LF => 6,
                 Pos.CF => 7, Pos.RF => 8, _ => -1
             };
             // Unlike the lineup branch, index 0 is accepted here, but the switch never yields 0,

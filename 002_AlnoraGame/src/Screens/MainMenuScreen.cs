@@ -366,7 +366,7 @@ public partial class MainMenuScreen : Control
                 // _leaving is set before the call to Main so further input and focus changes are
                 // ignored during the transition.
                 _leaving = true;
-                _main.ContinueCareer(_save, this);
+                _main.ContinueCareer(_save, this, LoadFailed);
                 break;
             case "car":
                 _leaving = true;

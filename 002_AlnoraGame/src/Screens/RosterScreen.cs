@@ -36,8 +36,8 @@ public partial class RosterScreen : VBoxContainer
                 payroll > team.Budget ? Palette.Red : Palette.InkSoft), "tope")));
 
         // Pestañas: Bateadores / Lanzadores. La de agentes libres solo en off-season.
-        bool offSeason = shell.Career.State.Phase is SeasonPhase.Offseason;
-        // Tab 2 exists only in the off-season. Once the phase moves on, a
+        bool offSeason = shell.Career.State.Phase is SeasonPhase.Offseason or SeasonPhase.Preseason;
+        // Tab 2 exists only while free agency is open (off-season and pre-season). Once the phase moves on, a
         // stale 2 falls back to batters instead of opening a tab that has no button.
         if (!offSeason && _tab == 2) _tab = 0;
         var tabBar = UiKit.HBox(6);
