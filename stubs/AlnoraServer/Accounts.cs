@@ -226,9 +226,9 @@ public sealed class Accounts(Outbox outbox, IConfiguration cfg)
     private void SendCode(User u)
     {
         u.Code = SixDigits();
-        u.CodeUntil = DateTime.UtcNow.AddMinutes(30);
+        u.CodeUntil = DateTime.UtcNow.AddMinutes(15);
         Mail(u.Email, "Verifica tu correo",
-            $"Hola, {u.Username}. Tu código de verificación de ALNORA es {u.Code}. Caduca en 30 minutos.");
+            $"Hola, {u.Username}. Tu código de verificación de ALNORA es {u.Code}. Caduca en 15 minutos.");
     }
 
     /// <summary>El «correo»: un fichero <c>fecha-dirección.txt</c> en data/mail, que es donde lo

@@ -210,7 +210,7 @@ public partial class DuelScreen : Control
 		if (Sfx.Log && batted is { } log) GD.Print($"AUDIO: contacto · {kind} · {log.Mph:0} mph · {log.LaunchDeg:0}° · dirección {log.SprayDeg:+0;-0}° · se va: {(cleared ? "sí" : "no")}");
 		// The mark's strength is at least 0.75 for a home run and at most 0.7 otherwise, so a home
 		// run always reads stronger.
-		_park.ShowContactMark(new Vector3(launch.X, launch.Y, 0f), (float)(kind == ContactKind.Barrel ? Math.Max(0.75, quality) : Math.Min(0.7, quality)), cleared);
+		_park.ShowContactMark(new Vector3(launch.X, launch.Y, 0f), (float)(cleared ? Math.Max(0.75, quality) : Math.Min(0.7, quality)), cleared);
 		_park.PitchBall = null;
 		if (_net != null) NetConclude();
 		else SubmitPitch();
