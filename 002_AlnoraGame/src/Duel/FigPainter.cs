@@ -144,26 +144,13 @@ public sealed class FigPainter
             else
             {
                 knob = (a.J[FigJoints.WristL] + a.J[FigJoints.WristR]) * 0.5f;
-                tip = knob + BatDir(a) * FigMeshes.BatLen;
+                tip = knob + FigParts.BatDir(a) * FigMeshes.BatLen;
             }
             var kw = a.WorldOf(knob, cam.S); var tw = a.WorldOf(tip, cam.S);
             AddAt(Cap, Screen(cam, kw), Screen(cam, tw), 0.026f * px, 0.045f * px, FigMats.BatC,
                   MathF.Min(DepthOf(cam, kw), DepthOf(cam, tw)) - 0.005f);
         }
         Paint(b, px);
-    }
-
-    /// <summary>The procedural bat's direction from the swing phase (the same three phases as the 3D rig's bat).</summary>
-    static Vector3 BatDir(FigActor a)
-    {
-        float k = a.SwingK;
-        float yaw = k < 0.3f ? -2f - 0.25f * FigPose.Ease(k / 0.3f)
-                  : k < 0.6f ? -2.25f + 2.45f * FigPose.EaseIn((k - 0.3f) / 0.3f)
-                  : 0.2f + 2.6f * FigPose.EaseOutQ((k - 0.6f) / 0.4f);
-        float lift = k < 0.3f ? 0.85f
-                   : k < 0.6f ? FigPose.Lerp(0.85f, 0.05f, FigPose.EaseIn((k - 0.3f) / 0.3f))
-                   : FigPose.Lerp(0.05f, 0.5f, (k - 0.6f) / 0.4f);
-        return new Vector3(MathF.Cos(yaw), MathF.Sin(yaw) * (a.Mirror ? -1 : 1), lift * 1.6f).Normalized();
     }
 
     void Paint(FigBatch b, float px)

@@ -130,17 +130,7 @@ public static class FigParts
                 return Bone(jt[1], jt[2], 0f, a.Fwd);
             case Id.Bat:
             {
-                float k = a.SwingK;
-                // Three phases of SwingK: hold near −2 rad up to 0.3, sweep to 0.2 rad up to 0.6,
-                // then follow through to 2.8 rad.
-                float yaw = k < 0.3f ? -2f - 0.25f * FigPose.Ease(k / 0.3f)
-                          : k < 0.6f ? -2.25f + 2.45f * FigPose.EaseIn((k - 0.3f) / 0.3f)
-                          : 0.2f + 2.6f * FigPose.EaseOutQ((k - 0.6f) / 0.4f);
-                float lift = k < 0.3f ? 0.85f
-                           : k < 0.6f ? FigPose.Lerp(0.85f, 0.05f, FigPose.EaseIn((k - 0.3f) / 0.3f))
-                           : FigPose.Lerp(0.05f, 0.5f, (k - 0.6f) / 0.4f);
-                // Mirror flips the sideways component so left-handed swings sweep the other way.
-                var dir = new Vector3(MathF.Cos(yaw), MathF.Sin(yaw) * (a.Mirror ? -1 : 1), lift * 1.6f).Normalized();
+                var dir = BatDir(a);
                 // Grip is the midpoint of joints 9 and 10, the two wrists.
                 var grip = (jt[9] + jt[10]) * 0.5f;
                 return Bone(grip, grip + dir, 0f, a.Fwd);
@@ -188,5 +178,21 @@ public static class FigParts
         /// Count is the number of parts, not a part.
         /// </summary>
         Count,
+    }
+
+    /// <summary>The procedural bat's direction from the swing phase.</summary>
+    internal static Vector3 BatDir(FigActor a)
+    {
+        float k = a.SwingK;
+        // Three phases of SwingK: hold near −2 rad up to 0.3, sweep to 0.2 rad up to 0.6,
+        // then follow through to 2.8 rad.
+        float yaw = k < 0.3f ? -2f - 0.25f * FigPose.Ease(k / 0.3f)
+                  : k < 0.6f ? -2.25f + 2.45f * FigPose.EaseIn((k - 0.3f) / 0.3f)
+                  : 0.2f + 2.6f * FigPose.EaseOutQ((k - 0.6f) / 0.4f);
+        float lift = k < 0.3f ? 0.85f
+                   : k < 0.6f ? FigPose.Lerp(0.85f, 0.05f, FigPose.EaseIn((k - 0.3f) / 0.3f))
+                   : FigPose.Lerp(0.05f, 0.5f, (k - 0.6f) / 0.4f);
+        // Mirror flips the sideways component so left-handed swings sweep the other way.
+        return new Vector3(MathF.Cos(yaw), MathF.Sin(yaw) * (a.Mirror ? -1 : 1), lift * 1.6f).Normalized();
     }
 }
