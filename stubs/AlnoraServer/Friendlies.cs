@@ -122,11 +122,13 @@ public sealed class Friendlies
                 Closed(c, "Uno de los dos ya está en una sala.");
                 return "Uno de los dos ya está en una sala.";
             }
-            // La revancha conserva la sala anterior: anfitrión, lado, equipos, estadio y hora.
+            // La revancha conserva anfitrión, equipos, estadio y hora, y cambia los lados: en «Casa del
+            // local» (Park null) el parque pasa al nuevo local.
             var p = c.Previous;
             lobby = p is null
                 ? new Lobby { HostId = c.Dto.FromUserId, GuestId = me }
-                : new Lobby { HostId = p.HostId, GuestId = p.GuestId, Park = p.Park, Hour = p.Hour, HostSide = p.HostSide,
+                : new Lobby { HostId = p.HostId, GuestId = p.GuestId, Park = p.Park, Hour = p.Hour,
+                              HostSide = p.HostSide == "local" ? "visitante" : "local",
                               HostTeam = p.HostTeam, GuestTeam = p.GuestTeam, Rematch = true };
             _lobbies[lobby.Id] = lobby;
         }

@@ -468,8 +468,8 @@ public sealed class Leagues
         return null;
     }
 
-    /// <summary>El reloj del draft: cada turno humano espera su elección; al vencer, o en un
-    /// turno de la IA, elige la IA (con la lista de preferencias del GM, si la dejó).</summary>
+    /// <summary>El reloj del draft: el turno de un GM conectado al hub espera su elección; al vencer,
+    /// o en un turno de la IA o de un GM ausente, elige la IA (con la lista del GM, si la dejó).</summary>
     private async Task DraftLoop(League l, LiveDraft d)
     {
         while (!d.Stop.IsCancellationRequested)
@@ -489,12 +489,13 @@ public sealed class Leagues
                 }
                 var team = st.OnTheClock!.Value;
                 var user = l.UserOf(team);
-                seconds = user != null ? PickSeconds : AiPickSeconds;
+                var human = user is { } h && _accounts.Online(h);
+                seconds = human ? PickSeconds : AiPickSeconds;
                 number = st.Picks.Count + 1;
                 d.Picked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 picked = d.Picked.Task;
                 _out.Group(Group(l), "DraftClock", l.Id,
-                    new DraftClockDto(number, team, l.Abbr(team), seconds, user != null, user is { } u ? _accounts.Name(u) : null));
+                    new DraftClockDto(number, team, l.Abbr(team), seconds, human, user is { } u ? _accounts.Name(u) : null));
             }
             try { await Task.WhenAny(picked, Task.Delay(TimeSpan.FromSeconds(seconds), d.Stop.Token)); }
             catch (OperationCanceledException) { return; }
