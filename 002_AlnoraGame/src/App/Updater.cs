@@ -164,8 +164,12 @@ public static class Updater
         }
     }
 
-    /// <summary>Arranca el ejecutable con los mismos argumentos que este.</summary>
-    static bool Launch(string exe) => OS.CreateProcess(exe, OS.GetCmdlineArgs()) > 0;
+    /// <summary>Arranca el ejecutable con los mismos argumentos que este, los del juego (tras «--») incluidos.</summary>
+    static bool Launch(string exe)
+    {
+        string[] user = OS.GetCmdlineUserArgs();
+        return OS.CreateProcess(exe, user.Length == 0 ? OS.GetCmdlineArgs() : [.. OS.GetCmdlineArgs(), "--", .. user]) > 0;
+    }
 
     /// <summary>a es una versión posterior a b («1.10.0» &gt; «1.9.2»); lo que no se lee como versión no lo es.</summary>
     static bool Newer(string? a, string b) =>

@@ -289,8 +289,8 @@ public partial class Ballpark : Control
             {
                 case FieldEventKind.Catch: AddTag(W(play.F[ev.Fielder].P), "¡ATRAPADA!", DuelArt.Ink, DuelArt.Cream, 18, t); break;
                 case FieldEventKind.Out:
-                    // A tag out (not a force) also labels the tagger. El rótulo se sube un poco sobre el fildeador.
-                    if (!ev.Force && ev.Fielder is >= 0 and < 9)
+                    // A tag out (not a force, at a base) also labels the tagger. El rótulo se sube un poco sobre el fildeador.
+                    if (!ev.Force && ev.Base > 0 && ev.Fielder is >= 0 and < 9)
                         AddTag(W(play.F[ev.Fielder].P) + new Vector2(0, -4f), "¡EN PLANCHA!", DuelArt.Cream, DuelArt.Ink, 15, t);
                     // A negative runner index means no runner is involved, so only the tag is
                     // shown.

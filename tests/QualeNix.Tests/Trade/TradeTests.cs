@@ -27,6 +27,10 @@ public sealed class TradeTests
         var theirStar = Hitters(c, rival).OrderByDescending(p => p.Overall).First();
         var junk = Hitters(c, rival).OrderBy(p => p.Overall).First();
 
+        // Nothing picked, or nothing asked for: no offer to propose yet.
+        Assert.False(Trades.Evaluate(c, rival, Of(), Of()).CanPropose);
+        Assert.False(Trades.Evaluate(c, rival, Of(mine[0]), Of()).CanPropose);
+
         var (ok, eval, _) = c.ProposeTrade(rival, Of(mine[0]), Of(theirStar));
         Assert.False(ok);
         Assert.Equal(TradeInterest.Frio, eval.Band);
