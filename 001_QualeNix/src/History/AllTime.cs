@@ -26,10 +26,4 @@ public sealed record TeamHistorySummary(
     TeamSeasonRow? Best,
     TeamSeasonRow? Worst,
     int? LongestDroughtFrom = null,
-    int? LongestDroughtTo = null)
-{
-    /// <summary>
-    /// With no games this returns 0 instead of dividing by zero.
-    /// </summary>
-    public double WinPct => W + L == 0 ? 0 : W / (double)(W + L);
-}
+    int? LongestDroughtTo = null);

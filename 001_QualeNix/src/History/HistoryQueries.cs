@@ -297,12 +297,13 @@ public sealed class HistoryQueries
         return list;
     }
 
-    /// <summary>Cada votación del Salón: la línea, las boletas y los que se quedaron cerca.</summary>
-    public List<HallOfFameClassInfo> HallOfFameVotes()
+    /// <summary>Cada votación del Salón (o la de una clase): la línea, las boletas y los que se quedaron cerca.</summary>
+    public List<HallOfFameClassInfo> HallOfFameVotes(int? classSeason = null)
     {
         var list = new List<HallOfFameClassInfo>();
         using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT class_season, line, ballots, near_json FROM hof_classes ORDER BY class_season DESC";
+        cmd.CommandText = "SELECT class_season, line, ballots, near_json FROM hof_classes WHERE ($s IS NULL OR class_season = $s) ORDER BY class_season DESC";
+        cmd.Parameters.AddWithValue("$s", (object?)classSeason ?? DBNull.Value);
         using var r = cmd.ExecuteReader();
         while (r.Read())
             list.Add(new HallOfFameClassInfo(r.GetInt32(0), r.GetDouble(1), r.GetInt32(2),

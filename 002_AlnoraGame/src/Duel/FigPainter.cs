@@ -1,7 +1,6 @@
 using System;
 using Godot;
 using Alnora.Game.Ui;
-using FigMesh = Alnora.Lab.LabMesh;
 
 namespace Alnora.Game.Duel;
 

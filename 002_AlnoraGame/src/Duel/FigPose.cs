@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using FigMesh = Alnora.Lab.LabMesh;
 
 namespace Alnora.Game.Duel;
 

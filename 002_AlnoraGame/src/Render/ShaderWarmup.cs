@@ -1,4 +1,3 @@
-using System.Linq;
 using Godot;
 
 namespace Alnora.Game.Render;
@@ -20,10 +19,7 @@ public partial class ShaderWarmup : Control
         "portrait", "reveal_order", "park", "home_chalk_erase", "fig_ink", "fig_toon",
     };
 
-    /// <summary>Los de la placa 3D, solo con <see cref="With3D"/>.</summary>
-    static readonly string[] Names3D = { "toon3d", "crowd_card3d" };
-
-    /// <summary>La placa 3D (archivada) está en uso: la carga calienta también sus modelos y shaders.
+    /// <summary>La placa 3D (archivada) está en uso: la carga calienta también sus modelos.
     /// Apagada salvo que alguien la encienda.</summary>
     public static bool With3D { get; set; }
 
@@ -44,7 +40,7 @@ public partial class ShaderWarmup : Control
     public override void _Ready()
     {
         SubViewport? vp = null;
-        foreach (var name in With3D ? Names.Concat(Names3D) : Names)
+        foreach (var name in Names)
         {
             string path = Dir + name + ".gdshader";
             if (!ResourceLoader.Exists(path) || GD.Load<Shader>(path) is not { } sh) continue;

@@ -43,7 +43,7 @@ public partial class HallOfFameClassCard : VBoxContainer
         // Vote data comes from the history database when present, otherwise from classes still
         // pending; the class season must match only in the pending list, while the database query
         // is already keyed by season.
-        HallOfFameClassInfo? v = q?.HallOfFameVotes().FirstOrDefault(x => x.ClassSeason == classSeason)
+        HallOfFameClassInfo? v = q?.HallOfFameVotes(classSeason).FirstOrDefault()
                                   ?? c.History.PendingHallOfFameClasses.FirstOrDefault(info => info.ClassSeason == classSeason);
 
         AddChild(UiKit.HBox(14,

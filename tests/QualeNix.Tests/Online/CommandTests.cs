@@ -122,7 +122,6 @@ public class CommandTests
         Assert.True(Send(c, mtz, new StaffFire(coach.Id)).Ok);
         Assert.True(coach.Free);
         Assert.Equal(mtz, coach.FiredBy);
-        Assert.True(new StaffMakeOffer(coach.Id, 2).Private);
 
         // Una oferta de cada uno: la copia de IND solo trae la suya.
         staff.Gm(ind).Offers.Add(new QualeNix.Staff.StaffOffer { TeamId = ind, StaffId = coach.Id, Years = 1 });

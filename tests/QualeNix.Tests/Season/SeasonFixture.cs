@@ -93,7 +93,6 @@ public sealed class SeasonFixture : IDisposable
         PhaseAtSecondStart = C.State.Phase;
         ScheduleOfSecond = C.State.Schedule.Count;
         C.SimToPhaseEnd();
-        _ = C.Stats.LeagueTotals(GamePhase.Regular);
         C.SimToPhaseEnd();
         Champions.Add(C.State.ChampionId);
         C.ProcessOffseason();

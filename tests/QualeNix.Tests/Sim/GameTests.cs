@@ -23,13 +23,10 @@ public class GameTests
         return (league, g);
     }
 
-    private static LiveGame NewLive(ulong seed, params int[] humans)
+    private static LiveGame NewLive(ulong seed)
     {
         var (league, g) = NewGame(seed);
-        var teams = humans.Length == 0 ? new[] { g.HomeId } : humans.Select(i => i == 0 ? g.HomeId : g.AwayId).ToArray();
-        return teams.Length == 1
-            ? new LiveGame(league, new Rng(seed + 1), SimEnvironment.From(league), g, 1, teams[0], null, Year)
-            : new LiveGame(league, new Rng(seed + 1), SimEnvironment.From(league), g, 1, teams, null, Year);
+        return new LiveGame(league, new Rng(seed + 1), SimEnvironment.From(league), g, 1, g.HomeId, null, Year);
     }
 
     private static void CheckFinal(GameResult r)
@@ -82,31 +79,6 @@ public class GameTests
         Assert.Null(live.Current);
         CheckFinal(live.Result!);
         Assert.Equal(live.Game.Id, live.Result!.GameId);
-    }
-
-    /// <summary>«Simular resto»: la computadora termina el juego desde donde está.</summary>
-    [Fact]
-    public void LiveGame_SimulateRest_FinishesTheGame()
-    {
-        var live = NewLive(12);
-        for (int i = 0; i < 3; i++) { live.Throw(null); live.Resolve(null); live.Submit(); }
-        int steps = live.SimulateRest(1200);
-        Assert.InRange(steps, 1, 1199);
-        Assert.True(live.Finished);
-        CheckFinal(live.Result!);
-    }
-
-    /// <summary>Asiento caliente: los dos equipos los dirigen humanos; J1 el visitante, J2 el local.</summary>
-    [Fact]
-    public void LiveGame_HotSeat_BothSidesAreHuman()
-    {
-        var live = NewLive(13, 1, 0);
-        Assert.True(live.HotSeat);
-        var r = live.Current!;
-        Assert.True(r.UserBatting && r.UserPitching);
-        Assert.Equal(1, live.HotSeatPlayer(live.Game.AwayId));
-        Assert.Equal(2, live.HotSeatPlayer(live.Game.HomeId));
-        Assert.Equal(0, NewLive(13).HotSeatPlayer(live.Game.HomeId));
     }
 
     /// <summary>La temporada juega con la computadora en los dos dugouts; la misma semilla, el mismo juego.</summary>

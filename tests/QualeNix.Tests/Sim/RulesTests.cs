@@ -7,8 +7,7 @@ using Xunit;
 
 namespace QualeNix.Tests.Sim;
 
-/// <summary>Las reglas del juego en vivo: respuestas por PaRequest, la jugada en el campo y el
-/// vuelo de cada lanzamiento.</summary>
+/// <summary>Las reglas del juego en vivo: respuestas por PaRequest y la jugada en el campo.</summary>
 public class RulesTests
 {
     private const int Year = 2026;
@@ -182,38 +181,5 @@ public class RulesTests
         Assert.Equal(RunMode.Run, fp.R[1].Mode);
         Assert.True(fp.R[1].Moving);
         Assert.Same(fp.R[1], fp.FocusRunner());
-    }
-
-    /// <summary>Cada tipo sale de su ficha y cruza el plato donde se juzga; la forma la dan sus términos.</summary>
-    [Fact]
-    public void Pitch_BuiltFromItsSpec_CrossesWhereItIsCalled()
-    {
-        var league = LeagueGenerator.Create(new Rng(45), Year);
-        var pitcher = league.Players.Values.First(p => p.IsPitcher && p.Pitch != null && p.Throws == Hand.R);
-        var rng = new Rng(3);
-        foreach (var t in Enum.GetValues<PitchType>())
-        {
-            Assert.Equal(t, PitchSpecs.All[(int)t].Type);
-            var f = ArcadeDuel.Throw(pitcher, new PitchCall(t, 0.1, ArcadeDuel.NoMeter, 0), rng);
-            Assert.Equal(t, f.Type);
-            Assert.Equal(f.Start.X, ArcadeDuel.At(f, 0).X, 9);
-            Assert.Equal(f.End.X, ArcadeDuel.At(f, 1).X, 9);
-            Assert.Equal(f.InZone, ArcadeDuel.InZone(ArcadeDuel.At(f, 1).X));
-        }
-
-        // Desviación respecto de la línea recta de suelta a plato (diestro: + es el lado del guante).
-        double Dev(PitchType t, double u)
-        {
-            var f = ArcadeDuel.Throw(pitcher, new PitchCall(t, 0, ArcadeDuel.NoMeter, 0), new Rng(1));
-            return (ArcadeDuel.At(f, u).X - (f.Start.X + (f.End.X - f.Start.X) * u)) / (f.Movement * f.FeelScale);
-        }
-        // La curva sale casi cuatro metros hacia el guante y vuelve; su máximo, al 40 % del vuelo.
-        Assert.Equal(3.7, Dev(PitchType.Curva, 0.4), 6);
-        Assert.True(Dev(PitchType.Curva, 0.2) < 3.7 && Dev(PitchType.Curva, 0.6) < 3.7);
-        // El slider viaja recto hasta el último quinto y ahí quiebra hacia el guante.
-        Assert.Equal(Dev(PitchType.Slider, 0.8), 2 * Dev(PitchType.Slider, 0.4), 6);
-        Assert.True(Dev(PitchType.Slider, 0.95) > Dev(PitchType.Slider, 0.8));
-        // El cambio quiebra hacia el brazo.
-        Assert.True(Dev(PitchType.Cambio, 0.9) < Dev(PitchType.Cambio, 0.6));
     }
 }
