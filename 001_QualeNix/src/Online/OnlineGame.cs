@@ -255,9 +255,9 @@ public sealed class OnlineGame
         if (_st != St.Pick || _req == null || _waiting) return;
         var needOff = _req.UserBatting && _present.Contains(_req.Offense.Id);
         var needDef = _req.UserPitching && _present.Contains(_req.Defense.Id);
-        // The && binds first. The check waits for offense only when defense is not needed, and
-        // otherwise waits for the defense pick. A required offense pick is then left to the
-        // deadline or the flight.
+        // The && binds first. The offense pick is awaited only when the defense is not needed;
+        // with both sides human the defense lock alone resolves, since the batter's client sends
+        // no pick against a human pitcher unless it steals or hits and runs.
         if (needOff && !needDef && _off == null || needDef && _def == null) return;
         ResolvePicks();
     }
@@ -714,6 +714,7 @@ public sealed class OnlineGame
     {
         // Once _allAi is set, Controls returns false for both teams, so the sim decides every
         // choice. Status, queued pauses and away checks stop affecting the game.
+        if (_st == St.Over) return;
         _allAi = true; _st = St.Pick; _waiting = false;
         _awayUntil.Clear();
         // The 5000 iteration cap bounds the loop if the sim never ends the game.
