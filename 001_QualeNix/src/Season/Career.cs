@@ -1760,6 +1760,7 @@ public sealed class Career
             return "No puedes quedarte por debajo del mínimo de la nómina durante la temporada.";
 
         Market.Release(League, UserTeam, p);
+        InvalidateEnvironment();
         return null;
     }
 }
