@@ -46,7 +46,7 @@ public static class BattedBallModel
         double timingNorm = Math.Clamp(r.Swing.TimingErrMs / Math.Max(1, r.EffWindowMs), -4, 4);
         // Negative timing (early) uses ArcLaEarly, late uses ArcLaLate; one full window late gives
         // 17 − 26 = −9° before noise, a grounder.
-        double lo = ArcLaPerfect - timingNorm * (timingNorm < 0 ? ArcLaEarly : ArcLaLate) + rng.Gaussian(0, solid ? ArcLaSd : ArcLaSdWeak);
+        double lo = ArcLaPerfect - Math.Abs(timingNorm) * (timingNorm < 0 ? ArcLaEarly : ArcLaLate) + rng.Gaussian(0, solid ? ArcLaSd : ArcLaSdWeak);
         lo = Math.Clamp(lo, -35, 82);
 
         // A power term of 50 is neutral; 70 adds (70 − 50) × 0.13 = 2.6 m/s.
