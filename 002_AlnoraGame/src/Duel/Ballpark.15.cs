@@ -137,7 +137,7 @@ public partial class Ballpark : Control
             }
             // The first pass moves the clock from -1 to 0; after that it advances by a fixed step
             // rather than by delta, so the frames do not depend on the real frame rate.
-            _t = _t < 0f ? 0f : _t + Ballpark.SwingMeetLead;
+            _t = _t < 0f ? 0f : _t + 1f / Fps;
             Ballpark.DevClock = Clock0 + _t;
             Script(Clock0 + _t);
             _bp.RedrawDyn();
