@@ -240,8 +240,9 @@ public partial class Ballpark
 		{
 			Rect2 fb = new(board.Position.X + pad, inner.End.Y, board.Size.X - pad * 2, fH + pad);
 			// Footer takes precedence over Sub, and its colour follows the same choice.
-			string foot = (spec.Footer ?? spec.Sub ?? "").ToUpperInvariant();
-			Text(l, Fonts.DisplayBold, Mathf.Max(5, (int)(fb.Size.Y * 0.55f)), foot, fb.GetCenter(), spec.Footer != null ? spec.FooterCol : new(0.9f, 0.9f, CtlKeepMax));
+			bool useFoot = !string.IsNullOrEmpty(spec.Footer);
+			string foot = (useFoot ? spec.Footer! : spec.Sub ?? "").ToUpperInvariant();
+			Text(l, Fonts.DisplayBold, Mathf.Max(5, (int)(fb.Size.Y * 0.55f)), foot, fb.GetCenter(), useFoot ? spec.FooterCol : new(0.9f, 0.9f, CtlKeepMax));
 		}
 
 		// marcador: strips de la pizarra
