@@ -76,7 +76,7 @@ public partial class DuelControls : Control
     /// <summary>Đổi chế độ. Idle → ẩn cụm cũ, hiện cụm mới + Intro; Result đang hiện → đổi ngầm.</summary>
     public void SetMode(DeckMode m)
     {
-        if (m == Mode) return;
+        if (m == Mode && (ResultShowing || GroupOf(m) is { Visible: true })) return;
         Control? from = GroupOf(Mode); Mode = m;
         if (ResultShowing)
         {
