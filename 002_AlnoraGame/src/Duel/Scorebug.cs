@@ -427,10 +427,11 @@ public partial class Scorebug : Control
         TakeArt();
         CutForSideChange();
         // Queued beats are dropped and the playing one is abandoned without EndEvent; HideFx
-        // clears its stubs.
+        // clears its stubs and the torn row is put back.
         _queue.Clear();
         _ev = null;
         HideFx();
+        _rowTeam = -1; _rowHide = 0f; _rowLift = 0f; _rowPop = 0f; _logoS = 1f; _holeA = 0f;
         _final = true;
         _open = false;
         _bx.Go(0f, 0.45f, BugArt.EIO);
