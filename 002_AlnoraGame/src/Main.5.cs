@@ -63,7 +63,7 @@ public partial class Main : Control
         {
             // Enlace de verificación o restablecimiento de clave de la web (p.ej. ?token=…): el menú resuelve el destino.
             _current?.QueueFree();
-            _current = new MainMenuScreen(null, new Uri(link));
+            _current = new MainMenuScreen(null, new Uri((string)JavaScriptBridge.Eval("location.href")));
             AddChild(_current);
         }
         // Pantalla completa: el juego es para el navegador y la bandeja, no una ventana de escritorio.
@@ -73,7 +73,7 @@ public partial class Main : Control
         // Any user argument starts the QA path. It runs without being awaited, so _Ready returns
         // at once.
         if (OS.GetCmdlineUserArgs() is { Length: > 0 } args)
-            _ = Qa(args);
+            _ = Qa(args, args.SkipWhile(a => a != "--screenshot").Skip(1).FirstOrDefault() ?? "");
     }
 
     /// <summary>QA: texto de ayuda bajo un control por ruta NodePath — mode=click abre el popup 3 s; mode=hover keeps
