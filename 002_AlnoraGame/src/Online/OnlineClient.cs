@@ -292,9 +292,11 @@ public static partial class OnlineClient
         catch (HttpRequestException) { throw new OnlineError("No hay conexión con el servidor (" + ServerUrl + ").", false); }
         catch (TaskCanceledException) { throw new OnlineError("El servidor no responde.", false); }
         // A 401 triggers one token refresh and a single retry; retried stops a second loop, and
-        // auth/ paths are excluded because a 401 there means the credentials themselves were
-        // rejected, not that the access token expired.
-        if (res.StatusCode == HttpStatusCode.Unauthorized && _session is not null && !retried && !path.StartsWith("auth/"))
+        // auth/ paths are excluded (except verify, resend and logout-all, which use the access
+        // token) because a 401 there means the credentials themselves were rejected, not that
+        // the access token expired.
+        if (res.StatusCode == HttpStatusCode.Unauthorized && _session is not null && !retried
+            && (!path.StartsWith("auth/") || path.StartsWith("auth/verify") || path == "auth/logout-all"))
         {
             if (await Refresh())
                 return await Send(method, path, body is null ? null : await Clone(body), retried: true);
