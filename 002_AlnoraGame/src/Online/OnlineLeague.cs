@@ -339,6 +339,7 @@ public sealed class OnlineLeague
 		// callers that await this do not wait for the newest state.
 		if (Busy) { _reloadAgain = true; return; }
 		Busy = true;
+		var disposed = false;
 		try
 		{
 			Detail = await OnlineClient.League(Id);
@@ -365,9 +366,10 @@ public sealed class OnlineLeague
 			var live = new HashSet<int>(_liveSeen);
 			// The snapshot is downloaded before anything local changes; the callback disposes the
 			// current store first so the file can be replaced. If this await throws, Career,
-			// Version and _liveSeen stay as they were.
+			// Version and _liveSeen stay as they were; a failure after that release (replacing or
+			// loading the file) reloads again, since the old store is already closed.
 			var (path, version) = await OnlineClient.Snapshot(Id,
-				() => GameState.Career?.Store?.Dispose());   // suelta el almacén actual antes de bajar el archivo
+				() => { disposed = true; GameState.Career?.Store?.Dispose(); });   // suelta el almacén actual antes de bajar el archivo
 			(Career c, PlateDay d) = await Task.Run(() =>
 			{
 				var target = QualeNix.Persistence.SqliteCareerStore.Load(path);
@@ -380,6 +382,7 @@ public sealed class OnlineLeague
 			// The new career is only swapped in after loading has succeeded, so Version below
 			// never gets ahead of the state on screen.
 			GameState.UseOnline(c, this);
+			disposed = false;
 
 			// Parte de la jornada para el escritorio; los vistos vuelven a empezar.
 			if (d is not null) { _plate = d; _liveSeen.Clear(); }
@@ -392,7 +395,7 @@ public sealed class OnlineLeague
 			// Fire-and-forget, so a failed refresh just leaves Today as null.
 			_ = RefreshToday();   // no bloquea el pintado del aterrizaje
 		}
-		catch (OnlineError e) { Notice?.Invoke(e.Message); }
+		catch (Exception e) when (e is OnlineError || disposed) { Notice?.Invoke(e.Message); if (disposed) _reloadAgain = true; }
 		finally { Busy = false; }
 
 		Changed?.Invoke();
