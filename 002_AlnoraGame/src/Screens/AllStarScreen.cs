@@ -36,6 +36,9 @@ public partial class AllStarScreen : VBoxContainer
 
     private static bool _simBusy;
 
+    // Callback to run after the sheet that follows a live game; set right before `Play`.
+    private static Action? _duelResume;
+
     private readonly string _hostName;
 
     // Una caja por variante, no una por fila.
@@ -87,6 +90,8 @@ public partial class AllStarScreen : VBoxContainer
     public static void Play(Shell shell)
     {
         var c = shell.Career;
+        var resume = _duelResume;
+        _duelResume = null;
         // Refuses to start a live game while a background simulation is running, so the two paths
         // never finish the same game.
         if (_simBusy) return;
@@ -100,7 +105,7 @@ public partial class AllStarScreen : VBoxContainer
         // back to a shell through `main`'s children.
         var main = shell.MainNode;
         var setup = new DuelSetup(g.League, c.League.Team(g.HostTeamId), Hour.Noche, true,
-            live => AfterDuel(main, live), EventName);
+            live => { _duelResume = resume; AfterDuel(main, live); }, EventName);
         main.ShowPracticeDuel(liveGame, setup);
     }
 
@@ -108,6 +113,8 @@ public partial class AllStarScreen : VBoxContainer
     private static void AfterDuel(Main main, LiveGame live)
     {
         string? err = null;
+        var resume = _duelResume;
+        _duelResume = null;
         // `err` is either the message returned by `FinishAllStar` or the exception text. When the
         // career is null, `err` stays null and the save still runs.
         try { err = GameState.Career?.FinishAllStar(live); GameState.Save(); }
@@ -121,7 +128,7 @@ public partial class AllStarScreen : VBoxContainer
             // after it.
             if (n is not Shell shell) continue;
             if (err != null) shell.Alert(EventName, err);
-            else Open(shell, true);
+            else Open(shell, true, resume);
             return;
         }
     }
@@ -720,7 +727,7 @@ public partial class AllStarScreen : VBoxContainer
             bar.AddChild(UiKit.Mono("S", 12));
             bar.AddChild(UiKit.Button("Simular", () => Simulate(_shell, _resume)));
             bar.AddChild(UiKit.Mono("Enter", 12));
-            bar.AddChild(UiKit.PrimaryButton("Jugar", () => Play(_shell)));
+            bar.AddChild(UiKit.PrimaryButton("Jugar", () => { _duelResume = _resume; Play(_shell); }));
         }
         else if (_st.Done)
         {
@@ -765,7 +772,7 @@ public partial class AllStarScreen : VBoxContainer
             // nothing.
             case Key.Enter or Key.KpEnter:
                 GetViewport().SetInputAsHandled();
-                if (CanPlay) Play(_shell);
+                if (CanPlay) { _duelResume = _resume; Play(_shell); }
                 else if (_st.Done) Continue();
                 break;
             case Key.Escape:
