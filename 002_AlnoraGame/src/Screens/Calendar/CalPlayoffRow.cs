@@ -210,8 +210,8 @@ internal sealed partial class CalPlayoffRow : Control
                 (sl.Away, sl.AwaySize) = StarterName(d, g.AwayStart);
                 (sl.Home, sl.HomeSize) = StarterName(d, g.HomeStart);
                 // Con abridor anunciado, su cara; sin él, solo "POR DEFINIR".
-                if (g.AwayStart is { } aS) _away.Set(lg.Team(g.AwayId), aS.PlayerId);
-                if (g.HomeStart is { } hS) _home.Set(lg.Team(g.HomeId), hS.PlayerId);
+                if (g.AwayStart is { } aS) _away.Set(lg.Team(g.AwayId), aS.PlayerId); else _away.Set(null, -1);
+                if (g.HomeStart is { } hS) _home.Set(lg.Team(g.HomeId), hS.PlayerId); else _home.Set(null, -1);
                 var r = SlotRect(i); float x0n = r.Position.X + In, y0n = r.Position.Y + 12f;
                 // The starter rows sit at 74 and 146 below the card top. DrawNext and Place use
                 // the same offsets.
