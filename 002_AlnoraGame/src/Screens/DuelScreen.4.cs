@@ -236,7 +236,7 @@ public partial class DuelScreen : Control
         switch (_phase)
         {
             case Phase.Play: _park.Stop(); _field?.RunToEnd(); OnPlayFinished(); break;
-            case Phase.Flight: FinishFlightNow(); break;
+            case Phase.Flight: case Phase.Armed: FinishFlightNow(); break;
             // A stalled meter is released as a full-effort pitch never let go, as the meter itself does.
             case Phase.Meter: _meter.Cancel(); OnReleased(new PitchRelease(1, null)); break;
             case Phase.Reveal: case Phase.SideChange: Next(); break;
