@@ -16,7 +16,7 @@ public partial class HistoryScreen : VBoxContainer
     /// The fields below are grouped by the history tab they serve: trades, drafts, team seasons,
     /// series and rivalries, leaders, then records.
     /// </summary>
-    private int _tradeIndex;
+    private LedgerIndex _tradeIndex;
     private Label _tradeSub, _tradeEmpty;
     private Control _tradeTable;
 
