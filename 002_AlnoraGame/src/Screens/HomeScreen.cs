@@ -340,9 +340,9 @@ public partial class HomeScreen : HBoxContainer
             {
                 sp.MouseFilter = MouseFilterEnum.Stop;
                 sp.MouseDefaultCursorShape = CursorShape.PointingHand;
-                // Unlike the result cards, any mouse button press opens the player, including
-                // wheel events.
-                sp.GuiInput += ev => { if (ev is InputEventMouseButton mb && mb.Pressed) shell.OpenPlayer(p.Id); };
+                // Like the result cards, only a left-button press opens the player.
+                sp.GuiInput += ev => { if (ev is InputEventMouseButton mb && mb.Pressed
+                    && mb.ButtonIndex == MouseButton.Left) shell.OpenPlayer(p.Id); };
             }
             grid.AddChild(sp);
         }
