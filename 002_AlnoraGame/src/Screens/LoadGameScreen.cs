@@ -308,7 +308,7 @@ public partial class LoadGameScreen : Control
         // Row index of the new selection, used to detect a scroll left pointing past the shortened
         // grid.
         int maxOff = _sel / Cols;
-        if (_scroll > maxOff) Select(_sel); // que la nueva última fila entre en vista
+        if (_scroll > maxOff) { _cards[_sel].SetOn(false, false); Select(_sel); } // que la nueva última fila entre en vista
     }
 
     public override void _ExitTree()
