@@ -766,9 +766,9 @@ public partial class StaffTreeView : Godot.Control
         { _msgUntil = 0; _foot.SetMsg("", Palette.Ink); }
         if (_zoom != 0)
         {
-            // Example: closing with QaSlow at 1 gives total = 130 / 1000 × 1000 = 130 ms, because
-            // Now() is in milliseconds and the division by 1000 is undone by QaSlow scaling.
-            float total = (float)(StaffTreeCanvas.QaSlow * ((_zoom == 2 ? CloseMs : OpenMs) / 1000.0));
+            // Example: closing with QaSlow at 1 gives total = 130 ms, in the same unit as Now(),
+            // which is in milliseconds.
+            float total = (float)(StaffTreeCanvas.QaSlow * (_zoom == 2 ? CloseMs : OpenMs));
             // QaInstant jumps straight to the end state. The Min keeps t at or below 1 when a
             // frame arrives late.
             float t = StaffTreeCanvas.QaInstant ? 1f : Mathf.Min(1f, (float)(now - _zT0) / total);
