@@ -178,7 +178,7 @@ public static class CardOpen
         Prune();
         // Hiding an empty stack, or repeating the current state, changes nothing; an empty stack
         // is never left marked as suspended.
-        if (on == _suspended || (on && Stack.Count == 0))
+        if (on == _suspended || Stack.Count == 0)
         {
             if (Stack.Count == 0) _suspended = false;
             return;
