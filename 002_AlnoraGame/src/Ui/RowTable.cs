@@ -21,8 +21,11 @@ public partial class RowTable : PanelContainer
     readonly VBoxContainer _rows = new();
     int _count;
 
+    int _gap = 8;
+    HBoxContainer _headRow;
+
     /// <summary>Space between cells.</summary>
-    public int Gap { get; init; } = 8;
+    public int Gap { get => _gap; init { _gap = value; _headRow.AddThemeConstantOverride("separation", value); } }
 
     public RowTable(params Col[] cols)
     {
@@ -34,7 +37,7 @@ public partial class RowTable : PanelContainer
         var head = new PanelContainer();
         head.AddThemeStyleboxOverride("panel",
             ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, 12, 5, 0));
-        var h = UiKit.HBox(Gap);
+        var h = _headRow = UiKit.HBox(Gap);
         for (int i = 0; i < cols.Length; i++)
         {
             var c = cols[i];
