@@ -144,4 +144,24 @@ public class LeagueTests
         Assert.True(game.Finished);
         Assert.NotNull(game.Result);
     }
+
+    [Fact]
+    public void Online_game_that_ends_with_a_sim_request_pending_ends_only_once()
+    {
+        var c = CommandTests.League(out _, out _, out _);
+        LeagueAdvance.Run(c, AdvanceStep.Fase);
+        var g = c.State.Schedule.First(x => c.IsHuman(x.HomeId) && c.IsHuman(x.AwayId));
+        var rng = new QualeNix.Util.Rng(5);
+        var game = new OnlineGame(Guid.NewGuid(), g, c.State.SeasonNumber, c.NewSimulator(rng), rng, [g.HomeId, g.AwayId], [g.HomeId, g.AwayId], () => 0);
+        var overs = 0;
+        game.Over += _ => overs++;
+        game.Start();
+
+        // El comisionado avanza con la petición de simular sin contestar; aceptarla luego no vuelve a cerrar el juego.
+        Assert.Null(game.Request(g.HomeId, "simular"));
+        game.FinishWithAi();
+        game.Respond(g.AwayId, true);
+        Assert.True(game.Finished);
+        Assert.Equal(1, overs);
+    }
 }

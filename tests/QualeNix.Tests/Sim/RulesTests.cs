@@ -128,6 +128,22 @@ public class RulesTests
         Assert.Equal(2, seen.Count);
     }
 
+    /// <summary>El ángulo de salida es máximo a tiempo: adelantado sale rodado y tarde también baja.</summary>
+    [Fact]
+    public void SwingTiming_LaunchAnglePeaksOnTime()
+    {
+        var league = LeagueGenerator.Create(new Rng(45), Year);
+        var batter = league.ActiveRoster(league.Teams[0].Id).First(p => !p.IsPitcher);
+        var pitcher = league.ActiveRoster(league.Teams[1].Id).First(p => p.IsPitcher);
+        // La misma semilla da el mismo ruido: solo cambia el tiempo del swing, una ventana entera.
+        double Launch(double ms) => BattedBallModel.From(new ArcadeResult
+        {
+            Kind = ContactKind.Solid, Quality = 1, EffWindowMs = 30, Swing = SwingInput.Press(ms),
+        }, batter, pitcher, DuelContext.Neutral, new Rng(9)).LaunchDeg;
+        Assert.True(Launch(-30) < Launch(0));
+        Assert.True(Launch(30) < Launch(0));
+    }
+
     /// <summary>Una pelota bateada la resuelve el campo, con la defensa de un equipo real.</summary>
     [Fact]
     public void BattedBall_ResolvedByFieldPlay()
