@@ -41,7 +41,7 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
         var pageSeg = new LedgerSeg(new[] { "Plantel", "Liga Sub-23" });
         pageSeg.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         AddChild(UiKit.HBox(18,
-            // ayuda: qué es la cantera (#12)
+            // ayuda: qué es la cantera
             Help.WithHelp(UiKit.Title("Sub-23", 32), "sub23", true),
             UiKit.Mono($"{team.Province} Sub-23 · {s23} de 15 · cupos en nómina {Math.Max(0, 25 - count)} de 25 · tope salarial libre {PlayerText.Cup(Market.CapRoom(c.League, team))}", 13),
             UiKit.Spacer(),
@@ -181,7 +181,7 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
         // row.
         bool NeedsToRise(Player p) => p.Age(c.State.Year) >= 24;
 
-        // DETALLE y TABLERO (#61). El detalle del jugador elegido queda a la izquierda
+        // DETALLE y TABLERO. El detalle del jugador elegido queda a la izquierda
         // (400 px); el tablero ocupa el resto, estirado para pintar toda la página.
         var split = UiKit.Expand(UiKit.HBox(22), true, true);
         host.AddChild(split);
@@ -190,7 +190,7 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
         detail.ClipContents = true;
         var dv = UiKit.VBox(0); detail.AddChild(dv);
 
-        // La misma cabecera de ficha que en Libros y Boleto (#69).
+        // La misma cabecera de ficha que en Libros y Boleto.
         var head = UiKit.HBox(0);
         var portBox = new PanelContainer();
         portBox.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0, 0, 0, 0)));
@@ -204,7 +204,7 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
         idText.AddChild(badge);
         var fullName = UiKit.Label(sel.FullName.ToUpperInvariant(), 26, Palette.Ink, Fonts.Display); fullName.AutowrapMode = TextServer.AutowrapMode.WordSmart; idText.AddChild(fullName);
         idText.AddChild(UiKit.Mono($"{PositionInfo.Abbr(sel.Position)} · {sel.Age(c.State.Year)} AÑOS · B/L {Fmt.Hand(sel.Bats)}/{Fmt.Hand(sel.Throws)}", 13, Palette.Red));
-        // Personalidad y lugar de nacimiento, con la ayuda de la personalidad (#45).
+        // Personalidad y lugar de nacimiento, con la ayuda de la personalidad.
         idText.AddChild(Help.WithHelp(
             UiKit.Mono($"{PlayerText.Personality(sel.Personality).ToUpperInvariant()} · DE {sel.BirthPlace.ToUpperInvariant()}", 13, Palette.InkSoft),
             PlayerDialog.PersonalityHelp(sel.Personality), false));
@@ -256,7 +256,7 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
         })), "subir_bajar", false)));
         split.AddChild(detail);
 
-        // TABLERO: se estira para dibujar la página hasta abajo (#61). Ordenado por potencial;
+        // TABLERO: se estira para dibujar la página hasta abajo. Ordenado por potencial;
         // picar un jugador lo selecciona y refresca la pantalla.
         var tvbox = UiKit.Expand(UiKit.VBox(10), true, true);
         var center = HorizontalAlignment.Center;
@@ -481,7 +481,7 @@ public partial class CanteraScreen : VBoxContainer, IStagedBuild
     static Control ChampionCard(Career c, int champ, int? runnerUp, string final, string title)
     {
         // Con rival confirmado: la misma tarjeta de la final, con el marcador. Sin él,
-        // el campeón solo: el cuadro no se inventa (#47).
+        // el campeón solo: el cuadro no se inventa.
         var row = UiKit.HBox(0);
         // The full final card is built only when the runner-up still exists and the score text
         // splits into exactly two integers, for example "2-1" giving 2 and 1; in any other case

@@ -14,7 +14,7 @@ namespace Alnora.Game.Screens;
 /// escenario de verdad — la pantalla del juego y los botones corriendo —, y
 /// con el crono contando los cuadros que tarda cada apertura. El dedazo que
 /// rompa el arranque no lo caza la comprobación de datos: lo caza esto, que
-/// abre, mira y saca fotos (ISSUE-0935).
+/// abre, mira y saca fotos.
 ///
 /// Los disparos avisan de cuánto tardó la apertura y cuánto se bloqueó el
 /// peor cuadro; y avisan cuando la ficha se queda huérfana con el modo
@@ -158,7 +158,7 @@ public static class CardQa
         Shot("ficha_4_jugador_desde_equipo.png");
 
         // 4b · la recarga de golpe, como un pitido o un gol: cierre el primero
-        // la ficha de equipo (cierre de verdad, premisa 4) y cuente las que
+        // la ficha de equipo (cierre de verdad) y cuente las que
         // quedan arriba — diferido, nunca un cierre en cadena.
         var fondo = CardOpen.TopContent;
         await Open("recarga en línea (2 fichas)", CardOpen.QaRefresh);
@@ -215,7 +215,7 @@ public static class CardQa
             await Frames(3);
         }
 
-        // El árbol con una ficha arriba: el paso al atrás (ISSUE-0936). «A» no
+        // El árbol con una ficha arriba: el paso al atrás. «A» no
         // las barre; el árbol gira y el estado remonta desde la base.
         if (mine != null)
         {

@@ -105,7 +105,7 @@ public partial class DuelScreen
         // Setting Over before the task starts makes the guard above reject a second call while it
         // runs.
         _phase = Phase.Over;
-        // GPU-6: el motor corre en un hilo; la pantalla sigue viva y se pide pintar mientras simula.
+        // El motor corre en un hilo; la pantalla sigue viva y se pide pintar mientras simula.
         _simT0 = Stopwatch.GetTimestamp();
         // Captures the game in a local so the thread keeps the instance it started with even if
         // _live changes.
@@ -429,7 +429,7 @@ public partial class DuelScreen
         // The first three frames under the cover cycle the widget: frame 0 visible with one
         // sample, frame 1 visible with the other, frame 2 hidden; only after that does normal
         // timing apply.
-        if (_lectWarm < 3 && CoverUp)   // D.5.2.1: una post-cortina muestra exactamente el widget del gameplay normal
+        if (_lectWarm < 3 && CoverUp)   // Una post-cortina muestra exactamente el widget del gameplay normal
         {
             _lect.SetSample(_lectWarm == 1);
             _lect.Visible = _lectWarm < 2;
@@ -442,7 +442,7 @@ public partial class DuelScreen
             && _phase is Phase.Flight or Phase.Play or Phase.Wait)
             FeedLectura(_res ?? _pendingRes ?? _netPendingPlay?.Item1.Arcade ?? _netPending?.Arcade);
         if (_lectAt < 0) { if (_lect.Visible) _lect.Visible = false; return; }    // nunca se ven de sobra (spec)
-        if (_phase is Phase.Over or Phase.SideChange) { HideLectura(); return; }   // F3 (spec): se pueden cambiar ajustes viendo las repeticiones (Replay)
+        if (_phase is Phase.Over or Phase.SideChange) { HideLectura(); return; }   // spec: se pueden cambiar ajustes viendo las repeticiones (Replay)
         // Without contact the readout stays until 2.55 s after the replay starts, so it is still
         // up while the replay plays; with contact, or with no replay yet (_repAt < 0), it holds
         // LectHold seconds from its appearance.

@@ -187,7 +187,7 @@ public partial class TeamDialog : VBoxContainer, IStagedBuild
         var name = CardLink.Name($"#{p.JerseyNumber} {p.FullName}", 15, r, Fonts.BodyBold, null, true);
         var sub = Label($"{who} · {p.Age(_c.State.Year)} años", 11, Palette.InkSoft, Fonts.Mono);
         // Sin expandir la columna el ancho natural de la etiqueta (nombre y subtítulo) se imponía a todo el
-        // renglón en vez de quedarse con su flex: la columna entraba fuera de la tarjeta (Fase 5c).
+        // renglón en vez de quedarse con su flex: la columna entraba fuera de la tarjeta.
         var whoCol = UiKit.Expand(VBox(-3, name, sub));
         whoCol.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         var seasonLine = Label(SeasonLine(p), 12, Palette.Ink, Fonts.Mono, HorizontalAlignment.Right);
