@@ -514,7 +514,7 @@ public partial class CalendarScreen : VBoxContainer, IStagedBuild
         // Delta is capped at 50 ms, so a long hitch advances the animations by at most one
         // normal-sized step instead of skipping them.
         float d = (float)Math.Min(delta, 0.05);
-        bool engager = false;
+        bool animating = false;
 
         if (_fadeT < 1)
         {
@@ -523,12 +523,12 @@ public partial class CalendarScreen : VBoxContainer, IStagedBuild
             _fadeT = Math.Min(1, _fadeT + d / 0.20f);
             Fade(0.25f + 0.75f * PosterFocus.Crisp(_fadeT));
             _hero.SetMix(_fadeT);
-            engager |= _fadeT < 1;
+            animating |= _fadeT < 1;
         }
-        foreach (var c in _cards) if (c != null) engager |= c.Step(d);
-        if (_line != null) engager |= _line.Step(d);
-        if (_strip != null) engager |= _strip.Step(d);
-        if (_po != null) engager |= _po.Step(d);
+        foreach (var c in _cards) if (c != null) animating |= c.Step(d);
+        if (_line != null) animating |= _line.Step(d);
+        if (_strip != null) animating |= _strip.Step(d);
+        if (_po != null) animating |= _po.Step(d);
 
         if (_faces)
         {
@@ -543,12 +543,12 @@ public partial class CalendarScreen : VBoxContainer, IStagedBuild
                 if (ms > 6) GD.Print($"QA calendario: caras {ms:0.0} ms");
             }
             if (!openBatch) SetFaces(false);
-            engager |= _faces || (!ready && openBatch);
+            animating |= _faces || (!ready && openBatch);
         }
 
         // Processing stops only when no fade, card, line, strip, row or face work is left.
         // StartClock turns it back on.
-        if (!engager) SetProcess(false);
+        if (!animating) SetProcess(false);
     }
 
     // -------------------------------------------------------- QA de la pantalla

@@ -472,7 +472,7 @@ public partial class DraftScreen : VBoxContainer
         HBoxContainer inner = UiKit.HBox(8);
         row.AddChild(inner);
 
-        // Any status other than PoolGraduate counts as already drafted; such a row uses its new
+        // Any status other than DraftPool counts as already drafted; such a row uses its new
         // team's shirt, while an undrafted one uses the birth province team in street clothes.
         bool sc = p.Status != PlayerStatus.DraftPool;
         Team ow = sc ? C.League.Team(p.TeamId) : BirthTeam(p);
@@ -521,13 +521,13 @@ public partial class DraftScreen : VBoxContainer
         Label took = UiKit.Label("", 11, Palette.Ink, Fonts.Mono);
         TextureRect pgLogo = Art.Picture(null, 28);
         HBoxContainer tookBox = UiKit.HBox(4, took, CardLink.Wrap(pgLogo));
-        Control telmeBexne = new Control { MouseFilter = MouseFilterEnum.Pass };
+        Control actHost = new Control { MouseFilter = MouseFilterEnum.Pass };
         HBoxContainer mineBox = UiKit.HBox(0, pick, tookBox);
         mineBox.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         mineBox.Alignment = BoxContainer.AlignmentMode.Center;
-        telmeBexne.AddChild(mineBox);
-        telmeBexne.CustomMinimumSize = new Vector2(W[ActCol], 34);
-        inner.AddChild(Cell(telmeBexne, ActCol));
+        actHost.AddChild(mineBox);
+        actHost.CustomMinimumSize = new Vector2(W[ActCol], 34);
+        inner.AddChild(Cell(actHost, ActCol));
 
         row.GuiInput += e =>
         {
@@ -1138,10 +1138,10 @@ public partial class DraftScreen : VBoxContainer
         bool me = C.UserOnTheClock;
         // Whether the user still has a pick at or after Next; without one, "Hasta mi turno" is
         // disabled.
-        bool yield = d.Order.Select((t, i) => (t, i)).Any(x => x.t == C.State.UserTeamId && x.i >= d.Next);
+        bool hasPickAhead = d.Order.Select((t, i) => (t, i)).Any(x => x.t == C.State.UserTeamId && x.i >= d.Next);
         _bNext.Visible = _bMine!.Visible = _bRest!.Visible = !d.Done;
         _bClose!.Visible = d.Done;
-        _bNext.Disabled = me; _bMine.Disabled = me || !yield;
+        _bNext.Disabled = me; _bMine.Disabled = me || !hasPickAhead;
         _simInfo!.Text = d.Done ? "Los no elegidos desaparecen · la EIDE rellena hasta 15"
             : me ? "Te toca: elige en la tabla o en la Ficha" : "La IA elige sola · 1 pick cada 1,4 s";
     }

@@ -37,7 +37,7 @@ public partial class DuelScreen
 
     /// <summary>Lo que la jugada de prueba (DebugPlay) comparte con sus ayudantes: la petición, la
     /// liga, las bases, el parque y el tipo de jugada.</summary>
-    struct Mk
+    struct DebugPlayArgs
     {
         public PaRequest r;
         public League league;
@@ -47,34 +47,34 @@ public partial class DuelScreen
 
     static Player DebugRunner(int i, PaRequest r, League league)
     {
-        var a = new Mk { r = r, league = league };
+        var a = new DebugPlayArgs { r = r, league = league };
         return OnDeckAt(i, ref a);
     }
 
     static FieldSetup DebugFieldSetup(BattedBall b, PaRequest r, League league, Player[] bases, string abbr, string kind)
     {
-        var a = new Mk { r = r, league = league, bases = bases, abbr = abbr, kind = kind };
+        var a = new DebugPlayArgs { r = r, league = league, bases = bases, abbr = abbr, kind = kind };
         return BuildFieldSetup(b, ref a);
     }
 
     static bool DebugPlayMatches(FieldResult res, string kind)
     {
-        var a = new Mk { kind = kind };
+        var a = new DebugPlayArgs { kind = kind };
         return LabelIs(res, ref a);
     }
 
     static bool DebugPlayShows(FieldPlay f, string kind)
     {
-        var a = new Mk { kind = kind };
+        var a = new DebugPlayArgs { kind = kind };
         return PlayShows(f, ref a);
     }
 
     /// <summary>
     /// Falls back to the current batter when the on-deck list has no entry at index i.
     /// </summary>
-    static Player OnDeckAt(int i, ref Mk a) => a.r.OnDeck.Count > i ? a.r.OnDeck[i] : a.r.Batter;
+    static Player OnDeckAt(int i, ref DebugPlayArgs a) => a.r.OnDeck.Count > i ? a.r.OnDeck[i] : a.r.Batter;
 
-    static FieldSetup BuildFieldSetup(BattedBall b, ref Mk a) => new()
+    static FieldSetup BuildFieldSetup(BattedBall b, ref DebugPlayArgs a) => new()
     {
         Geo = new FieldGeometry(a.abbr),
         Fielders = FieldersOf(a.r, a.league),
@@ -89,7 +89,7 @@ public partial class DuelScreen
         DebugMiss = a.kind switch { "stretch" => 1.0, "offbase" => 2.2, "wild" => 4.0, _ => null },
     };
 
-    static bool LabelIs(FieldResult res, ref Mk a)
+    static bool LabelIs(FieldResult res, ref DebugPlayArgs a)
     {
         // A double must actually be a double.
         if (a.kind == "double")
@@ -102,7 +102,7 @@ public partial class DuelScreen
         return res.Errors.Count > 0 && res.Final[0] >= 1;
     }
 
-    static bool PlayShows(FieldPlay f, ref Mk a)
+    static bool PlayShows(FieldPlay f, ref DebugPlayArgs a)
     {
         bool shows = false;
         double reached = -1.0;

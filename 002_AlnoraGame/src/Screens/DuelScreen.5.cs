@@ -374,8 +374,8 @@ public partial class DuelScreen
         _card.Set(CardBat(r, r.Batter, fives), CardPit(r, r.Pitcher, 90, 104), true);
         await Wait(0.15);
         Snap("", "04_dia_largo");
-        var thrCluster = new List<(string, int)> { ("2B", 2), ("F8", 0), ("3B", 3) };
-        _card.Set(CardBat(r, r.Batter, thrCluster), pitNow, true);
+        var threes = new List<(string, int)> { ("2B", 2), ("F8", 0), ("3B", 3) };
+        _card.Set(CardBat(r, r.Batter, threes), pitNow, true);
         await Wait(0.15);
         Snap("", "05_tres_turnos");
         Player? longB = null, longP = null;                   // apellidos reales LARGOS del roster activo

@@ -143,12 +143,12 @@ public partial class DuelScreen : Control
         if (AutoPick)
         {
             // La huella resume la trayectoria para comparar el vuelo entre dos máquinas.
-            double folio = 0;
+            double huella = 0;
             // Fingerprint over 25 evenly spaced samples (i = 0..24) of the flight. X is weighted
             // by i + 1 and Y by 0.001·i, so two machines with the same flight print the same
             // number.
-            for (int i = 0; i <= 24; i++) { var q = ArcadeDuel.AtTime(f, f.FlightTime * i / 24d); folio += q.X * (i + 1) + q.Y * .001 * i; }
-            GD.Print($"QA en línea: lanzamiento {p.Seq} · {(UserBatting ? "bateo" : "lanzo")} · {PitchArsenal.Name(f.Type)} semilla {f.Seed} · {f.SpeedMph:0.0} mph · vuelo {f.FlightTime:0.0000} s · cruza {f.End.X:+0.0000;-0.0000} · huella {folio:0.000000}");
+            for (int i = 0; i <= 24; i++) { var q = ArcadeDuel.AtTime(f, f.FlightTime * i / 24d); huella += q.X * (i + 1) + q.Y * .001 * i; }
+            GD.Print($"QA en línea: lanzamiento {p.Seq} · {(UserBatting ? "bateo" : "lanzo")} · {PitchArsenal.Name(f.Type)} semilla {f.Seed} · {f.SpeedMph:0.0} mph · vuelo {f.FlightTime:0.0000} s · cruza {f.End.X:+0.0000;-0.0000} · huella {huella:0.000000}");
         }
         _netAi = !UserBatting ? p.AiSwingInput : null;
         _res = null; _swingDone = false;
@@ -306,17 +306,17 @@ public partial class DuelScreen : Control
     private bool NetPlayKey(InputEventKey k, FieldPlay fp)
     {
         var a = SeatKeys.ActsFor(k, Seat.Solo);
-        int southBase = a.Base;
+        int b = a.Base;
         if (fp.UserOffense)
         {
-            if (southBase > 0) { if (CuadroRefuses(fp, southBase)) CuadroHint(Seat.Solo); _net!.PlayCommand("send", southBase); return true; }
+            if (b > 0) { if (CuadroRefuses(fp, b)) CuadroHint(Seat.Solo); _net!.PlayCommand("send", b); return true; }
             if (a.Has(SeatAction.SendAll))
             { if (fp.CuadroClosed) CuadroHint(Seat.Solo); _net!.PlayCommand("all", 0); return true; }
             if (a.Has(SeatAction.Brake)) { _net!.PlayCommand("hold", 0); return true; }
         }
         if (fp.UserDefense)
         {
-            if (southBase > 0) { _net!.PlayCommand("throw", southBase); return true; }
+            if (b > 0) { _net!.PlayCommand("throw", b); return true; }
             if (a.Has(SeatAction.Cutoff)) { _net!.PlayCommand("cutoff", 0); return true; }
             if (a.Has(SeatAction.Switch)) { _net!.PlayCommand("switch", 0); return true; }
             if (a.IsRun) return true;   // el movimiento se manda aparte, en NetFieldFeed

@@ -154,14 +154,14 @@ public partial class DuelScreen : Control
         }
         if (s.Pending != null && s.PendingBy == net.RivalTeam)
         {
-            bool inning = s.Pending == "pausa";
+            bool pause = s.Pending == "pausa";
             var box = NavyPanel();
             box.CustomMinimumSize = new Vector2(460, 0);
             var stack = UiKit.VBox(8,
                 UiKit.Label("SOLICITUD DEL RIVAL", 12, Palette.Gold, Fonts.Spaced(Fonts.DisplayBold, 2)),
-                UiKit.Label(inning ? $"{net.RivalDirector} pide pausa" : $"{net.RivalDirector} propone simular el resto", 30,
+                UiKit.Label(pause ? $"{net.RivalDirector} pide pausa" : $"{net.RivalDirector} propone simular el resto", 30,
                     Palette.OnInk));
-            var note = UiKit.Label(inning ? "El reloj se detiene sin límite de tiempo. El juego sigue cuando los dos pulsen Reanudar."
+            var note = UiKit.Label(pause ? "El reloj se detiene sin límite de tiempo. El juego sigue cuando los dos pulsen Reanudar."
                                           : "Si aceptas, la IA juega lo que falta de los dos lados. Si no, el juego sigue en vivo.",
                 12, new Color(Palette.OnInk, 0.85f), Fonts.Mono);
             note.AutowrapMode = TextServer.AutowrapMode.WordSmart;

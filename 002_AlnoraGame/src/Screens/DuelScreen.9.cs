@@ -372,9 +372,9 @@ public partial class DuelScreen : Control
         // A 240x160 crop centred 30 units above the holder, clamped so it stays inside the image.
         int rx = Mathf.Clamp((int)(ctr.X - rw / 2f), 0, img.GetWidth() - rw);
         int ry = Mathf.Clamp((int)(ctr.Y - rh / 2f), 0, img.GetHeight() - rh);
-        var japon = img.GetRegion(new Rect2I(rx, ry, rw, rh));
-        japon.Resize(720, 480, Image.Interpolation.Lanczos);
-        japon.SavePng(QaPossDir.PathJoin($"z_{_qaPossStep:000}.png"));
+        var crop = img.GetRegion(new Rect2I(rx, ry, rw, rh));
+        crop.Resize(720, 480, Image.Interpolation.Lanczos);
+        crop.SavePng(QaPossDir.PathJoin($"z_{_qaPossStep:000}.png"));
         // One full-screen capture is taken the first time the mark is at least 0.90 s old.
         if (age >= 0.90f && _qaPossWait == 0) { _qaPossWait = 1; img.SavePng(QaPossDir.PathJoin("pantalla.png")); }
         _qaPossStep++;

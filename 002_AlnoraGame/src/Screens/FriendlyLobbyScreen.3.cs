@@ -134,8 +134,8 @@ public partial class FriendlyLobbyScreen : Control
         {
             // A null park together with "local" sets the home side's own ground. A non-null result
             // is an error text.
-            var shot = await Friendly.Set(null, "noche", "local");
-            Log("ajustes (casa del local, noche, local) → " + (shot ?? "ok"));
+            var error = await Friendly.Set(null, "noche", "local");
+            Log("ajustes (casa del local, noche, local) → " + (error ?? "ok"));
             Screen<FriendlyLobbyScreen>().QaPickTeam("IND");
             await Until(() => Friendly.MyTeam == "IND", 10);
             await Shot("02_sala_anfitrion");

@@ -96,11 +96,11 @@ public partial class FriendlyLobbyScreen : Control
                     // A non-null lock string always shows the chip, even when it is empty, because
                     // only null counts as untaken.
                     string txt = "DE " + _locked.ToUpperInvariant();
-                    Font dosis = Fonts.Spaced(Fonts.DisplayBold, 1);
-                    Vector2 ts = dosis.GetStringSize(txt, HorizontalAlignment.Left, face.Size.X - 12, 11);
+                    Font chipFont = Fonts.Spaced(Fonts.DisplayBold, 1);
+                    Vector2 ts = chipFont.GetStringSize(txt, HorizontalAlignment.Left, face.Size.X - 12, 11);
                     var chip = new Rect2(face.Position.X + (face.Size.X - ts.X) / 2 - 5, face.End.Y - 20, ts.X + 10, 16);
                     DrawRect(chip, Palette.Ink);
-                    DrawString(dosis, new Vector2(chip.Position.X + 5, chip.End.Y - 4), txt,
+                    DrawString(chipFont, new Vector2(chip.Position.X + 5, chip.End.Y - 4), txt,
                         HorizontalAlignment.Left, face.Size.X - 12, 11, Palette.Paper);
                 }
             }

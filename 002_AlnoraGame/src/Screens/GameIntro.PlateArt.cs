@@ -335,15 +335,15 @@ partial class GameIntro
         readonly int _v;
         readonly Color _c;
         readonly Label _num;
-        float _kk;
+        float _k;
         int _shown = -1;
 
         public float K
         {
             set
             {
-                if (Mathf.IsEqualApprox(value, _kk) && _shown >= 0) return;
-                _kk = value;
+                if (Mathf.IsEqualApprox(value, _k) && _shown >= 0) return;
+                _k = value;
                 int shown = Mathf.RoundToInt(_v * value);
                 if (shown != _shown) { _shown = shown; _num.Text = Nums[shown]; }
                 QueueRedraw();
@@ -373,7 +373,7 @@ partial class GameIntro
             DrawArc(center, 26, 0, Mathf.Tau, 48, new Color(Ink, 0.12f), 6, true);
             // The fraction of a full turn is v/20 scaled by progress. The arc starts at twelve
             // o'clock and runs clockwise.
-            float frac = _v / 20f * _kk;
+            float frac = _v / 20f * _k;
             if (frac > 0)
                 DrawArc(center, 26, -Mathf.Pi / 2, -Mathf.Pi / 2 + Mathf.Tau * frac, 48, _c, 6, true);
         }

@@ -93,9 +93,9 @@ public partial class HallOfFameClassCard : VBoxContainer
                 UiKit.Label($"{PositionInfo.Abbr(p.Position)} · {Plaque.SpanOf(p)}",
                     13, Palette.Red, Fonts.MonoSemi),
                 logos,
-                Ber(Plaque.NumbersLine(p)),
-                Ber(Plaque.AwardsLine(p)),
-                Ber(rank != null ? Plaque.RankLine(rank) : $"{p.Seasons} temporadas en la Serie Nacional"),
+                PlaqueLine(Plaque.NumbersLine(p)),
+                PlaqueLine(Plaque.AwardsLine(p)),
+                PlaqueLine(rank != null ? Plaque.RankLine(rank) : $"{p.Seasons} temporadas en la Serie Nacional"),
                 claim);
             // Highlights the card when the member ever played for the user's franchise.
             bool plays = p.Teams.Any(t => t.TeamId == c.State.UserTeamId);
@@ -157,7 +157,7 @@ public partial class HallOfFameClassCard : VBoxContainer
         Directory.CreateDirectory(dir);
         SceneTree tree = shell.GetTree();
         int n = 0;
-        async Task Emb(double s)
+        async Task Wait(double s)
         {
             await shell.ToSignal(tree.CreateTimer(s), SceneTreeTimer.SignalName.Timeout);
         }
@@ -182,14 +182,14 @@ public partial class HallOfFameClassCard : VBoxContainer
             // Emitting Pressed runs the button's handlers without simulating input, so the button
             // must be visible and enabled to be found at all.
             b.EmitSignal(BaseButton.SignalName.Pressed);
-            await Emb(2);
+            await Wait(2);
             return true;
         }
 
         Career c = shell.Career;
         GD.Print($"QA receso: fase {c.State.Phase}, {c.State.SeasonNumber} SN");
         SeasonAwardsScreen.OpenReceso(shell);
-        await Emb(3);
+        await Wait(3);
         Shot("resumen");
         if (!await Press("CONTINUAR AL RECESO")) return;
         // The staff step only appears in some off-seasons, so it is pressed only when its button
@@ -214,7 +214,7 @@ public partial class HallOfFameClassCard : VBoxContainer
         }
     }
 
-    internal static Label Ber(string text, int size = 15)
+    internal static Label PlaqueLine(string text, int size = 15)
     {
         Label l = Ledger.Ell(UiKit.Label(text, size, Palette.Ink, Fonts.BodySemi), 20);
         l.CustomMinimumSize = new Vector2(10, 28);

@@ -232,13 +232,13 @@ public partial class HistoryScreen : VBoxContainer
                 }
                 else mvp.Set(null, -1, "—", "");
 
-                var spar = "";
+                var seasonLine = "";
                 // The regular-season line comes from the champion's own row for that season,
                 // formatted as "W-L · rank zone"; it stays empty when either lookup fails.
                 if (sm.ChampionId is { } cq && d.TeamSeasons.TryGetValue(cq, out var rs))
                 {
                     var cr = rs.FirstOrDefault(r => r.Season == sm.Season);
-                    if (cr != null) spar = $"{cr.W}-{cr.L} · {Fmt.Ordinal(cr.ZoneRank)} {ZoneShort(cr.Zone)}";
+                    if (cr != null) seasonLine = $"{cr.W}-{cr.L} · {Fmt.Ordinal(cr.ZoneRank)} {ZoneShort(cr.Zone)}";
                 }
 
                 var w = table.AddRow(56,
@@ -247,7 +247,7 @@ public partial class HistoryScreen : VBoxContainer
                     sm.RunnerUpId is { } ru ? Ledger.TeamLogo(T(ru).Abbr, 84, 46, alpha: .55f) : RowTable.Mono("—"),
                     RowTable.Big(fs == null ? "—" : $"{Math.Max(fs.HighWins, fs.LowWins)}-{Math.Min(fs.HighWins, fs.LowWins)}"),
                     mvp.Root,
-                    RowTable.Mono(spar, 13, Palette.InkSoft),
+                    RowTable.Mono(seasonLine, 13, Palette.InkSoft),
                     Sub23Cell(sm),
                     AllStarCell(sm));
                 // Marks the row when the user's team won that season.

@@ -457,7 +457,7 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
     /// subrayado al pasar, con la mano como cursor.
     static void AddLink(Control face, Label name)
     {
-        var nameLink = Palette.Red;
+        var linkColor = Palette.Red;
         face.MouseFilter = name.MouseFilter = Control.MouseFilterEnum.Pass;
         face.MouseDefaultCursorShape = name.MouseDefaultCursorShape = Control.CursorShape.PointingHand;
         bool on = false;
@@ -473,7 +473,7 @@ public partial class LineupScreen : VBoxContainer, IStagedBuild
             if (h)
             {
                 rest = name.GetThemeColor("font_color");
-                name.AddThemeColorOverride("font_color", nameLink);
+                name.AddThemeColorOverride("font_color", linkColor);
             }
             else name.AddThemeColorOverride("font_color", rest);
             name.QueueRedraw();

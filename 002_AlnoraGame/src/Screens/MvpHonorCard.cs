@@ -87,8 +87,8 @@ public partial class MvpHonorCard : Godot.Control
         _canvas.AddChild(_portrait);
 
         _ribbon.AddChild(_ribbonShape);
-        var doble = Fonts.Spaced(Fonts.Display, 1);
-        var badge = UiKit.Label("JUGADOR\nMÁS VALIOSO", 17, Palette.Card, doble);
+        var badgeFont = Fonts.Spaced(Fonts.Display, 1);
+        var badge = UiKit.Label("JUGADOR\nMÁS VALIOSO", 17, Palette.Card, badgeFont);
         badge.VerticalAlignment = VerticalAlignment.Top;
         badge.AddThemeConstantOverride("line_spacing", -5);
         badge.Position = new Vector2(18f, 3f);

@@ -1325,7 +1325,7 @@ public partial class Shell : HBoxContainer
 
             case RunStop.AllStar:
                 // The run stops after day 45; day 46 is played after the All-Star game.
-                const int paso = 46;
+                const int nextJornada = 46;
                 if (!scene.IsOpen)
                 {
                     EndRun();
@@ -1335,9 +1335,9 @@ public partial class Shell : HBoxContainer
                 // La pregunta del parón llega cuando se cierra el resumen.
                 _afterPlate = () => AllStarBreakDialog.Ask(this, () => Resume(run));
                 var interrupcion = run.Steps < run.Jornadas && _segRequested > 1
-                    ? $"Pediste {_segRequested} jornadas. La J{paso} se juega después del Juego de Estrellas."
-                    : $"La J{paso} se juega después del Juego de Estrellas.";
-                EndPlate($"SE DETUVO TRAS LA J{paso - 1} · JUEGO DE ESTRELLAS", interrupcion);
+                    ? $"Pediste {_segRequested} jornadas. La J{nextJornada} se juega después del Juego de Estrellas."
+                    : $"La J{nextJornada} se juega después del Juego de Estrellas.";
+                EndPlate($"SE DETUVO TRAS LA J{nextJornada - 1} · JUEGO DE ESTRELLAS", interrupcion);
                 break;
 
             default:

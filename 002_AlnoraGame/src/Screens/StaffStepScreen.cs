@@ -720,8 +720,8 @@ public partial class StaffStepScreen : VBoxContainer, IStaffTreeHost
         // Buying is blocked while the contract is expiring; CannotBuy is checked next, and it
         // returns a reason text or null.
         if (m.Expiring) return "Extiende su contrato antes de comprar.";
-        var cost = StaffSystem.CannotBuy(C, Me, m.Id, node);
-        if (cost != null) return cost;
+        var reason = StaffSystem.CannotBuy(C, Me, m.Id, node);
+        if (reason != null) return reason;
         // The tier is read before the purchase, so the message reports the tier that was reached
         // (old tier + 1).
         var tier = m.Tier + 1;

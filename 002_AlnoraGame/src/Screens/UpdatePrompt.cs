@@ -53,9 +53,9 @@ public partial class UpdatePrompt : Control
         _card.AddChild(face);
 
         // Cabecera marino: el logo girando, recortado por el borde.
-        var score = new Control { ClipContents = true, Size = new(W, Head - 6), MouseFilter = MouseFilterEnum.Ignore };
-        score.AddChild(new SpinLogo(300, 12, 0.160f) { Position = new(340, -100) });
-        _card.AddChild(score);
+        var logoHead = new Control { ClipContents = true, Size = new(W, Head - 6), MouseFilter = MouseFilterEnum.Ignore };
+        logoHead.AddChild(new SpinLogo(300, 12, 0.160f) { Position = new(340, -100) });
+        _card.AddChild(logoHead);
 
         _card.AddChild(UiKit.Label("PELVIVIK · NUEVA VERSIÓN", 13, MenuParts.BandGold,
             Fonts.Spaced(Fonts.DisplayBold, 3), HorizontalAlignment.Left).Put(new(28, 16)));
