@@ -8,13 +8,7 @@ using QualeNix.Models;
 using QualeNix.Online;
 using Alnora.Game.Online;
 using Alnora.Game.Ui;
-using AlignMode = Godot.BoxContainer.AlignmentMode;
-using FMode = Godot.Control.FocusModeEnum;
-using FitFlag = Godot.Control.SizeFlags;
 using Key = Godot.Key;
-using Mouse = Godot.Control.MouseFilterEnum;
-using VAlign = Godot.VerticalAlignment;
-using HAlign = Godot.HorizontalAlignment;
 namespace Alnora.Game.Screens;
 
 /// <summary>
@@ -55,15 +49,15 @@ public partial class OnlineScreen : Control
         private readonly Color _col;
         private readonly Label _name = UiKit.Label("", 38, Palette.Ink, Fonts.Display),
             _sm = UiKit.Label("", 13, Palette.InkSoft, Fonts.Mono),
-            _phase = UiKit.Label("", 52, Palette.Red, Fonts.Display, HAlign.Center),
-            _stub = UiKit.Label("", 28, Palette.Ink, Fonts.Spaced(Fonts.Display, 1), HAlign.Center);
+            _phase = UiKit.Label("", 52, Palette.Red, Fonts.Display, HorizontalAlignment.Center),
+            _stub = UiKit.Label("", 28, Palette.Ink, Fonts.Spaced(Fonts.Display, 1), HorizontalAlignment.Center);
         private readonly HBoxContainer _dirs = UiKit.HBox(12);   // los capitanes del equipo: dot + nombre
         private readonly Control _dirsClip = new Control   // recorta la tira: no debe empujar la columna
         {
-            ClipContents = true, CustomMinimumSize = new Vector2(0, 18), MouseFilter = Mouse.Ignore, Visible = false,
+            ClipContents = true, CustomMinimumSize = new Vector2(0, 18), MouseFilter = MouseFilterEnum.Ignore, Visible = false,
         };
-        private readonly CenterContainer _tabBox = new CenterContainer { MouseFilter = Mouse.Ignore };
-        private readonly Label _decline = UiKit.Label("Rechazar ✕ · Supr", 12, Palette.Red, Fonts.MonoSemi, HAlign.Center);
+        private readonly CenterContainer _tabBox = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
+        private readonly Label _decline = UiKit.Label("Rechazar ✕ · Supr", 12, Palette.Red, Fonts.MonoSemi, HorizontalAlignment.Center);
         private readonly float _bleedW;
         private const float StubW = 140;
 
@@ -86,20 +80,20 @@ public partial class OnlineScreen : Control
             _bleedW = team != null ? 240f : 0f;
 
             // Closed tickets ignore the mouse: no hover focus and no click activation.
-            MouseFilter = kind == Kind.Closed ? Mouse.Ignore : Mouse.Stop;
+            MouseFilter = kind == Kind.Closed ? MouseFilterEnum.Ignore : MouseFilterEnum.Stop;
             MouseDefaultCursorShape = CursorShape.PointingHand;
 
             var row = UiKit.HBox(0);
-            row.MouseFilter = Mouse.Ignore;
+            row.MouseFilter = MouseFilterEnum.Ignore;
             // El plato: ancho fijo a la izquierda, lo pinta _Draw.
-            row.AddChild(new Control { CustomMinimumSize = new Vector2(_bleedW, 0), MouseFilter = Mouse.Ignore });
+            row.AddChild(new Control { CustomMinimumSize = new Vector2(_bleedW, 0), MouseFilter = MouseFilterEnum.Ignore });
 
-            var info = new MarginContainer { MouseFilter = Mouse.Ignore };
+            var info = new MarginContainer { MouseFilter = MouseFilterEnum.Ignore };
             info.AddThemeConstantOverride("margin_left", team != null ? 20 : 28);
             info.AddThemeConstantOverride("margin_right", 12);
             var col = UiKit.VBox(4, _name, _sm, _dirsClip);
-            col.Alignment = AlignMode.Center;
-            col.MouseFilter = Mouse.Ignore;
+            col.Alignment = BoxContainer.AlignmentMode.Center;
+            col.MouseFilter = MouseFilterEnum.Ignore;
             // El título NUNCA salta de línea: si el nombre de la liga es largo, se recorta con
             // puntos.
             _name.ClipText = true;
@@ -107,26 +101,26 @@ public partial class OnlineScreen : Control
             _sm.ClipText = true;
             _sm.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
             // Los capitanes: si no caben todos, la tira se recorta (ver FitDirectors).
-            _dirs.MouseFilter = Mouse.Ignore;
+            _dirs.MouseFilter = MouseFilterEnum.Ignore;
             _dirsClip.AddChild(_dirs);
             _dirsClip.Resized += FitDirectors;
             info.AddChild(col);
-            info.SizeFlagsHorizontal = FitFlag.ExpandFill;
+            info.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             row.AddChild(info);
 
             // Create and closed tickets have no phase column. The others reserve 120 px so the
             // stub line sits at the same x on every ticket.
             _phase.CustomMinimumSize = new Vector2(_kind == Kind.Create || _kind == Kind.Closed ? 0 : 120, 0);
             row.AddChild(_phase);
-            row.AddChild(new Control { CustomMinimumSize = new Vector2(18, 0), MouseFilter = Mouse.Ignore });
+            row.AddChild(new Control { CustomMinimumSize = new Vector2(18, 0), MouseFilter = MouseFilterEnum.Ignore });
             var stubCol = UiKit.VBox(4, _stub);
-            stubCol.Alignment = AlignMode.Center;
+            stubCol.Alignment = BoxContainer.AlignmentMode.Center;
             stubCol.CustomMinimumSize = new Vector2(StubW, 0);
-            stubCol.MouseFilter = Mouse.Ignore;
+            stubCol.MouseFilter = MouseFilterEnum.Ignore;
             if (_kind == Kind.Invite) stubCol.AddChild(_decline);
             row.AddChild(stubCol);
             foreach (var l in new[] { _name, _sm, _phase, _stub, _decline })
-                l.MouseFilter = Mouse.Ignore;   // el hit lo decide el boleto, no la etiqueta
+                l.MouseFilter = MouseFilterEnum.Ignore;   // el hit lo decide el boleto, no la etiqueta
 
             AddChild(row);
             // The row is inset 3 px on each side. The 874 width is the 880 ticket width minus 2 *
@@ -143,7 +137,7 @@ public partial class OnlineScreen : Control
             if (kind == Kind.Invite) _phase.Modulate = new Color(1, 1, 1, 0.6f);
 
             // La etiqueta de aviso cuelga del borde superior.
-            var tag = new PanelContainer { MouseFilter = Mouse.Ignore };
+            var tag = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
             tag.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Red, Palette.Ink, 3, 4, 14, 1, 0));
             tag.AddChild(UiKit.Label(kind == Kind.Invite ? "ENTER ACEPTA" : "ENTER",
                 15, Palette.Card, Fonts.Spaced(Fonts.Display, 2)));
@@ -186,7 +180,7 @@ public partial class OnlineScreen : Control
                     Dot(m.Online ? DotKind.On : DotKind.Off, 9),
                     UiKit.Label(m.Online ? nm : $"{nm} · desconectado", 13, c,
                         m.Online ? Fonts.Mono : Fonts.MonoSemi));
-                item.MouseFilter = Mouse.Ignore;
+                item.MouseFilter = MouseFilterEnum.Ignore;
                 _dirs.AddChild(item);
             }
             // El último ítem es el anuncio «+N» de los que no caben.
@@ -330,7 +324,7 @@ public partial class OnlineScreen : Control
     private readonly Control _stage;
     private readonly HBoxContainer _account;
     private readonly Label _status;
-    private readonly Control _lobby = new Control { MouseFilter = Mouse.Ignore, Visible = false };
+    private readonly Control _lobby = new Control { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
     private readonly VBoxContainer _ticketList = UiKit.VBox(22);
     private readonly ScrollContainer _ticketScroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
     private readonly VBoxContainer _friendList = UiKit.VBox(0);   // todas las filas de la derecha juntas
@@ -340,7 +334,7 @@ public partial class OnlineScreen : Control
     private readonly Label _footUser = UiKit.Label("", 13, Palette.InkSoft, Fonts.Mono),
         _ligasCount = UiKit.Label("", 12, Palette.Red, Fonts.Spaced(Fonts.MonoSemi, 2));
     private readonly Control _signedOut;          // el acceso sin sesión, dentro del stage
-    private readonly Control _signCardHolder = new Control { MouseFilter = Mouse.Ignore };
+    private readonly Control _signCardHolder = new Control { MouseFilter = MouseFilterEnum.Ignore };
     private readonly List<Ticket> _tickets = new();
     private readonly List<Row> _rows = new();
     private int _col, _li, _ri;
@@ -378,7 +372,7 @@ public partial class OnlineScreen : Control
         AddChild(new PaperBackground());
         AddChild(BrandBand());
 
-        _stage = new Control { MouseFilter = Mouse.Ignore };
+        _stage = new Control { MouseFilter = MouseFilterEnum.Ignore };
         _stage.AnchorLeft = _stage.AnchorRight = 0.5f;
         _stage.AnchorTop = _stage.AnchorBottom = 0.5f;
         // The stage is 1440x900, centred by anchors at 0.5 with half-size offsets on each side.
@@ -391,7 +385,7 @@ public partial class OnlineScreen : Control
         BandContent();
 
         BuildLobby();
-        _signedOut = new Control { MouseFilter = Mouse.Ignore, Size = new Vector2(1440, 900), Visible = false };
+        _signedOut = new Control { MouseFilter = MouseFilterEnum.Ignore, Size = new Vector2(1440, 900), Visible = false };
         _stage.AddChild(_signedOut);   // el acceso ocupa los 1440x900 del stage
         BuildSignedOut();
 
@@ -475,7 +469,7 @@ public partial class OnlineScreen : Control
     // ---------- la banda de marca ----------
     private Control BrandBand()
     {
-        var band = new Panel { MouseFilter = Mouse.Ignore, ClipContents = true };
+        var band = new Panel { MouseFilter = MouseFilterEnum.Ignore, ClipContents = true };
         var s = ThemeFactory.Box(Navy, Palette.Red);
         s.BorderWidthBottom = 6;
         band.AddThemeStyleboxOverride("panel", s);
@@ -488,7 +482,7 @@ public partial class OnlineScreen : Control
         band.OffsetTop = -2450; band.OffsetBottom = -354;
 
         // El balón-marca en la esquina: una sola mancha tenue.
-        var disc = new Control { MouseFilter = Mouse.Ignore, Modulate = new Color(1, 1, 1, 0.14f) };
+        var disc = new Control { MouseFilter = MouseFilterEnum.Ignore, Modulate = new Color(1, 1, 1, 0.14f) };
         disc.AnchorLeft = disc.AnchorRight = 0.5f;
         disc.AnchorTop = disc.AnchorBottom = 1;
         disc.OffsetLeft = 90; disc.OffsetRight = 470;   // 380 px, como el del menú a escala
@@ -498,7 +492,7 @@ public partial class OnlineScreen : Control
             var tr = new TextureRect
             {
                 Texture = Art.Tex(png), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-                StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered, MouseFilter = Mouse.Ignore,
+                StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered, MouseFilter = MouseFilterEnum.Ignore,
             };
             tr.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
             disc.AddChild(tr);
@@ -514,20 +508,20 @@ public partial class OnlineScreen : Control
 
         // La sesión + volver, a la derecha.
         var rs = UiKit.HBox(14, _account);
-        _account.Alignment = AlignMode.Center;
+        _account.Alignment = BoxContainer.AlignmentMode.Center;
 
         // El retorno al menú: que se LEA que va de vuelta.
-        var back = new Button { Text = "‹ MENÚ · Esc", FocusMode = FMode.None, MouseDefaultCursorShape = CursorShape.PointingHand };
+        var back = new Button { Text = "‹ MENÚ · Esc", FocusMode = FocusModeEnum.None, MouseDefaultCursorShape = CursorShape.PointingHand };
         back.AddThemeFontOverride("font", Fonts.Spaced(Fonts.Display, 1));
         back.AddThemeFontSizeOverride("font_size", 18);
         back.AddThemeStyleboxOverride("normal", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 4, 14, 4, 3));
         back.AddThemeStyleboxOverride("hover", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 4, 14, 4, 5));
         back.AddThemeStyleboxOverride("pressed", ThemeFactory.BoxCached(Palette.Red, Palette.Ink, 2, 4, 14, 4, 0));
-        back.SizeFlagsVertical = FitFlag.ShrinkCenter;
+        back.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         back.Pressed += () => _main.ShowMenu();
         rs.AddChild(back);
 
-        rs.Alignment = AlignMode.End;
+        rs.Alignment = BoxContainer.AlignmentMode.End;
         Place(_stage, rs, 700, 24, 710, 46);
     }
 
@@ -547,12 +541,12 @@ public partial class OnlineScreen : Control
         var box = new PanelContainer
         {
             CustomMinimumSize = new Vector2(size, size),
-            SizeFlagsVertical = FitFlag.ShrinkCenter,
-            MouseFilter = Mouse.Ignore
+            SizeFlagsVertical = SizeFlags.ShrinkCenter,
+            MouseFilter = MouseFilterEnum.Ignore
         };
         box.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Gold, ring, 2, size / 2, 0, 0, 0));
-        var l = UiKit.Label(name[..1].ToUpperInvariant(), size / 2 + 1, Palette.Ink, Fonts.Display, HAlign.Center);
-        l.VerticalAlignment = VAlign.Center;
+        var l = UiKit.Label(name[..1].ToUpperInvariant(), size / 2 + 1, Palette.Ink, Fonts.Display, HorizontalAlignment.Center);
+        l.VerticalAlignment = VerticalAlignment.Center;
         box.AddChild(l);
         return box;
     }
@@ -579,7 +573,7 @@ public partial class OnlineScreen : Control
         pad.AddThemeConstantOverride("margin_top", 22);
         pad.AddThemeConstantOverride("margin_bottom", 18);
         pad.AddChild(_ticketList);
-        pad.SizeFlagsHorizontal = FitFlag.ExpandFill;
+        pad.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         _ticketScroll.AddChild(pad);
         Place(_lobby, _ticketScroll, 40, 124, 930, 738);
 
@@ -617,10 +611,10 @@ public partial class OnlineScreen : Control
         addMargin.AddChild(UiKit.HBox(8, UiKit.Expand(_addFriend), add));
         friends.AddChild(addMargin);
         _friendScroll.AddChild(_friendList);
-        _friendList.SizeFlagsHorizontal = FitFlag.ExpandFill;
-        _friendScroll.SizeFlagsVertical = FitFlag.ExpandFill;
+        _friendList.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        _friendScroll.SizeFlagsVertical = SizeFlags.ExpandFill;
         friends.AddChild(_friendScroll);
-        friends.SizeFlagsVertical = FitFlag.ExpandFill;
+        friends.SizeFlagsVertical = SizeFlags.ExpandFill;
         var friendsPlate = Plate("AMIGOS", friends, pad: false);
         Place(_lobby, friendsPlate, 980, 346, 410, 488);
 
@@ -628,7 +622,7 @@ public partial class OnlineScreen : Control
         var lo = new LinkButton
         {
             Text = "CERRAR SESIÓN", Underline = LinkButton.UnderlineMode.Always,
-            FocusMode = FMode.None, MouseDefaultCursorShape = CursorShape.PointingHand,
+            FocusMode = FocusModeEnum.None, MouseDefaultCursorShape = CursorShape.PointingHand,
         };
         lo.AddThemeFontOverride("font", Fonts.Spaced(Fonts.DisplayBold, 1));
         lo.AddThemeFontSizeOverride("font_size", 15);
@@ -670,17 +664,17 @@ public partial class OnlineScreen : Control
         }
         else
         {
-            body.SizeFlagsVertical = FitFlag.ExpandFill;
+            body.SizeFlagsVertical = SizeFlags.ExpandFill;
             column.AddChild(body);
         }
-        column.SizeFlagsVertical = FitFlag.ExpandFill;
+        column.SizeFlagsVertical = SizeFlags.ExpandFill;
         return c;
     }
 
     // ---------- botones ----------
     private static Button RedButton(string text, Action a, int size = 17)
     {
-        var b = new Button { Text = text.ToUpperInvariant(), FocusMode = FMode.None, MouseDefaultCursorShape = CursorShape.PointingHand };
+        var b = new Button { Text = text.ToUpperInvariant(), FocusMode = FocusModeEnum.None, MouseDefaultCursorShape = CursorShape.PointingHand };
         b.AddThemeFontOverride("font", Fonts.Spaced(Fonts.Display, 1));
         b.AddThemeFontSizeOverride("font_size", size);
         b.AddThemeStyleboxOverride("normal", ThemeFactory.BoxCached(Palette.Red, Palette.Ink, 2, 4, 12, 3, 3));
@@ -689,14 +683,14 @@ public partial class OnlineScreen : Control
         b.AddThemeStyleboxOverride("focus", ThemeFactory.BoxCached(new Color(0, 0, 0, 0), Palette.Ink, 3, 4, 12, 3, 0));
         foreach (var prop in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_focus_color" })
             b.AddThemeColorOverride(prop, Palette.Card);
-        b.SizeFlagsVertical = FitFlag.ShrinkCenter;
+        b.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         b.Pressed += a;
         return b;
     }
 
     private static Button InkButton(string text, Action a, int size = 15)
     {
-        var b = new Button { Text = text.ToUpperInvariant(), FocusMode = FMode.None, MouseDefaultCursorShape = CursorShape.PointingHand };
+        var b = new Button { Text = text.ToUpperInvariant(), FocusMode = FocusModeEnum.None, MouseDefaultCursorShape = CursorShape.PointingHand };
         b.AddThemeFontOverride("font", Fonts.Spaced(Fonts.Display, 1));
         b.AddThemeFontSizeOverride("font_size", size);
         b.AddThemeStyleboxOverride("normal", ThemeFactory.BoxCached(Palette.Card, Palette.Ink, 2, 4, 10, 2, 2));
@@ -705,7 +699,7 @@ public partial class OnlineScreen : Control
         foreach (var prop in new[] { "font_color", "font_hover_color", "font_focus_color" })
             b.AddThemeColorOverride(prop, Palette.Ink);
         b.AddThemeColorOverride("font_pressed_color", Palette.Card);
-        b.SizeFlagsVertical = FitFlag.ShrinkCenter;
+        b.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         b.Pressed += a;
         return b;
     }
@@ -730,7 +724,7 @@ public partial class OnlineScreen : Control
         // Un boleto cerrado marca dónde aparecerán tus ligas; debajo, el acceso.
         var ticket = new Ticket(Ticket.Kind.Closed, null, 110);
         ticket.SetTexts("Tus ligas", "", "", "CERRADA");
-        var login = new Control { MouseFilter = Mouse.Ignore };
+        var login = new Control { MouseFilter = MouseFilterEnum.Ignore };
         Place(_signedOut, login, 60, 140, 880, 110);
         ticket.Size = new Vector2(880, 110);
         login.AddChild(ticket);
@@ -906,7 +900,7 @@ public partial class OnlineScreen : Control
         var idx = _tickets.Count;
         _tickets.Add(t);
         // El boleto va en un hueco de tamaño fijo dentro de la lista.
-        var slot = new Control { CustomMinimumSize = new Vector2(880, t.H), MouseFilter = Mouse.Ignore };
+        var slot = new Control { CustomMinimumSize = new Vector2(880, t.H), MouseFilter = MouseFilterEnum.Ignore };
         // Without an explicit size the ticket would stay at 0x0 inside the slot, since the slot is
         // a plain Control and not a container.
         t.Size = new Vector2(880, t.H);   // un Control libre no toma solo su tamaño pedido
@@ -1024,7 +1018,7 @@ public partial class OnlineScreen : Control
         var idx = _rows.Count;
         _rows.Add(r);
         // El HIT lo da el panel envolvente (el contenido no recibe el clic).
-        var hit = new PanelContainer { MouseFilter = Mouse.Pass };
+        var hit = new PanelContainer { MouseFilter = MouseFilterEnum.Pass };
         hit.AddChild(r.Content);
         r.Panel = hit;    // el envolvente dibuja la banda; el contenido va sin estuche
         r.Paint(false);
@@ -1040,7 +1034,7 @@ public partial class OnlineScreen : Control
     // Punto de estado: verde conectado, rojo desconectado, hueco pendiente.
     private static Control Dot(DotKind k, int size = 12)
     {
-        var d = new Panel { CustomMinimumSize = new Vector2(size, size), SizeFlagsVertical = FitFlag.ShrinkCenter, MouseFilter = Mouse.Ignore };
+        var d = new Panel { CustomMinimumSize = new Vector2(size, size), SizeFlagsVertical = SizeFlags.ShrinkCenter, MouseFilter = MouseFilterEnum.Ignore };
         // The pending dot is an empty circle with a half-transparent ink ring.
         d.AddThemeStyleboxOverride("panel", k == DotKind.On
             ? ThemeFactory.BoxCached(Ok, Palette.Ink, 2, size / 2, 0, 0, 0)
@@ -1386,7 +1380,7 @@ public partial class OnlineScreen : Control
                 TooltipText = p.Province,
                 Icon = Art.Logo(p.Abbr),
                 ExpandIcon = true,   // la imagen cabe; el fondo lo pinta el estilo del botón
-                IconAlignment = HAlign.Center,
+                IconAlignment = HorizontalAlignment.Center,
                 MouseDefaultCursorShape = CursorShape.PointingHand
             };
             var shade = Art.Bleed(new Team { Abbr = p.Abbr, PrimaryColor = p.Primary });
