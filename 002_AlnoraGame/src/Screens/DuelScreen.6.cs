@@ -165,7 +165,7 @@ public partial class DuelScreen : Control
         UpdateHud();
     }
 
-    private void NetSwing(System.Nullable<double> ms, int dir)
+    private void NetSwing(double? ms, int dir)
     {
         if (_netSpectate) return;   // la planilla la lleva la IA
         _net!.Swing(ms, dir);

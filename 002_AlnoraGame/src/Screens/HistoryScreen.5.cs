@@ -14,7 +14,7 @@ namespace Alnora.Game.Screens;
 
 public partial class HistoryScreen : VBoxContainer
 {
-    private ValueTuple<string, int?> DraftNow(int playerId)
+    private (string, int?) DraftNow(int playerId)
     {
         // A drafted player missing from the league table is treated as out of baseball and has no
         // team.
