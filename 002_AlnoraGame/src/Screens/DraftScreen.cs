@@ -28,7 +28,7 @@ public partial class DraftScreen : VBoxContainer
     static readonly Color LiveC   = Color.FromHtml("#4FC06E");
     static readonly Color RedOnNavy = Color.FromHtml("#F08A8A");
     // Ticket del reloj: crema con borde y sombra de tinta; rojo cuando te toca.
-    static readonly StyleBoxFlat TicketBox = ThemeFactory.Box(Palette.Card, Palette.Ink, 4, 4, 14, StripLen, 5);
+    static readonly StyleBoxFlat TicketBox = ThemeFactory.Box(Palette.Card, Palette.Ink, 4, 4, 14, 10, 5);
     static readonly StyleBoxFlat TicketMe = MeBox();
     // Anchos de columna de la tabla; 0 = la columna se estira.
     static readonly int[] W = [62, 0, 44, 46, 44, 110, 56, 56, 56, 56, 56, 56, 92];
@@ -43,14 +43,14 @@ public partial class DraftScreen : VBoxContainer
     /// </summary>
     static StyleBoxFlat MeBox()
     {
-        StyleBoxFlat b = ThemeFactory.Box(Color.FromHtml("#FFF6DF"), Palette.Red, 4, 4, 14, StripLen, 5);
+        StyleBoxFlat b = ThemeFactory.Box(Color.FromHtml("#FFF6DF"), Palette.Red, 4, 4, 14, 10, 5);
         b.ShadowColor = Palette.Red;
         return b;
     }
     // Fila del pool: crema con una línea fina de tinta abajo.
     static StyleBoxFlat RowStyle()
     {
-        StyleBoxFlat b = ThemeFactory.Box(Palette.Card, new Color(Palette.Ink, 0.12f), 0, 0, ActCol, 0);
+        StyleBoxFlat b = ThemeFactory.Box(Palette.Card, new Color(Palette.Ink, 0.12f), 0, 0, 12, 0);
         b.BorderWidthBottom = 1;
         return b;
     }
@@ -121,7 +121,7 @@ public partial class DraftScreen : VBoxContainer
             Art.Request(Art.LogoBigPath(def.Abbr));
         Art.StartPending();
 
-        AddThemeConstantOverride("separation", StripLen);
+        AddThemeConstantOverride("separation", 10);
         SizeFlagsVertical = SizeFlags.ExpandFill;
 
         // ---- encabezado ----
@@ -171,7 +171,7 @@ public partial class DraftScreen : VBoxContainer
         // En vivo lleva la guía del draft en vivo.
         if (Online) _ = Help.WithHelp(_tTab, "draft_vivo", false);
         PanelContainer tTab = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ShrinkCenter };
-        tTab.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Red, null, 0, 2, StripLen, 1, 0));
+        tTab.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Red, null, 0, 2, 10, 1, 0));
         tTab.AddChild(_tTab);
         _tBig = UiKit.Label("", 38, Palette.Ink, Fonts.Display, HorizontalAlignment.Center);
         _tSub = UiKit.Label("", 12, Palette.InkSoft, Fonts.Mono, HorizontalAlignment.Center);
@@ -205,7 +205,7 @@ public partial class DraftScreen : VBoxContainer
             PanelContainer f = new PanelContainer { CustomMinimumSize = new Vector2(scroll ? SlotW : 84, 84), ClipContents = true };
             f.SizeFlagsHorizontal = scroll ? SizeFlags.ShrinkBegin : SizeFlags.ExpandFill;
             f.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(new Color(0, 0, 0, 0), new Color(Palette.Ink, 0.35f), 2, 4));
-            Label order = UiKit.Label("", StripLen, Palette.InkSoft, Fonts.Mono);
+            Label order = UiKit.Label("", 10, Palette.InkSoft, Fonts.Mono);
             Label origin = UiKit.Label("", 9, Palette.Red, Fonts.MonoSemi);
             // La ranura enseña al elegido con la camiseta del usuario
             Portrait slotPort = new(User, 0, true, 46) { Visible = false };
@@ -398,14 +398,14 @@ public partial class DraftScreen : VBoxContainer
             tabs.AddChild(b);
         }
         MarginContainer mTabs = new();
-        foreach ((string side, int v) in new[] { ("left", StripLen), ("right", StripLen), ("top", 8), ("bottom", 8) })
+        foreach ((string side, int v) in new[] { ("left", 10), ("right", 10), ("top", 8), ("bottom", 8) })
             mTabs.AddThemeConstantOverride("margin_" + side, v);
         mTabs.AddChild(tabs);
         tb.AddChild(mTabs);
         tb.AddChild(UiKit.Rule(2));
 
         PanelContainer head = new();
-        head.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, padH: ActCol, padV: 5));
+        head.AddThemeStyleboxOverride("panel", ThemeFactory.BoxCached(Palette.Ink, null, 0, 0, padH: 12, padV: 5));
         HBoxContainer h = UiKit.HBox(8);
         h.AddChild(HeadCell("", 0)); h.AddChild(HeadCell("JUGADOR", 1)); h.AddChild(HeadCell("POS", 2));
         _sortAge = SortButton("EDAD", "age");
@@ -510,7 +510,7 @@ public partial class DraftScreen : VBoxContainer
             if (i >= keys.Length)
             { inner.AddChild(Cell(new Control { MouseFilter = MouseFilterEnum.Ignore }, 7 + i)); continue; }
             vals[i] = UiKit.Label("", 13, Palette.Ink, Fonts.MonoSemi);
-            VBoxContainer keyBox = UiKit.VBox(-3, UiKit.Label(keys[i].Key, StripLen, Palette.InkSoft, Fonts.Mono), vals[i]);
+            VBoxContainer keyBox = UiKit.VBox(-3, UiKit.Label(keys[i].Key, 10, Palette.InkSoft, Fonts.Mono), vals[i]);
             inner.AddChild(Cell(keyBox, 7 + i));
         }
 

@@ -189,7 +189,7 @@ public partial class DuelScreen
     {
         var home = _req.Home; var away = _req.Away;
         // Velo casi opaco: el campo no se lee detrás del resultado.
-        var veil = new ColorRect { Color = new Color(DuelArt.Ink, AiLift), MouseFilter = MouseFilterEnum.Stop };
+        var veil = new ColorRect { Color = new Color(DuelArt.Ink, 0.45f), MouseFilter = MouseFilterEnum.Stop };
         veil.SetAnchorsPreset(LayoutPreset.FullRect);
         _finalLayer.AddChild(veil);
         // Deferida'04: ficha centrada de logos.
@@ -433,7 +433,7 @@ public partial class DuelScreen
         {
             _lect.SetSample(_lectWarm == 1);
             _lect.Visible = _lectWarm < 2;
-            _lect.Modulate = new Color(1, 1, 1, AimFine);
+            _lect.Modulate = new Color(1, 1, 1, 0.01f);
             _lect.Position = new Vector2(400, 300);
             _lectWarm++;
             return;

@@ -197,7 +197,7 @@ public partial class DuelScreen : Control
     void PausePlate(NetStatus s)
     {
         var net = _net;
-        var shade = new ColorRect { Color = new Color(DuelArt.Ink, AiLift), MouseFilter = Control.MouseFilterEnum.Stop };
+        var shade = new ColorRect { Color = new Color(DuelArt.Ink, 0.45f), MouseFilter = Control.MouseFilterEnum.Stop };
         shade.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _netLayer.AddChild(shade);
         var box = NavyPanel();
@@ -228,10 +228,10 @@ public partial class DuelScreen : Control
         var bar = UiKit.HBox(10, go);
         if (rivalIn)
             bar.AddChild(UiKit.Label($"{net.RivalDirector} ya pulsó Reanudar", 12,
-                new Color(Palette.OnInk, MinShow), Fonts.Mono));
+                new Color(Palette.OnInk, 0.8f), Fonts.Mono));
         else if (meIn)
             bar.AddChild(UiKit.Label($"Esperando a {net.RivalDirector}…", 12,
-                new Color(Palette.OnInk, MinShow), Fonts.Mono));
+                new Color(Palette.OnInk, 0.8f), Fonts.Mono));
         bar.Alignment = BoxContainer.AlignmentMode.Center;
         stack.AddChild(bar);
         box.AddChild(stack);
