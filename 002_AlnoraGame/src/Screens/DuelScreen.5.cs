@@ -446,7 +446,7 @@ public partial class DuelScreen
         // Without contact the readout stays until 2.55 s after the replay starts, so it is still
         // up while the replay plays; with contact, or with no replay yet (_repAt < 0), it holds
         // LectHold seconds from its appearance.
-        float outAt = _repAt >= 0 && !_lectContact ? _repAt + 2.55f : _lectAt + LectHold;   // sin contacto aguanta hasta la repetición
+        float outAt = _repAt >= 0 && !_lectContact ? _repAt + ReplayOut : _lectAt + LectHold;   // sin contacto aguanta hasta la repetición
         float tLect = now - _lectAt;
         if (tLect < 0) { _lect.Visible = false; return; }                         // no aparece hasta llegar la pelota
         if (now >= outAt) { HideLectura(); return; }
