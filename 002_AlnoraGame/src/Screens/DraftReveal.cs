@@ -175,11 +175,9 @@ namespace Alnora.Game.Screens
                 // Collapse only ever increases: Mathf.Max keeps a bar from springing back open if
                 // another tween or a repeated Show has already pushed it further.
                 _tw.TweenMethod(Callable.From<float>(x => bar.Collapse = Mathf.Max(bar.Collapse, x)), 0f, 1f, 0.45f).SetDelay(1.65f);
-                // Copy into a local so each closure captures its own final value for the callback.
-                var sure = after;
                 // Fires at 1.88s, just after the 1.65s + 0.45s collapse ends at 2.10s minus a
                 // little, so the exact number replaces the range as the bar finishes narrowing.
-                _tw.TweenCallback(Callable.From(() => { v.Text = sure.ToString(); v.AddThemeColorOverride("font_color", RulerBar.Tone(sure)); })).SetDelay(1.88f);
+                _tw.TweenCallback(Callable.From(() => { v.Text = after.ToString(); v.AddThemeColorOverride("font_color", RulerBar.Tone(after)); })).SetDelay(1.88f);
             }
 
             // La moneda gira y se da vuelta al grado potencial; después cae el sello.

@@ -30,7 +30,7 @@ public partial class DuelScreen
     /// <summary>Señal de volumen de un bus por su nombre: NaN si el bus no existe.</summary>
     internal static (float Db, bool Muted) BusVol(string name)
     {
-        int i = AudioServer.GetBusIndex((StringName)name);
+        int i = AudioServer.GetBusIndex(name);
         // A missing bus reports NaN decibels and counts as muted.
         return i < 0 ? (float.NaN, true) : (AudioServer.GetBusVolumeDb(i), AudioServer.IsBusMute(i));
     }

@@ -307,7 +307,7 @@ public partial class HistoryScreen : VBoxContainer
         if (sm.Sub23ChampionId is not { } sc || !_c.League.Teams.Any(t => t.Id == sc))
             return RowTable.Mono("—", 13, Palette.Muted);
         var halo = Ledger.TeamLogo(T(sc).Abbr, 60, 32).With(l => l.SizeFlagsHorizontal = SizeFlags.ShrinkCenter);
-        var cell = (Control)UiKit.VBox(-2,
+        var cell = UiKit.VBox(-2,
             halo,
             UiKit.Label(sm.Sub23Final, 11, Palette.InkSoft, Fonts.Mono, HorizontalAlignment.Center));
         cell.MouseFilter = MouseFilterEnum.Ignore;
@@ -324,9 +324,8 @@ public partial class HistoryScreen : VBoxContainer
         var col = UiKit.VBox(-3,
             UiKit.Label(score, 16, Palette.Ink, Fonts.Display),
             Ledger.Ell(UiKit.Label(ar.MvpId is int m ? "MVP " + Last(m) : "", 11, Palette.InkSoft, Fonts.Mono), 20));
-        var cell = (Control)col;
-        cell.MouseFilter = MouseFilterEnum.Ignore;
-        return cell;
+        col.MouseFilter = MouseFilterEnum.Ignore;
+        return col;
     }
 
     /// <summary>

@@ -463,9 +463,7 @@ public partial class PlayerDialog : VBoxContainer, IStagedBuild
             return box;
         }
 
-        var (standoutsArr, flawsArr) = PlayerText.ProsCons(p.Personality);
-        var standouts = standoutsArr;
-        var flaws = flawsArr;
+        var (standouts, flaws) = PlayerText.ProsCons(p.Personality);
         var col = UiKit.VBox(3);
         foreach (var s in standouts) col.AddChild(item(s, Palette.Ink));
         foreach (var f in flaws) col.AddChild(item(f, Palette.Red));

@@ -152,10 +152,9 @@ public partial class StatsScreen : VBoxContainer, IStagedBuild
                 RosterScreen.PortraitCell(t, pid, 30),
                 Ui.CardLink.Wrap(UiKit.Expand(RowTable.Text($"{p.ShortName} · {t.Abbr}", 13), true, false), Ui.CardRef.Player(pid)),
                 UiKit.Label(fmt(l), 14, Palette.Ink, Fonts.MonoSemi)));
-            var row = rowPanel;
-            inner.AddChild(row);
-            row.MouseFilter = MouseFilterEnum.Stop;
-            row.GuiInput += e =>
+            inner.AddChild(rowPanel);
+            rowPanel.MouseFilter = MouseFilterEnum.Stop;
+            rowPanel.GuiInput += e =>
             {
                 if (e is InputEventMouseButton mb && mb.Pressed && mb.ButtonIndex == MouseButton.Left)
                     _shell.OpenPlayer(pid);
