@@ -70,10 +70,10 @@ internal sealed partial class CalStrip : Control
 	{
 		var d = _d;
 		float w = Size.X - Shadow;
-		// Slot width comes from the space left after the 28 px of side padding, the playoff gap and
+		// Slot width comes from the space left after the side padding (PadX each side), the playoff gap and
 		// the playoff box, divided by ScheduleSeries, never less than 20. Example: width 1000 gives (1000
 		// - 28 - 12 - 106) / 30 = 28.46, floored to 28.
-		_stepW = Mathf.Max(20f, Mathf.Floor((w - 28 - PoGap - PoW) / ScheduleSeries));
+		_stepW = Mathf.Max(20f, Mathf.Floor((w - 2 * PadX - PoGap - PoW) / ScheduleSeries));
 		_poX = Mathf.Round(w - PadX - PoW);
 		_steps.Clear();
 		_games.Clear();
