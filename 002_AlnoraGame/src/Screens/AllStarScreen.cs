@@ -142,7 +142,7 @@ public partial class AllStarScreen : VBoxContainer
         AddThemeConstantOverride("separation", 12);
 
         var host = _c.League.Team(_st.HostTeamId);
-        _title = UiKit.Label("", TitH, Palette.Ink, Fonts.Display);
+        _title = UiKit.Label("", 32, Palette.Ink, Fonts.Display);
         _sub = UiKit.Mono("", 13);
         var mark = new StarMark { CustomMinimumSize = new Vector2(28, 28), SizeFlagsVertical = SizeFlags.ShrinkCenter };
         AddChild(UiKit.HBox(12, mark, _title, _sub));
@@ -504,9 +504,9 @@ public partial class AllStarScreen : VBoxContainer
         foreach (var k in whole) rows.AddChild(YourRow(k));
         // Hasta seis filas visibles; a partir de ahí la columna se desplaza.
         var scroll = UiKit.Scroll(rows);
-        // Height is `SVal` × the pick count clamped to 1–6. Nine picks give 46 × 6 = 276 px and
+        // Height is 46 px × the pick count clamped to 1–6. Nine picks give 46 × 6 = 276 px and
         // the rest scroll. Two picks give 92 px.
-        scroll.CustomMinimumSize = new Vector2(0, SVal * Math.Min(6, Math.Max(1, whole.Count)));
+        scroll.CustomMinimumSize = new Vector2(0, 46 * Math.Min(6, Math.Max(1, whole.Count)));
         if (whole.Count > 0) yours.AddChild(scroll);
         main.AddChild(yours);
         v.AddChild(main);
@@ -563,9 +563,9 @@ public partial class AllStarScreen : VBoxContainer
             var name = UiKit.Label(ZoneUpper(z), 24, ZoneColor(z), Fonts.Display);
             name.CustomMinimumSize = new Vector2(170, 0);
             hb.AddChild(name);
-            var lineandera = r.LineScore(z);
+            var innings = r.LineScore(z);
             for (int i = 0; i < n; i++)
-                hb.AddChild(Cell(i < lineandera.Count ? lineandera[i].ToString() : z == home && i == lineandera.Count && r.Winner == home ? "X" : "·",
+                hb.AddChild(Cell(i < innings.Count ? innings[i].ToString() : z == home && i == innings.Count && r.Winner == home ? "X" : "·",
                     40, 18, dim, Fonts.Mono));
             hb.AddChild(UiKit.Spacer());
             // Runs come from the stored totals, not from summing the inning cells.
@@ -620,12 +620,12 @@ public partial class AllStarScreen : VBoxContainer
         var z = team.Zone;
         var face = new LedgerFace(110) { SizeFlagsVertical = SizeFlags.ShrinkCenter };
         face.Set(team, id);
-        var team1 = Ledger.Logo(team.Abbr, 44, 36);
-        team1.CustomMinimumSize = new Vector2(44, 36);
+        var logo = Ledger.Logo(team.Abbr, 44, 36);
+        logo.CustomMinimumSize = new Vector2(44, 36);
         // Uses the all-star role label when the MVP was a pick, otherwise the player's position.
         var pos = pick != null ? PosOf(pick) : PositionInfo.Abbr(p.Position);
         var txt = UiKit.VBox(4,
-            UiKit.HBox(10, Ledger.Link(team1, team.Abbr),
+            UiKit.HBox(10, Ledger.Link(logo, team.Abbr),
                 UiKit.Label($"#{p.JerseyNumber} · {pos} · {ZoneUpper(z)}", 13, Palette.InkSoft, Fonts.Mono)),
             Ledger.Ell(UiKit.Label((p.FirstName + " " + p.LastName).ToUpperInvariant(), 34, Palette.Ink, Fonts.Display), 120),
             UiKit.Label(r.MvpLine.Replace(", ", " · "), 26, Palette.Red, Fonts.DisplayBold));
@@ -652,7 +652,7 @@ public partial class AllStarScreen : VBoxContainer
         var team = _c.League.Team(k.TeamId);
         var row = new PanelContainer
         {
-            CustomMinimumSize = new Vector2(0, SVal), MouseFilter = MouseFilterEnum.Stop, MouseDefaultCursorShape = CursorShape.PointingHand
+            CustomMinimumSize = new Vector2(0, 46), MouseFilter = MouseFilterEnum.Stop, MouseDefaultCursorShape = CursorShape.PointingHand
         };
         row.AddThemeStyleboxOverride("panel", RowStyle(true));
         int pid = k.PlayerId;
