@@ -235,7 +235,7 @@ public partial class DuelScreen : Control
 		log.Add($"teclado: banca {bench0} → {MyLineup(_req).Bench.Count} · {_bench.DebugStatus}");
 		// un cambio por arrastre: de la banca al puesto seis
 		var xf = GetViewport().GetFinalTransform(); log.Add($"escala {xf.X.X:0.00}");
-		var probe = new QaProbe { dtq = this, tree = GetTree(), log = log, xf = xf };
+		var probe = new QaProbe { screen = this, tree = GetTree(), log = log, xf = xf };
 		// The drag is attempted only when someone is left on the bench.
 		if (_bench.BenchAvailable > 0)
 		{

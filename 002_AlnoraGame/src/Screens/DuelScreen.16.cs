@@ -42,7 +42,7 @@ public partial class DuelScreen : Control
         return GodotObject.IsInstanceValid(this);
     }
 
-    private async System.Threading.Tasks.Task BurstSeq(SceneTree tree, String sub, int n)
+    private async System.Threading.Tasks.Task BurstSeq(SceneTree tree, string sub, int n)
     {
         for (int k = 0; k < n; k++)
         {
@@ -56,7 +56,7 @@ public partial class DuelScreen : Control
         GD.Print($"QA fichas: {sub}/ ({n} cuadros)");
     }
 
-    private String NetWhy()
+    private string NetWhy()
     {
         // Missing status or turn data prints as empty fields.
         return $"estado {_net.Status?.State}/{_net.Status?.Reason ?? "-"} · presente " +
@@ -65,48 +65,48 @@ public partial class DuelScreen : Control
                $"{_net.Pa?.Seq} · fase {_phase}";
     }
 
-    private Boolean RivalShowsAway()
+    private bool RivalShowsAway()
     {
         return _awayCard.Shown && !_awayCard.Mine;
     }
 
-    private Boolean RivalHidAway()
+    private bool RivalHidAway()
     {
         return !_awayCard.Shown;
     }
 
-    private Boolean MeShowsAway()
+    private bool MeShowsAway()
     {
         return _awayCard.Shown && _awayCard.Mine;
     }
 
-    private Boolean PausedNow()
+    private bool NotPaused()
     {
         return _net.Status?.State != "pausa";
     }
 
-    private Boolean MeHidAway()
+    private bool MeShowsAwayAgain()
     {
         return _awayCard.Shown && _awayCard.Mine;
     }
 
-    private Boolean Dropped()
+    private bool Dropped()
     {
         return MeDropped;
     }
 
-    private Boolean StillTogether()
+    private bool StillTogether()
     {
         return !MeDropped && _net.Status?.Present.GetValueOrDefault(_net.MyTeam) == true;
     }
 
-    private Boolean MyTurnAfter(int seqBefore)
+    private bool MyTurnAfter(int seqBefore)
     {
         NetPa turn = _net.Pa;
         return turn != null && _net.MineNow(turn) && turn.Seq > seqBefore;
     }
 
-    private void QaCatch(String dir, String tag, String name)
+    private void QaCatch(string dir, string tag, string name)
     {
         // A null dir turns capture off.
         if (dir == null || !GodotObject.IsInstanceValid(this))
@@ -115,7 +115,7 @@ public partial class DuelScreen : Control
         }
 
         DirAccess.MakeDirRecursiveAbsolute(dir);
-        String path = dir.PathJoin(tag + "_" + name + ".png");
+        string path = dir.PathJoin(tag + "_" + name + ".png");
         GetViewport().GetTexture().GetImage().SavePng(path);
         GD.Print("QA en línea ausente: captura " + path);
     }
@@ -131,7 +131,7 @@ public partial class DuelScreen : Control
         }
     }
 
-    private Boolean ReviewDue()
+    private bool ReviewDue()
     {
         // The review window opens ReviewIn after release and closes at 80% of flight time; with a
         // 2 s flight it closes 1.6 s after release. A negative _relAt means there has been no
@@ -141,19 +141,19 @@ public partial class DuelScreen : Control
                _flight != null && DuelArt.Now - _relAt < _flight.FlightTime * 0.8f;
     }
 
-    private Boolean Simulated7500()
+    private bool Simulated7500()
     {
         return _phase == Phase.Play && _playStarted && _field != null && _field.T > 0.35;
     }
 
-    private void RivalRefused(NetDuel net, String kind)
+    private void RivalRefused(NetDuel net, string kind)
     {
         Log(kind == "pausa"
             ? net.RivalDirector + " no aceptó la pausa."
             : net.RivalDirector + " no aceptó simular el resto.");
     }
 
-    private void ServerRejected(String msg)
+    private void ServerRejected(string msg)
     {
         Log(msg);
         GD.Print("En línea: el servidor rechaza · " + msg);
@@ -171,7 +171,7 @@ public partial class DuelScreen : Control
         }
     }
 
-    private void QueueQaShot(float now, String name, float after = 0.03f)
+    private void QueueQaShot(float now, string name, float after = 0.03f)
     {
         _qaShotPending = name;
         _qaShotAt = now + after;
@@ -183,7 +183,7 @@ public partial class DuelScreen : Control
     /// Unlike QueueQaShot, this shot is due immediately, and advance false leaves the step count
     /// unchanged.
     /// </summary>
-    private void MarkQaShot(float now, String name, bool advance = true)
+    private void MarkQaShot(float now, string name, bool advance = true)
     {
         _qaShotPending = name;
         _qaShotAt = now;

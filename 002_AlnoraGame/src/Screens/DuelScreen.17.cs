@@ -298,7 +298,7 @@ public partial class DuelScreen : Control
 
     private sealed partial class QaProbe
     {
-        public DuelScreen dtq;
+        public DuelScreen screen;
         public SceneTree tree;
         public List<string> log;
         public Transform2D xf;

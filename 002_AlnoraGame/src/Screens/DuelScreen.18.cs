@@ -47,7 +47,7 @@ private sealed partial class QaProbe
         await Frames(2);
         // Read the drag state before the release is injected; once the button-up is processed the
         // drag has ended, so reading it afterwards could never show whether the drag started.
-        bool dragging = dtq._bench.Dragging;
+        bool dragging = screen._bench.Dragging;
         var up = new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = b, GlobalPosition = b };
         Input.ParseInputEvent(up);
         if (!dragging) Note($"(el arrastre no empezó: {from} → {to})");
@@ -55,7 +55,7 @@ private sealed partial class QaProbe
     }
     internal async Task Frames(int n)
     {
-        for (int i = 0; i < n; i++) await dtq.ToSignal(tree, SceneTree.SignalName.ProcessFrame);
+        for (int i = 0; i < n; i++) await screen.ToSignal(tree, SceneTree.SignalName.ProcessFrame);
     }
 }
 

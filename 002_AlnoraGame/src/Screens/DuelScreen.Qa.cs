@@ -32,8 +32,8 @@ public partial class DuelScreen
         internal bool RivalAway() => Screen.RivalShowsAway();
         internal bool RivalAwayOver() => Screen.RivalHidAway();
         internal bool FirstNoticeShown() => Screen.MeShowsAway();
-        internal bool Resumed() => Screen.PausedNow();
-        internal bool SecondNoticeShown() => Screen.MeHidAway();
+        internal bool Resumed() => Screen.NotPaused();
+        internal bool SecondNoticeShown() => Screen.MeShowsAwayAgain();
         internal bool Disconnected() => Screen.Dropped();
         internal bool Back() => Screen.StillTogether();
         internal bool TurnRegained() => Screen.MyTurnAfter(Seq);
