@@ -75,7 +75,7 @@ public partial class PitchFan : Control {
         drawerFrame.AddThemeStyleboxOverride("panel", HudKit.CardBox());
         _drawer.AddChild(HudKit.At(drawerFrame, 0, 0, DrawerW, DrawerH));
 
-        // La pestaña de seat: la placa del asiento (paso 17).
+        // La pestaña de seat: la placa del asiento.
         var (tab, tabText) = HudKit.Tab("¿QUÉ LE TIRAS?");
         _tab = tabText;
         _seatTab = new SeatTab();
@@ -440,7 +440,7 @@ public partial class PitchFan : Control {
             body.AddThemeStyleboxOverride("panel", _box);
             AddChild(HudKit.At(body, 0, 0, CardW, CardH));
 
-            // El botón del mando en la esquina (paso 24). El apodo le cede
+            // El botón del mando en la esquina. El apodo le cede
             // el sitio: se corre a la derecha cuanto haga falta.
             _key = new HudCap(key, 20, HintFont);
             AddChild(HudKit.Pin(_key, 0, 0, 11, ClipPadL));
@@ -490,7 +490,7 @@ public partial class PitchFan : Control {
             Tint();
         }
 
-        // El veto visible (paso 2): la carta se apaga y una etiqueta dice por qué.
+        // El veto visible: la carta se apaga y una etiqueta dice por qué.
         public void SetBlocked(bool blocked) {
             // An unchanged state changes nothing, so the tooltip and cursor are not reset.
             if (blocked == _blocked) return;
@@ -519,7 +519,7 @@ public partial class PitchFan : Control {
             if (upper != _nameText) {
                 _nameText = upper;
                 _name.Text = upper;
-                // El nombre entero, sin puntos suspensivos (paso 21). Donde no
+                // El nombre entero, sin puntos suspensivos. Donde no
                 // cupiera, menos cuerpo de letra.
                 var size = 20;
                 // The font shrinks 1 px at a time until the name fits in 82 px. It never goes
