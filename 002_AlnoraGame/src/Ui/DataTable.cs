@@ -47,33 +47,32 @@ namespace Alnora.Game.Ui
       {
         if((on) && (this.CellBackgrounds.Count > 0))
         {
-          var _coll0_ = this.CellBackgrounds;
-          _coll0_[_coll0_.Count - 1] = bg;
+          this.CellBackgrounds[this.CellBackgrounds.Count - 1] = bg;
         }
         return this;
       }
       public Row Rating(int v)
       {
         // Sorting uses the displayed value, so the order always matches what the player sees.
-        int shown = global::QualeNix.Util.RatingMath.Display((double)(v));
-        return this.Add((string)(shown.ToString()), (global::System.IComparable)(shown), (global::System.Nullable<global::Godot.Color>)global::Alnora.Game.Ui.DataTable.BandColor(shown));
+        int shown = global::QualeNix.Util.RatingMath.Display(v);
+        return this.Add(shown.ToString(), shown, global::Alnora.Game.Ui.DataTable.BandColor(shown));
       }
       public Row Add(int v)
       {
-        return this.Add((string)(v.ToString()), (global::System.IComparable)(v), null);
+        return this.Add(v.ToString(), v, null);
       }
       public Row Add(double v, string fmt)
       {
-        return this.Add((string)(v.ToString((global::System.String)(fmt))), (global::System.IComparable)(v), null);
+        return this.Add(v.ToString(fmt), v, null);
       }
     }
     public static readonly global::Godot.Color[] Bands = new global::Godot.Color[]
     {
-      (global::Godot.Color)(global::Godot.Color.FromHtml("#B3262E")),
-      (global::Godot.Color)(global::Godot.Color.FromHtml("#C9611F")),
-      (global::Godot.Color)(global::Godot.Color.FromHtml("#A88512")),
-      (global::Godot.Color)(global::Godot.Color.FromHtml("#6F9A26")),
-      (global::Godot.Color)(global::Godot.Color.FromHtml("#1F7A45"))
+      global::Godot.Color.FromHtml("#B3262E"),
+      global::Godot.Color.FromHtml("#C9611F"),
+      global::Godot.Color.FromHtml("#A88512"),
+      global::Godot.Color.FromHtml("#6F9A26"),
+      global::Godot.Color.FromHtml("#1F7A45")
     };
     private readonly global::System.Collections.Generic.Dictionary<Alnora.Game.Ui.DataTable.Row, global::Godot.TreeItem> _itemOf =
       new global::System.Collections.Generic.Dictionary<Alnora.Game.Ui.DataTable.Row, global::Godot.TreeItem>();
@@ -96,11 +95,11 @@ namespace Alnora.Game.Ui
     /// to 69 the fourth.
     /// </summary>
     public static global::Godot.Color RatingColor(int v) =>
-      v <= 30 ? (global::Godot.Color)(global::Godot.Color.FromHtml("#A83240")) :
-      v <= 38 ? (global::Godot.Color)(global::Godot.Color.FromHtml("#C0603A")) :
-      v <= 59 ? (global::Godot.Color)(Palette.Ink) :
-      v <= 69 ? (global::Godot.Color)(global::Godot.Color.FromHtml("#3F8F4F")) :
-                 (global::Godot.Color)(global::Godot.Color.FromHtml("#1F7A3A"));
+      v <= 30 ? global::Godot.Color.FromHtml("#A83240") :
+      v <= 38 ? global::Godot.Color.FromHtml("#C0603A") :
+      v <= 59 ? Palette.Ink :
+      v <= 69 ? global::Godot.Color.FromHtml("#3F8F4F") :
+                 global::Godot.Color.FromHtml("#1F7A3A");
     public event System.Action<int> RowActivated;
     public event System.Action<int> RowSelected;
     public DataTable()
