@@ -175,7 +175,7 @@ namespace Alnora.Game.Ui
     }
     public override void _Notification(int what)
     {
-      if(what == 42L) this.HoverLink(null);
+      if(what == NotificationMouseExit) this.HoverLink(null);
     }
     private global::Godot.TreeItem LinkAt(global::Godot.Vector2 pos, out int col)
     {
