@@ -437,7 +437,7 @@ public partial class Main : Control
         var top = c.Store.CareerBattingLeaders("HR", 1).FirstOrDefault();
         if (top != null) GD.Print($"Líder histórico HR: {c.League.Player(top.PlayerId).FullName} {top.Display}");
         GD.Print($"Total: {sw.ElapsedMilliseconds} ms, {c.Store.SeasonSummaries().Count} temporadas guardadas en {probePath}");
-        ((IDisposable)c.Store).Dispose();
+        c.Store.Dispose();
     }
 
     /// <summary>QA de la pantalla de alineación: registra su estado al inicio y al final, y con <c>--qa-keys</c>, <c>--qa-drag</c>, <c>--qa-pause</c> y <c>--qa-then</c> pulsa teclas, arrastra, espera o navega/pulsa un botón, anotando lo que queda guardado.</summary>

@@ -528,9 +528,8 @@ public sealed partial class SideChangeTicket : Control
 	{
 		var fd = Fonts.Display;
 		var fm = Fonts.MonoSemi;
-		var lsY = (float)LsY;
-		ci.DrawRect(new(LsX, lsY, LsW, 2), BugArt.Ink);
-		var my = lsY + 2;
+		ci.DrawRect(new(LsX, LsY, LsW, 2), BugArt.Ink);
+		var my = LsY + 2;
 		const float ix0 = LsX + EdgeW + LogoW;
 		const int nsz = 10;
 		for (var k = 0; k < 9; k++)

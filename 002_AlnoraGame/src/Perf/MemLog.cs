@@ -44,7 +44,7 @@ public partial class MemLog : Node
 		var w = GetWindow();
 		_rows.Add($"# session {DateTime.Now:yyyy-MM-dd HH:mm:ss} · {OS.GetName()} {OS.GetVersion()} · {RenderingServer.GetVideoAdapterName()} " +
 			$"({RenderingServer.GetVideoAdapterVendor()}) · {RenderTier.Describe()} · window {w.Size.X}x{w.Size.Y} · " +
-			$"cpu {OS.GetProcessorName()} · ram {(long)OS.GetMemoryInfo()["physical"].AsInt64() / 1048576} MB");
+			$"cpu {OS.GetProcessorName()} · ram {OS.GetMemoryInfo()["physical"].AsInt64() / 1048576} MB");
 		Add("inicio");
 		Flush();
 

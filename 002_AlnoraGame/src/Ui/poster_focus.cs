@@ -176,10 +176,10 @@ public partial class FocusCard : Control
         // The tween starts from the current value, and its duration scales with the distance left
         // plus 0.05 s, so it is never zero. For example, with LiftTime 0.2 and focus 0.5 turning
         // on, 0.2 × 0.5 + 0.05 = 0.15 s.
-        _tw.TweenMethod(Callable.From<float>(SetFocus), (float)_focus, on ? 1f : 0f,
+        _tw.TweenMethod(Callable.From<float>(SetFocus), _focus, on ? 1f : 0f,
             LiftTime * Math.Abs((on ? 1 : 0) - _focus) + 0.05);
         if (Duotone != null)
-        _tw.TweenMethod(Callable.From<float>(SetColour), (float)_colour, on ? 1f : 0f,
+        _tw.TweenMethod(Callable.From<float>(SetColour), _colour, on ? 1f : 0f,
             ColourTime * Math.Abs((on ? 1 : 0) - _colour) + 0.05);
     }
 
@@ -260,7 +260,7 @@ public partial class InkTicket : FocusCard
         var m = Fonts.Display.GetStringSize(_label.Text, HorizontalAlignment.Left, -1, fontSize);
         // The width is the measured text plus 1 px per character (for the letter spacing) plus 36
         // px of padding. The height is fontSize plus 22, so 40 at the default size of 18.
-        Size = new Vector2((float)m.X + _label.Text.Length + 36f, fontSize + 22);
+        Size = new Vector2(m.X + _label.Text.Length + 36f, fontSize + 22);
         // This tint follows the same eased value as the lift, so the label and the face change
         // colour together.
         Changed = e => _label.SelfModulate = _textRest.Lerp(Palette.Card, e);

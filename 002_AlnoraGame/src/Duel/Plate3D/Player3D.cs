@@ -71,11 +71,11 @@ public sealed partial class Player3D : Node3D
                 {
                     // Neither clip may loop: a seek past the end must hold the finished pose.
                     ap.GetAnimation(pick).LoopMode = Animation.LoopModeEnum.None;
-                    p._actLen = (float)ap.GetAnimation(pick).Length;
+                    p._actLen = ap.GetAnimation(pick).Length;
                     if (ret != "")
                     {
                         ap.GetAnimation(ret).LoopMode = Animation.LoopModeEnum.None;
-                        p._retLen = (float)ap.GetAnimation(ret).Length;
+                        p._retLen = ap.GetAnimation(ret).Length;
                     }
                     var blend = new AnimationNodeBlendTree();
                     blend.AddNode("A", new AnimationNodeAnimation { Animation = pick });
