@@ -7,7 +7,6 @@ using QualeNix.Models;
 using QualeNix.Sim.Field;
 using Alnora.Game.Audio;
 using Alnora.Game.Ui;
-using GPoint = Godot.Vector2;
 
 namespace Alnora.Game.Duel;
 
@@ -21,7 +20,7 @@ public partial class Ballpark : Control
     float _s = 8f;
     int _framesToShow = -1;
     float _wear = 0.55f;
-    GPoint _sunNow = ParkGeometry.Sun;
+    Vector2 _sunNow = ParkGeometry.Sun;
     float _nearS = 30f;
     Rect2 _nearRect = new(-27, -5, 54, 31);
     readonly SubViewport _vpNear = NewVp();
@@ -33,7 +32,7 @@ public partial class Ballpark : Control
     readonly Layer _base = new();
     public float ZoomBoost { get; set; } = 1f;
     float _favF = 1f, _favLin = 1f;
-    GPoint _camC = new(0, 70);
+    Vector2 _camC = new(0, 70);
     float _camZ = 3.6f;
     float _ctlSwT = -1f;
     int _ctlIdx = -1;
@@ -46,13 +45,13 @@ public partial class Ballpark : Control
     readonly PlaySounds _sounds = new();
     float _hrAt = -1f;
     float _splatAt = -1f;
-    readonly List<(GPoint c, float born, Color col)> _splat = new();
-    readonly (GPoint c, string t, Color tc, Color bc, int slot, float born)[] _tags = new (GPoint, string, Color, Color, int, float)[10];
+    readonly List<(Vector2 c, float born, Color col)> _splat = new();
+    readonly (Vector2 c, string t, Color tc, Color bc, int slot, float born)[] _tags = new (Vector2, string, Color, Color, int, float)[10];
     readonly float[] _outAt = new float[4], _runAt = new float[4];
     readonly Vector3[] _trail = new Vector3[11];
     readonly LandingMark _landMark = new();
     float _lingerDur = 0.6f;
-    GPoint _camAim = BaseC;
+    Vector2 _camAim = BaseC;
     float _zAim = 1f;
     readonly (int who, float start, float goal, bool jumpOff)[] _walk = new (int, float, float, bool)[4];
     float _walkT0 = -1f, _kAt = -1f;
@@ -66,13 +65,13 @@ public partial class Ballpark : Control
     string _rA = "0", _rH = "0", _hA = "0", _hH = "0", _batNum = "", _abA = "VIS", _abH = "HC";
     int _boardInning = 1;
     string _mph = "";
-    readonly GPoint[] _spdC = new GPoint[2];
+    readonly Vector2[] _spdC = new Vector2[2];
     readonly float[] _spdRot = new float[2];
     readonly float[] _spdFs = new float[2];
     readonly Rect2[] _spdFoot = new Rect2[2];
     readonly Color[] _spdNum = new Color[2], _spdDim = new Color[2];
     readonly bool[] _spdOk = new bool[2];
-    readonly (GPoint pos, float z)[] _bounce = new (GPoint, float)[8];
+    readonly (Vector2 pos, float z)[] _bounce = new (Vector2, float)[8];
     readonly FigBatch _batch = new();
     readonly FigPainter _figP = new();
     readonly FigDust _dust = new();
@@ -90,7 +89,7 @@ public partial class Ballpark : Control
     readonly int[] _slid = new int[4];
     readonly int[] _onBase = new int[4];
     float _retT0 = -1f, _flinchAt = -1f;
-    readonly GPoint[] _retFrom = new GPoint[9];
+    readonly Vector2[] _retFrom = new Vector2[9];
     float _hbpAt = -1f, _hbpCatK = 1f;
     readonly Vector3[] _hbpBuf = new Vector3[20];
     /// <summary>When the pitcher lets the ball go (real seconds) — one-shot latch; -1 until the release is seen.</summary>
@@ -111,7 +110,7 @@ public partial class Ballpark : Control
     readonly Rect2[] _tagObst = new Rect2[5];
     int _insLead = -1, _insTarget = -1, _insSecond = -1;
     string _insLabel = "";
-    GPoint _insPic = new(316, 190);
+    Vector2 _insPic = new(316, 190);
     readonly Layer _basePatch = new(), _midPatch = new(), _nearPatch = new(), _nearTop = new();
     float _bakeK = 1f;
 
@@ -209,11 +208,11 @@ public partial class Ballpark : Control
         // Physical scale relative to a 1440×900 design size, clamped to between 1 and 4.
         return Math.Clamp(Math.Min(w.X / 1440f, w.Y / 900f), 1f, 4f);
     }
-    GPoint DesignSize { get {
+    Vector2 DesignSize { get {
         // Until the control has a real height, fall back to the viewport size, or to the design
         // size when not in the tree.
         if (Size.Y > 10) return Size;
-        return IsInsideTree() ? GetViewportRect().Size : new GPoint(1440, 900); } }
+        return IsInsideTree() ? GetViewportRect().Size : new Vector2(1440, 900); } }
 
     /// <summary>Stage 2 of the off-center bake: near cap (largest), then mid — one layer per frame to spread the cost.</summary>
     void StepBake()
@@ -357,11 +356,11 @@ public partial class Ballpark : Control
         if (_geo == null) return;
         _fp = fp; _t0 = Now; _lastNow = _t0; _active = true; _evSeen = 0; _endAt = -1f;
         _tagN = 0; _trailN = 0; _trailNext = 0; _sounds.Reset();
-        _rollAcc = 0f; _rollPrev = GPoint.Zero; _retT0 = -1f; _batterOff = false; _bounceN = 0;
+        _rollAcc = 0f; _rollPrev = Vector2.Zero; _retT0 = -1f; _batterOff = false; _bounceN = 0;
         _hrAt = -1f; _splatAt = -1f; _walkN = 0; _walkT0 = -1f; _kAt = -1f; _landMark.Reset();
         for (int i = 0; i < 4; i++) { _outAt[i] = -1f; _runAt[i] = -1f; }
         _frameT0 = -1f; _playFromC = _camC; _playFromZ = _camZ; _camAim = _camC; _zAim = _camZ; _aimSet = false;
-        _camVel = GPoint.Zero; _zVel = 0f; _ballVel = GPoint.Zero; _keepW = 0f;
+        _camVel = Vector2.Zero; _zVel = 0f; _ballVel = Vector2.Zero; _keepW = 0f;
         _ctlW = _ctlWLin = _flyW = _flyWLin = _openQ = 0f;
         _favF = _favLin = 1f; _ctlSwT = -1f; _ctlIdx = -1; _ctlVer = int.MinValue;
         _openDur = _camZ > PlayZ * 1.6f ? OpenFromCloseUp : 0.5f;
