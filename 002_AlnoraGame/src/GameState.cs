@@ -5,8 +5,7 @@ using Godot;
 using QualeNix.Persistence;
 using QualeNix.Season;
 using Alnora.Game.Online;
-using OnlineCommands = QualeNix.Online.CareerCommand;
-using OnlineResult = QualeNix.Online.CommandResult;
+using QualeNix.Online;
 
 namespace Alnora.Game 
 { 
@@ -100,7 +99,7 @@ namespace Alnora.Game
 			if (Career?.Store is {} st)
 				st.Save(Career!);
 		}
-		public static OnlineResult Do (OnlineCommands cmd)
+		public static CommandResult Do (CareerCommand cmd)
 		{
 			var career = Career!;
 			var result  = cmd.Apply(career, career.State.UserTeamId);
@@ -109,9 +108,9 @@ namespace Alnora.Game
 				Sent = Online.Send(cmd);
 			return result;
 		}
-		public static string Act (OnlineCommands cmd) => Do(cmd).Error;
+		public static string Act (CareerCommand cmd) => Do(cmd).Error;
 		public static Task Sent { get; private set; } = Task.CompletedTask;
-		public static void Sync (OnlineCommands cmd)
+		public static void Sync (CareerCommand cmd)
 		{
 			if (Online != null) Online.Send(cmd);
 		}
