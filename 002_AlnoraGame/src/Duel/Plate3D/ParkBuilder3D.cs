@@ -186,7 +186,7 @@ public static class ParkBuilder3D {
         var beam=new BoxMesh(){Size=Vector3.One};
         var sphere=new SphereMesh(){Radius=.5f,Height=1,RadialSegments=12,Rings=6};
         var cyl=new CylinderMesh(){TopRadius=.5f,BottomRadius=.7f,Height=1,RadialSegments=8,Rings=1};
-        var haveSteel=false; var haveOnco=false;
+        var haveSteel=false; var haveTrees=false;
         int i=0;
         for(;i<count;i++) {
             // Each object takes 16 bytes: position, size, rotation, height, kind, variant and an
@@ -197,13 +197,13 @@ public static class ParkBuilder3D {
             var rot=b[o+8]/255f*Mathf.Tau; var h=b[o+9]/255f*40f;
             // Kind is rounded from 0..8; kind-1 selects 0 city block, 1 tree, 2 palm, 3 light
             // tower, others skipped.
-            var kid=(int)MathF.Round(b[o+10]/255f*8f); var var_=b[o+11]/255f;
+            var kind=(int)MathF.Round(b[o+10]/255f*8f); var variant=b[o+11]/255f;
             var col=new Color(b[o+12]/255f,b[o+13]/255f,b[o+14]/255f);
             var basis=new Basis(Vector3.Up,rot);
-            switch(kid-1) {
+            switch(kind-1) {
             case 0: {
                 // Maps the variant to a palette index 0..4, matching the five towerP colours.
-                var ci=(int)(var_*4.99f);
+                var ci=(int)(variant*4.99f);
                 if(!cityFaces.TryGetValue(ci,out var cf2)){cf2=new SurfaceTool();cf2.Begin(Mesh.PrimitiveType.Triangles);cityFaces[ci]=cf2;}
                 // Size holds half-extents, so the unit box is scaled by twice the size and lifted
                 // by h/2 to sit on the ground.
@@ -217,7 +217,7 @@ public static class ParkBuilder3D {
             case 1: {
                 trunks.AppendFrom(cyl,0,new Transform3D(Basis.Identity.Scaled(new Vector3(.5f,4f,.5f)), G(pos,2f)));
                 plants.AppendFrom(sphere,0,new Transform3D(Basis.Identity.Scaled(new Vector3(size.X*2,size.X*1.6f,size.X*2)), G(pos,4f+size.X*.6f)));
-                haveOnco=true; break;
+                haveTrees=true; break;
             }
             case 2: {
                 var th=12f+size.X;
@@ -228,13 +228,13 @@ public static class ParkBuilder3D {
                     // fronds droop away from the trunk top.
                     plants.AppendFrom(beam,0,new Transform3D(ab, G(pos,th)) * new Transform3D(new Basis(Vector3.Right,.45f).Scaled(new Vector3(.5f,.05f,size.X*1.25f)), new Vector3(0,-.35f*size.X*.5f,-size.X*.55f)));
                 }
-                haveOnco=true; break;
+                haveTrees=true; break;
             }
             case 3: {
                 var piv=new TowerPivot{ piv=new Transform3D(basis, G(pos,0f)) };
                 // leg splays with lean
-                foreach(var leftr in new[]{-1f,1f}) foreach(var ustop in new[]{-1f,1f})
-                    Strut(new Vector3(leftr*1.6f,0,ustop*1.6f), new Vector3(leftr*.7f,30,ustop*.7f), .09f, ref parts, ref piv);
+                foreach(var sx in new[]{-1f,1f}) foreach(var sz in new[]{-1f,1f})
+                    Strut(new Vector3(sx*1.6f,0,sz*1.6f), new Vector3(sx*.7f,30,sz*.7f), .09f, ref parts, ref piv);
                 // Cross braces every 3 units up to 30, following the legs as they taper from 1.6
                 // to 0.7.
                 for(var ys=0f;ys<29.9f;ys+=3f){
@@ -254,7 +254,7 @@ public static class ParkBuilder3D {
         }
         foreach(var (ci,st) in cityFaces){st.GenerateNormals();root.AddChild(new MeshInstance3D{Mesh=st.Commit(),MaterialOverride=mats.Of(towerP[ci],.85f),Name="City"+ci});}
         foreach(var (key,cr) in cityRoofs){cr.st.GenerateNormals();root.AddChild(new MeshInstance3D{Mesh=cr.st.Commit(),MaterialOverride=mats.Of(cr.col,.85f),Name="CityRoofs"});}
-        if(haveOnco){plants.GenerateNormals();trunks.GenerateNormals();
+        if(haveTrees){plants.GenerateNormals();trunks.GenerateNormals();
             root.AddChild(new MeshInstance3D{Mesh=plants.Commit(),MaterialOverride=mats.Of(new Color(.2f,.36f,.16f),.95f),Name="Trees"});
             root.AddChild(new MeshInstance3D{Mesh=trunks.Commit(),MaterialOverride=mats.Of(new Color(.45f,.38f,.3f),.85f),Name="Trunks"});
         }
