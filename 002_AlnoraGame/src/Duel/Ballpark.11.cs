@@ -29,7 +29,7 @@ public partial class Ballpark : Control
         var L = pp.L; var s = p.Scale ?? 1f; var k = s * pp.K;
         // d sets the cross-spar 12% of the span above the centre, which makes the upper half of
         // the diamond shorter than the lower.
-        var span = 1.9f * k; var wl = PlaySpeed * k; var d = -0.12f * span;
+        var span = 1.9f * k; var wl = 1.4f * k; var d = -0.12f * span;
         var ca = PCol(p.Col, Color.FromHtml("#C8202A")); var cb = PCol(p.Col2, Color.FromHtml("#F2C230"));
         var top = new Vector2(0, -0.38f * span); var right = new Vector2(wl / 2, d);
         var tail = new Vector2(0, 0.62f * span); var left = new Vector2(-wl / 2, d);
@@ -49,7 +49,7 @@ public partial class Ballpark : Control
         // The tail makes one full sine wave (2π) over 3k of length. The bridle above makes only
         // half a wave.
         for (var i = 0; i < 32; i++) { var v = i / 31f; PLine[i] = tail + new Vector2(-0.35f * k * Mathf.Sin(v * Mathf.Pi * 2), v * 3f * k); }
-        L.DrawPolyline(PLine, cord, Math.Max(1f, DiveLead * k), false);
+        L.DrawPolyline(PLine, cord, Math.Max(1f, 0.05f * k), false);
         // Bows sit at fifths of the tail (o = 0.2 … 1.0) on the same sine curve, so they stay on
         // the drawn line. Colours alternate, starting with cb at i = 1.
         for (var i = 1; i <= 5; i++)
@@ -68,7 +68,7 @@ public partial class Ballpark : Control
         L.DrawLine(top, tail, sp, Math.Max(1f, 0.04f * k), false); L.DrawLine(left, right, sp, Math.Max(1f, 0.04f * k), false);
         // The outline walks top→right→tail→left. Index (i + 1) % 4 closes the loop back to top.
         PQuad[0] = top; PQuad[1] = right; PQuad[2] = tail; PQuad[3] = left;
-        for (var i = 0; i < 4; i++) L.DrawLine(PQuad[i], PQuad[(i + 1) % 4], new Color(0.23f, 0.18f, 0.13f, 0.6f), Math.Max(1f, DiveLead * k), false);
+        for (var i = 0; i < 4; i++) L.DrawLine(PQuad[i], PQuad[(i + 1) % 4], new Color(0.23f, 0.18f, 0.13f, 0.6f), Math.Max(1f, 0.05f * k), false);
     }
     /// <summary>World x/y (y-up) to prop-local: offset from the prop position, rotated by
     /// -Rot and scaled by K.</summary>
@@ -92,7 +92,7 @@ public partial class Ballpark : Control
             L.DrawLine(Vector2.Zero, sh, PropShadow, Math.Max(1f, 0.12f * k), false);
             // Indices 1 and 2 are the fly end. The shadow quad is squashed to half height to
             // suggest lying on the ground.
-            for (var i = 0; i < 4; i++) PQuad[i] = sh + new Vector2(i is 1 or 2 ? pw : HbpConverge * k, i < 2 ? -ph / 2 : ph / 2) * new Vector2(1f, 0.5f);
+            for (var i = 0; i < 4; i++) PQuad[i] = sh + new Vector2(i is 1 or 2 ? pw : 0.1f * k, i < 2 ? -ph / 2 : ph / 2) * new Vector2(1f, 0.5f);
             L.DrawColoredPolygon(PQuad, new Color(PropShadow, 0.2f));
         }
         var hook = new Vector2(0.08f * k, -0.35f * k);
@@ -107,8 +107,8 @@ public partial class Ballpark : Control
         for (var i = 0; i < 6; i++)
         {
             var x0 = i * pw / 6f; var x1 = (i + 1) * pw / 6f;
-            var dy0 = Mathf.Sin((float)((double)x0 / pw * Math.PI * 2 * 0.9)) * HbpConverge * k;
-            var dy1 = Mathf.Sin((float)((double)x1 / pw * Math.PI * 2 * 0.9)) * HbpConverge * k;
+            var dy0 = Mathf.Sin((float)((double)x0 / pw * Math.PI * 2 * 0.9)) * 0.1f * k;
+            var dy1 = Mathf.Sin((float)((double)x1 / pw * Math.PI * 2 * 0.9)) * 0.1f * k;
             // The shade factor stays between 0.88 and 1.0 and darkens the slices where the wave is
             // steepest.
             var shade = 1 - 0.12f * Math.Abs((float)Math.Cos(((double)x0 + x1) / pw * Math.PI * 0.9));
@@ -125,12 +125,12 @@ public partial class Ballpark : Control
         {
             // A red triangle at the hoist with a white star on it, drawn over the stripes.
             var red2 = Color.FromHtml("#C8202A");
-            var halfX = pw * FoulStripHalf;
+            var halfX = pw * 0.42f;
             L.DrawColoredPolygon(Tri(hook + new Vector2(0, -ph / 2), hook + new Vector2(halfX, 0f), hook + new Vector2(0, ph / 2)), red2);
             Star(L, hook + new Vector2(halfX * 0.36f, 0f), ph * 0.17f, new Color(0.97f, 0.96f, 0.93f, 1f));
         }
         // pole base + grey pole up to the flag's top edge
-        L.DrawCircle(Vector2.Zero, HbpConverge * k, Color.FromHtml("#9A9C9E"));
+        L.DrawCircle(Vector2.Zero, 0.1f * k, Color.FromHtml("#9A9C9E"));
         // The pole runs from the ground origin up to the flag's top edge at the hook.
         L.DrawLine(Vector2.Zero, hook + new Vector2(0, -ph / 2), Color.FromHtml("#B8BABC"), Math.Max(1f, 0.07f * k), false);
     }
@@ -145,7 +145,7 @@ public partial class Ballpark : Control
         {
             // Points are 36° apart, starting at -90°, which points up in Godot's y-down space.
             var a = -Mathf.Pi / 2 + i * Mathf.Pi / 5;
-            var rr = i % 2 == 0 ? r : r * FoulStripHalf;
+            var rr = i % 2 == 0 ? r : r * 0.42f;
             pts[i] = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * rr;
         }
         l.DrawColoredPolygon(pts, col);
@@ -203,12 +203,12 @@ public partial class Ballpark : Control
         var bl = pts[0]; var tr = pts[0]; for (var i = 1; i < n; i++) { bl = bl.Min(pts[i]); tr = tr.Max(pts[i]); }
         // The speck count follows the bounding-box area in unscaled units and is capped at 60 to
         // bound the draw calls per patch.
-        var speck = Math.Min(60, (int)((tr.X - bl.X) * (tr.Y - bl.Y) / (k * k * FigScale)));
+        var speck = Math.Min(60, (int)((tr.X - bl.X) * (tr.Y - bl.Y) / (k * k * 1.5f)));
         for (var i = 0; i < speck; i++)
         {
             // Speck positions are hashed from the speck index, so they stay fixed between frames.
-            Vector2 sp = ctr + new Vector2((Hash01(i, 3) - 0.5f) * (tr.X - bl.X) * OpenFromCloseUp, (Hash01(i, 5) - 0.5f) * (tr.Y - bl.Y) * OpenFromCloseUp);
-            L.DrawCircle(sp, (HbpConverge + Hash01(i, 7) * 0.18f) * k, Hash01(i, 9) < 0.5f ? c.Lightened(HbpConverge) : c.Darkened(HbpConverge));
+            Vector2 sp = ctr + new Vector2((Hash01(i, 3) - 0.5f) * (tr.X - bl.X) * 0.7f, (Hash01(i, 5) - 0.5f) * (tr.Y - bl.Y) * 0.7f);
+            L.DrawCircle(sp, (0.1f + Hash01(i, 7) * 0.18f) * k, Hash01(i, 9) < 0.5f ? c.Lightened(0.1f) : c.Darkened(0.1f));
         }
         // N evenly spaced bases (two lighter rings and a white bag), only on generated patches.
         var n2 = Math.Clamp(p.N ?? 0, 0, 6);
@@ -223,8 +223,8 @@ public partial class Ballpark : Control
                 // -3k, -1k, 1k and 3k.
                 var sp = new Vector2(-pw2 / 2 + (i + 0.5f) * pw2 / n2, 0);
                 L.DrawCircle(sp, 1.3f * k, c.Lightened(0.08f));
-                L.DrawCircle(sp, OpenFromCloseUp * k, c.Lightened(0.14f));
-                L.DrawRect(new Rect2(sp - new Vector2(PlayLead, 0.08f) * k, new Vector2(0.6f, 0.16f) * k), new Color(0.95f, 0.94f, 0.9f, 1f));
+                L.DrawCircle(sp, 0.7f * k, c.Lightened(0.14f));
+                L.DrawRect(new Rect2(sp - new Vector2(0.3f, 0.08f) * k, new Vector2(0.6f, 0.16f) * k), new Color(0.95f, 0.94f, 0.9f, 1f));
             }
         }
     }
@@ -245,13 +245,13 @@ public partial class Ballpark : Control
         if (pp.Shadows)
         {
             // Long shadow off the billboard's base.
-            ShadowAdd(RectPts(new Rect2(-pw / 2, -0.15f * k, pw, PlayLead * k)), Vector2.Zero, pp.Sh(ph / k + 1f));
+            ShadowAdd(RectPts(new Rect2(-pw / 2, -0.15f * k, pw, 0.3f * k)), Vector2.Zero, pp.Sh(ph / k + 1f));
             ShadowEnd(L, PropShadow);
         }
         // dark legs on the ground, then the layered panel
         L.DrawRect(new Rect2(-pw * 0.32f, -0.6f * k, 0.25f * k, 0.6f * k), back, true);
-        L.DrawRect(new Rect2(pw * PlayLead, -0.6f * k, 0.25f * k, 0.6f * k), back, true);
-        L.DrawRect(new Rect2(face.Position + new Vector2(0, 0.15f * k), face.Size), back.Darkened(PlayLead), true); // darker offset panel
+        L.DrawRect(new Rect2(pw * 0.3f, -0.6f * k, 0.25f * k, 0.6f * k), back, true);
+        L.DrawRect(new Rect2(face.Position + new Vector2(0, 0.15f * k), face.Size), back.Darkened(0.3f), true); // darker offset panel
         L.DrawRect(face, back, true);
         var mid = face.Grow(-0.18f * k);
         L.DrawRect(mid, faceC, true);
@@ -262,9 +262,9 @@ public partial class Ballpark : Control
             // cannot crowd out the title.
             var r = Math.Min(mid.Size.Y * 0.9f, mid.Size.X * 0.35f);
             Vector2 cen = new Vector2(mid.Position.X + r * 0.6f, mid.GetCenter().Y);
-            L.DrawCircle(cen, r * 0.48f, faceC.Darkened(HbpConverge));
+            L.DrawCircle(cen, r * 0.48f, faceC.Darkened(0.1f));
             L.DrawColoredPolygon(Ellipse(cen + new Vector2(0, r * 0.32f), r * 0.36f, r * 0.18f), ink.Lerp(faceC, 0.15f));
-            L.DrawColoredPolygon(Ellipse(cen + new Vector2(0, -r * DiveFade), r * 0.17f, r * 0.21f), ink.Lerp(faceC, HbpConverge));
+            L.DrawColoredPolygon(Ellipse(cen + new Vector2(0, -r * 0.1f), r * 0.17f, r * 0.21f), ink.Lerp(faceC, 0.1f));
             L.DrawColoredPolygon(Ellipse(cen + new Vector2(0, -r * 0.2f), r * 0.18f, r * 0.09f), ink.Darkened(0.2f));
             // The title area starts just past the portrait, at 1.15·r.
             text = new Rect2(mid.Position.X + r * 1.15f, mid.Position.Y, mid.Size.X - r * 1.2f, mid.Size.Y);
@@ -275,7 +275,7 @@ public partial class Ballpark : Control
             var fs = Math.Max(4, (int)(text.Size.Y * 0.5f));
             var wd = Fonts.DisplayBold.GetStringSize(p.Text, HorizontalAlignment.Left, -1, fs).X;
             // Shrink the font so the title fits within 92% of the text area's width.
-            if (wd > text.Size.X * CtlKeepMax) fs = Math.Max(4, (int)(fs * text.Size.X * CtlKeepMax / wd));
+            if (wd > text.Size.X * 0.92f) fs = Math.Max(4, (int)(fs * text.Size.X * 0.92f / wd));
             // The ink alpha drops by up to 0.2 as wear rises.
             DuelArt.Text(L, Fonts.DisplayBold, fs, p.Text, text.GetCenter(), new Color(ink, 1f - 0.2f * _wear));
         }
@@ -288,7 +288,7 @@ public partial class Ballpark : Control
         var hw = BannerW * k; var hh = 3f * k;
         var rust0 = PCol(p.Col, Color.FromHtml("#7A4A34"));
         // Wear fades the paint toward the worn tone.
-        var rust = rust0.Lerp(PropWorn, PlayLead * _wear);
+        var rust = rust0.Lerp(PropWorn, 0.3f * _wear);
         var iron = PCol(p.Col2, Color.FromHtml("#2A2826"));
         var box = new Rect2(-hw / 2, -hh / 2, hw, hh);
         if (pp.Shadows)
@@ -300,26 +300,26 @@ public partial class Ballpark : Control
         // sgn takes -1 then +1, drawing the trucks and couplers on both ends.
         for (var sgn = -1; sgn <= 1; sgn += 2)
         {
-            L.DrawRect(new Rect2(sgn * hw * 0.36f - 1.1f * k, -hh * 0.4f, 2.2f * k, hh * OpenFromCloseUp), iron);
+            L.DrawRect(new Rect2(sgn * hw * 0.36f - 1.1f * k, -hh * 0.4f, 2.2f * k, hh * 0.7f), iron);
             // Couplers sit just outside the box: the right one starts at hw / 2, and the left one
             // ends at -hw / 2.
             L.DrawRect(new Rect2(sgn > 0 ? hw / 2 : -hw / 2 - 0.6f * k, -0.2f * k, 0.6f * k, 0.4f * k), iron);
         }
         L.DrawRect(box, rust);
         // Flutes stop 0.6k short of the right end, so none touches the edge.
-        for (float sx = -hw / 2 + 1.2f * k; sx < hw / 2 - 0.6f * k; sx += PlaySpeed * k) // corrugation flutes
+        for (float sx = -hw / 2 + 1.2f * k; sx < hw / 2 - 0.6f * k; sx += 1.4f * k) // corrugation flutes
             L.DrawRect(new Rect2(sx, -hh / 2, 0.14f * k, hh), rust.Darkened(0.18f));
         L.DrawRect(new Rect2(-hw / 2, -0.18f * k, hw, 0.36f * k), rust.Lightened(0.18f)); // light centre band
-        L.DrawRect(new Rect2(-hw / 2, hh / 2 - PlayLead * k, hw, PlayLead * k), rust.Darkened(PlayLead));
-        L.DrawRect(box, rust.Darkened(0.4f), false, Math.Max(1f, HbpConverge * k));
-        VehicleText(L, p.Text, new Rect2(-hw * PlayLead, -hh * 0.21f, hw * 0.6f, hh * 0.42f), PCol(p.TextCol, new Color(0.97f, 0.96f, 0.93f, 1f)));
+        L.DrawRect(new Rect2(-hw / 2, hh / 2 - 0.3f * k, hw, 0.3f * k), rust.Darkened(0.3f));
+        L.DrawRect(box, rust.Darkened(0.4f), false, Math.Max(1f, 0.1f * k));
+        VehicleText(L, p.Text, new Rect2(-hw * 0.3f, -hh * 0.21f, hw * 0.6f, hh * 0.42f), PCol(p.TextCol, new Color(0.97f, 0.96f, 0.93f, 1f)));
     }
 
     /// <summary>Bus prop: an ochre body with a cream panel, windows, doorway and headlights.</summary>
     private void PropBus(in PropPen pp, ParkData.Prop p)
     {
         var L = pp.L; var s = p.Scale ?? 1f; var k = s * pp.K;
-        var pw = PlayPadAbove * k; var ph = FlyPadX * k;
+        var pw = 4.5f * k; var ph = 2.5f * k;
         var ochre0 = PCol(p.Col, Color.FromHtml("#D9A030"));
         var paint = ochre0.Lerp(PropWorn, 0.25f * _wear);
         var cream = PCol(p.Col2, Color.FromHtml("#ECE8DC")).Lerp(PropWorn, 0.2f * _wear);
@@ -335,13 +335,13 @@ public partial class Ballpark : Control
         L.DrawRect(new Rect2(pw / 2 - 0.5f * k, -ph * 0.44f, 0.45f * k, ph * 0.88f), windscreen);
         L.DrawRect(new Rect2(-pw / 2 + 0.7f * k, ph / 2 - 0.28f * k, pw - 1.6f * k, 0.2f * k), windscreen); // side window strip
         // cream body panel + window row (3) + doorway
-        var body = new Rect2(-pw / 2 + PlayLead * k, -ph * 0.4f, pw - 1.1f * k, ph * 0.72f);
-        L.DrawColoredPolygon(RoundRect(body, PlayLead * k), cream);
-        for (var i = 0; i < 3; i++) L.DrawRect(new Rect2(-pw * PlayLead + i * pw * 0.27f, -0.35f * k, 0.7f * k, 0.7f * k), cream.Darkened(0.18f));
-        L.DrawRect(new Rect2(-pw / 2 + HbpConverge * k, -ph * PlayLead, 0.25f * k, ph * 0.6f), Color.FromHtml("#3A3A3A")); // doorway
+        var body = new Rect2(-pw / 2 + 0.3f * k, -ph * 0.4f, pw - 1.1f * k, ph * 0.72f);
+        L.DrawColoredPolygon(RoundRect(body, 0.3f * k), cream);
+        for (var i = 0; i < 3; i++) L.DrawRect(new Rect2(-pw * 0.3f + i * pw * 0.27f, -0.35f * k, 0.7f * k, 0.7f * k), cream.Darkened(0.18f));
+        L.DrawRect(new Rect2(-pw / 2 + 0.1f * k, -ph * 0.3f, 0.25f * k, ph * 0.6f), Color.FromHtml("#3A3A3A")); // doorway
         // Headlights sit at ±38% of the body height on the front edge.
         for (var sgn = -1; sgn <= 1; sgn += 2) L.DrawCircle(new Vector2(pw / 2 - 0.12f * k, sgn * 0.38f * ph), 0.14f * k, Color.FromHtml("#F4EFD8")); // headlights
-        VehicleText(L, p.Text, new Rect2(body.Position.X + body.Size.X * 0.08f, body.GetCenter().Y - ph * 0.2f, body.Size.X * PlayKeepMax, ph * 0.4f), PCol(p.TextCol, paint.Darkened(0.25f)));
+        VehicleText(L, p.Text, new Rect2(body.Position.X + body.Size.X * 0.08f, body.GetCenter().Y - ph * 0.2f, body.Size.X * 0.75f, ph * 0.4f), PCol(p.TextCol, paint.Darkened(0.25f)));
     }
 
     /// <summary>Tractor prop: tracks, cab, hood, exhaust and lettering.</summary>
@@ -350,7 +350,7 @@ public partial class Ballpark : Control
         var L = pp.L; var k = (p.Scale ?? 1f) * pp.K;
         var red0 = PCol(p.Col, Color.FromHtml("#B8322E"));
         // Wear fades the paint toward the worn tone.
-        var red = red0.Lerp(PropWorn, PlayLead * _wear);
+        var red = red0.Lerp(PropWorn, 0.3f * _wear);
         var dark = Color.FromHtml("#2A2826");
         if (pp.Shadows)
         {
@@ -361,16 +361,16 @@ public partial class Ballpark : Control
         // Both tracks are drawn mirrored about y = 0 by sgn.
         for (var sgn = -1; sgn <= 1; sgn += 2)
         {
-            L.DrawRect(new Rect2(-1.9f * k, sgn * 0.82f * k - 0.32f * k, PlaySpeed * k, 0.64f * k), dark); // track
-            for (var i = 0; i < 5; i++) L.DrawRect(new Rect2(B1BoxY0 * k + i * 0.28f * k, sgn * 0.82f * k - 0.32f * k, 0.08f * k, 0.64f * k), dark.Lightened(0.12f)); // track ribs
+            L.DrawRect(new Rect2(-1.9f * k, sgn * 0.82f * k - 0.32f * k, 1.4f * k, 0.64f * k), dark); // track
+            for (var i = 0; i < 5; i++) L.DrawRect(new Rect2(-1.75f * k + i * 0.28f * k, sgn * 0.82f * k - 0.32f * k, 0.08f * k, 0.64f * k), dark.Lightened(0.12f)); // track ribs
             L.DrawRect(new Rect2(1.1f * k, sgn * 0.62f * k - 0.16f * k, 0.7f * k, 0.32f * k), dark); // side gusset
         }
         // The cab is drawn before the hood, so the hood overlaps it where they meet.
         L.DrawColoredPolygon(RoundRect(new Rect2(-0.4f * k, -0.38f * k, 2.3f * k, 0.76f * k), 0.2f * k), red); // cab
-        L.DrawColoredPolygon(RoundRect(new Rect2(-1.6f * k, -0.75f * k, 1.3f * k, FigScale * k), 0.2f * k), red.Darkened(0.12f)); // hood
-        L.DrawColoredPolygon(Ellipse(new Vector2(-1f * k, 0), 0.35f * k, PlayLead * k), Color.FromHtml("#2E2C2A")); // exhaust stack
+        L.DrawColoredPolygon(RoundRect(new Rect2(-1.6f * k, -0.75f * k, 1.3f * k, 1.5f * k), 0.2f * k), red.Darkened(0.12f)); // hood
+        L.DrawColoredPolygon(Ellipse(new Vector2(-1f * k, 0), 0.35f * k, 0.3f * k), Color.FromHtml("#2E2C2A")); // exhaust stack
         L.DrawCircle(new Vector2(0.5f * k, -0.22f * k), 0.09f * k, Color.FromHtml("#3A3836")); // beacon
-        L.DrawRect(new Rect2(HbpConverge * k, -0.38f * k, 1.6f * k, 0.08f * k), new Color(1, 1, 1, 0.2f)); // cab ridge stripe
+        L.DrawRect(new Rect2(0.1f * k, -0.38f * k, 1.6f * k, 0.08f * k), new Color(1, 1, 1, 0.2f)); // cab ridge stripe
         VehicleText(L, p.Text, new Rect2(-0.3f * k, -0.24f * k, 2.1f * k, 0.48f * k), PCol(p.TextCol, new Color(0.97f, 0.96f, 0.93f, 1f)));
     }
 }
