@@ -26,9 +26,9 @@ public partial class Ballpark : Control
         float now = Now;
         if (_active && _fp != null)
         {
-            // adt is the real frame step, clamped to [0, HbpConverge] so a stall or a backwards
+            // adt is the real frame step, clamped to [0, 0.1] so a stall or a backwards
             // clock never makes the camera, inset or landing mark jump.
-            float dt = now - _t0, adt = Math.Clamp(now - _lastNow, 0f, HbpConverge);
+            float dt = now - _t0, adt = Math.Clamp(now - _lastNow, 0f, 0.1f);
             _lastNow = now;
             double want = dt * PlaySpeed;
             // Remoto: el sim no se avanza aquí.
@@ -141,7 +141,7 @@ public partial class Ballpark : Control
         // camera centre _camC lands at the middle of the panel.
         _world.Position = Size / 2f - new Vector2((_camC.X - -200f) * zoom, (200f - _camC.Y) * zoom);
         // Capa cercana: fade por el zoom.
-        float nearA = _nearOn ? ParkGeometry.SmoothStep(PlayLeadMax, BallGrowM, zoom) : 0f;
+        float nearA = _nearOn ? ParkGeometry.SmoothStep(14f, BallGrowM, zoom) : 0f;
         bool nearOn = nearA > 0.001f;
         // Visibility is toggled only on a change, so redraws are queued once when the layer turns
         // on, not every frame.
@@ -199,7 +199,7 @@ public partial class Ballpark : Control
                 // Both foul poles stand at ±45°, just outside the fence (1.015 of its radius).
                 Vector2 p = g.FencePt(i == 0 ? -45f : 45f, 1.015f);
                 Vector2 b = B(p.X, p.Y);
-                if (sun != Vector2.Zero) l.DrawLine(b, b + sun * 2.4f, new Color(0f, 0f, 0f, PlayLead), 0.45f * k);
+                if (sun != Vector2.Zero) l.DrawLine(b, b + sun * 2.4f, new Color(0f, 0f, 0f, 0.3f), 0.45f * k);
                 l.DrawCircle(b, 0.55f * k, st.PoleCol);
             }
         }
@@ -304,8 +304,8 @@ public partial class Ballpark : Control
             float s = 0.45f * k;
             Vector2[] pts = [c + new Vector2(0, -s * 1.41f), c + new Vector2(s * 1.41f, 0),
                              c + new Vector2(0, s * 1.41f), c + new Vector2(-s * 1.41f, 0)];
-            // Each base gets a shadow copy offset by PlayLead metres, drawn before the bag itself.
-            l.DrawColoredPolygon([.. pts.Select(v => v + new Vector2(PlayLead, PlayLead) * k)], new Color(FigPainter.Ink, PlayLead));
+            // Each base gets a shadow copy offset by 0.3 m, drawn before the bag itself.
+            l.DrawColoredPolygon([.. pts.Select(v => v + new Vector2(0.3f, 0.3f) * k)], new Color(FigPainter.Ink, 0.3f));
             l.DrawColoredPolygon(pts, bag);
         }
         if (HomeLens.Redraw) PaintHome(l);
@@ -325,7 +325,7 @@ public partial class Ballpark : Control
         // the resolution changes.
         string ver = st.Abbr + "@" + k;
         if (_glyphsFor != ver) { LayoutSlogans(g, st, k); _glyphsFor = ver; }
-        float haze = 1f - PlayLead * _wear;
+        float haze = 1f - 0.3f * _wear;
         foreach (var bd in _bands)
             l.DrawColoredPolygon(bd.Poly, bd.Col);
         foreach (var sl in _slogArts)
@@ -370,13 +370,13 @@ public partial class Ballpark : Control
                     {
                         var ring = new List<Vector2>();
                         for (int i = 0; i <= 24; i++)
-                        { var p2 = StandsAt(from + span * i / 24, rad - half * ReplayHomeK); ring.Add(B(p2.X, p2.Y)); }
+                        { var p2 = StandsAt(from + span * i / 24, rad - half * 0.6f); ring.Add(B(p2.X, p2.Y)); }
                         for (int i = 24; i >= 0; i--)
-                        { var p2 = StandsAt(from + span * i / 24, rad + half * ReplayHomeK); ring.Add(B(p2.X, p2.Y)); }
+                        { var p2 = StandsAt(from + span * i / 24, rad + half * 0.6f); ring.Add(B(p2.X, p2.Y)); }
                         _bands.Add(new Band(ring.ToArray(), b));
                     }
-                    // The text must fit within CtlKeepMax of the arc length.
-                    LayoutArc(sl.Text, f, half, k, rad * Mathf.DegToRad(span) * CtlKeepMax, dist =>
+                    // The text must fit within 92% of the arc length.
+                    LayoutArc(sl.Text, f, half, k, rad * Mathf.DegToRad(span) * 0.92f, dist =>
                     {
                         float c = mid + sgn * Mathf.RadToDeg(dist / rad);
                         var p = StandsAt(c, rad);
@@ -408,11 +408,11 @@ public partial class Ballpark : Control
                     // Fuera de la valla, un clavo en cada extremo de la banda.
                     if (!wall)
                     {
-                        // One nail at each end, set FigScale degrees inside the band.
-                        foreach (float clav in (ReadOnlySpan<float>)[sl.From + FigScale, sl.To - FigScale])
+                        // One nail at each end, set 1.5 degrees inside the band.
+                        foreach (float clav in (ReadOnlySpan<float>)[sl.From + 1.5f, sl.To - 1.5f])
                         {
                             Vector2 pt = g.FencePt(clav, 1f).Normalized() * (g.FenceR(clav) + extra + 2.4f);
-                            _bands.Add(new Band(Circle(B(pt.X, pt.Y), 0.35f * k), new Color(0.25f, PlayLead, 0.38f)));
+                            _bands.Add(new Band(Circle(B(pt.X, pt.Y), 0.35f * k), new Color(0.25f, 0.3f, 0.38f)));
                         }
                     }
                 }
@@ -450,12 +450,12 @@ public partial class Ballpark : Control
         float span = Mathf.PosMod(phiA - phiB, 360f);
         float phiC = phiB + span / 2;
         // The ray index is rounded to the nearest sample and wrapped back into range.
-        int c = (int)Mathf.Round(Mathf.PosMod(phiC, 360f) / FigScale) % g.RayB.Length;
+        int c = (int)Mathf.Round(Mathf.PosMod(phiC, 360f) / 1.5f) % g.RayB.Length;
         float d = g.RayD[c];
         // Depth under 6 m counts as no surface.
         if (d < 6) return null;
-        float rad = g.RayB[c] + FlyPadX + d * FoulStripHalf;
-        float half = Math.Min(3.2f, d * PlayLead);
+        float rad = g.RayB[c] + 2.5f + d * 0.42f;
+        float half = Math.Min(3.2f, d * 0.3f);
         float sgn = Mathf.Sin(Mathf.DegToRad(phiC)) < 0 ? 1 : -1;
         return (phiB, span, phiC, rad, half, sgn);
     }
@@ -546,7 +546,7 @@ public partial class Ballpark : Control
             l.DrawSetTransform(_spdC[i], _spdRot[i]);
             float cy = foot.GetCenter().Y;
             int fs = (int)_spdFs[i];
-            DuelArt.Text(l, Fonts.Display, (int)(fs * FigScale), _mph, new Vector2(foot.Position.X + foot.Size.X * 0.44f, cy), _spdNum[i], 1f);
+            DuelArt.Text(l, Fonts.Display, (int)(fs * 1.5f), _mph, new Vector2(foot.Position.X + foot.Size.X * 0.44f, cy), _spdNum[i], 1f);
             DuelArt.Text(l, Fonts.MonoSemi, fs, "MPH", new Vector2(foot.Position.X + foot.Size.X * 0.535f, cy), _spdDim[i], 1f);
         }
         l.DrawSetTransform(Vector2.Zero);
@@ -565,10 +565,10 @@ public partial class Ballpark : Control
     {
         if (tex == null) return;
         float ar = (float)tex.GetWidth() / tex.GetHeight();
-        float h0 = box.Size.Y * CtlKeepMax;
-        // The art fits inside CtlKeepMax of the box and keeps its aspect ratio, limited by
+        float h0 = box.Size.Y * 0.92f;
+        // The art fits inside 92% of the box and keeps its aspect ratio, limited by
         // whichever side hits first.
-        float w0 = h0 * ar; if (w0 > box.Size.X * CtlKeepMax) { w0 = box.Size.X * CtlKeepMax; h0 = w0 / ar; }
+        float w0 = h0 * ar; if (w0 > box.Size.X * 0.92f) { w0 = box.Size.X * 0.92f; h0 = w0 / ar; }
         l.DrawTextureRect(tex, new Rect2(box.GetCenter() - new Vector2(w0, h0) / 2, new Vector2(w0, h0)), false,
                              new Color(1, 1, 1, 1 - 0.15f * _wear));
     }
