@@ -26,9 +26,9 @@ public partial class Ballpark : Control
         float now = Now;
         if (_active && _fp != null)
         {
-            // adt is the real frame step, clamped to [0, 0.1] so a stall or a backwards
+            // adt is the real frame step, clamped to [0, HbpConverge] so a stall or a backwards
             // clock never makes the camera, inset or landing mark jump.
-            float dt = now - _t0, adt = Math.Clamp(now - _lastNow, 0f, 0.1f);
+            float dt = now - _t0, adt = Math.Clamp(now - _lastNow, 0f, HbpConverge);
             _lastNow = now;
             double want = dt * PlaySpeed;
             // Remoto: el sim no se avanza aquí.
