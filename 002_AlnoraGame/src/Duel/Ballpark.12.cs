@@ -16,7 +16,7 @@ public partial class Ballpark
             ShadowAdd(Ellipse(Vector2.Zero, 0.34f * u, 0.16f * u),
                 pp.Sh(2.2f * lift), pp.Sh(2.75f * lift));
             ShadowAdd(Ellipse(Vector2.Zero, 0.13f * u, 0.13f * u),
-                pp.Sh(2.6f * lift), pp.Sh(PlayZoomMaxK * lift));
+                pp.Sh(2.6f * lift), pp.Sh(3.5f * lift));
             // Shadow pieces accumulate until ShadowEnd flushes them in one colour, so all
             // ShadowAdd calls must come before it and before the prop body is drawn over them.
             ShadowEnd(L, PropShadow);
@@ -28,20 +28,20 @@ public partial class Ballpark
         L.DrawRect(new Rect2(plinth.Position + new Vector2(0, 0.07f * u), plinth.Size),
             stone.Darkened(0.32f), true);
         L.DrawRect(plinth, stone, true);
-        L.DrawRect(plinth.Grow(-0.06f * u), stone.Lightened(HbpConverge), true);
+        L.DrawRect(plinth.Grow(-0.06f * u), stone.Lightened(0.1f), true);
 
         // The contact shadow is offset 0.12u along the cast direction, so its placement depends
         // only on the light direction and not on lift.
         if (pp.Shadows)
-            L.DrawColoredPolygon(Ellipse(pp.Sh(PlayLead * lift).Normalized() * 0.12f * u,
+            L.DrawColoredPolygon(Ellipse(pp.Sh(0.3f * lift).Normalized() * 0.12f * u,
                 0.36f * u, 0.17f * u), new Color(PropShadow, 0.20f));
 
-        L.DrawColoredPolygon(Ellipse(new Vector2(0, DiveLead * u), 0.33f * u, 0.15f * u), br);
+        L.DrawColoredPolygon(Ellipse(new Vector2(0, 0.05f * u), 0.33f * u, 0.15f * u), br);
         L.DrawColoredPolygon(Ellipse(new Vector2(-0.08f * u, -0.01f * u),
-            0.16f * u, ContactMarkDur * u), new Color(hi, 0.6f));
+            0.16f * u, 0.15f * u), new Color(hi, 0.6f));
         L.DrawCircle(new Vector2(0, 0.02f * u), 0.125f * u, lo);
         L.DrawCircle(Vector2.Zero, 0.12f * u, br);
-        L.DrawCircle(new Vector2(-0.035f * u, -0.035f * u), DiveFade * u, hi);
+        L.DrawCircle(new Vector2(-0.035f * u, -0.035f * u), 0.1f * u, hi);
     }
 
     private void PropElephant(in PropPen pp, ParkData.Prop p, float sc, Color stone)
@@ -99,8 +99,8 @@ public partial class Ballpark
             new Color(hi, 0.7f));
         for (int side = -1; side <= 1; side += 2)
             L.DrawColoredPolygon(Ellipse(new Vector2(1.12f * u, side * 0.52f * u),
-                0.30f * u, FoulStripHalf * u), body.Darkened(0.10f));
-        L.DrawCircle(new Vector2(1.45f * u, 0f), DefaultFlight * u, body.Lightened(0.04f));
+                0.30f * u, 0.42f * u), body.Darkened(0.10f));
+        L.DrawCircle(new Vector2(1.45f * u, 0f), 0.45f * u, body.Lightened(0.04f));
         // The tusks go before the trunk line so the trunk overlaps their roots.
         for (int side = -1; side <= 1; side += 2)
             L.DrawLine(new Vector2(1.78f * u, side * 0.15f * u),

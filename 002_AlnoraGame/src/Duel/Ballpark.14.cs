@@ -255,7 +255,7 @@ public partial class Ballpark : Control
             bool popping = _popAt >= 0f && Now - _popAt < 0.23f;
             // A redraw happens only when the centre, radius or alpha changed, or during a pop, so
             // a still ring costs no draw calls.
-            if (c.DistanceSquaredTo(_key) > 0.04f || Math.Abs(r - _keyR) > ContactMarkDur || alpha != _keyA || popping)
+            if (c.DistanceSquaredTo(_key) > 0.04f || Math.Abs(r - _keyR) > 0.15f || alpha != _keyA || popping)
             {
                 _key = c;
                 _keyR = r;
@@ -284,8 +284,8 @@ public partial class Ballpark : Control
             var ink = new Color(Ink, Ink.A * alpha);
             var col = new Color(_col, _col.A * alpha);
             DrawPolyline(Arc, ink, 0.34f, true);
-            DrawPolyline(Flick, ink, PlayLead, true);
-            DrawPolyline(Arc, col, SwingToContact, true);
+            DrawPolyline(Flick, ink, 0.3f, true);
+            DrawPolyline(Arc, col, 0.2f, true);
             DrawPolyline(Flick, col, 0.16f, true);
             // The transform is restored so later drawing on this canvas is unscaled.
             DrawSetTransform(Vector2.Zero, 0f, Vector2.One);

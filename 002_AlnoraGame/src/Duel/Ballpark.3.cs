@@ -47,9 +47,9 @@ public partial class Ballpark {
     /// Angle + extra backing distance → world position behind the stand.
     public static Vector2 BoardPos(ParkGeometry g, float th, float extraBack) {
         float d = g.StandDepthAtTh(th);
-        // Shallow stands (depth 1 or less) get a fixed 15 back; angles beyond PlayLeadMax push
+        // Shallow stands (depth 1 or less) get a fixed 15 back; angles beyond 14° push
         // further out by 0.45 per unit of excess.
-        float back = (d > 1f ? d + 10f : 15f) + Mathf.Max(0f, Mathf.Abs(th) - PlayLeadMax) * 0.45f
+        float back = (d > 1f ? d + 10f : 15f) + Mathf.Max(0f, Mathf.Abs(th) - 14f) * 0.45f
                    + extraBack;
         var ang = g.FencePt(th, 1);
         return ang + ang.Normalized() * back;
@@ -74,7 +74,7 @@ public partial class Ballpark {
         if (eb.Lattice) { // lattice uprights as a symmetric pair
             for (int side = 0; side < 2; side++)
             {
-                float px = side == 0 ? -w * PlayLead : w * PlayLead;
+                float px = side == 0 ? -w * 0.3f : w * 0.3f;
                 var pr = new Rect2(px - w * 0.07f, h / 2, w * 0.14f, h * 0.5f);
                 l.DrawRect(pr, frame, false, Mathf.Max(1f, 0.2f * k));
                 // Diagonal strokes every 0.9*k; each ends one step lower than it starts.
@@ -83,7 +83,7 @@ public partial class Ballpark {
                         frame, Mathf.Max(1f, 0.12f * k));
             }
         }
-        l.DrawRect(new Rect2(rect.Position + new Vector2(0, PlayLead * k), rect.Size), frame.Darkened(.45f)); // play-lead base
+        l.DrawRect(new Rect2(rect.Position + new Vector2(0, 0.3f * k), rect.Size), frame.Darkened(.45f)); // base
         l.DrawRect(rect, frame);
         var card = rect.Grow(-0.6f * k);
         l.DrawRect(card, Color.FromHtml(eb.Face));

@@ -55,7 +55,7 @@ public partial class Ballpark : Control
     {
         Vector2 cs = CrestSize(w, h, k);
         float rw = cs.X, rh = cs.Y;
-        float groundY = -h / 2 + PlayLead * k;
+        float groundY = -h / 2 + 0.3f * k;
         for (int i = 0; i < PLine.Length; i++)
         {
             // The angles run from π to 2π, so the points trace the upper half of an ellipse from
@@ -69,16 +69,16 @@ public partial class Ballpark : Control
         if (sun != Vector2.Zero) // sombra desplazada hacia el sol
         {
             l.DrawSetTransform(c + sun * 1.5f, rot, Vector2.One);
-            l.DrawColoredPolygon(PLine, new Color(0, 0, 0, HbpBounce));
+            l.DrawColoredPolygon(PLine, new Color(0, 0, 0, 0.35f));
             l.DrawSetTransform(c, rot, Vector2.One);
         }
         l.DrawColoredPolygon(PLine, frame);
-        l.DrawPolyline(PLine, frame.Darkened(PlayLead), Math.Max(1, 0.15f * k), false);
+        l.DrawPolyline(PLine, frame.Darkened(0.3f), Math.Max(1, 0.15f * k), false);
         float lh = rh * 0.78f, lw = lh * tex.GetWidth() / tex.GetHeight();
         // A wide logo is capped at 70% of the arch width and its height is reduced to keep the
         // aspect ratio.
         if (lw > rw * 0.7f) { lw = rw * 0.7f; lh = lw * tex.GetHeight() / tex.GetWidth(); }
-        l.DrawTextureRect(tex, new Rect2(-lw / 2, groundY - rh * HbpConverge - lh, lw, lh), false,
+        l.DrawTextureRect(tex, new Rect2(-lw / 2, groundY - rh * 0.1f - lh, lw, lh), false,
             new Color(1, 1, 1, 1f - 0.15f * _wear));
     }
 
@@ -95,7 +95,7 @@ public partial class Ballpark : Control
     void Flagpoles(Layer l, int n, float w, float topY, float hgt, float k, float a, float b)
     {
         Color gold = new Color(0.85f, 0.85f, 0.87f).Lerp(Color.FromHtml("#8C8A80"), 0.25f * _wear);
-        float rw = Math.Max(1f, HbpBounce * k);
+        float rw = Math.Max(1f, 0.35f * k);
         for (int i = 0; i < n; i++)
         {
             // A single pole stands at b. Otherwise the poles are spread evenly, so a=0.1, b=0.9
@@ -143,8 +143,8 @@ public partial class Ballpark : Control
         // Appending the first point closes the outline, which DrawPolyline does not do by itself.
         l.DrawPolyline(body.Append(body[0]).ToArray(), d, Math.Max(1f, 0.15f * k), false);
         foreach (float x in new float[] { -0.25f, -0.05f, 0.18f, 0.32f })   // escamas
-            l.DrawRect(new Rect2(o + new Vector2(x, -0.012f) * s, new Vector2(0.035f, DiveLead) * s), d);
-        for (float x = -0.36f; x < PlayLead; x += ContactMarkDur) // crestas del lomo
+            l.DrawRect(new Rect2(o + new Vector2(x, -0.012f) * s, new Vector2(0.035f, 0.05f) * s), d);
+        for (float x = -0.36f; x < 0.3f; x += 0.15f) // crestas del lomo
             l.DrawColoredPolygon(P(o, s, x, -0.08f - (x > -0.10f && x < 0.12f ? 0.02f : 0), x + 0.02f, -0.12f, x + 0.04f, -0.08f), d);
         l.DrawCircle(o + new Vector2(0.36f, -0.075f) * s, 0.012f * s, Colors.Black); // ojo
     }
@@ -161,7 +161,7 @@ public partial class Ballpark : Control
         l.DrawColoredPolygon(body, org);
         l.DrawPolyline(body.Append(body[0]).ToArray(), org.Darkened(0.45f), Math.Max(1f, 0.12f * k), false);
         foreach (float x in new float[] { -0.34f, -0.24f, -0.14f, -0.04f, 0.06f, 0.15f }) // rayas
-            l.DrawColoredPolygon(P(o, s, x - 0.02f, -0.17f - (x > -0.10f ? 0.01f : 0), x + DiveLead, -0.17f, x + 0.01f, -0.08f), blk);
+            l.DrawColoredPolygon(P(o, s, x - 0.02f, -0.17f - (x > -0.10f ? 0.01f : 0), x + 0.05f, -0.17f, x + 0.01f, -0.08f), blk);
         l.DrawColoredPolygon(P(o, s, 0.33f, -0.33f, 0.36f, -0.32f, 0.35f, -0.27f), blk);
         l.DrawColoredPolygon(P(o, s, 0.40f, -0.33f, 0.42f, -0.31f, 0.40f, -0.28f), blk);
         // Cola de gancho.
@@ -376,7 +376,7 @@ public partial class Ballpark : Control
                 };
             // The note appears only when slot 0 of R holds a batter.
             if (tren != null && play.R[0] is { } b) // el bateador
-                AddTag(W(b.Pos) + new Vector2(0, PlayPadAbove), tren, DuelArt.Red, DuelArt.Cream, 20, t + 0.15f);
+                AddTag(W(b.Pos) + new Vector2(0, 4.5f), tren, DuelArt.Red, DuelArt.Cream, 20, t + 0.15f);
         }
     }
 
@@ -403,7 +403,7 @@ public partial class Ballpark : Control
             float al = 0.6f * (1 - f) * (1 - f);
             // Anillo que se abre y apaga en el punto del bote.
             Vector2 c = ToS(at);
-            float rr = Math.Max(FlyPadX, 0.45f * _camZ) * (1 + f * 0.7f);
+            float rr = Math.Max(2.5f, 0.45f * _camZ) * (1 + f * 0.7f);
             l.DrawArc(c, rr, 0, Mathf.Tau, 18, new Color(FigPainter.Ink, al), 1.6f, true);
             l.DrawCircle(c, Math.Max(1f, 0.12f * _camZ), new Color(FigPainter.Ink, al));
         }

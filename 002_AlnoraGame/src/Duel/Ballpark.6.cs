@@ -223,7 +223,7 @@ public partial class Ballpark
             return;       // already set or winding up: ready never clobbers the
                           // wind-up a resync already restored on this very frame
         _pRun = FigClipRun.Make(c, now, 0f, 1f, PlayLead, float.MaxValue,
-            clipEnd: c.ReadyT >= 0f ? c.ReadyT : c.Duration * CtlKeepTopMax);
+            clipEnd: c.ReadyT >= 0f ? c.ReadyT : c.Duration * 0.76f);
         HoldOpen(now);
         Wake();
     }
@@ -526,8 +526,8 @@ public partial class Ballpark
     {
         var o = _oA[0];
         if (!o.BatBaked) return null;
-        // Blends knob to tip by OpenFromCloseUp to get the contact point along the bat.
-        return o.WorldOf(o.BatK.Lerp(o.BatT, OpenFromCloseUp), _cam.S);
+        // Blends knob to tip by 0.7 to get the contact point along the bat.
+        return o.WorldOf(o.BatK.Lerp(o.BatT, 0.7f), _cam.S);
     }
 
     /// <summary>Starts the pitch-animation timeline at now, unless one is
@@ -576,7 +576,7 @@ public partial class Ballpark
     /// <summary>When the pitch animation settles: the committed relax time
     /// with clips, else a fixed time after the swing or the release.</summary>
     private float PitchRelax => Anim == null
-        ? (_swingT0 >= 0f ? _swingT0 : _pitchT0 + _pitchRel + PlaySpeed) + 0.7f   // no clips
+        ? (_swingT0 >= 0f ? _swingT0 : _pitchT0 + _pitchRel + 1.4f) + 0.7f   // no clips
         : _relaxAt;
 
     private bool PitchAnimating(float now) =>
@@ -611,9 +611,9 @@ public partial class Ballpark
             var d = now - _swingT0;
             if (_swung)
             {
-                // The swing phase rises from PlayLead toward 2 × PlayLead over HbpConverge, then
+                // The swing phase rises from 0.3 toward 0.6 over HbpConverge, then
                 // runs 0.6 to 1 over 0.25 s.
-                var k = d < HbpConverge ? PlayLead + PlayLead * d / HbpConverge
+                var k = d < HbpConverge ? 0.3f + 0.3f * d / HbpConverge
                     : 0.6f + 0.4f * Mathf.Min(1f, (d - HbpConverge) / 0.25f);
                 if (d < 0.65f)
                 {
@@ -628,12 +628,12 @@ public partial class Ballpark
             // A taken pitch eases from the load back to the stance over 0.4 s, starting 0.35 s
             // after the take.
             var s = FigPose.Ease((d - 0.35f) / 0.4f);
-            bat.SwingK = PlayLead * (1f - s);
+            bat.SwingK = 0.3f * (1f - s);
             return FigPose.Mix(FigPose.Load, FigPose.Stance, s);
         }
         if (_pitchT0 >= 0f)
         {
-            var k = PlayLead * FigPose.Ease((now - _pitchT0) / Mathf.Max(0.2f, _pitchRel + 0.15f));
+            var k = 0.3f * FigPose.Ease((now - _pitchT0) / Mathf.Max(0.2f, _pitchRel + 0.15f));
             bat.SwingK = k;
             return FigPose.Swing(k);
         }
@@ -789,7 +789,7 @@ public partial class Ballpark
             c.Sample(MeetT(c), sw, false, out _);
             var knob = sw[18]; var tip = DroppedTip(knob, sw[19], BarrelDrop);
             tip = knob + (tip - knob) * 1.15f; // longer wood
-            var w = knob.Lerp(tip, OpenFromCloseUp) * (Anim!.MetresPerUnit * FigScale);
+            var w = knob.Lerp(tip, 0.7f) * (Anim!.MetresPerUnit * FigScale);
             // The 0.432 offset and the 0.9 depth weight place the box relative to the ground
             // plane.
             var box = new Vector2(-w.X, 0.432f - w.Y - w.Z * 0.9f);

@@ -68,8 +68,8 @@ public partial class Ballpark : Control
         float depth = Mathf.Clamp((Mathf.Abs(_hbpEndX) - (float)(0.2604 + ArcadeDuel.HbpInside)) / 0.35f, 0, 1);
         float fwd = _batL ? -1 : 1;
         // Angle starts straight up the screen (-π/2) and leans toward the batter's facing side by
-        // 35° minus InsSafeTop times depth.
-        float ang = -Mathf.Pi / 2 + fwd * (35 - InsSafeTop * depth) * Mathf.Pi / 180;
+        // 35° minus 24° times depth.
+        float ang = -Mathf.Pi / 2 + fwd * (35 - 24f * depth) * Mathf.Pi / 180;
         Vector2 dir = new(MathF.Cos(ang), MathF.Sin(ang));
         Vector2 catMound = CatcherSpot;
         FigAnimClip ret = Anim.CatcherRetrieve;
@@ -84,16 +84,16 @@ public partial class Ballpark : Control
         float c = bear.Dot(dir), disc = c * c - (bear.LengthSquared() - ballR * ballR);
         // With a positive discriminant the far root is used so the ball rests where the catcher's
         // reach lands; otherwise it rolls 3 units, and either way the distance stays between
-        // FigScale and 7.
-        float S = Mathf.Clamp(disc > 0 ? -c + Mathf.Sqrt(disc) : 3, FigScale, 7);
+        // 1.5 and 7.
+        float S = Mathf.Clamp(disc > 0 ? -c + Mathf.Sqrt(disc) : 3, 1.5f, 7);
         _hbpRest = ball + dir * S;
         Vector2 ro = _hbpRest - catMound;
         // Heading turns the clip's own ball-reach direction onto the rest point, so a mirrored
         // thrower's flipped reach is allowed for.
         _hbpCatHd = MathF.Atan2(ro.Y, ro.X) - MathF.Atan2(rt2.Y, rt2.X);
         // Clip scale stretches the retrieve to reach the rest point, kept between 0.6 and
-        // PlaySpeed.
-        _hbpCatK = Mathf.Clamp(ro.Length() / Mathf.Max(HbpConverge, ballR), 0.6f, PlaySpeed);
+        // 1.4.
+        _hbpCatK = Mathf.Clamp(ro.Length() / Mathf.Max(0.1f, ballR), 0.6f, 1.4f);
         _hbpCRun = ret == null ? default : FigClipRun.Make(ret, _hbpAt + 0.15f, 0, 1, 0.2f, float.MaxValue,
             1, -1, _hbpAt + 0.15f + ret.Duration, true);
         _hbpCatAnch = false; _cRun = default;
@@ -106,7 +106,7 @@ public partial class Ballpark : Control
 
     public bool HbpBallLive => _hbpAt >= 0 && _flinchAt >= 0 && Now < HbpBallEnd;
 
-    private float HbpBallEnd => _hbpCRun.Clip is null ? _hbpAt + 1.3f + FigScale : _hbpCRun.End;
+    private float HbpBallEnd => _hbpCRun.Clip is null ? _hbpAt + 1.3f + 1.5f : _hbpCRun.End;
 
     public Vector3? HbpBallAt(Vector3 flight = default)
     {
@@ -260,7 +260,7 @@ public partial class Ballpark : Control
                 ro.Track(ParkGeometry.BasePos(u) + hy + (u >= v1 ? new(-1.6f, 1.6f) : Vector2.Zero), dt);
                 if (!RunCycle(ro, dt, null, Mound, snap))
                     ro.Pose(FigPose.Loco(FigPose.Stand, ro.Spd, ro.Ph), dt, default, Mound, snap);
-                Req(ro, 1, ro.Kit.Name, hb && u < PlayLead ? LabelAt.Right : LabelAt.Below, offT);
+                Req(ro, 1, ro.Kit.Name, hb && u < 0.3f ? LabelAt.Right : LabelAt.Below, offT);
             }
 
             for (int base2 = 0; base2 < 3; base2++)
@@ -365,7 +365,7 @@ public partial class Ballpark : Control
             _batFrom = new Vector2(from.X, from.Y); _batFromH = from.Z;
             _batSwing = FigClipRun.Make(s, 0, r.ClipT, PlaySpeed);
         }
-        else { _batFrom = Box + new Vector2(_batL ? -0.4f : 0.4f, HbpConverge); _batFromH = 1.1f; }
+        else { _batFrom = Box + new Vector2(_batL ? -0.4f : 0.4f, 0.1f); _batFromH = 1.1f; }
         _pitchT0 = -1; _swingT0 = -1;
         _pRun = default; _pRunNext = default; _bRun = default; _cRun = default;
         _relaxAt = -1; _pitchEnd = -1;

@@ -25,9 +25,9 @@ public partial class Ballpark
             f.Track(W(fp.F[k].P), dt);
             // Settles the offset only while no clip holds the figure; an active clip is anchored
             // and owns its position.
-            if (f.Run.Clip == null || f.Run.Over(t)) f.SettleOff(dt, f.Spd > FigScale ? FlyPadX : 0f);
+            if (f.Run.Clip == null || f.Run.Over(t)) f.SettleOff(dt, f.Spd > 1.5f ? 2.5f : 0f);
             float? hd = null;
-            FigPose fpose = t < FlyPadX ? FigPose.Ready : FigPose.Stand;
+            FigPose fpose = t < 2.5f ? FigPose.Ready : FigPose.Stand;
             if (f.Run.Clip != null && !f.Run.Over(t))
             {
                 float? clipHd = !float.IsNaN(f.Run.Hd) ? f.Run.Hd : null;
@@ -56,8 +56,8 @@ public partial class Ballpark
                 // apply to him.
                 if (fp.Holder != k && RunCycle(f, dt, null, bp, snap)) { Req(f, 1f, f.Kit.Name, LabelAt.Below, defT); continue; }
                 pose = FigPose.Loco(fpose, f.Spd, f.Ph);
-                if (t < 0.2f && slot > 1 && f.Spd < FigScale) pose = FigPose.SplitStep(FigPose.Ready, t / 0.2f);
-                if (fp.Holder == k && f.Spd < FigScale && fp.Ball == BallState.Held) pose = FigPose.Mix(pose, FigPose.Cock, 0.55f);
+                if (t < 0.2f && slot > 1 && f.Spd < 1.5f) pose = FigPose.SplitStep(FigPose.Ready, t / 0.2f);
+                if (fp.Holder == k && f.Spd < 1.5f && fp.Ball == BallState.Held) pose = FigPose.Mix(pose, FigPose.Cock, 0.55f);
             }
             f.Pose(pose, dt, hd, bp, snap);
             Req(f, 1f, f.Kit.Name, LabelAt.Below, defT);
@@ -73,8 +73,8 @@ public partial class Ballpark
             if (r.Out)
             {
                 float since = _outAt[m] >= 0f ? t - _outAt[m] : 0f;
-                if (since > PlaySpeed) continue;
-                // A put-out runner fades to 30% opacity over 0.6 s, and is dropped once PlaySpeed
+                if (since > 1.4f) continue;
+                // A put-out runner fades to 30% opacity over 0.6 s, and is dropped once 1.4
                 // seconds have passed since the out.
                 alpha = 1f - ParkGeometry.SmoothStep(0f, 0.6f, since) * 0.7f;
             }
@@ -83,7 +83,7 @@ public partial class Ballpark
             a.Mirror = m == 0 && _batL && t < 0.35f;
             a.SwingK = 1f;
             a.Track(pos, dt);
-            if (a.Move != FigMove.Slide) a.SettleOff(dt, a.Spd > FigScale ? 3f : OpenFromCloseUp);
+            if (a.Move != FigMove.Slide) a.SettleOff(dt, a.Spd > 1.5f ? 3f : 0.7f);
             if (r.OnBase != _onBase[m])
             {
                 if (r.OnBase == 1 && _onBase[m] == 0) _dust.Puff(W(FieldGeometry.Bases[1]), 5, 0.6f);
@@ -118,7 +118,7 @@ public partial class Ballpark
                     if (a.MoveBase == 0 && ct >= (sc.DropT >= 0f ? sc.DropT + HbpConverge : sc.DiveT >= 0f ? sc.DiveT + PlayLead : sc.BagT - PlayLead))
                     { a.MoveBase = 1; _dust.Puff(a.Pos, 18, 1.6f, a.MoveHd); }
                     // Leaves the slide early once the runner is moving again after the bag.
-                    if (a.Run.Over(t) || (ct > sc.BagT + 0.35f && a.Spd > FlyPadX))
+                    if (a.Run.Over(t) || (ct > sc.BagT + 0.35f && a.Spd > 2.5f))
                     { a.Run = default; a.Unanchor(); a.Move = FigMove.None; }
                     else
                     {
@@ -137,7 +137,7 @@ public partial class Ballpark
                 hd = a.MoveHd;
                 if (ela > PlayLead && a.MoveBase == 0) { a.MoveBase = 1; _dust.Puff(a.Pos, 18, 1.6f, a.MoveHd); }
                 if (ela < 0.35f) { FigPose cur = FigPose.Run(a.Ph, 1f); pose = FigPose.Mix(cur, FigPose.Slide, FigPose.EaseOutQ(ela / 0.35f)); }
-                else if (ela < 1.1f || a.Spd > FigScale) pose = FigPose.Slide;
+                else if (ela < 1.1f || a.Spd > 1.5f) pose = FigPose.Slide;
                 else if (ela < 1.4f) pose = FigPose.Mix(FigPose.Slide, FigPose.Kneel, FigPose.Ease((ela - 1.1f) / PlayLead));
                 else if (ela < 1.7f) pose = FigPose.Mix(FigPose.Kneel, FigPose.Stand, FigPose.Ease((ela - 1.4f) / PlayLead));
                 else { pose = FigPose.Stand; a.Move = FigMove.None; hd = null; }
@@ -380,9 +380,9 @@ public partial class Ballpark
     private static float SlideK(FigActor a, FigAnimClip c)
     {
         float t0 = SlideStart(c);
-        // Root speed by central difference over 1/60 s, scaled by InsSafeBottom.
-        float rootRate = (c.RootAt(t0 + 0.008333334f, a.Mirror) - c.RootAt(Math.Max(0f, t0 - 0.008333334f), a.Mirror)).Length() * InsSafeBottom;
-        return Math.Clamp(a.Spd / Math.Max(HbpConverge, rootRate * FigS * PlaySpeed), 0.7f, 1.9f);
+        // Root speed by central difference over 1/60 s, scaled by 60.
+        float rootRate = (c.RootAt(t0 + 0.008333334f, a.Mirror) - c.RootAt(Math.Max(0f, t0 - 0.008333334f), a.Mirror)).Length() * 60f;
+        return Math.Clamp(a.Spd / Math.Max(0.1f, rootRate * FigS * PlaySpeed), 0.7f, 1.9f);
     }
 
     private static float SlideReach(FigActor a, FigAnimClip c)

@@ -43,7 +43,7 @@ public partial class Ballpark : Control
                     pose = FigPose.Mix(FigPose.Field, FigPose.Cock, FigPose.Ease(x));
                     // Only outfield slots (6 and up) get the hop while cocking. The lift peaks
                     // halfway through the cock and returns to zero at both ends.
-                    if (ParkSlot[i] >= 6) pose = pose.WithLift(HbpBounce * MathF.Sin(MathF.PI * x));
+                    if (ParkSlot[i] >= 6) pose = pose.WithLift(0.35f * MathF.Sin(MathF.PI * x));
                 }
                 else { a.Move = FigMove.None; return false; }
                 return true;
@@ -61,9 +61,9 @@ public partial class Ballpark : Control
                 else { a.Move = FigMove.None; return false; }
                 return true;
             case FigMove.Receive:           // the ball’s reach window: catch + recovery inside
-                // The receive pose lasts exactly FlyPadX clock seconds from the move's start, then
+                // The receive pose lasts exactly 2.5 clock seconds from the move's start, then
                 // clears.
-                if (k > FlyPadX) { a.Move = FigMove.None; return false; }
+                if (k > 2.5f) { a.Move = FigMove.None; return false; }
                 hd = a.MoveHd;              // faces the incoming ball
                 pose = FigPose.Mix(FigPose.Ready,
                     a.MoveMiss || (a.MoveBase == 1 && a.Role == FigRole.FirstBase) ? FigPose.Stretch : FigPose.Ready,
@@ -280,7 +280,7 @@ public partial class Ballpark : Control
         var c = ToS(new Vector2(_markAt.X, _markAt.Y)) - new Vector2(0f, _markAt.Z * _camZ * 0.9f);
         // The 7–16 px clamp keeps the mark legible at any zoom. Weaker contact draws at 62% of the
         // size.
-        float half = Mathf.Clamp(FoulStripHalf * _camZ, 7f, 16f) * (hrd ? 1f : 0.62f);  // readability floor
+        float half = Mathf.Clamp(0.42f * _camZ, 7f, 16f) * (hrd ? 1f : 0.62f);  // readability floor
         float expand = 1f + x * 0.35f;
         var ink = new Color(FigPainter.Ink, 1f - x * 0.28f);
         // Every ray for solid contact, every other ray (four) for chipped contact.
@@ -435,7 +435,7 @@ public partial class Ballpark : Control
     (Vector2 head, float r) MarkAt(FigActor a)
     {
         Vector2 h = JointScr(a, 2); float S = _cam.S * _cam.Z;
-        float r = Math.Clamp(S * 0.24f, 6, PlayLeadMax);
+        float r = Math.Clamp(S * 0.24f, 6, 14f);
         return (new Vector2(h.X, h.Y - S * 0.24f - 3f), r);
     }
     // Possession marker over the holder's head, fading between holders.
@@ -477,7 +477,7 @@ public partial class Ballpark : Control
         if (PerfProbe.Active) PerfProbe.Cost("fig.shadow", Stopwatch.GetElapsedTime(st).TotalMilliseconds);
     }
     /// <summary>Shadow composite: every live shadow in one draw over the cached texture, folded
-    /// into one multiplier (PlayLead·(1−night)).</summary>
+    /// into one multiplier (0.3·(1−night)).</summary>
     void PaintShadowComp(Painter2D n)
     {
         EnsureFigures();
@@ -487,7 +487,7 @@ public partial class Ballpark : Control
         // draw.
         for (int i = 0; i < _frN && !parked; i++) parked = _fr[i].Alpha > 0.5f;
         if (!parked) return;
-        float kk = PlayLead * (1f - _night);
+        float kk = 0.3f * (1f - _night);
         var mul = FigPainter.Ink;
         n.DrawTextureRect(_shadowTex, new Rect2(0f, 0f,
             _shSize.X / _shK, _shSize.Y / _shK), false,
@@ -519,7 +519,7 @@ public partial class Ballpark : Control
             float bk = Mathf.Clamp((Now - _t0 - ContactMarkDur) / 0.32f, 0f, 1f);
             Vector2 end = new Vector2(_batL ? 2.3f : -2.3f, -1.3f);
             Vector2 tip = _batFrom.Lerp(end, bk);
-            float h = FigPose.Lerp(_batFromH, DiveLead, bk) + 0.5f * _cam.S * MathF.Sin(MathF.PI * bk);
+            float h = FigPose.Lerp(_batFromH, 0.05f, bk) + 0.5f * _cam.S * MathF.Sin(MathF.PI * bk);
             float ang = -2.6f + 9f * (1f - bk);     // 9 rad over 0.32 s
             _figP.LooseBat(_batch, _cam, tip, h, ang);
         }
@@ -546,7 +546,7 @@ public partial class Ballpark : Control
         {
             // The batter standing at the plate is an obstacle for the tags.
             float half = HomeLens.StickHalf + 0.45f;
-            float ny = HomeLens.H.Y - HomeLens.M * HomeLens.H.Y - PlayLead;
+            float ny = HomeLens.H.Y - HomeLens.M * HomeLens.H.Y - 0.3f;
             var mn = ToS(new Vector2(-half, 1.1f));
             var mx = ToS(new Vector2(half, ny));
             _tagObst[no++] = new Rect2(mn, mx - mn);
@@ -584,9 +584,9 @@ public partial class Ballpark : Control
                     // an obstacle.
                     float w = cand.Size.X * cand.Size.Y - vis.Size.X * vis.Size.Y;
                     for (int i = 0; i < no; i++) { var o = _tagObst[i].Intersection(cand); w += o.Size.X * o.Size.Y; }
-                    // Placed tags are grown by FigScale, so neighbouring tags keep a gap rather
+                    // Placed tags are grown by 1.5, so neighbouring tags keep a gap rather
                     // than merely not touching.
-                    for (int i = 0; i < _nameN; i++) { var o = _tagBox[i].Grow(FigScale).Intersection(cand); w += o.Size.X * o.Size.Y; }
+                    for (int i = 0; i < _nameN; i++) { var o = _tagBox[i].Grow(1.5f).Intersection(cand); w += o.Size.X * o.Size.Y; }
                     if (w < bestW) { bestW = w; chosen = j; bb = cand; }
                     // A candidate with no overlap at all ends the search early.
                     if (w <= 0f) break;

@@ -179,7 +179,7 @@ public partial class Ballpark : Control
                 {
                     string s = bn.Lines[i];
                     float tw = Fonts.DisplayBold.GetStringSize(s, HorizontalAlignment.Left, -1, fs).X;
-                    int f2 = tw > w * CtlKeepMax ? Math.Max(4, (int)(fs * w * CtlKeepMax / tw)) : fs;
+                    int f2 = tw > w * 0.92f ? Math.Max(4, (int)(fs * w * 0.92f / tw)) : fs;
                     DuelArt.Text(l, Fonts.DisplayBold, f2, s, new Vector2(0f, -h / 2 + 0.2f * h + lh * (i + 0.5f)), bn.Ink);
                 }
             }

@@ -32,7 +32,7 @@ public partial class Ballpark : Control
     const float PlaySpeed = (float)QualeNix.Sim.ArcadeDuel.PlaySpeed;
     /// <summary>Sim seconds between two samples of the ball's trail.</summary>
     const double TrailStep = 0.05;
-    /// <summary>Opening from a close-up takes this long; also the bat's sweet spot, knob to tip.</summary>
+    /// <summary>Opening from a close-up takes this long.</summary>
     const float OpenFromCloseUp = 0.7f;
 
     // ─── figures ───
@@ -44,7 +44,7 @@ public partial class Ballpark : Control
     const float SideMax = 20f;
     /// <summary>A contact at or above this quality is a barrel.</summary>
     const float ReplayHomeK = 0.6f;
-    /// <summary>A runner faster than this counts as moving; also the receive window and padding around flies.</summary>
+    /// <summary>Metres of padding the play camera keeps around the ball and a fly's landing spot.</summary>
     const float FlyPadX = 2.5f;
     const float HbpBounce = 0.35f;
 
@@ -390,7 +390,7 @@ public partial class Ballpark : Control
         var f = Fonts.DisplayBold;
         int fs = Math.Max(4, (int)(box.Size.Y * 0.8f));
         float w = f.GetStringSize(text, HorizontalAlignment.Left, -1, fs).X;
-        if (w > box.Size.X * CtlKeepMax) fs = Math.Max(4, (int)(fs * box.Size.X * CtlKeepMax / w));
+        if (w > box.Size.X * 0.92f) fs = Math.Max(4, (int)(fs * box.Size.X * 0.92f / w));
         var c = box.GetCenter();
         if (shadowed) DuelArt.Text(l, f, fs, text, c + new Vector2(0f, Math.Max(1f, fs * 0.08f)), new Color(FigPainter.Ink, 0.55f * col.A));
         DuelArt.Text(l, f, fs, text, c, col);
