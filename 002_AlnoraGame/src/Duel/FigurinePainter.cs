@@ -103,8 +103,7 @@ public sealed class FigMarker
         Vector2 P(float x, float y) => tip + new Vector2(x * w, y * h);
         float e = Math.Max(1f, s * .13f);
         Vector2 ta = P(.02f, -.8f), tb = P(-.12f, -2.05f);
-        // The horizontal shadow offset reuses FlickDur as a scale factor of s.
-        Vector2 ol = new(s * FlickDur + 1, s * .3f + 1.2f);                     // drop-shadow offset
+        Vector2 ol = new(s * .22f + 1, s * .3f + 1.2f);                     // drop-shadow offset
         // Layers are painted back to front: shadow, ink edge, fill, stripe, accent.
         b.Capsule(ta + ol, tb + ol, s * .36f * sx + e, s * .14f * sx + e, halo);
         Half(b, tip + ol + new Vector2(0, e), w + e, h + e, -1, halo);
