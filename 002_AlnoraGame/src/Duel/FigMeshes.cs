@@ -274,9 +274,8 @@ public static class FigMeshes
         // each encloses the head and hair.
         float ss = skull * 1.04f, cs = ss * 1.02f, ba = ss * 1.10f;
         parts[(int)FigMesh.Crown].Ellipsoid(e, new Vector3(-0.004f, 0, skull * 0.28f), new Vector3(cs, cs, cs * 0.82f), seg, er, true, 0f);
-        // BatLen is reused here only as a scale factor: the bill centre is 0.86·cs ahead of the
-        // head centre.
-        parts[(int)FigMesh.Bill].Ellipsoid(e, new Vector3(cs * BatLen, 0, skull * 0.28f), new Vector3(0.090f, 0.100f, 0.013f), seg, Math.Max(3, er / 2));
+        // The bill centre is 0.86·cs ahead of the head centre.
+        parts[(int)FigMesh.Bill].Ellipsoid(e, new Vector3(cs * 0.86f, 0, skull * 0.28f), new Vector3(0.090f, 0.100f, 0.013f), seg, Math.Max(3, er / 2));
         var vis = new Transform3D(new Basis(Vector3.Up, -0.38f), new Vector3(-0.012f, 0, skull * 0.1f));
         parts[(int)FigMesh.Helmet].Ellipsoid(vis, Vector3.Zero, new Vector3(ba, ba, ba * 0.98f), seg, er, true, -0.5f);
         parts[(int)FigMesh.FlapL].Ellipsoid(e, new Vector3(0.02f, +skull * 1.00f, -skull * 0.20f), new Vector3(skull * 0.42f, skull * 0.30f, skull * 0.5f), seg, er);
