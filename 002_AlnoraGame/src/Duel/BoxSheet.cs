@@ -195,7 +195,7 @@ public partial class BoxSheet : Control
         for (int i = 0; i < head.Length; i++)
         {
             bool left = i < textCols;
-            DrawString(monoS, new Vector2(cx + xs[i], y + MaxBat), head[i],
+            DrawString(monoS, new Vector2(cx + xs[i], y + 15), head[i],
                 left ? Left : Right, left ? -1 : NumW, 11, DuelArt.Soft);
         }
         y += Row;

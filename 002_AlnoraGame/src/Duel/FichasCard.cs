@@ -214,8 +214,8 @@ public partial class FichasCard : Control
         _countX = _gaugeX - gap - _countW;
         _boxX = 12.5f + abbrA + gap;
         // The space left for boxes is what remains after the HOY label and the season text, with
-        // AwayDrop (10 px) used as the spacing on either side of the season text.
-        float room = _countX - AwayDrop - _seasonW - AwayDrop - _boxX;
+        // 10 px of spacing on either side of the season text.
+        float room = _countX - 10f - _seasonW - 10f - _boxX;
         // Si no caben todas las casillas con un hueco de 6 se prueba con 3; si aun así no caben,
         // se enseñan las últimas.
         int Fit(float gap2) => Math.Max(1, (int)MathF.Floor((room + gap2) / (20f + gap2)));
@@ -232,7 +232,7 @@ public partial class FichasCard : Control
         _boxFirst = Math.Max(0, n - _boxN);
         // The season text starts right after the last slot actually drawn, so it follows the gap
         // chosen above.
-        _seasonX = _boxX + _boxN * 20 + (_boxN - 1) * _boxGap + AwayDrop;
+        _seasonX = _boxX + _boxN * 20 + (_boxN - 1) * _boxGap + 10f;
     }
 
     public override void _Process(double delta)
@@ -315,7 +315,7 @@ public partial class FichasCard : Control
         for (int k = 0; k < _boxN; k++)
         {
             int i = _boxFirst + k;
-            var r = new Rect2(az, sy - AwayDrop, 20f, 20f);
+            var r = new Rect2(az, sy - 10f, 20f, 20f);
             if (i < _boxes.Count) DrawBox(ci, r, _boxes[i]);
             else if (i == _boxes.Count) DrawNow(ci, r);
             else DrawEmpty(ci, r);
@@ -330,7 +330,7 @@ public partial class FichasCard : Control
         {
             // Each gauge cell is 7 px wide with a 9 px pitch, so the 8 cells span 70 px, which is
             // GaugeW.
-            var c = new Rect2(gx, sy - 5f, 7f, AwayDrop);
+            var c = new Rect2(gx, sy - 5f, 7f, 10f);
             ci.DrawRect(c, BugArt.Ink);
             ci.DrawRect(c.Grow(-1.3f), i < _cells ? _energy : Palette.Paper);
             gx += 9;
@@ -480,7 +480,7 @@ public partial class FichasCard : Control
             // The pivot is set to the centre so that the horizontal scale in Step squeezes the
             // half toward its middle.
             PivotOffset = Size / 2;
-            _clip.Position = new Vector2(Cx - PicW / 2 + 2f, AwayDrop);
+            _clip.Position = new Vector2(Cx - PicW / 2 + 2f, 10f);
             _clip.Size = new Vector2(PicW - 4f, PicH - 4f);
             AddChild(_clip, false, Node.InternalMode.Disabled);
             AddChild(_over = new Over(this), false, Node.InternalMode.Disabled);

@@ -443,7 +443,7 @@ public partial class PitchFan : Control {
             // El botón del mando en la esquina. El apodo le cede
             // el sitio: se corre a la derecha cuanto haga falta.
             _key = new HudCap(key, 20, HintFont);
-            AddChild(HudKit.Pin(_key, 0, 0, 11, ClipPadL));
+            AddChild(HudKit.Pin(_key, 0, 0, 11, 10));
 
             _nick = HudKit.Lbl("", 8, Fonts.MonoSemi, HudKit.Ink, HorizontalAlignment.Right);
             _nick.AutowrapMode = TextServer.AutowrapMode.Word;
@@ -635,7 +635,7 @@ public partial class PitchFan : Control {
             _w = w;
             HudKit.At(Lane, 0, 0, w, h);
             Lane.AddChild(HudKit.At(_inner, 0, 0, w, h));
-            _inner.AddChild(HudKit.At(_sketch, ClipPadL, (h - PathSketch.H) / 2, PathSketch.W, PathSketch.H));
+            _inner.AddChild(HudKit.At(_sketch, 10, (h - PathSketch.H) / 2, PathSketch.W, PathSketch.H));
             var col = UiKit.VBox(4);
             col.MouseFilter = MouseFilterEnum.Ignore;
             _name = HudKit.Lbl("", 19, Fonts.Display, HudKit.Red);

@@ -131,9 +131,9 @@ public partial class RunnerInset : Control
     bool BallNear(bool right)
     {
         Vector2? ball = _park.InsetBallScreen();
-        // The box area is grown by TopY (40) on every side, so a ball up to 40 pixels outside the
+        // The box area is grown by 40 on every side, so a ball up to 40 pixels outside the
         // box still counts as near.
-        return ball is { } p && new Rect2(HomeAt(right), new Vector2(W, H)).Grow(TopY).HasPoint(p);
+        return ball is { } p && new Rect2(HomeAt(right), new Vector2(W, H)).Grow(40).HasPoint(p);
     }
 
     Vector2 HomeAt(bool right)

@@ -174,14 +174,14 @@ public partial class Scorecard : Control
         DrawString(semi, new Vector2(90, rule + 21), _h2h, fontSize: 11, modulate: DuelArt.Ink);
         DrawString(display, new Vector2(165f, rule + 24), "VS", HorizontalAlignment.Center, 80, 20, DuelArt.Red);
         DrawString(mono, new Vector2(205, rule + 21), "Turno", HorizontalAlignment.Right, 155, 11, DuelArt.Soft);
-        // Right-aligned in a box RowB wide, so the turn number ends at the inner margin, W − Pad.
-        DrawString(semi, new Vector2(W - Pad - RowB, rule + 21), _turn, HorizontalAlignment.Right, RowB, 11, DuelArt.Ink);
+        // Right-aligned in a box 34 px wide, so the turn number ends at the inner margin, W − Pad.
+        DrawString(semi, new Vector2(W - Pad - 34, rule + 21), _turn, HorizontalAlignment.Right, 34, 11, DuelArt.Ink);
 
         Row(RowP, _pitT, _pitPic, _pitNum, _pitRole, _pitName, _pitDials, PitL);
 
         // Fatiga: bajo los diales del lanzador, la tira con su cuenta de lanzamientos.
         float fy = H - 30f;
-        DrawString(semi, new Vector2(Pad, fy + Pad), _pitCount, fontSize: 11, modulate: DuelArt.Soft);
+        DrawString(semi, new Vector2(Pad, fy + 12), _pitCount, fontSize: 11, modulate: DuelArt.Soft);
         var fbar = new Rect2(Pad + 76, fy + 3, 160, 10);
         DrawRect(fbar, DuelArt.Paper);
         float fw = fbar.Size.X * _fatigue;
@@ -191,7 +191,7 @@ public partial class Scorecard : Control
             _fatigue < .5f ? Palette.Green : _fatigue < .8f ? DuelArt.Gold : DuelArt.Red);
         // The outline is drawn after the fill so the fill never covers the border.
         DrawRect(fbar, DuelArt.Ink, false, 1.5f);
-        DrawString(mono, new Vector2(fbar.End.X + 5, fy + Pad), _pitSeason, HorizontalAlignment.Right, 145, 11, DuelArt.Soft);
+        DrawString(mono, new Vector2(fbar.End.X + 5, fy + 12), _pitSeason, HorizontalAlignment.Right, 145, 11, DuelArt.Soft);
     }
 
     /// <summary>Los diales enseñan su regla al pasar el cursor. Se resuelve por posición dentro
@@ -250,10 +250,10 @@ public partial class Scorecard : Control
             // starts at 286 at the latest and ends at 320, inside the 328 px inner edge.
             for (int i = 0; i < _today.Count && i < 4; i++)
             {
-                AbBox(new Rect2(bx, 48, CBatY, CBatY), _today[i].Label, _today[i].Bases, false);
-                bx += RowB;
+                AbBox(new Rect2(bx, 48, 30, 30), _today[i].Label, _today[i].Bases, false);
+                bx += 34;
             }
-            AbBox(new Rect2(bx, 48, CBatY, CBatY), "", 0, true);   // el ahora, en rojo: aquí se definirá
+            AbBox(new Rect2(bx, 48, 30, 30), "", 0, true);   // el ahora, en rojo: aquí se definirá
             DrawString(mono, new Vector2(150, 94), _batSeason, HorizontalAlignment.Left, 178, 10, DuelArt.Soft);
         }
         DrawLine(new Vector2(Pad, 98), new Vector2(CW - Pad, 98), DuelArt.Ink, 2f);

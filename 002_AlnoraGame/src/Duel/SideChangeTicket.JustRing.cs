@@ -31,8 +31,7 @@ public sealed partial class SideChangeTicket
 			{
 				return;
 			}
-			// DIn serves here as the ring's alpha.
-			var c = new Color(Palette.Red, DIn);
+			var c = new Color(Palette.Red, 0.55f);
 			var s = Size;
 			DrawRect(new(0, 0, s.X, _w), c);
 			DrawRect(new(0, s.Y - _w, s.X, _w), c);

@@ -482,7 +482,7 @@ public sealed partial class SideChangeTicket : Control
 		PaintBody(ci, d);
 		var fd = Fonts.Spaced(Fonts.Display, 1);
 		const int fsz = 16;
-		var hw = BugArt.Width(fd, fsz, _head) + HdH + 4;
+		var hw = BugArt.Width(fd, fsz, _head) + 20 + 4;
 		var head = new Rect2(Pad - 3, HeadY, hw, HeadH);
 		ci.DrawStyleBox(RedTab, head);
 		ci.DrawString(fd, new(head.Position.X + 12, BugArt.Mid(fd, fsz, head.Position.Y + HeadH / 2 + 0.5f)),
@@ -496,7 +496,7 @@ public sealed partial class SideChangeTicket : Control
 		const int fsz = 15;
 		var ltw = BugArt.Width(fz, fsz, "CAMBIO DE LADO");
 		// The tab width covers the dot inset and the label plus 12 px of right padding.
-		var tabW = (TabY + 4f) + ltw + 12 + 4;
+		var tabW = (23 + 4f) + ltw + 12 + 4;
 		var tab = new Rect2((W - tabW) / 2, TabY, tabW, TabH);
 		ci.DrawStyleBox(RedTab, tab);
 		var dotX = tab.Position.X + 2 + 12 + 4.5f;
