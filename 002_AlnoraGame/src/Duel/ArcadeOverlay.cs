@@ -839,10 +839,10 @@ public partial class ArcadeOverlay : Control
 	private void DrawReplayFrame(float a)
 	{
 		var v = Size;
-		// The cream border is TabStem (10 px) wide, centred on a rect inset 5 px, so it runs flush
+		// The cream border is 10 px wide, centred on a rect inset 5 px, so it runs flush
 		// with the screen edge.
-		DrawRect(new Rect2(5, 5, v.X - TabStem, v.Y - TabStem),
-			new Godot.Color(DuelArt.Cream, 0.85f * a), filled: false, width: TabStem);
+		DrawRect(new Rect2(5, 5, v.X - 10, v.Y - 10),
+			new Godot.Color(DuelArt.Cream, 0.85f * a), filled: false, width: 10);
 		DrawRect(new Rect2(11, 11, v.X - 22, v.Y - 22), new Godot.Color(DuelArt.Ink, a), filled: false, width: 2);
 		if (_rpTabW < 0) _rpTabW = Fonts.Display.GetStringSize(RpTab, HorizontalAlignment.Left, -1f, 19, TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound).X;
 		float pw = Mathf.Round(_rpTabW + 46), th = 32, px = Mathf.Round(v.X / 2 - pw / 2), py = 22;

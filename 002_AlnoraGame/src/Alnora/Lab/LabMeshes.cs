@@ -95,7 +95,7 @@ public static class LabMeshes
         float br = neck * 1.04f * 1.1f;
         a[16].Ellipsoid(in I, new Vector3(-0.004f, 0, neck * 0.28f + lift), new Vector3(cr, cr, cr * 0.82f), seg, er, true);   // crown
         // bill
-        a[17].Ellipsoid(in I, new Vector3(cr * BatLen, 0, neck * 0.28f + lift), new Vector3(b.Bill[0], b.Bill[1], b.Bill[2]) * b.Head, seg, Math.Max(3, er / 2));
+        a[17].Ellipsoid(in I, new Vector3(cr * 0.86f, 0, neck * 0.28f + lift), new Vector3(b.Bill[0], b.Bill[1], b.Bill[2]) * b.Head, seg, Math.Max(3, er / 2));
         // back dome
         var rot = new Transform3D(new Basis(Vector3.Up, -0.38f), new Vector3(-0.012f, 0, neck * 0.1f + lift));
         a[18].Ellipsoid(in rot, Vector3.Zero, new Vector3(br, br, br * 0.98f), seg, er, true, -0.5f);

@@ -522,11 +522,11 @@ public sealed class SwingDirector
 
             if (rA + rB > maxTotal)
             {
-                rA = Math.Max(LoadEarly, Math.Min(rA, maxTotal - rB));
+                rA = Math.Max(0.05f, Math.Min(rA, maxTotal - rB));
 
                 if (rA + rB > maxTotal)
                 {
-                    rB = Math.Max(LoadEarly, maxTotal - rA);
+                    rB = Math.Max(0.05f, maxTotal - rA);
                 }
             }
         }
@@ -609,7 +609,7 @@ public sealed class SwingDirector
     private float IkWeightAt(float t)
     {
         // The IK ramp shortens to fit a fast swing, and there is none if contact is not after t0.
-        float ramp = Math.Min(IkIn, LoadTime * (_tc - _t0));
+        float ramp = Math.Min(IkIn, 0.8f * (_tc - _t0));
 
         if (t <= _tc)
         {
