@@ -799,8 +799,8 @@ public partial class ArcadeOverlay : Control
 			double c = ReplayClock(t);
 			if (c > _rp0 + 1e-4)
 			{
-				// Uses 64.0, the same as RpN, so the last point lands exactly on the clock.
-				for (int i = 0; i <= RpN; i++) _rpPts[i] = ScreenAt(f, _rp0 + (c - _rp0) * i / 64.0);
+				// The last point lands exactly on the clock.
+				for (int i = 0; i <= RpN; i++) _rpPts[i] = ScreenAt(f, _rp0 + (c - _rp0) * i / RpN);
 				DrawPolyline(_rpPts, new Godot.Color(DuelArt.Ink, 0.72f * kf), 2.4f, true);
 			}
 			// Strobes stop just short of the clock so one does not overlap the head ball.
