@@ -47,7 +47,7 @@ public static class ParkExport
                     board2 = sk.Board2 is null ? null : V(Ballpark.BoardPos(geo, sk.Board2)),
                     extra = sk.ExtraBoards.Select(e => V(Ballpark.BoardPos(geo, e.Angle, 0f))).ToArray(),
                     slogans = sk.Slogans.Select(sl => sl.Where is "stands" && Ballpark.StandsArc(geo, sl) is { } arc ? (object)new { fromA = arc.Item1, toA = arc.Item2, rMid = arc.Item3, rMax = arc.Item4, z0 = arc.Item5, z1 = arc.Item6 } : null).ToArray(),
-                    banners = banners.Select(bn => new { tower = bn.Tower, pos = V(bn.Pos), rot = bn.Rot, w = bn.W, h = bn.H, lines = bn.Lines, ink = bos(bn.Ink), cloth = bos(bn.Cloth), tie = bos(bn.TieCol), flag = bn.Flag, portrait = bn.Portrait, back = bn.Back, drop = bn.Drop, z0 = bn.Z0, z1 = bn.Z1 }).ToArray(),
+                    banners = banners.Select(bn => new { tower = bn.Tower, pos = V(bn.Pos), rot = bn.Rot, w = bn.W, h = bn.H, lines = bn.Lines, ink = Hex(bn.Ink), cloth = Hex(bn.Cloth), tie = Hex(bn.TieCol), flag = bn.Flag, portrait = bn.Portrait, back = bn.Back, drop = bn.Drop, z0 = bn.Z0, z1 = bn.Z1 }).ToArray(),
                 },
                 geometry = new { name = geo.Profile.Name, nickname = geo.Profile.Nickname, city = geo.Profile.City, opened = geo.Profile.Opened, capacity = geo.Profile.Capacity, fencesFt = geo.Profile.FencesFt, pending = geo.Profile.Pending, drawFencesFt = geo.Profile.DrawFencesFt, fence = geo.Profile.Fence?.Select(v => new double[] { v.Th, v.Ft }).ToArray() },
             });
@@ -85,5 +85,5 @@ public static class ParkExport
     /// <summary>
     /// Hex colour with a leading '#'. ToHtml(false) leaves out alpha.
     /// </summary>
-    internal static string bos(Godot.Color c) => "#" + c.ToHtml(false);
+    internal static string Hex(Godot.Color c) => "#" + c.ToHtml(false);
 }

@@ -231,11 +231,11 @@ public static class ParkShader
         var pal = new List<Color>();
         // Colours are packed as 4-bit indices, so at most 16 fit. Any colour beyond that reuses
         // entry 0 instead of failing.
-        int pi(Color c) { for (int k = 0; k < pal.Count; k++) if (pal[k].IsEqualApprox(c)) return k; if (pal.Count < 16) { pal.Add(c); return pal.Count - 1; } return 0; }
+        int palIndex(Color c) { for (int k = 0; k < pal.Count; k++) if (pal[k].IsEqualApprox(c)) return k; if (pal.Count < 16) { pal.Add(c); return pal.Count - 1; } return 0; }
 
         // Rays must be built before the palette array is filled, because RaysData adds the palette
-        // entries through pi.
-        var rays = RaysData(g, pi);
+        // entries through palIndex.
+        var rays = RaysData(g, palIndex);
 
         var palette = new Vector3[16];
         for (int i = 0; i < 16; i++)

@@ -58,7 +58,7 @@ namespace Alnora.Game.Online {
         public static async Task<NetDuel> Open(Guid gameId, League league, int myTeam) {
             var first = new TaskCompletionSource<NetPa>();
             NetStatus status = null;
-            void hny(Guid g, string m, object x) {
+            void OnJoinLive(Guid g, string m, object x) {
                 if (g != gameId) return;
                 // A Result carrying a Next at-bat also counts as the first at-bat, so a join that
                 // lands mid-play still resolves. TrySetResult keeps only the first one.
@@ -68,7 +68,7 @@ namespace Alnora.Game.Online {
             }
             // The handler is subscribed before JoinGame is invoked, so a Pa, Result or Status that
             // arrives during the join is not lost.
-            OnlineClient.Live += hny;
+            OnlineClient.Live += OnJoinLive;
             NetDuel d = null;
             try {
                 var info = await OnlineClient.Invoke<NetGameInfo>("JoinGame", gameId)
@@ -91,7 +91,7 @@ namespace Alnora.Game.Online {
             } finally {
                 // The temporary handler is always removed, on success or failure. After this point
                 // only OnLive listens.
-                OnlineClient.Live -= hny;
+                OnlineClient.Live -= OnJoinLive;
             }
             return d;
         }

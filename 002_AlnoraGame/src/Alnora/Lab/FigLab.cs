@@ -323,11 +323,11 @@ public sealed partial class FigLab : Node3D
             {
                 case "--lab-shot": _shot = nxt; i++; break;
                 // The invariant culture makes "0.5" parse the same whatever the system locale is.
-                case "--lab-t": if (awr(nxt, out var tv)) _t = tv; i++; break;
-                case "--lab-yaw": if (awr(nxt, out var yv)) _cliYaw = yv; i++; break;
+                case "--lab-t": if (TryFloat(nxt, out var tv)) _t = tv; i++; break;
+                case "--lab-yaw": if (TryFloat(nxt, out var yv)) _cliYaw = yv; i++; break;
                 // A zoom of 0.1 or less is ignored, leaving the JSON value in use.
-                case "--lab-zoom": if (awr(nxt, out var zv) && zv > 0.1f) _cliZoom = zv; i++; break;
-                case "--lab-focus": if (awr(nxt, out var fv)) _cliFocus = fv; i++; break;   // m above the feet; overrides AimLo/AimHi
+                case "--lab-zoom": if (TryFloat(nxt, out var zv) && zv > 0.1f) _cliZoom = zv; i++; break;
+                case "--lab-focus": if (TryFloat(nxt, out var fv)) _cliFocus = fv; i++; break;   // m above the feet; overrides AimLo/AimHi
                 case "--lab-role": _cliRole = nxt; i++; break;
                 case "--lab-size":
                     var wh = nxt.Split('x');
@@ -344,7 +344,7 @@ public sealed partial class FigLab : Node3D
         if (_shot != null && !_shot.StartsWith("/") && !_shot.StartsWith("res://") && !_shot.StartsWith("user://"))
             _shot = Path.GetFullPath(_shot);
     }
-    internal static bool awr(string v, out float x) =>
+    internal static bool TryFloat(string v, out float x) =>
         float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out x);
 
     public override void _Process(double delta)
