@@ -416,7 +416,7 @@ public partial class Ballpark : Control
                         }
                     }
                 }
-                float aco = rMid * Mathf.DegToRad(sl.To - sl.From) * 0.9f;   // largo disponible del arco
+                float arcLen = rMid * Mathf.DegToRad(sl.To - sl.From) * 0.9f;   // largo disponible del arco
                 if (sl.Art is not null && PanelTex(st.Abbr, sl.Art) is { } tex)
                 {
                     // arte del panel al inicio del tramo, con su alto ligado al de la letra
@@ -430,9 +430,9 @@ public partial class Ballpark : Control
                     mid = (sl.From + go + sl.To) / 2;                                    // con texto encima, al cuarto libre restante
                     // Never below 1 m, so a wide panel does not leave the text a zero or negative
                     // length.
-                    aco = Math.Max(1f, rMid * Mathf.DegToRad(sl.To - sl.From - go) * 0.9f);
+                    arcLen = Math.Max(1f, rMid * Mathf.DegToRad(sl.To - sl.From - go) * 0.9f);
                 }
-                LayoutArc(sl.Text, f, z, k, aco, dist =>
+                LayoutArc(sl.Text, f, z, k, arcLen, dist =>
                 {
                     float th = mid + Mathf.RadToDeg(dist / rMid);
                     var p = g.FencePt(th, 1f).Normalized() * (g.FenceR(th) * rOff + extra);

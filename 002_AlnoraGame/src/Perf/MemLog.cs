@@ -179,7 +179,7 @@ public static class MemProbe
 	/// Busca la métrica de memoria que más cambió entre dos lecturas; si el cambio alcanza el
 	/// umbral devuelve su nombre y el delta en MB, si no ("", 0).
 	/// </summary>
-	public static (string Metric, double Deltamb) Jump(in Reading a, in Reading b, double thresholdMb)
+	public static (string Metric, double DeltaMb) Jump(in Reading a, in Reading b, double thresholdMb)
 	{
 		string metric = "";
 		double delta = 0;
