@@ -17,7 +17,7 @@ public sealed class BattingRatings
     /// </summary>
     public double OffenseScore => 0.41 * Contact + 0.385 * Power + 0.205 * Speed;
 
-    /// <summary>Aplica un delta clampeado por-rating (tutorial Fase 1 etapa 5.1 idea 1);
+    /// <summary>Aplica un delta clampeado por-rating;
     /// f(valor, clave de VER_LO_QUE_ME_SALIO "cuidado con"). Para Ojo, ver Eye abajo.</summary>
     public void Adjust(Func<int, string, int> f)
     {
@@ -46,8 +46,8 @@ public sealed class BattingRatings
     /// neutralidad de liga (= DefensePerfPct medio de MEXDECISIONS.md §37c)
     /// para no crear una vía lateral al ERA.</summary>
     public int Defense { get; set; } = 50;
-    /// <summary>Velocidad DE BRAZO de lanzamiento (tutorial Fase 1 etapa 2.3,
-    /// decisión del dueño): NO es el Fildeo de los jardines y NO afecta el marcador;
+    /// <summary>Velocidad DE BRAZO de lanzamiento
+    /// (decisión del dueño): NO es el Fildeo de los jardines y NO afecta el marcador;
     /// solo se muestra al comprar/firmar el jugador.</summary>
     public int Arm { get; set; } = 50;
 
@@ -66,7 +66,7 @@ public sealed class BattingRatings
 public sealed class PitchingRatings
 {
     /// <summary>Portafolio de pitcheos del lanzador (DECISIONS.md §19). Toda escritura
-    /// pasa por Normalize (tope 6; los extra vuelven al pool). La humanización (3.1)
+    /// pasa por Normalize (tope 6; los extra vuelven al pool). La humanización
     /// asigna el repertorio por tipo; el test lo toca directo para acotar "peor del portafolio".
     /// </summary>
     public PitchType[] Pitches
@@ -86,7 +86,7 @@ public sealed class PitchingRatings
     /// </summary>
     public double StuffScore => 0.42 * Velocity + 0.38 * Control + 0.2 * Movement;
 
-    // tutorial Fase 1 etapa 5.1 idea 1: ver BattingRatings.Adjust.
+    // Ver BattingRatings.Adjust.
     public void Adjust(Func<int, string, int> f)
     {
         // Each key names the rating being adjusted, so f can clamp or scale each one differently.
@@ -104,7 +104,7 @@ public sealed class PitchingRatings
 
 public sealed class MindRatings
 {
-    // tutorial Fase 1 etapa 5.1 idea 1: ver BattingRatings.Adjust.
+    // Ver BattingRatings.Adjust.
     public void Adjust(Func<int, string, int> f)
     {
         Clutch = f(Clutch, "Clutch");

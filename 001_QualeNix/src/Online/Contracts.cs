@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace QualeNix.Online;
 
-// ---------- Auth (phase 1) ----------
+// ---------- Auth ----------
 /// <summary>Respuesta con el fixture pre-generado.</summary>
 public sealed record AdvanceResponse(int Version, string Phase, int Jornada, int Games,
     Dictionary<string, List<string>> Fixed);
