@@ -49,7 +49,7 @@ public static class Trades
     {
         var r = new List<TradePiece>();
         foreach (var y in PickYears(s))
-            for (int ro = 1; ro <= MaxPieces; ro++)
+            for (int ro = 1; ro <= Draft.Rounds; ro++)
                 foreach (var t in league.Teams)
                     if (Owner(s.Trades, y, ro, t.Id) == teamId) r.Add(TradePiece.Pick(y, ro, t.Id));
         return r;
