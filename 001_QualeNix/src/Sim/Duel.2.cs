@@ -499,9 +499,9 @@ public static class Duel
             if (HeatCache.TryGetValue((p.Id, asPitcher), out var cached)) { return cached; }
 
             // The seed mixes the player id with the role, so each player gets two independent,
-            // repeatable maps: pitcher maps add 97 and batter maps add CellCount (13). The
+            // repeatable maps: pitcher maps add 97 and batter maps add 13. The
             // multiplication is in long and the cast to ulong keeps the bit pattern.
-            var rng = new Rng((ulong)(p.Id * 2654435761L) + (asPitcher ? 97UL : (ulong)CellCount));
+            var rng = new Rng((ulong)(p.Id * 2654435761L) + (asPitcher ? 97UL : 13UL));
             var value = new int[CellCount];
             var rank = new double[CellCount];
             for (int i = 0; i < CellCount; i++)

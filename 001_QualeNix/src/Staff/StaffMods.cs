@@ -250,9 +250,7 @@ public sealed class StaffMods
         switch (id)
         {
             case StaffNodeId.CharlaDeNovatos:
-                // CharlaDeNovatos, MapaDeLaIsla and SegundaGira add the Agarre value (0.05), so
-                // they change if Agarre changes.
-                Rookies += Agarre;
+                Rookies += 0.05;
                 break;
             case StaffNodeId.CafeConElEquipo:
                 Rest += 2;
@@ -326,7 +324,7 @@ public sealed class StaffMods
                 ChemBonus += 2;
                 break;
             case StaffNodeId.MapaDeLaIsla:
-                PoolAway += Agarre;
+                PoolAway += 0.05;
                 break;
             case StaffNodeId.Cuaderno:
                 Learn += 0.25;
@@ -338,7 +336,7 @@ public sealed class StaffMods
                 Sub23 += 0.03;
                 break;
             case StaffNodeId.SegundaGira:
-                PoolAway += Agarre;
+                PoolAway += 0.05;
                 break;
             case StaffNodeId.Fogueo:
                 YoungRoster += 0.03;

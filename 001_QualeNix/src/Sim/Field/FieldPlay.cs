@@ -794,7 +794,7 @@ public sealed class FieldPlay
                 f.Role = FieldRole.Cutoff;
                 var cp = F[c].Goal;
                 // The cutoff stands 55% of the way from the catch spot toward the point (0, 30).
-                f.Goal = cp.Lerp(new V2(0, MaxPlayTime), 0.55);
+                f.Goal = cp.Lerp(new V2(0, 30), 0.55);
             }
             else if (i >= 6 && c >= 0) { f.Role = FieldRole.Backup; f.Goal = f.P.Lerp(F[c].Goal, 0.55); }
             else if (i == 1 && !deep) { f.Role = FieldRole.Backup; f.Goal = new V2(13, 7); }

@@ -57,25 +57,16 @@ public static class FieldTuning
     public static double ThrowAccuracy(int arm) => Math.Exp(-(Math.Clamp(arm, 20, 80) - 50) * 0.0244);
     public static double MissDistance(double d) => Math.Clamp(d / 35.0, 0.4, 2.2);
     /// <summary>
-    /// The clamp bounds reuse TurnCost (0.12) and LeadOff (3.2), so editing those running constants
-    /// also moves the error-factor limits; def 20 gives 1 + 30*0.067 = 3.01, def 80 gives 1 -
+    /// The clamp bounds are 0.12 and 3.2; def 20 gives 1 + 30*0.067 = 3.01, def 80 gives 1 -
     /// 30*0.028 = 0.16.
     /// </summary>
-    public static double ErrFactor(int def) => Math.Clamp(def < 50 ? 1.0 + (50 - def) * 0.067 : 1.0 - (def - 50) * 0.028, TurnCost, LeadOff);
+    public static double ErrFactor(int def) => Math.Clamp(def < 50 ? 1.0 + (50 - def) * 0.067 : 1.0 - (def - 50) * 0.028, 0.12, 3.2);
     /// <summary>
-    /// Shares BobbleRecover (0.7) as its base; def 50 gives 0.55*0.7 = 0.385, def 80 gives 0.55*1.3
+    /// The base is 0.7; def 50 gives 0.55*0.7 = 0.385, def 80 gives 0.55*1.3
     /// = 0.715.
     /// </summary>
-    public static double DiveChance(int def) => DiveCatch * Math.Clamp(BobbleRecover + (def - 50) * 0.02, 0.2, 1.35);
-    /// <summary>
-    /// The Profesional case returns SlideGain (0.06), so changing SlideGain changes this aggression
-    /// too.
-    /// </summary>
-    public static double Aggression(Personality p) => p switch { Personality.Guerrero => -0.16, Personality.Estrella => -0.1, Personality.Profesional => SlideGain, Personality.Lider => 0.03, _ => 0.0 };
-    /// <summary>
-    /// The Profesional case returns BobbleRecover (0.7), tying this multiplier to the bobble
-    /// constant.
-    /// </summary>
-    public static double ErrorPersonality(Personality p) => p switch { Personality.Bonchero => 1.5, Personality.Profesional => BobbleRecover, _ => 1.0 };
+    public static double DiveChance(int def) => DiveCatch * Math.Clamp(0.7 + (def - 50) * 0.02, 0.2, 1.35);
+    public static double Aggression(Personality p) => p switch { Personality.Guerrero => -0.16, Personality.Estrella => -0.1, Personality.Profesional => 0.06, Personality.Lider => 0.03, _ => 0.0 };
+    public static double ErrorPersonality(Personality p) => p switch { Personality.Bonchero => 1.5, Personality.Profesional => 0.7, _ => 1.0 };
     public static double Pressure(Personality p) => p switch { Personality.Estrella => 0.85, Personality.Guerrero => 0.88, Personality.Lider => 0.97, _ => 1.08 };
 }
