@@ -154,9 +154,9 @@ public sealed class FieldGeometry
         return Bases[leg].Lerp(Bases[leg + 1], (s - leg * BaseLen) / BaseLen);
     }
     /// <summary>
-    /// 46 matches InfieldR, but this test has no y bound, unlike InInfield.
+    /// Unlike InInfield, this test has no y bound.
     /// </summary>
-    public static bool InCuadro(V2 p) => p.X * p.X + p.Y * p.Y < 46 * 46;
+    public static bool InCuadro(V2 p) => p.X * p.X + p.Y * p.Y < InfieldR * InfieldR;
     public static bool InInfield(V2 p) => p.Y >= -3 && p.Length < InfieldR;
     public static readonly string[] PosCode = ["P", "C", "1B", "2B", "3B", "SS", "LF", "CF", "RF"];
     public static string Where(V2 p)

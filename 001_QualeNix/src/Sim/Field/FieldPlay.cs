@@ -88,7 +88,7 @@ public sealed class FieldPlay
     private static readonly double L = FieldGeometry.BaseLen;
 
     // ---------------- estado interno ----------------
-    private double Dt = 1.0 / 120;
+    private double Dt = FieldTuning.Dt;
     /// <summary>
     /// Sampled ball path: one entry per Dt from _t0. BallIdx reads these by elapsed time, so Dt
     /// must not change mid-play.
@@ -184,7 +184,7 @@ public sealed class FieldPlay
         _s = s; _rng = rng;
         // Headless runs use a coarser step for speed. Every timing in the play is measured in T,
         // so results stay comparable, only less finely sampled.
-        Dt = Headless ? 1.0 / 120 * FieldTuning.HeadlessStep : 1.0 / 120;
+        Dt = Headless ? FieldTuning.Dt * FieldTuning.HeadlessStep : FieldTuning.Dt;
         T = 0; Done = false; Events.Clear(); Result = new FieldResult();
         // _outsBefore is kept so Finish can count only the outs made on this play.
         _outsBefore = _outs = s.Outs; _pendingThrow = -1;
@@ -255,7 +255,7 @@ public sealed class FieldPlay
         _contactSpot = new V2(0, 0.6);
         // The ball leaves 1 m high, 0.6 m in front of home. lift = true turns on spin lift for the
         // batted ball only.
-        Simulate(0, 0.6, 1, v * Math.Sin(sp), v * Math.Cos(sp), vz, 0, false, true);
+        Simulate(0, 0.6, FieldTuning.ContactHeight, v * Math.Sin(sp), v * Math.Cos(sp), vz, 0, false, true);
         // This must run before Plan, because Plan and the UI read FlyLandT.
         FindFlyLanding();
         Ball = BallState.Batted;
@@ -314,7 +314,7 @@ public sealed class FieldPlay
         // Top speed is derived from home-to-first time minus 0.36 s of start delay and half the
         // acceleration time. The 1.6 s floor stops very fast ratings from producing an unbounded
         // speed.
-        double vmax0 = L / Math.Max(1.6, sec - 0.36 - acc / 2);
+        double vmax0 = L / Math.Max(1.6, sec - FieldTuning.BatterDelay - acc / 2);
         var r = new FieldRunner
         {
             Player = p, Start = start, OnBase = start, Target = start,
@@ -322,17 +322,17 @@ public sealed class FieldPlay
             S = start * L, Mode = RunMode.Wait,
             StartAt = 0.12,
             Aggression = FieldTuning.Aggression(p.Personality) - (spd - 50) * 0.004,
-            SlideGain = p.Personality == Personality.Guerrero ? 0.096 : 0.06,
+            SlideGain = p.Personality == Personality.Guerrero ? 0.096 : FieldTuning.SlideGain,
         };
         if (start == 0)
         {
             // A left-handed batter leaves the box 0.1 s sooner.
-            r.StartAt = 0.36 - (_s.BatSide == Hand.L ? 0.1 : 0);
+            r.StartAt = FieldTuning.BatterDelay - (_s.BatSide == Hand.L ? FieldTuning.LeftyGain : 0);
             r.Mode = RunMode.Run; r.Target = 1;
             // This runner may jog out a soft grounder (15% chance) and then runs at 85% of top
             // speed.
-            if (p.Personality == Personality.Bonchero && _kind == BallKind.Grounder && _s.Ball.ExitVelo < 40 && _rng.Chance(0.15))
-            { r.Loaf = true; r.Vmax *= 0.85; }
+            if (p.Personality == Personality.Bonchero && _kind == BallKind.Grounder && _s.Ball.ExitVelo < 40 && _rng.Chance(FieldTuning.LoafChance))
+            { r.Loaf = true; r.Vmax *= FieldTuning.LoafSpeed; }
             if (p.Personality == Personality.Guerrero) r.Vmax *= 1.015;
         }
         else
@@ -340,7 +340,7 @@ public sealed class FieldPlay
             bool have = _s.HitAndRun && start == 1;
             // Lead distances off the bag, in metres: 9 on a hit-and-run, 2.5 from third, 3.2 from
             // first or second, plus 1.2 more for every runner.
-            r.S = start * L + (have ? 9 : start == 3 ? 2.5 : 3.2) + 1.2;
+            r.S = start * L + (have ? FieldTuning.LeadOffHnr : start == 3 ? 2.5 : FieldTuning.LeadOff) + FieldTuning.SecondaryLead;
             // A hit-and-run runner is already at 80% speed at contact.
             if (have) { r.V = r.Vmax * 0.8; r.Mode = RunMode.Run; r.Target = 2; r.StartAt = 0; }
         }
@@ -372,7 +372,7 @@ public sealed class FieldPlay
         // Lift ramps up from 4° to 24° of launch angle. It fades above 45°, reaching zero at 105°.
         // For example, at 14° the factor is 0.5.
         double magnus = lift
-            ? 0.00115 * Math.Clamp((_s.Ball.LaunchDeg - 4) / 20, 0, 1) * (1 - Math.Max(0, _s.Ball.LaunchDeg - 45) / 60)
+            ? FieldTuning.Lift * Math.Clamp((_s.Ball.LaunchDeg - 4) / 20, 0, 1) * (1 - Math.Max(0, _s.Ball.LaunchDeg - 45) / 60)
             : 0;
         // Anything barely above the ground and not rising is treated as rolling from the first
         // step.
@@ -396,9 +396,9 @@ public sealed class FieldPlay
                 // the velocity, which is why it also takes a little from horizontal speed.
                 double lft = airborne && !landed ? magnus * v : 0;
                 // Drag is quadratic in speed, with coefficient 0.005 per metre.
-                double ax = -0.005 * v * vx;
-                double ay = -0.005 * v * vy;
-                double az = -9.81 - 0.005 * v * vz + lft * vh;
+                double ax = -FieldTuning.Drag * v * vx;
+                double ay = -FieldTuning.Drag * v * vy;
+                double az = -FieldTuning.Gravity - FieldTuning.Drag * v * vz + lft * vh;
                 if (vh > 1e-6)
                 {
                     ax -= lft * vz * vx / vh;
@@ -418,8 +418,8 @@ public sealed class FieldPlay
                     if (-vz > 1.4)
                     {
                         z = 0;
-                        vz = -vz * (dirt ? 0.48 : 0.42);
-                        vx *= 0.8; vy *= 0.8;
+                        vz = -vz * (dirt ? FieldTuning.BounceDirt : FieldTuning.BounceGrass);
+                        vx *= FieldTuning.BounceKeep; vy *= FieldTuning.BounceKeep;
                     }
                     else { z = 0; vz = 0; airborne = false; }
                 }
@@ -441,7 +441,7 @@ public sealed class FieldPlay
                     // and by 3.4 on grass.
                     double friction = (r2 > (geo.MinFence - 5) * (geo.MinFence - 5)
                                        && Math.Sqrt(r2) > geo.FenceFast(Math.Atan2(x, y) * 180 / Math.PI) - 4.5
-                        ? 6 : IsDirt(x, y) ? 3 : 3.4) * Dt;
+                        ? FieldTuning.RollTrack : IsDirt(x, y) ? FieldTuning.RollDirt : FieldTuning.RollGrass) * Dt;
                     double k = Math.Max(0, sp - friction) / sp;
                     vx *= k; vy *= k;
                     x += vx * Dt; y += vy * Dt;
@@ -468,7 +468,7 @@ public sealed class FieldPlay
                     // Reaching the fence above 3 m is either a home run (no bounce yet, inside
                     // ±45°) or, after a bounce, a ground-rule double that ends the path. Lower
                     // balls hit the wall.
-                    if (z > 3)
+                    if (z > FieldGeometry.WallH)
                     {
                         if (!landed && ang >= -45 && ang <= 45) { _hrIdx = _tn - 1; overFence = true; continue; }
                         if (landed) { _grdIdx = _tn - 1; break; }
@@ -479,8 +479,8 @@ public sealed class FieldPlay
                     // Off the wall the ball keeps 32% of its speed into the wall, reversed, and
                     // 65% of its speed along it. It is placed 0.3 m inside so the next step does
                     // not hit the wall again.
-                    vx = -vn * 0.32 * nx + tx * 0.65;
-                    vy = -vn * 0.32 * ny + ty * 0.65;
+                    vx = -vn * FieldTuning.WallRadial * nx + tx * FieldTuning.WallTangent;
+                    vy = -vn * FieldTuning.WallRadial * ny + ty * FieldTuning.WallTangent;
                     x = nx * (fence - 0.3);
                     y = ny * (fence - 0.3);
                     if (_wallIdx < 0) _wallIdx = _tn - 1;
@@ -624,11 +624,11 @@ public sealed class FieldPlay
         for (int i = from; i < limit; i += step)
         {
             double z = _tz[i];
-            if (z > 3) continue;
+            if (z > FieldTuning.JumpHeight) continue;
             double dt = (i - from) * Dt + lead;
             // Reach depends on height: ground reach up to 0.6 m, 1 m up to 2.5 m, 0.6 m up to 3 m.
             // Balls above 3 m cannot be played.
-            double reach = z <= 0.6 ? FieldTuning.GroundReach : z <= 2.5 ? 1 : 0.6;
+            double reach = z <= 0.6 ? FieldTuning.GroundReach : z <= FieldTuning.CatchHeight ? FieldTuning.Reach : 0.6;
             double d = Math.Sqrt((f.P.X - _tx[i]) * (f.P.X - _tx[i]) + (f.P.Y - _ty[i]) * (f.P.Y - _ty[i]));
             if (TimeToReach(f, d - Math.Max(reach, FieldTuning.DiveReach)) <= dt) { cand = i; break; }
         }
@@ -640,8 +640,8 @@ public sealed class FieldPlay
         {
             double dt = (i - from) * Dt + lead;
             double z = _tz[i];
-            if (z > 3) continue;
-            double reach = z <= 0.6 ? FieldTuning.GroundReach : z <= 2.5 ? 1 : 0.6;
+            if (z > FieldTuning.JumpHeight) continue;
+            double reach = z <= 0.6 ? FieldTuning.GroundReach : z <= FieldTuning.CatchHeight ? FieldTuning.Reach : 0.6;
             double d = Math.Sqrt((f.P.X - _tx[i]) * (f.P.X - _tx[i]) + (f.P.Y - _ty[i]) * (f.P.Y - _ty[i]));
             if (TimeToReach(f, d - reach) <= dt)
             {
@@ -1111,7 +1111,7 @@ public sealed class FieldPlay
                     // A ball lower than 1.2 m that passes 46 m from home has gone through the
                     // infield. This frees the runners once, and a controlled infielder gets a
                     // fresh plan.
-                    if (!_through && BZ < 1.2 && BX * BX + BY * BY > 46.0 * 46.0)
+                    if (!_through && BZ < 1.2 && BX * BX + BY * BY > FieldGeometry.InfieldR * FieldGeometry.InfieldR)
                     {
                         _through = true;
                         BallLoose();
@@ -1236,7 +1236,7 @@ public sealed class FieldPlay
             {
                 // A successful dive costs 0.9 s on the ground, or 0.63 s when the ball was fielded
                 // off a bounce.
-                f.ReadyAt = T + 0.9 * (air ? 1 : 0.7);
+                f.ReadyAt = T + FieldTuning.DiveRecover * (air ? 1 : 0.7);
                 f.V = 0;
                 if (air) CatchAir(f, 0.3);
                 else Possess(f, FieldEventKind.Fielded, 0.35);
@@ -1245,7 +1245,7 @@ public sealed class FieldPlay
             {
                 // A missed dive leaves the fielder down for 0.9 s, and Plan skips him until then.
                 f.Role = FieldRole.Down;
-                f.ReadyAt = T + 0.9;
+                f.ReadyAt = T + FieldTuning.DiveRecover;
                 f.V = 0;
                 _chaser = -1;
                 Plan();
@@ -1258,7 +1258,7 @@ public sealed class FieldPlay
     {
         // Base error chance is 0.8% on catches and 2.2% on ground balls, scaled by the fielder and
         // by hard contact.
-        double p = (air ? 0.008 : 0.022) * f.ErrMul * hard;
+        double p = (air ? FieldTuning.ErrAir : FieldTuning.ErrGround) * f.ErrMul * hard;
         // The debug flag forces exactly the first error of the play.
         if (_s.DebugError && Result.Errors.Count == 0) p = 1;
         if (_rng.Chance(p))
@@ -1272,7 +1272,7 @@ public sealed class FieldPlay
             // played.
             Simulate(ball.X, ball.Y, air ? 1 : 0.1, Math.Cos(ang) * sp, Math.Sin(ang) * sp, air ? 0.5 : 0, T, true, false);
             _landed = true;
-            f.ReadyAt = T + 0.7;
+            f.ReadyAt = T + FieldTuning.BobbleRecover;
             f.V = 0;
             Plan();
             BallLoose();
@@ -1489,7 +1489,7 @@ public sealed class FieldPlay
         double run = d <= dAcc ? (-v0 + Math.Sqrt(v0 * v0 + 2 * acc * d)) / acc : tAcc + (d - dAcc) / r.Vmax;
         // Adds a rounding penalty when the target is two or more bases ahead. For example, Turn
         // 0.86 gives 0.12 s.
-        return t + run + (b - Math.Max(r.OnBase, (int)(r.S / L)) > 1 ? 0.12 * (1 - r.Turn) / 0.14 : 0);
+        return t + run + (b - Math.Max(r.OnBase, (int)(r.S / L)) > 1 ? FieldTuning.TurnCost * (1 - r.Turn) / 0.14 : 0);
     }
 
     // ---------------- decisión de tiro ----------------
@@ -1767,7 +1767,7 @@ public sealed class FieldPlay
         bool wild = _thKind == ThrowMiss.Wild;
         // Wild throws are charged to the thrower. Clean ones are still dropped 0.3% of the time
         // (scaled by ErrMul), charged to the receiver.
-        if (wild || _rng.Chance(0.003 * rf.ErrMul))
+        if (wild || _rng.Chance(FieldTuning.ErrReceive * rf.ErrMul))
         {
             int who = wild ? _thBy : rf.Pos;
             Events.Add(new FieldEvent(T, FieldEventKind.ThrowError, who, -1, _thBase, false, _thTo.X, _thTo.Y, 0, 0));
@@ -1915,7 +1915,7 @@ public sealed class FieldPlay
                         r.S = r.OnBase * L;
                         break;
                     }
-                    double top = r.Mode == RunMode.Trot ? r.Vmax * 0.85 : r.Vmax;
+                    double top = r.Mode == RunMode.Trot ? r.Vmax * FieldTuning.TrotSpeed : r.Vmax;
                     // Distance to the next bag, where the 1e-6 keeps a runner exactly on a bag
                     // from counting that same bag.
                     double toBag = Math.Ceiling(r.S / L + 1e-6) * L - r.S;
@@ -2066,7 +2066,7 @@ public sealed class FieldPlay
         if (Ball == BallState.Batted && !_landed && _kind != BallKind.Grounder && _outs < 2) return;
         double margin = BallEta(next) - RunnerTimeTo(r, next);
         // Third base with no outs needs 0.1 s more margin.
-        double need = (_outs == 2 ? 0.08 : 0.15) + r.Aggression + HomeAdj(next) + (next == 3 && _outs == 0 ? 0.1 : 0);
+        double need = (_outs == 2 ? FieldTuning.SendMargin2Outs : FieldTuning.SendMargin) + r.Aggression + HomeAdj(next) + (next == 3 && _outs == 0 ? 0.1 : 0);
         r.CoachLooked |= 1 << next;
         if (margin > need)
         {
@@ -2075,7 +2075,7 @@ public sealed class FieldPlay
         }
     }
 
-    private double HomeAdj(int b) => b == 4 ? -0.15 + (_outs == 0 ? 0.1 : 0) : 0;
+    private double HomeAdj(int b) => b == 4 ? FieldTuning.HoldMarginHome + (_outs == 0 ? FieldTuning.ZeroOutsHome : 0) : 0;
 
     private void CoachStanding()
     {
@@ -2089,7 +2089,7 @@ public sealed class FieldPlay
             int next = r.OnBase + 1;
             if (next > 4 || !Clear(r, next)) continue;
             double margin = BallEta(next) - RunnerTimeTo(r, next);
-            double need = (_outs == 2 ? 0.08 : 0.15) + r.Aggression + HomeAdj(next);
+            double need = (_outs == 2 ? FieldTuning.SendMargin2Outs : FieldTuning.SendMargin) + r.Aggression + HomeAdj(next);
             r.CoachLooked |= 1 << next;
             if (margin > need)
             {
@@ -2195,7 +2195,7 @@ public sealed class FieldPlay
         Events.Add(new FieldEvent(T, FieldEventKind.HomeRun, -1, -1, 0, false, 0, 0, 0, 0));
         int land = _landIdx >= 0 ? _landIdx : _tn - 1;
         // Distance in metres converted to feet.
-        Result.HrFeet = (int)Math.Round(Math.Sqrt(_tx[land] * _tx[land] + _ty[land] * _ty[land]) / 0.3048);
+        Result.HrFeet = (int)Math.Round(Math.Sqrt(_tx[land] * _tx[land] + _ty[land] * _ty[land]) / FieldGeometry.Ft);
         HrLanding = new V2(_tx[land], _ty[land]);
         for (int b = 0; b <= 3; b++)
         {
@@ -2932,8 +2932,8 @@ public sealed class FieldPlay
         for (int k = from; k <= i; k++)
         {
             double z = _tz[k];
-            if (z > 3) continue;
-            double reach = (z <= 0.6 ? FieldTuning.GroundReach : z <= 2.5 ? 1 : 0.6) + FieldTuning.ManualReachSlack;
+            if (z > FieldTuning.JumpHeight) continue;
+            double reach = (z <= 0.6 ? FieldTuning.GroundReach : z <= FieldTuning.CatchHeight ? FieldTuning.Reach : 0.6) + FieldTuning.ManualReachSlack;
             int prev = Math.Max(0, k - 1);
             // Measures the fielder's distance to the segment between samples, not just to the
             // sample points.
