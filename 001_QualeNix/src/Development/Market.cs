@@ -108,7 +108,7 @@ public static class Market
                 if (kid.Contract.Years > 0) continue;
                 // An expired kid under 24 stays with the club with a zeroed contract; HasContract
                 // then skips him in later off-seasons until he signs again.
-                if (kid.Age(year) < 24)                       // todavía en edad de formación
+                if (kid.Age(year) < Generation.LeagueGenerator.Sub23AgeOut)                       // todavía en edad de formación
                 {
                     kid.Contract = new Contract { Salary = 0, Years = 0 };
                     continue;
@@ -190,7 +190,7 @@ public static class Market
     {
         var roster = league.ActiveRoster(team.Id).ToList();
         // A full roster of 25 rules out any signing, whatever the position.
-        if (roster.Count >= 25) return false;
+        if (roster.Count >= RosterAI.RosterMax) return false;
         var pitchers = roster.Count(x => x.IsPitcher);
         var catchers = roster.Count(x => x.Position == Position.C);
         if (p.IsPitcher) return pitchers < 12;
@@ -212,7 +212,7 @@ public static class Market
     {
         var signed = new List<(Player, Team)>();
         // Only AI clubs under 25 players are considered; a club leaves the list once it fills up.
-        var open = league.Teams.Where(t => !isHuman(t.Id) && league.ActiveRoster(t.Id).Count() < 25).ToList();
+        var open = league.Teams.Where(t => !isHuman(t.Id) && league.ActiveRoster(t.Id).Count() < RosterAI.RosterMax).ToList();
 
         // The pool is copied to a list first because signing changes each player's status while
         // the loop runs.
@@ -236,7 +236,7 @@ public static class Market
             // A player no club needs or can afford stays a free agent.
             if (best is null) continue;
             Join(league, p, best, year, rng);
-            if (league.ActiveRoster(best.Id).Count() >= 25) open.Remove(best);
+            if (league.ActiveRoster(best.Id).Count() >= RosterAI.RosterMax) open.Remove(best);
             signed.Add((p, best));
             report?.Signed.Add((p, best));
         }
@@ -262,7 +262,7 @@ public static class Market
     public static string? Sign(League league, Player p, Team team, int year, Rng rng)
     {
         if (p.Status != PlayerStatus.FreeAgent) return "El jugador no es agente libre.";
-        if (league.ActiveRoster(team.Id).Count() >= 25) return $"La nómina ya tiene {25} jugadores. Libera a alguien primero.";
+        if (league.ActiveRoster(team.Id).Count() >= RosterAI.RosterMax) return $"La nómina ya tiene {RosterAI.RosterMax} jugadores. Libera a alguien primero.";
         var salary = Generation.PlayerTraits.Asking(p, year, Generation.LeagueData.RegionOf(team.Abbr));
         // A signing by hand checks the budget only, unlike AI signings, which also check the
         // owners' target.

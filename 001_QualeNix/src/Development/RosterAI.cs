@@ -29,11 +29,11 @@ public static class RosterAI
 
 	/// <summary>Jugadores de la cantera que ya tienen que ir al gran roster.</summary>
 	public static IEnumerable<Player> MustMoveUp(League league, int teamId, int year)
-		=> league.Cantera(teamId).Where(p => p.Age(year) >= 24);
+		=> league.Cantera(teamId).Where(p => p.Age(year) >= LeagueGenerator.Sub23AgeOut);
 
 	/// <summary>De la cantera, sólo los que están en edad de Sub-23 (no los de 24).</summary>
 	public static IEnumerable<Player> Sub23Squad(League league, int teamId, int year)
-		=> league.Cantera(teamId).Where(p => p.Age(year) < 24);
+		=> league.Cantera(teamId).Where(p => p.Age(year) < LeagueGenerator.Sub23AgeOut);
 
 	// — Entran: In —————————————————————————————————————————————————
 
@@ -95,7 +95,7 @@ public static class RosterAI
 				break;
 			}
 			var squad = Sub23Squad(league, team.Id, year).ToList();
-			if (squad.Count >= 15) break;
+			if (squad.Count >= LeagueGenerator.Sub23Max) break;
 
 			int pitchers = squad.Count(p => p.IsPitcher);
 			Player prospect;

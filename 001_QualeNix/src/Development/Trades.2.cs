@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using QualeNix.Generation;
 using QualeNix.History;
 using QualeNix.Models;
 using QualeNix.Season;
@@ -263,7 +264,7 @@ public static class Trades
             // Only incoming Cantera players under 24 count toward the Sub-23 limit of 15. Older
             // Cantera arrivals count toward neither total.
             int spSub = RosterAI.Sub23Squad(league, src, year).Count(p => !outIds.Contains(p.Id)) +
-                        incoming.Count(p => p.Status == PlayerStatus.Cantera && p.Age(year) < 24);
+                        incoming.Count(p => p.Status == PlayerStatus.Cantera && p.Age(year) < LeagueGenerator.Sub23AgeOut);
 
             // Una nómina que pase el presupuesto del equipo bloquea el cambio.
             int payroll = PayrollAfter(league, src, from, give, get);
@@ -278,24 +279,24 @@ public static class Trades
 
             // Going over 25 or below the minimums is only a note, never a block. AiFix or the user
             // has to repair the roster afterwards.
-            if (total > 25)
+            if (total > RosterAI.RosterMax)
                 notes.Add(human_
-                    ? $"Quedarás con {total} en el roster: baja al Sub-23 o libera a {total - 25} antes de la próxima jornada."
-                    : $"{team.Abbr} bajará al Sub-23 o liberará a {total - 25} para volver a {25}.");
+                    ? $"Quedarás con {total} en el roster: baja al Sub-23 o libera a {total - RosterAI.RosterMax} antes de la próxima jornada."
+                    : $"{team.Abbr} bajará al Sub-23 o liberará a {total - RosterAI.RosterMax} para volver a {RosterAI.RosterMax}.");
 
             var need = new List<string>();
-            if (pitch < 11)      need.Add($"{pitch} lanzadores (mín. {11})");
-            if (total - pitch < 12) need.Add($"{total - pitch} de posición (mín. {12})");
-            if (catchC < 2)      need.Add($"{catchC} receptor{(catchC == 1 ? "" : "es")} (mín. {2})");
+            if (pitch < RosterAI.MinPitchers)      need.Add($"{pitch} lanzadores (mín. {RosterAI.MinPitchers})");
+            if (total - pitch < RosterAI.MinHitters) need.Add($"{total - pitch} de posición (mín. {RosterAI.MinHitters})");
+            if (catchC < RosterAI.MinCatchers)      need.Add($"{catchC} receptor{(catchC == 1 ? "" : "es")} (mín. {RosterAI.MinCatchers})");
             if (need.Count > 0)
                 notes.Add(human_
                     ? "Quedarás con " + string.Join(", ", need) + ": sube del Sub-23 o firma un agente libre antes de la próxima jornada."
                     : $"{team.Abbr} quedará con " + string.Join(", ", need) + ": subirá del Sub-23 o firmará a un reemplazo.");
 
-            if (spSub > 15)
+            if (spSub > LeagueGenerator.Sub23Max)
                 notes.Add(human_
-                    ? $"Tu Sub-23 quedará con {spSub}: libera a {spSub - 15} antes de la próxima jornada."
-                    : $"{team.Abbr} liberará {spSub - 15} del Sub-23 para volver a {15}.");
+                    ? $"Tu Sub-23 quedará con {spSub}: libera a {spSub - LeagueGenerator.Sub23Max} antes de la próxima jornada."
+                    : $"{team.Abbr} liberará {spSub - LeagueGenerator.Sub23Max} del Sub-23 para volver a {LeagueGenerator.Sub23Max}.");
 
         }
 
@@ -441,7 +442,7 @@ public static class Trades
             notes.Add($"{team.Abbr} libera a {p.FullName} ({PositionInfo.Abbr(p.Position)}).");
 
         // Más de 25: baja o libera al que sobra (el más flojo que no rompa el mínimo) hasta llegar a 25.
-        while (league.ActiveRoster(teamId).Count() > 25)
+        while (league.ActiveRoster(teamId).Count() > RosterAI.RosterMax)
         {
             // Picks the weakest player whose removal keeps the minimums. The roster is queried
             // again on every pass because the previous removal changed it.
@@ -451,7 +452,7 @@ public static class Trades
             if (out_ == null) break;   // no se puede más sin romper el mínimo: el comisionado decide
             // A player under 24 goes down only if the Sub-23 has room below 15. Otherwise he is
             // released.
-            if (out_.Age(year) < 24 && RosterAI.Sub23Squad(league, teamId, year).Count() < 15)
+            if (out_.Age(year) < LeagueGenerator.Sub23AgeOut && RosterAI.Sub23Squad(league, teamId, year).Count() < LeagueGenerator.Sub23Max)
             {
                 out_.Status = PlayerStatus.Cantera;
                 league.History?.Log(PlayerEventKind.SentDown, out_, teamId, 0, 0, "Baja al Sub-23");
@@ -473,8 +474,8 @@ public static class Trades
         int catchers   = roster.Count(x => x.Position == Position.C);
         // The test uses the current roster including p, so at exactly 11 pitchers, 12 position
         // players or 2 catchers, removing one would go below the minimum.
-        if (p.IsPitcher) return pitchers <= 11;
-        return roster.Count - pitchers <= 12 || (p.Position == Position.C && catchers <= 2);
+        if (p.IsPitcher) return pitchers <= RosterAI.MinPitchers;
+        return roster.Count - pitchers <= RosterAI.MinHitters || (p.Position == Position.C && catchers <= RosterAI.MinCatchers);
     }
 
     /// <summary>Lo que hay que arreglar antes de la próxima jornada, para caminos que no pasan por la mesa de Cambios.</summary>
@@ -487,17 +488,17 @@ public static class Trades
         int catchers   = roster.Count(x => x.Position == Position.C);
 
         var issues = new List<string>();
-        if (roster.Count > 25)
-            issues.Add($"Tienes {roster.Count} en el roster: baja o libera a {roster.Count - 25}.");
-        if (catchers < 2)
-            issues.Add($"Te falta{(2 - catchers > 1 ? "n" : "")} {2 - catchers} receptor{(2 - catchers > 1 ? "es" : "")}: sube uno del Sub-23 o firma uno.");
-        if (pitchers < 11)
-            issues.Add($"Tienes {pitchers} lanzadores (mín. {11}): sube del Sub-23.");
-        if (roster.Count - pitchers < 12)
-            issues.Add($"Tienes {roster.Count - pitchers} jugadores de posición (mín. {12}): sube del Sub-23.");
+        if (roster.Count > RosterAI.RosterMax)
+            issues.Add($"Tienes {roster.Count} en el roster: baja o libera a {roster.Count - RosterAI.RosterMax}.");
+        if (catchers < RosterAI.MinCatchers)
+            issues.Add($"Te falta{(RosterAI.MinCatchers - catchers > 1 ? "n" : "")} {RosterAI.MinCatchers - catchers} receptor{(RosterAI.MinCatchers - catchers > 1 ? "es" : "")}: sube uno del Sub-23 o firma uno.");
+        if (pitchers < RosterAI.MinPitchers)
+            issues.Add($"Tienes {pitchers} lanzadores (mín. {RosterAI.MinPitchers}): sube del Sub-23.");
+        if (roster.Count - pitchers < RosterAI.MinHitters)
+            issues.Add($"Tienes {roster.Count - pitchers} jugadores de posición (mín. {RosterAI.MinHitters}): sube del Sub-23.");
         // The Sub-23 excess is not reported in preseason. The total shown is 15 plus the excess.
         if (c.State.Phase != SeasonPhase.Preseason && c.Sub23Excess is var exc and > 0)
-            issues.Add($"Tu Sub-23 tiene {15 + exc}: libera a {exc}.");
+            issues.Add($"Tu Sub-23 tiene {LeagueGenerator.Sub23Max + exc}: libera a {exc}.");
         return issues;
     }
 

@@ -30,7 +30,7 @@ public sealed class RosterTests
         Assert.Null(c.Promote(kid.Id));
         Assert.Equal(PlayerStatus.Active, kid.Status);
         Assert.Equal("La nómina ya tiene 25 jugadores. Libera o baja a alguien primero.", c.Promote(other.Id));
-        Assert.Equal($"La nómina ya tiene {25} jugadores. Libera a alguien primero.", c.SignFreeAgent(vet.Id));
+        Assert.Equal($"La nómina ya tiene {RosterAI.RosterMax} jugadores. Libera a alguien primero.", c.SignFreeAgent(vet.Id));
 
         Assert.Null(c.SendDown(kid.Id));
         Assert.Equal(PlayerStatus.Cantera, kid.Status);
