@@ -204,6 +204,6 @@ public static class PlayerSystems
         // late.
         if (summary.ChampionId is { } champion)
             foreach (var p in league.ActiveRoster(champion))
-                p.Awards.Add(new PlayerAward { Season = summary.Season, Name = "Campeón nacional" });
+                p.Awards.Add(new PlayerAward { Season = summary.Season, Name = History.HallOfFame.ChampionAward });
     }
 }

@@ -26,10 +26,10 @@ public static class HallOfFame
 	public static readonly IReadOnlyDictionary<string, double> AwardPoints
 		= new Dictionary<string, double>
 	{
-		["Jugador Más Valioso"] = 25,
-		["Mejor Lanzador"] = 25,
-		["Relevista del Año"] = 10,
-		["Novato del Año"] = 5,
+		[AwardNames.Mvp] = 25,
+		[AwardNames.Pitcher] = 25,
+		[AwardNames.Reliever] = 10,
+		[AwardNames.Rookie] = 5,
 	};
 
 	/// <summary>A la generación mayor le toca en el último receso; ≥ su retiro + 5.</summary>
@@ -79,7 +79,7 @@ public static class HallOfFame
 	/// <summary>Puntos de cada premio, para el plato nacional y para el receso.</summary>
 	public static double PointsFor(string award)
 		=> AwardPoints.TryGetValue(award, out double p) ? p
-			: award.StartsWith("Bate de Plata · ", StringComparison.Ordinal) ? BateDePlataPoints
+			: award.StartsWith(AwardNames.BatePrefix, StringComparison.Ordinal) ? BateDePlataPoints
 			: award.StartsWith("Líder en ", StringComparison.Ordinal) || award == "Campeón de bateo" ? LeaderPoints
 			: award == ChampionAward ? TitlePoints : 0;
 
