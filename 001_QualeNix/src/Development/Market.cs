@@ -165,7 +165,7 @@ public static class Market
         league.History?.Log(kind, p, team.Id, 0, 0,
             kind == QualeNix.History.PlayerEventKind.Released ? "Liberado por " + team.Abbr : "Sale de " + team.Abbr + " como agente libre");
         p.Status = PlayerStatus.FreeAgent;
-        p.TeamId = 0;
+        p.TeamId = FreeAgentTeam;
         p.Contract = new Contract { Salary = 0, Years = 0 };
         // Fuera de la alineación, la rotación y el cierre fijados a mano.
         team.LineupOverride?.RemoveAll(s => s.PlayerId == p.Id);

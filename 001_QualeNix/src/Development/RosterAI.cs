@@ -201,7 +201,7 @@ public static class RosterAI
 
 				if (pick is not null)
 					PromoteToRoster(pick, team, year, rng, league);
-				else if (shortHanded || (fullRoster && Market.CapRoom(league, team) >= 500_000))
+				else if (shortHanded || (fullRoster && Market.CapRoom(league, team) >= PlayerTraits.MinSalary))
 				{
 					// Regional signings are generated 6 talent points below the team's level.
 					double talent = gen.TalentFor(team.Strength) - 6;
@@ -211,7 +211,7 @@ public static class RosterAI
 						: gen.Hitter(team.Id, year, age, rng.Pick(PositionInfo.Fielding), talent);
 					PlayerTraits.NewContract(pick, team, year, rng, Promise.Ninguna);
 					// Every regional signing earns 500,000, whatever the generated contract said.
-					pick.Contract!.Salary = 500_000;
+					pick.Contract!.Salary = PlayerTraits.MinSalary;
 					league.Players[pick.Id] = pick;
 					league.History?.Log(PlayerEventKind.Signed, pick, team.Id, 0, pick.Contract.Years,
 						$"Llega a {team.Abbr} desde la liga provincial");

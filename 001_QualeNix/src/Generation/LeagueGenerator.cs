@@ -38,7 +38,7 @@ public static class LeagueGenerator
             {
                 Id = id++, Abbr = p.Abbr, Province = p.Province, Nickname = p.Nickname, Ballpark = p.Ballpark,
                 Zone = p.Zone, PrimaryColor = p.Primary, SecondaryColor = p.Secondary, Strength = p.Strength,
-                Budget = 100_000_000,
+                Budget = PlayerTraits.SalaryCap,
             });
         return league;
     }

@@ -171,7 +171,7 @@ public static class PlayerTraits
         };
 
     public static void RookieContract(Player p) =>
-        p.Contract = new Contract { Salary = RookieSalary(p), Years = 3 };
+        p.Contract = new Contract { Salary = RookieSalary(p), Years = RookieYears };
 
     public static int RoundSalary(double v) =>
         Math.Max(MinSalary, (int)(Math.Round(v / 100_000) * 100_000));

@@ -242,7 +242,7 @@ public static class RosterBuilder
         int gap = PlayerTraits.RoundSalary(target) - roster.Sum(p => p.Contract.Salary);
         var star = roster.OrderByDescending(p => p.Contract.Salary).First();
         // The 500,000 floor can leave the total off the target when the gap is large and negative.
-        star.Contract.Salary = Math.Max(500_000, star.Contract.Salary + gap);
+        star.Contract.Salary = Math.Max(PlayerTraits.MinSalary, star.Contract.Salary + gap);
         return factor;
     }
 
