@@ -850,7 +850,7 @@ public sealed partial class GameSimulator
         int? closer = def.Staff.Closer;
         bool closerIn = closer == def.Pitcher.Id;
         if (saveSpot && !closerIn && closer is int closerId && !def.Used.Contains(closerId)
-            && _league.Player(closerId).Fatigue <= 45)
+            && _league.Player(closerId).Fatigue <= LineupAI.RelieverReadyFatigue)
         {
             EnterPitcher(def, _league.Player(closerId), false, lead);
             return;
@@ -865,7 +865,7 @@ public sealed partial class GameSimulator
         var pool = def.Staff.Bullpen
             .Where(id => !def.Used.Contains(id) && id != def.Staff.Closer)
             .Select(_league.Player)
-            .Where(p => p.Fatigue <= 45)
+            .Where(p => p.Fatigue <= LineupAI.RelieverReadyFatigue)
             .ToList();
         // If no fresh reliever is left, the least tired unused arm from bullpen or rotation is
         // used, even a starter or a tired one. If none remains, the current pitcher stays in.

@@ -180,7 +180,7 @@ public sealed partial class GameSimulator
                     if (c.Bat.Speed >= Math.Max(AiSubs.RunMinSpeed, runner.Player.Bat.Speed + AiSubs.RunGain)
                         && AiSubs.DefCost(pos, runner.Player, c, view.Bench) <= AiSubs.RunMaxDefCost
                         && (best is null || c.Bat.Speed > best.Bat.Speed)) best = c;
-                if (best is not null && AiApply(off, true, new LineupSub(off.Team.Id, SubKind.Replace, slot, best.Id), bases, view, 1))
+                if (best is not null && AiApply(off, true, new LineupSub(off.Team.Id, SubKind.Replace, slot, best.Id), bases, view, AiSubs.TPinchRun))
                 { off.AiPr++; view = null; break; }
             }
         }
@@ -202,7 +202,7 @@ public sealed partial class GameSimulator
             if (score < kept || score <= bestScore) continue;
             bestScore = score; bestB = c;
         }
-        if (bestB is not null && AiApply(off, true, new LineupSub(off.Team.Id, SubKind.Replace, bi, bestB.Id), bases, view, 0))
+        if (bestB is not null && AiApply(off, true, new LineupSub(off.Team.Id, SubKind.Replace, bi, bestB.Id), bases, view, AiSubs.TPinchHit))
             off.AiPh++;
     }
 
@@ -244,7 +244,7 @@ public sealed partial class GameSimulator
                     // their current spots. The swap must beat FixMinGain.
                     double gain = AiSubs.Glove(p, box2.Position) + AiSubs.Glove(p2, box.Position) - cur
                         - AiSubs.Glove(p2, box2.Position);
-                    if (gain > bestGain) { bestGain = gain; bestSub = new LineupSub(def.Team.Id, SubKind.Swap, slot, 0, other); bestMode = 4; }
+                    if (gain > bestGain) { bestGain = gain; bestSub = new LineupSub(def.Team.Id, SubKind.Swap, slot, 0, other); bestMode = AiSubs.TFixSwap; }
                 }
                 foreach (var bp in view.Bench)
                 {
@@ -252,7 +252,7 @@ public sealed partial class GameSimulator
                     // A bench player wins over the best swap only with a strictly higher gain.
                     if (gain <= bestGain) continue;
                     bestGain = gain; bestSub = new LineupSub(def.Team.Id, SubKind.Replace, slot, bp.Id);
-                    bestMode = 3;
+                    bestMode = AiSubs.TFixSub;
                 }
                 if (bestSub is not null && AiApply(def, false, bestSub, dummy, view, bestMode))
                     view = Lineup(def); // la banca cambió: se recalcula
@@ -278,7 +278,7 @@ public sealed partial class GameSimulator
                 bestScore = score; fielderSlot = slot; tightener = bp;
             }
         }
-        if (tightener is not null && AiApply(def, false, new LineupSub(def.Team.Id, SubKind.Replace, fielderSlot, tightener.Id), dummy, view, 2))
+        if (tightener is not null && AiApply(def, false, new LineupSub(def.Team.Id, SubKind.Replace, fielderSlot, tightener.Id), dummy, view, AiSubs.TDefensive))
             def.AiDef++;
     }
 

@@ -10,5 +10,5 @@ public readonly record struct BattedBall(double ExitVelo, double LaunchDeg, doub
     /// <summary>
     /// 0.44704 m/s is exactly one mph.
     /// </summary>
-    public double Mph => ExitVelo / 0.44704; // m/s -> mph
+    public double Mph => ExitVelo / ArcadeDuel.MphToMs; // m/s -> mph
 }
