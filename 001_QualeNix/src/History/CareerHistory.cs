@@ -26,7 +26,7 @@ public static class CareerHistory
         return list;
     }
 
-    public static IReadOnlyList<GameRecordEntry> GameRecords(this Career c, GameStat stat, int scope = 0) =>
+    public static IReadOnlyList<GameRecordEntry> GameRecords(this Career c, GameStat stat, int scope = GameRecordBook.LeagueScope) =>
         c.History.Records.Get(scope, stat);
 
     /// <summary>Fila del equipo por temporada.</summary>

@@ -24,7 +24,7 @@ public sealed class GameRecordBook
         if (!_scopes.TryGetValue(scope, out var arr))
         {
             // Sixteen slots, one per GameStat; a stat whose int value is 16 or more would throw.
-            int n = 16;
+            int n = GameStats.Count;
             arr = new List<GameRecordEntry>[n];
             for (int i = 0; i < n; i++) arr[i] = new List<GameRecordEntry>(Size + 1);
             _scopes[scope] = arr;
@@ -84,13 +84,13 @@ public sealed class GameRecordBook
         TeamOffer(GameStat.TeamHits, r.Away.Hits, r.Away.TeamId, r.Home.TeamId, r);
         if (margin > 0) TeamOffer(GameStat.Margin, margin, winTeam, loseTeam, r);
         int tr = r.Home.Runs + r.Away.Runs;
-        Offer(0, GameStat.Innings, r.Innings, 0, r.Home.TeamId, r.Away.TeamId, r);
+        Offer(LeagueScope, GameStat.Innings, r.Innings, 0, r.Home.TeamId, r.Away.TeamId, r);
         // Innings / CombinedRuns are team-independent — but each scope still needs
         // OWN achievement bookkeeping even when the entry comes out identical, or
         // the first time any club plays 10 innings a whole team record lights up.
         Offer(r.Home.TeamId, GameStat.Innings, r.Innings, 0, r.Home.TeamId, r.Away.TeamId, r);
         Offer(r.Away.TeamId, GameStat.Innings, r.Innings, 0, r.Away.TeamId, r.Home.TeamId, r);
-        Offer(0, GameStat.CombinedRuns, tr, 0, r.Home.TeamId, r.Away.TeamId, r);
+        Offer(LeagueScope, GameStat.CombinedRuns, tr, 0, r.Home.TeamId, r.Away.TeamId, r);
         Offer(r.Home.TeamId, GameStat.CombinedRuns, tr, 0, r.Home.TeamId, r.Away.TeamId, r);
         Offer(r.Away.TeamId, GameStat.CombinedRuns, tr, 0, r.Away.TeamId, r.Home.TeamId, r);
     }
@@ -100,7 +100,7 @@ public sealed class GameRecordBook
     /// book without its team records reads as half a record book.</summary>
     private void TeamOffer(GameStat stat, int value, int team, int opp, GameResult r)
     {
-        Offer(0, stat, value, 0, team, opp, r);
+        Offer(LeagueScope, stat, value, 0, team, opp, r);
         Offer(team, stat, value, 0, team, opp, r);
     }
 
@@ -143,7 +143,7 @@ public sealed class GameRecordBook
             // A no-hit bid must reach nine — a seven-inning perfect game is not one.
             if (p.Line.CG > 0 && p.Line.Outs >= 27)
             {
-                Offer(0, GameStat.FewestHitsCG, p.Line.H, p.PlayerId, side.TeamId, opp, r);
+                Offer(LeagueScope, GameStat.FewestHitsCG, p.Line.H, p.PlayerId, side.TeamId, opp, r);
                 Offer(side.TeamId, GameStat.FewestHitsCG, p.Line.H, p.PlayerId, side.TeamId, opp, r);
             }
         }
@@ -154,7 +154,7 @@ public sealed class GameRecordBook
         // A zero line is never a record, so it is skipped, which also keeps zero-hit games off the
         // H board.
         if (value <= 0) return;
-        Offer(0, stat, value, pid, team, opp, r);
+        Offer(LeagueScope, stat, value, pid, team, opp, r);
         Offer(team, stat, value, pid, team, opp, r);
     }
 

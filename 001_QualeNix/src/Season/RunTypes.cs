@@ -216,10 +216,10 @@ public sealed class JornadaRun
             int at = c.State.Jornada;
             // Trims only when the run would cross jornada 45; from jornada 40 asking 10, it plays
             // 6 and records 10 as Requested.
-            if (c.AllStarEnabled && !c.State.Online && c.CurrentAllStar == null && at <= 45 && at + j - 1 > 45)
+            if (c.AllStarEnabled && !c.State.Online && c.CurrentAllStar == null && at <= AllStar.AfterJornada && at + j - 1 > AllStar.AfterJornada)
             {
                 Requested = j;
-                j = 45 - at + 1;
+                j = AllStar.AfterJornada - at + 1;
                 StopsAtAllStar = true;
             }
             Total = j;

@@ -73,14 +73,14 @@ namespace QualeNix.Season
         {
             var roster = RosterAI.Sub23Squad(league, teamId, year).ToList();
             // Los mejores 8 bates por ataque.
-            var hit = roster.Where(p => !p.IsPitcher).OrderByDescending(p => p.Bat.OffenseScore).ThenBy(p => p.Id).Take(8).ToList();
+            var hit = roster.Where(p => !p.IsPitcher).OrderByDescending(p => p.Bat.OffenseScore).ThenBy(p => p.Id).Take(Batters).ToList();
             // El abridor rota entre los cuatro mejores brazos; el relevo son los tres siguientes
             // por puntuación, excluido el que abre.
             var arms = roster.Where(p => p.IsPitcher && p.Pitch != null).OrderByDescending(p => p.Pitch.StuffScore).ThenBy(p => p.Id).ToList();
             // Missing hitters count as 25 points each, so a squad with fewer than 8 bats is
             // divided by 8 all the same and is penalised.
-            double off = (hit.Sum(p => p.Bat.OffenseScore) + 25.0 * (8 - hit.Count)) / 8.0;
-            double prev = (hit.Sum(p => p.Bat.Defense) + 25.0 * (8 - hit.Count)) / 8.0;
+            double off = (hit.Sum(p => p.Bat.OffenseScore) + 25.0 * (Batters - hit.Count)) / Batters;
+            double prev = (hit.Sum(p => p.Bat.Defense) + 25.0 * (Batters - hit.Count)) / Batters;
             double arm;
             if (arms.Count == 0) arm = 25;
             else
