@@ -28,7 +28,7 @@ public static class StaffTree
     public const int FullCost = 10;  // La suma de los costos de P1 a P10.
 
     /// <summary>Costo de subir al peldaño <paramref name="tier"/>: 0 · 1 · 2.</summary>
-    public static int Cost(int tier) => tier <= 1 ? 0 : tier >= 10 ? 2 : 1;
+    public static int Cost(int tier) => tier <= 1 ? 0 : tier >= Tiers ? 2 : 1;
 
     // Los peldaños con laterales (Izq + Der).
     static readonly int[] ForkTiers = { 2, 3, 5, 6, 7, 8, 9 };

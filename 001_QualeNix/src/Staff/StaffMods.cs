@@ -26,8 +26,8 @@ public sealed class StaffMods
     public double AgingPitchers = 1, AgingBatters = 1;  // < 1 weakens decline
     public double SpeedFade = 1, ArmFade = 1, StaminaFade = 1; // < 1 weakens decline of Speed/Arm/Stamina
     public double LossAll = 1, LossPitchers = 1, LossBatters = 1, LossYoung = 1, Bench = 1, EstrellaBench = 1, EstrellaClash = 1;
-    public double PoolAway = 0.20;
-    public double PoolHome = 0.60;
+    public double PoolAway = Development.Draft.KnowledgeAway;
+    public double PoolHome = Development.Draft.KnowledgeHome;
     public double Learn = 1;
     public double InjuryPitchers = 1, InjuryBatters = 1, InjuryLengthPitchers = 1, InjuryLengthBatters = 1;
 
@@ -137,7 +137,7 @@ public sealed class StaffMods
                 RestVetPitchers += 5;
                 break;
             case StaffNodeId.CanteraDeBrazos:
-                YoungPitchers = System.Math.Max(YoungPitchers, 1.17);
+                YoungPitchers = System.Math.Max(YoungPitchers, CanteraDeBrazos);
                 break;
             case StaffNodeId.BullpenUnido:
                 LossPitchers = System.Math.Min(LossPitchers, 0.5);
@@ -177,7 +177,7 @@ public sealed class StaffMods
                 PowerExtra27 = System.Math.Max(PowerExtra27, Fuerza);
                 break;
             case StaffNodeId.JaulaLlena:
-                YoungBatters = System.Math.Max(YoungBatters, 1.17);
+                YoungBatters = System.Math.Max(YoungBatters, JaulaLlena);
                 break;
             case StaffNodeId.BancaViva:
                 Bench = System.Math.Min(Bench, 0.5);
@@ -224,7 +224,7 @@ public sealed class StaffMods
                 PoolAway = System.Math.Max(PoolAway, 0.45);
                 break;
             case StaffNodeId.OjoClinico:
-                Sub23 = System.Math.Max(Sub23, 1.20);
+                Sub23 = System.Math.Max(Sub23, OjoClinico);
                 break;
             case StaffNodeId.ContactosEnLaEide:
                 PoolHome = System.Math.Max(PoolHome, 0.70);
@@ -263,7 +263,7 @@ public sealed class StaffMods
                 LossAll *= 0.85;
                 break;
             case StaffNodeId.PlanDeReceso:
-                Under27 += 0.03;
+                Under27 += SmallGrowth;
                 break;
             case StaffNodeId.QuimicaDeGrupo:
                 ChemBonus += 3;
@@ -294,7 +294,7 @@ public sealed class StaffMods
                 InjuryLengthPitchers *= 0.85;
                 break;
             case StaffNodeId.BullpenDePractica:
-                YoungPitchers += 0.03;
+                YoungPitchers += SmallGrowth;
                 break;
             case StaffNodeId.Confianza:
                 RestPitchers += 2;
@@ -318,7 +318,7 @@ public sealed class StaffMods
                 RestBatters += 2;
                 break;
             case StaffNodeId.SwingDeVerano:
-                YoungBatters += 0.03;
+                YoungBatters += SmallGrowth;
                 break;
             case StaffNodeId.Camerino:
                 ChemBonus += 2;
@@ -333,13 +333,13 @@ public sealed class StaffMods
                 RestYoung += 2;
                 break;
             case StaffNodeId.EntrenadorDelSub23:
-                Sub23 += 0.03;
+                Sub23 += Sub23Small;
                 break;
             case StaffNodeId.SegundaGira:
                 PoolAway += 0.05;
                 break;
             case StaffNodeId.Fogueo:
-                YoungRoster += 0.03;
+                YoungRoster += FogueoSmall;
                 break;
         }
     }

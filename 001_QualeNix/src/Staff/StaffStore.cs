@@ -99,7 +99,7 @@ CREATE TABLE IF NOT EXISTS season_goals (season INTEGER, team_id INTEGER, json T
         if (m.Path.Count > 0)
             return m;
         // re-buy the default path with the legacy points
-        while (points > 0 && m.Tier < 10 && StaffTree.Cost(m.Tier + 1) <= points)
+        while (points > 0 && m.Tier < StaffTree.Tiers && StaffTree.Cost(m.Tier + 1) <= points)
         {
             points -= StaffTree.Cost(m.Tier + 1);
             m.Path.Add(StaffTree.DefaultNext(m));
