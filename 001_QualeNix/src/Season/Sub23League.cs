@@ -90,8 +90,8 @@ namespace QualeNix.Season
                 var starter = arms[(round - 1) % Math.Min(4, arms.Count)];
                 var rel = arms.Where(p => p != starter).Take(3).ToList();
                 // With only one arm it also covers the relief share, so arm equals its StuffScore.
-                double burden = rel.Count == 0 ? starter.Pitch.StuffScore : rel.Average(p => p.Pitch.StuffScore);
-                arm = 0.6 * starter.Pitch.StuffScore + 0.4 * burden;  // el relevo pesa cuatro de cada diez
+                double relief = rel.Count == 0 ? starter.Pitch.StuffScore : rel.Average(p => p.Pitch.StuffScore);
+                arm = 0.6 * starter.Pitch.StuffScore + 0.4 * relief;  // el relevo pesa cuatro de cada diez
             }
             // Prevention is three quarters pitching and one quarter fielding from the 8 hitters.
             return new Rating(off, 0.75 * arm + 0.25 * prev);
@@ -109,12 +109,12 @@ namespace QualeNix.Season
         private static void Play(Sub23Game g, Dictionary<int, Rating> ratings, double avgOff, double avgPrev, Rng rng)
         {
             var r = ratings[g.HomeId]; var v = ratings[g.AwayId];
-            static double ww(Rating bat, Rating field, double edge, double avgO, double avgP)
+            static double ExpectedRuns(Rating bat, Rating field, double edge, double avgO, double avgP)
                 => BaseRuns * edge * Math.Exp(RatingWeight * (bat.Off - avgO) - RatingWeight * (field.Prev - avgP));
             // With N(0, 0.3) noise, exp(X) averages exp(0.045), so subtracting 0.045 keeps the
             // expected lambda at the noiseless value.
-            double homeLam = ww(r, v, HomeEdge, avgOff, avgPrev) * Math.Exp(rng.Gaussian(0, Noise) - 0.045);
-            double awayLam = ww(v, r, 1, avgOff, avgPrev) * Math.Exp(rng.Gaussian(0, Noise) - 0.045);
+            double homeLam = ExpectedRuns(r, v, HomeEdge, avgOff, avgPrev) * Math.Exp(rng.Gaussian(0, Noise) - 0.045);
+            double awayLam = ExpectedRuns(v, r, 1, avgOff, avgPrev) * Math.Exp(rng.Gaussian(0, Noise) - 0.045);
             int hr = Poisson(rng, homeLam), ar = Poisson(rng, awayLam);
             int inn = Innings;
             // Runs stay tied through extra innings until Innings + MaxExtra (12); then the home
@@ -158,7 +158,7 @@ namespace QualeNix.Season
                 rs[g.HomeId] = rs.GetValueOrDefault(g.HomeId) + g.HomeRuns; ra[g.HomeId] = ra.GetValueOrDefault(g.HomeId) + g.AwayRuns;
                 rs[g.AwayId] = rs.GetValueOrDefault(g.AwayId) + g.AwayRuns; ra[g.AwayId] = ra.GetValueOrDefault(g.AwayId) + g.HomeRuns;
             }
-            int Ge(int a, int b) => st?.Games.Count(g => g.Played && g.WinnerId == a && g.Involves(b)) ?? 0;
+            int WinsOver(int a, int b) => st?.Games.Count(g => g.Played && g.WinnerId == a && g.Involves(b)) ?? 0;
             double Pct(int id) { int t = w.GetValueOrDefault(id) + l.GetValueOrDefault(id); return t == 0 ? 0 : (double)w.GetValueOrDefault(id) / t; }
             int Diff(int id) => rs.GetValueOrDefault(id) - ra.GetValueOrDefault(id);
             var rows = new List<Sub23Row>();
@@ -172,7 +172,7 @@ namespace QualeNix.Season
                     c = Diff(b).CompareTo(Diff(a)); if (c != 0) return c;
                     // Head-to-head only decides ties in percentage and run differential; if still
                     // level, the lower id goes first.
-                    c = Ge(b, a).CompareTo(Ge(a, b));              // duelo directo
+                    c = WinsOver(b, a).CompareTo(WinsOver(a, b));  // duelo directo
                     return c != 0 ? c : a.CompareTo(b);
                 });
                 if (ids.Count == 0) continue;
@@ -180,9 +180,9 @@ namespace QualeNix.Season
                 for (int i = 0; i < ids.Count; i++)
                 {
                     int id = ids[i];
-                    int ww2 = w.GetValueOrDefault(id), ll = l.GetValueOrDefault(id);
-                    rows.Add(new Sub23Row(id, z, ww2, ll, rs.GetValueOrDefault(id), ra.GetValueOrDefault(id), i + 1,
-                                          ((bw - ww2) + (ll - bl)) / 2.0));
+                    int wins = w.GetValueOrDefault(id), losses = l.GetValueOrDefault(id);
+                    rows.Add(new Sub23Row(id, z, wins, losses, rs.GetValueOrDefault(id), ra.GetValueOrDefault(id), i + 1,
+                                          ((bw - wins) + (losses - bl)) / 2.0));
                 }
             }
             return rows;
