@@ -152,7 +152,7 @@ public static class AwardRaces
             n++;
             // Here only BateOF uses the outfielder wording. This differs from the kind ≥ 4 test
             // used for the stat text.
-            bool avgRate = change.Kind == RaceKind.BateOF;
+            bool outfield = change.Kind == RaceKind.BateOF;
             string prize = AwardNames.LeadOf(change.Kind);
             string? lead = null;
             // Por posiciones: los que han entrado están sustituyendo a los que han salido.
@@ -162,9 +162,9 @@ public static class AwardRaces
                 string me = $"{Name(league, e.PlayerId)} ({Abbr(league, e.TeamId)})";
                 string what = (int)change.Kind >= 4 ? e.Pace : $"{e.ScoreText}, {e.Pace}";
                 string them = i < left.Count ? Name(league, left[i].PlayerId) : "";
-                lines.Add(!avgRate ? $"{me} toma la delantera {prize}{(them != "" ? " a su compañero " + them : "")}: {what}." : $"{me} entra entre los tres primeros jardineros del Bate de Plata{(them != "" ? " en lugar de su compañero " + them : "")}: {what}.");
+                lines.Add(!outfield ? $"{me} toma la delantera {prize}{(them != "" ? " a su compañero " + them : "")}: {what}." : $"{me} entra entre los tres primeros jardineros del Bate de Plata{(them != "" ? " en lugar de su compañero " + them : "")}: {what}.");
                 // ??= keeps the first player's phrase as this race's lead.
-                lead ??= avgRate ? $"{Surname(league, e.PlayerId)} entra en zona de Bate de Plata entre los jardineros" : $"{Surname(league, e.PlayerId)} toma la delantera {prize}";
+                lead ??= outfield ? $"{Surname(league, e.PlayerId)} entra en zona de Bate de Plata entre los jardineros" : $"{Surname(league, e.PlayerId)} toma la delantera {prize}";
             }
             // Players who left are reported only beyond the number who entered, so a like-for-like
             // swap yields only the "takes the lead" line.
@@ -173,9 +173,9 @@ public static class AwardRaces
                 var l = left[i];
                 string me = $"{Name(league, l.PlayerId)} ({Abbr(league, l.TeamId)})";
                 var nl = change.NewLeader;
-                string who = nl is not null && !avgRate ? $"; ahora manda {Name(league, nl.PlayerId)} ({Abbr(league, nl.TeamId)})" : "";
-                lines.Add(!avgRate ? $"{me} pierde la delantera {prize}{who}." : $"{me} sale de los tres primeros jardineros del Bate de Plata.");
-                lead ??= avgRate ? $"{Surname(league, l.PlayerId)} sale de la zona de Bate de Plata entre los jardineros" : $"{Surname(league, l.PlayerId)} pierde la delantera {prize}";
+                string who = nl is not null && !outfield ? $"; ahora manda {Name(league, nl.PlayerId)} ({Abbr(league, nl.TeamId)})" : "";
+                lines.Add(!outfield ? $"{me} pierde la delantera {prize}{who}." : $"{me} sale de los tres primeros jardineros del Bate de Plata.");
+                lead ??= outfield ? $"{Surname(league, l.PlayerId)} sale de la zona de Bate de Plata entre los jardineros" : $"{Surname(league, l.PlayerId)} pierde la delantera {prize}";
             }
             // This is overwritten on each relevant change. It is used only when n is 1, and then
             // it holds that single change's lead.

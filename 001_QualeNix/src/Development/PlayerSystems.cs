@@ -115,12 +115,11 @@ public static class PlayerSystems
         Func<int, int, double>? resultScale = null)
     {
         // Por equipo: lado del resultado, y quiénes jugaron.
-        var played = new Dictionary<int, (bool Won, HashSet<int> Bench, HashSet<int> Rested, int Margin)>();
+        var played = new Dictionary<int, (bool Won, HashSet<int> Bench, HashSet<int> Rested, int Opponent)>();
         foreach (var r in results)
         {
             var homeWon = r.Home.Runs > r.Away.Runs;
-            // The tuple's last field holds the opponent's team id, passed as the margin to
-            // resultScale.
+            // The tuple's last field holds the opponent's team id, passed to resultScale.
             played[r.Home.TeamId] = (homeWon,
                 r.Home.Batters.Select(b => b.PlayerId).ToHashSet(),
                 r.Home.Pitchers.Select(p => p.PlayerId).ToHashSet(), r.Away.TeamId);
@@ -135,7 +134,7 @@ public static class PlayerSystems
             var dressingRoom = roster.Any(p => p.Personality == Personality.Lider);
             // The rotation is looked up only for teams that played this jornada; other teams skip
             // promise checks.
-            var staff = played.ContainsKey(team.Id) ? LineupAI.StaffFor(team, league).Rotation.ToHashSet() : null;
+            var rotation = played.ContainsKey(team.Id) ? LineupAI.StaffFor(team, league).Rotation.ToHashSet() : null;
             var region = Generation.LeagueData.RegionOf(team.Abbr);
             var mods = StaffEffects.For(league, team.Id);
 
@@ -144,7 +143,7 @@ public static class PlayerSystems
                 double delta = 0;
                 if (played.TryGetValue(team.Id, out var game))
                 {
-                    var gameDelta = (game.Won ? 1.5 : -1.5) * (resultScale?.Invoke(team.Id, game.Margin) ?? 1.0);
+                    var gameDelta = (game.Won ? 1.5 : -1.5) * (resultScale?.Invoke(team.Id, game.Opponent) ?? 1.0);
                     if (!game.Won)
                     {
                         if (p.Personality == Personality.Guerrero) gameDelta *= 2.0;      // se siente, no saca pecho
@@ -169,8 +168,8 @@ public static class PlayerSystems
                         // second jornada in a row on the bench.
                         if (p.Contract.Promise == Promise.Titular && p.Benched >= 2 && !mods.TitularPromiseFree) delta -= 2.0;
                     }
-                    if (p.IsPitcher && p.Contract.Promise == Promise.Rotacion && staff is not null
-                        && !staff.Contains(p.Id) && !mods.RotationPromiseFree) delta -= 1;
+                    if (p.IsPitcher && p.Contract.Promise == Promise.Rotacion && rotation is not null
+                        && !rotation.Contains(p.Id) && !mods.RotationPromiseFree) delta -= 1;
                     if (p.IsPitcher && game.Rested.Contains(p.Id) && p.Personality == Personality.Estrella) delta += 0.8;
                 }
 

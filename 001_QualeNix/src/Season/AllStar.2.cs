@@ -141,7 +141,7 @@ public static class AllStar
 
         // (c) Abridores: 4 mejores lanzadores del Pitcho de Plata; relleno con
         // abridores y luego con cualquier lanzador.
-        bool IsStarter(Player p) => ctx.Pit.TryGetValue(p.Id, out var x) && AwardContext.IsStarter(x.Item1);
+        bool IsStarter(Player p) => ctx.Pit.TryGetValue(p.Id, out var x) && AwardContext.IsStarter(x.Line);
         foreach (var p in Race(RaceKind.Pitcher).Where(p => Avail(p) && p.IsPitcher).Take(Starters).ToList()) Take(p, AllStarRole.Abridor, Position.P);
         // The remaining count is recomputed after each pass, so this pass fills only what the
         // award race left open, and the next pass fills whatever is still missing.

@@ -400,11 +400,10 @@ public static class ArcadeDuel
         // counted as hit.
         if (r.Effort < 0) return new MeterEffect(0, 1, 0, 0, false, true);
 
-        double velocity = Effective(pitcher, fatigue, ctx).Control;
+        double control = Effective(pitcher, fatigue, ctx).Control;
         double effort = double.IsNaN(r.Effort) ? 0 : Math.Clamp(r.Effort, 0, 1);
-        // Strength and accuracy bands are both sized from Control, not Velocity, so this local
-        // holds the control value despite its name.
-        double width = StrengthBand(velocity, fatigue);
+        // Strength and accuracy bands are both sized from Control, not Velocity.
+        double width = StrengthBand(control, fatigue);
         double start = 1 - width;
         bool inStrength = effort >= start;
         // Inside the strength band power runs from PowerInBand to 1; below it, power goes negative
@@ -426,7 +425,7 @@ public static class ArcadeDuel
         }
         else
         {
-            double band = AccuracyBand(velocity, fatigue, effort);
+            double band = AccuracyBand(control, fatigue, effort);
             double miss = Math.Abs(accuracy);
             inAccuracy = miss <= band;
             if (inAccuracy)

@@ -228,11 +228,11 @@ public sealed partial class GameSimulator
             for (int slot = 0; slot < 9; slot++)
             {
                 var (p, box) = def.Order[slot];
-                // ori is the out-of-position penalty. Only subs playing at or beyond
-                // AiSubs.FixPenalty are moved.
+                // Only subs whose out-of-position penalty is at or beyond AiSubs.FixPenalty are
+                // moved.
                 if (box.SubFor == 0 || box.Position == Position.DH) continue; // titular o DH: no se toca
-                int ori = PositionInfo.OutOfPositionPenalty(p.Position, box.Position);
-                if (ori < AiSubs.FixPenalty) continue; // en su lugar natural (o cerca de él)
+                int penalty = PositionInfo.OutOfPositionPenalty(p.Position, box.Position);
+                if (penalty < AiSubs.FixPenalty) continue; // en su lugar natural (o cerca de él)
                 double cur = AiSubs.Glove(p, box.Position);
                 double bestGain = AiSubs.FixMinGain; LineupSub? bestSub = null; int bestMode = 0;
                 for (int other = 0; other < 9; other++)

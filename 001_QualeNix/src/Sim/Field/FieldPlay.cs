@@ -2536,7 +2536,7 @@ public sealed class FieldPlay
                 break;
         }
         if (res.SacFly) text = text.TrimEnd('.') + ", fly de sacrificio.";
-        if (res.OutfieldAssists.Count > 0) text = text + " Asistencia del " + Pos(res.OutfieldAssists[0].Item1) + ".";
+        if (res.OutfieldAssists.Count > 0) text = text + " Asistencia del " + Pos(res.OutfieldAssists[0].From) + ".";
         int runs = res.ScoredOrder.Count;
         if (runs > 0 && res.Outcome != PaOutcome.HomeRun)
             text += $" {runs} carrera{(runs > 1 ? "s" : "")}.";
