@@ -5,7 +5,7 @@ using QualeNix.Season;
 namespace QualeNix.Online;
 
 /// <summary>
-/// Huella de la plantilla de partida (DA-014), calculada a partir de los equipos y
+/// Huella de la plantilla de partida, calculada a partir de los equipos y
 /// jugadores de la liga. FNV-1a, no SHA: basta con detectar "estamos usando
 /// planillas distintas" y no es un blindaje criptográfico.
 /// </summary>

@@ -41,7 +41,7 @@ public sealed record StaffExtend(int StaffId, int Years) : StaffCommand
     }
 }
 
-/// <summary>Oferta a un ayudante libre (DA-101).</summary>
+/// <summary>Oferta a un ayudante libre.</summary>
 public sealed record StaffMakeOffer(int StaffId, int Years) : StaffCommand
 {
     /// <summary>
