@@ -71,7 +71,7 @@ public static class PositionInfo
     }
 }
 
-/// <summary>Programado / jugado. PlayoffLayoff = el viernes de descanso (§31, S1 C).</summary>
+/// <summary>Programado / jugado. PlayoffLayoff = el viernes de descanso (§31).</summary>
 public enum GamePhase { Regular, PlayoffLayoff, Playoff }
 
 /// <summary>Un partido programado; se rellena al simularse.</summary>

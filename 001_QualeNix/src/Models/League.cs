@@ -12,8 +12,8 @@ namespace QualeNix.Models;
 /// </summary>
 public sealed class League
 {
-    /// <summary>Memoria histórica de la saga (§34-35: S3 A). NO se guarda en el
-    /// blob; vive en su tabla vía ISaveStore (S3 A2).</summary>
+    /// <summary>Memoria histórica de la saga (§34-35). NO se guarda en el
+    /// blob; vive en su tabla vía ISaveStore.</summary>
     [JsonIgnore]
     public HistoryLog? History { get; set; }
 
