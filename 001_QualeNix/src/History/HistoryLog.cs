@@ -233,7 +233,7 @@ public sealed class HistoryLog
         var bat = c.Stats.Batting.Where(kv => kv.Key.TeamId == teamId && kv.Key.Phase == GamePhase.Regular).ToList();
         var pit = c.Stats.Pitching.Where(kv => kv.Key.TeamId == teamId && kv.Key.Phase == GamePhase.Regular).ToList();
         var list = new List<TeamLeader>();
-        double qual = 243.00000000000003;
+        double qual = AwardCalculator.TeamGames * AwardCalculator.QualPAPerGame;
         void Best<T>(string stat, List<KeyValuePair<StatKey, T>> src, Func<T, double> v, Func<double, string> fmt, Func<T, bool>? ok = null)
         {
             // Ties go to the lower player id. If nothing qualifies, FirstOrDefault yields a pair

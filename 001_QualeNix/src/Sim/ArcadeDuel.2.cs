@@ -9,7 +9,7 @@ namespace QualeNix.Sim;
 public static class ArcadeDuel
 {
     public const double PlateHalf = 0.216, BallRadius = 0.037, BallVisualScale = 1.2;
-    public const double ZoneHalf = 0.26039999999999996;
+    public const double ZoneHalf = PlateHalf + BallRadius * BallVisualScale;
     public const double CrossZ = 0.77;
     public const double ReleaseX = 0.45, ReleaseY = 16.93, ReleaseZ = 1.8;
     public const double StrikeLineY = 0.432;
@@ -61,7 +61,7 @@ public static class ArcadeDuel
     public static double MovementAt20 = 0.700, MovementAt80 = 1.300;
 
     public const int ZoneCount = 5;
-    public const double ThirdEdge = 0.08679999999999999;
+    public const double ThirdEdge = ZoneHalf / 3;
     public const double ZoneStep = 0.010;
 
     public static double NearestLegalX(double x, PitchStreak streak, int dir = 0)
@@ -207,7 +207,7 @@ public static class ArcadeDuel
 
     public static double AiZoneTake = 0.02, AiChase = 0.75, AiChaseDecay = 0.15;
 
-    public static readonly double MittU = 1.0637653048854405;
+    public static readonly double MittU = (ReleaseY - MittY) / (ReleaseY - StrikeLineY);
 
     public static double PitchCost(PitchFlight f)
     {
