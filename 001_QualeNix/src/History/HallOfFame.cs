@@ -110,7 +110,7 @@ public static class HallOfFame
 			return;
 		}
 
-		int S = c.State.SeasonNumber;
+		int season = c.State.SeasonNumber;
 		var q = store.History;
 		// Invalidated before the uniform pass and TopRanks, so both read the closed season.
 		q.Invalidate();
@@ -123,7 +123,7 @@ public static class HallOfFame
 		// El ranking se toma con el año ya cerrado.
 		c.History.PendingRanks = q.TopRanks(100);
 
-		var candidates = Candidates(c, S)
+		var candidates = Candidates(c, season)
 			.OrderByDescending(b => b.Score).ThenBy(b => b.Player.Id).ToList();
 		if (candidates.Count == 0) return;
 
@@ -131,27 +131,27 @@ public static class HallOfFame
 		// log and the news item. A score exactly at Line gets in.
 		var inducted = candidates.Where(b => b.Score >= Line).ToList();
 		c.History.PendingHallOfFameClasses.Add(new HallOfFameClassInfo(
-			S, Line, candidates.Count,
+			season, Line, candidates.Count,
 			candidates.Where(b => b.Score < Line).Take(3).Select(b => new HallOfFameNearMiss(
 				b.Player.Id, Math.Round(b.Score, 1), Math.Round(b.CareerValue, 1),
 				b.AwardScore, b.TitleScore)).ToList()));
 		foreach (var b in inducted)
 		{
 			var entry = new HallOfFameEntry(
-				b.Player.Id, S, Math.Round(b.Score, 1), Plaque(store, b));
+				b.Player.Id, season, Math.Round(b.Score, 1), Plaque(store, b));
 			c.History.PendingHallOfFame.Add(entry);
 			c.History.LastHallOfFameClass.Add(entry);
 			c.History.Log(
 				PlayerEventKind.Hall, b.Player, entry.Plaque.UniformTeamId ?? b.Player.TeamId,
 				num: (int)Math.Round(b.Score),
-				detail: $"Exaltado al Salón de la Fama (clase {ClassLabel(S)})");
+				detail: $"Exaltado al Salón de la Fama (clase {ClassLabel(season)})");
 		}
 		// With candidates but no inductee, the class record above is still kept and only the news
 		// item is skipped.
 		if (inducted.Count == 0) return;
 
 		c.AddNews(
-			$"Clase {ClassLabel(S)} del Salón de la Fama",
+			$"Clase {ClassLabel(season)} del Salón de la Fama",
 			(inducted.Count == 1 ? "Entra" : "Entran") + " al Salón de la Fama del béisbol cubano:\n"
 			+ string.Join("\n", inducted.Select(b =>
 			{
@@ -212,10 +212,10 @@ public static class HallOfFame
 			DebutSeason = p.DebutSeason,
 			RetiredSeason = p.RetiredSeason,
 		};
-		plaque.Seasons = seasons.Select(s => s.Item1).Distinct().Count();
-		plaque.Teams = seasons.GroupBy(s => s.Item2)
-			.Select(g => new PlaqueTeam(g.Key, g.Min(x => x.Item1), g.Max(x => x.Item1),
-				g.Select(x => x.Item1).Distinct().Count()))
+		plaque.Seasons = seasons.Select(s => s.Season).Distinct().Count();
+		plaque.Teams = seasons.GroupBy(s => s.TeamId)
+			.Select(g => new PlaqueTeam(g.Key, g.Min(x => x.Season), g.Max(x => x.Season),
+				g.Select(x => x.Season).Distinct().Count()))
 			.OrderBy(t => t.FirstSeason).ToList();
 
 		plaque.Titles = p.Awards.Count(a => a.Name == ChampionAward);
