@@ -533,9 +533,9 @@ public sealed class SqliteCareerStore : ICareerStore, IDisposable
     }
 
     public List<LeaderRow> CareerBattingLeaders(string stat, int limit) =>
-        Leaders("batting", BatStats[stat], limit, minQual: 1500, asc: false);
+        Leaders("batting", BatStats[stat], limit, minQual: QualeNix.History.HistoryQueries.CareerQual, asc: false);
     public List<LeaderRow> CareerPitchingLeaders(string stat, int limit) =>
-        Leaders("pitching", PitStats[stat], limit, minQual: 1500, asc: stat == "ERA");
+        Leaders("pitching", PitStats[stat], limit, minQual: QualeNix.History.HistoryQueries.CareerQual, asc: stat == "ERA");
 
     /// <summary>Most productive single seasons (regular season only).</summary>
     public List<(int season, LeaderRow row)> SingleSeasonRecords(string stat, int limit)
@@ -548,7 +548,7 @@ public sealed class SqliteCareerStore : ICareerStore, IDisposable
         string table = bat ? "batting" : "pitching";
         // Single-season qualifiers: 243 at-bats for AVG, 216 outs (72 innings) for ERA. They apply
         // only where the stat has a HAVING clause.
-        int minQual = bat ? 243 : 216;
+        int minQual = bat ? QualeNix.History.HistoryQueries.SeasonQualAB : QualeNix.History.HistoryQueries.SeasonQualOuts;
         string having = s.having.Length > 0 ? string.Format(s.having, minQual) : "";
         // ERA is the only stat where lower is better, so it alone sorts ascending.
         bool asc = stat == "ERA";
