@@ -524,7 +524,7 @@ public static class StaffSystem
         var mine = c.League.ActiveRoster(teamId).ToList();
         // With an empty roster the average becomes AiLeftAge, which leans to the coach side.
         double age = mine.Select(p => (double)p.Age(c.State.Year)).DefaultIfEmpty(AiLeftAge).Average();
-        bool heavy = Development.PlayerSystems.Chemistry(c.League, teamId, c.State.Year) < ChemBuena;
+        bool poorChemistry = Development.PlayerSystems.Chemistry(c.League, teamId, c.State.Year) < ChemBuena;
         // The loop stops after 20 purchases, or earlier when points run out or no member
         // qualifies.
         for (int spent = 0; spent < 20 && gm.Points > 0; spent++)
@@ -536,7 +536,7 @@ public static class StaffSystem
             // A Director on a team with poor chemistry always goes to the right side (moral y
             // química). Other roles go by the roster's average age: young rosters take the left,
             // coach side.
-            Take(s, gm, m, StaffTree.Next(m, m.Role == StaffRole.Director && heavy ? StaffSide.Right
+            Take(s, gm, m, StaffTree.Next(m, m.Role == StaffRole.Director && poorChemistry ? StaffSide.Right
                 : age <= AiLeftAge ? StaffSide.Left : StaffSide.Right), teamId);
         }
     }
@@ -548,14 +548,14 @@ public static class StaffSystem
         // group counts as 50.
         bool weakPitch = MeanOverall(mine.Where(p => p.IsPitcher))
                        < MeanOverall(mine.Where(p => !p.IsPitcher));
-        bool heavy = Development.PlayerSystems.Chemistry(c.League, teamId, c.State.Year) < ChemBuena;
+        bool poorChemistry = Development.PlayerSystems.Chemistry(c.League, teamId, c.State.Year) < ChemBuena;
         var order = new List<StaffRole>();
         // With poor chemistry the Director comes first; otherwise he comes last.
-        if (heavy) order.Add(StaffRole.Director);
+        if (poorChemistry) order.Add(StaffRole.Director);
         order.Add(weakPitch ? StaffRole.CoachPitcheo : StaffRole.CoachBateo);
         order.Add(weakPitch ? StaffRole.CoachBateo : StaffRole.CoachPitcheo);
         order.Add(StaffRole.Scout);
-        if (!heavy) order.Add(StaffRole.Director);
+        if (!poorChemistry) order.Add(StaffRole.Director);
         return order;
     }
 
