@@ -21,9 +21,9 @@ public static class ProbableStarters
         var starts = startJornadas.ToHashSet();
         int last = starts.Max();
 
-        var fat = new Dictionary<int, double>();
-        foreach (var p in league.ActiveRoster(team.Id)) if (p.IsPitcher) fat[p.Id] = p.Fatigue;
-        double Load(Player p) => fat.TryGetValue(p.Id, out var f) ? f : p.Fatigue;
+        var fatigue = new Dictionary<int, double>();
+        foreach (var p in league.ActiveRoster(team.Id)) if (p.IsPitcher) fatigue[p.Id] = p.Fatigue;
+        double Load(Player p) => fatigue.TryGetValue(p.Id, out var f) ? f : p.Fatigue;
 
         int rotationIndex = team.RotationIndex;
         // Al vencer la lesión de un lanzador cambia el personal disponible desde esa jornada.
@@ -50,14 +50,14 @@ public static class ProbableStarters
                 result[j] = new ProbableStart(j, starter.Id, Load(starter));
                 // The starter's projected fatigue grows by the load of an average start, so later
                 // picks see the accumulated wear.
-                fat[starter.Id] = Load(starter) + GameSimulator.StartFatigue(PitchesPerStart(starter.Id, stats));
+                fatigue[starter.Id] = Load(starter) + GameSimulator.StartFatigue(PitchesPerStart(starter.Id, stats));
             }
 
             // Al cerrar cada jornada, todos los lanzadores con fatiga recuperan.
-            var ids = fat.Keys.ToList();
+            var ids = fatigue.Keys.ToList();
             // Recovery runs every day, including days without a game, and fatigue never drops
             // below zero.
-            foreach (var id in ids) if (fat[id] > 0) fat[id] = Math.Max(0, fat[id] - GameSimulator.RecoveryOf(league.Player(id)));
+            foreach (var id in ids) if (fatigue[id] > 0) fatigue[id] = Math.Max(0, fatigue[id] - GameSimulator.RecoveryOf(league.Player(id)));
         }
         return result;
     }
