@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using QualeNix.Models;
+using QualeNix.Schedule;
 
 namespace QualeNix.Season;
 
@@ -140,8 +141,8 @@ public sealed class PlateDay
         {
             // Regular-season series are treated as three-game sets by jornada: jornada 1, 2, 3
             // give games 1, 2, 3, and 4 starts again at 1.
-            int n = sched != null ? ((sched.Jornada - 1) % 3) + 1 : 1;
-            g.Venue = $"ESTADIO {home.Ballpark.ToUpperInvariant()} · SERIE DE {3} · JUEGO {n}";
+            int n = sched != null ? ((sched.Jornada - 1) % ScheduleBuilder.GamesPerSeries) + 1 : 1;
+            g.Venue = $"ESTADIO {home.Ballpark.ToUpperInvariant()} · SERIE DE {ScheduleBuilder.GamesPerSeries} · JUEGO {n}";
         }
         // User-side fields and notes are filled only for your own game.
         if (!g.Mine) return g;
