@@ -60,12 +60,11 @@ public sealed class FlightCurve
         {
             if (u <= SpeedU[i])
             {
-                // t and span are the start and end u of the segment, not lengths.
                 double t = SpeedU[i - 1];
-                double span = SpeedU[i];
+                double tEnd = SpeedU[i];
                 // Two knots at the same u would divide by zero, so the segment takes the later
                 // value.
-                double f = span > t ? (u - t) / (span - t) : 1;
+                double f = tEnd > t ? (u - t) / (tEnd - t) : 1;
                 return SpeedM[i - 1] + ((SpeedM[i] - SpeedM[i - 1]) * f);
             }
         }
