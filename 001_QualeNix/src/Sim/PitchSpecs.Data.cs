@@ -39,7 +39,7 @@ public static class PitchSpecs
         {
             Type = PitchType.Slider, Id = "slider", Name = "Slider", Nick = "la L", Trail = "elbow",
             MphMin = 67, MphMax = 94, Rarity = PitchRarity.Comun,
-            Path = System.Array.Empty<PathTerm>().Append(new PathTerm(PathKind.Break, PitchSide.Glove, 1.8, BreakShape.Late, 0.8, 1, 4.5, 0.5, 3, 0, 0, 0, false)).ToArray(),
+            Path = new[] { new PathTerm(PathKind.Break, PitchSide.Glove, 1.8, BreakShape.Late, 0.8, 1, 4.5, 0.5, 3, 0, 0, 0, false) },
             SpeedText = "constante",
             Desc = "Recta, recta, recta… y en el último quinto un paso al lado casi en ángulo recto.",
             BreakCost = 0.27, AiWeight = 1.0, RarityWeight = 10,
