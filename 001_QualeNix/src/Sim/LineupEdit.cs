@@ -31,14 +31,14 @@ public static class LineupEdit
     /// <summary>Hitters on the active roster who aren't in the order — the bench.</summary>
     public static List<int> Bench(List<LineupSlot> slots, IEnumerable<Player> hitters)
     {
-        var ins = new List<int>();
+        var bench = new List<int>();
         foreach (var h in hitters)
         {
             bool inOrder = false;
             foreach (var s in slots) if (s.PlayerId == h.Id) { inOrder = true; break; }
-            if (!inOrder) ins.Add(h.Id);
+            if (!inOrder) bench.Add(h.Id);
         }
-        return ins;
+        return bench;
     }
 
     /// <summary>
