@@ -36,7 +36,7 @@ public static class HumanTrades
     /// Manda tu oferta al otro propietario humano. Una pendiente por pareja: la anterior, si
     /// seguía viva, se cierra como caducada.
     /// </summary>
-    public static string? Propose(Career c, int from, int to, List<TradePiece> give, List<TradePiece> @get)
+    public static string? Propose(Career c, int from, int to, List<TradePiece> give, List<TradePiece> get)
     {
         if (from == to || !c.IsHuman(from) || !c.IsHuman(to)) return "Las ofertas entre GMs son entre dos equipos humanos.";
         if (give.Count == 0 || get.Count == 0) return "Arma la oferta: elige qué ofreces y qué pides.";
@@ -49,7 +49,7 @@ public static class HumanTrades
         TradeOffer offer = new()
         {
             Id = c.State.Trades.NextOfferId++, FromTeamId = from, ToTeamId = to,
-            Give = give.ToList(), Get = @get.ToList(), Jornada = c.State.Jornada, Phase = c.State.Phase,
+            Give = give.ToList(), Get = get.ToList(), Jornada = c.State.Jornada, Phase = c.State.Phase,
             Status = OfferStatus.Nueva,
         };
         // Newest first; the list is trimmed to 60 entries, so the oldest offers are dropped.
@@ -127,17 +127,17 @@ public static class HumanTrades
             .ToDictionary(p => p.Id, p => p.Morale);
 
     /// <summary>Contraoferta: marca la recibida como contraofertada y manda tu propuesta.</summary>
-    public static string? Counter(Career c, int team, int offerId, List<TradePiece> give, List<TradePiece> @get)
+    public static string? Counter(Career c, int team, int offerId, List<TradePiece> give, List<TradePiece> get)
     {
         TradeOffer? offer = Open(c, offerId);
         if (offer is null || offer.ToTeamId != team) return "La oferta ya no está disponible.";
         // The counter is checked before the received offer is marked, so a rejected counter leaves
         // the received offer open.
-        TradeCheck check = Trades.Check(c, team, offer.FromTeamId, give, @get);
+        TradeCheck check = Trades.Check(c, team, offer.FromTeamId, give, get);
         if (!check.Ok) return check.Errors[0];
         offer.Status = OfferStatus.Contraofertada;
         // Propose also expires any other new offer between the pair before sending the counter.
-        return Propose(c, team, offer.FromTeamId, give, @get);
+        return Propose(c, team, offer.FromTeamId, give, get);
     }
 
     /// <summary>Retira la tuya.</summary>

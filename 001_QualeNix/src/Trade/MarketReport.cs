@@ -14,7 +14,7 @@ public sealed class MarketReport
 {
     public List<Player> Renewed { get; } = [];
     public List<Player> Departed { get; } = [];
-    public List<(Player Player, Team From)> Signed { get; } = [];
+    public List<(Player Player, Team To)> Signed { get; } = [];
     /// <summary>
     /// Maps player id to team id as the simulator found it before moving the players.
     /// </summary>
