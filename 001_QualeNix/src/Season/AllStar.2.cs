@@ -197,8 +197,7 @@ public static class AllStar
                 .SelectMany(r => picks.Where(k => k.Role == r).OrderByDescending(k => k.Score).ThenBy(k => k.PlayerId)))
             .ToList();
 
-        var roster = new AllStarRoster { Zone = zone, Picks = final };
-        return roster;
+        return new AllStarRoster { Zone = zone, Picks = final };
     }
 
     // Posición representativa por spot.
@@ -215,12 +214,11 @@ public static class AllStar
         // First throws if that zone has no teams.
         Team host = league.Teams.FirstOrDefault(t => t.Abbr == HostAbbr)
             ?? league.ZoneTeams(Zone.Occidental).OrderBy(t => t.Id).First();
-        int hostTeamId = host.Id;
         return new AllStarState
         {
             Season = season, Jornada = jornada, HomeZone = HomeZone,
             Occidente = Select(league, ctx, Zone.Occidental),
-            Oriente = Select(league, ctx, Zone.Oriental), HostTeamId = hostTeamId,
+            Oriente = Select(league, ctx, Zone.Oriental), HostTeamId = host.Id,
         };
     }
 

@@ -132,7 +132,7 @@ public sealed class SeasonOutlook
             rivalGames++;
         }
 
-        var outlook = new SeasonOutlook {
+        return new SeasonOutlook {
             TeamId = teamId, W = me.W, L = me.L, RS = me.RS, RA = me.RA, Left = left,
             Rank = me.Rank, Ritmo = ritmo, Pythag = p, Esperado = (esperadoW, 90 - esperadoW),
             InSpot = inSpot, Fourth = fourth, Fifth = fifth,
@@ -144,7 +144,6 @@ public sealed class SeasonOutlook
             RivalPct = rivalGames == 0 ? 0 : rivalSum / rivalGames,
             RivalGames = rivalGames
         };
-        return outlook;
     }
 
     /// <summary>El cierre a ritmo: los partidos que faltan se ganan al win% del récord con los fantasma a .500.</summary>
