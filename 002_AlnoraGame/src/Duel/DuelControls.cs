@@ -2,7 +2,6 @@ using System;
 using Godot;
 using Alnora.Game.Seats;
 using Alnora.Game.Ui;
-using Col = Godot.Color;
 
 namespace Alnora.Game.Duel;
 
@@ -52,7 +51,7 @@ public partial class DuelControls : Control
         {
             // Any value other than "J2" falls back to Seat.P1.
             Seat s = a[i + 1] == "J2" ? Seat.P2 : Seat.P1;
-            Col col = s == Seat.P1 ? new Col(0.78f, 0.38f, 0.17f) : new Col(0.10f, 0.19f, 0.40f);
+            Color col = s == Seat.P1 ? new Color(0.78f, 0.38f, 0.17f) : new Color(0.10f, 0.19f, 0.40f);
             Pitch.SetSeat(s, col); Bat.SetSeat(s, col); Play.SetSeat(s, col);
             Play.QaFielding = true;
         }
@@ -97,7 +96,7 @@ public partial class DuelControls : Control
     /// <summary>Phát lại intro của mode hiện tại khi không có kết quả đang hiện.</summary>
     public void ReplayIntro() { if (_stage == 0) { Control? to = GroupOf(Mode); if (to != null && to.Visible) Intro(Mode); } }
     private void Intro(DeckMode m) { switch (m) { case DeckMode.Pitch: Pitch.Intro(); break; case DeckMode.Bat: Bat.Intro(); break; case DeckMode.Play: Play.Intro(); if (_hotSeat) Play2.Intro(); break; } }
-    public void SetHotSeat(Col j1, Col j2)
+    public void SetHotSeat(Color j1, Color j2)
     {
         // Hot-seat can be enabled only once; a second call would add Play2 to Play again.
         if (_hotSeat) return;
@@ -115,7 +114,7 @@ public partial class DuelControls : Control
     public void SetPlaySides(bool offenseIsP1) { if (_hotSeat) { Play.SetOffense(offenseIsP1); Play2.SetOffense(!offenseIsP1); } }
 
     /// <summary>Hiện kết quả: lật ngang 0.18s + mode card rơi/mờ 0.25s song song → Result IN 0.26s, giữ <paramref name="hold"/> giây.</summary>
-    public void ShowResult(string tag, Col tagColor, string big, string line, float hold = 2.7f)
+    public void ShowResult(string tag, Color tagColor, string big, string line, float hold = 2.7f)
     {
         Result.Set(tag, tagColor, big, line);
         // While a result is on screen, a new result replaces its text and restarts the hold from
@@ -159,7 +158,7 @@ public partial class DuelControls : Control
         {
             Reset(_group);
             _group.Visible = true;
-            _back.From(0f, 1f, 0.3f); _group.Modulate = new Col(1f, 1f, 1f, 0f);
+            _back.From(0f, 1f, 0.3f); _group.Modulate = new Color(1f, 1f, 1f, 0f);
         }
         _resOut.From(1f, 0f, 0.30f); // cùng 0.30 với mode card hiện lại
     }
@@ -199,7 +198,7 @@ public partial class DuelControls : Control
                 {
                     float dy = _drop.Value * 30f;
                     _group.OffsetTop = dy; _group.OffsetBottom = H + dy;
-                    _group.Modulate = new Col(1, 1, 1, 1f - _drop.Value);
+                    _group.Modulate = new Color(1, 1, 1, 1f - _drop.Value);
                 }
                 // Stage 1 ends only when both the flip and the drop have settled; the drop starts
                 // 0.12s late and lasts 0.25s, so this takes about 0.37s.
@@ -211,8 +210,8 @@ public partial class DuelControls : Control
                 break;
             case 3:
                 bool go = _back.Step(d), ro = _resOut.Step(d);
-                if (go && _group != null) _group.Modulate = new Col(1, 1, 1, _back.Value);
-                if (ro) Result.Modulate = new Col(1, 1, 1, _resOut.Value);
+                if (go && _group != null) _group.Modulate = new Color(1, 1, 1, _back.Value);
+                if (ro) Result.Modulate = new Color(1, 1, 1, _resOut.Value);
                 // Result is hidden and its scale restored only after both fades finish, so it
                 // stays drawn during the crossfade.
                 if (!go && !ro) { Result.Visible = false; Result.Scale = Vector2.One; _stage = 0; } // cuối mới tắt
