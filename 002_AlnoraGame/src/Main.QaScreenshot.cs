@@ -15,7 +15,7 @@ using Alnora.Game.Ui;
 namespace Alnora.Game;
 
 /// <summary>El piloto de capturas y QA (--screenshot, o --wait al grabar vídeo): monta la escena que piden los
-/// argumentos y guarda la captura. Viene de Main.5.cs, que queda fuera de la compilación.</summary>
+/// argumentos y guarda la captura. Viene de Main.OtherBuild.cs, que queda fuera de la compilación.</summary>
 public partial class Main : Control
 {
     /// <summary>QA headless: los argumentos de línea de comandos montan una escena (parque, partida rápida, online,
