@@ -206,7 +206,7 @@ public partial class Main : Control
         }
     }
 
-    /// <summary>Arranque: cómo se ve la ventana (ver <see href="file:///apps/game/doc/game-plan.md#16-piel-paridad-y-cabos">la piel</see>).
+    /// <summary>Arranque: cómo se ve la ventana.
     /// Ventana y modo no admiten pérdida: en el navegador es el canvas del motor —<c>shrink-center</c> mantiene la razón de
     /// 16:10 a todo lo alto, <c>KeepHeight</c> agranda cuando falta alto (y agranda bonito)— y en escritorio la ventana de
     /// referencia siempre cabe en el monitor.</summary>
