@@ -20,9 +20,6 @@ public sealed class Career
     public const int FirstSeasonYear = 1961;
     public const int MaxNews = 400;
 
-    private const int AllStarOccidente = 1001;
-    private const int AllStarOriente = 1002;
-
     private SimEnvironment _env;
     private HashSet<int> _topTeams;
 
@@ -296,7 +293,7 @@ public sealed class Career
                 Trades.DailyAi(this);
 
                 // El Juego de Estrellas se abre tras la jornada 45.
-                if (jornada == 45) OpenAllStar();
+                if (jornada == AllStar.AfterJornada) OpenAllStar();
 
                 // The playoffs start on the same call that plays the last regular jornada, after
                 // the Sub-23 final.
@@ -510,7 +507,7 @@ public sealed class Career
 
     /// <summary>Jornadas que quedan en la serie regular.</summary>
     public int RegularJornadasLeft =>
-        State.Phase == SeasonPhase.Regular ? 90 - State.Jornada + 1 : 0;
+        State.Phase == SeasonPhase.Regular ? HistoryQueries.RegularJornadas - State.Jornada + 1 : 0;
 
     /// <summary>Simula hasta el final de la fase actual, parando en el Juego de Estrellas si se pide.</summary>
     public void SimToPhaseEnd(bool stopAtAllStar = false)
@@ -634,7 +631,7 @@ public sealed class Career
     private void UpdateRaces()
     {
         // Races start at jornada 10 and only run during the regular season.
-        if (State.Phase != SeasonPhase.Regular || State.Jornada < 10) return;
+        if (State.Phase != SeasonPhase.Regular || State.Jornada < AwardRaces.FirstJornada) return;
         // A race saved from another season is treated as absent.
         var old = State.Races is { Season: var s } sr && s == State.SeasonNumber ? sr : null;
         // A race marked final is frozen and produces no more headlines.
@@ -645,7 +642,7 @@ public sealed class Career
         var race = AwardRaces.Compute(League, Stats, State.SeasonNumber, State.Jornada, sections, id => games.GetValueOrDefault(id), old, RegularSeasonDone);
         State.Races = race;
         foreach (var (team, title, body) in AwardRaces.Headlines(League, old, race, Humans))
-            AddNews(title, body, "PREMIOS", teamId: team);
+            AddNews(title, body, AwardRaces.NewsCategory, teamId: team);
     }
 
     // -------------------------------------------------------------------
@@ -692,7 +689,7 @@ public sealed class Career
 
     /// <summary>Generador propio del Juego de Estrellas, fijo para cada temporada.</summary>
     private Rng AllStarRng(AllStarState st) =>
-        new(Rng.State ^ 0xA1157A25UL ^ (ulong)st.Season);
+        new(Rng.State ^ AllStar.RngSalt ^ (ulong)st.Season);
 
     private void OpenAllStar()
     {
@@ -719,7 +716,7 @@ public sealed class Career
         AddNews("Juego de Estrellas: Occidente contra Oriente",
             $"Tras la jornada {state.Jornada}, la fórmula de los premios elige a los mejores de cada zona, con al menos un jugador de cada equipo. " +
             $"Se juega en el estadio {host.Ballpark} ({host.Province}); {AllStar.ZoneName(state.HomeZone)} batea de local. " +
-            "Sus números no cuentan en la temporada.\n\n" + RosterText(state.Occidente) + "\n\n" + RosterText(state.Oriente), "LIGA");
+            "Sus números no cuentan en la temporada.\n\n" + RosterText(state.Occidente) + "\n\n" + RosterText(state.Oriente), AllStar.NewsCategory);
 
         foreach (var teamId in Humans)
         {
@@ -731,7 +728,7 @@ public sealed class Career
                                          : $"{picks.Count} de tus jugadores al Juego de Estrellas";
             var body = string.Join("\n", picks.Select(k => PickLine(k) + " · " + RoleName(k.Role)))
                        + (State.Online ? "" : "\n\nJuégalo o simúlalo antes de la próxima jornada.");
-            AddNews(title, body, "LIGA", teamId: teamId);
+            AddNews(title, body, AllStar.NewsCategory, teamId: teamId);
         }
 
         // En línea el Juego de Estrellas se simula al abrirse.
@@ -812,11 +809,11 @@ public sealed class Career
     {
         var st = PendingAllStar;
         // Which side is Occidente is decided by the fixed team id, not by home or away.
-        var occ = r.Home.TeamId == AllStarOccidente ? r.Home : r.Away;
+        var occ = r.Home.TeamId == AllStar.OccidenteTeamId ? r.Home : r.Away;
         var ori = ReferenceEquals(occ, r.Home) ? r.Away : r.Home;
 
         // A tie counts as a win for Oriente.
-        var winner = occ.Runs > ori.Runs ? AllStarOccidente : AllStarOriente;
+        var winner = occ.Runs > ori.Runs ? AllStar.OccidenteTeamId : AllStar.OrienteTeamId;
         var (mvpId, mvpLine) = AllStar.Mvp(r, winner);
 
         var result = new AllStarResult
@@ -839,13 +836,13 @@ public sealed class Career
             // Players who are no longer in the league are skipped without an award.
             if (!League.Players.TryGetValue(k.PlayerId, out var p)) continue;
             var mvp = k.PlayerId == mvpId;
-            p.Awards.Add(new PlayerAward { Season = st.Season, Name = "Juego de Estrellas", Detail = mvp ? "Jugador Más Valioso del Juego de Estrellas" : sel.Name });
+            p.Awards.Add(new PlayerAward { Season = st.Season, Name = AllStar.AwardName, Detail = mvp ? AllStar.MvpDetail : sel.Name });
             History.Log(PlayerEventKind.Award, p, k.TeamId, 0, 0, "Juego de Estrellas · " + sel.Name + (mvp ? " · Jugador Más Valioso" : ""));
         }
 
         var host = League.Team(st.HostTeamId);
-        var win = winner == AllStarOccidente ? "Occidente" : "Oriente";
-        var lose = winner == AllStarOccidente ? "Oriente" : "Occidente";
+        var win = winner == AllStar.OccidenteTeamId ? "Occidente" : "Oriente";
+        var lose = winner == AllStar.OccidenteTeamId ? "Oriente" : "Occidente";
         var hi = Math.Max(occ.Runs, ori.Runs);
         var lo = Math.Min(occ.Runs, ori.Runs);
         // The MVP line appears only if the MVP still exists; its team falls back to the player's
@@ -858,7 +855,7 @@ public sealed class Career
         var gana = $"Juego de Estrellas: {win} {hi}, {lose} {lo}";
         var cuerpo = $"{win} vence {hi}-{lo} a {lose}" +
             $"{(r.Innings > 9 ? $" en {r.Innings} entradas" : "")} en el estadio {host.Ballpark}." + mvp2;
-        AddNews(gana, cuerpo, "LIGA");
+        AddNews(gana, cuerpo, AllStar.NewsCategory);
         return result;
     }
 
@@ -891,7 +888,7 @@ public sealed class Career
 
     /// <summary>Jornada de la próxima ronda Sub-23, o null si ya no quedan.</summary>
     public int? Sub23NextJornada =>
-        CurrentSub23 is { } s && s.LastRound < 30 ? Sub23League.JornadaOf(s.LastRound + 1) : null;
+        CurrentSub23 is { } s && s.LastRound < Sub23League.Rounds ? Sub23League.JornadaOf(s.LastRound + 1) : null;
 
     private Sub23State EnsureSub23()
     {
@@ -902,10 +899,10 @@ public sealed class Career
         // The Sub-23 generator is derived from the current state and the year without advancing
         // the main generator.
         State.Sub23 = Sub23League.NewSeason(League, State.SeasonNumber,
-            new Rng(Rng.State ^ 0x5B230C3AUL ^ (ulong)State.Year));
+            new Rng(Rng.State ^ Sub23League.RngSalt ^ (ulong)State.Year));
         // A league created mid-season treats rounds already passed as played. For example, on
         // jornada 10 LastRound becomes 3 and play continues from round 4.
-        State.Sub23.LastRound = (State.Jornada - 1) / 3;
+        State.Sub23.LastRound = (State.Jornada - 1) / Sub23League.Every;
         return State.Sub23;
     }
 
@@ -913,16 +910,16 @@ public sealed class Career
     /// Each round has its own seed by round number. Round 31 is used for the final.
     /// </summary>
     private Rng Sub23Rng(int round) =>
-        new(Rng.State ^ 0x5B230C3AUL ^ ((ulong)round << 40) ^ (ulong)State.Year);
+        new(Rng.State ^ Sub23League.RngSalt ^ ((ulong)round << 40) ^ (ulong)State.Year);
 
     /// <summary>Una ronda del Sub-23 cada tres jornadas del calendario.</summary>
     private void Sub23Day()
     {
         // There is one round every three jornadas. Jornada 9 plays round 3, and the 90 jornadas
         // hold rounds 1 to 30.
-        if (State.Jornada % 3 != 0) return;
-        var round = State.Jornada / 3;
-        if (round is < 1 or > 30) return;
+        if (State.Jornada % Sub23League.Every != 0) return;
+        var round = State.Jornada / Sub23League.Every;
+        if (round is < 1 or > Sub23League.Rounds) return;
         var state = EnsureSub23();
         // Rounds that were already played are not played again, which protects against a repeated
         // jornada.
@@ -1086,7 +1083,7 @@ public sealed class Career
 
         var standings = AllStandings();
         var summary = AwardCalculator.Compute(League, Stats, State.SeasonNumber, State.Year,
-            State.ChampionId, State.RunnerUpId, standings, 90);
+            State.ChampionId, State.RunnerUpId, standings, AwardCalculator.TeamGames);
         LastSummary = summary;
 
         // El Sub-23 y el Juego de Estrellas de esta temporada van en el mismo resumen.
@@ -1195,10 +1192,10 @@ public sealed class Career
                     "o se irán como agentes libres al iniciar la temporada:\n" +
                     string.Join("\n", mustMove.Select(p => $"{p.FullName} ({PositionInfo.Abbr(p.Position)}, {p.Age(newYear)} años)")), "SUB-23", teamId: me);
 
-            var moved = report.GradeChanges.Where(c => c.Item1.TeamId == me).ToList();
+            var moved = report.GradeChanges.Where(c => c.P.TeamId == me).ToList();
             if (moved.Count > 0)
                 AddNews($"Cambios de potencial", string.Join("\n",
-                    moved.Select(c => $"{c.Item1.FullName}: {c.Item2} → {c.Item1.PotentialGrade}")), "SUB-23", teamId: me);
+                    moved.Select(c => $"{c.P.FullName}: {c.Grade} → {c.P.PotentialGrade}")), "SUB-23", teamId: me);
 
             // Renewed and departed players are grouped by the team they had before the market, via
             // TeamOf.
@@ -1214,7 +1211,7 @@ public sealed class Career
                     {
                         // If the player did not sign elsewhere, the tuple default leaves the team
                         // null.
-                        var to = market.Signed.FirstOrDefault(x => ReferenceEquals(x.Item1, p)).Item2;
+                        var to = market.Signed.FirstOrDefault(x => ReferenceEquals(x.Player, p)).To;
                         return $"{p.FullName} ({PositionInfo.Abbr(p.Position)}){(to != null ? " firma con " + to.Province : " sigue sin equipo")}";
                     })), "NÓMINA", teamId: me);
         }
@@ -1414,7 +1411,7 @@ public sealed class Career
             var excess = Sub23ExcessOf(me);
             if (excess > 0)
                 AddNews("Sub-23 por encima de 15",
-                    $"Tras el draft el Sub-23 tiene {15 + excess} jugadores. Libera {excess} durante la pretemporada; " +
+                    $"Tras el draft el Sub-23 tiene {LeagueGenerator.Sub23Max + excess} jugadores. Libera {excess} durante la pretemporada; " +
                     "no se puede iniciar la temporada con más de 15.", "SUB-23", teamId: me);
         }
 
@@ -1442,7 +1439,7 @@ public sealed class Career
 
         // Everything above 15 is released. With 18, the 3 with the least potential go; with 15 or
         // fewer, nobody goes.
-        var released = candidates.Take(Math.Max(0, candidates.Count - 15)).ToList();
+        var released = candidates.Take(Math.Max(0, candidates.Count - LeagueGenerator.Sub23Max)).ToList();
         foreach (var p in released) Market.Release(League, League.Team(teamId), p);
         return released;
     }
@@ -1455,7 +1452,7 @@ public sealed class Career
     /// This never returns a negative value: an under-full Sub-23 counts as 0.
     /// </summary>
     public int Sub23ExcessOf(int teamId) =>
-        Math.Max(0, RosterAI.Sub23Squad(League, teamId, State.Year).Count() - 15);
+        Math.Max(0, RosterAI.Sub23Squad(League, teamId, State.Year).Count() - LeagueGenerator.Sub23Max);
 
     /// <summary>Inicia la temporada nueva.</summary>
     public void StartSeason()
@@ -1469,13 +1466,13 @@ public sealed class Career
             var excess = Sub23ExcessOf(me);
             if (excess > 0)
                 throw new InvalidOperationException(
-                    $"El Sub-23 tiene {15 + excess} jugadores y el máximo es 15. " +
+                    $"El Sub-23 tiene {LeagueGenerator.Sub23Max + excess} jugadores y el máximo es 15. " +
                     $"Libera {excess} antes de iniciar la temporada.");
 
             var roster = League.ActiveRoster(me).Count();
-            if (roster > 25)
+            if (roster > RosterAI.RosterMax)
                 throw new InvalidOperationException(
-                    $"El roster tiene {roster} jugadores y el máximo es 25. Baja o libera a {roster - 25}.");
+                    $"El roster tiene {roster} jugadores y el máximo es 25. Baja o libera a {roster - RosterAI.RosterMax}.");
         }
 
         // Los que no subieron del Sub-23 a tiempo se van como agentes libres.
@@ -1537,7 +1534,7 @@ public sealed class Career
         // The Sub-23 is created here with the same seed formula as EnsureSub23, starting from
         // round 0.
         State.Sub23 = Sub23League.NewSeason(League, State.SeasonNumber,
-            new Rng(Rng.State ^ 0x5B230C3AUL ^ (ulong)State.Year));
+            new Rng(Rng.State ^ Sub23League.RngSalt ^ (ulong)State.Year));
 
         AddNews($"Arranca la {State.SeasonNumber} Serie Nacional",
             "90 jornadas, dos zonas. Los cuatro primeros de cada zona avanzan a la postemporada. ¡Play ball!", "LIGA");
@@ -1617,7 +1614,7 @@ public sealed class Career
             if (State.Phase == SeasonPhase.Preseason)
             {
                 var excess = Sub23Excess;
-                if (excess > 0) issues.Add($"Tu Sub-23 tiene {15 + excess}: libera a {excess}.");
+                if (excess > 0) issues.Add($"Tu Sub-23 tiene {LeagueGenerator.Sub23Max + excess}: libera a {excess}.");
             }
             return issues;
         }
@@ -1676,7 +1673,7 @@ public sealed class Career
         var p = League.Player(playerId);
         if (p.TeamId != State.UserTeamId || p.Status != PlayerStatus.Cantera) return "El jugador no está en tu Sub-23.";
         // The active roster is capped at 25.
-        if (League.ActiveRoster(State.UserTeamId).Count() >= 25)
+        if (League.ActiveRoster(State.UserTeamId).Count() >= RosterAI.RosterMax)
             return "La nómina ya tiene 25 jugadores. Libera o baja a alguien primero.";
         if (!RosterAI.Fits(League, UserTeam, p, State.Year))
             return $"No cabe en el tope salarial: su contrato de novato es de {PlayerText.Cup(PlayerTraits.RookieSalary(p))} " +
@@ -1695,8 +1692,8 @@ public sealed class Career
     {
         if (p.TeamId != State.UserTeamId || p.Status != PlayerStatus.Active) return "El jugador no está en tu nómina.";
         // Only players under 24 can go down to the Sub-23, which is capped at 15.
-        if (p.Age(State.Year) >= 24) return $"Con {p.Age(State.Year)} años ya no puede bajar al Sub-23 (menores de 24).";
-        if (RosterAI.Sub23Squad(League, State.UserTeamId, State.Year).Count() >= 15) return "El Sub-23 ya tiene 15 jugadores.";
+        if (p.Age(State.Year) >= LeagueGenerator.Sub23AgeOut) return $"Con {p.Age(State.Year)} años ya no puede bajar al Sub-23 (menores de 24).";
+        if (RosterAI.Sub23Squad(League, State.UserTeamId, State.Year).Count() >= LeagueGenerator.Sub23Max) return "El Sub-23 ya tiene 15 jugadores.";
         // The minimum only applies during the season; in pre- and offseason a player can go down
         // anyway.
         if (State.Phase is SeasonPhase.Regular or SeasonPhase.Playoffs && BelowMinimumWithout(p))
