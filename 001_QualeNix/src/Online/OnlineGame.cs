@@ -296,10 +296,10 @@ public sealed class OnlineGame
             // The human batter's swing deadline is the windup plus the flight time plus
             // FlightGrace. Past it, Tick treats the pitch as taken.
             _deadline = Now + _o.Windup + flight.FlightTime + _o.FlightGrace;
-            var np = new NetPitch(_seq, cross, null, null, null, null, null, false, _pitchout,
+            var pitch = new NetPitch(_seq, cross, null, null, null, null, null, false, _pitchout,
                                   point.X, point.Y, deadline, flight, null);
-            Send(r.Offense.Id, "Pitch", np);
-            if (r.UserPitching && _present.Contains(r.Defense.Id)) Send(r.Defense.Id, "Pitch", np);
+            Send(r.Offense.Id, "Pitch", pitch);
+            if (r.UserPitching && _present.Contains(r.Defense.Id)) Send(r.Defense.Id, "Pitch", pitch);
         }
         else
         {
@@ -325,9 +325,9 @@ public sealed class OnlineGame
         if (s.TimingErrMs != null || s.Point != null) Touch(team);
         // The timing error is clamped to ±2000 ms. A non-finite value counts as a take. With no
         // timing at all, the legacy zone point is converted instead.
-        var si = s.TimingErrMs is { } e ? double.IsFinite(e) ? SwingInput.Press(Math.Clamp(e, -2000, 2000), s.Dir) : SwingInput.Take
+        var swing = s.TimingErrMs is { } e ? double.IsFinite(e) ? SwingInput.Press(Math.Clamp(e, -2000, 2000), s.Dir) : SwingInput.Take
             : ArcadeDuel.FromLegacyPoint(_flight, s.Point, ArcadeDuel.LegacyDeadline(_flight));
-        ResolveDuel(si);
+        ResolveDuel(swing);
         return null;
     }
 
@@ -371,11 +371,11 @@ public sealed class OnlineGame
     {
         if (!(_st == St.Play || _st == St.Paused && _pausedFrom == St.Play) || _fp == null || _req == null) return "No hay jugada en curso.";
         if (c.Seq != _seq) return "Esa jugada ya terminó.";
-        bool og = team == _req.Offense.Id && _fp.UserOffense, def = team == _req.Defense.Id && _fp.UserDefense;
+        bool off = team == _req.Offense.Id && _fp.UserOffense, def = team == _req.Defense.Id && _fp.UserDefense;
         bool manual = def && _fp.ManualActive;
         var ok = c.Kind switch {
-            "send" => og && c.Base is >= 1 and <= 4,
-            "all" or "hold" => og,
+            "send" => off && c.Base is >= 1 and <= 4,
+            "all" or "hold" => off,
             "throw" => def && c.Base is >= 1 and <= 4,
             "cutoff" => def,
             "move" => manual && c.Base is >= 0 and <= 8,
@@ -610,10 +610,10 @@ public sealed class OnlineGame
     private void Unpause()
     {
         var now = Now;
-        var out2 = Math.Max(0, now - _pausedAt);
+        var paused = Math.Max(0, now - _pausedAt);
         // Activity stamps move forward by the time spent paused, so the pause never counts toward
         // AwayAfter. The stamp is capped at now: last seen at 10, paused from 20 to 50, gives 40.
-        foreach (var k in _active.Keys.ToList()) _active[k] = Math.Min(now, _active[k] + out2);
+        foreach (var k in _active.Keys.ToList()) _active[k] = Math.Min(now, _active[k] + paused);
         _resume.Clear();
         _st = _pausedFrom;
         switch (_st)
@@ -623,7 +623,7 @@ public sealed class OnlineGame
             case St.Pick: _deadline = now + _pausedLeft + _o.ResumeGrace; break;
             // A play resumes where it stopped. Its start, next frame and end time all move by the
             // paused span, so the elapsed play time does not jump ahead.
-            case St.Play: _t0 += out2; _nextFrame += out2; if (_doneAt >= 0) _doneAt += out2; break;
+            case St.Play: _t0 += paused; _nextFrame += paused; if (_doneAt >= 0) _doneAt += paused; break;
         }
         if (_pauseNext && _st == St.Pick && !_waiting) { _pauseNext = false; Pause(); }
         else if (_st == St.Pick) TryResolvePicks();
@@ -665,9 +665,9 @@ public sealed class OnlineGame
             // While paused, only the away grace periods are checked. When one expires the player
             // is dropped and the game continues without them.
             if (_awayUntil.Count == 0) return;
-            List<int>? out2 = null;
-            foreach (var (k, u) in _awayUntil) if (now >= u) (out2 ??= new()).Add(k);
-            if (out2 != null) foreach (var k in out2) DropAway(k);
+            List<int>? expired = null;
+            foreach (var (k, u) in _awayUntil) if (now >= u) (expired ??= new()).Add(k);
+            if (expired != null) foreach (var k in expired) DropAway(k);
             return;
         }
         // Away detection runs only while a human choice is open or a live play has started. A
@@ -815,16 +815,16 @@ public sealed class OnlineGame
     private static NetReport? Map(PlayReport? r)
     {
         if (r == null) return null;
-        FieldFrameEnd? fe = r.Field is { } f
+        FieldFrameEnd? fieldEnd = r.Field is { } f
             ? new FieldFrameEnd(f.Outcome, f.InfieldHit, f.DoublePlay, f.TriplePlay, f.SacFly, f.GroundRuleDouble, f.Mark, f.HrFeet, f.Outcome == PaOutcome.HomeRun, 0, 0)
             : null;
         return new NetReport(
-            r.Outcome, r.Batter?.Id, aol(r.BasesBefore), aol(r.BasesAfter), r.Scored.Select(x => x.Id).ToList(), r.OutsBefore, r.OutsAfter, r.Note,
+            r.Outcome, r.Batter?.Id, Ids(r.BasesBefore), Ids(r.BasesAfter), r.Scored.Select(x => x.Id).ToList(), r.OutsBefore, r.OutsAfter, r.Note,
             r.Steal is { } s ? new NetSteal(s.Runner.Id, s.Success, s.Pitchout, s.ByAi) : null,
-            r.NewPitcher?.Id, r.DoublePlay, r.SacFly, fe, r.FieldText, r.Sub is { } q ? new NetSub(q.TeamId, q.In.Id, q.Out.Id, q.Text) : null);
+            r.NewPitcher?.Id, r.DoublePlay, r.SacFly, fieldEnd, r.FieldText, r.Sub is { } q ? new NetSub(q.TeamId, q.In.Id, q.Out.Id, q.Text) : null);
     }
 
-    internal static int?[] aol(Player?[] b) => b.Select(x => x?.Id).ToArray();
+    internal static int?[] Ids(Player?[] b) => b.Select(x => x?.Id).ToArray();
 
     /// <summary>Tiempos por defecto del juego. Se pasan por <see cref="OnlineGame"/> para poder
     /// probarlos con otros valores.</summary>
