@@ -46,14 +46,14 @@ public static class BattedBallModel
         double timingNorm = Math.Clamp(r.Swing.TimingErrMs / Math.Max(1, r.EffWindowMs), -4, 4);
         // Negative timing (early) uses ArcLaEarly, late uses ArcLaLate; one full window late gives
         // 17 − 26 = −9° before noise, a grounder.
-        double lo = ArcLaPerfect - Math.Abs(timingNorm) * (timingNorm < 0 ? ArcLaEarly : ArcLaLate) + rng.Gaussian(0, solid ? ArcLaSd : ArcLaSdWeak);
-        lo = Math.Clamp(lo, -35, 82);
+        double launch = ArcLaPerfect - Math.Abs(timingNorm) * (timingNorm < 0 ? ArcLaEarly : ArcLaLate) + rng.Gaussian(0, solid ? ArcLaSd : ArcLaSdWeak);
+        launch = Math.Clamp(launch, -35, 82);
 
         // A power term of 50 is neutral; 70 adds (70 − 50) × 0.13 = 2.6 m/s.
         double ev = ArcEvBase + ArcEvSlope * Math.Pow(q, ArcEvExp) + (powerTerm - 50.0) * ArcEvPower + rng.Gaussian(0, ArcEvSd);
         // No penalty within 0..24°; beyond that EV drops 1/60 per degree, capped at 36%. At 60°
         // the loft is 48 from 12, (48 − 12) / 60 = 0.6, capped to 0.36, so EV × 0.64.
-        ev *= 1.0 - Math.Clamp((Math.Abs(lo - 12) - 12) / 60.0, 0, 0.36); // effective-loft penalty
+        ev *= 1.0 - Math.Clamp((Math.Abs(launch - 12) - 12) / 60.0, 0, 0.36); // effective-loft penalty
         // The clamp runs after the loft penalty, so even a heavily penalized ball keeps at least
         // 12 m/s.
         ev = Math.Clamp(ev, 12, 51);
@@ -63,7 +63,7 @@ public static class BattedBallModel
         // timing.
         double pull = -timingNorm * ArcSprayPerWindow + ArcPullBias;
         // Popups (LA above 50) scatter the most, whatever the contact kind.
-        double sd = lo > 50 ? ArcSpraySdPopup : solid ? ArcSpraySd : ArcSpraySdWeak;
+        double sd = launch > 50 ? ArcSpraySdPopup : solid ? ArcSpraySd : ArcSpraySdWeak;
         // Pull is positive for a left-side hitter and mirrored for a right-side one, since
         // negative spray is the left-field side.
         double dirDeg = (Side(batter, pitcher) == Hand.L ? pull : -pull) + dir * ArcDirDeg + rng.Gaussian(0, sd);
@@ -71,7 +71,7 @@ public static class BattedBallModel
         // values approach ±43.5 without a hard corner.
         dirDeg = 43.5 * Math.Tanh(dirDeg / 43.5); // soft saturation at ±43.5°
 
-        return new(ev, lo, dirDeg);
+        return new(ev, launch, dirDeg);
     }
 
     /// <summary>
@@ -81,27 +81,27 @@ public static class BattedBallModel
     public static BattedBall From(DuelResult d, Player batter, Player pitcher, DuelNumbers n, Rng rng)
     {
         bool miss = d.Kind == ContactKind.Miss;
-        double tq = d.Timing.Quality;
-        int side = Duel.Heat(batter, false)[d.BallCell];
+        double timing = d.Timing.Quality;
+        int heat = Duel.Heat(batter, false)[d.BallCell];
         // A miss still yields a weak ball with q in 0.06..0.18; otherwise q may reach 1.10, above
         // the arcade cap of 1.
-        double q = miss ? 0.06 + rng.NextDouble() * 0.12 : Math.Clamp(0.55 * d.Quality + 0.45 * tq + side * 0.035 - (d.Chase ? 0.12 : 0), 0, 1.10);
+        double q = miss ? 0.06 + rng.NextDouble() * 0.12 : Math.Clamp(0.55 * d.Quality + 0.45 * timing + heat * 0.035 - (d.Chase ? 0.12 : 0), 0, 1.10);
         // Radius floor of 0.3 keeps the aim offset ratio finite.
         double rr = Math.Max(0.3, d.Radius);
-        double lo = Math.Clamp((d.BatAim.Y - d.Ball.Y) / rr, -1.6, 1.6);
-        double loSd = miss ? 28 : LaSd + (1 - tq) * 8 + (1 - d.Quality) * 8;
-        double lo0 = (miss ? 22 : LaBase) + lo * 34 + (n.Power - 50) * 0.2 + (1.5 - d.Ball.Y) * 3 + rng.Gaussian(0, loSd);
-        lo0 = Math.Clamp(lo0, -35, 82);
+        double aimOffset = Math.Clamp((d.BatAim.Y - d.Ball.Y) / rr, -1.6, 1.6);
+        double launchSd = miss ? 28 : LaSd + (1 - timing) * 8 + (1 - d.Quality) * 8;
+        double launch = (miss ? 22 : LaBase) + aimOffset * 34 + (n.Power - 50) * 0.2 + (1.5 - d.Ball.Y) * 3 + rng.Gaussian(0, launchSd);
+        launch = Math.Clamp(launch, -35, 82);
         double ev = EvBase + EvSlope * q + (n.Power - 50) * 0.13 + rng.Gaussian(0, 2.4);
-        ev *= 1.0 - Math.Clamp((Math.Abs(lo0 - 12) - 12) / 60.0, 0, 0.36);
+        ev *= 1.0 - Math.Clamp((Math.Abs(launch - 12) - 12) / 60.0, 0, 0.36);
         ev = Math.Clamp(ev, 12, 51);
         double net = d.SwingPoint ?? 0.5;
         // A missing swing point counts as 0.5, centered; each 0.1 earlier adds 10.5° of pull.
         double pull = (0.5 - net) * 105 + (1.5 - d.Ball.X) * 8 + 6;
         double dir = Side(batter, pitcher) == Hand.L ? pull : -pull;
-        dir += rng.Gaussian(0, lo0 > 50 ? 24 : 16);
+        dir += rng.Gaussian(0, launch > 50 ? 24 : 16);
         // Hard clamp here, unlike the arcade path's tanh.
         dir = Math.Clamp(dir, -43.5, 43.5);
-        return new(ev, lo0, dir);
+        return new(ev, launch, dir);
     }
 }
