@@ -1,5 +1,5 @@
 // Stand-in: part of the plain stand-in for the ALNORA game server (README.md). The in-game update
-// (002_AlnoraGame/src/App/Updater.cs): the packages are the zips laid in data/updates/<platform>/,
+// (AlnoraGame/src/App/Updater.cs): the packages are the zips laid in data/updates/<platform>/,
 // one per version, named <version>.zip (for instance data/updates/Linux/1.1.0.zip).
 //   GET update/latest?platform=P&version=V → {version, url} of the newest package for P, 204 if none is newer
 //   GET update/package/{platform}/{version} → the zip
