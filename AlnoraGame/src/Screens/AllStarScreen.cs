@@ -36,9 +36,6 @@ public partial class AllStarScreen : VBoxContainer
 
     private static bool _simBusy;
 
-    // Callback to run after the sheet that follows a live game; set right before `Play`.
-    private static Action? _duelResume;
-
     private readonly string _hostName;
 
     // Una caja por variante, no una por fila.
@@ -87,11 +84,9 @@ public partial class AllStarScreen : VBoxContainer
     }
 
     /// Abre el duelo en vivo de noche en el estadio sede.
-    public static void Play(Shell shell)
+    public static void Play(Shell shell, Action? resume = null)
     {
         var c = shell.Career;
-        var resume = _duelResume;
-        _duelResume = null;
         // Refuses to start a live game while a background simulation is running, so the two paths
         // never finish the same game.
         if (_simBusy) return;
@@ -105,16 +100,14 @@ public partial class AllStarScreen : VBoxContainer
         // back to a shell through `main`'s children.
         var main = shell.MainNode;
         var setup = new DuelSetup(g.League, c.League.Team(g.HostTeamId), Hour.Noche, true,
-            live => { _duelResume = resume; AfterDuel(main, live); }, EventName);
+            live => AfterDuel(main, live, resume), EventName);
         main.ShowPracticeDuel(liveGame, setup);
     }
 
     /// Cierra el duelo en vivo: registra el resultado, guarda y vuelve a la hoja.
-    private static void AfterDuel(Main main, LiveGame live)
+    private static void AfterDuel(Main main, LiveGame live, Action? resume)
     {
         string? err = null;
-        var resume = _duelResume;
-        _duelResume = null;
         // `err` is either the message returned by `FinishAllStar` or the exception text. When the
         // career is null, `err` stays null and the save still runs.
         try { err = GameState.Career?.FinishAllStar(live); GameState.Save(); }
@@ -727,7 +720,7 @@ public partial class AllStarScreen : VBoxContainer
             bar.AddChild(UiKit.Mono("S", 12));
             bar.AddChild(UiKit.Button("Simular", () => Simulate(_shell, _resume)));
             bar.AddChild(UiKit.Mono("Enter", 12));
-            bar.AddChild(UiKit.PrimaryButton("Jugar", () => { _duelResume = _resume; Play(_shell); }));
+            bar.AddChild(UiKit.PrimaryButton("Jugar", () => Play(_shell, _resume)));
         }
         else if (_st.Done)
         {
@@ -772,7 +765,7 @@ public partial class AllStarScreen : VBoxContainer
             // nothing.
             case Key.Enter or Key.KpEnter:
                 GetViewport().SetInputAsHandled();
-                if (CanPlay) { _duelResume = _resume; Play(_shell); }
+                if (CanPlay) Play(_shell, _resume);
                 else if (_st.Done) Continue();
                 break;
             case Key.Escape:
