@@ -431,7 +431,7 @@ public partial class Scorebug : Control
         _queue.Clear();
         _ev = null;
         HideFx();
-        _rowTeam = -1; _rowHide = 0f; _rowLift = 0f; _rowPop = 0f; _logoS = 1f; _holeA = 0f;
+        ResetRow();
         _final = true;
         _open = false;
         _bx.Go(0f, 0.45f, BugArt.EIO);
@@ -597,13 +597,19 @@ public partial class Scorebug : Control
             _innRoll.Set(Ord(_inning));
             _tri.Set(_bottom ? 1 : 0);
         }
+        ResetRow();
+        HideFx();
+    }
+
+    // Puts a torn team row, its logo and the hole back.
+    private void ResetRow()
+    {
         _rowTeam = -1;
         _rowHide = 0f;
         _rowLift = 0f;
         _rowPop = 0f;
         _logoS = 1f;
         _holeA = 0f;
-        HideFx();
     }
 
     private void HideFx()
