@@ -423,6 +423,8 @@ public partial class OnlineScreen : Control
     /// </summary>
     public override void _ExitTree()
     {
+        // The auth panel is out of the tree while the lobby shows, so nothing else frees it.
+        if (_auth.GetParent() == null) _auth.QueueFree();
         if (_mock != null) return;
         OnlineClient.FriendsChanged -= QueueRefresh;
         OnlineClient.InvitesChanged -= QueueRefresh;
@@ -712,6 +714,8 @@ public partial class OnlineScreen : Control
         Say("", error: true);
         _lobby.Visible = false;
         _signedOut.Visible = true;
+        // After a lobby the sign-in subtree was freed; it is built again around the kept panel.
+        if (_auth.GetParent() == null) BuildSignedOut();
 
         // Con sesión sin confirmar, el panel pasa al paso de verificación en vez de parecer un usuario nuevo.
         if (verify || (OnlineClient.SignedIn && !OnlineClient.EmailVerified))
@@ -813,7 +817,8 @@ public partial class OnlineScreen : Control
         _signedIn = true;
         SetAccount(acct);
         _signedOut.Visible = false;
-        // The sign-in subtree is freed once the lobby is shown.
+        // The sign-in subtree is freed once the lobby is shown; the auth panel is kept for ShowSignIn.
+        if (_auth.GetParent() == _signedOut) _signedOut.RemoveChild(_auth);
         UiKit.ClearChildren(_signedOut);
         _lobby.Visible = true;
 
